@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class DefaultWeapons : MonoBehaviour
+{
+	private void Start()
+	{
+	}
+
+	private void Update()
+	{
+	}
+}
