@@ -12,11 +12,11 @@ using System.Text.Json.Nodes;
 
 namespace Server
 {
-    static class Routes
+    sealed class Routes
     {
-        static State S;
+        readonly State S;
 
-        internal static void Add(WebServer w)
+        internal Routes(WebServer w)
         {
             S = w.State;
             w.On("/api/game/quests", q => Quests.Daily(S, q));
@@ -84,40 +84,40 @@ namespace Server
             w.On("/local/bot-room", BotRoom);
         }
 
-        static Account Me(Req q) { return S.Account(q.Ccid) ?? S.Account("0"); }
-        static Clan Clan(Req q) { Clan c; return S.Clans.TryGetValue(q.Int("id", q.Int("cid")), out c) ? c : null; }
-        static Reply Ok(JsonObject o) { o["result"] = true; return Reply.Json(o); }
-        static string Q(Req q, string k) { return q[k] ?? ""; }
+        Account Me(Req q) { if (q.Ccid.Length == 0) throw new NoSession(); return S.Account(q.Ccid); }
+        Clan Clan(Req q) { Clan c; return S.Clans.TryGetValue(q.Int("id", q.Int("cid")), out c) ? c : null; }
+        Reply Ok(JsonObject o) { o["result"] = true; return Reply.Json(o); }
+        string Q(Req q, string k) { return q[k] ?? ""; }
 
         // ---- pictures and files
 
-        static Reply Picture(string rest, string ext, Func<int, bool> allowed)
+        Reply Picture(string rest, string ext, Func<int, bool> allowed)
         {
             int id;
             if (!rest.EndsWith(ext) || !int.TryParse(rest.Substring(0, rest.Length - 4), out id) || !allowed(id)) return Reply.Status(404, "no such emblem");
             return Reply.Bytes(Pictures.Arm(id), "image/png");
         }
 
-        static byte[] Installer() { return Encoding.UTF8.GetBytes("setup " + S.Version + "\n" + new string('.', 4096)); }
+        byte[] Installer() { return Encoding.UTF8.GetBytes("setup " + S.Version + "\n" + new string('.', 4096)); }
 
         // ---- the game's own account requests
 
-        static JsonObject AccountJson(Account a)
+        JsonObject AccountJson(Account a)
         {
             var c = S.ClanOf(a);
             return new JsonObject { ["result"] = true, ["uid"] = a.Uid, ["user_id"] = a.Uid.ToString(), ["nick"] = a.Nick, ["vcur"] = a.Kb, ["donate_points"] = a.Dp,
                 ["exp"] = a.Exp, ["level"] = a.Level, ["cap"] = a.Cap, ["clan"] = c == null ? 0 : c.Id, ["rev"] = a.Rev.ToString(), ["st"] = State.Now };
         }
 
-        static Reply Info(Req q) { return Reply.Json(AccountJson(Me(q))); }
+        Reply Info(Req q) { return Reply.Json(AccountJson(Me(q))); }
 
-        static Reply PlayerState(Req q)
+        Reply PlayerState(Req q)
         {
             var a = Me(q);
             return Ok(new JsonObject { ["rev"] = a.Rev.ToString(), ["changed"] = q["rev"] != null && q["rev"] != a.Rev.ToString() });
         }
 
-        static Reply Inventory(Req q)
+        Reply Inventory(Req q)
         {
             var a = Me(q);
             var items = new JsonArray();
@@ -126,7 +126,7 @@ namespace Server
             return Ok(new JsonObject { ["data"] = new JsonObject { ["items"] = items }, ["st"] = State.Now });
         }
 
-        static Reply Rename(Req q)
+        Reply Rename(Req q)
         {
             string v = Q(q, "v").Trim();
             if (v.Length < 3 || v.Length > 16) return Reply.Fail("bad_name");
@@ -135,7 +135,7 @@ namespace Server
             return Ok(new JsonObject { ["nick"] = v });
         }
 
-        static Reply AuthCheck(Req q)
+        Reply AuthCheck(Req q)
         {
             var a = Me(q);
             var b = S.BanOf(a.Uid);
@@ -146,7 +146,7 @@ namespace Server
 
         // ---- clans (the game's clan hall requests)
 
-        static Reply ClanGet(Req q, Clan c)
+        Reply ClanGet(Req q, Clan c)
         {
             if (c == null) return Reply.Fail("no_such_clan");
             var members = new JsonArray();
@@ -155,7 +155,7 @@ namespace Server
                 ["exp"] = c.Exp, ["arms"] = c.Arms, ["leader"] = c.Leader, ["members"] = members });
         }
 
-        static Reply ClanCreate(Req q)
+        Reply ClanCreate(Req q)
         {
             var a = Me(q);
             string name = Q(q, "name").Trim(), tag = Q(q, "tag").Trim();
@@ -171,9 +171,9 @@ namespace Server
             return Ok(new JsonObject { ["id"] = clan.Id, ["vcur"] = a.Kb });
         }
 
-        static void Enter(Account a, Clan c) { a.ClanId = c.Id; a.JoinedClanAt = State.Now; c.Members.Add(a.Uid); a.Rev++; }
+        void Enter(Account a, Clan c) { a.ClanId = c.Id; a.JoinedClanAt = State.Now; c.Members.Add(a.Uid); a.Rev++; }
 
-        static Reply ClanJoin(Req q)
+        Reply ClanJoin(Req q)
         {
             var a = Me(q);
             var c = Clan(q);
@@ -183,7 +183,7 @@ namespace Server
             return Ok(new JsonObject { ["id"] = c.Id });
         }
 
-        static Reply ClanArms(Req q)
+        Reply ClanArms(Req q)
         {
             var c = S.ClanOf(Me(q));
             var arms = new JsonArray();
@@ -196,7 +196,7 @@ namespace Server
             return Ok(new JsonObject { ["arms"] = arms });
         }
 
-        static Reply ClanArm(Req q)
+        Reply ClanArm(Req q)
         {
             var a = Me(q);
             var c = S.ClanOf(a);
@@ -208,7 +208,7 @@ namespace Server
             return Ok(new JsonObject { ["arms"] = aid });
         }
 
-        static Reply ClanAddMoney(Req q)
+        Reply ClanAddMoney(Req q)
         {
             var a = Me(q);
             var c = Clan(q);
@@ -224,7 +224,7 @@ namespace Server
         // weapon id, name, price for 1 day (KB), upgrade price
         static readonly int[][] Weapons = { new[] { 1, 0, 0 }, new[] { 2, 150, 60 }, new[] { 3, 300, 120 }, new[] { 5, 500, 200 }, new[] { 7, 900, 350 } };
 
-        static Reply ShopItems(Req q)
+        Reply ShopItems(Req q)
         {
             var upg = new JsonArray();
             var weap = new JsonArray();
@@ -236,7 +236,7 @@ namespace Server
             return Ok(new JsonObject { ["weap"] = new JsonObject { ["list"] = weap, ["upg"] = upg }, ["st"] = State.Now });
         }
 
-        static Reply ShopBuy(Req q)
+        Reply ShopBuy(Req q)
         {
             var a = Me(q);
             int type = q.Int("type", 1), id = q.Int("id"), days = q.Int("days", 1), l = q.Int("l", 0);
@@ -267,9 +267,9 @@ namespace Server
         // case id, DP price, KB price, then KB prizes
         static readonly int[][] BankCases = { new[] { 1, 5, 400, 100, 300, 800 }, new[] { 2, 20, 1500, 500, 1500, 5000 } };
 
-        static JsonObject Money(Account a) { return new JsonObject { ["result"] = true, ["donate_points"] = a.Dp, ["contrabucks"] = a.Kb, ["vcur"] = a.Kb }; }
+        JsonObject Money(Account a) { return new JsonObject { ["result"] = true, ["donate_points"] = a.Dp, ["contrabucks"] = a.Kb, ["vcur"] = a.Kb }; }
 
-        static Reply Economy(Req q, string op)
+        Reply Economy(Req q, string op)
         {
             var a = Me(q);
             if (op != "state")
@@ -287,7 +287,7 @@ namespace Server
             return Reply.Json(m);
         }
 
-        static string EconomyOp(Req q, Account a, string op)
+        string EconomyOp(Req q, Account a, string op)
         {
             switch (op)
             {
@@ -327,23 +327,23 @@ namespace Server
         }
 
         // Billing: no payment can be made here, an order is never opened.
-        static Reply Unpaid(Req q) { return Reply.Json(new JsonObject { ["result"] = false, ["error"] = "Оплата недоступна", ["error_code"] = "payment_unavailable" }); }
+        Reply Unpaid(Req q) { return Reply.Json(new JsonObject { ["result"] = false, ["error"] = "Оплата недоступна", ["error_code"] = "payment_unavailable" }); }
 
-        static Reply PaymentStatus(Req q)
+        Reply PaymentStatus(Req q)
         {
             var m = Money(Me(q));
             m["order_id"] = Q(q, "order_id"); m["status"] = "UNPAID";
             return Reply.Json(m);
         }
 
-        static Reply PaymentOrders(Req q)
+        Reply PaymentOrders(Req q)
         {
             var m = Money(Me(q));
             m["pending_order_ids"] = new JsonArray(); m["latest_fulfilled_at"] = 0; m["fulfilled_count"] = 0;
             return Reply.Json(m);
         }
 
-        static Reply BankCatalog(Req q)
+        Reply BankCatalog(Req q)
         {
             var offers = new JsonArray();
             foreach (var o in Offers) offers.Add(new JsonObject { ["id"] = o[0], ["dp"] = int.Parse(o[1]), ["kb"] = int.Parse(o[2]), ["icon"] = "/api/game/bank/asset/" + o[0] + ".png" });
@@ -357,7 +357,7 @@ namespace Server
             return Reply.Text("Promise.resolve(" + cat.ToJsonString() + ");", "application/javascript; charset=utf-8");
         }
 
-        static Reply CaseList(Req q)
+        Reply CaseList(Req q)
         {
             var list = new JsonArray();
             foreach (var c in BankCases)
@@ -371,9 +371,9 @@ namespace Server
 
         // ---- sign-in (the launcher's account API)
 
-        static Reply Refused(int code, string message) { return Reply.Json(code, new JsonObject { ["ok"] = false, ["message"] = message }); }
+        Reply Refused(int code, string message) { return Reply.Json(code, new JsonObject { ["ok"] = false, ["message"] = message }); }
 
-        static Reply AccountGame(Req q)
+        Reply AccountGame(Req q)
         {
             Account a;
             if (!S.Sessions.Contains(q.Ccid) || !S.Accounts.TryGetValue(q.Ccid, out a)) return Refused(401, "Сессия закончилась — войдите снова.");
@@ -382,7 +382,7 @@ namespace Server
             return Reply.Json(new JsonObject { ["ok"] = true, ["nick"] = a.Nick, ["uid"] = a.Uid, ["guest"] = a.Guest });
         }
 
-        static Account Open(string nick, bool guest)
+        Account Open(string nick, bool guest)
         {
             string token = State.Hex(16);
             var a = S.Account(token);
@@ -392,9 +392,9 @@ namespace Server
             return a;
         }
 
-        static Reply Signed(Account a) { return Reply.Json(new JsonObject { ["ok"] = true, ["token"] = a.Ccid, ["nick"] = a.Nick }); }
+        Reply Signed(Account a) { return Reply.Json(new JsonObject { ["ok"] = true, ["token"] = a.Ccid, ["nick"] = a.Nick }); }
 
-        static Reply DeviceStart(Req q)
+        Reply DeviceStart(Req q)
         {
             string device = State.Hex(16), code = State.Hex(3).ToUpperInvariant();
             S.Devices[device] = Q(q, "guest");
@@ -403,7 +403,7 @@ namespace Server
         }
 
         // The site page the device login opens: visiting it confirms the sign-in (deny=1 refuses it).
-        static Reply DeviceApprove(Req q)
+        Reply DeviceApprove(Req q)
         {
             string d = Q(q, "device"), guest;
             if (!S.Devices.TryGetValue(d, out guest) || guest.StartsWith("=")) return Reply.Status(404, "no such sign-in");
@@ -419,7 +419,7 @@ namespace Server
             return Reply.Text("<html><body>" + (q["deny"] == "1" ? "Вход отклонён" : "Вход подтверждён") + "</body></html>", "text/html; charset=utf-8");
         }
 
-        static Reply DevicePoll(Req q)
+        Reply DevicePoll(Req q)
         {
             string d = Q(q, "device"), v;
             if (!S.Devices.TryGetValue(d, out v) || S.DeviceUntil[d] < State.Now) return Reply.Json(new JsonObject { ["status"] = "expired" });
@@ -430,7 +430,7 @@ namespace Server
             return Reply.Json(new JsonObject { ["status"] = "approved", ["token"] = a.Ccid, ["nick"] = a.Nick });
         }
 
-        static Reply Login(Req q)
+        Reply Login(Req q)
         {
             string login = Q(q, "login").Trim(), password = Q(q, "password");
             if (login.Length < 3 || password.Length < 4) return Refused(400, "Введите ник или почту и пароль.");
@@ -443,9 +443,9 @@ namespace Server
             return Signed(a);
         }
 
-        static Reply Guest(Req q) { return Signed(Open(null, true)); }
+        Reply Guest(Req q) { return Signed(Open(null, true)); }
 
-        static Reply SiteTicket(Req q)
+        Reply SiteTicket(Req q)
         {
             string t = State.Hex(16);
             S.Tickets[t] = Me(q).Ccid;
@@ -453,7 +453,7 @@ namespace Server
         }
 
         // The browser side of a ticket: good once, it signs the site in and goes on to the page.
-        static Reply SiteTicketUse(Req q)
+        Reply SiteTicketUse(Req q)
         {
             string ccid;
             if (!S.Tickets.TryGetValue(Q(q, "t"), out ccid)) return Reply.Status(403, "ticket not valid");
@@ -462,13 +462,13 @@ namespace Server
             return new Reply { Code = 302, Location = to.StartsWith("/") ? to : "/", Type = "text/plain" };
         }
 
-        static Reply Telemetry(Req q)
+        Reply Telemetry(Req q)
         {
             S.Telemetry.Add(q.Path + "?" + q.Raw.Url.Query.TrimStart('?'));
             return Reply.Json(new JsonObject { ["result"] = true });
         }
 
-        static Reply VoiceTicket(Req q)
+        Reply VoiceTicket(Req q)
         {
             var a = Me(q);
             if (S.BanOf(a.Uid) != null) return Reply.Fail("banned");
@@ -480,7 +480,7 @@ namespace Server
         // ---- the room server's calls
 
         // The session check of a connecting player: its user id, 0 when the session is refused.
-        static Reply Whois(Req q)
+        Reply Whois(Req q)
         {
             if (q.Ccid.Length == 0) return Reply.Json(new JsonObject { ["uid"] = 0, ["name"] = "", ["error"] = "no_session" });
             var a = Me(q);
@@ -497,9 +497,9 @@ namespace Server
             new[] { "cl", "close" }, new[] { "won", "wins" }, new[] { "full", "full" }, new[] { "s5", "streaks5" } };
         static readonly string[] Counters = { "kills", "deaths", "headshots", "hits", "assists", "close", "wins", "losses", "full", "streaks5", "rounds", "seconds" };
 
-        static int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
+        int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
 
-        static Reply Progress(Req q)
+        Reply Progress(Req q)
         {
             var o = q.Json as JsonObject;
             var a = o == null ? null : S.ByUid(N(o["uid"]));
@@ -537,7 +537,7 @@ namespace Server
 
         // GET: the moderation commands from index `since` on, one a line "<index> <verb> <uid> <minutes> <reason>".
         // POST (or GET with verb=): verb ban|unban|mute|kick, uid, minutes (0 = for ever), reason, message.
-        static Reply Moderation(Req q)
+        Reply Moderation(Req q)
         {
             string verb = Q(q, "verb");
             if (verb.Length > 0)
@@ -556,7 +556,7 @@ namespace Server
         }
 
         // GET ?id=<bot's player id>: the room the bot should follow into (plain text); POST with room= sets it.
-        static Reply BotRoom(Req q)
+        Reply BotRoom(Req q)
         {
             int id = q.Int("id");
             if (q["room"] != null) S.BotRooms[id] = q["room"];
@@ -568,7 +568,7 @@ namespace Server
 
         static readonly string[] Tiers = { "grey", "blue", "purple", "gold" };
 
-        static void NewBox(Account a)
+        void NewBox(Account a)
         {
             int n = a.Stat("boxes") + 1;
             a.Stats["boxes"] = n;
@@ -577,13 +577,13 @@ namespace Server
                 Enh = t >= 2 ? "Усилитель опыта" : "", EnhDays = t == 3 ? 7 : t == 2 ? 1 : 0 });
         }
 
-        static JsonObject Cycle(Account a)
+        JsonObject Cycle(Account a)
         {
             int n = a.Stat("boxes");
             return new JsonObject { ["purpleIn"] = 5 - n % 5, ["goldIn"] = 20 - n % 20 };
         }
 
-        static Reply Shelf(Req q)
+        Reply Shelf(Req q)
         {
             var a = Me(q);
             var unseen = new JsonArray();
@@ -596,7 +596,7 @@ namespace Server
             return Reply.Json(new JsonObject { ["cycle"] = Cycle(a), ["next"] = "Следующая коробка — за победу в раунде", ["unseen"] = unseen });
         }
 
-        static Reply ShelfSeen(Req q)
+        Reply ShelfSeen(Req q)
         {
             var a = Me(q);
             var b = a.Boxes.FirstOrDefault(x => x.Id == Q(q, "id"));
@@ -614,16 +614,16 @@ namespace Server
         static readonly string[][] Districts = { new[] { "Arena_3lvl", "Арена" }, new[] { "Angar", "Ангар" }, new[] { "Port", "Порт" },
             new[] { "Factory", "Завод" }, new[] { "Station", "Вокзал" }, new[] { "Center", "Центр" } };
 
-        static int Pts(Account a) { int v; return a.Week.TryGetValue(State.Week + "|kills", out v) ? v : 0; }
+        int Pts(Account a) { int v; return a.Week.TryGetValue(State.Week + "|kills", out v) ? v : 0; }
 
-        static Reply Arena(Req q)
+        Reply Arena(Req q)
         {
             var a = Me(q);
             var now = DateTime.UtcNow;
             var friday = now.Date.AddDays(-(((int)now.DayOfWeek + 2) % 7)).AddHours(18);
             if (now > friday.AddHours(53)) friday = friday.AddDays(7);
             bool live = now >= friday;
-            Func<DateTime, double> ms = d => (d - DateTime.UnixEpoch).TotalMilliseconds;
+            Func<DateTime, long> ms = d => (long)(d - DateTime.UnixEpoch).TotalMilliseconds;
             var prizes = new JsonArray(5000, 3000, 2000, 1000, 900, 800, 700, 600, 500, 500);
             var divs = new JsonArray();
             JsonObject me = null;

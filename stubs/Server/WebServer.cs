@@ -26,7 +26,7 @@ namespace Server
         public static WebServer Start(int port)
         {
             var s = new WebServer { Port = port };
-            Routes.Add(s);
+            new Routes(s);
             s.listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             s.listener.Start();
             new Thread(s.Loop) { IsBackground = true, Name = "web server" }.Start();
@@ -69,10 +69,14 @@ namespace Server
                 if (h == null) r = Reply.Status(404, "no such path");
                 else lock (State) r = h(q);
             }
+            catch (NoSession) { r = Reply.Status(401, "no session"); }
             catch (Exception e) { r = Reply.Status(500, e.GetType().Name + ": " + e.Message); }
             try { r.Send(c); } catch (Exception) { }
         }
     }
+
+    // A request of the game's that names no account (no ccid).
+    sealed class NoSession : Exception { }
 
     // One request: the path (without the tunnel's /t), the query and form fields, the body.
     public sealed class Req
