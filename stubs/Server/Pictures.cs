@@ -80,6 +80,24 @@ namespace Server
             return o.ToArray();
         }
 
+        // Site pictures named by their own SHA-256 (enhancer icons): made once, kept to be served.
+        static readonly System.Collections.Generic.Dictionary<string, byte[]> bySha = new System.Collections.Generic.Dictionary<string, byte[]>();
+
+        internal static string IconUrl(string name)
+        {
+            byte[] b = Png(name, 64);
+            string sha = Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
+            lock (bySha) bySha[sha] = b;
+            return "https://assets.example/api/game/bank/asset/" + sha + ".png";
+        }
+
+        internal static byte[] Asset(string file)
+        {
+            byte[] b;
+            lock (bySha) if (file.EndsWith(".png") && bySha.TryGetValue(file.Substring(0, file.Length - 4), out b)) return b;
+            return Png("asset:" + file, 64);
+        }
+
         internal static byte[] Arm(int id) { return Png("arm" + id, 64); }
 
         // The address a clan emblem is listed under: its path and the first 8 bytes of its SHA-256.

@@ -54,7 +54,7 @@ namespace Server
             w.On("/api/cases", CaseList);
             w.OnPrefix("/img/cases/", q => Reply.Bytes(Pictures.Png("case:" + q.Rest, 128), "image/png"));
             w.On("/api/game/banner", q => Reply.Bytes(Pictures.Png("banner:" + q["k"], 256), "image/png"));
-            w.OnPrefix("/api/game/bank/asset/", q => Reply.Bytes(Pictures.Png("asset:" + q.Rest, 64), "image/png"));
+            w.OnPrefix("/api/game/bank/asset/", q => Reply.Bytes(Pictures.Asset(q.Rest), "image/png"));
 
             w.On("/api/account/game", AccountGame);
             w.On("/api/account/device/start", DeviceStart);
@@ -122,7 +122,11 @@ namespace Server
             var a = Me(q);
             var items = new JsonArray();
             foreach (var i in a.Items.Where(x => x.Until == 0 || x.Until > State.Now))
-                items.Add(new JsonObject { ["itype"] = i.Type, ["id"] = i.Id, ["w_id"] = i.Id, ["eD"] = i.Until, ["xe"] = i.Until == 0 ? 0 : i.Until - State.Now });
+            {
+                var o = new JsonObject { ["itype"] = i.Type, ["id"] = i.Id, ["w_id"] = i.Id, ["eD"] = i.Until, ["xe"] = i.Until };
+                if (i.Type == 2) o["icon_url"] = Pictures.IconUrl("enhancer" + i.Id);
+                items.Add(o);
+            }
             return Ok(new JsonObject { ["data"] = new JsonObject { ["items"] = items }, ["st"] = State.Now });
         }
 
