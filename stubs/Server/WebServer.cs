@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -23,8 +24,10 @@ namespace Server
         readonly List<KeyValuePair<string, Func<Req, Reply>>> prefixed = new List<KeyValuePair<string, Func<Req, Reply>>>();
         public int Port { get; private set; }
 
+        // Port 0 takes a free one; Port then names it.
         public static WebServer Start(int port)
         {
+            if (port == 0) { var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop(); }
             var s = new WebServer { Port = port };
             new Routes(s);
             s.listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -95,8 +98,16 @@ namespace Server
             if (Path.StartsWith("/t/", StringComparison.Ordinal)) Path = Path.Substring(2);
             Query = HttpUtility.ParseQueryString(r.Url.Query);
             using (var s = new StreamReader(r.InputStream, Encoding.UTF8)) Body = s.ReadToEnd();
-            Form = (r.ContentType ?? "").StartsWith("application/x-www-form-urlencoded", StringComparison.Ordinal)
-                ? HttpUtility.ParseQueryString(Body) : new NameValueCollection();
+            string type = r.ContentType ?? "";
+            Form = type.StartsWith("application/x-www-form-urlencoded", StringComparison.Ordinal) ? HttpUtility.ParseQueryString(Body) : new NameValueCollection();
+            int b = type.IndexOf("boundary=", StringComparison.Ordinal);
+            if (type.StartsWith("multipart/form-data", StringComparison.Ordinal) && b > 0)
+                foreach (string part in Body.Split("--" + type.Substring(b + 9).Trim('"')))
+                {
+                    int n = part.IndexOf("name=\"", StringComparison.Ordinal), end = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                    if (n < 0 || end < 0) continue;
+                    Form[part.Substring(n + 6, part.IndexOf('"', n + 6) - n - 6)] = part.Substring(end + 4).TrimEnd('\r', '\n');
+                }
         }
 
         // A field from the query, else from the form, else from a JSON body.
