@@ -494,14 +494,13 @@ namespace Server
             return Reply.Json(new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["level"] = a.Level, ["exp"] = a.Exp, ["clan"] = c == null ? 0 : c.Id, ["clanTag"] = c == null ? "" : c.Tag, ["clanArm"] = c == null ? 0 : c.Arms });
         }
 
-        // One player's counters after a round: money, experience, quest and clan task progress, boxes.
-        // Fields: uid, exp, money, and counters kills, deaths, headshots, hits, assists, close, wins,
-        // losses, full, streaks5, rounds, seconds; optional killed_by [uids], round {k,hs,hi,as,cl,won,full,s5}.
-        static readonly string[][] RoundKeys = { new[] { "k", "kills" }, new[] { "hs", "headshots" }, new[] { "hi", "hits" }, new[] { "as", "assists" },
-            new[] { "cl", "close" }, new[] { "won", "wins" }, new[] { "full", "full" }, new[] { "s5", "streaks5" } };
-        static readonly string[] Counters = { "kills", "deaths", "headshots", "hits", "assists", "close", "wins", "losses", "full", "streaks5", "rounds", "seconds" };
+        // One player's counters since the last upload (the room server's FlushProgress): uid, exp, money,
+        // clanTreasury and the counters kills, deaths, headshots, hits, wins, losses, seconds; killed_by [uids];
+        // round {as,cl,full,s5,..} or null, which adds a round played and its assists, close kills, full matches, streaks.
+        static readonly string[][] RoundKeys = { new[] { "as", "assists" }, new[] { "cl", "close" }, new[] { "full", "full" }, new[] { "s5", "streaks5" } };
+        static readonly string[] Counters = { "kills", "deaths", "headshots", "hits", "wins", "losses", "seconds" };
 
-        int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
+        static int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
 
         Reply Progress(Req q)
         {
@@ -514,8 +513,8 @@ namespace Server
             foreach (var k in Counters) got[k] = N(o[k]);
             if (o["round"] is JsonObject r)
             {
-                foreach (var k in RoundKeys) got[k[1]] += N(r[k[0]]);
-                got["rounds"]++;
+                foreach (var k in RoundKeys) got[k[1]] = N(r[k[0]]);
+                got["rounds"] = 1;
             }
             var before = Quests.Today(a).Where(t => t.Complete).Select(t => t.Id).ToList();
             int kills0 = a.Stat("kills");
@@ -523,7 +522,7 @@ namespace Server
             S.CommunityKills += got["kills"];
             a.Cap += got["kills"] + 5 * got["wins"];
             var c = S.ClanOf(a);
-            if (c != null) c.Exp += exp / 10;
+            if (c != null) { c.Exp += exp / 10; c.Money += N(o["clanTreasury"]); }
             if (o["killed_by"] is JsonArray by) foreach (var x in by) { int k; a.KilledBy.TryGetValue(N(x), out k); a.KilledBy[N(x)] = k + 1; }
             for (int i = 0; i < got["wins"]; i++) NewBox(a);
             var qmsg = new JsonArray();

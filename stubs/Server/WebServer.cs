@@ -94,7 +94,7 @@ namespace Server
         {
             Raw = r;
             Method = r.HttpMethod;
-            Path = r.Url.AbsolutePath;
+            Path = Uri.UnescapeDataString(r.Url.AbsolutePath);
             if (Path.StartsWith("/t/", StringComparison.Ordinal)) Path = Path.Substring(2);
             Query = HttpUtility.ParseQueryString(r.Url.Query);
             using (var s = new StreamReader(r.InputStream, Encoding.UTF8)) Body = s.ReadToEnd();
