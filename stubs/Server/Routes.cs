@@ -67,7 +67,6 @@ namespace Server
             w.On("/api/game/client/flags", q => Reply.Json(new JsonObject { ["result"] = true, ["team"] = Me(q).Team ? 1 : 0 }));
             w.On("/api/game/client/stuck", Telemetry);
             w.On("/api/game/client/net", Telemetry);
-            w.On("/api/game/voice/ticket", VoiceTicket);
             w.On("/api/game/arena", Arena);
             w.On("/api/game/shelf", Shelf);
             w.On("/api/game/shelf/seen", ShelfSeen);
@@ -470,15 +469,6 @@ namespace Server
         {
             S.Telemetry.Add(q.Path + "?" + q.Raw.Url.Query.TrimStart('?'));
             return Reply.Json(new JsonObject { ["result"] = true });
-        }
-
-        Reply VoiceTicket(Req q)
-        {
-            var a = Me(q);
-            if (S.BanOf(a.Uid) != null) return Reply.Fail("banned");
-            string t = State.Hex(16);
-            S.Tickets[t] = a.Ccid;
-            return Ok(new JsonObject { ["ticket"] = t, ["uid"] = a.Uid, ["name"] = a.Nick, ["expires"] = State.Now + 300 });
         }
 
         // ---- the room server's calls
