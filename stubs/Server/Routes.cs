@@ -270,6 +270,8 @@ namespace Server
         // case id, DP price, KB price, then KB prizes
         static readonly int[][] BankCases = { new[] { 1, 5, 400, 100, 300, 800 }, new[] { 2, 20, 1500, 500, 1500, 5000 } };
 
+        string lastRoll;
+
         JsonObject Money(Account a) { return new JsonObject { ["result"] = true, ["donate_points"] = a.Dp, ["contrabucks"] = a.Kb, ["vcur"] = a.Kb }; }
 
         Reply Economy(Req q, string op)
@@ -285,7 +287,7 @@ namespace Server
                 a.Rev++;
             }
             var m = Money(a);
-            if (op == "open") { m["roll_id"] = S.Rolls.Keys.Last(); m["prize_kb"] = int.Parse(S.Rolls.Values.Last().Split('|')[2]); }
+            if (op == "open") { m["roll_id"] = lastRoll; m["prize_kb"] = int.Parse(S.Rolls[lastRoll].Split('|')[2]); }
             m["operation_id"] = Q(q, "operation_id");
             return Reply.Json(m);
         }
@@ -316,7 +318,7 @@ namespace Server
                     if (dpPay) a.Dp -= cost; else a.Kb -= cost;
                     int prize = 0;
                     for (int i = 0; i < n; i++) prize += c[3 + S.Dice.Next(3)];
-                    S.Rolls[State.Hex(12)] = a.Ccid + "|" + c[0] + "|" + prize;
+                    S.Rolls[lastRoll = State.Hex(12)] = a.Ccid + "|" + c[0] + "|" + prize;
                     return null;
                 case "resolve":
                     string roll; 
