@@ -45,7 +45,7 @@ public static class RecoveryBootstrap
         foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) b.enabled = false;
         GameObject go = new GameObject("ContraLocalRoomServer");
         UnityEngine.Object.DontDestroyOnLoad(go);
-        go.AddComponent<LocalRoomServer>();
+        go.AddComponent(Type.GetType("LocalRoomServer, LocalRoomServer", true));
         Debug.Log("[ContraRecovery] local room server mode");
     }
 

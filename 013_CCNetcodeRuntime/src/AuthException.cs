@@ -1,5 +1,4 @@
 using UnityEngine;
-using CCBanNoticeRuntime;
 
 public class AuthException : UnityEngine.UnityException {
     public const short INCORRECT_AUTH = 1;
@@ -8,7 +7,8 @@ public class AuthException : UnityEngine.UnityException {
     }
 
     public AuthException(string ServerMessage) : base(ServerMessage) {
-        BanNotice.ShowFromMessage(ServerMessage);
+        System.Type notice = CCNetcodeRuntime.Game.Loaded("CCBanNoticeRuntime.BanNotice", "CCBanNotice.Runtime");
+        if (notice != null) notice.GetMethod("ShowFromMessage").Invoke(null, new object[] { ServerMessage });
     }
 
     public AuthException(string ServerMessage, UnityEngine.UnityException innerException) : base(ServerMessage, innerException) { }

@@ -1,5 +1,6 @@
 using UnityEngine;
 using CCNetcodeRuntime;
+using GUIEffects = eq;
 
 public class GUIAchievement : MonoBehaviour {
 	static Vector2 scrollViewVector = Vector2.zero;
@@ -8,14 +9,14 @@ public class GUIAchievement : MonoBehaviour {
 		{
 			GUILayout.FlexibleSpace();
 
-			GUILayout.BeginVertical(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.嶣), LayoutOptions.Width(755f), LayoutOptions.Height(454f));
+			GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.嶣), LayoutOptions.Width(755f), LayoutOptions.Height(454f));
 			{
 				GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 				{
-					GUILayout.BeginHorizontal(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.塋), LayoutOptions.None);
+					GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塋), LayoutOptions.None);
 					{
-						GUILayout.Label(LanguageManager.GetText(扸.嶪), GUIStyles.get_Text().GetStyle(扸.塋), LayoutOptions.None);
-						GUIEffects.TextShadow(GUILayoutUtility.GetLastRect(), LanguageManager.GetText(扸.嶪), GUIStyles.get_Text().GetStyle(扸.塋), GUIStyles.get_Text().GetStyle(扸.塌));
+						GUILayout.Label(LanguageManager.GetText(扸.嶪), ep.Text.GetStyle(扸.塋), LayoutOptions.None);
+						GUIEffects.TextShadow(GUILayoutUtility.GetLastRect(), LanguageManager.GetText(扸.嶪), ep.Text.GetStyle(扸.塋), ep.Text.GetStyle(扸.塌));
 					}
 					GUILayout.EndHorizontal();
 
@@ -23,7 +24,7 @@ public class GUIAchievement : MonoBehaviour {
 				}
 				GUILayout.EndHorizontal();
 
-				GUILayout.Label(GUIContent.none, GUIStyles.get_Separators().GetStyle(扸.峿), LayoutOptions.Height(1f));
+				GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), LayoutOptions.Height(1f));
 				GUILayout.Space(3f);
 
 				GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
@@ -40,7 +41,7 @@ public class GUIAchievement : MonoBehaviour {
 							}
 							GUILayout.Space(13f);
 
-							GUILayout.BeginHorizontal(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.塍), LayoutOptions.Width(344f), LayoutOptions.Height(101f));
+							GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塍), LayoutOptions.Width(344f), LayoutOptions.Height(101f));
 							{
 								GUILayout.Label(x.get_Ico(), GUIStyle.none, LayoutOptions.Width(97f), LayoutOptions.Height(85f));
 
@@ -52,20 +53,20 @@ public class GUIAchievement : MonoBehaviour {
 									{
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
-											GUILayout.Label (x.get_Name(), GUIStyles.get_Text().GetStyle(扸.嶙), LayoutOptions.None);
+											GUILayout.Label (x.get_Name(), ep.Text.GetStyle(扸.嶙), LayoutOptions.None);
 
 											GUILayout.FlexibleSpace();
 											
 											if(x.get_Complete () && x.get_Level () == x.get_MaxLevel()) {
 												for(int i = 1; i <= x.get_MaxLevel(); i++) {
-													GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幗), LayoutOptions.None);
+													GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幗), LayoutOptions.None);
 												}
 											} else {
 												for(int i = 1; i <= x.get_MaxLevel(); i++) {
 													if(i < x.get_Level ())
-														GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幗), LayoutOptions.None);
+														GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幗), LayoutOptions.None);
 													else
-														GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幘), LayoutOptions.None);
+														GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幘), LayoutOptions.None);
 												}
 											}
 										}
@@ -73,18 +74,18 @@ public class GUIAchievement : MonoBehaviour {
 
 										GUILayout.Space(5f);
 
-										GUILayout.Label( x.get_Description(), GUIStyles.get_Text().GetStyle(扸.嶛), LayoutOptions.MaxWidth(225f));
+										GUILayout.Label( x.get_Description(), ep.Text.GetStyle(扸.嶛), LayoutOptions.MaxWidth(225f));
 
 										GUILayout.Space(5f);
 
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
 											if(x.get_Complete () && x.get_Level () == x.get_MaxLevel()) {
-												GUILayout.Label (LanguageManager.GetText(扸.廷), GUIStyles.get_Text().GetStyle(扸.嶶), LayoutOptions.None);
+												GUILayout.Label (LanguageManager.GetText(扸.廷), ep.Text.GetStyle(扸.嶶), LayoutOptions.None);
 											} else {
-												GUILayout.Label (LanguageManager.GetTextFormat(扸.幜, x.get_Level()), GUIStyles.get_Text().GetStyle(扸.嶶), LayoutOptions.None);
+												GUILayout.Label (LanguageManager.GetTextFormat(扸.幜, x.get_Level()), ep.Text.GetStyle(扸.嶶), LayoutOptions.None);
 												GUILayout.Space (4f);
-												GUILayout.Label (x.get_Reward().ToString(), GUIStyles.get_Label().GetStyle(扸.嶽), LayoutOptions.None);
+												GUILayout.Label (x.get_Reward().ToString(), ep.Label.GetStyle(扸.嶽), LayoutOptions.None);
 											}
 										}
 										GUILayout.EndHorizontal();
@@ -94,7 +95,7 @@ public class GUIAchievement : MonoBehaviour {
 									if(x.get_UserLvl() > UserManager.get_Level()) {
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
-											GUILayout.Label (LanguageManager.GetTextFormat(扸.廸, x.get_UserLvl()), GUIStyles.get_Text().GetStyle(扸.廹), LayoutOptions.None);
+											GUILayout.Label (LanguageManager.GetTextFormat(扸.廸, x.get_UserLvl()), ep.Text.GetStyle(扸.廹), LayoutOptions.None);
 										}
 										GUILayout.EndHorizontal();
 									} else {
@@ -104,7 +105,7 @@ public class GUIAchievement : MonoBehaviour {
 											
 											GUILayout.Space (4f);
 											
-											GUILayout.Label (string.Format(扸.岺, x.get_Value(), x.get_MaxValue()), GUIStyles.get_Text().GetStyle(扸.嶷), LayoutOptions.None);
+											GUILayout.Label (string.Format(扸.岺, x.get_Value(), x.get_MaxValue()), ep.Text.GetStyle(扸.嶷), LayoutOptions.None);
 										}
 										GUILayout.EndHorizontal();
 									}
@@ -138,14 +139,14 @@ public class GUIAchievement : MonoBehaviour {
 		{
 			GUILayout.FlexibleSpace();
 			
-			GUILayout.BeginVertical(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.嶣), LayoutOptions.Width(755f), LayoutOptions.Height(454f));
+			GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.嶣), LayoutOptions.Width(755f), LayoutOptions.Height(454f));
 			{
 				GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 				{
-					GUILayout.BeginHorizontal(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.塋), LayoutOptions.None);
+					GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塋), LayoutOptions.None);
 					{
-						GUILayout.Label(LanguageManager.GetText(扸.嶪), GUIStyles.get_Text().GetStyle(扸.塋), LayoutOptions.None);
-						GUIEffects.TextShadow(GUILayoutUtility.GetLastRect(), LanguageManager.GetText(扸.嶪), GUIStyles.get_Text().GetStyle(扸.塋), GUIStyles.get_Text().GetStyle(扸.塌));
+						GUILayout.Label(LanguageManager.GetText(扸.嶪), ep.Text.GetStyle(扸.塋), LayoutOptions.None);
+						GUIEffects.TextShadow(GUILayoutUtility.GetLastRect(), LanguageManager.GetText(扸.嶪), ep.Text.GetStyle(扸.塋), ep.Text.GetStyle(扸.塌));
 					}
 					GUILayout.EndHorizontal();
 					
@@ -153,7 +154,7 @@ public class GUIAchievement : MonoBehaviour {
 				}
 				GUILayout.EndHorizontal();
 				
-				GUILayout.Label(GUIContent.none, GUIStyles.get_Separators().GetStyle(扸.峿), LayoutOptions.Height(1f));
+				GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), LayoutOptions.Height(1f));
 				GUILayout.Space(3f);
 				
 				GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
@@ -170,7 +171,7 @@ public class GUIAchievement : MonoBehaviour {
 							}
 							GUILayout.Space(13f);
 							
-							GUILayout.BeginHorizontal(GUIContent.none, GUIStyles.get_Backgound().GetStyle(扸.塍), LayoutOptions.Width(344f), LayoutOptions.Height(101f));
+							GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塍), LayoutOptions.Width(344f), LayoutOptions.Height(101f));
 							{
 								GUILayout.Label(x.get_Ico(), GUIStyle.none, LayoutOptions.Width(97f), LayoutOptions.Height(85f));
 								
@@ -182,20 +183,20 @@ public class GUIAchievement : MonoBehaviour {
 									{
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
-											GUILayout.Label (x.get_Name(), GUIStyles.get_Text().GetStyle(扸.嶙), LayoutOptions.None);
+											GUILayout.Label (x.get_Name(), ep.Text.GetStyle(扸.嶙), LayoutOptions.None);
 											
 											GUILayout.FlexibleSpace();
 											
 											if(x.get_Complete () && x.get_Level () == x.get_MaxLevel()) {
 												for(int i = 1; i <= x.get_MaxLevel(); i++) {
-													GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幗), LayoutOptions.None);
+													GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幗), LayoutOptions.None);
 												}
 											} else {
 												for(int i = 1; i <= x.get_MaxLevel(); i++) {
 													if(i < x.get_Level ())
-														GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幗), LayoutOptions.None);
+														GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幗), LayoutOptions.None);
 													else
-														GUILayout.Label(GUIContent.none, GUIStyles.get_Label().GetStyle(扸.幘), LayoutOptions.None);
+														GUILayout.Label(GUIContent.none, ep.Label.GetStyle(扸.幘), LayoutOptions.None);
 												}
 											}
 										}
@@ -203,18 +204,18 @@ public class GUIAchievement : MonoBehaviour {
 										
 										GUILayout.Space(5f);
 										
-										GUILayout.Label( x.get_Description(), GUIStyles.get_Text().GetStyle(扸.嶛), LayoutOptions.MaxWidth(225f));
+										GUILayout.Label( x.get_Description(), ep.Text.GetStyle(扸.嶛), LayoutOptions.MaxWidth(225f));
 										
 										GUILayout.Space(5f);
 										
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
 											if(x.get_Complete () && x.get_Level () == x.get_MaxLevel()) {
-												GUILayout.Label (LanguageManager.GetText(扸.廷), GUIStyles.get_Text().GetStyle(扸.嶶), LayoutOptions.None);
+												GUILayout.Label (LanguageManager.GetText(扸.廷), ep.Text.GetStyle(扸.嶶), LayoutOptions.None);
 											} else {
-												GUILayout.Label (LanguageManager.GetTextFormat(扸.幜, x.get_Level()), GUIStyles.get_Text().GetStyle(扸.嶶), LayoutOptions.None);
+												GUILayout.Label (LanguageManager.GetTextFormat(扸.幜, x.get_Level()), ep.Text.GetStyle(扸.嶶), LayoutOptions.None);
 												GUILayout.Space (4f);
-												GUILayout.Label (x.get_Reward().ToString(), GUIStyles.get_Label().GetStyle(扸.嶽), LayoutOptions.None);
+												GUILayout.Label (x.get_Reward().ToString(), ep.Label.GetStyle(扸.嶽), LayoutOptions.None);
 											}
 										}
 										GUILayout.EndHorizontal();
@@ -224,7 +225,7 @@ public class GUIAchievement : MonoBehaviour {
 									if(x.get_UserLvl() > UserManager.get_Level()) {
 										GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, LayoutOptions.None);
 										{
-											GUILayout.Label (LanguageManager.GetTextFormat(扸.廸, x.get_UserLvl()), GUIStyles.get_Text().GetStyle(扸.廹), LayoutOptions.None);
+											GUILayout.Label (LanguageManager.GetTextFormat(扸.廸, x.get_UserLvl()), ep.Text.GetStyle(扸.廹), LayoutOptions.None);
 										}
 										GUILayout.EndHorizontal();
 									} else {
@@ -234,7 +235,7 @@ public class GUIAchievement : MonoBehaviour {
 											
 											GUILayout.Space (4f);
 											
-											GUILayout.Label (string.Format(扸.岺, x.get_Value(), x.get_MaxValue()), GUIStyles.get_Text().GetStyle(扸.嶷), LayoutOptions.None);
+											GUILayout.Label (string.Format(扸.岺, x.get_Value(), x.get_MaxValue()), ep.Text.GetStyle(扸.嶷), LayoutOptions.None);
 										}
 										GUILayout.EndHorizontal();
 									}

@@ -14,12 +14,12 @@ public class GUIAction : MonoBehaviour {
 				if(ActionPackageManager.get_PackageList().Count > 0) {
 					GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, LayoutOptions.Height(413f));
 					{
-						GUILayout.Label(LanguageManager.GetText(扸.廴), GUIStyles.get_Backgound().GetStyle(扸.廵), LayoutOptions.Height(33f));
+						GUILayout.Label(LanguageManager.GetText(扸.廴), ep.Backgound.GetStyle(扸.廵), LayoutOptions.Height(33f));
 						
 						foreach(ActionPackage x in ActionPackageManager.get_PackageList()) {
 							GUILayout.FlexibleSpace();
 							
-							GUILayout.Label(x.get_Ico(), GUIStyles.get_Backgound().GetStyle(扸.嫰), LayoutOptions.Width(111f), LayoutOptions.Height(111f));
+							GUILayout.Label(x.get_Ico(), ep.Backgound.GetStyle(扸.嫰), LayoutOptions.Width(111f), LayoutOptions.Height(111f));
 						
 							var rect = GUILayoutUtility.GetLastRect();
 							rect.x += 80f;
@@ -27,7 +27,7 @@ public class GUIAction : MonoBehaviour {
 							rect.width = 25f;
 							rect.height = 25f;
 							
-							if(RecoveryBootstrap.OfferTile(rect, GUIContent.none, GUIStyles.get_Button().GetStyle(扸.延))) {
+							if(RecoveryBootstrap.OfferTile(rect, GUIContent.none, ep.Button.GetStyle(扸.延))) {
 								x.Click();
 							}
 						}
@@ -44,7 +44,7 @@ public class GUIAction : MonoBehaviour {
 				GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, LayoutOptions.Width(333f), LayoutOptions.Height(454f));
 				{
 					var action = ActionManager.get_Action();
-					GUILayout.Label((Texture)CCNetcodeRuntime.ThemeUi.Poster(action, action.get_Ico()), GUIStyles.get_Backgound().GetStyle(扸.嫰), LayoutOptions.Width(333f), LayoutOptions.Height(413f));
+					GUILayout.Label((Texture)CCNetcodeRuntime.ThemeUi.Poster(action, action.get_Ico()), ep.Backgound.GetStyle(扸.嫰), LayoutOptions.Width(333f), LayoutOptions.Height(413f));
 					
 					if(ActionManager.get_Action().get_ButtonText() != string.Empty) {
 						var rect = GUILayoutUtility.GetLastRect();
@@ -53,7 +53,7 @@ public class GUIAction : MonoBehaviour {
 						rect.width = 157f;
 						rect.height = 46f;
 						
-						if(GUI.Button(rect, LanguageManager.GetText(ActionManager.get_Action().get_ButtonText()), GUIStyles.get_Button().GetStyle(扸.堛))) {
+						if(GUI.Button(rect, LanguageManager.GetText(ActionManager.get_Action().get_ButtonText()), ep.Button.GetStyle(扸.堛))) {
 							ActionManager.get_Action().Click();
 						}
 					}
@@ -80,12 +80,12 @@ public class GUIAction : MonoBehaviour {
 				if(ActionPackageManager.get_PackageList().Count > 0) {
 					GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, LayoutOptions.Height(413f));
 					{
-						GUILayout.Label(LanguageManager.GetText(扸.廴), GUIStyles.get_Backgound().GetStyle(扸.廵), LayoutOptions.Height(33f));
+						GUILayout.Label(LanguageManager.GetText(扸.廴), ep.Backgound.GetStyle(扸.廵), LayoutOptions.Height(33f));
 						
 						foreach(ActionPackage x in ActionPackageManager.get_PackageList()) {
 							GUILayout.FlexibleSpace();
 							
-							GUILayout.Label(x.get_Ico(), GUIStyles.get_Backgound().GetStyle(扸.嫰), LayoutOptions.Width(111f), LayoutOptions.Height(111f));
+							GUILayout.Label(x.get_Ico(), ep.Backgound.GetStyle(扸.嫰), LayoutOptions.Width(111f), LayoutOptions.Height(111f));
 						
 							var rect = GUILayoutUtility.GetLastRect();
 							rect.x += 80f;
@@ -93,7 +93,7 @@ public class GUIAction : MonoBehaviour {
 							rect.width = 25f;
 							rect.height = 25f;
 							
-							if(RecoveryBootstrap.OfferTile(rect, GUIContent.none, GUIStyles.get_Button().GetStyle(扸.延))) {
+							if(RecoveryBootstrap.OfferTile(rect, GUIContent.none, ep.Button.GetStyle(扸.延))) {
 								x.Click();
 							}
 						}
@@ -110,7 +110,7 @@ public class GUIAction : MonoBehaviour {
 				GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, LayoutOptions.Width(333f), LayoutOptions.Height(454f));
 				{
 					var action = ActionManager.get_Action();
-					GUILayout.Label((Texture)CCNetcodeRuntime.ThemeUi.Poster(action, action.get_Ico()), GUIStyles.get_Backgound().GetStyle(扸.嫰), LayoutOptions.Width(333f), LayoutOptions.Height(413f));
+					GUILayout.Label((Texture)CCNetcodeRuntime.ThemeUi.Poster(action, action.get_Ico()), ep.Backgound.GetStyle(扸.嫰), LayoutOptions.Width(333f), LayoutOptions.Height(413f));
 					
 					if(ActionManager.get_Action().get_ButtonText() != string.Empty) {
 						var rect = GUILayoutUtility.GetLastRect();
@@ -119,7 +119,7 @@ public class GUIAction : MonoBehaviour {
 						rect.width = 157f;
 						rect.height = 46f;
 						
-						if(GUI.Button(rect, LanguageManager.GetText(ActionManager.get_Action().get_ButtonText()), GUIStyles.get_Button().GetStyle(扸.堛))) {
+						if(GUI.Button(rect, LanguageManager.GetText(ActionManager.get_Action().get_ButtonText()), ep.Button.GetStyle(扸.堛))) {
 							ActionManager.get_Action().Click();
 						}
 					}

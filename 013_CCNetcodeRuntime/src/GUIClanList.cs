@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
+using MenuStyles = ep;
+using GUIEffects = eq;
 
 public class GUIClanList : MonoBehaviour
 {

@@ -1,5 +1,6 @@
 using CCNetcodeRuntime;
 using UnityEngine;
+using SkinManager = ep;
 
 public class GUIComrads : MonoBehaviour
 {

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using CCNetcodeRuntime;
 using UnityEngine;
+using SkinManager = ep;
+using TextUtils = eq;
 
 public class GUICreateClan : MonoBehaviour
 {

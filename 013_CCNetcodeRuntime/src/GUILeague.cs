@@ -15,38 +15,38 @@ public class GUILeague : MonoBehaviour
 		fv.Init();
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		GUILayout.FlexibleSpace();
-		GUILayout.BeginVertical(GUIContent.none, ep.get_Backgound().GetStyle(扸.嶣), new GUILayoutOption[] { LayoutOptions.Width(755f), LayoutOptions.Height(454f) });
+		GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.嶣), new GUILayoutOption[] { LayoutOptions.Width(755f), LayoutOptions.Height(454f) });
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		for (short i = 1; i < 16; i = (short)(i + 1))
 		{
 			if (fv.get_Instance().get_LeagueIndex() != i)
 			{
-				if (GUILayout.Button(GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, i)), new GUILayoutOption[0]))
+				if (GUILayout.Button(GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, i)), new GUILayoutOption[0]))
 				{
 					fv.get_Instance().set_LeagueIndex(i);
 				}
 			}
 			else
 			{
-				GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.塋), new GUILayoutOption[0]);
-				GUILayout.Label(GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, i, 扸.嶴)), new GUILayoutOption[0]);
+				GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塋), new GUILayoutOption[0]);
+				GUILayout.Label(GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, i, 扸.嶴)), new GUILayoutOption[0]);
 				GUILayout.EndHorizontal();
 			}
 		}
 		GUILayout.FlexibleSpace();
 		GUILayout.EndHorizontal();
-		GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
-		GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(36f) });
+		GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+		GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(36f) });
 		GUILayout.Space(11f);
-		GUILayout.Label(LanguageManager.GetText(扸.峯), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(66f) });
-		GUILayout.Label(LanguageManager.GetText(扸.婫), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(310f) });
-		GUILayout.Label(LanguageManager.GetText(扸.巉), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.崱), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.崲), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.巊), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+		GUILayout.Label(LanguageManager.GetText(扸.峯), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+		GUILayout.Label(LanguageManager.GetText(扸.婫), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(310f) });
+		GUILayout.Label(LanguageManager.GetText(扸.巉), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.崱), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.崲), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.巊), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 		GUILayout.Space(34f);
 		GUILayout.EndHorizontal();
-		GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+		GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
 		GUILayout.Space(4f);
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		GUILayout.Space(2f);
@@ -65,45 +65,45 @@ public class GUILeague : MonoBehaviour
 					}
 					GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 					GUILayout.Space(4f);
-					GUILayout.BeginHorizontal(GUIContent.none, (current.get_UserID() == ie.get_UserID() ? ep.get_Backgound().GetStyle(扸.帯) : GUIStyle.none), new GUILayoutOption[0]);
+					GUILayout.BeginHorizontal(GUIContent.none, (current.get_UserID() == ie.get_UserID() ? ep.Backgound.GetStyle(扸.帯) : GUIStyle.none), new GUILayoutOption[0]);
 					GUILayout.Space(11f);
-					GUILayout.Label(current.get_Place(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+					GUILayout.Label(current.get_Place(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
 					GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[] { LayoutOptions.Width(310f) });
 					GUILayout.FlexibleSpace();
 					if (current.get_ClanID() != 0)
 					{
-						if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, current.get_ClanName()), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]))
+						if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, current.get_ClanName()), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]))
 						{
 							cf.View(current.get_ClanID());
 						}
 					}
-					GUILayout.Label(current.get_Name(), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]);
+					GUILayout.Label(current.get_Name(), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]);
 					GUILayout.Space(5f);
-					if (GUILayout.Button(GUIContent.none, ep.get_Button().GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && current.get_UserID() != 0)
+					if (GUILayout.Button(GUIContent.none, ep.Button.GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && current.get_UserID() != 0)
 					{
 						lq.View(current.get_UserID());
 					}
 					GUILayout.FlexibleSpace();
 					GUILayout.EndHorizontal();
 					int num = current.get_Level();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					num = current.get_Kill();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					num = current.get_Death();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					float single = current.get_KD();
-					GUILayout.Label(single.ToString(扸.帪), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+					GUILayout.Label(single.ToString(扸.帪), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 					GUILayout.Space(4f);
 					GUILayout.EndHorizontal();
 					GUILayout.Space(4f);
-					GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+					GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
 					GUILayout.EndVertical();
 				}
 			}
 		}
 		else
 		{
-			GUILayout.Label(LanguageManager.GetText(扸.帱), ep.get_Text().GetStyle(扸.嶨), new GUILayoutOption[] { LayoutOptions.Height(310f) });
+			GUILayout.Label(LanguageManager.GetText(扸.帱), ep.Text.GetStyle(扸.嶨), new GUILayoutOption[] { LayoutOptions.Height(310f) });
 		}
 		GUILayout.FlexibleSpace();
 		GUILayout.EndScrollView();
@@ -111,7 +111,7 @@ public class GUILeague : MonoBehaviour
 		GUILayout.Space(5f);
 		GUILayout.EndHorizontal();
 		GUILayout.Space(4f);
-		GUILayout.BeginVertical(GUIContent.none, ep.get_Backgound().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(50f) });
+		GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(50f) });
 		GUILayout.FlexibleSpace();
 		if (fv.get_Instance() == null || fv.get_Instance().get_CurrentUser() == null)
 		{
@@ -125,34 +125,34 @@ public class GUILeague : MonoBehaviour
 		{
 			GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 			GUILayout.Space(40f);
-			GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.帯), new GUILayoutOption[0]);
+			GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.帯), new GUILayoutOption[0]);
 			string place = fv.get_Instance().get_CurrentUser().get_Place();
-			GUILayout.Label((place != 扸.帲 ? fv.get_Instance().get_CurrentUser().get_Place() : string.Empty), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+			GUILayout.Label((place != 扸.帲 ? fv.get_Instance().get_CurrentUser().get_Place() : string.Empty), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
 			GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[] { LayoutOptions.Width(281f) });
 			GUILayout.FlexibleSpace();
 			if (fv.get_Instance().get_CurrentUser().get_ClanID() != 0)
 			{
-				if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, fv.get_Instance().get_CurrentUser().get_ClanName()), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]))
+				if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, fv.get_Instance().get_CurrentUser().get_ClanName()), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]))
 				{
 					cf.View(fv.get_Instance().get_CurrentUser().get_ClanID());
 				}
 			}
-			GUILayout.Label(fv.get_Instance().get_CurrentUser().get_Name(), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]);
+			GUILayout.Label(fv.get_Instance().get_CurrentUser().get_Name(), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]);
 			GUILayout.Space(5f);
-			if (GUILayout.Button(GUIContent.none, ep.get_Button().GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && fv.get_Instance().get_CurrentUser().get_UserID() != 0)
+			if (GUILayout.Button(GUIContent.none, ep.Button.GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && fv.get_Instance().get_CurrentUser().get_UserID() != 0)
 			{
 				lq.View(fv.get_Instance().get_CurrentUser().get_UserID());
 			}
 			GUILayout.FlexibleSpace();
 			GUILayout.EndHorizontal();
 			int num2 = fv.get_Instance().get_CurrentUser().get_Level();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			num2 = fv.get_Instance().get_CurrentUser().get_Kill();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			num2 = fv.get_Instance().get_CurrentUser().get_Death();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			float single1 = fv.get_Instance().get_CurrentUser().get_KD();
-			GUILayout.Label(single1.ToString(扸.帪), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+			GUILayout.Label(single1.ToString(扸.帪), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 			GUILayout.Space(29f);
 			GUILayout.EndHorizontal();
 			GUILayout.EndHorizontal();
@@ -161,7 +161,7 @@ public class GUILeague : MonoBehaviour
 			lastRect.height = 41f;
 			lastRect.x = lastRect.x + 3f;
 			lastRect.y = lastRect.y - 4.5f;
-			GUI.Label(lastRect, GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, fv.get_Instance().get_CurrentUser().get_League(), 扸.嶴)));
+			GUI.Label(lastRect, GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, fv.get_Instance().get_CurrentUser().get_League(), 扸.嶴)));
 			if (fv.get_Instance().get_CurrentUser().get_Place() == 扸.帲)
 			{
 				GUIHover.Hover(Event.current, LanguageManager.GetText(扸.帳), lastRect);
@@ -179,38 +179,38 @@ public class GUILeague : MonoBehaviour
 		fv.Init();
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		GUILayout.FlexibleSpace();
-		GUILayout.BeginVertical(GUIContent.none, ep.get_Backgound().GetStyle(扸.嶣), new GUILayoutOption[] { LayoutOptions.Width(755f), LayoutOptions.Height(454f) });
+		GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.嶣), new GUILayoutOption[] { LayoutOptions.Width(755f), LayoutOptions.Height(454f) });
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		for (short i = 1; i < 16; i = (short)(i + 1))
 		{
 			if (fv.get_Instance().get_LeagueIndex() != i)
 			{
-				if (GUILayout.Button(GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, i)), new GUILayoutOption[0]))
+				if (GUILayout.Button(GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, i)), new GUILayoutOption[0]))
 				{
 					fv.get_Instance().set_LeagueIndex(i);
 				}
 			}
 			else
 			{
-				GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.塋), new GUILayoutOption[0]);
-				GUILayout.Label(GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, i, 扸.嶴)), new GUILayoutOption[0]);
+				GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.塋), new GUILayoutOption[0]);
+				GUILayout.Label(GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, i, 扸.嶴)), new GUILayoutOption[0]);
 				GUILayout.EndHorizontal();
 			}
 		}
 		GUILayout.FlexibleSpace();
 		GUILayout.EndHorizontal();
-		GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
-		GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(36f) });
+		GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+		GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(36f) });
 		GUILayout.Space(11f);
-		GUILayout.Label(LanguageManager.GetText(扸.峯), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(66f) });
-		GUILayout.Label(LanguageManager.GetText(扸.婫), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(310f) });
-		GUILayout.Label(LanguageManager.GetText(扸.巉), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.崱), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.崲), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
-		GUILayout.Label(LanguageManager.GetText(扸.巊), ep.get_Text().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+		GUILayout.Label(LanguageManager.GetText(扸.峯), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+		GUILayout.Label(LanguageManager.GetText(扸.婫), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(310f) });
+		GUILayout.Label(LanguageManager.GetText(扸.巉), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.崱), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.崲), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+		GUILayout.Label(LanguageManager.GetText(扸.巊), ep.Text.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 		GUILayout.Space(34f);
 		GUILayout.EndHorizontal();
-		GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+		GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
 		GUILayout.Space(4f);
 		GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 		GUILayout.Space(2f);
@@ -229,45 +229,45 @@ public class GUILeague : MonoBehaviour
 					}
 					GUILayout.BeginVertical(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 					GUILayout.Space(4f);
-					GUILayout.BeginHorizontal(GUIContent.none, (current.get_UserID() == ie.get_UserID() ? ep.get_Backgound().GetStyle(扸.帯) : GUIStyle.none), new GUILayoutOption[0]);
+					GUILayout.BeginHorizontal(GUIContent.none, (current.get_UserID() == ie.get_UserID() ? ep.Backgound.GetStyle(扸.帯) : GUIStyle.none), new GUILayoutOption[0]);
 					GUILayout.Space(11f);
-					GUILayout.Label(current.get_Place(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+					GUILayout.Label(current.get_Place(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
 					GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[] { LayoutOptions.Width(310f) });
 					GUILayout.FlexibleSpace();
 					if (current.get_ClanID() != 0)
 					{
-						if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, current.get_ClanName()), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]))
+						if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, current.get_ClanName()), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]))
 						{
 							cf.View(current.get_ClanID());
 						}
 					}
-					GUILayout.Label(current.get_Name(), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]);
+					GUILayout.Label(current.get_Name(), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]);
 					GUILayout.Space(5f);
-					if (GUILayout.Button(GUIContent.none, ep.get_Button().GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && current.get_UserID() != 0)
+					if (GUILayout.Button(GUIContent.none, ep.Button.GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && current.get_UserID() != 0)
 					{
 						lq.View(current.get_UserID());
 					}
 					GUILayout.FlexibleSpace();
 					GUILayout.EndHorizontal();
 					int num = current.get_Level();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					num = current.get_Kill();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					num = current.get_Death();
-					GUILayout.Label(num.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+					GUILayout.Label(num.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 					float single = current.get_KD();
-					GUILayout.Label(single.ToString(扸.帪), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+					GUILayout.Label(single.ToString(扸.帪), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 					GUILayout.Space(4f);
 					GUILayout.EndHorizontal();
 					GUILayout.Space(4f);
-					GUILayout.Label(GUIContent.none, ep.get_Separators().GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
+					GUILayout.Label(GUIContent.none, ep.Separators.GetStyle(扸.峿), new GUILayoutOption[] { LayoutOptions.Height(1f) });
 					GUILayout.EndVertical();
 				}
 			}
 		}
 		else
 		{
-			GUILayout.Label(LanguageManager.GetText(扸.帱), ep.get_Text().GetStyle(扸.嶨), new GUILayoutOption[] { LayoutOptions.Height(310f) });
+			GUILayout.Label(LanguageManager.GetText(扸.帱), ep.Text.GetStyle(扸.嶨), new GUILayoutOption[] { LayoutOptions.Height(310f) });
 		}
 		GUILayout.FlexibleSpace();
 		GUILayout.EndScrollView();
@@ -275,7 +275,7 @@ public class GUILeague : MonoBehaviour
 		GUILayout.Space(5f);
 		GUILayout.EndHorizontal();
 		GUILayout.Space(4f);
-		GUILayout.BeginVertical(GUIContent.none, ep.get_Backgound().GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(50f) });
+		GUILayout.BeginVertical(GUIContent.none, ep.Backgound.GetStyle(扸.巽), new GUILayoutOption[] { LayoutOptions.Height(50f) });
 		GUILayout.FlexibleSpace();
 		if (fv.get_Instance() == null || fv.get_Instance().get_CurrentUser() == null)
 		{
@@ -289,34 +289,34 @@ public class GUILeague : MonoBehaviour
 		{
 			GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[0]);
 			GUILayout.Space(40f);
-			GUILayout.BeginHorizontal(GUIContent.none, ep.get_Backgound().GetStyle(扸.帯), new GUILayoutOption[0]);
+			GUILayout.BeginHorizontal(GUIContent.none, ep.Backgound.GetStyle(扸.帯), new GUILayoutOption[0]);
 			string place = fv.get_Instance().get_CurrentUser().get_Place();
-			GUILayout.Label((place != 扸.帲 ? fv.get_Instance().get_CurrentUser().get_Place() : string.Empty), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
+			GUILayout.Label((place != 扸.帲 ? fv.get_Instance().get_CurrentUser().get_Place() : string.Empty), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(66f) });
 			GUILayout.BeginHorizontal(GUIContent.none, GUIStyle.none, new GUILayoutOption[] { LayoutOptions.Width(281f) });
 			GUILayout.FlexibleSpace();
 			if (fv.get_Instance().get_CurrentUser().get_ClanID() != 0)
 			{
-				if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, fv.get_Instance().get_CurrentUser().get_ClanName()), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]))
+				if (GUILayout.Button(RecoveryBootstrap.TagOnly(扸.帰, fv.get_Instance().get_CurrentUser().get_ClanName()), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]))
 				{
 					cf.View(fv.get_Instance().get_CurrentUser().get_ClanID());
 				}
 			}
-			GUILayout.Label(fv.get_Instance().get_CurrentUser().get_Name(), ep.get_Text().GetStyle(扸.帨), new GUILayoutOption[0]);
+			GUILayout.Label(fv.get_Instance().get_CurrentUser().get_Name(), ep.Text.GetStyle(扸.帨), new GUILayoutOption[0]);
 			GUILayout.Space(5f);
-			if (GUILayout.Button(GUIContent.none, ep.get_Button().GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && fv.get_Instance().get_CurrentUser().get_UserID() != 0)
+			if (GUILayout.Button(GUIContent.none, ep.Button.GetStyle(扸.帩), new GUILayoutOption[] { LayoutOptions.Width(32f), LayoutOptions.Height(32f) }) && fv.get_Instance().get_CurrentUser().get_UserID() != 0)
 			{
 				lq.View(fv.get_Instance().get_CurrentUser().get_UserID());
 			}
 			GUILayout.FlexibleSpace();
 			GUILayout.EndHorizontal();
 			int num2 = fv.get_Instance().get_CurrentUser().get_Level();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			num2 = fv.get_Instance().get_CurrentUser().get_Kill();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			num2 = fv.get_Instance().get_CurrentUser().get_Death();
-			GUILayout.Label(num2.ToString(), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
+			GUILayout.Label(num2.ToString(), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(90f) });
 			float single1 = fv.get_Instance().get_CurrentUser().get_KD();
-			GUILayout.Label(single1.ToString(扸.帪), ep.get_Text().GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
+			GUILayout.Label(single1.ToString(扸.帪), ep.Text.GetStyle(扸.妏), new GUILayoutOption[] { LayoutOptions.Width(60f) });
 			GUILayout.Space(29f);
 			GUILayout.EndHorizontal();
 			GUILayout.EndHorizontal();
@@ -325,7 +325,7 @@ public class GUILeague : MonoBehaviour
 			lastRect.height = 41f;
 			lastRect.x = lastRect.x + 3f;
 			lastRect.y = lastRect.y - 4.5f;
-			GUI.Label(lastRect, GUIContent.none, ep.get_StatsLeague().GetStyle(string.Concat(扸.帮, fv.get_Instance().get_CurrentUser().get_League(), 扸.嶴)));
+			GUI.Label(lastRect, GUIContent.none, ep.StatsLeague.GetStyle(string.Concat(扸.帮, fv.get_Instance().get_CurrentUser().get_League(), 扸.嶴)));
 			if (fv.get_Instance().get_CurrentUser().get_Place() == 扸.帲)
 			{
 				GUIHover.Hover(Event.current, LanguageManager.GetText(扸.帳), lastRect);

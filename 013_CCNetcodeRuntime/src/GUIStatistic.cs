@@ -1,5 +1,6 @@
 using CCNetcodeRuntime;
 using UnityEngine;
+using Skin = ep;
 
 public class GUIStatistic : MonoBehaviour
 {

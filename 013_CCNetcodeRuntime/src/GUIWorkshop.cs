@@ -1,5 +1,6 @@
 using UnityEngine;
 using CCNetcodeRuntime;
+using WorkshopSkin = ep;
 
 public class GUIWorkshop : MonoBehaviour
 {

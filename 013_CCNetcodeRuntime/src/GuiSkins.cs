@@ -8,7 +8,7 @@
  */
 using UnityEngine;
 
-public class GuiSkins
+public class ep
 {
 	/// <summary>
 	/// Cache slot for Ico; it stays null until Ico is first read and is then shared by every

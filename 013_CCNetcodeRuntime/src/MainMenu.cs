@@ -1,4 +1,6 @@
 using UnityEngine;
+using Styles = ep;
+using PlayerUI = eq;
 
 public class MainMenu : MonoBehaviour
 {
@@ -78,12 +80,12 @@ public class MainMenu : MonoBehaviour
 
 	private void OnGUI()
 	{
-		object background = CCGameSafetyRuntime.UiSafety.BeginLegacyBackgroundInputScope(OptionPopup.Show);
+		object background = Safety("BeginLegacyBackgroundInputScope", OptionPopup.Show);
 		DebugUI.ShowDebug(Event.current);
 		NetworkManager.Instance.LateUpdate();
 		if (MasterServerMonitor.Instance.Report)
 		{
-			CCGameSafetyRuntime.UiSafety.EndLegacyBackgroundInputScope(background);
+			Safety("EndLegacyBackgroundInputScope", background);
 			return;
 		}
 		GUI.skin = Styles.Main;
@@ -380,7 +382,13 @@ public class MainMenu : MonoBehaviour
 		{
 			SetNamePopup.OnGUI();
 		}
-		CCGameSafetyRuntime.UiSafety.EndLegacyBackgroundInputScope(background);
+		Safety("EndLegacyBackgroundInputScope", background);
+	}
+
+	private static object Safety(string name, object arg)
+	{
+		System.Type t = CCNetcodeRuntime.Game.Foreign("CCGameSafetyRuntime.UiSafety", "CCBanNotice.Runtime");
+		return t == null ? null : t.GetMethod(name).Invoke(null, new object[] { arg });
 	}
 
 	public MainMenu()

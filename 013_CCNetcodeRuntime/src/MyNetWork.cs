@@ -500,7 +500,8 @@ public partial class NEthereal : gd {
 
 	public void triggerLobbyEvent(int eventCode, Hashtable message) {
 		CCNetcodeRuntime.Model4Env.Ensure();
-		eventCode = CCStableTest.RoomSettingsRouting.LobbyCode(eventCode, message);
+		Type routing = CCNetcodeRuntime.Game.Foreign("CCStableTest.RoomSettingsRouting", "CCHitregV3");
+		if (routing != null) eventCode = (int)routing.GetMethod("LobbyCode").Invoke(null, new object[]{ eventCode, message });
 		CCNetcodeRuntime.MapTicket.OnLobbyEvent(eventCode, message);
 		if (MainNetworkController.get_Instance() == null) {
 			this.SafeDebugReturn(jg.ERROR, 扸.夭);

@@ -2,8 +2,9 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using ServerUrls = mp;
 
-public static class ServerUrls
+public static class mp
 {
 	public static string CLAN_JOIN_REQUEST_URL
 	{

@@ -4,7 +4,7 @@
  */
 using UnityEngine;
 
-public class TextEffects {
+public class eq {
 
 	public static void TextShadow(Rect rect, string text, GUIStyle style, GUIStyle shadowStyle)
 	{

@@ -7,16 +7,13 @@ using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using CCHudVisualRuntime;
+using CCHudVisual;
 using CCMenuSyncRuntime;
 using CCPickupRuntime;
 using DaldaRix;
-using CCDailyQuestsRuntime;
-using CCBanNoticeRuntime;
-using CCGrenadeContactRuntime;
+using SolviRa;
 using CCProjectilePredictionRuntime;
 using CCWeaponTransportRuntime;
-using CCVoiceRuntime;
 using CCVoiceOptionsRuntime;
 
 namespace CCNetcodeRuntime
