@@ -4,6 +4,12 @@ using System.Globalization;
 using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using PhotonSettings = kt;
+using NetworkLobbyController = kx;
+using MapLoader = ih;
+using Map = ig;
+using RoomOptions = @is;
+using MapSession = jb;
 
 public class BotCam : MonoBehaviour {
     string dir;
@@ -68,7 +74,7 @@ public class BotCam : MonoBehaviour {
             try {
                 MainNetworkController mn = MainNetworkController.Instance;
                 if (!connecting) {
-                    foreach (PhotonSettings.Server s in PhotonSettings.ServerList) {
+                    foreach (ku s in PhotonSettings.ServerList) {
                         Debug.Log("[botcam] connect " + s.Host);
                         NetworkLobbyController.Connect(s);
                         break;
@@ -80,11 +86,11 @@ public class BotCam : MonoBehaviour {
                     joined = true;
                     if (map == null) Debug.Log("[botcam] no map " + mapName);
                     else {
-                        RoomOptions o = new RoomOptions("Бой " + mapName, MapMode.Level, 0);
+                        RoomOptions o = new RoomOptions("Бой " + mapName, ie.Level, 0);
                         o.Map = map;
                         MapSession.ConnectingMap = map;
                         o.Name = "Тренировка " + UnityEngine.Random.Range(100, 999);
-                        o.GameMode = (GameMode.Mode)int.Parse(RecoveryBootstrap.Argument("-local-botcam-mode", "1"));
+                        o.GameMode = (ii.a)int.Parse(RecoveryBootstrap.Argument("-local-botcam-mode", "1"));
                         o.TimeLimit = 10;
                         o.MaxPlayers = 8;
                         mn.CreateRoom(o);
@@ -100,7 +106,7 @@ public class BotCam : MonoBehaviour {
             joined = true;
             try {
                 MainMenu menu = FindObjectOfType<MainMenu>();
-                NetworkLobbyController.ConnectQuick(menu, string.Empty, default(GameMode.Mode));
+                NetworkLobbyController.ConnectQuick(menu, string.Empty, default(ii.a));
                 Debug.Log("[botcam] join quick battle");
             } catch (Exception e) { Debug.Log("[botcam] join failed: " + e.Message); }
         }
@@ -438,8 +444,8 @@ public class BotCam : MonoBehaviour {
         cam.transform.LookAt(t.position + Vector3.up * 3f + fwd * 6f);
         bool dead = false;
         try {
-            GameHUD.HudState state = GameHUD.Instance.PlayerState;
-            dead = state == GameHUD.HudState.Kill || state == GameHUD.HudState.Dead;
+            GameHUD.a state = GameHUD.Instance.PlayerState;
+            dead = state == GameHUD.a.Kill || state == GameHUD.a.Dead;
         } catch { }
         cam.enabled = !dead;
         deadView = dead;

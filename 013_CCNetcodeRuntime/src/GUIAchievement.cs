@@ -1,6 +1,7 @@
 using UnityEngine;
 using CCNetcodeRuntime;
 using GUIEffects = eq;
+using UserManager = ie;
 
 public class GUIAchievement : MonoBehaviour {
 	static Vector2 scrollViewVector = Vector2.zero;

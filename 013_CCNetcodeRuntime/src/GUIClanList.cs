@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using MenuStyles = ep;
 using GUIEffects = eq;
+using PlayerData = ie;
+using ClanManager = cf;
+using Clan = bw;
 
 public class GUIClanList : MonoBehaviour
 {

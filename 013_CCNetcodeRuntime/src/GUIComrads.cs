@@ -1,6 +1,7 @@
 using CCNetcodeRuntime;
 using UnityEngine;
 using SkinManager = ep;
+using SocialManager = MasterNetworkEvent;
 
 public class GUIComrads : MonoBehaviour
 {

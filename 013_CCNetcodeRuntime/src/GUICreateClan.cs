@@ -3,6 +3,9 @@ using CCNetcodeRuntime;
 using UnityEngine;
 using SkinManager = ep;
 using TextUtils = eq;
+using ClanManager = cf;
+using Clan = bw;
+using ClanArm = bx;
 
 public class GUICreateClan : MonoBehaviour
 {

@@ -1,6 +1,9 @@
 using UnityEngine;
 using CCNetcodeRuntime;
 using WorkshopSkin = ep;
+using WeaponItem = mj;
+using DatabaseManager = fi;
+using Manager = la;
 
 public class GUIWorkshop : MonoBehaviour
 {

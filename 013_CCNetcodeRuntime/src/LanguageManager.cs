@@ -9,7 +9,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 // 自动加载语言包
-internal class LanguageManager
+internal partial class LanguageManager
 {
     static LanguageManager()
     {

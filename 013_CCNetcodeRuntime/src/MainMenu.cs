@@ -1,6 +1,11 @@
 using UnityEngine;
 using Styles = ep;
 using PlayerUI = eq;
+using GameConnect = ie;
+using ClansManager = cf;
+using DebugUI = cy;
+using GUIConnect = kx;
+using eExcludeTeams = ii.a;
 
 public class MainMenu : MonoBehaviour
 {

@@ -142,7 +142,7 @@ public partial class gx : LiteNetLib.INetEventListener
         return Wrap(manager.Connect(host, port, key));
     }
 
-    public void RecycleEvent(NetEvent evt) { }
+    internal void RecycleEvent(NetEvent evt) { }
 
     private hh Wrap(LiteNetLib.NetPeer peer)
     {

@@ -1,0 +1,25 @@
+// Stands in for the game's text lookup that 013's language-pack loader (LanguageManager.cs) sits in:
+// bod is the game's key -> text table; a key missing there is looked up in the loaded packs, else shown as is.
+using System.Collections;
+
+internal partial class LanguageManager
+{
+    public static Hashtable bod = new Hashtable();
+
+    public static string GetText(string key)
+    {
+        string text = key == null ? null : bod[key] as string;
+        if (text == null && key != null) text = Translate(key);
+        return text ?? key;
+    }
+
+    public static string GetTextFormat(string key, params object[] args)
+    {
+        return string.Format(GetText(key), args);
+    }
+
+    public static void ChangeLang(string lang, bool save)
+    {
+        SetLanguage(lang);
+    }
+}

@@ -1,0 +1,247 @@
+// Stands in for the game's menu state and account classes: ip (menu tabs; MenuSelectManager, MenuState and
+// ClanMenuState are the readable views the 013 screens use on the same storage), ie (the signed-in player;
+// GameConnect, PlayerData and UserManager name it in 013), the menu's popups and the small managers the
+// main menu calls when it opens (ClansManager is cf, SocialManager is MasterNetworkEvent). Fields hold values; a "refresh" asks the web server again.
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public static partial class ip
+{
+    public enum a { Home = 0, Hq = 1, Сervice = 2, Rooms = 3, Stats = 4, Warn = 5, Rating = 6, Clan = 8, Soldat = 9 }
+    public enum b { Weapon, AlShooter, AlSoldier, SkinSoldier, TabTaunts }
+    public enum c { Оружие, Одежда, Танты, Усилители }
+    public enum e { MenuClanHall, MenuClanCreate, MenuClanJoin }
+    public enum h { Achievements, Main, StatisticsWeapon, Rating }
+
+    public static a MainMenuSelect = a.Home;
+    public static b HeadquaterMenuSelect;
+    public static c ShopMenuSelect;
+    public static e ClanMenuSelect;
+    public static h StatisticsMenuSelect;
+    public static int RoomListMenuSelect;
+
+    public static a get_MainMenuSelect() { return MainMenuSelect; }
+    public static void set_MainMenuSelect(a value) { MainMenuSelect = value; }
+    public static e get_ClanMenuSelect() { return ClanMenuSelect; }
+    public static int get_RoomListMenuSelect() { return RoomListMenuSelect; }
+}
+
+public static partial class MenuSelectManager
+{
+    public enum State { Home = ip.a.Home, Headquarters = ip.a.Hq, Shop = ip.a.Сervice, Fight = ip.a.Rooms, Statistic = ip.a.Stats, Comrads = ip.a.Rating, Clan = ip.a.Clan }
+
+    public static State MainMenuSelect
+    {
+        get { return (State)ip.MainMenuSelect; }
+        set { ip.MainMenuSelect = (ip.a)value; }
+    }
+}
+
+public static partial class MenuState
+{
+    public enum MenuComrads { Friends }
+    public enum StatisticsTab { Achievement = ip.h.Achievements, Main = ip.h.Main, Weapon = ip.h.StatisticsWeapon, Rating = ip.h.Rating }
+
+    public static MenuComrads ComradsMenuSelect;
+
+    public static StatisticsTab StatisticsMenuSelect
+    {
+        get { return (StatisticsTab)ip.StatisticsMenuSelect; }
+        set { ip.StatisticsMenuSelect = (ip.h)value; }
+    }
+}
+
+public static partial class ClanMenuState
+{
+    public enum HallPage { Main }
+    public enum MenuPage { Hall = ip.e.MenuClanHall, Create = ip.e.MenuClanCreate, Join = ip.e.MenuClanJoin }
+
+    public static HallPage ClanHallMenuSelect;
+
+    public static MenuPage ClanMenuSelect
+    {
+        get { return (MenuPage)ip.ClanMenuSelect; }
+        set { ip.ClanMenuSelect = (ip.e)value; }
+    }
+}
+
+public static partial class ie
+{
+    public static string ccid = "";
+    public static string hwid = "";
+    public static int UserID;
+    public static string Name = "";
+    public static int Level = 1;
+    public static int Exp;
+    public static int MaxExp = 1000;
+    public static int Money;
+    public static bw Clan;
+    public static bool NeedLiteRefresh = true;
+    public static ml bzs = new ml();
+    public static object bzr;
+
+    public static string get_ccid() { return ccid; }
+    public static string get_hwid() { return hwid; }
+    public static int get_UserID() { return UserID; }
+    public static int get_Level() { return Level; }
+    public static int get_Money() { return Money; }
+    public static void set_Money(int value) { Money = value; }
+    public static bw get_Clan() { return Clan; }
+
+    public static void RefreshLite() { RefreshLite(true); }
+
+    // Asks the web server for the player's short profile and takes the fields it answers.
+    public static void RefreshLite(bool lite)
+    {
+        WebCall.Get(mp.AUTH_CHECK_URL, delegate(string body)
+        {
+            ln n = lh.Parse(body);
+            if (n == null) return;
+            if (n["id"] != null) UserID = n["id"].AsInt;
+            if (n["name"] != null) Name = n["name"].Value;
+            if (n["level"] != null) Level = n["level"].AsInt;
+            if (n["exp"] != null) Exp = n["exp"].AsInt;
+            if (n["max_exp"] != null) MaxExp = n["max_exp"].AsInt;
+            if (n["money"] != null) Money = n["money"].AsInt;
+        });
+    }
+}
+
+public partial class Account
+{
+    public static Account CurrentUser = new Account();
+    public bool Ready = true;
+}
+
+public static partial class RatingsManager
+{
+    public static bool NeedLiteRefresh = true;
+    public static void Refresh() { jy.Refresh(); }
+}
+
+public static partial class ClanRequestManager
+{
+    public static bool NewRequests;
+}
+
+public static partial class ToolManager
+{
+    public static void ReDownload() { }
+}
+
+public static partial class SoundManager
+{
+    public static bool SoundIsMute;
+    public static bool FullScreen
+    {
+        get { return Screen.fullScreen; }
+        set { Screen.fullScreen = value; }
+    }
+}
+
+public static partial class Static
+{
+    public static bool SoundIsMute { get { return SoundManager.SoundIsMute; } }
+    public static float SoundVolumeEffect = 1f;
+    public static float SoundVolumeMusic = 1f;
+}
+
+public static partial class Settings
+{
+    public static KeyCode ScreenshotKey = KeyCode.F12;
+}
+
+public static partial class ScreenshotManager
+{
+    public static void CreateAndUpload() { Debug.Log("screenshot"); }
+}
+
+public static partial class OptionPopup
+{
+    public static bool Show;
+}
+
+public static partial class SetNamePopup
+{
+    public static void OnGUI()
+    {
+        GUILayout.Label(LanguageManager.GetText("SetName"));
+    }
+}
+
+public partial class FriendList
+{
+    public List<int> Request = new List<int>();
+}
+
+public partial class MasterNetworkEvent
+{
+    public static MasterNetworkEvent Instance = new MasterNetworkEvent();
+    public static bool NewPrivateMessages;
+    public FriendList FriendList = new FriendList();
+
+    public static void ConnectToMaster(MainMenu menu) { }
+}
+
+public static partial class GameLogicNetworkEvent
+{
+    public static void ConnectToGameLogic(MainMenu menu) { }
+}
+
+public partial class MasterServerMonitor
+{
+    public static MasterServerMonitor Instance = new MasterServerMonitor();
+    public bool Report;
+    public void ProcessCommand(object[] args) { Debug.Log("master: " + string.Join(" ", System.Array.ConvertAll(args, x => "" + x))); }
+}
+
+public partial class GameLogicServerMonitor
+{
+    public static GameLogicServerMonitor Instance = new GameLogicServerMonitor();
+    public void ProcessCommand(object[] args) { Debug.Log("game logic: " + string.Join(" ", System.Array.ConvertAll(args, x => "" + x))); }
+}
+
+public static partial class GUIHover
+{
+    public static void Hover(Event e, string text, Rect rect)
+    {
+        if (e != null && rect.Contains(e.mousePosition)) GUI.Label(new Rect(e.mousePosition.x + 12f, e.mousePosition.y, 240f, 40f), text);
+    }
+}
+
+// The menu pages that live in the game only: each draws its title, so the host sees which page is open.
+public static partial class GUIInventory
+{
+    public static void OnGUI()
+    {
+        if (ip.HeadquaterMenuSelect == ip.b.AlSoldier) GUIWorkshop.OnGUI();
+        else if (ip.HeadquaterMenuSelect == ip.b.AlShooter) GUIAbility.OnGUI();
+        else GUILayout.Label(LanguageManager.GetText("Headquarters"));
+    }
+}
+public static partial class GUIShop { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Shop")); } }
+public static partial class GUIClan
+{
+    public static void OnGUI()
+    {
+        if (ip.ClanMenuSelect == ip.e.MenuClanCreate) GUICreateClan.OnGUI();
+        else GUIClanList.OnGUI();
+    }
+}
+public static partial class GUIFriends { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Friends")); } }
+public static partial class GUIStatMain { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Statistic")); } }
+public static partial class GUIStatWeapon { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("WeaponStatistic")); } }
+
+public static partial class GUIRoomList
+{
+    public static int TotalPlayers;
+
+    public static void OnGUI()
+    {
+        MainNetworkController mn = MainNetworkController.Instance;
+        if (mn == null) return;
+        foreach (KeyValuePair<string, jz> room in mn.RoomList)
+            if (GUILayout.Button(room.Key + " " + room.Value.UserOnline + "/" + room.Value.MaxPlayers)) mn.JoinRoom(room.Key, "", false);
+    }
+}
