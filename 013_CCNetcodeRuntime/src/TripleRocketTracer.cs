@@ -1,4 +1,5 @@
 using UnityEngine;
+using Shot = lb;
 
 public class TripleRocketTracer : RocketTracer
 {

@@ -11,15 +11,15 @@ using System.Net.Sockets;
 
 public interface gd
 {
-    void OnPeerConnected(hh peer);
-    void OnPeerDisconnected(hh peer, gc info);
-    void OnNetworkError(IPEndPoint endPoint, SocketError socketError);
-    void OnNetworkReceive(hh peer, gv reader, gn deliveryMethod);
-    void OnNetworkLatencyUpdate(hh peer, int latency);
-    void OnConnectionRequest(fz request);
+    void OnPeerConnected(hh peer) { }
+    void OnPeerDisconnected(hh peer, gc info) { }
+    void OnNetworkError(IPEndPoint endPoint, SocketError socketError) { }
+    void OnNetworkReceive(hh peer, gv reader, gn deliveryMethod) { reader.Recycle(); }
+    void OnNetworkLatencyUpdate(hh peer, int latency) { }
+    void OnConnectionRequest(fz request) { }
 }
 
-public enum gn : byte { ReliableUnordered = 0, Sequenced = 1, ReliableOrdered = 2, ReliableSequenced = 3, Unreliable = 4 }
+public enum gn : byte { ReliableUnordered = 0, Sequenced = 1, ReliableOrdered = 2, ReliableSequenced = 3, Unreliable = 4, ReliableUnsequenced = ReliableUnordered }
 
 public enum gb { }
 

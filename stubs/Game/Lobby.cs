@@ -1,0 +1,413 @@
+// Stands in for the game's lobby side: kx (server choice and connect; GUIConnect and NetworkLobbyController name
+// it elsewhere), kt/ku (server list and entry; PhotonSettings in BotCam), ii.a (game mode; eExcludeTeams and
+// GameMode.Mode elsewhere), ih/ig (maps; MapLoader/Map), @is (new room; RoomOptions), jb (options and the map
+// being joined; MapSession), jz (a listed room), js/dw/jf (the connection, its room peer, and the UDP peer, which
+// is 013's NEthereal), MainNetworkController (room list and lobby answers), NetworkManager, the console's
+// server objects (fa, cq, iv, fs, ls, bg) and the notices. The UDP peer sends and receives for real.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public static partial class ii
+{
+    public enum a : byte { NONE = 0, DeathMatch = 1, TeamDeathMatch = 2, CaptureTheFlag = 4, ControlPoint = 8, Zombie = 64 }
+}
+
+public partial class ku
+{
+    public string Name = "";
+    public string Host = "127.0.0.1";
+    public int[] Ports = new int[0];
+    public int LevelMin, LevelMax = 100;
+    public bool IsActive = true;
+    public bool IsRefreshed = true;
+
+    public string get_Name() { return Name; }
+    public string get_Host() { return Host; }
+    public int[] get_Ports() { return Ports; }
+    public int get_LevelMin() { return LevelMin; }
+    public int get_LevelMax() { return LevelMax; }
+    public bool get_IsActive() { return IsActive; }
+    public bool get_IsRefreshed() { return IsRefreshed; }
+}
+
+public static partial class kt
+{
+    public static List<ku> ServerList = new List<ku>();
+    public static List<ku> GMList = new List<ku>();
+    public static List<ku> get_ServerList() { return ServerList; }
+}
+
+public static partial class kx
+{
+    public delegate void a(ku server);
+
+    public static ku crj;
+    public static int TotalPlayers;
+    public static bool QuickConnect;
+    public static string QuickMapSystemName = "";
+    public static ii.a QuickMapMode;
+    public static event a OnConnect;
+
+    public static List<ku> get_ServerList() { return kt.ServerList; }
+    public static bool get_QuickConnect() { return QuickConnect; }
+    public static void set_QuickConnect(bool value) { QuickConnect = value; }
+    public static string get_QuickMapSystemName() { return QuickMapSystemName; }
+    public static void set_QuickMapSystemName(string value) { QuickMapSystemName = value; }
+    public static ii.a get_QuickMapMode() { return QuickMapMode; }
+    public static void set_QuickMapMode(ii.a value) { QuickMapMode = value; }
+    public static string get_FriendRoomName() { return ""; }
+    public static void FriendConnectReset() { }
+
+    public static ku EnsureServerInListFromAddress(string address)
+    {
+        string[] parts = address.Split(':');
+        int port = parts.Length > 1 ? int.Parse(parts[1]) : 0;
+        foreach (ku s in kt.ServerList)
+            if (s.Host == parts[0] && s.Ports.Length > 0 && s.Ports[0] == port) return s;
+        ku added = new ku { Name = address, Host = parts[0], Ports = new int[] { port } };
+        kt.ServerList.Add(added);
+        return added;
+    }
+
+    public static void Connect(ku server)
+    {
+        crj = server;
+        js.Open(server);
+        if (OnConnect != null) OnConnect(server);
+    }
+
+    public static void ConnectQuick(MainMenu menu, string room, ii.a mode)
+    {
+        QuickConnect = true;
+        QuickMapMode = mode;
+        if (js.Connection == null || !js.Connection.Connected)
+        {
+            foreach (ku s in kt.ServerList) { Connect(s); return; }
+            return;
+        }
+        MainNetworkController.Instance.JoinQuick();
+    }
+
+    public static void Refresh(MainNetworkController controller, bool force)
+    {
+        if (controller != null) controller.UpdateRoomList();
+    }
+}
+
+public partial class ig
+{
+    public string SystemName = "";
+    public string Name = "";
+    public bool Buyed = true;
+    public bool Tryed;
+
+    public bool get_Buyed() { return Buyed; }
+    public bool get_Tryed() { return Tryed; }
+}
+
+public partial class ih
+{
+    public static ih Instance = new ih();
+    public Dictionary<string, ig> Maps = new Dictionary<string, ig>();
+
+    public static ih get_Instance() { return Instance; }
+
+    public ig this[string name]
+    {
+        get
+        {
+            ig m;
+            if (name == null) return null;
+            if (!Maps.TryGetValue(name, out m)) Maps[name] = m = new ig { SystemName = name, Name = name };
+            return m;
+        }
+    }
+}
+
+public partial class @is
+{
+    public string Name;
+    public int Level;
+    public int Password;
+    public ig Map;
+    public ii.a GameMode = ii.a.DeathMatch;
+    public int TimeLimit = 10;
+    public int MaxPlayers = 8;
+
+    public @is(string name, int level, int password)
+    {
+        Name = name;
+        Level = level;
+        Password = password;
+    }
+}
+
+public static partial class jb
+{
+    public static ig ConnectingMap;
+    public static short Team;
+    public static bool EnableBadWorldFilter;
+    public static bool InvertMouseY;
+    public static float MouseSensityX = 1f;
+
+    public static void set_Team(short team) { Team = team; }
+    public static bool get_InvertMouseY() { return InvertMouseY; }
+    public static float get_MouseSensityX() { return MouseSensityX; }
+}
+
+public partial class jz
+{
+    public string Name = "";
+    public string MapSystemName = "";
+    public ii.a MapMode;
+    public int UserOnline;
+    public int UserMax;
+    public int MaxPlayers { get { return UserMax; } }
+    public bool IsPassword;
+    public bool IsGuest;
+
+    public string get_Name() { return Name; }
+    public string get_MapSystemName() { return MapSystemName; }
+    public ii.a get_MapMode() { return MapMode; }
+    public int get_UserOnline() { return UserOnline; }
+    public int get_UserMax() { return UserMax; }
+    public bool get_IsPassword() { return IsPassword; }
+    public void set_IsGuest(bool value) { IsGuest = value; }
+}
+
+// The game-server peer: 013's NEthereal under the game's name, with the connected flag the parts read.
+public partial class jf : NEthereal
+{
+    public bool cik;
+
+    public jf(jl listener, bool option) : base(listener, option) { }
+
+    public override bool Connect(string serverAddress, string appId)
+    {
+        cik = base.Connect(serverAddress, appId);
+        return cik;
+    }
+
+    public override void Disconnect()
+    {
+        base.Disconnect();
+        cik = false;
+    }
+}
+
+// The connection's room peer: joins rooms by sending their data to the server.
+public partial class dw
+{
+    public string zs = "";
+    public jf zz;
+
+    public void JoinRoom(Hashtable room, Hashtable player)
+    {
+        Hashtable data = new Hashtable();
+        foreach (DictionaryEntry e in room) data[e.Key] = e.Value;
+        if (player != null) foreach (DictionaryEntry e in player) data[e.Key] = e.Value;
+        zs = data["name"] as string ?? "";
+        Send(124, data);
+    }
+
+    public void Send(int code, Hashtable data)
+    {
+        Hashtable envelope = new Hashtable();
+        envelope[244] = code;
+        envelope[245] = data ?? new Hashtable();
+        zz.triggerServerEvent("", envelope, gn.ReliableOrdered, 0);
+    }
+}
+
+public partial class js
+{
+    public static js Connection;
+    dw cjn;
+
+    public bool Connected { get { return cjn != null && cjn.zz != null && cjn.zz.cik; } }
+
+    public static js get_Connection() { return Connection; }
+    public bool get_Connected() { return Connected; }
+    internal dw Peer { get { return cjn; } }
+
+    internal static void Open(ku server)
+    {
+        if (Connection != null && Connection.cjn != null) Connection.cjn.zz.Disconnect();
+        Connection = new js();
+        Connection.cjn = new dw();
+        Connection.cjn.zz = new jf(MainNetworkController.Instance, false);
+        Connection.cjn.zz.Connect(server.Host + ":" + (server.Ports.Length > 0 ? server.Ports[0] : 0), "");
+    }
+
+    public void JoinRoom(Hashtable room, Hashtable player) { cjn.JoinRoom(room, player); }
+}
+
+public partial class MainNetworkController : MonoBehaviour, jl
+{
+    public static MainNetworkController Instance = Create();
+    public Dictionary<string, jz> RoomList = new Dictionary<string, jz>();
+    public string JoinedRoom;
+    int cac;
+
+    static MainNetworkController Create()
+    {
+        GameObject go = new GameObject("MainNetworkController");
+        DontDestroyOnLoad(go);
+        return go.AddComponent<MainNetworkController>();
+    }
+
+    public static MainNetworkController get_Instance() { return Instance; }
+
+    void Update()
+    {
+        if (js.Connection != null && js.Connection.Peer != null) js.Connection.Peer.zz.Service();
+    }
+
+    public void UpdateRoomList()
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(86, null);
+    }
+
+    public void CreateRoom(@is room)
+    {
+        Hashtable data = new Hashtable();
+        data["name"] = room.Name;
+        data["game_mode"] = (byte)room.GameMode;
+        data["map"] = room.Map != null ? room.Map.SystemName : "";
+        data["time_limit"] = room.TimeLimit;
+        data["max_players"] = room.MaxPlayers;
+        js.Connection.JoinRoom(data, null);
+    }
+
+    public void JoinRoom(string name, string password, bool guest)
+    {
+        Hashtable data = new Hashtable();
+        data["name"] = name;
+        if (!string.IsNullOrEmpty(password)) data["password"] = password;
+        js.Connection.JoinRoom(data, null);
+    }
+
+    internal void JoinQuick()
+    {
+        foreach (KeyValuePair<string, jz> room in RoomList)
+            if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); return; }
+    }
+
+    public void OnJoinRoom(object data) { }
+
+    // Lobby answers the UDP peer hands on: 86 is the room list, 82 a refusal.
+    public void onConnectionEvent(jt e)
+    {
+        cac = e.get_Code();
+        if (e.get_Code() == 86 && e.get_Data() != null)
+        {
+            RoomList.Clear();
+            foreach (DictionaryEntry row in e.get_Data())
+            {
+                string[] f = row.Value as string[];
+                if (f == null || f.Length < 10) continue;
+                jz room = new jz { Name = row.Key.ToString(), MapSystemName = f[0] };
+                room.MapMode = (ii.a)byte.Parse(f[3]);
+                room.UserOnline = int.Parse(f[6]);
+                room.UserMax = int.Parse(f[7]);
+                room.IsPassword = f[9] == "True";
+                RoomList[room.Name] = room;
+            }
+            if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
+        }
+        else if (e.get_Code() == 82) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
+    }
+
+    public void DebugReturn(jg level, string message) { Debug.Log(message); }
+
+    // Code 255 is the room joined (the server's 125).
+    public void OnEvent(EtherealEventData eventData)
+    {
+        if (eventData.Code == 255) { JoinedRoom = js.Connection.Peer.zs; Debug.Log("joined room " + JoinedRoom); }
+    }
+
+    public void OnOperationResponse(EtherealResponse response) { }
+
+    public void OnStatusChanged(jh status)
+    {
+        if (status == jh.Connect) UpdateRoomList();
+    }
+}
+
+public partial class NetworkManager
+{
+    public static NetworkManager Instance = new NetworkManager();
+    public static NetworkManager get_Instance() { return Instance; }
+
+    public void LateUpdate() { }
+
+    void Send(int code, Hashtable data)
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
+    }
+
+    public void onConnectionEvent(jt e) { }
+    public void SendShot(lb shot) { Send(97, shot.ToTable()); }
+    public void SendTeamSelection(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(156, h); }
+    public void SendSpawnRequest(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
+    public void InitSpawn() { Send(84, null); }
+    public void SendAnimationKey(byte key) { Hashtable h = new Hashtable(); h[1] = key; Send(77, h); }
+}
+
+public partial class GameLogicServer
+{
+    public string Host = "";
+    public int[] Ports = new int[0];
+    public bool IsConnected;
+}
+
+public static partial class fa
+{
+    public static GameLogicServer GameLogicServer;
+    public static GameLogicServer get_GameLogicServer() { return GameLogicServer; }
+    public static void ManualReconnectGameLogicServer(int index) { }
+    public static void SendChange(byte type, string request) { }
+}
+
+public static partial class cq
+{
+    public static string SessionAuth = "";
+    public static bool DebugEnableFps;
+    public static bool DebugLoadManager;
+    public static int SType;
+}
+
+public static partial class iv
+{
+    public static bool cdz;
+    public static bool ceh;
+    public static bool ceb;
+}
+
+public static partial class fs
+{
+    public static bool boc;
+}
+
+public static partial class ls
+{
+    public static KeyCode cxh = KeyCode.W, cxi = KeyCode.S, cxj = KeyCode.A, cxk = KeyCode.D;
+}
+
+public static partial class bg
+{
+    public static void Login(string user, string password) { Debug.Log("login " + user); }
+}
+
+public static partial class bk
+{
+    public static List<string> Messages = new List<string>();
+    public static void NewMessage(string text) { Messages.Add(text); Debug.Log(text); }
+}
+
+public static partial class AuthManager
+{
+    public static string AssetBandle = "";
+}

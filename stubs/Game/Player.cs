@@ -1,0 +1,441 @@
+// Stands in for the game's battle classes: PlayerManager (players of the room, the local one, room settings),
+// CombatPlayer and its parts (motor, soldier controller, camera, shot controller, weapon cn), the shot lb (Shot in
+// 013) and the straight-shot routine lc, GameHUD, TimeManager (network clock), EffectManager, Shooter, the
+// rocket base RocketTracer, ActorAnimator, flags and the small HUD pieces. Fields hold what the game would hold.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum mm : byte { Кулаки = 0, Melee = 1, Rifle = 2, Скат = 3, Соболий = 4, М72 = 5, FlameBow = 6, Hammer = 7, Laser = 8, Sniper = 10 }
+
+public partial class RoomSettings
+{
+    public string Name = "";
+    public ii.a GameMode = ii.a.DeathMatch;
+    public bool FriendlyFire;
+    public long StartTime;
+    public int TimeLimit = 10;
+
+    public string get_Name() { return Name; }
+    public ii.a get_GameMode() { return GameMode; }
+    public bool get_FriendlyFire() { return FriendlyFire; }
+    public long get_StartTime() { return StartTime; }
+    public int get_TimeLimit() { return TimeLimit; }
+}
+
+public partial class TeamScore
+{
+    public int FlagState;
+    public int Score;
+}
+
+public partial class ff
+{
+    public TeamScore[] Teams = { new TeamScore(), new TeamScore(), new TeamScore() };
+    public int GetTeamCount(short team)
+    {
+        int n = 0;
+        if (PlayerManager.Instance != null) foreach (CombatPlayer p in PlayerManager.Instance.Players.Values) if (p.Team == team) n++;
+        return n;
+    }
+}
+
+public partial class PlayerManager : MonoBehaviour
+{
+    public static PlayerManager Instance;
+    public static long LastLocalRespawnNetworkTime;
+    public static ff GameScore = new ff();
+
+    public CombatPlayer LocalPlayer;
+    public Dictionary<int, CombatPlayer> Players = new Dictionary<int, CombatPlayer>();
+    public RoomSettings RoomSettings = new RoomSettings();
+    public Camera ActiveCamera;
+    public bool hasKills;
+    public int killSeries;
+    Transform[] byn = new Transform[0];
+    FlagPoint[] bym = new FlagPoint[0];
+
+    public static PlayerManager get_Instance() { return Instance; }
+    public static ff get_GameScore() { return GameScore; }
+    public RoomSettings get_RoomSettings() { return RoomSettings; }
+    public Camera get_ActiveCamera() { return ActiveCamera; }
+
+    void Awake() { Instance = this; }
+
+    void OnDestroy() { if (Instance == this) Instance = null; }
+
+    void Send(int code, Hashtable data)
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
+    }
+
+    public void SendEnterBaseRequest(int team) { SendEnterBaseRequest(team, new Hashtable()); }
+
+    public void SendEnterBaseRequest(int team, Hashtable data)
+    {
+        data[239] = (short)team;
+        Send(88, data);
+    }
+
+    // Key 99 of a server message: actor id -> state table of each enemy.
+    public void InitEnemysServer(Hashtable message)
+    {
+        Hashtable actors = message[99] as Hashtable;
+        if (actors == null) return;
+        foreach (DictionaryEntry e in actors)
+        {
+            int id = Convert.ToInt32(e.Key);
+            if (LocalPlayer != null && id == LocalPlayer.playerID) continue;
+            CombatPlayer p;
+            if (!Players.TryGetValue(id, out p))
+            {
+                p = new GameObject("Enemy" + id).AddComponent<CombatPlayer>();
+                p.playerID = id;
+                Players[id] = p;
+            }
+            Hashtable state = e.Value as Hashtable;
+            if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
+                p.transform.position = new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3]));
+        }
+    }
+
+    public void UpdateFlag(Hashtable data) { }
+
+    public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
+}
+
+public partial class LocalPlayerManager
+{
+    public static PlayerManager Instance { get { return PlayerManager.Instance; } }
+}
+
+public partial class CharacterMotor : MonoBehaviour
+{
+    public partial class Movement { public float maxForwardSpeed = 6f; }
+    public partial class Jumping { public Vector3 jumpDir = Vector3.up; public float baseHeight = 1f; public float extraHeight = 0.5f; }
+
+    public Movement movement = new Movement();
+    public Jumping jumping = new Jumping();
+    public float reportMaxSpeedInDirection;
+    public float reportMaxSidewaySpeed;
+    public Vector3 reportDesiredLocalDirection;
+    public Vector3 reportExplosionForce;
+}
+
+public partial class SoldierController : MonoBehaviour
+{
+    public float runSpeed = 6f;
+    public bool fire;
+    public bool crouch;
+}
+
+public partial class SoldierCamera : MonoBehaviour
+{
+    public float yaw, pitch;
+    public void ResetRotation(float y, float p) { yaw = y; pitch = p; }
+}
+
+public partial class cn
+{
+    public mm Type;
+    public string SystemName = "";
+    public int WeaponID;
+    public int LoadedAmmo = 30;
+    public int AmmoReserve = 90;
+    public float Distance = 100f;
+    public float Angle;
+    public Transform Transform;
+    public bool Blocked;
+
+    public mm get_Type() { return Type; }
+    public string get_SystemName() { return SystemName; }
+    public int get_WeaponID() { return WeaponID; }
+    public int get_LoadedAmmo() { return LoadedAmmo; }
+    public int get_AmmoReserve() { return AmmoReserve; }
+    public float get_Distance() { return Distance; }
+    public float get_Angle() { return Angle; }
+    public Transform get_Transform() { return Transform; }
+    public Vector3 get_Velocity() { return Vector3.zero; }
+
+    public bool IsWeaponBlocked() { return Blocked; }
+    public int CalcMode() { return 0; }
+
+    public bool Fire()
+    {
+        if (LoadedAmmo <= 0) return false;
+        LoadedAmmo--;
+        return true;
+    }
+
+    public bool Launch() { return Fire(); }
+}
+
+public partial class ShotController : MonoBehaviour
+{
+    public static ShotController Instance;
+    public cn CurrentWeapon;
+    public bool Zoom;
+    public cn[] ei = new cn[7];
+    cn ko;
+
+    public static ShotController get_Instance() { return Instance; }
+    public cn get_CurrentWeapon() { return CurrentWeapon; }
+
+    void Awake() { Instance = this; }
+
+    public void SetWeapon(int slot)
+    {
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+    }
+
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoLaunch() { DoShot(); }
+    void Reload(cn weapon) { if (weapon != null) { int take = Mathf.Min(30 - weapon.LoadedAmmo, weapon.AmmoReserve); weapon.LoadedAmmo += take; weapon.AmmoReserve -= take; } }
+    void LaunchTaunt(int id, int slot) { }
+}
+
+public partial class CombatPlayer : MonoBehaviour
+{
+    public int playerID;
+    public int AuthID;
+    public string Name = "";
+    public short Team = -1;
+    public int Health = 100;
+    public bool IsDead;
+    public bool IsGuest;
+    public Camera Camera;
+    public CharacterMotor CharacterMotor;
+    public SoldierController SoldierController;
+    public SoldierCamera SoldierCamera;
+    public ShotController ShotController;
+    public AudioSource Audio;
+    bool re;
+    Dictionary<int, int> taunts = new Dictionary<int, int>();
+
+    public int get_AuthID() { return AuthID; }
+    public string get_Name() { return Name; }
+    public short get_Team() { return Team; }
+    public bool get_IsDead() { return IsDead; }
+    public bool get_IsGuest() { return IsGuest; }
+    public CharacterMotor get_CharacterMotor() { return CharacterMotor; }
+    public SoldierController get_SoldierController() { return SoldierController; }
+    public ShotController get_ShotController() { return ShotController; }
+    public AudioSource get_Audio() { return Audio; }
+
+    public int GetTauntID(int slot) { int id; return taunts.TryGetValue(slot, out id) ? id : 0; }
+    public void UnregisterItem(long timeStamp) { }
+}
+
+public partial class FlagPoint : MonoBehaviour
+{
+    public int team;
+    public int bearerID = -1;
+    public GameObject flagObject;
+}
+
+public partial class GameHUD : MonoBehaviour
+{
+    public enum a { Waiting, Joining, Spawn, Kill, Dead, DeathCam, TimeUp }
+
+    public static GameHUD Instance;
+    public static bool IsShowMenu;
+    public static bool ShowSelectTeam;
+    public a PlayerState;
+
+    public static GameHUD get_Instance() { return Instance; }
+    public static bool get_IsShowMenu() { return IsShowMenu; }
+    public static bool get_ShowSelectTeam() { return ShowSelectTeam; }
+    public static void set_ShowSelectTeam(bool value) { ShowSelectTeam = value; }
+    public a get_PlayerState() { return PlayerState; }
+    public void set_PlayerState(a value) { PlayerState = value; }
+
+    void Awake() { Instance = this; }
+
+    public void ExitToMenu()
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(106, null);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+    }
+
+    public void CheatMessage() { Debug.Log("cheat message"); }
+    public void Message(er message) { Debug.Log("hud message " + message); }
+    public static void HideCursor() { Cursor.visible = false; }
+}
+
+public enum er : byte { None }
+
+public static partial class LocalGameHUD
+{
+    public static bool isShowMenu { get { return GameHUD.IsShowMenu; } }
+}
+
+public partial class GameHUDFPS
+{
+    static readonly GameHUDFPS instance = new GameHUDFPS();
+    public string[] Lines = new string[3];
+    public static GameHUDFPS get_Instance() { return instance; }
+    public void SetDebugLine(string text, int line) { if (line >= 0 && line < Lines.Length) Lines[line] = text; }
+}
+
+public partial class FrameStats
+{
+    public int cuo;
+    public float cur;
+    public int cuq;
+}
+
+public partial class TimeManager : MonoBehaviour
+{
+    public static TimeManager Instance;
+    public long NetworkTime;
+    public int AveragePing;
+
+    public static TimeManager get_Instance() { return Instance; }
+    public long get_NetworkTime() { return NetworkTime; }
+    public int get_AveragePing() { return AveragePing; }
+
+    void Awake() { Instance = this; }
+
+    void Update()
+    {
+        NetworkTime = (long)(Time.realtimeSinceStartup * 1000f);
+    }
+}
+
+public partial class EffectManager
+{
+    public static EffectManager Instance = new EffectManager();
+    public static EffectManager get_Instance() { return Instance; }
+}
+
+public partial class lb
+{
+    public Vector3 StartOrigin;
+    public Vector3 Origin;
+    public Vector3 Direction;
+    public byte WeaponType;
+    public long TimeStamp;
+    public long LandingTimeStamp;
+    public ArrayList Targets = new ArrayList();
+    public List<Vector3> Trajectory = new List<Vector3>();
+
+    public lb(Vector3 origin, Vector3 direction, byte weaponType)
+    {
+        StartOrigin = Origin = origin;
+        Direction = direction;
+        WeaponType = weaponType;
+    }
+
+    public Vector3 get_Origin() { return Origin; }
+    public Vector3 get_Direction() { return Direction; }
+    public byte get_WeaponType() { return WeaponType; }
+    public long get_TimeStamp() { return TimeStamp; }
+    public bool get_HasTargets() { return Targets.Count > 0; }
+    public List<Vector3> get_Trajectory() { return Trajectory; }
+
+    public void addPoint(Vector3 point) { Trajectory.Add(point); }
+
+    public void Launch(Vector3 origin, Vector3 direction, long timeStamp, long landing)
+    {
+        Origin = origin;
+        Direction = direction;
+        TimeStamp = timeStamp;
+        LandingTimeStamp = landing;
+    }
+
+    internal Hashtable ToTable()
+    {
+        Hashtable h = new Hashtable();
+        h[91] = WeaponType;
+        h[16] = Targets.Count;
+        h[11] = Origin.x + "," + Origin.y + "," + Origin.z;
+        h[12] = Direction.x + "," + Direction.y + "," + Direction.z;
+        return h;
+    }
+}
+
+public static partial class lc
+{
+    public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
+    {
+        lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
+        RaycastHit hit;
+        if (Physics.Raycast(ray, out hit, distance))
+        {
+            shot.addPoint(hit.point);
+            CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
+            if (p != null) shot.Targets.Add(p.playerID);
+        }
+        return shot;
+    }
+
+    public static bool CheckStraightShot(Vector3 from, Vector3 to, ref Vector3 hitPoint)
+    {
+        RaycastHit hit;
+        if (!Physics.Linecast(from, to, out hit)) return false;
+        hitPoint = hit.point;
+        return true;
+    }
+}
+
+public static partial class Shooter
+{
+    public static void RadialShot(CombatPlayer player, lb shot, bool local) { }
+}
+
+public partial class RocketTracer : MonoBehaviour
+{
+    public lb rocketShot;
+    public Vector3 startPosition;
+    public long launchTime, landingTime, lastFuseCheck;
+    public bool isOwner, launched;
+    public CombatPlayer launchingPlayer;
+    public float missileDelay;
+    public int destroyDelay = 1000;
+    public long TimeStamp;
+    object it;
+
+    public void Launch(lb shot, CombatPlayer player, bool owner, float delay)
+    {
+        rocketShot = shot;
+        launchingPlayer = player;
+        isOwner = owner;
+        missileDelay = delay;
+        startPosition = transform.position;
+        launchTime = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
+        landingTime = shot.LandingTimeStamp;
+        TimeStamp = shot.TimeStamp;
+        launched = true;
+    }
+
+    public void Launch(lb shot) { Launch(shot, null, false, 0f); }
+
+    public void Blow(Vector3 position) { Destroy(); }
+
+    public virtual void gva() { Destroy(); }
+
+    public virtual void Destroy() { UnityEngine.Object.Destroy(gameObject, destroyDelay / 1000f); }
+}
+
+public partial class ActorAnimator : MonoBehaviour
+{
+    public bool isRunning;
+    public void ApplyDeathRagdoll(Vector3 force) { }
+}
+
+public partial class PlayerRemote : MonoBehaviour
+{
+    public string Name = "";
+    public bool Reload, Fire, Aim;
+    public int currentWeapon;
+}
+
+public partial class PlayerLocal : MonoBehaviour { }
+
+public partial class TPSCamera : MonoBehaviour { }
+
+public static partial class WallManager
+{
+    public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
+}
