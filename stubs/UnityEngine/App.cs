@@ -1,0 +1,347 @@
+// Stands in for the Unity engine: Time, Screen, Application, PlayerPrefs, Debug, scenes, Resources, JsonUtility, SystemInfo,
+// and StandIn, the host's control surface (not Unity API): data folder, frames, clicks, keys, what was drawn and logged.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public static partial class StandIn
+    {
+        public struct Drawn
+        {
+            public string Kind; public Rect Rect; public string Text;
+            public override string ToString() { return Kind + " " + Rect + " " + Text; }
+        }
+        static string folder;
+        static List<Drawn> screen = new List<Drawn>();
+        static List<string> logged = new List<string>();
+        internal static List<Drawn> drawing = new List<Drawn>();
+        internal static string click, typed = "";
+        internal static List<KeyCode> presses = new List<KeyCode>();
+        internal static bool inFrame;
+        internal static string sceneToLoad;
+        public static string DataFolder
+        {
+            get { if (folder == null) DataFolder = Path.Combine(Path.GetTempPath(), "standin-data"); return folder; }
+            set { folder = value; Directory.CreateDirectory(value); PlayerPrefs.Load(); }
+        }
+        public static List<Drawn> Screen { get { return screen; } }
+        public static List<string> Logged { get { return logged; } }
+        public static event Action<string> SceneLoad;
+        internal static void RaiseSceneLoad(string name) { if (SceneLoad != null) SceneLoad(name); }
+        public static void Click(string text) { click = text; }
+        public static void Press(KeyCode key) { Input.Down(key); }
+        public static void Release(KeyCode key) { Input.Up(key); }
+        public static void Type(string text) { typed += text; Input.typed += text; }
+        public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
+        public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
+        public static void Frame() { Frame(1f / 60f); }
+        public static void Frame(float deltaTime)
+        {
+            inFrame = true;
+            try
+            {
+                Time.Advance(deltaTime); Input.BeginFrame();
+                Http.AwaitPending();
+                Loop.Starts();
+                int steps = 0;
+                while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f && steps++ < 10) { Time.fixedTime += Time.fixedDeltaTime; Loop.Each("FixedUpdate", b => true); }
+                Loop.Each("Update", b => b.started);
+                Loop.RunInvokes();
+                Loop.RunRoutines(false);
+                Animation.Tick(Time.deltaTime);
+                Loop.Each("LateUpdate", b => b.started);
+                GUI.Frame();
+                Loop.RunRoutines(true);
+                Loop.RunDestroys();
+                if (sceneToLoad != null) { string s = sceneToLoad; sceneToLoad = null; SceneManager.Load(s); }
+                Input.EndFrame();
+            }
+            finally { inFrame = false; }
+        }
+        public static void Reset()
+        {
+            foreach (GameObject g in Loop.Live().Where(g => g.tr.parent == null)) Loop.Kill(g);
+            foreach (Object a in Loop.assets.ToArray()) Loop.Kill(a);
+            Loop.objects.Clear(); Loop.behaviours.Clear(); Loop.destroys.Clear(); Loop.routines.Clear(); Loop.invokes.Clear(); Loop.assets.Clear();
+            lock (logged) logged.Clear();
+            screen.Clear(); drawing.Clear(); click = null; typed = ""; sceneToLoad = null;
+            Input.Clear(); GUI.Clear(); Time.Clear(); SceneManager.active = "Main";
+            PlayerPrefs.Load();
+        }
+        internal static void Log(string line)
+        {
+            lock (logged) logged.Add(line);
+            Console.WriteLine(line);
+        }
+    }
+
+    public static partial class Time
+    {
+        static float t, ut, rt, dt, udt;
+        static int frames;
+        public static float time { get { return t; } }
+        public static float deltaTime { get { return dt; } }
+        public static float unscaledTime { get { return ut; } }
+        public static float unscaledDeltaTime { get { return udt; } }
+        public static float realtimeSinceStartup { get { return rt; } }
+        public static float timeSinceLevelLoad { get { return t - levelStart; } }
+        internal static float levelStart;
+        public static float fixedTime { get; internal set; }
+        public static float fixedDeltaTime { get; set; }
+        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
+        public static float smoothDeltaTime { get { return dt; } }
+        public static float maximumDeltaTime { get; set; }
+        public static float timeScale { get; set; }
+        public static int frameCount { get { return frames; } }
+        public static int renderedFrameCount { get { return frames; } }
+        static Time() { Clear(); }
+        internal static void Clear() { t = ut = rt = dt = udt = levelStart = 0; frames = 0; fixedTime = 0; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; timeScale = 1; }
+        internal static void Advance(float d) { frames++; udt = d; dt = d * timeScale; t += dt; ut += d; rt += d; }
+    }
+
+    public sealed partial class Resolution { public int width, height, refreshRate = 60; public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; } }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
+    public static partial class Screen
+    {
+        static int w = 1280, h = 720;
+        public static int width { get { return w; } }
+        public static int height { get { return h; } }
+        public static float dpi { get { return 96f; } }
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; }
+        public static bool lockCursor { get; set; }
+        public static bool showCursor { get; set; }
+        public static int sleepTimeout { get; set; }
+        public static ScreenOrientation orientation { get; set; }
+        public static Resolution currentResolution { get { return new Resolution { width = w, height = h }; } }
+        public static Resolution[] resolutions { get { return new[] { currentResolution }; } }
+        public static void SetResolution(int width, int height, bool full) { w = width; h = height; fullScreen = full; }
+        public static void SetResolution(int width, int height, bool full, int rate) { SetResolution(width, height, full); }
+    }
+
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
+    public enum SystemLanguage { Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Icelandic = 19, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18 }
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum ThreadPriority { Low, BelowNormal, Normal, High = 4 }
+
+    public static partial class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        internal static void Logged(string s, string st, LogType t)
+        {
+            LogCallback a = logMessageReceived, b = logMessageReceivedThreaded;
+            try { if (a != null) a(s, st, t); if (b != null) b(s, st, t); } catch (Exception) { }
+        }
+        public static string dataPath { get { return StandIn.DataFolder; } }
+        public static string persistentDataPath { get { return StandIn.DataFolder; } }
+        public static string streamingAssetsPath { get { return Path.Combine(StandIn.DataFolder, "StreamingAssets"); } }
+        public static string temporaryCachePath { get { return StandIn.DataFolder; } }
+        public static bool isEditor { get { return false; } }
+        public static bool isPlaying { get { return true; } }
+        public static bool isFocused { get { return true; } }
+        public static bool isMobilePlatform { get { return false; } }
+        public static bool isWebPlayer { get { return false; } }
+        public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
+        public static string version { get { return "1.0"; } }
+        public static string unityVersion { get { return "5.6.7f1"; } }
+        public static string productName { get { return "Game"; } }
+        public static string companyName { get { return "Company"; } }
+        public static string identifier { get { return "com.company.game"; } }
+        public static string absoluteURL { get { return ""; } }
+        public static string srcValue { get { return ""; } }
+        public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
+        public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
+        public static int targetFrameRate { get; set; }
+        public static bool runInBackground { get; set; }
+        public static ThreadPriority backgroundLoadingPriority { get; set; }
+        public static bool isLoadingLevel { get { return StandIn.sceneToLoad != null; } }
+        public static int loadedLevel { get { return SceneManager.GetActiveScene().buildIndex; } }
+        public static string loadedLevelName { get { return SceneManager.GetActiveScene().name; } }
+        public static int levelCount { get { return 1; } }
+        public static void LoadLevel(string name) { SceneManager.LoadScene(name); }
+        public static void LoadLevel(int index) { SceneManager.LoadScene(index); }
+        public static AsyncOperation LoadLevelAsync(string name) { return SceneManager.LoadSceneAsync(name); }
+        public static AsyncOperation LoadLevelAsync(int index) { return SceneManager.LoadSceneAsync(index); }
+        public static void OpenURL(string url) { Debug.Log("OpenURL " + url); }
+        public static void ExternalCall(string f, params object[] args) { }
+        public static void ExternalEval(string s) { }
+        public static void Quit()
+        {
+            foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Call(b, "OnApplicationQuit");
+            if (quitting != null) quitting();
+        }
+        public static void CancelQuit() { }
+    }
+
+    public static partial class PlayerPrefs
+    {
+        static Dictionary<string, object> d = new Dictionary<string, object>();
+        static string File { get { return Path.Combine(StandIn.DataFolder, "PlayerPrefs.txt"); } }
+        internal static void Load()
+        {
+            lock (d)
+            {
+                d.Clear();
+                if (!System.IO.File.Exists(File)) return;
+                foreach (string line in System.IO.File.ReadAllLines(File))
+                {
+                    string[] p = line.Split('\t'); if (p.Length != 3) continue;
+                    string k = Uri.UnescapeDataString(p[0]), v = Uri.UnescapeDataString(p[2]);
+                    d[k] = p[1] == "i" ? (object)int.Parse(v) : p[1] == "f" ? (object)float.Parse(v, System.Globalization.CultureInfo.InvariantCulture) : v;
+                }
+            }
+        }
+        public static void Save()
+        {
+            lock (d)
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (KeyValuePair<string, object> e in d)
+                    sb.Append(Uri.EscapeDataString(e.Key)).Append('\t').Append(e.Value is int ? "i" : e.Value is float ? "f" : "s").Append('\t')
+                      .Append(Uri.EscapeDataString(e.Value is float ? ((float)e.Value).ToString("R", System.Globalization.CultureInfo.InvariantCulture) : e.Value.ToString())).Append('\n');
+                System.IO.File.WriteAllText(File, sb.ToString());
+            }
+        }
+        static void Set(string k, object v) { if (StandIn.DataFolder == null) return; lock (d) d[k] = v; Save(); }
+        static object Get(string k) { lock (d) { object v; return d.TryGetValue(k, out v) ? v : null; } }
+        public static void SetInt(string key, int value) { Set(key, value); }
+        public static void SetFloat(string key, float value) { Set(key, value); }
+        public static void SetString(string key, string value) { Set(key, value ?? ""); }
+        public static int GetInt(string key) { return GetInt(key, 0); }
+        public static int GetInt(string key, int def) { object v = Get(key); return v is int ? (int)v : v is float ? (int)(float)v : def; }
+        public static float GetFloat(string key) { return GetFloat(key, 0f); }
+        public static float GetFloat(string key, float def) { object v = Get(key); return v is float ? (float)v : v is int ? (int)v : def; }
+        public static string GetString(string key) { return GetString(key, ""); }
+        public static string GetString(string key, string def) { object v = Get(key); return v is string ? (string)v : def; }
+        public static bool HasKey(string key) { return Get(key) != null; }
+        public static void DeleteKey(string key) { lock (d) d.Remove(key); Save(); }
+        public static void DeleteAll() { lock (d) d.Clear(); Save(); }
+    }
+
+    public static partial class Debug
+    {
+        public static bool isDebugBuild { get { return false; } }
+        public static bool developerConsoleVisible { get; set; }
+        static void Write(string prefix, object m, LogType t)
+        {
+            string s = m == null ? "Null" : m.ToString();
+            StandIn.Log(prefix + s);
+            Application.Logged(s, "", t);
+        }
+        public static void Log(object message) { Write("", message, LogType.Log); }
+        public static void Log(object message, Object context) { Log(message); }
+        public static void LogWarning(object message) { Write("Warning: ", message, LogType.Warning); }
+        public static void LogWarning(object message, Object context) { LogWarning(message); }
+        public static void LogError(object message) { Write("Error: ", message, LogType.Error); }
+        public static void LogError(object message, Object context) { LogError(message); }
+        public static void LogException(Exception e) { Write("Exception: ", e, LogType.Exception); }
+        public static void LogException(Exception e, Object context) { LogException(e); }
+        public static void LogFormat(string f, params object[] a) { Log(string.Format(f, a)); }
+        public static void LogWarningFormat(string f, params object[] a) { LogWarning(string.Format(f, a)); }
+        public static void LogErrorFormat(string f, params object[] a) { LogError(string.Format(f, a)); }
+        public static void Assert(bool c) { if (!c) Write("Assertion failed", "", LogType.Assert); }
+        public static void Assert(bool c, object m) { if (!c) Write("Assertion failed: ", m, LogType.Assert); }
+        public static void DrawLine(Vector3 a, Vector3 b) { }
+        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0, bool depthTest = true) { }
+        public static void DrawRay(Vector3 a, Vector3 d) { }
+        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0, bool depthTest = true) { }
+        public static void Break() { }
+        public static void ClearDeveloperConsole() { }
+    }
+
+    public static partial class Resources
+    {
+        public static Object Load(string path) { return null; }
+        public static Object Load(string path, Type t) { return null; }
+        public static T Load<T>(string path) where T : Object { return null; }
+        public static Object[] LoadAll(string path) { return new Object[0]; }
+        public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
+        public static Object[] FindObjectsOfTypeAll(Type t) { return Object.FindObjectsOfTypeAll(t); }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
+        public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
+        public static void UnloadAsset(Object o) { }
+    }
+
+    public static partial class SystemInfo
+    {
+        public static string deviceUniqueIdentifier { get { return "standin-device"; } }
+        public static string deviceName { get { return Environment.MachineName; } }
+        public static string deviceModel { get { return "PC"; } }
+        public static string operatingSystem { get { return "Windows 10 (10.0.0) 64bit"; } }
+        public static int systemMemorySize { get { return 8192; } }
+        public static int graphicsMemorySize { get { return 2048; } }
+        public static string graphicsDeviceName { get { return "Stand-in"; } }
+        public static int processorCount { get { return Environment.ProcessorCount; } }
+        public static string processorType { get { return "CPU"; } }
+    }
+
+    public static partial class JsonUtility
+    {
+        public static string ToJson(object o) { return ToJson(o, false); }
+        public static string ToJson(object o, bool pretty)
+        {
+            if (o == null) return "";
+            return System.Text.Json.JsonSerializer.Serialize(o, o.GetType(), new System.Text.Json.JsonSerializerOptions { IncludeFields = true, WriteIndented = pretty });
+        }
+        public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
+        public static object FromJson(string json, Type t) { return System.Text.Json.JsonSerializer.Deserialize(json, t, new System.Text.Json.JsonSerializerOptions { IncludeFields = true }); }
+        public static void FromJsonOverwrite(string json, object o)
+        {
+            object n = FromJson(json, o.GetType());
+            foreach (System.Reflection.FieldInfo f in o.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)) f.SetValue(o, f.GetValue(n));
+        }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public partial struct Scene
+    {
+        internal string n;
+        public string name { get { return n; } }
+        public int buildIndex { get { return 0; } }
+        public bool isLoaded { get { return true; } }
+        public bool IsValid() { return n != null; }
+        public string path { get { return n; } }
+        public GameObject[] GetRootGameObjects() { return Loop.Live().Where(g => g.tr.parent == null).ToArray(); }
+    }
+    public static partial class SceneManager
+    {
+        internal static string active = "Main";
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+        public static int sceneCount { get { return 1; } }
+        public static int sceneCountInBuildSettings { get { return 1; } }
+        public static Scene GetActiveScene() { return new Scene { n = active }; }
+        public static Scene GetSceneAt(int i) { return GetActiveScene(); }
+        public static void LoadScene(string name) { LoadScene(name, LoadSceneMode.Single); }
+        public static void LoadScene(int index) { LoadScene(index.ToString()); }
+        public static void LoadScene(string name, LoadSceneMode mode) { if (StandIn.inFrame) StandIn.sceneToLoad = name; else Load(name); }
+        public static AsyncOperation LoadSceneAsync(string name) { LoadScene(name); return new AsyncOperation { doneWhen = () => StandIn.sceneToLoad == null }; }
+        public static AsyncOperation LoadSceneAsync(int index) { return LoadSceneAsync(index.ToString()); }
+        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) { return LoadSceneAsync(name); }
+        internal static void Load(string name)
+        {
+            Scene old = GetActiveScene();
+            foreach (GameObject g in Loop.Live().Where(g => g.tr.parent == null && !g.keep)) Loop.Kill(g);
+            if (sceneUnloaded != null) sceneUnloaded(old);
+            active = name; Time.levelStart = Time.time;
+            StandIn.RaiseSceneLoad(name);
+            foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Send(b, "OnLevelWasLoaded", 0);
+            if (sceneLoaded != null) sceneLoaded(GetActiveScene(), LoadSceneMode.Single);
+            if (activeSceneChanged != null) activeSceneChanged(old, GetActiveScene());
+        }
+    }
+}
