@@ -1,14 +1,19 @@
 using UnityEngine;
-using CCVoice;
 
 /// <summary>
 /// Legacy-skin Audio block for PREFS.
 /// </summary>
 internal static class CCVoiceOptionsNative
 {
+    private static void Voice(string name)
+    {
+        System.Type t = CCNetcodeRuntime.Game.Foreign("CCVoice.Runtime", "CCVoice.Runtime");
+        if (t != null) t.GetMethod(name).Invoke(null, null);
+    }
+
     public static void DrawAudioBlock()
     {
-        Runtime.CaptureOptionsInput();
+        Voice("CaptureOptionsInput");
         GUILayout.Space(4f);
 
         // Voice chat ON/OFF (stored in cc.voice.enabled)
@@ -85,6 +90,6 @@ internal static class CCVoiceOptionsNative
         GUILayout.EndHorizontal();
 
         // Persist PlayerPrefs to the voice runtime.
-        Runtime.SaveOptionsFromPlayerPrefs();
+        Voice("SaveOptionsFromPlayerPrefs");
     }
 }

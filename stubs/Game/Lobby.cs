@@ -229,7 +229,6 @@ public partial class js
     public bool Connected { get { return cjn != null && cjn.zz != null && cjn.zz.cik; } }
 
     public static js get_Connection() { return Connection; }
-    public bool get_Connected() { return Connected; }
     internal dw Peer { get { return cjn; } }
 
     internal static void Open(ku server)
