@@ -10,6 +10,8 @@ namespace CCNetcodeRuntime {
     /// </summary>
     public sealed class SeqTracker {
         public const int ModeLogin = 0, ModeTakeover = 1, ModePromotion = 2, ModeGap = 3;
+        public enum Mode { Login = ModeLogin, Takeover = ModeTakeover, Promoted = ModePromotion, Replay = ModeGap }
+        public enum Code { CodeResumeNeed = 4 }   // resume reason: the server asked for one (1 stall, 2 upstream, 3 planned)
 
         public int Epoch, LastSeq;
         public int LastMode = -1;
