@@ -1090,7 +1090,7 @@ public class RecoveryProbe : MonoBehaviour
                 Ray probe = Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
                 foreach (RaycastHit h in Physics.RaycastAll(probe, 30f))
                     Debug.Log("[ContraRecovery] ray hit " + h.collider.name + " layer=" + h.collider.gameObject.layer + " d=" + h.distance.ToString("0.00") + " root=" + h.collider.transform.root.name);
-                object sr = lc.StraightShot(probe, Camera.main.transform, weapon.GetType(), (int)weapon.Distance, false);
+                object sr = lc.StraightShot(probe, Camera.main.transform, (int)weapon.Type, (int)weapon.Distance, false);
                 Debug.Log("[ContraRecovery] StraightShot dist=" + weapon.Distance + " -> " + (sr == null ? "null" : "targets=" + ((lb)sr).Targets.Count));
                 object sr2 = lc.StraightShot(probe, Camera.main.transform, (int)mm.Rifle, 0, false);
                 Debug.Log("[ContraRecovery] StraightShot as handgun -> " + (sr2 == null ? "null" : "targets=" + ((lb)sr2).Targets.Count) + " zoom=" + me.ShotController.Zoom);

@@ -82,7 +82,7 @@ public class DeathFreeCamera : MonoBehaviour
 			this.StopFreeCamInternal(false);
 			return;
 		}
-		if (cy.get_IsShow())
+		if (cy.IsShow)
 		{
 			return;
 		}

@@ -70,7 +70,7 @@ public class GUIWorkshop : MonoBehaviour
 
         if (sec.IsUpgrade)
         {
-            GUIProgressBar.ProgressBar(176, 864000, sec.Duration.TotalSec, X.bar_items_time);
+            GUIProgressBar.ProgressBar(176, 864000, sec.Duration.get_TotalSec(), X.bar_items_time);
             GUIHover.Hover(Event.current, LanguageManager.GetTextFormat(X.desc_shop_time, sec.Duration.ToString()), GUILayoutUtility.GetLastRect());
         }
         GUILayout.EndVertical();
@@ -83,7 +83,7 @@ public class GUIWorkshop : MonoBehaviour
         {
             if (GUILayout.Button(sec.Upgrade.Shop_Cost.Time1VCost.ToString(), WorkshopSkin.Button.GetStyle(X.use), LayoutOptions.Width(82), LayoutOptions.Height(33)))
             {
-                if (sec.Duration == null || sec.Duration.Day <= 20)
+                if (sec.Duration == null || sec.Duration.get_Day() <= 20)
                 {
                     Manager.Instance.BuyWeaponUpgrade(sec);
                 }
@@ -402,7 +402,7 @@ public class GUIWorkshop : MonoBehaviour
 
         if (fdb.IsUpgrade)
         {
-            GUIProgressBar.ProgressBar(176, 864000, fdb.Duration.TotalSec, X.bar_items_time);
+            GUIProgressBar.ProgressBar(176, 864000, fdb.Duration.get_TotalSec(), X.bar_items_time);
             GUIHover.Hover(Event.current, LanguageManager.GetTextFormat(X.desc_shop_time, fdb.Duration.ToString()), GUILayoutUtility.GetLastRect());
         }
         GUILayout.EndVertical();
@@ -415,7 +415,7 @@ public class GUIWorkshop : MonoBehaviour
         {
             if (GUILayout.Button(fdb.Upgrade.Shop_Cost.Time1VCost.ToString(), WorkshopSkin.Button.GetStyle(X.use), LayoutOptions.Width(82), LayoutOptions.Height(33)))
             {
-                if (fdb.Duration == null || fdb.Duration.Day <= 20)
+                if (fdb.Duration == null || fdb.Duration.get_Day() <= 20)
                 {
                     Manager.Instance.BuyWeaponUpgrade(fdb);
                 }

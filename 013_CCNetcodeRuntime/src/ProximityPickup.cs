@@ -65,7 +65,7 @@ public class ProximityPickup : MonoBehaviour
 			hashtable[2] = this.pickupId;
 			// Levels outside 0 to 255 wrap in this cast.
 			hashtable[3] = (byte)this.level;
-			this.network.SendRequest(EventCode.PickupTouched, hashtable, DeliveryMethod.Reliable, 0);
+			this.network.SendRequest(EventCode.PickItem, hashtable, DeliveryMethod.ReliableOrdered, 0);
 			this.lastPickupTime = this.time;
 		}
 	}

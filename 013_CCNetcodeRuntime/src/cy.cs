@@ -196,8 +196,8 @@ public class cy {
                 UnityEngine.Debug.Log( ra.STR_VERTEXT );
             }
             else if ( args[0].ToString() == ra.DeathFreeCam ) {
-                if ( DeathFreeCamera.Instance != null ) {
-                    DeathFreeCamera.Instance.ToggleFromConsole();
+                if ( DeathFreeCamera.get_Instance() != null ) {
+                    DeathFreeCamera.get_Instance().ToggleFromConsole();
                 }
                 else {
                     UnityEngine.Debug.Log( ra.LogNotAvailable );

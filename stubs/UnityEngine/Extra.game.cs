@@ -86,7 +86,6 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
 }
 
 namespace UnityEngine.UI

@@ -543,8 +543,8 @@ namespace CCNetcodeRuntime
             {
                 return false;
             }
-            var manager = _manager.Invoke(null, null);
-            var room = manager != null ? _room.Invoke(manager, null) : null;
+            var owner = _manager.Invoke(null, null);
+            var room = owner != null ? _room.Invoke(owner, null) : null;
             return room != null && Convert.ToInt32(_mode.Invoke(room, null)) != Deathmatch && !(bool)_friendlyFire.Invoke(room, null);
         }
 

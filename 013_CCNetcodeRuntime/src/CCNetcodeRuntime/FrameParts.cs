@@ -11,6 +11,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace CCNetcodeRuntime
 {

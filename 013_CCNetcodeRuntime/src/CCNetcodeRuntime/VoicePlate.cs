@@ -359,11 +359,11 @@ namespace CCNetcodeRuntime
                 if (!_teamBound)
                 {
                     _teamBound = true;
-                    Type manager = Game.Find("PlayerManager");
-                    Type player = Game.Find("CombatPlayer");
-                    _players = manager != null ? manager.GetMethod("get_Instance", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) : null;
-                    _playerList = manager != null ? manager.GetField("Players", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) : null;
-                    _team = player != null ? player.GetMethod("get_Team", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) : null;
+                    Type managerType = Game.Find("PlayerManager");
+                    Type playerType = Game.Find("CombatPlayer");
+                    _players = managerType != null ? managerType.GetMethod("get_Instance", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) : null;
+                    _playerList = managerType != null ? managerType.GetField("Players", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) : null;
+                    _team = playerType != null ? playerType.GetMethod("get_Team", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) : null;
                     if (_players == null || _playerList == null || _team == null)
                     {
                         Debug.LogWarning("[CCNetcode] voice plate: player teams not bound, every nick in the default colour");
