@@ -5,42 +5,42 @@ public class dd : bo
 {
 	public dd(ln data)
 	{
-		if (data.get_Item(扸.形) != null)
+		if (data[扸.形] != null)
 		{
-			this.enhancerId = Convert.ToUInt32(data.get_Item(扸.形).get_AsInt());
+			this.enhancerId = Convert.ToUInt32(data[扸.形].AsInt);
 			this.ky = this.enhancerId;
 		}
-		if (data.get_Item(扸.嚦) != null)
+		if (data[扸.嚦] != null)
 		{
-			this.kz = (string)data.get_Item(扸.嚦);
+			this.kz = (string)data[扸.嚦];
 		}
-		if (data.get_Item(扸.嚧) != null)
+		if (data[扸.嚧] != null)
 		{
-			this.kz = (string)data.get_Item(扸.嚧);
+			this.kz = (string)data[扸.嚧];
 		}
-		if (data.get_Item(扸.嚨) != null)
+		if (data[扸.嚨] != null)
 		{
-			this.lc = Convert.ToUInt32(data.get_Item(扸.嚨).get_AsInt());
+			this.lc = Convert.ToUInt32(data[扸.嚨].AsInt);
 		}
-		if (data.get_Item(扸.嚩) != null)
+		if (data[扸.嚩] != null)
 		{
-			this.ld = ((data.get_Item(扸.嚩).get_AsInt() != 0) ? true : false);
+			this.ld = ((data[扸.嚩].AsInt != 0) ? true : false);
 		}
-		if (data.get_Item(扸.彣) != null)
+		if (data[扸.彣] != null)
 		{
-			this.isClan = ((data.get_Item(扸.彣).get_AsInt() != 0) ? true : false);
+			this.isClan = ((data[扸.彣].AsInt != 0) ? true : false);
 		}
 		this.h = 扸.彤 + this.get_EnhancerID() + 扸.嚬;
 		this.i = 扸.彤 + this.get_EnhancerID() + 扸.嚭;
 		this.ej = 扸.彤 + this.get_EnhancerID() + 扸.嚮;
 		this.j = string.Format(扸.彥, this.get_EnhancerID());
-		if (data.get_Item(扸.嚰) != null)
+		if (data[扸.嚰] != null)
 		{
-			this.lb = new kz(data.get_Item(扸.嚰));
+			this.lb = new kz(data[扸.嚰]);
 		}
-		if (data.get_Item(扸.囚) != null)
+		if (data[扸.囚] != null)
 		{
-			long expiry = Convert.ToInt64(data.get_Item(扸.囚).get_AsInt());
+			long expiry = Convert.ToInt64(data[扸.囚].AsInt);
 			if (expiry != 0L)
 			{
 				this.duration = new da(expiry - fi.get_Instance().get_ServerTime());

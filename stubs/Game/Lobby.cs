@@ -241,6 +241,14 @@ public partial class js
     }
 
     public void JoinRoom(Hashtable room, Hashtable player) { cjn.JoinRoom(room, player); }
+
+    public void SendRequest(EventCode code, Hashtable data, DeliveryMethod method, int channel)
+    {
+        Hashtable envelope = new Hashtable();
+        envelope[244] = (int)code;
+        envelope[245] = data;
+        if (Connected) cjn.zz.triggerServerEvent("", envelope, (gn)method, (byte)channel);
+    }
 }
 
 public partial class MainNetworkController : MonoBehaviour, jl
