@@ -36,7 +36,7 @@ public static class Runtime {
  /// </summary>
  public static bool ReceiveTransport(int code,System.Collections.Hashtable envelope){
   if(!Enabled || code!=202) return false;
-  System.Collections.Hashtable body=envelope==null ? null : envelope[(byte)245] as System.Collections.Hashtable;
+  System.Collections.Hashtable body=envelope==null ? null : envelope[245] as System.Collections.Hashtable;
   if(body==null) return true;
   string nonce=body["cc_pose_caps_nonce"] as string;
   // The body must hold exactly these two keys, with cc_pose_caps boxed as int 12.
@@ -91,7 +91,7 @@ public static class RoomSettingsRouting {
  public static int LobbyCode(int code,System.Collections.Hashtable envelope) {
   if(!Runtime.Enabled || code!=103) return code;
   try {
-   System.Collections.Hashtable room=envelope==null ? null : envelope[(byte)245] as System.Collections.Hashtable;
+   System.Collections.Hashtable room=envelope==null ? null : envelope[245] as System.Collections.Hashtable;
    if(room==null || !(room["time_limit"] is short) || !(room["frag_limit"] is short) || !(room["friendly_fire"] is bool) ||
       !(room["lvl_min"] is short) || !(room["lvl_max"] is short) || !(room["game_mode"] is byte) || !(room["max_users"] is short) ||
       !(room["map"] is string) || !(room["name"] is string) || ((string)room["map"]).Length==0 || ((string)room["name"]).Length==0) return code;
