@@ -187,6 +187,7 @@ public partial class jf : NEthereal
     public override bool Connect(string serverAddress, string appId)
     {
         cik = base.Connect(serverAddress, appId);
+        cbi = ServerPeer;
         return cik;
     }
 
@@ -389,7 +390,7 @@ public static partial class cq
 public static partial class iv
 {
     public static bool cdz;
-    public static bool ceh;
+    public static fh ceh;
     public static bool ceb;
 }
 

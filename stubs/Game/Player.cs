@@ -7,7 +7,8 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum mm : byte { Кулаки = 0, Melee = 1, Rifle = 2, Скат = 3, Соболий = 4, М72 = 5, FlameBow = 6, Hammer = 7, Laser = 8, Sniper = 10 }
+public enum mm : byte { Кулаки = 0, Melee = 1, Rifle = 2, Скат = 3, Соболий = 4, М72 = 5, FlameBow = 6, Hammer = 7, Laser = 8, Sniper = 10,
+    pxu = 1, pxv = 2, pxw = 3, pxx = 4, pxy = 5, pxz = 6, pye = 7, pxa = 10, pxb = 11, pxc = 12, Rocket = 8, GrenadeExplosion = 9, TheHive = 15 }
 
 public partial class RoomSettings
 {
@@ -314,24 +315,24 @@ public partial class lb
     public Vector3 StartOrigin;
     public Vector3 Origin;
     public Vector3 Direction;
-    public byte WeaponType;
+    public mm WeaponType;
     public long TimeStamp;
     public long LandingTimeStamp;
-    public ArrayList Targets = new ArrayList();
+    public List<lf> Targets { get; set; } = new List<lf>();
     public List<Vector3> Trajectory = new List<Vector3>();
 
     public lb(Vector3 origin, Vector3 direction, byte weaponType)
     {
         StartOrigin = Origin = origin;
         Direction = direction;
-        WeaponType = weaponType;
+        WeaponType = (mm)weaponType;
     }
 
     public Vector3 get_Origin() { return Origin; }
     public Vector3 get_Direction() { return Direction; }
-    public byte get_WeaponType() { return WeaponType; }
+    public mm get_WeaponType() { return WeaponType; }
     public long get_TimeStamp() { return TimeStamp; }
-    public bool get_HasTargets() { return Targets.Count > 0; }
+    public bool HasTargets { get { return Targets.Count > 0; } }
     public List<Vector3> get_Trajectory() { return Trajectory; }
 
     public void addPoint(Vector3 point) { Trajectory.Add(point); }
@@ -365,7 +366,7 @@ public static partial class lc
         {
             shot.addPoint(hit.point);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
-            if (p != null) shot.Targets.Add(p.playerID);
+            if (p != null) shot.Targets.Add(new lf { cux = lg.Player, cus = p.playerID });
         }
         return shot;
     }
