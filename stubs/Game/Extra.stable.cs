@@ -29,6 +29,11 @@ public partial class ix
     public Vector3 Speed;
 }
 
+public partial class lb
+{
+    public ft LaunchMode { get; set; }
+}
+
 // One target of a shot: its kind and id.
 public partial class lf
 {

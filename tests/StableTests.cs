@@ -1,0 +1,292 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using CCGrenadeContact;
+using CCStableWitness;
+using LiteNetLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 003 (CCHitregV3) and 014 (CCGrenadeContact.Runtime) as the game joins them: the test netcode switched on where the
+    // menu does it, the game's connection to a room server on 127.0.0.1, its event dispatch and its grenade tracer.
+    public class StableTests : Run
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        const string Nonce = "0123456789abcdef0123456789abcdef";
+
+        static StableTests()
+        {
+            Assembly.Load("CCHitregV3");
+            Assembly.Load("CCGrenadeContact.Runtime");
+            CCNetcodeRuntime.Model4Env.Ensure();
+        }
+
+        // The game server's end of the connection: accepts the client, keeps the envelopes it sends, sends it events.
+        sealed class RoomServer : IDisposable
+        {
+            readonly EventBasedNetListener listener = new EventBasedNetListener();
+            public readonly NetManager Manager;
+            public NetPeer Client;
+            public readonly List<Hashtable> Received = new List<Hashtable>();
+
+            public RoomServer()
+            {
+                Manager = new NetManager(listener) { IPv6Enabled = false };
+                listener.ConnectionRequestEvent += r => r.Accept();
+                listener.PeerConnectedEvent += p => Client = p;
+                listener.NetworkReceiveEvent += (p, reader, channel, method) =>
+                {
+                    using (MemoryStream m = new MemoryStream(reader.GetRemainingBytes())) Received.Add(jq.Deserialize(m, (byte)m.ReadByte()) as Hashtable);
+                    reader.Recycle();
+                };
+                Manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, 0);
+            }
+
+            public void Send(int code, Hashtable data)
+            {
+                MemoryStream m = new MemoryStream();
+                jq.Serialize(m, new Hashtable { { 244, code }, { 245, data } }, true);
+                Client.Send(m.ToArray(), DeliveryMethod.ReliableOrdered);
+            }
+
+            public List<Hashtable> Sent(int code) { return Received.FindAll(h => h != null && Convert.ToInt32(h[244]) == code); }
+
+            public bool Pump(Func<bool> done) { return Until(() => { Manager.PollEvents(); return done(); }); }
+
+            public void Dispose() { Manager.Stop(); }
+        }
+
+        // The game's lobby connects to the server (kx.Connect, as the server list does).
+        static RoomServer Connect()
+        {
+            MainNetworkController.Instance = new GameObject("MainNetworkController").AddComponent<MainNetworkController>();
+            RoomServer server = new RoomServer();
+            kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+            Assert.True(server.Pump(() => server.Client != null));
+            return server;
+        }
+
+        // The server offers the pose capability (event 202) and the client takes it.
+        static RoomServer Handshake()
+        {
+            RoomServer server = Connect();
+            server.Send(202, new Hashtable { { "cc_pose_caps", 12 }, { "cc_pose_caps_nonce", Nonce } });
+            Assert.True(server.Pump(() => CCStableTest.Runtime.Model4Enabled));
+            return server;
+        }
+
+        static ix Sample(long at, float x) { return new ix { TimeStamp = at, Position = new Vector3(x, 0f, 0f) }; }
+
+        // A remote player whose interpolation holds the given samples, newest first.
+        static NetworkTransformInterpolation Actor(int id, params ix[] samples)
+        {
+            GameObject body = new GameObject("Enemy" + id);
+            CombatPlayer player = body.AddComponent<CombatPlayer>();
+            player.playerID = id;
+            player.SpawnTime = 500;
+            NetworkTransformInterpolation actor = body.AddComponent<NetworkTransformInterpolation>();
+            typeof(NetworkTransformInterpolation).GetField("cfm", Any).SetValue(actor, samples);
+            typeof(NetworkTransformInterpolation).GetField("cfp", Any).SetValue(actor, samples.Length);
+            typeof(NetworkTransformInterpolation).GetField("cfl", Any).SetValue(actor, true);
+            if (PlayerManager.Instance != null) PlayerManager.Instance.Players[id] = player;
+            return actor;
+        }
+
+        static CombatPlayer Local()
+        {
+            PlayerManager players = new GameObject("PlayerManager").AddComponent<PlayerManager>();
+            CombatPlayer local = new GameObject("Local").AddComponent<CombatPlayer>();
+            local.playerID = 1;
+            local.ShotController = local.gameObject.AddComponent<ShotController>();
+            players.LocalPlayer = local;
+            return local;
+        }
+
+        static TimeManager Clock(long now)
+        {
+            TimeManager time = new GameObject("TimeManager").AddComponent<TimeManager>();
+            time.NetworkTime = now;
+            return time;
+        }
+
+        [Fact] // 003 J2: the server's event 202 reaches the test netcode through the game's dispatch; 204 answers it
+        public void PoseCapabilityOfferedByEvent202IsAnsweredWith204()
+        {
+            using (RoomServer server = Connect())
+            {
+                Assert.False(CCStableTest.Runtime.Model4Enabled);
+                server.Send(202, new Hashtable { { "cc_pose_caps", 11 }, { "cc_pose_caps_nonce", Nonce } });
+                server.Send(202, new Hashtable { { "cc_pose_caps", 12 }, { "cc_pose_caps_nonce", Nonce } });
+                Assert.True(server.Pump(() => server.Sent(204).Count > 0));
+                Hashtable answer = (Hashtable)server.Sent(204)[0][245];
+                Assert.Equal(12, answer["cc_pose_caps"]);
+                Assert.Equal(Nonce, answer["cc_pose_caps_nonce"]);
+                Assert.Single(server.Sent(204));
+                Assert.True(CCStableTest.Runtime.Model4Enabled);
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+                Assert.False(CCStableTest.Runtime.Model4Enabled);
+            }
+        }
+
+        static Hashtable Room()
+        {
+            return new Hashtable {
+                { "time_limit", (short)10 }, { "frag_limit", (short)50 }, { "friendly_fire", false }, { "lvl_min", (short)1 },
+                { "lvl_max", (short)100 }, { "game_mode", (byte)1 }, { "max_users", (short)12 }, { "map", "Port" }, { "name", "Room 1" },
+                { "game_param", new Hashtable { { "transform_per_second", 20 }, { "remote_animation_send", true }, { "remote_animation_receive", true },
+                    { "destroy_geometry", false }, { "tcp_transform_per_second", 10 }, { "interpolation_mode", (byte)3 } } } };
+        }
+
+        [Fact] // 003 J3: lobby event 103 with room settings of the exact shape joins the room as code 125
+        public void RoomSettingsOfTheExactShapeJoinTheRoom()
+        {
+            using (RoomServer server = Connect())
+            {
+                FieldInfo lastCode = typeof(MainNetworkController).GetField("cac", Any);
+                Hashtable loose = Room();
+                loose["time_limit"] = 10;
+                server.Send(103, loose);
+                Assert.True(server.Pump(() => (int)lastCode.GetValue(MainNetworkController.Instance) == 103));
+                Assert.Null(MainNetworkController.Instance.JoinedRoom);
+                server.Send(103, Room());
+                Assert.True(server.Pump(() => MainNetworkController.Instance.JoinedRoom != null));
+            }
+        }
+
+        [Fact] // 003 J4: test mode sizes the interpolation buffer and paces sends by fixed steps
+        public void ProfileSizesTheBufferAndPacesSends()
+        {
+            iv.cee = 0;
+            Assert.Equal(64, Profile.InitialCapacity(20));
+            Assert.True(Profile.ShouldResize(63, Profile.InterpolationBackTimeMs));
+            Assert.False(Profile.ShouldResize(64, Profile.InterpolationBackTimeMs));
+            iv.cee = 1000;
+            Assert.True(Profile.ShouldResize(77, 400));
+            Assert.False(Profile.ShouldResize(78, 400));
+            Assert.Equal(69, Profile.ResizeCapacity(60));
+            object sender = new object();
+            Assert.True(Profile.SendDue(sender, 1000, 0, 50));
+            Assert.False(Profile.SendDue(sender, 1020, 1000, 50));
+            Assert.False(Profile.SendDue(sender, 1040, 1000, 50));
+            Assert.True(Profile.SendDue(sender, 1060, 1000, 50));
+            iv.cee = 0;
+        }
+
+        [Fact] // 003 J5: with the capability, the remote actor is drawn at the canonical pose and cited only while it stands there
+        public void CanonicalPoseMovesTheRemoteActorAndIsCitedWhileItStands()
+        {
+            using (Handshake())
+            {
+                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 1f), Sample(1000, 0f));
+                Canonical.Begin(actor);
+                Assert.True(Canonical.Render(actor, 1050));
+                Assert.Equal(0.5f, actor.transform.position.x, 4);
+                Assert.Equal(1050, actor.lastPositionTimeStamp);
+                Canonical.Frame frame = Canonical.Snapshot(actor);
+                Assert.Equal((byte)CompactPoseKind.Interpolation, frame.Kind);
+                Assert.True(frame.Provable);
+                Assert.True(Canonical.Render(actor, 1300));
+                Assert.Equal(3f, actor.transform.position.x, 4);
+                Assert.Equal((byte)CompactPoseKind.Extrapolation, Canonical.Snapshot(actor).Kind);
+                actor.transform.position += Vector3.up;
+                Assert.Null(Canonical.Snapshot(actor));
+            }
+        }
+
+        [Fact] // 003 J6: a direct shot at a rendered player carries the hit evidence under key 672
+        public void DirectShotCarriesHitEvidence()
+        {
+            using (Handshake())
+            {
+                Local();
+                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 10f), Sample(1000, 9f));
+                Canonical.Render(actor, 1050);
+                Clock(1060);
+                lb shot = new lb(Vector3.zero, Vector3.right, (byte)mm.pxw) { LaunchMode = ft.pzd };
+                shot.Targets.Add(new lf { cux = lg.pzk, cus = 7 });
+                Sidecar.CaptureQuery(shot, new Ray(Vector3.zero, Vector3.right), new RaycastHit { distance = 9.5f }, false);
+                Hashtable extra = Sidecar.Append(new Hashtable(), shot, NetworkManager.Instance)[Sidecar.Key] as Hashtable;
+                Assert.NotNull(extra);
+                Assert.Equal(7, extra[(byte)7]);
+                byte[] batch = (byte[])extra[(byte)8];
+                Assert.Equal(0x34425743u, BitConverter.ToUInt32(batch, 0));
+                Assert.Equal(1, batch[5]);
+                Assert.Equal(7, BitConverter.ToInt32(batch, 28));
+            }
+        }
+
+        [Fact] // 003 J7: without the capability, the interpolation steps of an actor are kept and encoded as a witness
+        public void InterpolationStepsAreKeptAsAWitness()
+        {
+            js.Connection = null;
+            iv.ceh = fh.enl;
+            TimeManager time = Clock(0);
+            NetworkTransformInterpolation actor = Actor(7, Sample(1100, 1f), Sample(1000, 0f));
+            StandIn.Frame();
+            for (int i = 0; i < 32; i++)
+            {
+                long render = 1000 + i * 3;
+                time.NetworkTime = render + 100;
+                Capture.Begin(actor);
+                Capture.Interpolation(actor, render);
+                actor.transform.position = actor.lastPosition = new Vector3((render - 1000) / 100f, 0f, 0f);
+                Capture.End(actor);
+            }
+            byte[] witness = WitnessCodec.Encode(actor, actor.transform.position);
+            Assert.NotNull(witness);
+            Assert.Equal(861034307u, BitConverter.ToUInt32(witness, 0));
+            Assert.Equal(32, witness[5]);
+            Assert.Equal(2, witness[6]);
+            Assert.Equal(1000, BitConverter.ToInt64(witness, 8));
+        }
+
+        [Fact] // 014 J24: the game's grenade tracer, ticked through 013's Grenade.Tick, blows where the round meets a player
+        public void GrenadeBlowsWhereItMeetsAPlayer()
+        {
+            CombatPlayer owner = Local();
+            CombatPlayer enemy = new GameObject("Enemy7").AddComponent<CombatPlayer>();
+            enemy.playerID = 7;
+            enemy.transform.position = new Vector3(50f, -3.5f, 0f);
+            PlayerManager.Instance.Players[7] = enemy;
+            TimeManager time = Clock(0);
+            StandIn.Frame();
+            lb shot = new lb(new Vector3(100f, 0f, 0f), Vector3.right, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory };
+            for (int i = 0; i <= 40; i++) shot.addPoint(new Vector3(i * 2.5f, 0f, 0f));
+            shot.TimeStamp = time.NetworkTime;
+            shot.LandingTimeStamp = time.NetworkTime + 2000;
+            GrenadeTracer tracer = new GameObject("Grenade").AddComponent<GrenadeTracer>();
+            tracer.Launch(shot, owner, true, 0f);
+            Assert.True(Until(() => !tracer.launched));
+            Assert.True(time.NetworkTime < shot.LandingTimeStamp);
+            Assert.InRange(Vector3.Distance(tracer.transform.position, new Vector3(50f, 0f, 0f)), 0f, 6.01f);
+        }
+
+        [Fact] // 014 J25: a grenade's impact on a rendered player carries the evidence under key 673
+        public void GrenadeImpactCarriesEvidence()
+        {
+            using (Handshake())
+            {
+                CombatPlayer owner = Local();
+                owner.ShotController.ei[0] = new cn { Type = mm.GrenadeExplosion, Distance = 20f };
+                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 10f), Sample(1000, 9f));
+                Canonical.Render(actor, 1050);
+                Clock(1060);
+                lb shot = new lb(new Vector3(12f, 0f, 0f), Vector3.right, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = 1000 };
+                shot.Targets.Add(new lf { cux = lg.Player, cus = 7 });
+                CCGrenadeContact.Runtime.ObserveImpact(owner, shot, null);
+                Hashtable evidence = Impact.Append(new Hashtable(), shot, NetworkManager.Instance)[Impact.Key] as Hashtable;
+                Assert.NotNull(evidence);
+                Assert.Equal(2, evidence[(byte)1]);
+                Assert.Equal(1060L, evidence[(byte)2]);
+                byte[] batch = (byte[])evidence[(byte)6];
+                Assert.Equal(0x34425743u, BitConverter.ToUInt32(batch, 0));
+                Assert.Equal(7, BitConverter.ToInt32(batch, 28));
+            }
+        }
+    }
+}
