@@ -439,3 +439,36 @@ public static partial class WallManager
 {
     public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
 }
+
+// The game's late-binding helper: reads and writes a member of an object by name.
+public static partial class LateBinder
+{
+    const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+
+    public static object SetPropertyEx(Type type, object target, object index, string name, object value)
+    {
+        (type ?? target.GetType()).GetProperty(name, Any).SetValue(target, value, null);
+        return value;
+    }
+
+    public static object GetPropertyEx(Type type, object target, object index, string name)
+    {
+        return (type ?? target.GetType()).GetProperty(name, Any).GetValue(target, null);
+    }
+
+    public static object SetFieldEx(Type type, object target, object index, string name, object value)
+    {
+        (type ?? target.GetType()).GetField(name, Any).SetValue(target, value);
+        return value;
+    }
+
+    public static object GetFieldEx(Type type, object target, object index, string name)
+    {
+        return (type ?? target.GetType()).GetField(name, Any).GetValue(target);
+    }
+
+    public static object CallMethodEx(Type type, object target, object index, string name, object[] args)
+    {
+        return (type ?? target.GetType()).GetMethod(name, Any).Invoke(target, args);
+    }
+}
