@@ -87,7 +87,7 @@ public static partial class kx
             foreach (ku s in kt.ServerList) { Connect(s); return; }
             return;
         }
-        MainNetworkController.Instance.JoinQuick();
+        MainNetworkController.Ensure().JoinQuick();
     }
 
     public static void Refresh(MainNetworkController controller, bool force)
@@ -236,7 +236,7 @@ public partial class js
         if (Connection != null && Connection.cjn != null) Connection.cjn.zz.Disconnect();
         Connection = new js();
         Connection.cjn = new dw();
-        Connection.cjn.zz = new jf(MainNetworkController.Instance, false);
+        Connection.cjn.zz = new jf(MainNetworkController.Ensure(), false);
         Connection.cjn.zz.Connect(server.Host + ":" + (server.Ports.Length > 0 ? server.Ports[0] : 0), "");
     }
 
@@ -253,17 +253,24 @@ public partial class js
 
 public partial class MainNetworkController : MonoBehaviour, jl
 {
-    public static MainNetworkController Instance = Create();
+    public static MainNetworkController Instance;
     public Dictionary<string, jz> RoomList = new Dictionary<string, jz>();
     public string JoinedRoom;
     int cac;
 
-    static MainNetworkController Create()
+    // The controller lives across scenes; it is made again after everything was destroyed.
+    internal static MainNetworkController Ensure()
     {
-        GameObject go = new GameObject("MainNetworkController");
-        DontDestroyOnLoad(go);
-        return go.AddComponent<MainNetworkController>();
+        if (Instance == null)
+        {
+            GameObject go = new GameObject("MainNetworkController");
+            DontDestroyOnLoad(go);
+            go.AddComponent<MainNetworkController>();
+        }
+        return Instance;
     }
+
+    void Awake() { Instance = this; }
 
     public static MainNetworkController get_Instance() { return Instance; }
 
@@ -332,7 +339,12 @@ public partial class MainNetworkController : MonoBehaviour, jl
     // Code 255 is the room joined (the server's 125).
     public void OnEvent(EtherealEventData eventData)
     {
-        if (eventData.Code == 255) { JoinedRoom = js.Connection.Peer.zs; Debug.Log("joined room " + JoinedRoom); }
+        if (eventData.Code != 255) return;
+        JoinedRoom = js.Connection.Peer.zs;
+        jz room;
+        string map = jb.ConnectingMap != null ? jb.ConnectingMap.SystemName : RoomList.TryGetValue(JoinedRoom, out room) ? room.MapSystemName : "";
+        Debug.Log("joined room " + JoinedRoom + " on " + map);
+        if (map != "") UnityEngine.SceneManagement.SceneManager.LoadScene(map);
     }
 
     public void OnOperationResponse(EtherealResponse response) { }

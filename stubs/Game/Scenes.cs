@@ -1,0 +1,57 @@
+// Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
+// FirstLoading, which goes on to MainMenu; MainMenu holds the menu (013's MainMenu draws it) and the lobby
+// controller; every other scene is a battle map and holds the battle's managers, the HUD and the local fighter.
+// Installed when the game assembly is loaded (Install may also be called; it hooks once).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static partial class GameScenes
+{
+    static bool installed;
+
+    [ModuleInitializer]
+    public static void Install()
+    {
+        if (installed) return;
+        installed = true;
+        StandIn.SceneLoad += Loaded;
+    }
+
+    sealed class Loading : MonoBehaviour
+    {
+        void Update() { SceneManager.LoadScene("MainMenu"); Destroy(this); }
+    }
+
+    static void Loaded(string scene)
+    {
+        if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
+        MainNetworkController.Ensure();
+        if (scene == "MainMenu") { new GameObject("MainMenu").AddComponent<MainMenu>(); return; }
+        if (scene == "Main") return;
+        GameObject battle = new GameObject("Battle");
+        battle.AddComponent<TimeManager>();
+        battle.AddComponent<PlayerManager>();
+        battle.AddComponent<GameHUD>();
+        GameObject fighter = new GameObject("Fighter");
+        fighter.AddComponent<CharacterController>();
+        fighter.AddComponent<PlayerLocal>();
+        CombatPlayer me = fighter.AddComponent<CombatPlayer>();
+        me.CharacterMotor = fighter.AddComponent<CharacterMotor>();
+        me.SoldierController = fighter.AddComponent<SoldierController>();
+        me.ShotController = fighter.AddComponent<ShotController>();
+        me.Audio = fighter.AddComponent<AudioSource>();
+        me.Name = ie.Name;
+        me.AuthID = ie.UserID;
+        GameObject eye = new GameObject("Camera");
+        eye.tag = "MainCamera";
+        eye.transform.SetParent(fighter.transform, false);
+        eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        me.Camera = eye.AddComponent<Camera>();
+        me.SoldierCamera = eye.AddComponent<SoldierCamera>();
+        PlayerManager.Instance.LocalPlayer = me;
+        PlayerManager.Instance.ActiveCamera = me.Camera;
+        GameHUD.Instance.PlayerState = GameHUD.a.Waiting;
+        NetworkManager.Instance.InitSpawn();
+    }
+}
