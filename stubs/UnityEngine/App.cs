@@ -49,14 +49,16 @@ namespace UnityEngine
                 Http.AwaitPending();
                 Loop.Starts();
                 int steps = 0;
-                while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f && steps++ < 10) { Time.fixedTime += Time.fixedDeltaTime; Loop.Each("FixedUpdate", b => true); }
+                while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f && steps++ < 10) { Time.fixedTime += Time.fixedDeltaTime; Time.inFixedTimeStep = true; Loop.Each("FixedUpdate", b => true); Time.inFixedTimeStep = false; }
                 Loop.Each("Update", b => b.started);
                 Loop.RunInvokes();
                 Loop.RunRoutines(false);
                 Animation.Tick(Time.deltaTime);
                 Loop.Each("LateUpdate", b => b.started);
+                Camera.RenderAll();
                 GUI.Frame();
                 Loop.RunRoutines(true);
+                Application.WriteShot();
                 Loop.RunDestroys();
                 if (sceneToLoad != null) { string s = sceneToLoad; sceneToLoad = null; SceneManager.Load(s); }
                 Input.EndFrame();
@@ -98,6 +100,7 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; }
         public static float timeScale { get; set; }
         public static int frameCount { get { return frames; } }
+        public static bool inFixedTimeStep { get; internal set; }
         public static int renderedFrameCount { get { return frames; } }
         static Time() { Clear(); }
         internal static void Clear() { t = ut = rt = dt = udt = levelStart = 0; frames = 0; fixedTime = 0; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; timeScale = 1; }
@@ -141,6 +144,7 @@ namespace UnityEngine
         {
             LogCallback a = logMessageReceived, b = logMessageReceivedThreaded;
             try { if (a != null) a(s, st, t); if (b != null) b(s, st, t); } catch (Exception) { }
+            try { if (legacy != null) legacy(s, st, t); } catch (Exception) { }
         }
         public static string dataPath { get { return StandIn.DataFolder; } }
         public static string persistentDataPath { get { return StandIn.DataFolder; } }
@@ -181,6 +185,20 @@ namespace UnityEngine
             if (quitting != null) quitting();
         }
         public static void CancelQuit() { }
+        public static void RegisterLogCallback(LogCallback handler) { legacy = handler; }
+        public static void RegisterLogCallbackThreaded(LogCallback handler) { legacy = handler; }
+        static LogCallback legacy;
+        internal static string shotPath;
+        // No renderer: the screenshot is a plain grey picture of the screen's size, written at the end of the frame.
+        public static void CaptureScreenshot(string filename) { CaptureScreenshot(filename, 1); }
+        public static void CaptureScreenshot(string filename, int superSize) { shotPath = Path.IsPathRooted(filename) ? filename : Path.Combine(StandIn.DataFolder, filename); if (!StandIn.inFrame) WriteShot(); }
+        internal static void WriteShot()
+        {
+            if (shotPath == null) return;
+            string p = shotPath; shotPath = null;
+            try { Texture2D t = new Texture2D(Screen.width / 10, Screen.height / 10); File.WriteAllBytes(p, t.EncodeToPNG()); Object.DestroyImmediate(t); }
+            catch (Exception e) { Debug.LogError("Screenshot " + p + ": " + e.Message); }
+        }
     }
 
     public static partial class PlayerPrefs
@@ -259,6 +277,7 @@ namespace UnityEngine
         public static void ClearDeveloperConsole() { }
     }
 
+    public partial class ResourceRequest : AsyncOperation { public Object asset { get { return null; } } }
     public static partial class Resources
     {
         public static Object Load(string path) { return null; }
@@ -269,11 +288,22 @@ namespace UnityEngine
         public static Object[] FindObjectsOfTypeAll(Type t) { return Object.FindObjectsOfTypeAll(t); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
         public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
+        public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(); }
+        public static ResourceRequest LoadAsync(string path, Type t) { return new ResourceRequest(); }
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return new ResourceRequest(); }
+        public static Object GetBuiltinResource(Type t, string path) { return t == typeof(Font) ? new Font(Path.GetFileNameWithoutExtension(path)) : null; }
+        public static T GetBuiltinResource<T>(string path) where T : Object { return GetBuiltinResource(typeof(T), path) as T; }
         public static void UnloadAsset(Object o) { }
     }
 
     public static partial class SystemInfo
     {
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get { return UnityEngine.Rendering.GraphicsDeviceType.Null; } }
+        public static bool graphicsMultiThreaded { get { return false; } }
+        public static string graphicsDeviceVersion { get { return "Null"; } }
+        public static int graphicsShaderLevel { get { return 50; } }
+        public static bool supportsRenderTextures { get { return true; } }
+        public static bool supportsImageEffects { get { return true; } }
         public static string deviceUniqueIdentifier { get { return "standin-device"; } }
         public static string deviceName { get { return Environment.MachineName; } }
         public static string deviceModel { get { return "PC"; } }

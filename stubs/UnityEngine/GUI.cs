@@ -445,6 +445,9 @@ namespace UnityEngine
         public static Rect Window(int id, Rect r, WindowFunction f, Texture t) { return Win(id, r, f, T(t)); }
         public static Rect ModalWindow(int id, Rect r, WindowFunction f, string text) { return Win(id, r, f, text); }
         public static Rect ModalWindow(int id, Rect r, WindowFunction f, string text, GUIStyle s) { return Win(id, r, f, text); }
+        public static Rect ModalWindow(int id, Rect r, WindowFunction f, GUIContent c) { return Win(id, r, f, T(c)); }
+        public static Rect ModalWindow(int id, Rect r, WindowFunction f, GUIContent c, GUIStyle s) { return Win(id, r, f, T(c)); }
+        public static Rect Window(int id, Rect r, WindowFunction f, Texture t, GUIStyle s) { return Win(id, r, f, T(t)); }
         internal static Rect Win(int id, Rect r, WindowFunction f, string text)
         {
             Draw("Window", r, text); BeginGroup(r); GUILayout.Push(new Rect(0, 0, r.width, r.height), false, true);

@@ -2,6 +2,7 @@
 // Animation (clips with curves, Sample applies the pose), audio and Microphone (fed by StandIn.FeedMicrophone), physics
 // (colliders are boxes/spheres; a raycast hits only those). Plain data holders; nothing is rendered or played.
 using System;
+using UnityEngine.Rendering;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -63,6 +64,7 @@ namespace UnityEngine
         public void ReadPixels(Rect r, int x, int y) { }
         public void ReadPixels(Rect r, int x, int y, bool mip) { }
         public byte[] GetRawTextureData() { return px.SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray(); }
+        public void LoadRawTextureData(IntPtr data, int size) { byte[] d = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, d, 0, size); LoadRawTextureData(d); }
         public void LoadRawTextureData(byte[] d) { for (int i = 0; i < px.Length && i * 4 + 3 < d.Length; i++) px[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]); encoded = null; }
         public bool LoadImage(byte[] data) { return LoadImage(data, false); }
         public bool LoadImage(byte[] data, bool markNonReadable)
@@ -181,6 +183,10 @@ namespace UnityEngine
         public bool Create() { return true; }
         public void Release() { }
         public static RenderTexture GetTemporary(int w, int h, int depth = 0) { return new RenderTexture(w, h, depth); }
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat f) { return new RenderTexture(w, h, depth); }
+        public static RenderTexture GetTemporary(int w, int h, int depth, RenderTextureFormat f, RenderTextureReadWrite rw) { return new RenderTexture(w, h, depth); }
+        public bool IsCreated() { return true; }
+        public bool sRGB { get { return false; } }
         public static void ReleaseTemporary(RenderTexture t) { }
     }
 
@@ -245,11 +251,31 @@ namespace UnityEngine
         public void RecalculateNormals() { }
         public void RecalculateBounds() { if (vertices != null && vertices.Length > 0) { Bounds b = new Bounds(vertices[0], Vector3.zero); foreach (Vector3 v in vertices) b.Encapsulate(v); bounds = b; } }
         public void MarkDynamic() { }
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+        public Color32[] colors32 { get { return colors == null ? null : colors.Select(c => (Color32)c).ToArray(); } set { colors = value == null ? null : value.Select(c => (Color)c).ToArray(); } }
+        public Vector4[] tangents { get; set; }
+        public Vector2[] uv2 { get; set; }
+        public int[] GetTriangles(int submesh) { return triangles ?? new int[0]; }
+        public void SetTriangles(int[] t, int submesh) { triangles = t; }
+        public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
+        public void SetColors(List<Color> c) { colors = c.ToArray(); }
+        public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); else uv2 = u.ToArray(); }
         public void UploadMeshData(bool noLongerReadable) { }
+    }
+    public partial struct BoneWeight
+    {
+        public int boneIndex0 { get; set; }
+        public int boneIndex1 { get; set; }
+        public int boneIndex2 { get; set; }
+        public int boneIndex3 { get; set; }
+        public float weight0 { get; set; }
+        public float weight1 { get; set; }
+        public float weight2 { get; set; }
+        public float weight3 { get; set; }
     }
     public partial class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get { return mesh; } set { mesh = value; } } }
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public partial class Renderer : Component
     {
         public bool enabled { get; set; } = true;
@@ -265,7 +291,23 @@ namespace UnityEngine
         public int lightmapIndex { get; set; }
     }
     public partial class MeshRenderer : Renderer { }
-    public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } }
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        public SkinQuality quality { get; set; }
+        public Bounds localBounds { get; set; }
+        public void BakeMesh(Mesh m)
+        {
+            Mesh s = sharedMesh; if (s == null) return;
+            m.vertices = s.vertices == null ? null : (Vector3[])s.vertices.Clone(); m.normals = s.normals; m.uv = s.uv; m.triangles = s.triangles; m.colors = s.colors; m.boneWeights = s.boneWeights;
+        }
+        public float GetBlendShapeWeight(int i) { return 0; }
+        public void SetBlendShapeWeight(int i, float w) { }
+    }
+    public partial class ParticleSystemRenderer : Renderer { public float maxParticleSize { get; set; } = 0.5f; public float minParticleSize { get; set; } public Mesh mesh { get; set; } }
     public partial class LineRenderer : Renderer
     {
         Vector3[] pts = new Vector3[0];
@@ -327,6 +369,26 @@ namespace UnityEngine
         public Vector3 ViewportToScreenPoint(Vector3 v) { return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
         public Ray ScreenPointToRay(Vector3 s) { Vector3 p = ScreenToWorldPoint(new Vector3(s.x, s.y, 1)); return new Ray(transform.position, p - transform.position); }
         public Ray ViewportPointToRay(Vector3 v) { return ScreenPointToRay(ViewportToScreenPoint(v)); }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public RenderingPath actualRenderingPath { get { return RenderingPath.Forward; } }
+        public int eventMask { get; set; } = -1;
+        public Matrix4x4 worldToCameraMatrix { get { return transform.worldToLocalMatrix; } }
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull, onPreRender, onPostRender;
+        public static int GetAllCameras(Camera[] cams) { Camera[] a = allCameras; int n = Math.Min(a.Length, cams.Length); Array.Copy(a, cams, n); return n; }
+        // No renderer: each enabled camera still raises its render callbacks and messages once a frame, after LateUpdate.
+        internal static void RenderAll()
+        {
+            foreach (Camera c in allCameras.OrderBy(c => c.depth))
+            {
+                if (onPreCull != null) onPreCull(c);
+                foreach (MonoBehaviour b in c.GetComponents<MonoBehaviour>()) if (b.enabled && b.awake) Loop.Call(b, "OnPreCull");
+                if (onPreRender != null) onPreRender(c);
+                foreach (MonoBehaviour b in c.GetComponents<MonoBehaviour>()) if (b.enabled && b.awake) Loop.Call(b, "OnPreRender");
+                if (onPostRender != null) onPostRender(c);
+                foreach (MonoBehaviour b in c.GetComponents<MonoBehaviour>()) if (b.enabled && b.awake) Loop.Call(b, "OnPostRender");
+            }
+        }
     }
     public enum LightType { Spot, Directional, Point, Area }
     public partial class Light : Behaviour { public LightType type { get; set; } public Color color { get; set; } public float intensity { get; set; } = 1f; public float range { get; set; } = 10f; public float spotAngle { get; set; } = 30f; }
@@ -339,6 +401,7 @@ namespace UnityEngine
     public enum QueueMode { CompleteOthers = 0, PlayNow = 2 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
     public enum AnimationBlendMode { Blend, Additive }
+    public enum AnimationPlayMode { Stop, Queue, Mix }
     public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers, BasedOnClipBounds, BasedOnUserBounds }
 
     [Serializable] public partial struct Keyframe
@@ -556,6 +619,26 @@ namespace UnityEngine
         public void Rebind() { }
     }
 
+    // Asset bundles: a bundle's bytes are kept; it holds no loadable assets here.
+    public partial class AssetBundle : Object
+    {
+        byte[] bytes;
+        public static AssetBundle LoadFromMemory(byte[] binary) { return binary == null || binary.Length == 0 ? null : new AssetBundle { bytes = binary, name = "bundle" }; }
+        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) { return LoadFromMemory(binary); }
+        public static AssetBundle LoadFromFile(string path) { return File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null; }
+        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) { return new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) }; }
+        public string[] GetAllAssetNames() { return new string[0]; }
+        public string[] GetAllScenePaths() { return new string[0]; }
+        public bool Contains(string name) { return false; }
+        public Object LoadAsset(string name) { return null; }
+        public Object LoadAsset(string name, Type t) { return null; }
+        public T LoadAsset<T>(string name) where T : Object { return null; }
+        public Object[] LoadAllAssets() { return new Object[0]; }
+        public Object mainAsset { get { return null; } }
+        public void Unload(bool unloadAllLoadedObjects) { bytes = null; Loop.Kill(this); }
+    }
+    public partial class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle { get; internal set; } }
+
     // Audio.
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23 }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
@@ -626,7 +709,14 @@ namespace UnityEngine
         public static void PlayClipAtPoint(AudioClip c, Vector3 p, float v) { }
         public void GetOutputData(float[] d, int channel) { Array.Clear(d, 0, d.Length); }
         public void GetSpectrumData(float[] d, int channel, FFTWindow w) { Array.Clear(d, 0, d.Length); }
+        Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType t, AnimationCurve c) { curves[t] = c; }
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType t) { AnimationCurve c; return curves.TryGetValue(t, out c) ? c : new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0)); }
+        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public float spread { get; set; }
+        public float reverbZoneMix { get; set; } = 1f;
     }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
     public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
     public static partial class AudioSettings
     {
@@ -767,8 +857,27 @@ namespace UnityEngine
         public void AddExplosionForce(float force, Vector3 pos, float radius, float up) { }
         public void AddExplosionForce(float force, Vector3 pos, float radius, float up, ForceMode m) { }
         public void Sleep() { }
+        public float maxAngularVelocity { get; set; } = 7f;
+        public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
+        public void AddForceAtPosition(Vector3 f, Vector3 p) { AddForce(f); }
+        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode m) { AddForce(f, m); }
+        public void AddRelativeForce(Vector3 f) { AddForce(transform.TransformDirection(f)); }
+        public void AddRelativeForce(Vector3 f, ForceMode m) { AddForce(transform.TransformDirection(f), m); }
+        public Vector3 GetPointVelocity(Vector3 p) { return velocity; }
         public void WakeUp() { }
         public bool IsSleeping() { return false; }
+    }
+    public partial class ControllerColliderHit
+    {
+        public CharacterController controller { get; internal set; }
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody { get { return collider == null ? null : collider.attachedRigidbody; } }
+        public GameObject gameObject { get { return collider == null ? null : collider.gameObject; } }
+        public Transform transform { get { return collider == null ? null : collider.transform; } }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public Vector3 moveDirection { get; internal set; }
+        public float moveLength { get; internal set; }
     }
     public partial class Collision { public Collider collider { get; internal set; } public GameObject gameObject { get { return collider == null ? null : collider.gameObject; } } public Transform transform { get { return collider == null ? null : collider.transform; } } public Vector3 relativeVelocity { get; internal set; } public Rigidbody rigidbody { get { return collider == null ? null : collider.attachedRigidbody; } } }
 
@@ -813,6 +922,20 @@ namespace UnityEngine
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && c.bounds.SqrDistance(p) <= radius * radius).ToArray();
         }
         public static bool CheckSphere(Vector3 p, float radius, int mask = DefaultRaycastLayers) { return OverlapSphere(p, radius, mask).Length > 0; }
+        public static Collider[] OverlapSphere(Vector3 p, float radius, int mask, QueryTriggerInteraction q) { return OverlapSphere(p, radius, mask); }
+        public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(OverlapSphere(p, radius, mask), results); }
+        public static Collider[] OverlapCapsule(Vector3 a, Vector3 b, float radius, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && Segment(c.bounds, a, b) <= radius * radius).ToArray();
+        }
+        public static int OverlapCapsuleNonAlloc(Vector3 a, Vector3 b, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(OverlapCapsule(a, b, radius, mask), results); }
+        public static int RaycastNonAlloc(Ray r, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(RaycastAll(r, maxDistance, mask, q), results); }
+        public static int SphereCastNonAlloc(Ray r, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(RaycastAll(r, maxDistance, mask, q), results); }
+        static float Segment(Bounds bb, Vector3 a, Vector3 b)
+        {
+            float best = float.MaxValue; for (int i = 0; i <= 16; i++) best = Math.Min(best, bb.SqrDistance(Vector3.Lerp(a, b, i / 16f))); return best;
+        }
+        static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
     }
 
     public partial class ParticleSystem : Component
@@ -847,4 +970,10 @@ namespace UnityEngine
         public bool IsAlive() { return playing; }
         public bool IsAlive(bool withChildren) { return playing; }
     }
+}
+
+namespace UnityEngine.Audio
+{
+    public partial class AudioMixerGroup : Object { }
+    public partial class AudioMixer : Object { public bool SetFloat(string name, float v) { return false; } public bool GetFloat(string name, out float v) { v = 0; return false; } }
 }

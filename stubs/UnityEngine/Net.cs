@@ -176,15 +176,37 @@ namespace UnityEngine.Networking
         public byte[] data { get { return got; } }
         public string text { get { return got == null ? null : UnityEngine.Http.Text(got); } }
         public bool isDone { get { return fin; } }
-        internal virtual void Received(byte[] b) { got = b; fin = true; }
+        internal virtual bool Received(byte[] b) { got = b; fin = true; return true; }
         public void Dispose() { }
+    }
+    public partial class DownloadHandlerScript : DownloadHandler
+    {
+        byte[] buffer = new byte[16384];
+        public DownloadHandlerScript() { }
+        public DownloadHandlerScript(byte[] preallocatedBuffer) { if (preallocatedBuffer != null && preallocatedBuffer.Length > 0) buffer = preallocatedBuffer; }
+        protected virtual bool ReceiveData(byte[] data, int dataLength) { return true; }
+        protected virtual void ReceiveContentLength(int contentLength) { }
+        protected virtual void CompleteContent() { }
+        protected virtual float GetProgress() { return fin ? 1f : 0f; }
+        protected virtual byte[] GetData() { return null; }
+        protected virtual string GetText() { byte[] d = GetData(); return d == null ? null : UnityEngine.Http.Text(d); }
+        internal override bool Received(byte[] b)
+        {
+            fin = true; ReceiveContentLength(b.Length);
+            for (int o = 0; o < b.Length; o += buffer.Length)
+            {
+                int n = Math.Min(buffer.Length, b.Length - o); Array.Copy(b, o, buffer, 0, n);
+                if (!ReceiveData(buffer, n)) return false;
+            }
+            CompleteContent(); got = GetData(); return true;
+        }
     }
     public partial class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest r) { return r.downloadHandler.text; } }
     public partial class DownloadHandlerFile : DownloadHandler
     {
         string path; public DownloadHandlerFile(string path) { this.path = path; }
         public bool removeFileOnAbort { get; set; }
-        internal override void Received(byte[] b) { base.Received(b); File.WriteAllBytes(path, b); }
+        internal override bool Received(byte[] b) { base.Received(b); File.WriteAllBytes(path, b); return true; }
     }
     public partial class DownloadHandlerTexture : DownloadHandler
     {
@@ -271,7 +293,11 @@ namespace UnityEngine.Networking
             get
             {
                 if (h == null || !h.done) return false;
-                if (!landed) { landed = true; if (downloadHandler != null && h.error == null || downloadHandler != null && h.status >= 400) downloadHandler.Received(h.body); }
+                if (!landed)
+                {
+                    landed = true;
+                    if (downloadHandler != null && h.status > 0 && !downloadHandler.Received(h.body)) { h.error = "Script Handler ReceiveData returned false"; h.status = 0; }
+                }
                 return true;
             }
         }
