@@ -51,7 +51,7 @@ namespace Tests
             {
                 MemoryStream m = new MemoryStream();
                 jq.Serialize(m, new Hashtable { { 244, code }, { 245, data } }, true);
-                Client.Send(m.ToArray(), DeliveryMethod.ReliableOrdered);
+                Client.Send(m.ToArray(), LiteNetLib.DeliveryMethod.ReliableOrdered);
             }
 
             public List<Hashtable> Sent(int code) { return Received.FindAll(h => h != null && Convert.ToInt32(h[244]) == code); }
