@@ -90,13 +90,17 @@ public partial class PlayerManager : MonoBehaviour
             CombatPlayer p;
             if (!Players.TryGetValue(id, out p))
             {
-                p = new GameObject("Enemy" + id).AddComponent<CombatPlayer>();
+                GameObject body = new GameObject("Enemy" + id);
+                body.AddComponent<PlayerRemote>();
+                p = body.AddComponent<CombatPlayer>();
                 p.playerID = id;
+                body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
             }
             Hashtable state = e.Value as Hashtable;
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
-                p.transform.position = new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3]));
+                p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
+                    TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
     }
 
@@ -199,6 +203,7 @@ public partial class CombatPlayer : MonoBehaviour
 {
     public int playerID;
     public int AuthID;
+    public long SpawnTime;
     public string Name = "";
     public short Team = -1;
     public int Health = 100;
@@ -317,7 +322,7 @@ public partial class lb
     public byte WeaponType;
     public long TimeStamp;
     public long LandingTimeStamp;
-    public ArrayList Targets = new ArrayList();
+    public List<lf> Targets = new List<lf>();
     public List<Vector3> Trajectory = new List<Vector3>();
 
     public lb(Vector3 origin, Vector3 direction, byte weaponType)
@@ -331,7 +336,8 @@ public partial class lb
     public Vector3 get_Direction() { return Direction; }
     public byte get_WeaponType() { return WeaponType; }
     public long get_TimeStamp() { return TimeStamp; }
-    public bool get_HasTargets() { return Targets.Count > 0; }
+    public bool HasTargets { get { return Targets.Count > 0; } }
+    public List<lf> get_Targets() { return Targets; }
     public List<Vector3> get_Trajectory() { return Trajectory; }
 
     public void addPoint(Vector3 point) { Trajectory.Add(point); }
@@ -349,6 +355,9 @@ public partial class lb
         Hashtable h = new Hashtable();
         h[91] = WeaponType;
         h[16] = Targets.Count;
+        Hashtable[] hits = new Hashtable[Targets.Count];
+        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)Targets[i].cuz; }
+        h[86] = hits;
         h[11] = Origin.x + "," + Origin.y + "," + Origin.z;
         h[12] = Direction.x + "," + Direction.y + "," + Direction.z;
         return h;
@@ -365,7 +374,7 @@ public static partial class lc
         {
             shot.addPoint(hit.point);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
-            if (p != null) shot.Targets.Add(p.playerID);
+            if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
         }
         return shot;
     }
@@ -470,5 +479,59 @@ public static partial class LateBinder
     public static object CallMethodEx(Type type, object target, object index, string name, object[] args)
     {
         return (type ?? target.GetType()).GetMethod(name, Any).Invoke(target, args);
+    }
+}
+
+// A target row of a shot: the actor hit (cus), what was hit (cux), the part hit (cuw) and its zone (cuz).
+public enum lg { None = 0, pzk = 1, PlayerItem = 2, Player = pzk }
+
+public partial class lf
+{
+    public int cus;
+    public lg cux;
+    public Transform cuw;
+    public int cuz;
+}
+
+// One received state of a remote player: when and where.
+public partial class ix
+{
+    public long TimeStamp;
+    public Vector3 Position;
+    public Quaternion Rotation = Quaternion.identity;
+}
+
+// Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
+// around that moment; cfm holds the states newest first and cfp how many are in it.
+public partial class NetworkTransformInterpolation : MonoBehaviour
+{
+    public CombatPlayer player;
+    ix[] cfm = new ix[20];
+    int cfp;
+    long cfj = 100;
+    public Vector3 lastPosition;
+    public long lastPositionTimeStamp;
+
+    public void Push(Vector3 position, long stamp)
+    {
+        for (int i = cfm.Length - 1; i > 0; i--) cfm[i] = cfm[i - 1];
+        cfm[0] = new ix { TimeStamp = stamp, Position = position };
+        if (cfp < cfm.Length) cfp++;
+        lastPosition = position;
+        lastPositionTimeStamp = stamp;
+    }
+
+    void Update()
+    {
+        if (cfp == 0 || TimeManager.Instance == null) return;
+        long at = TimeManager.Instance.NetworkTime - cfj;
+        for (int i = 0; i < cfp; i++)
+        {
+            if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
+            ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
+            float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
+            transform.position = Vector3.Lerp(older.Position, newer.Position, t);
+            return;
+        }
     }
 }
