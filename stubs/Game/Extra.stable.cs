@@ -1,8 +1,9 @@
-// Stands in for the game's members that 003 (CCHitregV3) and 014 (CCGrenadeContact.Runtime) name: the remote actor's
-// interpolation component and its samples (NetworkTransformInterpolation, ix), a shot's targets (lf) and kinds (ft, lg),
-// the game's raycasts (y), the grenade's tracer (GrenadeTracer, which ticks 013's Grenade.Tick as the game ticks a
-// grenade), the connection chain to the transport's MTU (NetworkManager.bac, jf.cbi, hh.Mtu), the room peer's
-// request, the network mode (iv, fh), and the hand-off of the server's event 202 to 003 where the game dispatches events.
+// Stands in for the game's members that 003 (CCHitregV3) and 014 (CCGrenadeContact.Runtime) name and the rest of the game
+// stand-in does not hold: what 003 reads and writes on a remote actor's interpolation (NetworkTransformInterpolation, ix),
+// shot launch modes (ft), the network mode (iv, fh), the game's raycasts (y), the grenade's tracer (GrenadeTracer, which
+// ticks 013's Grenade.Tick as the game ticks a grenade), the connection chain to the transport's MTU (NetworkManager.bac,
+// jf.cbi, hh.Mtu), the room peer's request, and the hand-off of the server's event 202 to 003 where the game dispatches
+// events.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,9 +12,6 @@ using UnityEngine;
 
 public enum ft : byte { pzd = 0, Trajectory = 1 }
 
-// 1 a player, as 013's Game.Bind numbers the kinds.
-public enum lg : byte { Player = 1, pzk = Player }
-
 public enum fh { enl }
 
 public static partial class iv
@@ -21,39 +19,24 @@ public static partial class iv
     public static long cee;
 }
 
-// One buffered network sample of a remote actor.
-public partial class ix
-{
-    public long TimeStamp;
-    public Vector3 Position;
-    public Vector3 Speed;
-}
-
 public partial class lb
 {
     public ft LaunchMode { get; set; }
 }
 
-// One target of a shot: its kind and id.
-public partial class lf
+// A sample's angles.
+public partial class ix
 {
-    public lg cux;
-    public int cus;
+    public Vector3 Speed;
 }
 
-// A remote actor's interpolation: the sample buffer (cfm, newest first, cfp used), the receiving flag, the last step,
-// the back time, and the pose it last rendered.
-public partial class NetworkTransformInterpolation : MonoBehaviour
+// What 003 reads and writes on the interpolation: the receiving flag, the last step, the angles it last rendered.
+public partial class NetworkTransformInterpolation
 {
-    public Vector3 lastPosition;
-    public long lastPositionTimeStamp;
     public Vector3 lastRotation;
     public bool IgnoreAngles;
-    ix[] cfm = new ix[20];
-    int cfp;
     bool cfl;
     Vector3 cfs;
-    long cfj = 100;
 
     Vector3 Clerp(Vector3 from, Vector3 to, float t)
     {
@@ -64,11 +47,6 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
 public partial class ActorAnimator
 {
     public float BendAnimationAngle;
-}
-
-public partial class CombatPlayer
-{
-    public long SpawnTime { get; set; }
 }
 
 public partial class ShotController
