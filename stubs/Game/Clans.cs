@@ -32,7 +32,16 @@ public partial class bw
     public int AccessLvl;
     public bool SendInvite;
     public int Money;
+    public bool FullLoad;
+    public int ArmsID;
+    public object BestDonate, LastDonate;
+    public List<object> TreasuryEvents = new List<object>();
 
+    public bool get_FullLoad() { return FullLoad; }
+    public int get_ArmsID() { return ArmsID; }
+    public object get_BestDonate() { return BestDonate; }
+    public object get_LastDonate() { return LastDonate; }
+    public List<object> get_TreasuryEvents() { return TreasuryEvents; }
     public int get_ClanID() { return ClanID; }
     public int get_FounderID() { return FounderID; }
     public string get_Name() { return Name; }
@@ -51,6 +60,7 @@ public partial class bw
         c.Exp = n["exp"].AsInt;
         c.MemberCount = (short)n["members"].AsInt;
         c.Money = n["money"].AsInt;
+        c.FullLoad = n["members"] != null;
         return c;
     }
 }
@@ -161,6 +171,33 @@ public partial class cf
     }
 
     public static void OnServerRequest(Hashtable data) { }
+
+    // A clan's answer (its page or a reload after joining): the clan becomes the one shown, and the player's
+    // own when the player is in it.
+    public void OnInit(object data, x request)
+    {
+        ln n = data as ln ?? lh.Parse(data as string);
+        if (n == null) return;
+        ln c = n["clan"] ?? n;
+        if (c["id"] == null) return;
+        bw clan = bw.From(c);
+        pt[clan.ClanID] = clan;
+        SelectedClan = clan;
+        if (ie.Clan == null || ie.Clan.ClanID == clan.ClanID) ie.Clan = clan;
+    }
+
+    public static void AddMoney(int clanId, int amount)
+    {
+        bw clan;
+        if (!Instance.pt.TryGetValue(clanId, out clan) || ie.Money < amount) return;
+        WebCall.Get(mp.CLAN_ADD_MONEY_URL + "&clan=" + clanId + "&money=" + amount, delegate(string body)
+        {
+            ln n = lh.Parse(body);
+            if (n == null || !n["result"].AsBool) return;
+            clan.Money += amount;
+            ie.Money -= amount;
+        });
+    }
 }
 
 public partial class mc

@@ -22,6 +22,7 @@ public partial class ku
     public int LevelMin, LevelMax = 100;
     public bool IsActive = true;
     public bool IsRefreshed = true;
+    public int CapacityMin, CapacityMax = 100;
 
     public string get_Name() { return Name; }
     public string get_Host() { return Host; }
@@ -30,6 +31,8 @@ public partial class ku
     public int get_LevelMax() { return LevelMax; }
     public bool get_IsActive() { return IsActive; }
     public bool get_IsRefreshed() { return IsRefreshed; }
+    public int get_CapacityMax() { return CapacityMax; }
+    public void set_CapacityMin(int value) { CapacityMin = value; }
 }
 
 public static partial class kt
@@ -429,4 +432,42 @@ public static partial class bk
 public static partial class AuthManager
 {
     public static string AssetBandle = "";
+}
+
+// Notices of the game's notification window: iy is one notice, dj its kinds and reasons, dk the adder.
+public partial class iy
+{
+    public enum a { NOTIFICATION, WARNING, ERROR }
+    public delegate void b(iy notice);
+    public a Kind;
+    public string Title, Text;
+    public iy(a kind, string title, string text) { Kind = kind; Title = title; Text = text; }
+}
+
+public partial class dj
+{
+    public enum a { NONE, MISSING_MONEY_TREASURY, NO_AVAILABLE_SERVERS }
+    public enum b { NONE, BUY_OTHER, SERVER_CONNECT }
+}
+
+public static partial class dk
+{
+    public static void AddNotification(dj.a reason, dj.b context)
+    {
+        NotificationWindow.Add(new iy(iy.a.WARNING, LanguageManager.GetText(context.ToString()), LanguageManager.GetText(reason.ToString())));
+    }
+}
+
+public static partial class NotificationWindow
+{
+    public static ArrayList Notices = new ArrayList();
+    public static void Add(iy notice) { Notices.Add(notice); Debug.Log("notice: " + notice.Title + " " + notice.Text); }
+    public static void Complete(x request) { }
+}
+
+public static partial class LoadingMapPopup
+{
+    public static bool Show;
+    public static bool get_Show() { return Show; }
+    public static void Complete() { Show = false; }
 }

@@ -66,13 +66,16 @@ public static partial class ClanMenuState
     }
 }
 
-public static partial class ie
+public partial class ie
 {
+    static readonly ie instance = new ie();
+    public int bog, boh;
+
     public static string ccid = "";
     public static string hwid = "";
     public static int UserID;
     public static string Name = "";
-    public static int Level = 1;
+    public static short Level = 1;
     public static int Exp;
     public static int MaxExp = 1000;
     public static int Money;
@@ -84,7 +87,12 @@ public static partial class ie
     public static string get_ccid() { return ccid; }
     public static string get_hwid() { return hwid; }
     public static int get_UserID() { return UserID; }
-    public static int get_Level() { return Level; }
+    public static ie get_Instance() { return instance; }
+    public static short get_Level() { return Level; }
+    public static void set_Level(short value) { Level = value; }
+    public static int get_Exp() { return Exp; }
+    public static void set_Exp(int value) { Exp = value; }
+    public static int get_MaxExp() { return MaxExp; }
     public static int get_Money() { return Money; }
     public static void set_Money(int value) { Money = value; }
     public static bw get_Clan() { return Clan; }
@@ -100,7 +108,7 @@ public static partial class ie
             if (n == null) return;
             if (n["id"] != null) UserID = n["id"].AsInt;
             if (n["name"] != null) Name = n["name"].Value;
-            if (n["level"] != null) Level = n["level"].AsInt;
+            if (n["level"] != null) Level = (short)n["level"].AsInt;
             if (n["exp"] != null) Exp = n["exp"].AsInt;
             if (n["max_exp"] != null) MaxExp = n["max_exp"].AsInt;
             if (n["money"] != null) Money = n["money"].AsInt;

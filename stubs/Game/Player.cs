@@ -52,6 +52,9 @@ public partial class PlayerManager : MonoBehaviour
     public RoomSettings RoomSettings = new RoomSettings();
     public Camera ActiveCamera;
     public bool hasKills;
+    public Material flagRed, flagBlue;
+    public GameObject flagPrefab;
+    int cku;
     public int killSeries;
     Transform[] byn = new Transform[0];
     FlagPoint[] bym = new FlagPoint[0];
@@ -106,12 +109,23 @@ public partial class PlayerManager : MonoBehaviour
 
     public void UpdateFlag(Hashtable data) { }
 
+    public void SetCharacterQuality(QualityLevel level) { }
+
+    // Looks through the eyes of the player the spectator picked (cku).
+    public void CameraSwitch()
+    {
+        int n = 0;
+        foreach (CombatPlayer p in Players.Values)
+            if (n++ == cku && p.Camera != null) { ActiveCamera = p.Camera; return; }
+    }
+
     public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
 }
 
 public partial class LocalPlayerManager
 {
     public static PlayerManager Instance { get { return PlayerManager.Instance; } }
+    public static RoomSettings get_RoomSettings() { return PlayerManager.Instance == null ? null : PlayerManager.Instance.RoomSettings; }
 }
 
 public partial class CharacterMotor : MonoBehaviour
@@ -209,6 +223,14 @@ public partial class CombatPlayer : MonoBehaviour
     public int Health = 100;
     public bool IsDead;
     public bool IsGuest;
+    public bool IsZombie;
+    public bool IsDominator;
+    public IDictionary WeaponInfo = new Hashtable();
+    public PlayerRemote PlayerRemote;
+    string h = "";
+    bool rg, sc;
+    object sa;
+    Dictionary<int, int> rn = new Dictionary<int, int>();
     public Camera Camera;
     public CharacterMotor CharacterMotor;
     public SoldierController SoldierController;
@@ -223,6 +245,15 @@ public partial class CombatPlayer : MonoBehaviour
     public short get_Team() { return Team; }
     public bool get_IsDead() { return IsDead; }
     public bool get_IsGuest() { return IsGuest; }
+    public bool get_IsZombie() { return IsZombie; }
+    public long get_SpawnTime() { return SpawnTime; }
+    public IDictionary get_WeaponInfo() { return WeaponInfo; }
+    public PlayerRemote get_PlayerRemote() { return PlayerRemote; }
+    public void set_IsDominator(bool value) { IsDominator = value; }
+    public cn GetWeaponByType(mm type) { if (ShotController != null) foreach (cn w in ShotController.ei) if (w != null && w.Type == type) return w; return null; }
+    public void Hide() { foreach (Renderer r in GetComponentsInChildren<Renderer>()) r.enabled = false; }
+    public void InitEnemyWeapon() { }
+    public void InitWear(bool local, bool force) { }
     public CharacterMotor get_CharacterMotor() { return CharacterMotor; }
     public SoldierController get_SoldierController() { return SoldierController; }
     public ShotController get_ShotController() { return ShotController; }
@@ -247,6 +278,9 @@ public partial class GameHUD : MonoBehaviour
     public static bool IsShowMenu;
     public static bool ShowSelectTeam;
     public a PlayerState;
+    public static object bhx;
+    public static int bki;
+    int bkh;
 
     public static GameHUD get_Instance() { return Instance; }
     public static bool get_IsShowMenu() { return IsShowMenu; }
@@ -264,6 +298,13 @@ public partial class GameHUD : MonoBehaviour
     }
 
     public void CheatMessage() { Debug.Log("cheat message"); }
+    public void Play() { PlayerState = a.Spawn; }
+    public void ShowCursor() { Cursor.visible = true; }
+    public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
+    public void DrawScore() { }
+    public void DrawUpTimer() { }
+    public void DrawUpTeamScores() { }
+    public void DrawPointStates() { }
     public void Message(er message) { Debug.Log("hud message " + message); }
     public static void HideCursor() { Cursor.visible = false; }
 }
@@ -435,6 +476,7 @@ public partial class ActorAnimator : MonoBehaviour
 
 public partial class PlayerRemote : MonoBehaviour
 {
+    public TPSCamera TPSCamera;
     public string Name = "";
     public bool Reload, Fire, Aim;
     public int currentWeapon;

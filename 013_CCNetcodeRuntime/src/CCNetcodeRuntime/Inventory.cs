@@ -780,8 +780,8 @@ namespace CCNetcodeRuntime
             _guiInit = guiType != null ? guiType.GetField("IsInit", statics) : null;
             if (registryType != null)
             {
-                _registry = registryType.GetField("q", statics);
-                _times = registryType.GetField("xe", Any);
+                _registry = registryType.GetField("instance", statics);
+                _times = registryType.GetField("entries", Any);
             }
             if (callType != null)
             {
