@@ -277,6 +277,15 @@ namespace UnityEngine
         public static void ClearDeveloperConsole() { }
     }
 
+    public partial class TextAsset : Object
+    {
+        byte[] b;
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { b = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
+        public string text { get { return Http.Text(b); } }
+        public byte[] bytes { get { return b; } }
+        public override string ToString() { return text; }
+    }
     public partial class ResourceRequest : AsyncOperation { public Object asset { get { return null; } } }
     public static partial class Resources
     {
@@ -343,6 +352,10 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get { return 0; } }
         public bool isLoaded { get { return true; } }
         public bool IsValid() { return n != null; }
+        public static bool operator ==(Scene a, Scene b) { return a.n == b.n; }
+        public static bool operator !=(Scene a, Scene b) { return a.n != b.n; }
+        public override bool Equals(object o) { return o is Scene && ((Scene)o).n == n; }
+        public override int GetHashCode() { return n == null ? 0 : n.GetHashCode(); }
         public string path { get { return n; } }
         public GameObject[] GetRootGameObjects() { return Loop.Live().Where(g => g.tr.parent == null).ToArray(); }
     }

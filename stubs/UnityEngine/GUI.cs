@@ -250,7 +250,15 @@ namespace UnityEngine
         public static int GetControlID(FocusType f, Rect r) { return ++ids; }
         public static int GetControlID(int hint, FocusType f, Rect r) { return ++ids; }
         public static int GetControlID(GUIContent c, FocusType f) { return ++ids; }
-        public static object GetStateObject(Type t, int id) { return Activator.CreateInstance(t); }
+        static Dictionary<KeyValuePair<Type, int>, object> states = new Dictionary<KeyValuePair<Type, int>, object>();
+        public static object GetStateObject(Type t, int id)
+        {
+            object o; KeyValuePair<Type, int> k = new KeyValuePair<Type, int>(t, id);
+            if (!states.TryGetValue(k, out o)) states[k] = o = Activator.CreateInstance(t);
+            if (o is TextEditor) ((TextEditor)o).controlID = id;
+            return o;
+        }
+        public static object QueryStateObject(Type t, int id) { object o; return states.TryGetValue(new KeyValuePair<Type, int>(t, id), out o) ? o : null; }
         public static void ExitGUI() { throw new ExitGUIException(); }
         public static Vector2 GUIToScreenPoint(Vector2 p) { return p + GUI.offset; }
         public static Vector2 ScreenToGUIPoint(Vector2 p) { return p - GUI.offset; }
@@ -261,6 +269,30 @@ namespace UnityEngine
         internal static void Reset() { ids = 0; }
     }
     public sealed partial class ExitGUIException : Exception { }
+
+    public partial class TextEditor
+    {
+        public string text { get; set; }
+        public int cursorIndex { get; set; }
+        public int selectIndex { get; set; }
+        public int controlID { get; set; }
+        public bool multiline { get; set; }
+        public Rect position { get; set; }
+        public GUIStyle style { get; set; }
+        public Vector2 scrollOffset { get; set; }
+        public bool hasSelection { get { return cursorIndex != selectIndex; } }
+        public string SelectedText { get { string t = text ?? ""; int a = Math.Min(cursorIndex, selectIndex), b = Math.Max(cursorIndex, selectIndex); return b <= t.Length ? t.Substring(a, b - a) : ""; } }
+        public GUIContent content { get { return new GUIContent(text); } set { text = value == null ? "" : value.text; } }
+        public TextEditor() { text = ""; }
+        public void MoveTextEnd() { cursorIndex = selectIndex = (text ?? "").Length; }
+        public void MoveTextStart() { cursorIndex = selectIndex = 0; }
+        public void SelectAll() { selectIndex = 0; cursorIndex = (text ?? "").Length; }
+        public void SelectNone() { selectIndex = cursorIndex; }
+        public void OnFocus() { SelectAll(); }
+        public void OnLostFocus() { }
+        public void Copy() { GUIUtility.systemCopyBuffer = SelectedText; }
+        public bool Paste() { string p = GUIUtility.systemCopyBuffer ?? ""; text = (text ?? "").Insert(Math.Min(cursorIndex, (text ?? "").Length), p); cursorIndex = selectIndex = cursorIndex + p.Length; return p.Length > 0; }
+    }
 
     public partial class GUI
     {
@@ -286,7 +318,7 @@ namespace UnityEngine
         static void Begin()
         {
             color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = "";
-            skinV = null; offset = Vector2.zero; groups.Clear(); GUILayout.Reset();
+            skinV = null; offset = Vector2.zero; groups.Clear(); GUILayout.Reset(); GUIUtility.Reset();
         }
 
         internal static void Frame()

@@ -369,6 +369,12 @@ namespace UnityEngine
         public Vector3 ViewportToScreenPoint(Vector3 v) { return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
         public Ray ScreenPointToRay(Vector3 s) { Vector3 p = ScreenToWorldPoint(new Vector3(s.x, s.y, 1)); return new Ray(transform.position, p - transform.position); }
         public Ray ViewportPointToRay(Vector3 v) { return ScreenPointToRay(ViewportToScreenPoint(v)); }
+        public void CopyFrom(Camera o)
+        {
+            fieldOfView = o.fieldOfView; nearClipPlane = o.nearClipPlane; farClipPlane = o.farClipPlane; depth = o.depth; orthographic = o.orthographic; orthographicSize = o.orthographicSize;
+            cullingMask = o.cullingMask; backgroundColor = o.backgroundColor; clearFlags = o.clearFlags; rect = o.rect; targetTexture = o.targetTexture; renderingPath = o.renderingPath;
+            transform.position = o.transform.position; transform.rotation = o.transform.rotation;
+        }
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath { get { return RenderingPath.Forward; } }
         public int eventMask { get; set; } = -1;
@@ -533,6 +539,8 @@ namespace UnityEngine
             states.RemoveAll(o => o.queued && !o.enabled);
             s.enabled = true; s.weight = 1; s.time = s.speed < 0 ? s.length : 0; return true;
         }
+        public bool Play(AnimationPlayMode m) { return Play(); }
+        public bool Play(string name, AnimationPlayMode m) { if (m == AnimationPlayMode.Queue) return PlayQueued(name) != null; if (m == AnimationPlayMode.Mix) { Blend(name); return this[name] != null; } return Play(name); }
         public void CrossFade(string name) { Play(name); }
         public void CrossFade(string name, float fade) { Play(name); }
         public void CrossFade(string name, float fade, PlayMode m) { Play(name, m); }
@@ -904,19 +912,20 @@ namespace UnityEngine
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
-        public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { return RaycastAll(new Ray(o, d), maxDistance, mask); }
+        public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(new Ray(o, d), maxDistance, mask, q); }
         public static bool Raycast(Ray r, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             RaycastHit[] a = RaycastAll(r, maxDistance, mask, q); hit = a.FirstOrDefault(); return a.Length > 0;
         }
         public static bool Raycast(Ray r, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { RaycastHit h; return Raycast(r, out h, maxDistance, mask); }
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { return Raycast(new Ray(o, d), out hit, maxDistance, mask); }
-        public static bool Raycast(Vector3 o, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { RaycastHit h; return Raycast(new Ray(o, d), out h, maxDistance, mask); }
-        public static bool Linecast(Vector3 a, Vector3 b, int mask = DefaultRaycastLayers) { RaycastHit h; return Linecast(a, b, out h, mask); }
-        public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = DefaultRaycastLayers) { return Raycast(new Ray(a, b - a), out hit, (b - a).magnitude, mask); }
-        public static bool SphereCast(Ray r, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { return Raycast(r, out hit, maxDistance, mask); }
-        public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { return Raycast(new Ray(o, d), out hit, maxDistance, mask); }
-        public static RaycastHit[] SphereCastAll(Ray r, float radius, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) { return RaycastAll(r, maxDistance, mask); }
+        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(new Ray(o, d), out hit, maxDistance, mask, q); }
+        public static bool Raycast(Vector3 o, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { RaycastHit h; return Raycast(new Ray(o, d), out h, maxDistance, mask, q); }
+        public static bool Linecast(Vector3 a, Vector3 b, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { RaycastHit h; return Linecast(a, b, out h, mask, q); }
+        public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(new Ray(a, b - a), out hit, (b - a).magnitude, mask, q); }
+        public static bool SphereCast(Ray r, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(r, out hit, maxDistance, mask, q); }
+        public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(new Ray(o, d), out hit, maxDistance, mask, q); }
+        public static RaycastHit[] SphereCastAll(Ray r, float radius, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(r, maxDistance, mask, q); }
+        public static RaycastHit[] SphereCastAll(Vector3 o, float radius, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(new Ray(o, d), maxDistance, mask, q); }
         public static Collider[] OverlapSphere(Vector3 p, float radius, int mask = AllLayers)
         {
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && c.bounds.SqrDistance(p) <= radius * radius).ToArray();
@@ -937,6 +946,67 @@ namespace UnityEngine
         }
         static int Fill<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
     }
+
+    // Legacy particles, projector, GUITexture, joints: plain holders.
+    public partial class ParticleRenderer : Renderer { public float maxParticleSize { get; set; } = 0.25f; public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } }
+    public partial class ParticleEmitter : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool emit { get; set; } = true;
+        public float minSize { get; set; } = 0.1f;
+        public float maxSize { get; set; } = 0.1f;
+        public float minEnergy { get; set; } = 3f;
+        public float maxEnergy { get; set; } = 3f;
+        public float minEmission { get; set; } = 50f;
+        public float maxEmission { get; set; } = 50f;
+        public Vector3 localVelocity { get; set; }
+        public Vector3 worldVelocity { get; set; }
+        public bool useWorldSpace { get; set; }
+        public int particleCount { get { return 0; } }
+        public void Emit() { }
+        public void Emit(int count) { }
+        public void ClearParticles() { }
+    }
+    public partial class ParticleAnimator : Component
+    {
+        public Color[] colorAnimation { get; set; } = { Color.white, Color.white, Color.white, Color.white, Color.white };
+        public bool doesAnimateColor { get; set; } = true;
+        public bool autodestruct { get; set; }
+        public Vector3 force { get; set; }
+        public float damping { get; set; } = 1f;
+        public float sizeGrow { get; set; }
+    }
+    public partial class Projector : Behaviour
+    {
+        public Material material { get; set; }
+        public float fieldOfView { get; set; } = 30f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 10f;
+        public float nearClipPlane { get; set; } = 0.1f;
+        public float farClipPlane { get; set; } = 100f;
+        public float aspectRatio { get; set; } = 1f;
+        public int ignoreLayers { get; set; }
+    }
+    public partial class GUITexture : Behaviour
+    {
+        public Texture texture { get; set; }
+        public Color color { get; set; } = new Color(0.5f, 0.5f, 0.5f, 0.5f);
+        public Rect pixelInset { get; set; }
+        public RectOffset border { get; set; } = new RectOffset();
+    }
+    public partial class GUIText : Behaviour { public string text { get; set; } public Color color { get; set; } public Font font { get; set; } public int fontSize { get; set; } }
+    public partial class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+        public Vector3 anchor { get; set; }
+        public Vector3 axis { get; set; } = Vector3.right;
+        public float breakForce { get; set; } = float.PositiveInfinity;
+        public float breakTorque { get; set; } = float.PositiveInfinity;
+        public bool enableCollision { get; set; }
+    }
+    public partial class CharacterJoint : Joint { public Vector3 swingAxis { get; set; } = Vector3.up; }
+    public partial class HingeJoint : Joint { }
+    public partial class FixedJoint : Joint { }
 
     public partial class ParticleSystem : Component
     {
