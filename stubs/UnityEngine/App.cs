@@ -68,7 +68,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject g in Loop.Live().Where(g => g.tr.parent == null)) Loop.Kill(g);
-            foreach (Object a in Loop.assets.ToArray()) Loop.Kill(a);
+            foreach (Object a in Loop.assets) Loop.Kill(a);
             Loop.objects.Clear(); Loop.behaviours.Clear(); Loop.destroys.Clear(); Loop.routines.Clear(); Loop.invokes.Clear(); Loop.assets.Clear();
             lock (logged) logged.Clear();
             screen.Clear(); drawing.Clear(); click = null; typed = ""; sceneToLoad = null;

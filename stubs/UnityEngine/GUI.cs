@@ -142,7 +142,7 @@ namespace UnityEngine
         public float lineHeight { get { return Mathf.Round((fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : 13) * 1.2f); } }
         internal float CharWidth { get { return (fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : 13) * 0.55f; } }
         public bool isHeightDependantOnWidth { get { return fixedHeight == 0 && wordWrap; } }
-        static string Plain(string s) { return s == null ? "" : System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", ""); }
+        internal static string Plain(string s) { return s == null ? "" : System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", ""); }
         public Vector2 CalcSize(GUIContent c)
         {
             string[] lines = Plain(c == null ? "" : c.text).Split('\n');
@@ -234,8 +234,9 @@ namespace UnityEngine
 
     public sealed partial class GUILayoutOption
     {
-        internal string kind; internal float value;
-        internal GUILayoutOption(string k, float v) { kind = k; value = v; }
+        internal enum Type { fixedWidth, fixedHeight, minWidth, maxWidth, minHeight, maxHeight, stretchWidth, stretchHeight, alignStart, alignMiddle, alignEnd, alignJustify, equalSize, spacing }
+        internal Type type; internal object value;
+        internal GUILayoutOption(Type type, object value) { this.type = type; this.value = value; }
     }
 
     public static partial class GUIUtility
@@ -258,6 +259,7 @@ namespace UnityEngine
             if (o is TextEditor) ((TextEditor)o).controlID = id;
             return o;
         }
+        internal static void CheckOnGUI() { }
         public static object QueryStateObject(Type t, int id) { object o; return states.TryGetValue(new KeyValuePair<Type, int>(t, id), out o) ? o : null; }
         public static void ExitGUI() { throw new ExitGUIException(); }
         public static Vector2 GUIToScreenPoint(Vector2 p) { return p + GUI.offset; }
@@ -314,6 +316,7 @@ namespace UnityEngine
         internal static bool typedUsed;
         internal static Rect last;
         static GUI() { Clear(); }
+        internal static void DoTextField(Rect r, int id, GUIContent content, bool multiline, int maxLength, GUIStyle style) { content.text = Edit(multiline ? "TextArea" : "TextField", r, content.text, maxLength); }
         internal static void Clear() { skinV = null; defaultSkin = null; focusName = nextName = null; Begin(); }
         static void Begin()
         {
@@ -329,7 +332,7 @@ namespace UnityEngine
             if (StandIn.typed.Length > 0) evs.Add(new Event { type = EventType.KeyDown, character = StandIn.typed[0] });
             if (StandIn.click != null)
             {
-                StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => x.Text == StandIn.click);
+                StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => x.Text == StandIn.click || GUIStyle.Plain(x.Text) == StandIn.click);
                 Vector2 at = d.Kind == null ? new Vector2(Screen.width / 2, Screen.height / 2) : d.Rect.center;
                 Input.mouse = new Vector3(at.x, Screen.height - at.y, 0);
                 evs.Add(new Event { type = EventType.MouseDown, mouse = at, clickCount = 1 });
@@ -350,7 +353,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in mbs)
             {
                 if (b.destroyed || !b.awake || !b.enabled || !b.go.activeInHierarchy) continue;
-                Event.current = e; Begin();
+                Event.current = e; Begin(); GUILayout.owner = b.id;
                 try { Loop.Call(b, "OnGUI"); } catch (ExitGUIException) { }
             }
             typedUsed = false;
@@ -363,7 +366,7 @@ namespace UnityEngine
         }
         internal static bool Clicked(string text)
         {
-            if (StandIn.click == null || text != StandIn.click || Event.current.type != EventType.MouseUp || !enabled) return false;
+            if (StandIn.click == null || text != StandIn.click && GUIStyle.Plain(text) != StandIn.click || Event.current.type != EventType.MouseUp || !enabled) return false;
             StandIn.click = null; changed = true; return true;
         }
         internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Clicked(text); }
@@ -499,48 +502,51 @@ namespace UnityEngine
 
     public partial class GUILayout
     {
-        internal class Group { public Rect r; public bool h; public float cur, ext; public bool advance = true; public GUIStyle style; }
-        static Stack<Group> stack = new Stack<Group>();
+        static Stack<GUILayoutGroup> stack = new Stack<GUILayoutGroup>();
+        internal static int owner, scrolls;
+        internal static Dictionary<int, Vector2> contents = new Dictionary<int, Vector2>();
         const float Gap = 4f;
-        internal static void Reset() { stack.Clear(); stack.Push(new Group { r = new Rect(0, 0, Screen.width, Screen.height) }); }
-        static Group Top { get { if (stack.Count == 0) Reset(); return stack.Peek(); } }
-        internal static void Push(Rect r, bool h, bool area) { stack.Push(new Group { r = r, h = h, advance = !area }); }
+        internal static void Reset() { stack.Clear(); scrolls = 0; Push(new GUILayoutGroup { r = new Rect(0, 0, Screen.width, Screen.height) }); }
+        static void Push(GUILayoutGroup g) { stack.Push(g); GUILayoutUtility.current.topLevel = g; }
+        static GUILayoutGroup PopTop() { GUILayoutGroup g = stack.Pop(); GUILayoutUtility.current.topLevel = stack.Count > 0 ? stack.Peek() : null; return g; }
+        internal static GUILayoutGroup Top { get { if (stack.Count == 0) Reset(); return stack.Peek(); } }
+        internal static void Push(Rect r, bool h, bool area) { Push(new GUILayoutGroup { r = r, h = h, advance = !area }); }
         internal static Rect Pop(bool advance)
         {
-            Group g = stack.Count > 1 ? stack.Pop() : Top;
+            GUILayoutGroup g = stack.Count > 1 ? PopTop() : Top;
             Rect used = g.h ? new Rect(g.r.x, g.r.y, g.cur, g.ext) : new Rect(g.r.x, g.r.y, g.ext, g.cur);
             if (advance && g.advance && stack.Count > 0) { Alloc(Math.Max(used.width, 0), Math.Max(used.height, 0), null); }
             return used;
         }
-        static float Opt(GUILayoutOption[] o, string k, float def) { if (o != null) foreach (GUILayoutOption x in o) if (x.kind == k) return x.value; return def; }
+        static float Opt(GUILayoutOption[] o, GUILayoutOption.Type k, float def) { if (o != null) foreach (GUILayoutOption x in o) if (x.type == k) return Convert.ToSingle(x.value); return def; }
         internal static Rect Alloc(float w, float h, GUILayoutOption[] o)
         {
-            Group g = Top;
-            w = Opt(o, "w", w); h = Opt(o, "h", h);
-            w = Math.Max(w, Opt(o, "minw", 0)); h = Math.Max(h, Opt(o, "minh", 0));
-            w = Math.Min(w, Opt(o, "maxw", float.MaxValue)); h = Math.Min(h, Opt(o, "maxh", float.MaxValue));
-            if (!g.h && Opt(o, "xw", 0) > 0) w = g.r.width;
+            GUILayoutGroup g = Top;
+            w = Opt(o, GUILayoutOption.Type.fixedWidth, w); h = Opt(o, GUILayoutOption.Type.fixedHeight, h);
+            w = Math.Max(w, Opt(o, GUILayoutOption.Type.minWidth, 0)); h = Math.Max(h, Opt(o, GUILayoutOption.Type.minHeight, 0));
+            w = Math.Min(w, Opt(o, GUILayoutOption.Type.maxWidth, float.MaxValue)); h = Math.Min(h, Opt(o, GUILayoutOption.Type.maxHeight, float.MaxValue));
+            if (!g.h && Opt(o, GUILayoutOption.Type.stretchWidth, 0) > 0) w = g.r.width;
             Rect r = g.h ? new Rect(g.r.x + g.cur, g.r.y, w, h) : new Rect(g.r.x, g.r.y + g.cur, w, h);
-            g.cur += (g.h ? w : h) + Gap; g.ext = Math.Max(g.ext, g.h ? h : w);
+            g.cur += (g.h ? w : h) + Gap; g.ext = Math.Max(g.ext, g.h ? h : w); g.lastW = w; g.lastH = h;
             GUI.last = r; return r;
         }
         internal static Rect Alloc(GUIContent c, GUIStyle s, GUILayoutOption[] o)
         {
             s = s ?? GUI.skin.label; Vector2 v = s.CalcSize(c);
-            if (s.wordWrap && Opt(o, "w", 0) > 0) v.y = s.CalcHeight(c, Opt(o, "w", 0));
+            if (s.wordWrap && Opt(o, GUILayoutOption.Type.fixedWidth, 0) > 0) v.y = s.CalcHeight(c, Opt(o, GUILayoutOption.Type.fixedWidth, 0));
             return Alloc(v.x, v.y, o);
         }
         static string T(GUIContent c) { return c == null ? "" : c.text ?? ""; }
         static GUIContent C(string t) { return new GUIContent(t); }
         static GUIContent C(Texture t) { return new GUIContent(t); }
-        public static GUILayoutOption Width(float v) { return new GUILayoutOption("w", v); }
-        public static GUILayoutOption Height(float v) { return new GUILayoutOption("h", v); }
-        public static GUILayoutOption MinWidth(float v) { return new GUILayoutOption("minw", v); }
-        public static GUILayoutOption MaxWidth(float v) { return new GUILayoutOption("maxw", v); }
-        public static GUILayoutOption MinHeight(float v) { return new GUILayoutOption("minh", v); }
-        public static GUILayoutOption MaxHeight(float v) { return new GUILayoutOption("maxh", v); }
-        public static GUILayoutOption ExpandWidth(bool v) { return new GUILayoutOption("xw", v ? 1 : 0); }
-        public static GUILayoutOption ExpandHeight(bool v) { return new GUILayoutOption("xh", v ? 1 : 0); }
+        public static GUILayoutOption Width(float v) { return new GUILayoutOption(GUILayoutOption.Type.fixedWidth, v); }
+        public static GUILayoutOption Height(float v) { return new GUILayoutOption(GUILayoutOption.Type.fixedHeight, v); }
+        public static GUILayoutOption MinWidth(float v) { return new GUILayoutOption(GUILayoutOption.Type.minWidth, v); }
+        public static GUILayoutOption MaxWidth(float v) { return new GUILayoutOption(GUILayoutOption.Type.maxWidth, v); }
+        public static GUILayoutOption MinHeight(float v) { return new GUILayoutOption(GUILayoutOption.Type.minHeight, v); }
+        public static GUILayoutOption MaxHeight(float v) { return new GUILayoutOption(GUILayoutOption.Type.maxHeight, v); }
+        public static GUILayoutOption ExpandWidth(bool v) { return new GUILayoutOption(GUILayoutOption.Type.stretchWidth, v ? 1 : 0); }
+        public static GUILayoutOption ExpandHeight(bool v) { return new GUILayoutOption(GUILayoutOption.Type.stretchHeight, v ? 1 : 0); }
 
         public static void Label(string text, params GUILayoutOption[] o) { Label(C(text), GUI.skin.label, o); }
         public static void Label(string text, GUIStyle s, params GUILayoutOption[] o) { Label(C(text), s, o); }
@@ -605,23 +611,23 @@ namespace UnityEngine
         public static float VerticalSlider(float v, float min, float max, GUIStyle s, GUIStyle thumb, params GUILayoutOption[] o) { return VerticalSlider(v, min, max, o); }
         public static float HorizontalScrollbar(float v, float size, float min, float max, params GUILayoutOption[] o) { Alloc(100, 12, o); return v; }
         public static float VerticalScrollbar(float v, float size, float min, float max, params GUILayoutOption[] o) { Alloc(12, 100, o); return v; }
-        public static void Space(float px) { Group g = Top; g.cur += px; }
+        public static void Space(float px) { GUILayoutGroup g = Top; g.cur += px; }
         public static void FlexibleSpace() { }
 
         static void Begin(bool h, GUIContent c, GUIStyle s, GUILayoutOption[] o)
         {
-            Group p = Top;
+            GUILayoutGroup p = Top;
             float x = p.h ? p.r.x + p.cur : p.r.x, y = p.h ? p.r.y : p.r.y + p.cur;
-            float w = Opt(o, "w", p.h ? 0 : p.r.width), hh = Opt(o, "h", p.h ? p.r.height : 0);
-            Group g = new Group { r = new Rect(x, y, w, hh), h = h, style = s };
+            float w = Opt(o, GUILayoutOption.Type.fixedWidth, p.h ? 0 : p.r.width), hh = Opt(o, GUILayoutOption.Type.fixedHeight, p.h ? p.r.height : 0);
+            GUILayoutGroup g = new GUILayoutGroup { r = new Rect(x, y, w, hh), h = h, style = s };
             if (s != null) { g.r = s.padding.Remove(g.r); g.cur = 0; }
             if (c != null && !string.IsNullOrEmpty(c.text) || c != null && c.image != null) GUI.Draw("Box", new Rect(x, y, w, hh), T(c));
-            stack.Push(g);
+            Push(g);
         }
         static void End()
         {
             if (stack.Count <= 1) return;
-            Group g = stack.Pop();
+            GUILayoutGroup g = PopTop();
             float w = g.h ? g.cur : Math.Max(g.ext, g.r.width), h = g.h ? g.ext : g.cur;
             if (g.style != null) { w += g.style.padding.horizontal; h += g.style.padding.vertical; }
             Alloc(g.h ? w : (Top.h ? w : Math.Max(w, 0)), h, null);
@@ -649,7 +655,7 @@ namespace UnityEngine
             if (!string.IsNullOrEmpty(T(c))) GUI.Draw("Box", r, T(c));
             GUI.BeginGroup(r); Push(new Rect(0, 0, r.width, r.height), false, true);
         }
-        public static void EndArea() { if (stack.Count > 1) stack.Pop(); GUI.EndGroup(); }
+        public static void EndArea() { if (stack.Count > 1) PopTop(); GUI.EndGroup(); }
         public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) { return Scroll(pos, o); }
         public static Vector2 BeginScrollView(Vector2 pos, GUIStyle s) { return Scroll(pos, null); }
         public static Vector2 BeginScrollView(Vector2 pos, GUIStyle s, params GUILayoutOption[] o) { return Scroll(pos, o); }
@@ -660,15 +666,22 @@ namespace UnityEngine
         static readonly Stack<Rect> views = new Stack<Rect>();
         static Vector2 Scroll(Vector2 pos, GUILayoutOption[] o)
         {
-            Group p = Top;
-            float w = Opt(o, "w", p.h ? 200 : p.r.width), h = Opt(o, "h", p.h ? p.r.height : Math.Max(20, p.r.height - p.cur));
+            GUILayoutGroup p = Top;
+            float w = Opt(o, GUILayoutOption.Type.fixedWidth, p.h ? 200 : p.r.width), h = Opt(o, GUILayoutOption.Type.fixedHeight, p.h ? p.r.height : Math.Max(20, p.r.height - p.cur));
             Rect view = Alloc(w, h, null);
             views.Push(view);
             GUI.BeginScrollView(view, pos, new Rect(0, 0, w, h));
-            Push(new Rect(0, 0, w, 100000), false, true);
+            int key = owner * 64 + scrolls++; Vector2 known;
+            if (!contents.TryGetValue(key, out known)) known = new Vector2(w, h);
+            Push(new GUIScrollGroup { r = new Rect(0, 0, w, 100000), advance = false, key = key, clientWidth = known.x, clientHeight = known.y });
             return pos;
         }
-        public static void EndScrollView() { if (stack.Count > 1) stack.Pop(); GUI.EndScrollView(); if (views.Count > 0) GUI.last = views.Pop(); }
+        public static void EndScrollView()
+        {
+            GUIScrollGroup g = stack.Count > 1 ? PopTop() as GUIScrollGroup : null;
+            if (g != null) contents[g.key] = new Vector2(Math.Max(g.ext, g.r.width), Math.Max(0, g.cur - Gap));
+            GUI.EndScrollView(); if (views.Count > 0) GUI.last = views.Pop();
+        }
         public static void EndScrollView(bool handleScrollWheel) { EndScrollView(); }
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, string text, params GUILayoutOption[] o) { return GUI.Win(id, r, f, text); }
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, string text, GUIStyle s, params GUILayoutOption[] o) { return GUI.Win(id, r, f, text); }
@@ -676,8 +689,24 @@ namespace UnityEngine
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, GUIContent c, GUIStyle s, params GUILayoutOption[] o) { return GUI.Win(id, r, f, T(c)); }
     }
 
+    // Unity's internal layout groups, as the parts reach them by reflection: the top group (isVertical, PeekNext),
+    // scroll groups with the content size of the last pass (clientWidth/clientHeight).
+    internal class GUILayoutGroup
+    {
+        public bool isVertical = true;
+        internal bool h { get { return !isVertical; } set { isVertical = !value; } }
+        internal Rect r; internal float cur, ext, lastW, lastH; internal bool advance = true; internal GUIStyle style;
+        public Rect PeekNext() { return isVertical ? new Rect(r.x, r.y + cur, r.width, lastH > 0 ? lastH : 20) : new Rect(r.x + cur, r.y, lastW > 0 ? lastW : 20, r.height > 0 ? r.height : ext); }
+    }
+    internal sealed class GUIScrollGroup : GUILayoutGroup { public float clientWidth, clientHeight; internal int key; }
+    internal sealed class GUILayoutCache { public GUILayoutGroup topLevel; }
+
     public partial class GUILayoutUtility
     {
+        internal static GUILayoutCache current = new GUILayoutCache();
+        internal static GUILayoutGroup topLevel { get { return GUILayout.Top; } }
+        static GUIStyle space = new GUIStyle { name = "space", margin = new RectOffset() };
+        internal static GUIStyle spaceStyle { get { return space; } }
         public static Rect GetRect(float w, float h) { return GUILayout.Alloc(w, h, null); }
         public static Rect GetRect(float w, float h, params GUILayoutOption[] o) { return GUILayout.Alloc(w, h, o); }
         public static Rect GetRect(float w, float h, GUIStyle s) { return GUILayout.Alloc(w, h, null); }

@@ -405,7 +405,17 @@ namespace UnityEngine
     {
         internal class Inv { public MonoBehaviour mb; public string method; public float at, rate; }
         internal static List<GameObject> objects = new List<GameObject>();
-        internal static List<Object> assets = new List<Object>();
+        internal static Assets assets = new Assets();
+        // Textures, meshes and scriptable objects, held weakly so that unreferenced ones go.
+        internal sealed class Assets : IEnumerable<Object>
+        {
+            List<WeakReference<Object>> list = new List<WeakReference<Object>>();
+            public void Add(Object o) { lock (list) { if (list.Count > 4096) list.RemoveAll(w => { Object x; return !w.TryGetTarget(out x) || x.destroyed; }); list.Add(new WeakReference<Object>(o)); } }
+            public void Remove(Object o) { lock (list) list.RemoveAll(w => { Object x; return !w.TryGetTarget(out x) || ReferenceEquals(x, o); }); }
+            public void Clear() { lock (list) list.Clear(); }
+            public IEnumerator<Object> GetEnumerator() { List<Object> r = new List<Object>(); lock (list) foreach (var w in list) { Object x; if (w.TryGetTarget(out x) && !x.destroyed) r.Add(x); } return r.GetEnumerator(); }
+            IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        }
         internal static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>>();
         internal static List<Coroutine> routines = new List<Coroutine>();
@@ -424,7 +434,7 @@ namespace UnityEngine
                 if (t.IsInstanceOfType(g)) r.Add(g);
                 foreach (Component c in g.comps) if (!c.destroyed && t.IsInstanceOfType(c)) r.Add(c);
             }
-            foreach (Object a in assets) if (!a.destroyed && t.IsInstanceOfType(a)) r.Add(a);
+            foreach (Object a in assets) if (t.IsInstanceOfType(a)) r.Add(a);
             return r;
         }
 
