@@ -27,7 +27,7 @@ namespace UnityEngine
         public static string DataFolder
         {
             get { if (folder == null) DataFolder = Path.Combine(Path.GetTempPath(), "standin-data"); return folder; }
-            set { folder = value; Directory.CreateDirectory(value); PlayerPrefs.Load(); }
+            set { if (folder != null) PlayerPrefs.Flush(); folder = value; Directory.CreateDirectory(value); PlayerPrefs.Load(); }
         }
         public static List<Drawn> Screen { get { return screen; } }
         public static List<string> Logged { get { return logged; } }
@@ -61,7 +61,7 @@ namespace UnityEngine
                 Application.WriteShot();
                 Loop.RunDestroys();
                 if (sceneToLoad != null) { string s = sceneToLoad; sceneToLoad = null; SceneManager.Load(s); }
-                Input.EndFrame();
+                Input.EndFrame(); PlayerPrefs.Flush();
             }
             finally { inFrame = false; }
         }
@@ -75,10 +75,10 @@ namespace UnityEngine
             Input.Clear(); GUI.Clear(); Time.Clear(); SceneManager.active = "Main";
             PlayerPrefs.Load();
         }
-        internal static void Log(string line)
+        internal static void Log(string line, string prefix)
         {
             lock (logged) logged.Add(line);
-            Console.WriteLine(line);
+            Console.WriteLine(prefix + line);
         }
     }
 
@@ -183,6 +183,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Call(b, "OnApplicationQuit");
             if (quitting != null) quitting();
+            PlayerPrefs.Flush();
         }
         public static void CancelQuit() { }
         public static void RegisterLogCallback(LogCallback handler) { legacy = handler; }
@@ -223,6 +224,7 @@ namespace UnityEngine
         {
             lock (d)
             {
+                dirty = false;
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<string, object> e in d)
                     sb.Append(Uri.EscapeDataString(e.Key)).Append('\t').Append(e.Value is int ? "i" : e.Value is float ? "f" : "s").Append('\t')
@@ -230,7 +232,10 @@ namespace UnityEngine
                 System.IO.File.WriteAllText(File, sb.ToString());
             }
         }
-        static void Set(string k, object v) { if (StandIn.DataFolder == null) return; lock (d) d[k] = v; Save(); }
+        static bool dirty;
+        // Kept in memory, written by Save() and at the end of each frame that changed a key.
+        static void Set(string k, object v) { lock (d) { d[k] = v; dirty = true; } }
+        internal static void Flush() { if (dirty) Save(); }
         static object Get(string k) { lock (d) { object v; return d.TryGetValue(k, out v) ? v : null; } }
         public static void SetInt(string key, int value) { Set(key, value); }
         public static void SetFloat(string key, float value) { Set(key, value); }
@@ -242,8 +247,8 @@ namespace UnityEngine
         public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string def) { object v = Get(key); return v is string ? (string)v : def; }
         public static bool HasKey(string key) { return Get(key) != null; }
-        public static void DeleteKey(string key) { lock (d) d.Remove(key); Save(); }
-        public static void DeleteAll() { lock (d) d.Clear(); Save(); }
+        public static void DeleteKey(string key) { lock (d) { d.Remove(key); dirty = true; } }
+        public static void DeleteAll() { lock (d) { d.Clear(); dirty = true; } }
     }
 
     public static partial class Debug
@@ -253,7 +258,7 @@ namespace UnityEngine
         static void Write(string prefix, object m, LogType t)
         {
             string s = m == null ? "Null" : m.ToString();
-            StandIn.Log(prefix + s);
+            StandIn.Log(s, prefix);
             Application.Logged(s, "", t);
         }
         public static void Log(object message) { Write("", message, LogType.Log); }

@@ -251,16 +251,15 @@ namespace UnityEngine
         public static int GetControlID(FocusType f, Rect r) { return ++ids; }
         public static int GetControlID(int hint, FocusType f, Rect r) { return ++ids; }
         public static int GetControlID(GUIContent c, FocusType f) { return ++ids; }
-        static Dictionary<KeyValuePair<Type, int>, object> states = new Dictionary<KeyValuePair<Type, int>, object>();
         public static object GetStateObject(Type t, int id)
         {
-            object o; KeyValuePair<Type, int> k = new KeyValuePair<Type, int>(t, id);
-            if (!states.TryGetValue(k, out o)) states[k] = o = Activator.CreateInstance(t);
+            object o;
+            if (!GUIStateObjects.s_StateCache.TryGetValue(id, out o) || o.GetType() != t) GUIStateObjects.s_StateCache[id] = o = Activator.CreateInstance(t);
             if (o is TextEditor) ((TextEditor)o).controlID = id;
             return o;
         }
         internal static void CheckOnGUI() { }
-        public static object QueryStateObject(Type t, int id) { object o; return states.TryGetValue(new KeyValuePair<Type, int>(t, id), out o) ? o : null; }
+        public static object QueryStateObject(Type t, int id) { object o; return GUIStateObjects.s_StateCache.TryGetValue(id, out o) && t.IsInstanceOfType(o) ? o : null; }
         public static void ExitGUI() { throw new ExitGUIException(); }
         public static Vector2 GUIToScreenPoint(Vector2 p) { return p + GUI.offset; }
         public static Vector2 ScreenToGUIPoint(Vector2 p) { return p - GUI.offset; }
@@ -271,6 +270,8 @@ namespace UnityEngine
         internal static void Reset() { ids = 0; }
     }
     public sealed partial class ExitGUIException : Exception { }
+    // IMGUI's per-control state (a TextEditor per focused text field), keyed by control id, as the parts find it by reflection.
+    internal static class GUIStateObjects { internal static Dictionary<int, object> s_StateCache = new Dictionary<int, object>(); }
 
     public partial class TextEditor
     {
@@ -317,11 +318,11 @@ namespace UnityEngine
         internal static Rect last;
         static GUI() { Clear(); }
         internal static void DoTextField(Rect r, int id, GUIContent content, bool multiline, int maxLength, GUIStyle style) { content.text = Edit(multiline ? "TextArea" : "TextField", r, content.text, maxLength); }
-        internal static void Clear() { skinV = null; defaultSkin = null; focusName = nextName = null; Begin(); }
+        internal static void Clear() { skinV = null; defaultSkin = null; focusName = nextName = null; GUIStateObjects.s_StateCache.Clear(); GUIUtility.keyboardControl = 0; Begin(); }
         static void Begin()
         {
             color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = "";
-            skinV = null; offset = Vector2.zero; groups.Clear(); GUILayout.Reset(); GUIUtility.Reset();
+            skinV = null; offset = Vector2.zero; groups.Clear(); GUILayout.Reset();
         }
 
         internal static void Frame()
@@ -350,6 +351,7 @@ namespace UnityEngine
         }
         static void Pass(MonoBehaviour[] mbs, Event e)
         {
+            GUIUtility.Reset();
             foreach (MonoBehaviour b in mbs)
             {
                 if (b.destroyed || !b.awake || !b.enabled || !b.go.activeInHierarchy) continue;
@@ -367,15 +369,17 @@ namespace UnityEngine
         internal static bool Clicked(string text)
         {
             if (StandIn.click == null || text != StandIn.click && GUIStyle.Plain(text) != StandIn.click || Event.current.type != EventType.MouseUp || !enabled) return false;
-            StandIn.click = null; changed = true; return true;
+            StandIn.click = null; changed = true; GUIUtility.keyboardControl = 0; return true;
         }
         internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Clicked(text); }
         internal static string Edit(string kind, Rect r, string text, int max)
         {
             string name = nextName; nextName = null; text = text ?? "";
+            int id = GUIUtility.GetControlID(FocusType.Keyboard);
             Draw(kind, r, kind == "PasswordField" ? new string('*', text.Length) : text);
             Event e = Event.current;
-            bool mine = focusName == null || focusName == name;
+            if (focusName != null && focusName == name) GUIUtility.keyboardControl = id;
+            bool mine = focusName != null ? focusName == name : GUIUtility.keyboardControl == 0 || GUIUtility.keyboardControl == id;
             if (mine && e.type == EventType.KeyDown && !typedUsed)
             {
                 if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); changed = typedUsed = true; e.Use(); }
@@ -384,7 +388,9 @@ namespace UnityEngine
                     text += StandIn.typed; changed = typedUsed = true; e.Use();
                     if (max > 0 && text.Length > max) text = text.Substring(0, max);
                 }
+                if (typedUsed) GUIUtility.keyboardControl = id;
             }
+            if (GUIUtility.keyboardControl == id) { TextEditor t = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id); if (t.text != text) { t.text = text; t.MoveTextEnd(); } }
             return text;
         }
         static string T(GUIContent c) { return c == null ? "" : c.text ?? ""; }
@@ -497,7 +503,7 @@ namespace UnityEngine
         public static void UnfocusWindow() { }
         public static void SetNextControlName(string name) { nextName = name; }
         public static string GetNameOfFocusedControl() { return focusName ?? ""; }
-        public static void FocusControl(string name) { focusName = name; }
+        public static void FocusControl(string name) { focusName = string.IsNullOrEmpty(name) ? null : name; if (focusName == null) GUIUtility.keyboardControl = 0; }
     }
 
     public partial class GUILayout
