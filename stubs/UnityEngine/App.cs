@@ -39,8 +39,7 @@ namespace UnityEngine
         public static void Type(string text) { typed += text; Input.typed += text; }
         public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
-        public static void Frame() { Frame(1f / 60f); }
-        public static void Frame(float deltaTime)
+        public static void Frame(float deltaTime = 1f / 60f)
         {
             inFrame = true;
             try
@@ -53,7 +52,7 @@ namespace UnityEngine
                 Loop.Each("Update", b => b.started);
                 Loop.RunInvokes();
                 Loop.RunRoutines(false);
-                Animation.Tick(Time.deltaTime);
+                Animation.Tick(Time.deltaTime); AudioSource.Tick(Time.unscaledDeltaTime);
                 Loop.Each("LateUpdate", b => b.started);
                 Camera.RenderAll();
                 GUI.Frame();

@@ -660,8 +660,9 @@ namespace UnityEngine
         public delegate void PCMSetPositionCallback(int position);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return new AudioClip { name = name, data = new float[Math.Max(0, lengthSamples * channels)], ch = channels, freq = frequency }; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool threeD, bool stream) { return Create(name, lengthSamples, channels, frequency, stream); }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r) { return Create(name, lengthSamples, channels, frequency, stream); }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r, PCMSetPositionCallback p) { return Create(name, lengthSamples, channels, frequency, stream); }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r) { return Create(name, lengthSamples, channels, frequency, stream, r, null); }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r, PCMSetPositionCallback p) { AudioClip c = Create(name, lengthSamples, channels, frequency, stream); c.reader = r; c.setPosition = p; return c; }
+        internal PCMReaderCallback reader; internal PCMSetPositionCallback setPosition;
         public int samples { get { return ch == 0 ? 0 : data.Length / ch; } }
         public int channels { get { return ch; } }
         public int frequency { get { return freq; } }
@@ -685,6 +686,28 @@ namespace UnityEngine
     public partial class AudioSource : Behaviour
     {
         bool playing; float started;
+        static List<AudioSource> all = new List<AudioSource>();
+        public AudioSource() { all.Add(this); }
+        // No audio device: each frame a playing streamed clip is read for the frame's samples, and every
+        // OnAudioFilterRead(float[], int) on an object with an AudioSource or AudioListener gets the frame's (silent) stereo block.
+        internal static void Tick(float dt)
+        {
+            all.RemoveAll(a => a.destroyed);
+            foreach (AudioSource a in all.ToArray())
+                if (a.enabled && a.go != null && a.go.activeInHierarchy && a.playing && a.clip != null && a.clip.reader != null)
+                {
+                    int n = (int)Math.Round(a.clip.frequency * dt * a.pitch);
+                    if (n > 0) try { a.clip.reader(new float[n * a.clip.channels]); } catch (Exception e) { Debug.LogException(e); }
+                }
+            int frames = (int)Math.Round(AudioSettings.outputSampleRate * dt);
+            if (frames <= 0) return;
+            foreach (MonoBehaviour b in Loop.behaviours.ToArray())
+            {
+                if (b.destroyed || !b.awake || !b.enabled || !b.go.activeInHierarchy || b.GetComponent<AudioSource>() == null && b.GetComponent<AudioListener>() == null) continue;
+                System.Reflection.MethodInfo m = Loop.Method(b.GetType(), "OnAudioFilterRead", 2);
+                if (m != null && m.GetParameters().Length == 2) try { m.Invoke(b, new object[] { new float[frames * 2], 2 }); } catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -704,7 +727,7 @@ namespace UnityEngine
         public float time { get { return playing ? (Time.time - started) * pitch : 0; } set { started = Time.time - value; } }
         public int timeSamples { get { return clip == null ? 0 : (int)(time * clip.frequency) % Math.Max(1, clip.samples); } set { time = clip == null ? 0 : (float)value / clip.frequency; } }
         public bool isPlaying { get { return playing && clip != null && (loop || time < clip.length); } }
-        public void Play() { playing = true; started = Time.time; }
+        public void Play() { playing = true; started = Time.time; if (clip != null && clip.setPosition != null) clip.setPosition(0); }
         public void Play(ulong delay) { Play(); }
         public void PlayDelayed(float d) { Play(); }
         public void PlayScheduled(double t) { Play(); }

@@ -448,14 +448,13 @@ namespace UnityEngine
         internal static MethodInfo Method(Type t, string name) { return Method(t, name, 1); }
         internal static MethodInfo Method(Type t, string name, int args)
         {
-            name = args == 0 ? name : name + "(";
+            string n = name; name = name + "/" + args;
             Dictionary<string, MethodInfo> d;
             lock (methods) if (!methods.TryGetValue(t, out d)) methods[t] = d = new Dictionary<string, MethodInfo>();
             MethodInfo m;
             lock (d)
             {
                 if (d.TryGetValue(name, out m)) return m;
-                string n = name.TrimEnd('(');
                 for (Type b = t; b != null && m == null && b != typeof(MonoBehaviour); b = b.BaseType)
                     m = b.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(x => x.Name == n && x.GetParameters().Length <= args && !x.IsGenericMethodDefinition).OrderBy(x => x.GetParameters().Length).FirstOrDefault();
