@@ -330,6 +330,7 @@ namespace UnityEngine
             MonoBehaviour[] mbs = Loop.behaviours.Where(b => Loop.Method(b.GetType(), "OnGUI", 0) != null).ToArray();
             List<Event> evs = new List<Event>();
             foreach (KeyCode k in Input.pendingDown) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyDown, keyCode = k, character = k >= KeyCode.A && k <= KeyCode.Z || k == KeyCode.Space || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 ? (char)k : k == KeyCode.Return ? '\n' : '\0' });
+            foreach (KeyCode k in Input.pendingUp) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyUp, keyCode = k });
             if (StandIn.typed.Length > 0) evs.Add(new Event { type = EventType.KeyDown, character = StandIn.typed[0] });
             if (StandIn.click != null)
             {
@@ -340,6 +341,10 @@ namespace UnityEngine
                 evs.Add(new Event { type = EventType.MouseUp, mouse = at, clickCount = 1 });
             }
             evs.Add(new Event { type = EventType.Repaint });
+            EventModifiers mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+                | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+                | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
+            foreach (Event e in evs) { e.modifiers = mods; if (e.type != EventType.MouseDown && e.type != EventType.MouseUp) e.mouse = new Vector2(Input.mouse.x, Screen.height - Input.mouse.y); }
             StandIn.drawing.Clear();
             foreach (Event e in evs)
             {

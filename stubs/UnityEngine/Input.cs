@@ -31,10 +31,11 @@ namespace UnityEngine
         static string frameTyped = "";
         internal static Vector3 mouse = new Vector3(640, 360, 0);
         internal static void Down(KeyCode k) { if (held.Add(k)) { down.Add(k); pendingDown.Add(k); } }
-        internal static void Up(KeyCode k) { if (held.Remove(k)) up.Add(k); }
-        internal static void Clear() { held.Clear(); down.Clear(); up.Clear(); pendingDown.Clear(); typed = frameTyped = ""; }
+        internal static List<KeyCode> pendingUp = new List<KeyCode>();
+        internal static void Up(KeyCode k) { if (held.Remove(k)) { up.Add(k); pendingUp.Add(k); } }
+        internal static void Clear() { held.Clear(); down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); typed = frameTyped = ""; }
         internal static void BeginFrame() { frameTyped = typed; typed = ""; if (StandIn.click != null) { down.Add(KeyCode.Mouse0); up.Add(KeyCode.Mouse0); } }
-        internal static void EndFrame() { down.Clear(); up.Clear(); pendingDown.Clear(); frameTyped = ""; }
+        internal static void EndFrame() { down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); frameTyped = ""; }
         static KeyCode Code(string name)
         {
             name = name.Trim();
