@@ -89,7 +89,7 @@ namespace CCNetcodeRuntime
                 if (standby == null && !_widened) { _widened = true; return new RelayDecision(RelayAct.Widen, dead, false); }
                 return new RelayDecision(RelayAct.Wait, dead, false);
             }
-            return new RelayDecision(RelayAct.Cold, dead, dead != "no_pong" || primary.ConnectedForMs > 0);
+            return new RelayDecision(RelayAct.Cold, dead, true);
         }
 
         public bool TakeStandbyPingRequest()
