@@ -27,7 +27,7 @@ namespace UnityEngine
         public static string DataFolder
         {
             get { if (folder == null) DataFolder = Path.Combine(Path.GetTempPath(), "standin-data"); return folder; }
-            set { folder = value; Directory.CreateDirectory(value); PlayerPrefs.Load(); }
+            set { if (folder != null) PlayerPrefs.Flush(); folder = value; Directory.CreateDirectory(value); PlayerPrefs.Load(); }
         }
         public static List<Drawn> Screen { get { return screen; } }
         public static List<string> Logged { get { return logged; } }
@@ -39,8 +39,7 @@ namespace UnityEngine
         public static void Type(string text) { typed += text; Input.typed += text; }
         public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
-        public static void Frame() { Frame(1f / 60f); }
-        public static void Frame(float deltaTime)
+        public static void Frame(float deltaTime = 1f / 60f)
         {
             inFrame = true;
             try
@@ -53,7 +52,7 @@ namespace UnityEngine
                 Loop.Each("Update", b => b.started);
                 Loop.RunInvokes();
                 Loop.RunRoutines(false);
-                Animation.Tick(Time.deltaTime);
+                Animation.Tick(Time.deltaTime); AudioSource.Tick(Time.unscaledDeltaTime);
                 Loop.Each("LateUpdate", b => b.started);
                 Camera.RenderAll();
                 GUI.Frame();
@@ -61,24 +60,24 @@ namespace UnityEngine
                 Application.WriteShot();
                 Loop.RunDestroys();
                 if (sceneToLoad != null) { string s = sceneToLoad; sceneToLoad = null; SceneManager.Load(s); }
-                Input.EndFrame();
+                Input.EndFrame(); PlayerPrefs.Flush();
             }
             finally { inFrame = false; }
         }
         public static void Reset()
         {
             foreach (GameObject g in Loop.Live().Where(g => g.tr.parent == null)) Loop.Kill(g);
-            foreach (Object a in Loop.assets.ToArray()) Loop.Kill(a);
+            foreach (Object a in Loop.assets) Loop.Kill(a);
             Loop.objects.Clear(); Loop.behaviours.Clear(); Loop.destroys.Clear(); Loop.routines.Clear(); Loop.invokes.Clear(); Loop.assets.Clear();
             lock (logged) logged.Clear();
             screen.Clear(); drawing.Clear(); click = null; typed = ""; sceneToLoad = null;
             Input.Clear(); GUI.Clear(); Time.Clear(); SceneManager.active = "Main";
             PlayerPrefs.Load();
         }
-        internal static void Log(string line)
+        internal static void Log(string line, string prefix)
         {
             lock (logged) logged.Add(line);
-            Console.WriteLine(line);
+            Console.WriteLine(prefix + line);
         }
     }
 
@@ -183,6 +182,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Call(b, "OnApplicationQuit");
             if (quitting != null) quitting();
+            PlayerPrefs.Flush();
         }
         public static void CancelQuit() { }
         public static void RegisterLogCallback(LogCallback handler) { legacy = handler; }
@@ -223,6 +223,7 @@ namespace UnityEngine
         {
             lock (d)
             {
+                dirty = false;
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<string, object> e in d)
                     sb.Append(Uri.EscapeDataString(e.Key)).Append('\t').Append(e.Value is int ? "i" : e.Value is float ? "f" : "s").Append('\t')
@@ -230,7 +231,10 @@ namespace UnityEngine
                 System.IO.File.WriteAllText(File, sb.ToString());
             }
         }
-        static void Set(string k, object v) { if (StandIn.DataFolder == null) return; lock (d) d[k] = v; Save(); }
+        static bool dirty;
+        // Kept in memory, written by Save() and at the end of each frame that changed a key.
+        static void Set(string k, object v) { lock (d) { d[k] = v; dirty = true; } }
+        internal static void Flush() { if (dirty) Save(); }
         static object Get(string k) { lock (d) { object v; return d.TryGetValue(k, out v) ? v : null; } }
         public static void SetInt(string key, int value) { Set(key, value); }
         public static void SetFloat(string key, float value) { Set(key, value); }
@@ -242,8 +246,8 @@ namespace UnityEngine
         public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string def) { object v = Get(key); return v is string ? (string)v : def; }
         public static bool HasKey(string key) { return Get(key) != null; }
-        public static void DeleteKey(string key) { lock (d) d.Remove(key); Save(); }
-        public static void DeleteAll() { lock (d) d.Clear(); Save(); }
+        public static void DeleteKey(string key) { lock (d) { d.Remove(key); dirty = true; } }
+        public static void DeleteAll() { lock (d) { d.Clear(); dirty = true; } }
     }
 
     public static partial class Debug
@@ -253,7 +257,7 @@ namespace UnityEngine
         static void Write(string prefix, object m, LogType t)
         {
             string s = m == null ? "Null" : m.ToString();
-            StandIn.Log(prefix + s);
+            StandIn.Log(s, prefix);
             Application.Logged(s, "", t);
         }
         public static void Log(object message) { Write("", message, LogType.Log); }
@@ -277,6 +281,15 @@ namespace UnityEngine
         public static void ClearDeveloperConsole() { }
     }
 
+    public partial class TextAsset : Object
+    {
+        byte[] b;
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { b = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
+        public string text { get { return Http.Text(b); } }
+        public byte[] bytes { get { return b; } }
+        public override string ToString() { return text; }
+    }
     public partial class ResourceRequest : AsyncOperation { public Object asset { get { return null; } } }
     public static partial class Resources
     {
@@ -343,6 +356,10 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get { return 0; } }
         public bool isLoaded { get { return true; } }
         public bool IsValid() { return n != null; }
+        public static bool operator ==(Scene a, Scene b) { return a.n == b.n; }
+        public static bool operator !=(Scene a, Scene b) { return a.n != b.n; }
+        public override bool Equals(object o) { return o is Scene && ((Scene)o).n == n; }
+        public override int GetHashCode() { return n == null ? 0 : n.GetHashCode(); }
         public string path { get { return n; } }
         public GameObject[] GetRootGameObjects() { return Loop.Live().Where(g => g.tr.parent == null).ToArray(); }
     }
