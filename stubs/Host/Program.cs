@@ -57,7 +57,12 @@ namespace Host
         static object Web()
         {
             int port = new Uri(Environment.GetEnvironmentVariable("CC_WEB") ?? "http://127.0.0.1:5000").Port;
-            try { return Type.GetType("Server.WebServer, Server").GetMethod("Start").Invoke(null, new object[] { port }); }
+            try
+            {
+                object web = Type.GetType("Server.WebServer, Server").GetMethod("Start").Invoke(null, new object[] { port });
+                Console.WriteLine("web server stand-in on http://127.0.0.1:" + port + "/");
+                return web;
+            }
             catch (Exception e) { Console.WriteLine("web server stand-in not started on " + port + ": " + (e.InnerException ?? e).Message); return null; }
         }
 
