@@ -19,10 +19,10 @@ namespace Host
             "CCPickupRuntime", "CCMenuSync.Runtime", "CCHudVisual", "CCGrenadeContact.Runtime", "CCWeaponStabilityRuntime",
             "CCProjectilePredictionRuntime", "CCVoice.Runtime" };
 
-        // Where the game starts its parts: when, assembly, type, and the static method to call (none: a behaviour to create).
+        // Where the game starts its parts: when, assembly, type, static method.
         static readonly string[][] Starts = {
+            new[] { "start", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
-            new[] { "menu", "Assembly-CSharp", "MainMenu", null },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
@@ -66,7 +66,7 @@ namespace Host
             catch (Exception e) { Console.WriteLine("web server stand-in not started on " + port + ": " + (e.InnerException ?? e).Message); return null; }
         }
 
-        // What the game's start does: data folder, parts, first starts, the menu scene.
+        // What the game's start does: data folder, parts, first starts, first scene.
         public static void Start(string data)
         {
             Directory.CreateDirectory(data);
@@ -75,12 +75,13 @@ namespace Host
             StandIn.SceneLoad -= Scene;
             StandIn.SceneLoad += Scene;
             Call("start", null);
-            SceneManager.LoadScene("MainMenu");
+            // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
+            if (Type.GetType("RecoveryBootstrap, Assembly-CSharp") == null) SceneManager.LoadScene("MainMenu");
         }
 
         static void Scene(string name)
         {
-            Call(name == "MainMenu" ? "menu" : name.IndexOf("Battle") >= 0 ? "battle" : "", null);
+            Call(name == "MainMenu" ? "menu" : name == "FirstLoading" || name == "Main" ? "" : "battle", null);
         }
 
         static Assembly Load(string name)
@@ -95,11 +96,7 @@ namespace Host
                 if (s[0] != when) continue;
                 Type type = Load(s[1]) == null ? null : Load(s[1]).GetType(s[2]);
                 if (type == null) { Console.WriteLine(s[2] + ": not in the build, skipped"); continue; }
-                try
-                {
-                    if (s[3] == null) new GameObject(type.Name).AddComponent(type);
-                    else type.GetMethod(s[3], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-                }
+                try { type.GetMethod(s[3], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
                 catch (TargetInvocationException e) { Debug.LogError(s[2] + " start failed: " + e.InnerException); }
             }
         }
