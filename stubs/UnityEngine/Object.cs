@@ -99,6 +99,7 @@ namespace UnityEngine
         public bool activeInHierarchy { get { return self && (tr.parent == null || tr.parent.gameObject.activeInHierarchy); } }
         public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
         public bool CompareTag(string t) { return tag == t; }
+        public UnityEngine.SceneManagement.Scene scene { get { return UnityEngine.SceneManagement.SceneManager.GetActiveScene(); } }
         public void SetActiveRecursively(bool state)
         {
             if (state) SetActive(true);
@@ -125,6 +126,8 @@ namespace UnityEngine
         }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray(); }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public void GetComponentsInChildren<T>(List<T> result) { GetComponentsInChildren(false, result); }
         public Component GetComponentInChildren(Type t, bool includeInactive = false) { return GetComponentsInChildren(t, includeInactive).FirstOrDefault(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { object c = GetComponentInChildren(typeof(T), includeInactive); return c == null ? default(T) : (T)c; }
@@ -196,6 +199,8 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type t, bool includeInactive) { return go.GetComponentsInChildren(t, includeInactive); }
         public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { go.GetComponentsInChildren(includeInactive, result); }
+        public void GetComponentsInChildren<T>(List<T> result) { go.GetComponentsInChildren(false, result); }
         public Component GetComponentInParent(Type t) { return go.GetComponentInParent(t); }
         public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
         public Component[] GetComponentsInParent(Type t, bool includeInactive = false) { return go.GetComponentsInParent(t, includeInactive); }
@@ -400,7 +405,17 @@ namespace UnityEngine
     {
         internal class Inv { public MonoBehaviour mb; public string method; public float at, rate; }
         internal static List<GameObject> objects = new List<GameObject>();
-        internal static List<Object> assets = new List<Object>();
+        internal static Assets assets = new Assets();
+        // Textures, meshes and scriptable objects, held weakly so that unreferenced ones go.
+        internal sealed class Assets : IEnumerable<Object>
+        {
+            List<WeakReference<Object>> list = new List<WeakReference<Object>>();
+            public void Add(Object o) { lock (list) { if (list.Count > 4096) list.RemoveAll(w => { Object x; return !w.TryGetTarget(out x) || x.destroyed; }); list.Add(new WeakReference<Object>(o)); } }
+            public void Remove(Object o) { lock (list) list.RemoveAll(w => { Object x; return !w.TryGetTarget(out x) || ReferenceEquals(x, o); }); }
+            public void Clear() { lock (list) list.Clear(); }
+            public IEnumerator<Object> GetEnumerator() { List<Object> r = new List<Object>(); lock (list) foreach (var w in list) { Object x; if (w.TryGetTarget(out x) && !x.destroyed) r.Add(x); } return r.GetEnumerator(); }
+            IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        }
         internal static List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static List<KeyValuePair<Object, float>> destroys = new List<KeyValuePair<Object, float>>();
         internal static List<Coroutine> routines = new List<Coroutine>();
@@ -419,7 +434,7 @@ namespace UnityEngine
                 if (t.IsInstanceOfType(g)) r.Add(g);
                 foreach (Component c in g.comps) if (!c.destroyed && t.IsInstanceOfType(c)) r.Add(c);
             }
-            foreach (Object a in assets) if (!a.destroyed && t.IsInstanceOfType(a)) r.Add(a);
+            foreach (Object a in assets) if (t.IsInstanceOfType(a)) r.Add(a);
             return r;
         }
 
@@ -433,14 +448,13 @@ namespace UnityEngine
         internal static MethodInfo Method(Type t, string name) { return Method(t, name, 1); }
         internal static MethodInfo Method(Type t, string name, int args)
         {
-            name = args == 0 ? name : name + "(";
+            string n = name; name = name + "/" + args;
             Dictionary<string, MethodInfo> d;
             lock (methods) if (!methods.TryGetValue(t, out d)) methods[t] = d = new Dictionary<string, MethodInfo>();
             MethodInfo m;
             lock (d)
             {
                 if (d.TryGetValue(name, out m)) return m;
-                string n = name.TrimEnd('(');
                 for (Type b = t; b != null && m == null && b != typeof(MonoBehaviour); b = b.BaseType)
                     m = b.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(x => x.Name == n && x.GetParameters().Length <= args && !x.IsGenericMethodDefinition).OrderBy(x => x.GetParameters().Length).FirstOrDefault();
