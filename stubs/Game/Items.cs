@@ -98,16 +98,20 @@ public partial class la
     public List<mj> Weapons = new List<mj>();
     public Delegate cso;
 
-    public void BuyWeapon(mj weapon)
-    {
-        MainEconomy.Begin(weapon);
-        WebCall.Get(MainEconomy.RentalUrl(mp.BUY_WEAPON_URL + "&id=" + weapon.WeaponID, weapon), delegate(string body) { MainEconomy.Complete(weapon, body, weapon, false, false); });
-    }
+    public void BuyWeapon(mj weapon) { Buy(weapon, weapon, mp.BUY_WEAPON_URL, false); }
 
-    public void BuyWeaponUpgrade(mj weapon)
+    public void BuyWeaponUpgrade(mj weapon) { Buy(weapon, weapon.Upgrade ?? weapon, mp.BUY_WEAPON_UPGRADE_URL, true); }
+
+    // One purchase at a time (MainEconomy); the answer settles money, duration and the bought flag.
+    void Buy(mj weapon, mj item, string url, bool upgrade)
     {
-        MainEconomy.Begin(weapon);
-        WebCall.Get(MainEconomy.UpgradeUrl(mp.BUY_WEAPON_UPGRADE_URL + "&id=" + weapon.WeaponID, weapon), delegate(string body) { MainEconomy.Complete(weapon, body, weapon, true, false); });
+        if (!MainEconomy.Begin(weapon)) return;
+        url += "&id=" + weapon.WeaponID;
+        x request = new x(upgrade ? MainEconomy.UpgradeUrl(url, item) : MainEconomy.RentalUrl(url, item));
+        request.Tag = item;
+        request.OnComplete += delegate(object body, x r) { MainEconomy.Complete(this, body, r, upgrade, false); };
+        request.OnFail += delegate(object error, x r) { MainEconomy.Release(r); };
+        Ajax.Request(request);
     }
 }
 
