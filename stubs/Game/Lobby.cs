@@ -147,8 +147,29 @@ public partial class @is
     }
 }
 
+// The player's options, kept in PlayerPrefs.
 public static partial class jb
 {
+    public enum MouseModes { Default, Raw }
+    public static float Sensivity { get { return PlayerPrefs.GetFloat("Sensivity", 1f); } set { PlayerPrefs.SetFloat("Sensivity", value); } }
+    public static float AimSensitivity { get { return PlayerPrefs.GetFloat("AimSensitivity", 1f); } set { PlayerPrefs.SetFloat("AimSensitivity", value); } }
+    public static bool InvertMouse { get { return PlayerPrefs.GetInt("InvertMouse", 0) != 0; } set { PlayerPrefs.SetInt("InvertMouse", value ? 1 : 0); } }
+    public static QualityLevel QualityLevel { get { return (QualityLevel)PlayerPrefs.GetInt("QualityLevel", 3); } set { PlayerPrefs.SetInt("QualityLevel", (int)value); } }
+    public static bool VSync { get { return PlayerPrefs.GetInt("VSync", 1) != 0; } set { PlayerPrefs.SetInt("VSync", value ? 1 : 0); } }
+    public static float FpsFieldOfView { get { return PlayerPrefs.GetFloat("FpsFieldOfView", 60f); } set { PlayerPrefs.SetFloat("FpsFieldOfView", value); } }
+    public static bool EnableBattleChat { get { return PlayerPrefs.GetInt("EnableBattleChat", 1) != 0; } set { PlayerPrefs.SetInt("EnableBattleChat", value ? 1 : 0); } }
+    public static float SoundVolumeMaster { get { return PlayerPrefs.GetFloat("SoundVolumeMaster", 1f); } set { PlayerPrefs.SetFloat("SoundVolumeMaster", value); } }
+    public static float SoundVolumeMusic { get { return PlayerPrefs.GetFloat("SoundVolumeMusic", 1f); } set { PlayerPrefs.SetFloat("SoundVolumeMusic", value); } }
+    public static float SoundVolumeEffect { get { return PlayerPrefs.GetFloat("SoundVolumeEffect", 1f); } set { PlayerPrefs.SetFloat("SoundVolumeEffect", value); } }
+    public static bool SoundIsMute { get { return SoundManager.SoundIsMute; } set { SoundManager.SoundIsMute = value; } }
+    public static MouseModes MouseMode { get { return (MouseModes)PlayerPrefs.GetInt("MouseMode", 0); } set { PlayerPrefs.SetInt("MouseMode", (int)value); } }
+
+    public static void ApplyFpsFovToLocalPlayer()
+    {
+        if (PlayerManager.Instance != null && PlayerManager.Instance.LocalPlayer != null && PlayerManager.Instance.LocalPlayer.Camera != null)
+            PlayerManager.Instance.LocalPlayer.Camera.fieldOfView = FpsFieldOfView;
+    }
+
     public static ig ConnectingMap;
     public static short Team;
     public static bool EnableBadWorldFilter;
@@ -184,12 +205,14 @@ public partial class jz
 public partial class jf : NEthereal
 {
     public bool cik;
+    hh cbi;
 
     public jf(jl listener, bool option) : base(listener, option) { }
 
     public override bool Connect(string serverAddress, string appId)
     {
         cik = base.Connect(serverAddress, appId);
+        cbi = (hh)typeof(NEthereal).GetField("serverPeer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(this);
         return cik;
     }
 
@@ -240,6 +263,7 @@ public partial class js
         Connection = new js();
         Connection.cjn = new dw();
         Connection.cjn.zz = new jf(MainNetworkController.Ensure(), false);
+        NetworkManager.Instance.bac = Connection;
         Connection.cjn.zz.Connect(server.Host + ":" + (server.Ports.Length > 0 ? server.Ports[0] : 0), "");
     }
 
@@ -361,6 +385,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
 public partial class NetworkManager
 {
     public static NetworkManager Instance = new NetworkManager();
+    internal js bac;
     public static NetworkManager get_Instance() { return Instance; }
 
     public void LateUpdate() { }
@@ -413,9 +438,38 @@ public static partial class fs
     public static bool boc;
 }
 
+// The key bindings: one KeyCode per action (ls.a), in the order of the actions.
 public static partial class ls
 {
-    public static KeyCode cxh = KeyCode.W, cxi = KeyCode.S, cxj = KeyCode.A, cxk = KeyCode.D;
+    public enum a { Forward, Backward, LeftStrafe, RightStrafe, Crouch, Jump, Weapon1, Weapon2, Weapon3, Weapon4, Weapon5, Weapon6, Weapon7,
+        Fire1, Zoom, Reload, Enhancer1, Enhancer2, QuickChange, Taunt1, Taunt2, Taunt3, ScreenShot }
+
+    public static KeyCode cxh = KeyCode.W, cxi = KeyCode.S, cxj = KeyCode.A, cxk = KeyCode.D, cxm = KeyCode.LeftControl, cxl = KeyCode.Space,
+        cxn = KeyCode.Alpha1, cxo = KeyCode.Alpha2, cxp = KeyCode.Alpha3, cxq = KeyCode.Alpha4, cxr = KeyCode.Alpha5, cxs = KeyCode.Alpha6,
+        cxt = KeyCode.Alpha7, cxw = KeyCode.Mouse0, bbj = KeyCode.Mouse1, cye = KeyCode.R, cyc = KeyCode.Q, cyd = KeyCode.E, cxx = KeyCode.Tab,
+        cxy = KeyCode.F1, cxz = KeyCode.F2, cya = KeyCode.F3, cyb = KeyCode.F12;
+
+    internal static readonly string[] Fields = { "cxh", "cxi", "cxj", "cxk", "cxm", "cxl", "cxn", "cxo", "cxp", "cxq", "cxr", "cxs", "cxt",
+        "cxw", "bbj", "cye", "cyc", "cyd", "cxx", "cxy", "cxz", "cya", "cyb" };
+}
+
+public static partial class lt
+{
+    static readonly KeyCode[] Defaults = Array.ConvertAll(ls.Fields, f => (KeyCode)typeof(ls).GetField(f).GetValue(null));
+
+    public static void ResetDefault()
+    {
+        for (int i = 0; i < ls.Fields.Length; i++) typeof(ls).GetField(ls.Fields[i]).SetValue(null, Defaults[i]);
+    }
+
+    public static bool SetButton(ls.a action, KeyCode key)
+    {
+        typeof(ls).GetField(ls.Fields[(int)action]).SetValue(null, key);
+        return true;
+    }
+
+    public static string ToDisplayString(KeyCode key) { return key.ToString(); }
+    public static string ToDisplayString(ls.a action) { return LanguageManager.GetText(action.ToString()); }
 }
 
 public static partial class bg

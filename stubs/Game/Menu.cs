@@ -165,9 +165,25 @@ public static partial class ScreenshotManager
     public static void CreateAndUpload() { Debug.Log("screenshot"); }
 }
 
-public static partial class OptionPopup
+// The options window: the runtime's settings screen draws into it; without that screen it offers OK only.
+public partial class OptionPopup : MonoBehaviour
 {
-    public static bool Show;
+    public static bool Show { get; set; }
+
+    void OnGUI()
+    {
+        if (!Show) return;
+        Rect rect = new Rect((Screen.width - 640) / 2f, (Screen.height - 480) / 2f, 640f, 480f);
+        CCNetcodeRuntime.Settings.Window(40417, rect, Body, LanguageManager.GetText("Options"), GUI.skin.window);
+    }
+
+    void Body(int id)
+    {
+        if (!CCNetcodeRuntime.Settings.Draw(this) && GUILayout.Button(LanguageManager.GetText("OK"))) clickOK();
+    }
+
+    public void clickOK() { PlayerPrefs.Save(); Show = false; }
+    public void clickReset() { Show = false; }
 }
 
 public static partial class SetNamePopup
@@ -212,15 +228,19 @@ public partial class GameLogicServerMonitor
 
 public static partial class GUIHover
 {
+    public static bool Enable { get; set; } = true;
+
     public static void Hover(Event e, string text, Rect rect)
     {
-        if (e != null && rect.Contains(e.mousePosition)) GUI.Label(new Rect(e.mousePosition.x + 12f, e.mousePosition.y, 240f, 40f), text);
+        if (Enable && e != null && rect.Contains(e.mousePosition)) GUI.Label(new Rect(e.mousePosition.x + 12f, e.mousePosition.y, 240f, 40f), text);
     }
 }
 
 // The menu pages that live in the game only: each draws its title, so the host sees which page is open.
 public static partial class GUIInventory
 {
+    public static bool IsInit = true;
+
     public static void OnGUI()
     {
         if (ip.HeadquaterMenuSelect == ip.b.AlSoldier) GUIWorkshop.OnGUI();

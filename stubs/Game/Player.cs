@@ -33,6 +33,9 @@ public partial class TeamScore
 public partial class ff
 {
     public TeamScore[] Teams = { new TeamScore(), new TeamScore(), new TeamScore() };
+    public Dictionary<int, kq> Rows = new Dictionary<int, kq>();
+    public bool ContainsUser(int userId) { return Rows.ContainsKey(userId); }
+    public kq this[int userId] { get { kq r; return Rows.TryGetValue(userId, out r) ? r : null; } }
     public int GetTeamCount(short team)
     {
         int n = 0;
@@ -109,7 +112,7 @@ public partial class PlayerManager : MonoBehaviour
 
     public void UpdateFlag(Hashtable data) { }
 
-    public void SetCharacterQuality(QualityLevel level) { }
+    public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
     // Looks through the eyes of the player the spectator picked (cku).
     public void CameraSwitch()
@@ -134,6 +137,10 @@ public partial class CharacterMotor : MonoBehaviour
     public partial class Jumping { public Vector3 jumpDir = Vector3.up; public float baseHeight = 1f; public float extraHeight = 0.5f; }
 
     public Movement movement = new Movement();
+    public bool grounded = true;
+    public Vector3 inputMoveDirection;
+    public bool useFixedUpdate = true;
+    bool mt;
     public Jumping jumping = new Jumping();
     public float reportMaxSpeedInDirection;
     public float reportMaxSidewaySpeed;
@@ -144,6 +151,8 @@ public partial class CharacterMotor : MonoBehaviour
 public partial class SoldierController : MonoBehaviour
 {
     public float runSpeed = 6f;
+    public float customAxisAcceleration = 10f;
+    float cwt, cwu;
     public bool fire;
     public bool crouch;
 }
@@ -277,6 +286,7 @@ public partial class GameHUD : MonoBehaviour
     public static GameHUD Instance;
     public static bool IsShowMenu;
     public static bool ShowSelectTeam;
+    public BattleGUI BattleGUI;
     public a PlayerState;
     public static object bhx;
     public static int bki;
@@ -287,9 +297,10 @@ public partial class GameHUD : MonoBehaviour
     public static bool get_ShowSelectTeam() { return ShowSelectTeam; }
     public static void set_ShowSelectTeam(bool value) { ShowSelectTeam = value; }
     public a get_PlayerState() { return PlayerState; }
+    public BattleGUI get_BattleGUI() { return BattleGUI; }
     public void set_PlayerState(a value) { PlayerState = value; }
 
-    void Awake() { Instance = this; }
+    void Awake() { Instance = this; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
 
     public void ExitToMenu()
     {
@@ -353,59 +364,66 @@ public partial class EffectManager
 {
     public static EffectManager Instance = new EffectManager();
     public static EffectManager get_Instance() { return Instance; }
+    public void gatlingGunEffect(ft mode, CombatPlayer player, bool on) { }
 }
+
+// The shot: its fields keep the game's names (cte where it starts, ctb where it ends, ctc its direction, cfh when it
+// leaves, ctd when it lands, kj the points it passes); the readable properties are the same values.
+public enum ft : byte { pzc = 0, pzd = 1, Blow = 2 }
 
 public partial class lb
 {
-    public Vector3 StartOrigin;
-    public Vector3 Origin;
-    public Vector3 Direction;
-    public byte WeaponType;
-    public long TimeStamp;
-    public long LandingTimeStamp;
+    public Vector3 cte, ctb, ctc;
+    public long cfh, ctd;
+    public ArrayList kj = new ArrayList();
+    public mm WeaponType;
+    public ft LaunchMode = ft.pzd;
     public List<lf> Targets = new List<lf>();
-    public List<Vector3> Trajectory = new List<Vector3>();
+
+    public Vector3 StartOrigin { get { return cte; } set { cte = value; } }
+    public Vector3 Origin { get { return ctb; } set { ctb = value; } }
+    public Vector3 Direction { get { return ctc; } set { ctc = value; } }
+    public long TimeStamp { get { return cfh; } set { cfh = value; } }
+    public long LandingTimeStamp { get { return ctd; } set { ctd = value; } }
+    public bool HasTargets { get { return Targets.Count > 0; } }
+    public bool HasDirection { get { return ctc != Vector3.zero; } }
 
     public lb(Vector3 origin, Vector3 direction, byte weaponType)
     {
-        StartOrigin = Origin = origin;
-        Direction = direction;
-        WeaponType = weaponType;
+        cte = ctb = origin;
+        ctc = direction;
+        WeaponType = (mm)weaponType;
     }
 
-    public Vector3 get_Origin() { return Origin; }
-    public Vector3 get_Direction() { return Direction; }
-    public byte get_WeaponType() { return WeaponType; }
-    public long get_TimeStamp() { return TimeStamp; }
-    public bool HasTargets { get { return Targets.Count > 0; } }
+    public mm get_WeaponType() { return WeaponType; }
+    public ft get_LaunchMode() { return LaunchMode; }
     public List<lf> get_Targets() { return Targets; }
-    public List<Vector3> get_Trajectory() { return Trajectory; }
 
-    public void addPoint(Vector3 point) { Trajectory.Add(point); }
+    public void addPoint(Vector3 point) { kj.Add(point); }
 
     public void Launch(Vector3 origin, Vector3 direction, long timeStamp, long landing)
     {
-        Origin = origin;
-        Direction = direction;
-        TimeStamp = timeStamp;
-        LandingTimeStamp = landing;
+        ctb = origin;
+        ctc = direction;
+        cfh = timeStamp;
+        ctd = landing;
     }
 
     internal Hashtable ToTable()
     {
         Hashtable h = new Hashtable();
-        h[91] = WeaponType;
+        h[91] = (byte)WeaponType;
         h[16] = Targets.Count;
         Hashtable[] hits = new Hashtable[Targets.Count];
         for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)Targets[i].cuz; }
         h[86] = hits;
-        h[11] = Origin.x + "," + Origin.y + "," + Origin.z;
-        h[12] = Direction.x + "," + Direction.y + "," + Direction.z;
+        h[11] = ctb.x + "," + ctb.y + "," + ctb.z;
+        h[12] = ctc.x + "," + ctc.y + "," + ctc.z;
         return h;
     }
 }
 
-public static partial class lc
+public partial class lc
 {
     public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
     {
@@ -419,6 +437,23 @@ public static partial class lc
         }
         return shot;
     }
+
+    public static bool CheckShotRay(Ray ray, float distance, bool local)
+    {
+        RaycastHit hit;
+        return Physics.Raycast(ray, out hit, distance);
+    }
+
+    // A melee swing: every player within reach in front of the swinger is a target.
+    public static void SegmentShot(CombatPlayer player, lb shot)
+    {
+        if (player == null || PlayerManager.Instance == null) return;
+        foreach (CombatPlayer p in PlayerManager.Instance.Players.Values)
+            if (p != player && (p.transform.position - player.transform.position).magnitude < 2.5f)
+                shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = p.transform });
+    }
+
+    public RaycastHit IgnoreSmertipodobnoAndContinue(Ray ray, RaycastHit hit, int mask, bool local) { return hit; }
 
     public static bool CheckStraightShot(Vector3 from, Vector3 to, ref Vector3 hitPoint)
     {
@@ -471,7 +506,18 @@ public partial class RocketTracer : MonoBehaviour
 public partial class ActorAnimator : MonoBehaviour
 {
     public bool isRunning;
+    public float BendAnimationAngle;
+    public string RunAnimationName = "run", ShotAnimationName = "shot", ReloadAnimationName = "reload";
+    string BendAnimationName { get { return "bend"; } }
+    string IdleAnimationName { get { return "idle"; } }
+
     public void ApplyDeathRagdoll(Vector3 force) { }
+    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) weapon.Play(RunAnimationName); }
+    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) weapon.Play(IdleAnimationName); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
+    public void Ressurrect() { Refresh(); }
+    public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
 }
 
 public partial class PlayerRemote : MonoBehaviour
@@ -576,4 +622,41 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
             return;
         }
     }
+}
+
+// The battle screen's side bar and hit marks.
+public partial class BattleGUIImpact
+{
+    public enum a { None, Hit, Head, Kill, Shield, Heal, Flag, Point }
+    public Dictionary<a, float> Shown = new Dictionary<a, float>();
+}
+
+public partial class BattleGUI : MonoBehaviour
+{
+    public BattleGUIImpact Impact = new BattleGUIImpact();
+    public short Team;
+    public ii.a Mode;
+
+    public void ShowImpact(BattleGUIImpact.a kind, float seconds) { Impact.Shown[kind] = Time.time + seconds; }
+    public void HideState(BattleGUIImpact.a kind) { Impact.Shown.Remove(kind); }
+    public void SetTeam(short team, ii.a mode) { Team = team; Mode = mode; }
+}
+
+// A row of the score board: the player's marks against the local one.
+public partial class kq
+{
+    public int UserID, Point, TeamNum;
+    public bool IsDead, cov, cou;
+    public int get_UserID() { return UserID; }
+    public int get_Point() { return Point; }
+    public bool get_IsDead() { return IsDead; }
+    public void set_IsDead(bool value) { IsDead = value; }
+}
+
+public partial class CharacterCameraManager : MonoBehaviour
+{
+    public static CharacterCameraManager Instance;
+    public QualityLevel Quality = QualityLevel.Good;
+    void Awake() { Instance = this; }
+    public void SetCharacterQuality(QualityLevel level) { Quality = level; }
 }

@@ -27,12 +27,20 @@ public static partial class GameScenes
     {
         if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
         MainNetworkController.Ensure();
-        if (scene == "MainMenu") { new GameObject("MainMenu").AddComponent<MainMenu>(); return; }
+        if (scene == "MainMenu")
+        {
+            GameObject menu = new GameObject("MainMenu");
+            menu.AddComponent<OptionPopup>();
+            menu.AddComponent<MainMenu>();
+            return;
+        }
         if (scene == "Main") return;
         GameObject battle = new GameObject("Battle");
         battle.AddComponent<TimeManager>();
         battle.AddComponent<PlayerManager>();
         battle.AddComponent<GameHUD>();
+        battle.AddComponent<OptionPopup>();
+        battle.AddComponent<CharacterCameraManager>();
         GameObject fighter = new GameObject("Fighter");
         fighter.AddComponent<CharacterController>();
         fighter.AddComponent<PlayerLocal>();
