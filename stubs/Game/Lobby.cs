@@ -395,7 +395,12 @@ public partial class NetworkManager
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
     }
 
-    public void onConnectionEvent(jt e) { }
+    // Battle events the peer hands on: 155 is a chat line.
+    public void onConnectionEvent(jt e)
+    {
+        if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(e.get_Data());
+    }
+
     public void SendShot(lb shot) { Send(97, shot.ToTable()); }
     public void SendTeamSelection(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(156, h); }
     public void SendSpawnRequest(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
@@ -475,12 +480,6 @@ public static partial class lt
 public static partial class bg
 {
     public static void Login(string user, string password) { Debug.Log("login " + user); }
-}
-
-public static partial class bk
-{
-    public static List<string> Messages = new List<string>();
-    public static void NewMessage(string text) { Messages.Add(text); Debug.Log(text); }
 }
 
 public static partial class AuthManager

@@ -41,6 +41,7 @@ public static partial class GameScenes
         battle.AddComponent<GameHUD>();
         battle.AddComponent<OptionPopup>();
         battle.AddComponent<CharacterCameraManager>();
+        battle.AddComponent<bk>();
         GameObject fighter = new GameObject("Fighter");
         fighter.AddComponent<CharacterController>();
         fighter.AddComponent<PlayerLocal>();
