@@ -20,6 +20,7 @@ public partial class bk : MonoBehaviour
     public static bool IsWrite { get; set; }
     public static bool IsTeam { get; set; }
     string typed = "";
+    int openedFrame;
 
     public static bk get_Instance() { return Instance; }
 
@@ -41,7 +42,7 @@ public partial class bk : MonoBehaviour
 
     void Update()
     {
-        if (!IsWrite && Input.GetKeyDown(KeyCode.Return)) { IsWrite = true; typed = ""; }
+        if (!IsWrite && Input.GetKeyDown(KeyCode.Return)) { IsWrite = true; typed = ""; openedFrame = Time.frameCount; }
     }
 
     void OnGUI()
@@ -64,7 +65,7 @@ public partial class bk : MonoBehaviour
         if (!IsWrite) return;
         GUILayout.BeginArea(input);
         Event e = Event.current;
-        bool send = e != null && e.type == EventType.KeyDown && (e.keyCode == KeyCode.Return || e.character == '\n');
+        bool send = Time.frameCount > openedFrame && e != null && e.type == EventType.KeyDown && (e.keyCode == KeyCode.Return || e.character == '\n');
         typed = CCNetcodeRuntime.Chat.InputField(typed, 100, GUI.skin.textField, null);
         GUILayout.EndArea();
         if (!send) return;

@@ -172,7 +172,7 @@ public static partial class jb
 
     public static ig ConnectingMap;
     public static short Team;
-    public static bool EnableBadWorldFilter;
+    public static bool EnableBadWorldFilter { get; set; }
     public static bool InvertMouseY;
     public static float MouseSensityX = 1f;
 
