@@ -26,26 +26,43 @@ public partial class ItemCost
     public uint get_SelectedVCost() { return isTime1 ? Time1VCost : isTime7 ? Time7VCost : isTime30 ? Time30VCost : TimePVCost; }
 }
 
-public partial class mj
+public partial class mj : bo
 {
     public int WeaponID;
     public string SystemName = "";
     public string Name = "";
     public int WeaponSlot;
     public Texture2D Ico;
-    public bool IsUpgrade, IsDefault, IsBuyed;
+    public bool IsUpgrade, IsDefault;
     public mj Upgrade;
     public string UpgradeTxt = "";
     public da Duration;
-    public ItemCost Shop_Cost = new ItemCost();
 
     public int get_WeaponID() { return WeaponID; }
     public mj get_Upgrade() { return Upgrade; }
-    public ItemCost get_Shop_Cost() { return Shop_Cost; }
+    public void set_Upgrade(mj value) { Upgrade = value; }
+    public da get_Duration() { return Duration; }
     public void set_Duration(da value) { Duration = value; }
     public void set_IsUpgrade(bool value) { IsUpgrade = value; }
     public void set_IsDefault(bool value) { IsDefault = value; }
-    public void set_IsBuyed(bool value) { IsBuyed = value; }
+}
+
+public partial class mo : bo
+{
+    public uint WearID;
+    public da Duration;
+    public uint get_WearID() { return WearID; }
+    public da get_Duration() { return Duration; }
+    public void set_Duration(da value) { Duration = value; }
+}
+
+public partial class lu : bo
+{
+    public int TauntID;
+    public da Duration;
+    public int get_TauntID() { return TauntID; }
+    public da get_Duration() { return Duration; }
+    public void set_Duration(da value) { Duration = value; }
 }
 
 public partial class ml
@@ -81,21 +98,92 @@ public static partial class Main
     public static ml BuyMenu { get { return ie.bzs; } }
 }
 
+// The player's inventory as the site sends it: owned items (bmj) and the lists by kind; bmf while it loads, bmg once
+// loaded; pn the site's clock (seconds). Items arrive as JSON rows (itype 1 weapon, 2 enhancer, 3 wear, 4 taunt).
 public partial class fi
 {
     public static fi Instance = new fi();
+    static fi q = Instance;
+    public ArrayList bmj = new ArrayList();
+    public bool bmf, bmg;
+    public uint pn;
     public List<mj> Weapons = new List<mj>();
-    public long ServerTime;
+    public List<mo> Wears = new List<mo>();
+    public List<dd> Enhancers = new List<dd>();
+    public List<lu> Taunts = new List<lu>();
 
     public static fi get_Instance() { return Instance; }
     public List<mj> get_Weapons() { return Weapons; }
-    public long get_ServerTime() { return ServerTime; }
+    public List<mo> get_Wears() { return Wears; }
+    public List<dd> get_Enhancers() { return Enhancers; }
+    public List<lu> get_Taunts() { return Taunts; }
+    public long get_ServerTime() { return pn; }
+
+    public void Load()
+    {
+        if (bmf) return;
+        bmf = true;
+        x request = new x(mp.USER_INVENTORY);
+        request.p = x.a.Text;
+        request.OnComplete += delegate(object body, x r)
+        {
+            bmf = false;
+            fl answer = new fl(body as string);
+            fl st = answer.GetField("st");
+            if (st != null && st.p == fl.a.NUMBER) pn = (uint)st.bmv;
+            fl data = answer.GetField("data");
+            if (data != null) JsonItems2Inventory(data.GetField("items"), true);
+            bmg = true;
+        };
+        request.OnFail += delegate(object error, x r) { bmf = false; };
+        Ajax.Request(request);
+    }
+
+    public void JsonItems2Inventory(fl items, bool replace)
+    {
+        if (replace) { bmj.Clear(); Weapons.Clear(); Wears.Clear(); Enhancers.Clear(); Taunts.Clear(); }
+        if (items != null && items.p == fl.a.ARRAY)
+            for (int i = 0; i < items.Count; i++)
+            {
+                fl row = items[i];
+                int kind = Int(row, "itype");
+                int id = row.GetField("w_id") != null ? Int(row, "w_id") : Int(row, "id");
+                long end = Int(row, kind == 1 ? "xe" : "eD");
+                da left = end > 0 ? new da(Math.Max(0L, end - pn)) : null;
+                bo item;
+                if (kind == 1) { mj w = new mj { WeaponID = id, Duration = left }; Weapons.Add(w); item = w; }
+                else if (kind == 3) { mo w = new mo { WearID = (uint)id, Duration = left }; Wears.Add(w); item = w; }
+                else if (kind == 4) { lu t = new lu { TauntID = id, Duration = left }; Taunts.Add(t); item = t; }
+                else if (kind == 2) { dd e = new dd(ln.From(row.Raw)); Enhancers.Add(e); item = e; }
+                else continue;
+                item.IsBuyed = true;
+                bmj.Add(item);
+            }
+        CCNetcodeRuntime.ItemTerm.Items(this, items, replace);
+    }
+
+    static int Int(fl row, string key)
+    {
+        fl f = row.GetField(key);
+        return f == null ? 0 : f.p == fl.a.NUMBER ? (int)f.bmv : f.p == fl.a.STRING ? int.Parse(f.bmu) : 0;
+    }
 }
 
 public partial class la
 {
     public static la Instance = new la();
+    static la q = Instance;
     public List<mj> Weapons = new List<mj>();
+    public List<mj> WeaponUpgrades = new List<mj>();
+    public List<mo> Wears = new List<mo>();
+    public List<dd> Enhancers = new List<dd>();
+    public List<lu> Taunts = new List<lu>();
+
+    public List<mj> get_Weapons() { return Weapons; }
+    public List<mj> get_WeaponUpgrades() { return WeaponUpgrades; }
+    public List<mo> get_Wears() { return Wears; }
+    public List<dd> get_Enhancers() { return Enhancers; }
+    public List<lu> get_Taunts() { return Taunts; }
     public Delegate cso;
 
     public void BuyWeapon(mj weapon) { Buy(weapon, weapon, mp.BUY_WEAPON_URL, false); }

@@ -32,6 +32,7 @@ public static partial class GameScenes
             GameObject menu = new GameObject("MainMenu");
             menu.AddComponent<OptionPopup>();
             menu.AddComponent<MainMenu>();
+            if (!fi.Instance.bmg) fi.Instance.Load();
             return;
         }
         if (scene == "Main") return;

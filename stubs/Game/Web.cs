@@ -223,10 +223,13 @@ public partial class fl
 
     public fl() { }
 
+    internal object Raw;
+
     public fl(string text) : this(Json.Parse(text), true) { }
 
     fl(object v, bool parsed)
     {
+        Raw = v;
         Dictionary<string, object> d = v as Dictionary<string, object>;
         List<object> l = v as List<object>;
         if (d != null) { p = a.OBJECT; foreach (KeyValuePair<string, object> kv in d) { keys.Add(kv.Key); list.Add(new fl(kv.Value, true)); } }
@@ -237,6 +240,7 @@ public partial class fl
     }
 
     public int Count { get { return list.Count; } }
+
     public fl this[int index] { get { return list[index]; } }
 
     public fl GetField(string key)
