@@ -1,16 +1,13 @@
 // Stands in for the game's members that 003 (CCHitregV3) and 014 (CCGrenadeContact.Runtime) name and the rest of the game
 // stand-in does not hold: what 003 reads and writes on a remote actor's interpolation (NetworkTransformInterpolation, ix),
-// shot launch modes (ft), the network mode (iv, fh), the game's raycasts (y), the grenade's tracer (GrenadeTracer, which
-// ticks 013's Grenade.Tick as the game ticks a grenade), the connection chain to the transport's MTU (NetworkManager.bac,
-// jf.cbi, hh.Mtu), the room peer's request, and the hand-off of the server's event 202 to 003 where the game dispatches
-// events.
+// a shot's path (lb.Trajectory), the network mode (iv, fh), the weapon of a type, a fuse scan, the game's raycasts (y),
+// the grenade's tracer (GrenadeTracer, which ticks 013's Grenade.Tick as the game ticks a grenade), the transport's MTU,
+// the room peer's request, and the hand-off of the server's event 202 to 003 where the game dispatches events.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-
-public enum ft : byte { pzd = 0, Trajectory = 1 }
 
 public enum fh { enl }
 
@@ -21,7 +18,7 @@ public static partial class iv
 
 public partial class lb
 {
-    public ft LaunchMode { get; set; }
+    public IList Trajectory { get { return kj; } }
 }
 
 // A sample's angles.
@@ -42,11 +39,6 @@ public partial class NetworkTransformInterpolation
     {
         return new Vector3(Mathf.LerpAngle(from.x, to.x, t), Mathf.LerpAngle(from.y, to.y, t), Mathf.LerpAngle(from.z, to.z, t));
     }
-}
-
-public partial class ActorAnimator
-{
-    public float BendAnimationAngle;
 }
 
 public partial class ShotController
@@ -109,24 +101,9 @@ public partial class GrenadeTracer : RocketTracer
     }
 }
 
-public partial class NetworkManager
-{
-    internal js bac;
-}
-
-public partial class js
-{
-    public js() { NetworkManager.Instance.bac = this; }
-}
-
 public partial class hh
 {
     public int Mtu { get { return Inner.Mtu; } }
-}
-
-public partial class jf
-{
-    hh cbi;
 }
 
 public partial class dw
@@ -143,8 +120,6 @@ public partial class dw
 public partial class NEthereal
 {
     static MethodInfo transport;
-
-    internal hh ServerPeer { get { return serverPeer; } }
 
     // The server's event 202 goes to 003's CCStableTest.Runtime.ReceiveTransport, which takes it (true) while the test
     // netcode is on; 003 builds on this assembly, so it is reached by name.
