@@ -35,7 +35,10 @@ public class VoiceTests
     [Fact]
     public void TheListenerPlaysWhatTheTalkerSaysIntoTheMicrophone()
     {
-        float[] played = Talk(true);
+        bool shown;
+        float[] played = Talk(true, out shown);
+        Assert.NotNull(played);
+        Assert.True(shown, "the talker's row was not drawn");
         float loud = 0f;
         int crossings = 0;
         for (int i = 1; i < played.Length; i++)
@@ -52,14 +55,17 @@ public class VoiceTests
     [Fact]
     public void NothingIsSentWithoutThePushToTalkKey()
     {
-        Assert.Null(Talk(false));
+        bool shown;
+        Assert.Null(Talk(false, out shown));
     }
 
     // Two clients through the relay: the runtime's own (the listener) and a talker.
     // What the microphone gets while the talker holds V (or not) goes out; the
-    // listener's speaker under the runtime's root plays it. Returns what played.
-    private static float[] Talk(bool holdKey)
+    // listener's speaker under the runtime's root plays it and the listener draws the
+    // talker's row ("Voice": no game here to name the player). Returns what played.
+    private static float[] Talk(bool holdKey, out bool shown)
     {
+        shown = false;
         Relay relay = Relay.Start(0);
         string folder = Path.Combine(Path.GetTempPath(), "voice-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
@@ -93,7 +99,9 @@ public class VoiceTests
 
             talker.enabled = false;
             listener.enabled = true;
-            StandIn.Frames(90);
+            StandIn.Frames(20);
+            shown = StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice");
+            StandIn.Frames(70);
             CCVoiceSpeaker speaker = root.GetComponentInChildren<CCVoiceSpeaker>();
             if (speaker == null)
                 return null;

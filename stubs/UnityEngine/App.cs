@@ -55,6 +55,7 @@ namespace UnityEngine
                 Loop.RunRoutines(false);
                 Animation.Tick(Time.deltaTime);
                 Loop.Each("LateUpdate", b => b.started);
+                AudioSource.Pump(deltaTime);
                 Camera.RenderAll();
                 GUI.Frame();
                 Loop.RunRoutines(true);

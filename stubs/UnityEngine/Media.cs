@@ -652,8 +652,8 @@ namespace UnityEngine
         public delegate void PCMSetPositionCallback(int position);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return new AudioClip { name = name, data = new float[Math.Max(0, lengthSamples * channels)], ch = channels, freq = frequency }; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool threeD, bool stream) { return Create(name, lengthSamples, channels, frequency, stream); }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r) { return Create(name, lengthSamples, channels, frequency, stream); }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r, PCMSetPositionCallback p) { return Create(name, lengthSamples, channels, frequency, stream); }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r) { AudioClip c = Create(name, lengthSamples, channels, frequency, stream); c.reader = r; return c; }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r, PCMSetPositionCallback p) { return Create(name, lengthSamples, channels, frequency, stream, r); }
         public int samples { get { return ch == 0 ? 0 : data.Length / ch; } }
         public int channels { get { return ch; } }
         public int frequency { get { return freq; } }
