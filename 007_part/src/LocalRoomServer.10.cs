@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 
-public partial class LocalRoomServer : MonoBehaviour, RoomServerHost {
+public partial class LocalRoomServer : MonoBehaviour {
     private void SetGoal(Brain b, float x, float y, float z, int kind) {
         NavMap nav = b.Nav;
         Player p = b.P;

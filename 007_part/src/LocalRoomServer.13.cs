@@ -140,6 +140,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 
     class SpawnPoint {
         public string Team;
+        public string Source;
         public float X, Y, Z, Yaw;
     }
 

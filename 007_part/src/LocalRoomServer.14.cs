@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using UnityEngine;
 
-public partial class LocalRoomServer : MonoBehaviour, NetEndPoint
+public partial class LocalRoomServer : MonoBehaviour
 {
     private sealed partial class NavMap
     {

@@ -462,7 +462,7 @@ public class LocalMasterServer : INetEventListener
         if (!probe && peer != null)
         {
             string identity = "";
-            try { identity = peer.EndPoint.Address.ToString(); }
+            try { identity = peer.Address.ToString(); }
             catch { }
             string whoisName;
             user = LocalRoomServer.Whois(LocalRoomServer.ApiBase, sigParts[0], identity, out whoisName);
@@ -502,7 +502,7 @@ public class LocalMasterServer : INetEventListener
     public void OnNetworkReceiveUnconnected(IPEndPoint endPoint, NetPacketReader reader, UnconnectedMessageType type) { reader.Recycle(); }
     public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { }
 
-    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, DeliveryMethod method)
+    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod method)
     {
         byte[] blob = reader.GetRemainingBytes();
         reader.Recycle();

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using LiteNetLib;
-using Launcher;
 
 public partial class LocalRoomServer : MonoBehaviour, INetEventListener
 {
@@ -201,6 +200,7 @@ public partial class LocalRoomServer : MonoBehaviour, INetEventListener
             if (chunk.IndexOf("\"name\"", StringComparison.Ordinal) < 0) continue;
             SpawnPoint s = new SpawnPoint();
             s.Team = JsonField(chunk, "team");
+            s.Source = JsonField(chunk, "source");
             s.X = float.Parse(JsonField(chunk, "x"), CultureInfo.InvariantCulture);
             s.Y = float.Parse(JsonField(chunk, "y"), CultureInfo.InvariantCulture);
             s.Z = float.Parse(JsonField(chunk, "z"), CultureInfo.InvariantCulture);
@@ -619,7 +619,7 @@ public partial class LocalRoomServer : MonoBehaviour, INetEventListener
     }
     public void OnNetworkLatencyUpdate(NetPeer peer, int latency) { }
 
-    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, DeliveryMethod method)
+    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod method)
     {
         byte[] raw = reader.GetRemainingBytes();
         reader.Recycle();

@@ -20,7 +20,7 @@ public partial class LocalRoomServer
             {
                 p.Ccid = Convert.ToString(Val(data, 1));
                 string address = "";
-                try { address = p.Peer.RemoteEndPoint.Address.ToString(); }
+                try { address = p.Peer.Address.ToString(); }
                 catch { }
                 string name;
                 int userId = Whois(apiBase, p.Ccid, address, out name);
@@ -28,15 +28,15 @@ public partial class LocalRoomServer
                 {
                     Log("refused actor " + p.Actor + ": no valid session");
                     Hashtable t = new Hashtable();
-                    t[1] = -21;
-                    t[2] = "Сессия устарела: перезапустите игру и войдите снова.";
-                    Send(p, 82, t, p.Actor, SendOptions.SendReliable, 0);
+                    t[(byte)1] = (short)-21;
+                    t[(byte)2] = "Сессия устарела: перезапустите игру и войдите снова.";
+                    Send(p, 82, t, p.Actor, DeliveryMethod.ReliableOrdered, 0);
                     refusedAt[p.Peer] = Time.realtimeSinceStartup;
                     return;
                 }
                 p.UserId = userId;
                 p.Name = name != "" ? name : ReadName(p.UserId);
-                Send(p, 197, ServerConfig(p), p.Actor, SendOptions.SendReliable, 0);
+                Send(p, 197, ServerConfig(p), p.Actor, DeliveryMethod.ReliableOrdered, 0);
                 SendRoomList(p);
                 return;
             }
@@ -57,7 +57,7 @@ public partial class LocalRoomServer
                 object tag = Val(data, 501);
                 if (tag != null) t[501] = Convert.ToInt32(tag);
                 t[75] = inRooms + 1;
-                Send(p, 83, t, -1, SendOptions.SendReliable, 0);
+                Send(p, 83, t, -1, DeliveryMethod.ReliableOrdered, 0);
                 return;
             }
             case 124:
@@ -75,7 +75,7 @@ public partial class LocalRoomServer
                     Log("zombie late ready actor " + p.Actor + " spawned before the boss in " + p.Room.Name);
                     Hashtable z = new Hashtable();
                     z[(byte)51] = (byte)3;
-                    Send(p, 73, z, p.Actor, SendOptions.SendReliable, 0);
+                    Send(p, 73, z, p.Actor, DeliveryMethod.ReliableOrdered, 0);
                 }
                 if (!p.PowerShown && p.UserId > 0 && !IsBot(p.UserId))
                 {
@@ -93,7 +93,7 @@ public partial class LocalRoomServer
                     vt[(byte)10] = vote.By;
                     vt[(byte)11] = vote.Whom;
                     vt[(byte)12] = (int)Math.Max(0L, 30000L - (vote.Ends - Now()));
-                    Send(p, 70, vt, -1, SendOptions.SendReliable, 0);
+                    Send(p, 70, vt, -1, DeliveryMethod.ReliableOrdered, 0);
                 }
                 return;
             }
@@ -146,7 +146,7 @@ public partial class LocalRoomServer
                 if (p.Peer != null && p.Moves == 20)
                     Log("move sample " + p.Name + ": 4=" + Val(data, 4) + " 5=" + Val(data, 5) + " 6=" + Val(data, 6) + " 7=" + yaw
                         + " pos " + x + "," + y + "," + z);
-                Relay(p, code, data, SendOptions.SendUnreliable, 1);
+                Relay(p, code, data, DeliveryMethod.Unreliable, 1);
                 return;
             }
             case 96:
@@ -161,7 +161,7 @@ public partial class LocalRoomServer
                 Hashtable[] hits = Val(data, 86) as Hashtable[];
                 if (hitCount > 0 && (kind == 6 || kind == 5 || kind == 11 || kind == 12) && (hits == null || hits.Length == 0))
                 {
-                    Relay(p, code, data, SendOptions.SendReliable, 1);
+                    Relay(p, code, data, DeliveryMethod.ReliableOrdered, 1);
                     return;
                 }
                 ZmHold(p, data);
@@ -220,7 +220,7 @@ public partial class LocalRoomServer
                     m[(byte)85] = "Модератор";
                     m[(byte)80] = (byte)253;
                     m[(byte)84] = (short)0;
-                    Send(p, 155, m, -1, SendOptions.SendReliable, 0);
+                    Send(p, 155, m, -1, DeliveryMethod.ReliableOrdered, 0);
                     Log("chat muted actor " + p.Actor);
                     return;
                 }
@@ -231,7 +231,7 @@ public partial class LocalRoomServer
                 c[(byte)80] = (byte)(teamOnly ? 249 : 253);
                 c[(byte)84] = p.Team;
                 foreach (LocalRoomServer.Player q in Members(p.Room))
-                    if (!teamOnly || q.Team == p.Team) Send(q, 155, c, p.Actor, SendOptions.SendReliable, 0);
+                    if (!teamOnly || q.Team == p.Team) Send(q, 155, c, p.Actor, DeliveryMethod.ReliableOrdered, 0);
                 Log("chat actor " + p.Actor + (teamOnly ? " team: " : ": ") + text);
                 return;
             }
@@ -247,7 +247,7 @@ public partial class LocalRoomServer
                     Hashtable t = new Hashtable();
                     t[(byte)239] = p.Team;
                     foreach (LocalRoomServer.Player q in Members(p.Room))
-                        if (q != p) Send(q, 66, t, p.Actor, SendOptions.SendReliable, 0);
+                        if (q != p) Send(q, 66, t, p.Actor, DeliveryMethod.ReliableOrdered, 0);
                     Log("actor " + p.Actor + " team " + p.Team);
                 }
                 return;
@@ -310,7 +310,7 @@ public partial class LocalRoomServer
                 r.FriendlyFire ? "True" : "False", r.Password != "" ? "True" : "False",
                 RoomScore(r).ToString(CultureInfo.InvariantCulture) };
         }
-        Send(p, 86, t, -1, SendOptions.SendReliable, 0);
+        Send(p, 86, t, -1, DeliveryMethod.ReliableOrdered, 0);
     }
 
     private void JoinRoom(LocalRoomServer.Player p, Hashtable data)
@@ -340,7 +340,7 @@ public partial class LocalRoomServer
             Hashtable t = new Hashtable();
             t[(byte)1] = (short)-21;
             t[(byte)2] = "Эта битва уже закончилась. Выбери другую в списке битв или нажми «В бой» ещё раз.";
-            Send(p, 82, t, -1, SendOptions.SendReliable, 0);
+            Send(p, 82, t, -1, DeliveryMethod.ReliableOrdered, 0);
             Log("join refused: unknown room '" + want + "' (" + p.Name + ")");
             return;
         }
@@ -355,7 +355,7 @@ public partial class LocalRoomServer
             t[(byte)1] = (short)-21;
             t[(byte)2] = "Эта битва для игроков до " + room.LvlMax + " уровня, а твоя боевая сила — " + p.PowerLvl
                 + " (уровень, снаряжение и зал). Выбери битву своей силы: там соперники равные.";
-            Send(p, 82, t, -1, SendOptions.SendReliable, 0);
+            Send(p, 82, t, -1, DeliveryMethod.ReliableOrdered, 0);
             Log("join refused: power " + p.PowerLvl + " > room max " + room.LvlMax + " (" + room.Name + ")");
             return;
         }
@@ -365,7 +365,7 @@ public partial class LocalRoomServer
             Hashtable t = new Hashtable();
             t[(byte)1] = (short)-21;
             t[(byte)2] = "Первые бои — в битвах для новичков («до " + BracketMax[0] + " ур.»): там соперники твоей силы. Эта битва откроется с " + 4 + "-й боевой силы.";
-            Send(p, 82, t, -1, SendOptions.SendReliable, 0);
+            Send(p, 82, t, -1, DeliveryMethod.ReliableOrdered, 0);
             Log("join refused: newbie power " + p.PowerLvl + " into " + room.Name + " (max " + room.LvlMax + ")");
             return;
         }
@@ -379,7 +379,7 @@ public partial class LocalRoomServer
         {
             Hashtable bounce = new Hashtable();
             bounce[(byte)1] = (short)-19;
-            Send(p, 82, bounce, -1, SendOptions.SendReliable, 0);
+            Send(p, 82, bounce, -1, DeliveryMethod.ReliableOrdered, 0);
             Log("kicked player " + p.UserId + " refused");
             return;
         }
@@ -397,7 +397,7 @@ public partial class LocalRoomServer
         p.Weapons = Loadout(p);
         { string ws = ""; foreach (LocalRoomServer.WeaponDef w in p.Weapons) ws += (w == null ? "-" : w.Id + ":" + w.SName) + " "; Log("actor " + p.Actor + " loadout " + ws); }
         Log("actor " + p.Actor + " (" + p.Name + ") joined room " + room.Name);
-        Send(p, 125, RoomSettings(room), -1, SendOptions.SendReliable, 0);
+        Send(p, 125, RoomSettings(room), -1, DeliveryMethod.ReliableOrdered, 0);
         // Players already ready in the room get this player's state.
         foreach (LocalRoomServer.Player q in Members(room))
         {
@@ -406,7 +406,7 @@ public partial class LocalRoomServer
             st[(byte)222] = (short)0;
             Hashtable up = new Hashtable(); up[p.Actor] = st;
             Hashtable fan = new Hashtable(); fan[99] = up;
-            SendRaw(q, fan, SendOptions.SendReliable, 0);
+            SendRaw(q, fan, DeliveryMethod.ReliableOrdered, 0);
         }
     }
 

@@ -49,7 +49,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         Hashtable h = new Hashtable();
         h[(byte)100] = Math.Max(p.Health, 0);
         h[(byte)99] = p.Energy;
-        Send(p, 85, h, p.Actor, SendOptions.SendReliable, 0);
+        Send(p, 85, h, p.Actor, DeliveryMethod.ReliableOrdered, 0);
         Log("fall actor " + p.Actor + " height " + height + " dmg " + dmg + " hp " + p.Health);
         if (p.Health <= 0) Kill(p, p, 0, 0);
     }
@@ -81,7 +81,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         r.ZPhaseAt = Now() + (phase == 3 ? 20000L : 0L);
         Hashtable h = new Hashtable();
         h[(byte)51] = phase;
-        foreach (Player m in Members(r)) Send(m, 73, h, m.Actor, SendOptions.SendReliable, 0);
+        foreach (Player m in Members(r)) Send(m, 73, h, m.Actor, DeliveryMethod.ReliableOrdered, 0);
         Log("zombie phase " + phase + " in " + r.Name);
     }
 
@@ -93,7 +93,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         h[(byte)99] = p.Energy;
         h[(byte)ExpRevenge] = p.ZClass;
         if (infector != null) h[(byte)97] = infector.Actor;
-        foreach (Player m in Members(r)) Send(m, 73, h, p.Actor, SendOptions.SendReliable, 0);
+        foreach (Player m in Members(r)) Send(m, 73, h, p.Actor, DeliveryMethod.ReliableOrdered, 0);
     }
 
     void MakeZombie(Player p, byte cls, Player infector) {
@@ -172,7 +172,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
                     Hashtable h = new Hashtable();
                     h[(byte)100] = z.Health;
                     h[(byte)99] = z.Energy;
-                    Send(z, 85, h, z.Actor, SendOptions.SendReliable, 0);
+                    Send(z, 85, h, z.Actor, DeliveryMethod.ReliableOrdered, 0);
                 }
             }
             if (r.ZPhase == 4 && r.ZWinner == 0) {
@@ -297,7 +297,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
             victim.Points = Math.Max(0, victim.Points - 1);
         }
         victim.LastZone = 0;
-        foreach (Player p in Members(r)) Send(p, 95, h, killer.Actor, SendOptions.SendReliable, 0);
+        foreach (Player p in Members(r)) Send(p, 95, h, killer.Actor, DeliveryMethod.ReliableOrdered, 0);
         if (victim.Enh.Contains(1)) Kamikaze(victim);
         Log("kill " + killer.Actor + " -> " + victim.Actor + " room " + r.Name
             + (suicide ? " (suicide)" : "")
@@ -317,7 +317,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         h[1] = type;
         h[2] = a;
         h[3] = b;
-        foreach (Player m in Members(r)) Send(m, 156, h, -1, SendOptions.SendReliable, 0);
+        foreach (Player m in Members(r)) Send(m, 156, h, -1, DeliveryMethod.ReliableOrdered, 0);
     }
 
     void HandleProgressAnswer(int userId, string body) {
@@ -408,7 +408,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
                     h[2] = 0;
                     h[3] = ToInt(e[4]);
                     h[4] = uid;
-                    foreach (Player m in Members(tgt.Room)) Send(m, 76, h, tgt.Actor, SendOptions.SendReliable, 0);
+                    foreach (Player m in Members(tgt.Room)) Send(m, 76, h, tgt.Actor, DeliveryMethod.ReliableOrdered, 0);
                     Log("achievement " + uid + " " + e[2]);
                 }
             }
@@ -429,14 +429,14 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         foreach (Player m in Members(r)) {
             Hashtable h = (Hashtable)board.Clone();
             h[(byte)89] = m.RoundMoney;
-            Send(m, 90, h, m.Actor, SendOptions.SendReliable, 0);
+            Send(m, 90, h, m.Actor, DeliveryMethod.ReliableOrdered, 0);
         }
     }
 
     // Echoes an event back to its own sender on channel 1.
     void MeleeEcho(Player p, int code, Hashtable data) {
         if (p.Peer == null || !p.InRoom) return;
-        Send(p, code, data, p.Actor, SendOptions.SendReliable, 1);
+        Send(p, code, data, p.Actor, DeliveryMethod.ReliableOrdered, 1);
     }
 
     // ---- wire helpers ----
@@ -518,6 +518,6 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         Geo.Near = geoNear;
         if (r == null) return;
         foreach (Player pl in Members(r))
-            if (pl.Alive) { geoNear.Add(pl.X); geoNear.Add(pl.Y); geoNear.Add(pl.Z); geoNear.Add(r.Team ? Math.Max(0, pl.Team) : 0); }
+            if (pl.Alive) { geoNear.Add(pl.X); geoNear.Add(pl.Y); geoNear.Add(pl.Z); geoNear.Add(r.Team ? Math.Max(0, (int)pl.Team) : 0); }
     }
 }

@@ -154,7 +154,7 @@ public partial class LocalRoomServer
         var userId = freeBotIds[freeBotIds.Count - 1];
         freeBotIds.RemoveAt(freeBotIds.Count - 1);
         var rnd = new Random(Environment.TickCount ^ userId * 7919);
-        var lo = Math.Max(1, r.LvlMin);
+        var lo = Math.Max(1, (int)r.LvlMin);
         var hi = Math.Max(lo, Math.Min(r.LvlMax, ExpWin));
         var hDist = MaxHumanLevel(r);
         if (hDist > 0)
@@ -204,10 +204,10 @@ public partial class LocalRoomServer
         brains[p.Actor] = b;
 
         var a = new Hashtable { { "name", r.Name } };
-        Handle(p, 124, a, 2);
+        Handle(p, 124, a, DeliveryMethod.ReliableOrdered);
         if (p.Room != r) { RemoveBot(b, "join refused"); return; }
         p.Ready = true;
-        Handle(p, 84, new Hashtable(), 2);
+        Handle(p, 84, new Hashtable(), DeliveryMethod.ReliableOrdered);
         b.SpawnAt = Now() + 2500 + rnd.Next(5000);
         BotLog("joined: " + name + " (" + userId + ", lvl " + level + ", skill " + b.Skill.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " + b.Style + ") joined " + r.Name);
         if (rnd.Next(100) < 25) Say(b, Hello[rnd.Next(Hello.Length)], 4000 + rnd.Next(6000));
@@ -228,7 +228,7 @@ public partial class LocalRoomServer
         byActor.Remove(p.Actor);
         if (r != null)
         {
-            foreach (var q in Members(r)) Send(q, 106, new Hashtable(), p.Actor, 2, 0);
+            foreach (var q in Members(r)) Send(q, 106, new Hashtable(), p.Actor, DeliveryMethod.ReliableOrdered, 0);
         }
         if (!freeBotIds.Contains(p.UserId)) freeBotIds.Insert(0, p.UserId);
         BotLog("left: " + p.Name + " " + (r != null ? r.Name : "") + " (" + why + ")");
@@ -384,7 +384,7 @@ public partial class LocalRoomServer
                     St(b.R).Says++;
                     var cc = new Hashtable();
                     cc[(byte)77] = text;
-                    Handle(b.P, 155, cc, 2);
+                    Handle(b.P, 155, cc, DeliveryMethod.ReliableOrdered);
                 }
                 if (now < b.NextThink) continue;
                 if (b.P.Room != geoCtxRoom || now != geoCtxAt)
@@ -620,7 +620,7 @@ public partial class LocalRoomServer
         c[(byte)89] = (byte)w.Type;
         c[(byte)250] = (byte)1;
         c[(byte)251] = ++b.Seq;
-        Handle(b.P, 98, c, 2);
+        Handle(b.P, 98, c, DeliveryMethod.ReliableOrdered);
     }
 
     private void Anim(Brain b, byte key)
@@ -630,7 +630,7 @@ public partial class LocalRoomServer
         var a = new Hashtable();
         a[(byte)58] = Now();
         a[(byte)59] = key;
-        Handle(b.P, 77, a, 4);
+        Handle(b.P, 77, a, DeliveryMethod.Unreliable);
     }
 
     #endregion

@@ -57,7 +57,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener
         Hashtable tt = new Hashtable();
         tt[(byte)1] = p.X; tt[(byte)2] = p.Y; tt[(byte)3] = p.Z; tt[(byte)4] = packed;
         tt[(byte)5] = ((b.Facing % 360) + 360) % 360; tt[(byte)7] = b.Facing; tt[(byte)8] = now;
-        Handle(p, 99, tt, SendOptions.UnreliableVal);
+        Handle(p, 99, tt, DeliveryMethod.Unreliable);
     }
 
     // feet height: the body position minus the nav map's feet offset
@@ -81,7 +81,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener
                 if (p.Team < 0 || (r.Team && !r.Zm)) ChooseTeam(b);
                 Hashtable sp = new Hashtable();
                 sp[(byte)239] = (p.Team < 0 ? (short)0 : p.Team);
-                Handle(p, 100, sp, SendOptions.ReliableVal);
+                Handle(p, 100, sp, DeliveryMethod.ReliableOrdered);
                 if (p.Alive) OnSpawn(b, now); else b.SpawnAt = now + 3000;
             }
             return;
@@ -407,7 +407,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener
         foreach (Player o in Members(r)) if (!ReferenceEquals(o, p)) { if (o.Team == 1) h++; else if (o.Team == 2) z++; }
         short t = (short)(h < z ? 1 : z < h ? 2 : 1 + rng.Next(2));
         Hashtable tt = new Hashtable(); tt[(byte)239] = t;
-        Handle(p, 156, tt, SendOptions.ReliableVal);
+        Handle(p, 156, tt, DeliveryMethod.ReliableOrdered);
     }
 
     void OnSpawn(Brain b, long now)

@@ -510,7 +510,7 @@ public partial class LocalRoomServer
     {
         var h = new Hashtable();
         h[(byte)200] = height; h[(byte)58] = Now();
-        Handle(b.P, (byte)77, h, SendOptions.SendReliable);
+        Handle(b.P, (byte)77, h, DeliveryMethod.ReliableOrdered);
     }
 
     // Play the first of the bot's taunts.
@@ -521,7 +521,7 @@ public partial class LocalRoomServer
         var h = new Hashtable();
         h[(byte)55] = ti; h[(byte)45] = 0;
         St(b.P.Room).Taunts++;
-        Handle(b.P, (byte)77, h, SendOptions.SendReliable);
+        Handle(b.P, (byte)77, h, DeliveryMethod.ReliableOrdered);
     }
 
     static Hashtable Vec(float x, float y, float z) { var v = new Hashtable(); v[(byte)1] = x; v[(byte)2] = y; v[(byte)3] = z; return v; }

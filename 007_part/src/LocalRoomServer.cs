@@ -9,7 +9,6 @@ using System.Threading;
 using LiteNetLib;
 using LiteNetLib.Layers;
 using LiteNetLib.Utils;
-using Photon.SocketServer;
 using UnityEngine;
 
 public partial class LocalRoomServer : MonoBehaviour, gd
@@ -70,7 +69,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 		ht[(byte)85] = (short)ev;
 		ht[(byte)84] = FlagTable(f);
 		foreach (Player m in Members(r))
-			Send(m, 89, ht, -1, SendOptions.SendReliable, 0);
+			Send(m, 89, ht, -1, DeliveryMethod.ReliableOrdered, 0);
 		Log("flag team " + f.Team + " event " + ev + " bearer " + f.Bearer);
 	}
 
@@ -176,7 +175,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 					Hashtable ht = new Hashtable();
 					ht[(byte)82] = PointTable(c);
 					foreach (Player pm in Members(r))
-						Send(pm, 88, ht, -1, SendOptions.SendReliable, 0);
+						Send(pm, 88, ht, -1, DeliveryMethod.ReliableOrdered, 0);
 				}
 			}
 		}
@@ -376,14 +375,14 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 			ht[(byte)9] = v.Reason;
 			ht[(byte)10] = p.Name;
 			ht[(byte)11] = t.Name;
-			foreach (Player m in Members(r)) Send(m, 70, ht, -1, SendOptions.SendReliable, 0);
+			foreach (Player m in Members(r)) Send(m, 70, ht, -1, DeliveryMethod.ReliableOrdered, 0);
 			Log("vote kick " + user + " by " + p.UserId);
 		}
 		else if (Val(data, 2) != null && r.Vote != null && r.Vote.Target == user)
 		{
 			if (!r.Vote.Voted.Add(p.UserId)) return;
 			if (Convert.ToBoolean(Val(data, 2))) r.Vote.Yes++; else r.Vote.No++;
-			foreach (Player m in Members(r)) Send(m, 70, VoteTable(r.Vote), -1, SendOptions.SendReliable, 0);
+			foreach (Player m in Members(r)) Send(m, 70, VoteTable(r.Vote), -1, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 
@@ -413,13 +412,13 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 		}
 		if (changed)
 			foreach (Player m in Members(r))
-				Send(m, 70, VoteTable(v), -1, SendOptions.SendReliable, 0);
+				Send(m, 70, VoteTable(v), -1, DeliveryMethod.ReliableOrdered, 0);
 		int n = Online(r);
 		if (now < v.Ends && v.Voted.Count < n - 1) return;
 		bool pass = v.Yes > n / 2;
 		Hashtable done = VoteTable(v);
 		done[(byte)2] = pass;
-		foreach (Player m in Members(r)) Send(m, 70, done, -1, SendOptions.SendReliable, 0);
+		foreach (Player m in Members(r)) Send(m, 70, done, -1, DeliveryMethod.ReliableOrdered, 0);
 		r.Vote = null;
 		Log("vote result " + v.Target + " yes " + v.Yes + " no " + v.No + " kicked " + pass);
 		if (!pass) return;
@@ -429,12 +428,12 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 			if (m.UserId != v.Target) continue;
 			Hashtable kicked = new Hashtable();
 			kicked[(byte)1] = (short)-16;
-			Send(m, 82, kicked, -1, SendOptions.SendReliable, 0);
+			Send(m, 82, kicked, -1, DeliveryMethod.ReliableOrdered, 0);
 			FlushProgress(m);
 			m.Room = null;
 			m.Alive = false;
 			foreach (Player r2 in Members(r))
-				Send(r2, 106, new Hashtable(), m.Actor, SendOptions.SendReliable, 0);
+				Send(r2, 106, new Hashtable(), m.Actor, DeliveryMethod.ReliableOrdered, 0);
 		}
 	}
 
@@ -516,10 +515,10 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 		pointStands = maps[0].Points;
 		Log("catalog weapons=" + catalog.Count + " playerState=" + playerStateDir + " rooms=" + rooms.Count);
 		net = new GameServer(this, null);
-		net.bss = false;
-		net.bsq = true;
+		net.AutoRecycle = false;
+		net.EnableStatistics = true;
 		net.ChannelsCount = 3;
-		net.bsa = 1;
+		net.UpdateTime = 1;
 		bool lan = RecoveryBootstrap.Argument("-local-bind", "") == "any";
 		bool started = lan
 			? net.Start(IPAddress.Any, IPAddress.IPv6Any, port)
