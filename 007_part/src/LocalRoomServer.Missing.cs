@@ -51,6 +51,7 @@ public partial class LocalRoomServer
     long serverEpoch, weekReadAt;
     int weekWeapon, weekSet;
     float nextFlush, nextSync, nextStatus, nextModPoll, closingUntil;
+    int modSince;
     double cpuLoad, cpuMs;
     long cpuAt;
     bool acRead, acEnforce;
@@ -78,7 +79,7 @@ public partial class LocalRoomServer
         {
             string a = WebGet(api + "/local/whois?ccid=" + Uri.EscapeDataString(ccid ?? "") + "&ip=" + Uri.EscapeDataString(ip ?? ""));
             name = JsonField(a, "name");
-            return ToInt(JsonField(a, "user"));
+            return ToInt(JsonField(a, "uid"));
         }
         catch { return 0; }
     }
@@ -171,24 +172,28 @@ public partial class LocalRoomServer
     }
     int W(string map) { int w; return mapWeight.TryGetValue(map, out w) ? w : 1; }
 
-    // Moderation lines from the web API every 15 s, on a pool thread.
+    // Moderation commands from the web API every 15 s, on a pool thread: "<index> <verb> <user> <minutes> <reason>" a line.
     void PollModeration()
     {
         if (Time.realtimeSinceStartup < nextModPoll) return;
         nextModPoll = Time.realtimeSinceStartup + 15f;
-        string url = apiBase + "/local/moderation";
+        string url = apiBase + "/local/moderation?since=" + modSince;
         ThreadPool.QueueUserWorkItem(delegate
         {
             try
             {
-                string[] l = WebGet(url).Split('\n');
-                lock (modCmds) foreach (string s in l) if (s.Trim() != "") modCmds.Add(s.Trim());
+                foreach (string s in WebGet(url).Split('\n'))
+                {
+                    string[] a = s.Trim().Split(' ');
+                    if (a.Length < 4) continue;
+                    lock (modCmds) { modCmds.Add(s.Trim()); modSince = Math.Max(modSince, ToInt(a[0]) + 1); }
+                }
             }
             catch { }
         });
     }
 
-    // mute <user> <until ms> | kick <user> | map <name> <weight> | featured <name> | bots <room size> <skill> <curve 0/1> | close <seconds>
+    // mute: no chat for the minutes given (0 = for ever); kick and ban: out of the server.
     void ApplyModeration()
     {
         List<string> l;
@@ -196,29 +201,18 @@ public partial class LocalRoomServer
         foreach (string c in l)
         {
             string[] a = c.Split(' ');
-            try
-            {
-                switch (a[0])
-                {
-                    case "mute": if (long.Parse(a[2]) > Now()) muted[ToInt(a[1])] = long.Parse(a[2]); else muted.Remove(ToInt(a[1])); break;
-                    case "kick":
-                        foreach (Player p in new List<Player>(byActor.Values))
-                            if (p.UserId == ToInt(a[1]) && p.Peer != null)
-                            {
-                                Hashtable k = new Hashtable();
-                                k[(byte)1] = (short)-16;
-                                Send(p, 82, k, -1, DeliveryMethod.ReliableOrdered, 0);
-                                refusedAt[p.Peer] = Time.realtimeSinceStartup;
-                            }
-                        break;
-                    case "map": mapWeight[a[1]] = ToInt(a[2]); showcaseOrderHour = -1; break;
-                    case "featured": mapFeatured = a.Length > 1 ? a[1] : ""; showcaseOrderHour = -1; break;
-                    case "bots": botsRoomSize = ToInt(a[1]); botsSkill = float.Parse(a[2], CultureInfo.InvariantCulture); botsCurve = a[3] == "1"; break;
-                    case "close": closingUntil = Time.realtimeSinceStartup + ToInt(a[1]); break;
-                }
-                Log("moderation: " + c);
-            }
-            catch (Exception e) { Log("moderation '" + c + "': " + e.Message); }
+            int uid = ToInt(a[2]), minutes = ToInt(a[3]);
+            if (a[1] == "mute") muted[uid] = Now() + (minutes > 0 ? minutes : 5256000) * 60000L;
+            if (a[1] == "kick" || a[1] == "ban")
+                foreach (Player p in byActor.Values)
+                    if (p.UserId == uid && p.Peer != null)
+                    {
+                        Hashtable k = new Hashtable();
+                        k[(byte)1] = (short)-16;
+                        Send(p, 82, k, -1, DeliveryMethod.ReliableOrdered, 0);
+                        refusedAt[p.Peer] = Time.realtimeSinceStartup;
+                    }
+            Log("moderation: " + c);
         }
     }
 
@@ -238,11 +232,11 @@ public partial class LocalRoomServer
     void FlushProgress(Player p)
     {
         if (p.UserId <= 0 || IsBot(p.UserId) || p.DExp + p.DMoney + p.DmgMoneyCarry + p.DKills + p.DDeaths + p.DShots + p.DSeconds + p.DPicks == 0 && p.RoundJson == "") return;
-        StringBuilder j = new StringBuilder("{\"user\":").Append(p.UserId);
+        StringBuilder j = new StringBuilder("{\"uid\":").Append(p.UserId);
         int[] v = { p.DExp, p.DMoney + p.DmgMoneyCarry, p.DKills, p.DDeaths, p.DShots, p.DHits, p.DWins, p.DLosses, p.DWinMode, p.DSeconds, p.DPicks,
             p.DHeads, p.DDoms, p.DStreakBest, p.DZmInfects, p.DZmKills, p.DZmHeads, p.DZmCarriers, p.ClanTreasury };
         string[] k = { "exp", "money", "kills", "deaths", "shots", "hits", "wins", "losses", "winMode", "seconds", "picks",
-            "heads", "doms", "streak", "zmInfects", "zmKills", "zmHeads", "zmCarriers", "clanTreasury" };
+            "headshots", "doms", "streak", "zmInfects", "zmKills", "zmHeads", "zmCarriers", "clanTreasury" };
         for (int i = 0; i < k.Length; i++) j.Append(",\"").Append(k[i]).Append("\":").Append(v[i]);
         j.Append(",\"weapons\":{");
         bool first = true;
@@ -251,7 +245,7 @@ public partial class LocalRoomServer
             j.Append(first ? "" : ",").Append('"').Append(w.Key).Append("\":[").Append(string.Join(",", w.Value)).Append(']');
             first = false;
         }
-        j.Append("},\"killed\":[").Append(string.Join(",", p.DKilledUids)).Append("],\"killedBy\":[").Append(string.Join(",", p.DKilledBy))
+        j.Append("},\"killed\":[").Append(string.Join(",", p.DKilledUids)).Append("],\"killed_by\":[").Append(string.Join(",", p.DKilledBy))
             .Append("],\"round\":").Append(p.RoundJson == "" ? "null" : p.RoundJson).Append('}');
         p.DExp = p.DMoney = p.DmgMoneyCarry = p.DKills = p.DDeaths = p.DShots = p.DHits = p.DWins = p.DLosses = p.DWinMode = p.DSeconds = p.DPicks = 0;
         p.DHeads = p.DDoms = p.DStreakBest = p.DZmInfects = p.DZmKills = p.DZmHeads = p.DZmCarriers = p.ClanTreasury = 0;
