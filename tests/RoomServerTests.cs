@@ -177,8 +177,9 @@ namespace Tests
             Start();
             Client c = Login(1);
             Hashtable list = c.Last(86);
-            Assert.True(list.ContainsKey(Arena) && list.ContainsKey(Ctf) && list.ContainsKey(Cp));
-            Assert.Equal("Arena_3lvl", ((string[])list[Arena])[0]);
+            string mine = Arena + " (до 10 ур.)";                    // the rooms of the player's strength bracket
+            Assert.True(list.ContainsKey(mine) && list.ContainsKey(Ctf + " (до 10 ур.)") && !list.ContainsKey(Arena));
+            Assert.Equal("Arena_3lvl", ((string[])list[mine])[0]);
             c.Send(124, H("name", Arena));
             Assert.True(Pump(() => c.Last(125) != null));
             Assert.Equal(Arena, c.Last(125)["name"]);
@@ -344,7 +345,7 @@ namespace Tests
         public void BotsJoinAShowcaseRoom()
         {
             Start("-local-bots", "-local-bots-showcase", "1");
-            Assert.True(Pump(() => System.Text.RegularExpressions.Regex.IsMatch(Text(Path.Combine(rs, "status.json")), "\"user\":1\\d\\d,"), 20));
+            Assert.True(Pump(() => System.Text.RegularExpressions.Regex.IsMatch(Text(Path.Combine(rs, "status.json")), "\"user\":1\\d\\d,[^}]*\"moves\":[1-9]"), 20));
             Assert.Contains("[bots] nav Arena_3lvl", Text(Path.Combine(rs, "server.log")));
         }
 
