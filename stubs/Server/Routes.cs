@@ -54,7 +54,7 @@ namespace Server
             w.On("/api/cases", CaseList);
             w.OnPrefix("/img/cases/", q => Reply.Bytes(Pictures.Png("case:" + q.Rest, 128), "image/png"));
             w.On("/api/game/banner", q => Reply.Bytes(Pictures.Png("banner:" + q["k"], 256), "image/png"));
-            w.OnPrefix("/api/game/bank/asset/", q => Reply.Bytes(Pictures.Png("asset:" + q.Rest, 64), "image/png"));
+            w.OnPrefix("/api/game/bank/asset/", q => Reply.Bytes(Pictures.Asset(q.Rest), "image/png"));
 
             w.On("/api/account/game", AccountGame);
             w.On("/api/account/device/start", DeviceStart);
@@ -67,7 +67,6 @@ namespace Server
             w.On("/api/game/client/flags", q => Reply.Json(new JsonObject { ["result"] = true, ["team"] = Me(q).Team ? 1 : 0 }));
             w.On("/api/game/client/stuck", Telemetry);
             w.On("/api/game/client/net", Telemetry);
-            w.On("/api/game/voice/ticket", VoiceTicket);
             w.On("/api/game/arena", Arena);
             w.On("/api/game/shelf", Shelf);
             w.On("/api/game/shelf/seen", ShelfSeen);
@@ -122,7 +121,11 @@ namespace Server
             var a = Me(q);
             var items = new JsonArray();
             foreach (var i in a.Items.Where(x => x.Until == 0 || x.Until > State.Now))
-                items.Add(new JsonObject { ["itype"] = i.Type, ["id"] = i.Id, ["w_id"] = i.Id, ["eD"] = i.Until, ["xe"] = i.Until == 0 ? 0 : i.Until - State.Now });
+            {
+                var o = new JsonObject { ["itype"] = i.Type, ["id"] = i.Id, ["w_id"] = i.Id, ["eD"] = i.Until, ["xe"] = i.Until };
+                if (i.Type == 2) o["icon_url"] = Pictures.IconUrl("enhancer" + i.Id);
+                items.Add(o);
+            }
             return Ok(new JsonObject { ["data"] = new JsonObject { ["items"] = items }, ["st"] = State.Now });
         }
 
@@ -267,6 +270,8 @@ namespace Server
         // case id, DP price, KB price, then KB prizes
         static readonly int[][] BankCases = { new[] { 1, 5, 400, 100, 300, 800 }, new[] { 2, 20, 1500, 500, 1500, 5000 } };
 
+        string lastRoll;
+
         JsonObject Money(Account a) { return new JsonObject { ["result"] = true, ["donate_points"] = a.Dp, ["contrabucks"] = a.Kb, ["vcur"] = a.Kb }; }
 
         Reply Economy(Req q, string op)
@@ -282,7 +287,7 @@ namespace Server
                 a.Rev++;
             }
             var m = Money(a);
-            if (op == "open") { m["roll_id"] = S.Rolls.Keys.Last(); m["prize_kb"] = int.Parse(S.Rolls.Values.Last().Split('|')[2]); }
+            if (op == "open") { m["roll_id"] = lastRoll; m["prize_kb"] = int.Parse(S.Rolls[lastRoll].Split('|')[2]); }
             m["operation_id"] = Q(q, "operation_id");
             return Reply.Json(m);
         }
@@ -313,7 +318,7 @@ namespace Server
                     if (dpPay) a.Dp -= cost; else a.Kb -= cost;
                     int prize = 0;
                     for (int i = 0; i < n; i++) prize += c[3 + S.Dice.Next(3)];
-                    S.Rolls[State.Hex(12)] = a.Ccid + "|" + c[0] + "|" + prize;
+                    S.Rolls[lastRoll = State.Hex(12)] = a.Ccid + "|" + c[0] + "|" + prize;
                     return null;
                 case "resolve":
                     string roll; 
@@ -468,15 +473,6 @@ namespace Server
             return Reply.Json(new JsonObject { ["result"] = true });
         }
 
-        Reply VoiceTicket(Req q)
-        {
-            var a = Me(q);
-            if (S.BanOf(a.Uid) != null) return Reply.Fail("banned");
-            string t = State.Hex(16);
-            S.Tickets[t] = a.Ccid;
-            return Ok(new JsonObject { ["ticket"] = t, ["uid"] = a.Uid, ["name"] = a.Nick, ["expires"] = State.Now + 300 });
-        }
-
         // ---- the room server's calls
 
         // The session check of a connecting player: its user id, 0 when the session is refused.
@@ -490,14 +486,13 @@ namespace Server
             return Reply.Json(new JsonObject { ["uid"] = a.Uid, ["name"] = a.Nick, ["level"] = a.Level, ["exp"] = a.Exp, ["clan"] = c == null ? 0 : c.Id, ["clanTag"] = c == null ? "" : c.Tag, ["clanArm"] = c == null ? 0 : c.Arms });
         }
 
-        // One player's counters after a round: money, experience, quest and clan task progress, boxes.
-        // Fields: uid, exp, money, and counters kills, deaths, headshots, hits, assists, close, wins,
-        // losses, full, streaks5, rounds, seconds; optional killed_by [uids], round {k,hs,hi,as,cl,won,full,s5}.
-        static readonly string[][] RoundKeys = { new[] { "k", "kills" }, new[] { "hs", "headshots" }, new[] { "hi", "hits" }, new[] { "as", "assists" },
-            new[] { "cl", "close" }, new[] { "won", "wins" }, new[] { "full", "full" }, new[] { "s5", "streaks5" } };
-        static readonly string[] Counters = { "kills", "deaths", "headshots", "hits", "assists", "close", "wins", "losses", "full", "streaks5", "rounds", "seconds" };
+        // One player's counters since the last upload (the room server's FlushProgress): uid, exp, money,
+        // clanTreasury and the counters kills, deaths, headshots, hits, wins, losses, seconds; killed_by [uids];
+        // round {as,cl,full,s5,..} or null, which adds a round played and its assists, close kills, full matches, streaks.
+        static readonly string[][] RoundKeys = { new[] { "as", "assists" }, new[] { "cl", "close" }, new[] { "full", "full" }, new[] { "s5", "streaks5" } };
+        static readonly string[] Counters = { "kills", "deaths", "headshots", "hits", "wins", "losses", "seconds" };
 
-        int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
+        static int N(JsonNode n) { int v; return n is JsonValue j && int.TryParse(j.ToString(), out v) ? v : n is JsonValue b && b.ToString() == "true" ? 1 : 0; }
 
         Reply Progress(Req q)
         {
@@ -510,8 +505,8 @@ namespace Server
             foreach (var k in Counters) got[k] = N(o[k]);
             if (o["round"] is JsonObject r)
             {
-                foreach (var k in RoundKeys) got[k[1]] += N(r[k[0]]);
-                got["rounds"]++;
+                foreach (var k in RoundKeys) got[k[1]] = N(r[k[0]]);
+                got["rounds"] = 1;
             }
             var before = Quests.Today(a).Where(t => t.Complete).Select(t => t.Id).ToList();
             int kills0 = a.Stat("kills");
@@ -519,7 +514,7 @@ namespace Server
             S.CommunityKills += got["kills"];
             a.Cap += got["kills"] + 5 * got["wins"];
             var c = S.ClanOf(a);
-            if (c != null) c.Exp += exp / 10;
+            if (c != null) { c.Exp += exp / 10; c.Money += N(o["clanTreasury"]); }
             if (o["killed_by"] is JsonArray by) foreach (var x in by) { int k; a.KilledBy.TryGetValue(N(x), out k); a.KilledBy[N(x)] = k + 1; }
             for (int i = 0; i < got["wins"]; i++) NewBox(a);
             var qmsg = new JsonArray();
