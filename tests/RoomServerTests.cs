@@ -19,6 +19,7 @@ namespace Tests
             Zombies = "Зона-Z: заражение";
         readonly List<Client> clients = new List<Client>();
         Server.WebServer web;
+        Server.WebServer Web { get { return web ?? (web = Server.WebServer.Start(FreeTcp())); } }
         GameObject host;
         string rs;
         int port, masterPort;
@@ -92,14 +93,13 @@ namespace Tests
         // The server as the program starts it: its switches on the command line, then AddComponent and frames.
         void Start(params string[] extra)
         {
-            web = Server.WebServer.Start(FreeTcp());
             rs = Path.Combine(Dir, "rs");
             Copy(Source(), rs);
             string maps = Path.Combine(rs, "maps");
             port = FreeUdp();
             masterPort = FreeUdp();
             List<string> a = new List<string> { "game", "-local-server", "-local-server-port", port.ToString(), "-local-master-port", masterPort.ToString(),
-                "-local-api", "http://127.0.0.1:" + web.Port, "-local-map", "Arena_3lvl",
+                "-local-api", "http://127.0.0.1:" + Web.Port, "-local-map", "Arena_3lvl",
                 "-local-spawns", Path.Combine(maps, "Arena_3lvl-spawns.json"), "-local-items", Path.Combine(maps, "Arena_3lvl-items.json"),
                 "-local-modes", Path.Combine(maps, "Arena_3lvl-modes.json"), "-local-maps", "Zombi", "-local-maps-dir", maps,
                 "-local-catalog", Path.Combine(rs, "catalog.txt"), "-local-wear", Path.Combine(rs, "wear.txt"), "-local-sets", Path.Combine(rs, "sets.txt"),
@@ -330,8 +330,8 @@ namespace Tests
         [Fact] // job 18: chat reaches the room; a player muted by moderation gets the moderator's note instead
         public void ChatAndModeratorMute()
         {
+            lock (Web.State) Web.State.Moderation.Add("mute 2 10 spam");
             Start();
-            lock (web.State) web.State.Moderation.Add("mute 2 10 spam");
             Client a = Enter(1, Arena, -1), b = Enter(2, Arena, -1);
             Assert.True(Pump(() => Text(Path.Combine(rs, "server.log")).Contains("moderation: 0 mute 2")));
             a.Send(155, H((byte)77, "привет", (byte)80, (byte)253));
