@@ -662,7 +662,7 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool threeD, bool stream) { return Create(name, lengthSamples, channels, frequency, stream); }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r) { return Create(name, lengthSamples, channels, frequency, stream, r, null); }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback r, PCMSetPositionCallback p) { AudioClip c = Create(name, lengthSamples, channels, frequency, stream); c.reader = r; c.setPosition = p; return c; }
-        internal PCMReaderCallback reader; internal PCMSetPositionCallback setPosition;
+        internal PCMSetPositionCallback setPosition;
         public int samples { get { return ch == 0 ? 0 : data.Length / ch; } }
         public int channels { get { return ch; } }
         public int frequency { get { return freq; } }
@@ -686,19 +686,10 @@ namespace UnityEngine
     public partial class AudioSource : Behaviour
     {
         bool playing; float started;
-        static List<AudioSource> all = new List<AudioSource>();
-        public AudioSource() { all.Add(this); }
-        // No audio device: each frame a playing streamed clip is read for the frame's samples, and every
-        // OnAudioFilterRead(float[], int) on an object with an AudioSource or AudioListener gets the frame's (silent) stereo block.
+        // No audio device: every OnAudioFilterRead(float[], int) on an object with an AudioSource or AudioListener
+        // gets the frame's (silent) stereo block; streamed clips are read by Pump.
         internal static void Tick(float dt)
         {
-            all.RemoveAll(a => a.destroyed);
-            foreach (AudioSource a in all.ToArray())
-                if (a.enabled && a.go != null && a.go.activeInHierarchy && a.playing && a.clip != null && a.clip.reader != null)
-                {
-                    int n = (int)Math.Round(a.clip.frequency * dt * a.pitch);
-                    if (n > 0) try { a.clip.reader(new float[n * a.clip.channels]); } catch (Exception e) { Debug.LogException(e); }
-                }
             int frames = (int)Math.Round(AudioSettings.outputSampleRate * dt);
             if (frames <= 0) return;
             foreach (MonoBehaviour b in Loop.behaviours.ToArray())
