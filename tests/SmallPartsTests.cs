@@ -159,7 +159,8 @@ namespace Tests
             try
             {
                 File.WriteAllText(Path.Combine(Dir, "ccserver.cfg"), "base_url = http://127.0.0.1:" + web.Port + "/\nccid = menu-sync-test\n");
-                Host.Program.Start(Data);
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
                 if (GameObject.Find("MainMenu") == null) new GameObject("MainMenu").AddComponent<MainMenu>();
                 Assert.True(Until(() => { lock (web.State) return web.State.Accounts.ContainsKey("menu-sync-test"); }));
             }
@@ -172,7 +173,7 @@ namespace Tests
         [Fact] // host: entering a battle starts 004's respawn watchdog, 005's reload coordinator and 015's weapon observer
         public void EnteringABattleStartsTheBattleRuntimes()
         {
-            Host.Program.Start(Data);
+            Host.Program.Open(Data);
             Host.Program.Run("battle enter");
             Assert.Contains("loaded version=4", Text(Path.Combine(Data, "cc_respawn_lifecycle.log")));
             Assert.Contains("runtime loaded", Text(Path.Combine(Data, "cc_weapon_transport.log")));

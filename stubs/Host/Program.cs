@@ -21,7 +21,7 @@ namespace Host
 
         // Where the game starts its parts: when, assembly, type, static method.
         static readonly string[][] Starts = {
-            new[] { "start", "Assembly-CSharp", "GameScenes", "Install" },
+            new[] { "open", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
@@ -41,7 +41,10 @@ namespace Host
                 if (args[i] == "--script") script = args[i + 1];
             }
             object web = Load("Server") == null ? null : Web();
-            Start(data);
+            Open(data);
+            Call("start", null);
+            // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
+            if (Type.GetType("RecoveryBootstrap, Assembly-CSharp") == null) SceneManager.LoadScene("MainMenu");
             TextReader input = script == null ? Console.In : new StreamReader(script);
             string line;
             while ((line = input.ReadLine()) != null && line.Trim() != "quit")
@@ -66,17 +69,15 @@ namespace Host
             catch (Exception e) { Console.WriteLine("web server stand-in not started on " + port + ": " + (e.InnerException ?? e).Message); return null; }
         }
 
-        // What the game's start does: data folder, parts, first starts, first scene.
-        public static void Start(string data)
+        // The data folder, the parts, and the starts hooked to the scenes (the game's own hook first).
+        public static void Open(string data)
         {
             Directory.CreateDirectory(data);
             StandIn.DataFolder = Path.GetFullPath(data);
             foreach (string part in Parts) if (Load(part) == null) Console.WriteLine(part + ": not built, skipped");
+            Call("open", null);
             StandIn.SceneLoad -= Scene;
             StandIn.SceneLoad += Scene;
-            Call("start", null);
-            // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
-            if (Type.GetType("RecoveryBootstrap, Assembly-CSharp") == null) SceneManager.LoadScene("MainMenu");
         }
 
         static void Scene(string name)
