@@ -95,7 +95,8 @@ namespace Host
             foreach (string[] s in Starts)
             {
                 if (s[0] != when) continue;
-                Type type = Load(s[1]) == null ? null : Load(s[1]).GetType(s[2]);
+                Assembly part = Load(s[1]);
+                Type type = part == null ? null : part.GetType(s[2]);
                 if (type == null) { Console.WriteLine(s[2] + ": not in the build, skipped"); continue; }
                 try { type.GetMethod(s[3], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
                 catch (TargetInvocationException e) { Debug.LogError(s[2] + " start failed: " + e.InnerException); }
@@ -120,10 +121,12 @@ namespace Host
                 default: return "unknown command: " + w[0] + "\n";
             }
             StringWriter o = new StringWriter();
-            foreach (StandIn.Drawn d in StandIn.Screen)
-                o.WriteLine("  " + d.Kind + " " + d.Rect.x + "," + d.Rect.y + "," + d.Rect.width + "," + d.Rect.height + " " + d.Text);
-            if (logged > StandIn.Logged.Count) logged = 0;
-            for (; logged < StandIn.Logged.Count; logged++) o.WriteLine("log: " + StandIn.Logged[logged]);
+            foreach (StandIn.Drawn d in StandIn.Screen) o.WriteLine("  " + d);
+            lock (StandIn.Logged)
+            {
+                if (logged > StandIn.Logged.Count) logged = 0;
+                for (; logged < StandIn.Logged.Count; logged++) o.WriteLine("log: " + StandIn.Logged[logged]);
+            }
             return o.ToString();
         }
 
