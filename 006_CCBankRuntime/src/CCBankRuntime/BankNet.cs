@@ -174,7 +174,7 @@ namespace CCBankRuntime
         private static void Callback(int lane, Delegate done, string body)
         {
             if (done == null) return;
-            try { done.DynamicInvoke(body); }
+            try { done.DynamicInvoke(body, null); }
             catch (Exception e) { UnityEngine.Debug.LogWarning("[CCNetcode] bank transport: the module's callback of lane " + lane + " threw " + e.GetType().Name); }
         }
 

@@ -245,21 +245,29 @@ namespace CCBankRuntime
 
         public static void OpenBank()
         {
-            if (RecoveryBootstrap.ShopRedirect("bank", null)) return;
+            if (ShopRedirect("bank", null)) return;
             Ensure().Launch("bank");
         }
 
         public static void OpenOffers()
         {
-            if (RecoveryBootstrap.ShopRedirect("actions", null)) return;
+            if (ShopRedirect("actions", null)) return;
             Ensure().Launch("actions");
         }
 
         public static void OpenOffersFromAction(object target)
         {
-            if (RecoveryBootstrap.ShopRedirect("actions", target)) return;
+            if (ShopRedirect("actions", target)) return;
             string focus = SafeMenuFocus(target, "banner:");
             Ensure().Launch(ActionTabForFocus(focus), focus);
+        }
+
+        // RecoveryBootstrap lives in the game's assembly, which references this one: reached by name.
+        private static bool ShopRedirect(string kind, object arg)
+        {
+            Type boot = FindGameType("RecoveryBootstrap");
+            MethodInfo redirect = boot == null ? null : boot.GetMethod("ShopRedirect", BindingFlags.Public | BindingFlags.Static);
+            return redirect != null && (bool)redirect.Invoke(null, new object[] { kind, arg });
         }
 
         private static string ActionTabForFocus(string focus)
@@ -269,7 +277,7 @@ namespace CCBankRuntime
 
         public static void OpenPackage(object package)
         {
-            if (RecoveryBootstrap.ShopRedirect("package", package)) return;
+            if (ShopRedirect("package", package)) return;
             int packageId;
             try { packageId = Convert.ToInt32(package); }
             catch { packageId = 0; }
