@@ -17,12 +17,14 @@ namespace Tests
     {
         readonly Server.WebServer web = Server.WebServer.Start(0);
         readonly string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
+        const string Ccid = "bank-test";
 
         public BankTests()
         {
             Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
             Host.Program.Start(Data);
-            StandIn.Frame();
+            RecoveryBootstrap.Continue(Ccid);   // what the login screen does once the player signed in
+            StandIn.Frames(3);
             ClearBan();
         }
 
@@ -41,7 +43,7 @@ namespace Tests
 
         static bool Said(string part) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(part)); }
         string PaymentLog() { return Text(Path.Combine(Dir, "ccbank_payment.log")); }
-        Server.Account Player() { lock (web.State) return web.State.Accounts.Values.FirstOrDefault(); }
+        Server.Account Player() { lock (web.State) return web.State.Account(Ccid); }
 
         static bool Banned() { return (bool)typeof(BanNotice).GetProperty("IsForced", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
 
@@ -68,12 +70,12 @@ namespace Tests
             typeof(BankOverlay).GetMethod("SendEconomyRequest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { request });
         }
 
-        [Fact] // job 1: the game's bank button; without the browser host the game's shop redirect opens the bank on the site
+        [Fact] // job 1: the game's bank button; without the browser host the in-game bank cannot show it, the site opens it
         public void BankButtonWithoutTheBrowserHostOpensTheBankOnTheSite()
         {
             BankOverlay.OpenBank();
             Assert.True(Said("off-screen CEF host is missing"));
-            Assert.True(For(() => Said("kabinet?razdel=popolnit") || Said("/kabinet"), 5f));
+            Assert.True(For(() => Said("OpenURL") && Said("kabinet%3Frazdel%3Dpopolnit"), 5f));
             Assert.False(OffscreenOverlay.IsBankVisible);
         }
 
