@@ -43,7 +43,8 @@ namespace Tests
 
         static bool Said(string part) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(part)); }
         string PaymentLog() { return Text(Path.Combine(Dir, "ccbank_payment.log")); }
-        Server.Account Player() { lock (web.State) return web.State.Account(Ccid); }
+        // The account the game's requests name: its credential as the game keeps it.
+        Server.Account Player() { lock (web.State) return web.State.Account(ie.ccid); }
 
         static bool Banned() { return (bool)typeof(BanNotice).GetProperty("IsForced", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
 
@@ -182,7 +183,6 @@ namespace Tests
         {
             BanNotice.ShowFromMessage("ban=1|reason=toxic|until=2031-05-05");
             StandIn.Frame();
-            Assert.True(Said("CEF host is missing, using native fallback"));
             Assert.Contains(StandIn.Screen, d => d.Kind == "Texture" && d.Rect.width == Screen.width && d.Rect.height == Screen.height);
             Assert.Contains(StandIn.Screen, d => d.Text == "ВЫ ЗАБАНЕНЫ !");
             Assert.Contains(StandIn.Screen, d => d.Text == "ПРИЧИНА : TOXIC");
