@@ -660,3 +660,23 @@ public partial class CharacterCameraManager : MonoBehaviour
     void Awake() { Instance = this; }
     public void SetCharacterQuality(QualityLevel level) { Quality = level; }
 }
+
+// A ragdoll body's push: a steady force (Vector) on its rigidbody; it stays kinematic until lastKinematic.
+public partial class RigidBodyForce : MonoBehaviour
+{
+    public long lastKinematic;
+    public Vector3 Vector;
+
+    void FixedUpdate()
+    {
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body == null || TimeManager.Instance != null && TimeManager.Instance.NetworkTime < lastKinematic) return;
+        body.AddForce(Vector, ForceMode.Force);
+    }
+}
+
+// A hit-box part of a player; Root is the player's top transform.
+public partial class Item : MonoBehaviour
+{
+    public Transform Root;
+}
