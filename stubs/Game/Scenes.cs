@@ -1,6 +1,7 @@
 // Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
-// FirstLoading, which goes on to MainMenu; MainMenu holds the menu (013's MainMenu draws it) and the lobby
-// controller; every other scene is a battle map and holds the battle's managers, the HUD and the local fighter.
+// FirstLoading, which goes on to MainMenu; MainMenu holds the menu (013's MainMenu draws it), the options window
+// and the lobby controller, and loads the inventory once; every other scene is a battle map and holds the battle's
+// managers, the HUD, the chat and the local fighter.
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -27,12 +28,22 @@ public static partial class GameScenes
     {
         if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
         MainNetworkController.Ensure();
-        if (scene == "MainMenu") { new GameObject("MainMenu").AddComponent<MainMenu>(); return; }
+        if (scene == "MainMenu")
+        {
+            GameObject menu = new GameObject("MainMenu");
+            menu.AddComponent<OptionPopup>();
+            menu.AddComponent<MainMenu>();
+            if (!fi.Instance.bmg) fi.Instance.Load();
+            return;
+        }
         if (scene == "Main") return;
         GameObject battle = new GameObject("Battle");
         battle.AddComponent<TimeManager>();
         battle.AddComponent<PlayerManager>();
         battle.AddComponent<GameHUD>();
+        battle.AddComponent<OptionPopup>();
+        battle.AddComponent<CharacterCameraManager>();
+        battle.AddComponent<bk>();
         GameObject fighter = new GameObject("Fighter");
         fighter.AddComponent<CharacterController>();
         fighter.AddComponent<PlayerLocal>();
