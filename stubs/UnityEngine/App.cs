@@ -54,6 +54,7 @@ namespace UnityEngine
                 Loop.RunRoutines(false);
                 Animation.Tick(Time.deltaTime); AudioSource.Tick(Time.unscaledDeltaTime);
                 Loop.Each("LateUpdate", b => b.started);
+                AudioSource.Pump(deltaTime);
                 Camera.RenderAll();
                 GUI.Frame();
                 Loop.RunRoutines(true);

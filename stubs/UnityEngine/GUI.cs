@@ -312,7 +312,21 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; }
         public static string tooltip { get; set; }
         internal static Vector2 offset;
-        static Stack<Vector2> groups = new Stack<Vector2>();
+        internal static Rect clip;
+        static Stack<KeyValuePair<Vector2, Rect>> groups = new Stack<KeyValuePair<Vector2, Rect>>();
+        // Groups, scroll views and windows clip what they hold: a control outside the clip is neither drawn nor clickable.
+        static void Push(Rect r, Vector2 scroll)
+        {
+            groups.Push(new KeyValuePair<Vector2, Rect>(offset, clip));
+            Rect a = new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height);
+            clip = Rect.MinMaxRect(Math.Max(a.xMin, clip.xMin), Math.Max(a.yMin, clip.yMin), Math.Min(a.xMax, clip.xMax), Math.Min(a.yMax, clip.yMax));
+            offset += r.position - scroll;
+        }
+        internal static bool Visible(Rect r)
+        {
+            float x = r.x + offset.x, y = r.y + offset.y;
+            return clip.width > 0 && clip.height > 0 && x + r.width >= clip.xMin && x <= clip.xMax && y + r.height >= clip.yMin && y <= clip.yMax;
+        }
         static string nextName, focusName;
         internal static bool typedUsed;
         internal static Rect last;
@@ -322,7 +336,7 @@ namespace UnityEngine
         static void Begin()
         {
             color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = "";
-            skinV = null; offset = Vector2.zero; groups.Clear(); GUILayout.Reset();
+            skinV = null; offset = Vector2.zero; clip = new Rect(0, 0, Screen.width, Screen.height); groups.Clear(); GUILayout.Reset();
         }
 
         internal static void Frame()
@@ -369,14 +383,14 @@ namespace UnityEngine
         internal static void Draw(string kind, Rect r, string text)
         {
             last = r;
-            if (Event.current.type == EventType.Repaint) StandIn.drawing.Add(new StandIn.Drawn { Kind = kind, Rect = new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height), Text = text ?? "" });
+            if (Event.current.type == EventType.Repaint && Visible(r)) StandIn.drawing.Add(new StandIn.Drawn { Kind = kind, Rect = new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height), Text = text ?? "" });
         }
         internal static bool Clicked(string text)
         {
             if (StandIn.click == null || text != StandIn.click && GUIStyle.Plain(text) != StandIn.click || Event.current.type != EventType.MouseUp || !enabled) return false;
             StandIn.click = null; changed = true; GUIUtility.keyboardControl = 0; return true;
         }
-        internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Clicked(text); }
+        internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Visible(r) && Clicked(text); }
         internal static string Edit(string kind, Rect r, string text, int max)
         {
             string name = nextName; nextName = null; text = text ?? "";
@@ -471,13 +485,13 @@ namespace UnityEngine
         public static void DrawTexture(Rect r, Texture t, ScaleMode m, bool alphaBlend, float aspect) { Draw("Texture", r, T(t)); }
         public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect uv) { Draw("Texture", r, T(t)); }
         public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect uv, bool alphaBlend) { Draw("Texture", r, T(t)); }
-        public static void BeginGroup(Rect r) { groups.Push(offset); offset += r.position; }
+        public static void BeginGroup(Rect r) { Push(r, Vector2.zero); }
         public static void BeginGroup(Rect r, string text) { Draw("Box", r, text); BeginGroup(r); }
         public static void BeginGroup(Rect r, GUIStyle s) { BeginGroup(r); }
         public static void BeginGroup(Rect r, string text, GUIStyle s) { BeginGroup(r, text); }
         public static void BeginGroup(Rect r, GUIContent c, GUIStyle s) { BeginGroup(r, T(c)); }
-        public static void EndGroup() { if (groups.Count > 0) offset = groups.Pop(); }
-        public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view) { groups.Push(offset); offset += r.position - pos; return pos; }
+        public static void EndGroup() { if (groups.Count > 0) { KeyValuePair<Vector2, Rect> g = groups.Pop(); offset = g.Key; clip = g.Value; } }
+        public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view) { Push(r, pos); return pos; }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, bool alwaysH, bool alwaysV) { return BeginScrollView(r, pos, view); }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, GUIStyle h, GUIStyle v) { return BeginScrollView(r, pos, view); }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, bool alwaysH, bool alwaysV, GUIStyle h, GUIStyle v) { return BeginScrollView(r, pos, view); }
