@@ -22,8 +22,8 @@ namespace Tests
         public BankTests()
         {
             Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
-            Host.Program.Start(Data);
-            RecoveryBootstrap.Continue(Ccid);   // what the login screen does once the player signed in
+            Host.Program.Open(Data);
+            RecoveryBootstrap.Continue(Ccid);   // the game's start, once the player signed in
             StandIn.Frames(3);
             ClearBan();
         }
