@@ -91,46 +91,34 @@ namespace UnityEngine
         public static float unscaledTime { get { return ut; } }
         public static float unscaledDeltaTime { get { return udt; } }
         public static float realtimeSinceStartup { get { return rt; } }
-        public static float timeSinceLevelLoad { get { return t - levelStart; } }
         internal static float levelStart;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; }
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static float smoothDeltaTime { get { return dt; } }
         public static float maximumDeltaTime { get; set; }
         public static float timeScale { get; set; }
         public static int frameCount { get { return frames; } }
         public static bool inFixedTimeStep { get; internal set; }
-        public static int renderedFrameCount { get { return frames; } }
         static Time() { Clear(); }
         internal static void Clear() { t = ut = rt = dt = udt = levelStart = 0; frames = 0; fixedTime = 0; fixedDeltaTime = 0.02f; maximumDeltaTime = 0.3333333f; timeScale = 1; }
         internal static void Advance(float d) { frames++; udt = d; dt = d * timeScale; t += dt; ut += d; rt += d; }
     }
 
     public sealed partial class Resolution { public int width, height, refreshRate = 60; public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; } }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
     public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
     public static partial class Screen
     {
         static int w = 1280, h = 720;
         public static int width { get { return w; } }
         public static int height { get { return h; } }
-        public static float dpi { get { return 96f; } }
         public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; }
         public static bool lockCursor { get; set; }
-        public static bool showCursor { get; set; }
-        public static int sleepTimeout { get; set; }
         public static ScreenOrientation orientation { get; set; }
-        public static Resolution currentResolution { get { return new Resolution { width = w, height = h }; } }
-        public static Resolution[] resolutions { get { return new[] { currentResolution }; } }
         public static void SetResolution(int width, int height, bool full) { w = width; h = height; fullScreen = full; }
         public static void SetResolution(int width, int height, bool full, int rate) { SetResolution(width, height, full); }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
     public enum SystemLanguage { Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Icelandic = 19, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = 18 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
     public enum LogType { Error, Assert, Warning, Log, Exception }
     public enum ThreadPriority { Low, BelowNormal, Normal, High = 4 }
 
@@ -148,46 +136,22 @@ namespace UnityEngine
         }
         public static string dataPath { get { return StandIn.DataFolder; } }
         public static string persistentDataPath { get { return StandIn.DataFolder; } }
-        public static string streamingAssetsPath { get { return Path.Combine(StandIn.DataFolder, "StreamingAssets"); } }
-        public static string temporaryCachePath { get { return StandIn.DataFolder; } }
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
         public static bool isFocused { get { return true; } }
-        public static bool isMobilePlatform { get { return false; } }
-        public static bool isWebPlayer { get { return false; } }
         public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
         public static string version { get { return "1.0"; } }
-        public static string unityVersion { get { return "5.6.7f1"; } }
-        public static string productName { get { return "Game"; } }
-        public static string companyName { get { return "Company"; } }
-        public static string identifier { get { return "com.company.game"; } }
-        public static string absoluteURL { get { return ""; } }
-        public static string srcValue { get { return ""; } }
         public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
-        public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
         public static int targetFrameRate { get; set; }
         public static bool runInBackground { get; set; }
-        public static ThreadPriority backgroundLoadingPriority { get; set; }
-        public static bool isLoadingLevel { get { return StandIn.sceneToLoad != null; } }
-        public static int loadedLevel { get { return SceneManager.GetActiveScene().buildIndex; } }
-        public static string loadedLevelName { get { return SceneManager.GetActiveScene().name; } }
-        public static int levelCount { get { return 1; } }
-        public static void LoadLevel(string name) { SceneManager.LoadScene(name); }
-        public static void LoadLevel(int index) { SceneManager.LoadScene(index); }
-        public static AsyncOperation LoadLevelAsync(string name) { return SceneManager.LoadSceneAsync(name); }
-        public static AsyncOperation LoadLevelAsync(int index) { return SceneManager.LoadSceneAsync(index); }
         public static void OpenURL(string url) { Debug.Log("OpenURL " + url); }
-        public static void ExternalCall(string f, params object[] args) { }
-        public static void ExternalEval(string s) { }
         public static void Quit()
         {
             foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Call(b, "OnApplicationQuit");
             if (quitting != null) quitting();
             PlayerPrefs.Flush();
         }
-        public static void CancelQuit() { }
         public static void RegisterLogCallback(LogCallback handler) { legacy = handler; }
-        public static void RegisterLogCallbackThreaded(LogCallback handler) { legacy = handler; }
         static LogCallback legacy;
         internal static string shotPath;
         // No renderer: the screenshot is a plain grey picture of the screen's size, written at the end of the frame.
@@ -253,8 +217,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static bool isDebugBuild { get { return false; } }
-        public static bool developerConsoleVisible { get; set; }
         static void Write(string prefix, object m, LogType t)
         {
             string s = m == null ? "Null" : m.ToString();
@@ -269,17 +231,11 @@ namespace UnityEngine
         public static void LogError(object message, Object context) { LogError(message); }
         public static void LogException(Exception e) { Write("Exception: ", e, LogType.Exception); }
         public static void LogException(Exception e, Object context) { LogException(e); }
-        public static void LogFormat(string f, params object[] a) { Log(string.Format(f, a)); }
-        public static void LogWarningFormat(string f, params object[] a) { LogWarning(string.Format(f, a)); }
-        public static void LogErrorFormat(string f, params object[] a) { LogError(string.Format(f, a)); }
         public static void Assert(bool c) { if (!c) Write("Assertion failed", "", LogType.Assert); }
         public static void Assert(bool c, object m) { if (!c) Write("Assertion failed: ", m, LogType.Assert); }
         public static void DrawLine(Vector3 a, Vector3 b) { }
         public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0, bool depthTest = true) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0, bool depthTest = true) { }
         public static void Break() { }
-        public static void ClearDeveloperConsole() { }
     }
 
     public partial class TextAsset : Object
@@ -297,36 +253,23 @@ namespace UnityEngine
         public static Object Load(string path) { return null; }
         public static Object Load(string path, Type t) { return null; }
         public static T Load<T>(string path) where T : Object { return null; }
-        public static Object[] LoadAll(string path) { return new Object[0]; }
-        public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
         public static Object[] FindObjectsOfTypeAll(Type t) { return Object.FindObjectsOfTypeAll(t); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
-        public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
         public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(); }
         public static ResourceRequest LoadAsync(string path, Type t) { return new ResourceRequest(); }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return new ResourceRequest(); }
         public static Object GetBuiltinResource(Type t, string path) { return t == typeof(Font) ? new Font(Path.GetFileNameWithoutExtension(path)) : null; }
         public static T GetBuiltinResource<T>(string path) where T : Object { return GetBuiltinResource(typeof(T), path) as T; }
-        public static void UnloadAsset(Object o) { }
     }
 
     public static partial class SystemInfo
     {
         public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get { return UnityEngine.Rendering.GraphicsDeviceType.Null; } }
         public static bool graphicsMultiThreaded { get { return false; } }
-        public static string graphicsDeviceVersion { get { return "Null"; } }
-        public static int graphicsShaderLevel { get { return 50; } }
-        public static bool supportsRenderTextures { get { return true; } }
-        public static bool supportsImageEffects { get { return true; } }
-        public static string deviceUniqueIdentifier { get { return "standin-device"; } }
-        public static string deviceName { get { return Environment.MachineName; } }
-        public static string deviceModel { get { return "PC"; } }
         public static string operatingSystem { get { return "Windows 10 (10.0.0) 64bit"; } }
         public static int systemMemorySize { get { return 8192; } }
-        public static int graphicsMemorySize { get { return 2048; } }
         public static string graphicsDeviceName { get { return "Stand-in"; } }
         public static int processorCount { get { return Environment.ProcessorCount; } }
-        public static string processorType { get { return "CPU"; } }
     }
 
     public static partial class JsonUtility
@@ -339,11 +282,6 @@ namespace UnityEngine
         }
         public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
         public static object FromJson(string json, Type t) { return System.Text.Json.JsonSerializer.Deserialize(json, t, new System.Text.Json.JsonSerializerOptions { IncludeFields = true }); }
-        public static void FromJsonOverwrite(string json, object o)
-        {
-            object n = FromJson(json, o.GetType());
-            foreach (System.Reflection.FieldInfo f in o.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)) f.SetValue(o, f.GetValue(n));
-        }
     }
 }
 
@@ -354,15 +292,11 @@ namespace UnityEngine.SceneManagement
     {
         internal string n;
         public string name { get { return n; } }
-        public int buildIndex { get { return 0; } }
-        public bool isLoaded { get { return true; } }
-        public bool IsValid() { return n != null; }
         public static bool operator ==(Scene a, Scene b) { return a.n == b.n; }
         public static bool operator !=(Scene a, Scene b) { return a.n != b.n; }
         public override bool Equals(object o) { return o is Scene && ((Scene)o).n == n; }
         public override int GetHashCode() { return n == null ? 0 : n.GetHashCode(); }
         public string path { get { return n; } }
-        public GameObject[] GetRootGameObjects() { return Loop.Live().Where(g => g.tr.parent == null).ToArray(); }
     }
     public static partial class SceneManager
     {
@@ -370,10 +304,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount { get { return 1; } }
-        public static int sceneCountInBuildSettings { get { return 1; } }
         public static Scene GetActiveScene() { return new Scene { n = active }; }
-        public static Scene GetSceneAt(int i) { return GetActiveScene(); }
         public static void LoadScene(string name) { LoadScene(name, LoadSceneMode.Single); }
         public static void LoadScene(int index) { LoadScene(index.ToString()); }
         public static void LoadScene(string name, LoadSceneMode mode) { if (StandIn.inFrame) StandIn.sceneToLoad = name; else Load(name); }

@@ -21,15 +21,11 @@ namespace UnityEngine
         static Event cur = new Event { type = EventType.Layout };
         public static Event current { get { return cur; } set { cur = value ?? cur; } }
         public EventType type { get; set; }
-        public EventType rawType { get { return type; } }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public float pressure { get; set; }
-        public string commandName { get; set; }
-        public int displayIndex { get; set; }
         internal Vector2 mouse;
         public Vector2 mousePosition { get { return mouse - GUI.offset; } set { mouse = value + GUI.offset; } }
         public Vector2 delta { get; set; }
@@ -37,15 +33,10 @@ namespace UnityEngine
         public bool control { get { return (modifiers & EventModifiers.Control) != 0; } }
         public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } }
         public bool command { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool capsLock { get { return false; } }
         public bool numeric { get { return false; } }
-        public bool functionKey { get { return keyCode >= KeyCode.UpArrow && keyCode <= KeyCode.F15; } }
         public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
         public bool isMouse { get { return type <= EventType.MouseDrag || type == EventType.ContextClick; } }
-        public bool isScrollWheel { get { return type == EventType.ScrollWheel; } }
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
-        public EventType GetTypeForControl(int id) { return type; }
-        public static Event KeyboardEvent(string key) { Event e = new Event { type = EventType.KeyDown }; KeyCode k; if (Enum.TryParse(key, true, out k)) e.keyCode = k; return e; }
         public override string ToString() { return "Event:" + type; }
     }
 
@@ -71,7 +62,6 @@ namespace UnityEngine
     public partial class GUIStyleState
     {
         public Texture2D background { get; set; }
-        public Texture2D[] scaledBackgrounds { get; set; }
         public Color textColor { get; set; }
         internal GUIStyleState Copy() { return (GUIStyleState)MemberwiseClone(); }
     }
@@ -141,7 +131,6 @@ namespace UnityEngine
         public static implicit operator GUIStyle(string name) { return GUI.skin.GetStyle(name); }
         public float lineHeight { get { return Mathf.Round((fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : 13) * 1.2f); } }
         internal float CharWidth { get { return (fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : 13) * 0.55f; } }
-        public bool isHeightDependantOnWidth { get { return fixedHeight == 0 && wordWrap; } }
         internal static string Plain(string s) { return s == null ? "" : System.Text.RegularExpressions.Regex.Replace(s, "<[^>]*>", ""); }
         public Vector2 CalcSize(GUIContent c)
         {
@@ -157,8 +146,6 @@ namespace UnityEngine
             foreach (string l in Plain(c == null ? "" : c.text).Split('\n')) n += wordWrap ? Math.Max(1, (l.Length + per - 1) / per) : 1;
             return n * lineHeight + padding.vertical;
         }
-        public void CalcMinMaxWidth(GUIContent c, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(c).x; }
-        public Vector2 CalcScreenSize(Vector2 contentSize) { return new Vector2(contentSize.x + padding.horizontal, contentSize.y + padding.vertical); }
         public void Draw(Rect r, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Draw("Style", r, name); }
         public void Draw(Rect r, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Draw("Style", r, text); }
         public void Draw(Rect r, GUIContent c, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Draw("Style", r, c == null ? "" : c.text); }
@@ -169,11 +156,6 @@ namespace UnityEngine
 
     public sealed partial class GUISettings
     {
-        public bool doubleClickSelectsWord { get; set; }
-        public bool tripleClickSelectsLine { get; set; }
-        public Color cursorColor { get; set; }
-        public float cursorFlashSpeed { get; set; }
-        public Color selectionColor { get; set; }
     }
 
     public sealed partial class GUISkin : ScriptableObject
@@ -245,7 +227,6 @@ namespace UnityEngine
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; }
-        public static bool hasModalWindow { get { return false; } }
         public static int GetControlID(FocusType f) { return ++ids; }
         public static int GetControlID(int hint, FocusType f) { return ++ids; }
         public static int GetControlID(FocusType f, Rect r) { return ++ids; }
@@ -259,12 +240,8 @@ namespace UnityEngine
             return o;
         }
         internal static void CheckOnGUI() { }
-        public static object QueryStateObject(Type t, int id) { object o; return GUIStateObjects.s_StateCache.TryGetValue(id, out o) && t.IsInstanceOfType(o) ? o : null; }
         public static void ExitGUI() { throw new ExitGUIException(); }
         public static Vector2 GUIToScreenPoint(Vector2 p) { return p + GUI.offset; }
-        public static Vector2 ScreenToGUIPoint(Vector2 p) { return p - GUI.offset; }
-        public static Rect GUIToScreenRect(Rect r) { r.position += GUI.offset; return r; }
-        public static Rect ScreenToGUIRect(Rect r) { r.position -= GUI.offset; return r; }
         public static void RotateAroundPivot(float angle, Vector2 pivot) { }
         public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { }
         internal static void Reset() { ids = 0; }
@@ -282,19 +259,11 @@ namespace UnityEngine
         public bool multiline { get; set; }
         public Rect position { get; set; }
         public GUIStyle style { get; set; }
-        public Vector2 scrollOffset { get; set; }
-        public bool hasSelection { get { return cursorIndex != selectIndex; } }
         public string SelectedText { get { string t = text ?? ""; int a = Math.Min(cursorIndex, selectIndex), b = Math.Max(cursorIndex, selectIndex); return b <= t.Length ? t.Substring(a, b - a) : ""; } }
         public GUIContent content { get { return new GUIContent(text); } set { text = value == null ? "" : value.text; } }
         public TextEditor() { text = ""; }
         public void MoveTextEnd() { cursorIndex = selectIndex = (text ?? "").Length; }
-        public void MoveTextStart() { cursorIndex = selectIndex = 0; }
-        public void SelectAll() { selectIndex = 0; cursorIndex = (text ?? "").Length; }
-        public void SelectNone() { selectIndex = cursorIndex; }
-        public void OnFocus() { SelectAll(); }
-        public void OnLostFocus() { }
         public void Copy() { GUIUtility.systemCopyBuffer = SelectedText; }
-        public bool Paste() { string p = GUIUtility.systemCopyBuffer ?? ""; text = (text ?? "").Insert(Math.Min(cursorIndex, (text ?? "").Length), p); cursorIndex = selectIndex = cursorIndex + p.Length; return p.Length > 0; }
     }
 
     public partial class GUI
@@ -433,9 +402,6 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent c, GUIStyle s) { return Press("Button", r, T(c)); }
         public static bool Button(Rect r, Texture t) { return Press("Button", r, T(t)); }
         public static bool Button(Rect r, Texture t, GUIStyle s) { return Press("Button", r, T(t)); }
-        public static bool RepeatButton(Rect r, string text) { return Press("Button", r, text); }
-        public static bool RepeatButton(Rect r, string text, GUIStyle s) { return Press("Button", r, text); }
-        public static bool RepeatButton(Rect r, GUIContent c, GUIStyle s) { return Press("Button", r, T(c)); }
         public static bool Toggle(Rect r, bool v, string text) { return Press("Toggle", r, text) ? !v : v; }
         public static bool Toggle(Rect r, bool v, string text, GUIStyle s) { return Press("Toggle", r, text) ? !v : v; }
         public static bool Toggle(Rect r, bool v, GUIContent c) { return Press("Toggle", r, T(c)) ? !v : v; }
@@ -475,10 +441,6 @@ namespace UnityEngine
         public static float HorizontalSlider(Rect r, float v, float min, float max, GUIStyle s, GUIStyle thumb) { return HorizontalSlider(r, v, min, max); }
         public static float VerticalSlider(Rect r, float v, float min, float max) { Draw("Slider", r, v.ToString()); return v; }
         public static float VerticalSlider(Rect r, float v, float min, float max, GUIStyle s, GUIStyle thumb) { return VerticalSlider(r, v, min, max); }
-        public static float HorizontalScrollbar(Rect r, float v, float size, float min, float max) { return v; }
-        public static float HorizontalScrollbar(Rect r, float v, float size, float min, float max, GUIStyle s) { return v; }
-        public static float VerticalScrollbar(Rect r, float v, float size, float min, float max) { return v; }
-        public static float VerticalScrollbar(Rect r, float v, float size, float min, float max, GUIStyle s) { return v; }
         public static void DrawTexture(Rect r, Texture t) { Draw("Texture", r, T(t)); }
         public static void DrawTexture(Rect r, Texture t, ScaleMode m) { Draw("Texture", r, T(t)); }
         public static void DrawTexture(Rect r, Texture t, ScaleMode m, bool alphaBlend) { Draw("Texture", r, T(t)); }
@@ -497,7 +459,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, bool alwaysH, bool alwaysV, GUIStyle h, GUIStyle v) { return BeginScrollView(r, pos, view); }
         public static void EndScrollView() { EndGroup(); }
         public static void EndScrollView(bool handleScrollWheel) { EndGroup(); }
-        public static void ScrollTo(Rect r) { }
         public static Rect Window(int id, Rect r, WindowFunction f, string text) { return Win(id, r, f, text); }
         public static Rect Window(int id, Rect r, WindowFunction f, string text, GUIStyle s) { return Win(id, r, f, text); }
         public static Rect Window(int id, Rect r, WindowFunction f, GUIContent c) { return Win(id, r, f, T(c)); }
@@ -518,8 +479,6 @@ namespace UnityEngine
         public static void DragWindow(Rect r) { }
         public static void FocusWindow(int id) { }
         public static void BringWindowToFront(int id) { }
-        public static void BringWindowToBack(int id) { }
-        public static void UnfocusWindow() { }
         public static void SetNextControlName(string name) { nextName = name; }
         public static string GetNameOfFocusedControl() { return focusName ?? ""; }
         public static void FocusControl(string name) { focusName = string.IsNullOrEmpty(name) ? null : name; if (focusName == null) GUIUtility.keyboardControl = 0; }
@@ -590,9 +549,6 @@ namespace UnityEngine
         public static bool Button(Texture t, GUIStyle s, params GUILayoutOption[] o) { return Button(C(t), s, o); }
         public static bool Button(GUIContent c, params GUILayoutOption[] o) { return Button(c, GUI.skin.button, o); }
         public static bool Button(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { return GUI.Press("Button", Alloc(c, s, o), T(c)); }
-        public static bool RepeatButton(string text, params GUILayoutOption[] o) { return Button(C(text), GUI.skin.button, o); }
-        public static bool RepeatButton(string text, GUIStyle s, params GUILayoutOption[] o) { return Button(C(text), s, o); }
-        public static bool RepeatButton(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { return Button(c, s, o); }
         public static bool Toggle(bool v, string text, params GUILayoutOption[] o) { return Toggle(v, C(text), GUI.skin.toggle, o); }
         public static bool Toggle(bool v, string text, GUIStyle s, params GUILayoutOption[] o) { return Toggle(v, C(text), s, o); }
         public static bool Toggle(bool v, Texture t, params GUILayoutOption[] o) { return Toggle(v, C(t), GUI.skin.toggle, o); }
@@ -634,8 +590,6 @@ namespace UnityEngine
         public static float HorizontalSlider(float v, float min, float max, GUIStyle s, GUIStyle thumb, params GUILayoutOption[] o) { return HorizontalSlider(v, min, max, o); }
         public static float VerticalSlider(float v, float min, float max, params GUILayoutOption[] o) { return GUI.VerticalSlider(Alloc(12, 100, o), v, min, max); }
         public static float VerticalSlider(float v, float min, float max, GUIStyle s, GUIStyle thumb, params GUILayoutOption[] o) { return VerticalSlider(v, min, max, o); }
-        public static float HorizontalScrollbar(float v, float size, float min, float max, params GUILayoutOption[] o) { Alloc(100, 12, o); return v; }
-        public static float VerticalScrollbar(float v, float size, float min, float max, params GUILayoutOption[] o) { Alloc(12, 100, o); return v; }
         public static void Space(float px) { GUILayoutGroup g = Top; g.cur += px; }
         public static void FlexibleSpace() { }
 
@@ -741,8 +695,6 @@ namespace UnityEngine
         public static Rect GetRect(float minW, float maxW, float minH, float maxH, GUIStyle s, params GUILayoutOption[] o) { return GUILayout.Alloc(minW, minH, o); }
         public static Rect GetRect(GUIContent c, GUIStyle s) { return GUILayout.Alloc(c, s, null); }
         public static Rect GetRect(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { return GUILayout.Alloc(c, s, o); }
-        public static Rect GetAspectRect(float aspect) { return GUILayout.Alloc(100, 100 / aspect, null); }
-        public static Rect GetAspectRect(float aspect, params GUILayoutOption[] o) { return GUILayout.Alloc(100, 100 / aspect, o); }
         public static Rect GetLastRect() { return GUI.last; }
     }
 
@@ -754,8 +706,6 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public int lineHeight { get { return Mathf.RoundToInt((fontSize > 0 ? fontSize : 13) * 1.2f); } }
         public Material material { get; set; }
-        public string[] fontNames { get; set; }
-        public bool HasCharacter(char c) { return true; }
         public void RequestCharactersInTexture(string s) { }
         public void RequestCharactersInTexture(string s, int size) { }
         public void RequestCharactersInTexture(string s, int size, FontStyle st) { }

@@ -59,10 +59,6 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) { return GetKeyUp(Code(name)); }
         public static bool GetMouseButton(int b) { return held.Contains(KeyCode.Mouse0 + b); }
         public static bool GetMouseButtonDown(int b) { return down.Contains(KeyCode.Mouse0 + b); }
-        public static bool GetMouseButtonUp(int b) { return up.Contains(KeyCode.Mouse0 + b); }
-        public static bool GetButton(string name) { return name == "Fire1" ? GetMouseButton(0) || GetKey(KeyCode.LeftControl) : name == "Jump" && GetKey(KeyCode.Space); }
-        public static bool GetButtonDown(string name) { return name == "Fire1" ? GetMouseButtonDown(0) || GetKeyDown(KeyCode.LeftControl) : name == "Jump" && GetKeyDown(KeyCode.Space); }
-        public static bool GetButtonUp(string name) { return name == "Fire1" ? GetMouseButtonUp(0) || GetKeyUp(KeyCode.LeftControl) : name == "Jump" && GetKeyUp(KeyCode.Space); }
         public static float GetAxis(string name)
         {
             switch (name)
@@ -73,26 +69,14 @@ namespace UnityEngine
             }
         }
         public static float GetAxisRaw(string name) { return GetAxis(name); }
-        public static bool anyKey { get { return held.Count > 0; } }
-        public static bool anyKeyDown { get { return down.Count > 0; } }
         public static string inputString { get { return frameTyped; } }
         public static Vector3 mousePosition { get { return mouse; } }
-        public static Vector2 mouseScrollDelta { get { return Vector2.zero; } }
-        public static bool mousePresent { get { return true; } }
-        public static bool imeIsSelected { get { return false; } }
         public static string compositionString { get { return ""; } }
-        public static Vector2 compositionCursorPos { get; set; }
-        public static bool multiTouchEnabled { get; set; }
-        public static int touchCount { get { return 0; } }
-        public static Touch GetTouch(int i) { return new Touch(); }
-        public static void ResetInputAxes() { held.Clear(); }
     }
 
     public static partial class Cursor
     {
         public static bool visible { get; set; }
         public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D t, Vector2 hotspot, CursorMode mode) { }
     }
-    public enum CursorMode { Auto, ForceSoftware }
 }

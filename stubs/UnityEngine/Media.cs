@@ -24,8 +24,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; }
-        public float mipMapBias { get; set; }
-        public IntPtr GetNativeTexturePtr() { return IntPtr.Zero; }
         public Texture() { Loop.assets.Add(this); }
     }
 
@@ -40,7 +38,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipmap, bool linear) : this(width, height, format, mipmap) { }
         static Texture2D white, black;
         public static Texture2D whiteTexture { get { if (Dead(white)) { white = new Texture2D(4, 4); white.SetAll(new Color32(255, 255, 255, 255)); white.name = "white"; } return white; } }
-        public static Texture2D blackTexture { get { if (Dead(black)) { black = new Texture2D(4, 4); black.SetAll(new Color32(0, 0, 0, 255)); black.name = "black"; } return black; } }
         void SetAll(Color32 c) { for (int i = 0; i < px.Length; i++) px[i] = c; encoded = null; }
         int I(int x, int y)
         {
@@ -48,7 +45,6 @@ namespace UnityEngine
             return y * w + x;
         }
         public Color GetPixel(int x, int y) { return px.Length == 0 ? Color.clear : (Color)px[I(x, y)]; }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel((int)(u * w), (int)(v * h)); }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) { px[y * w + x] = c; encoded = null; } }
         public Color[] GetPixels() { return px.Select(c => (Color)c).ToArray(); }
         public Color[] GetPixels(int x, int y, int bw, int bh) { Color[] r = new Color[bw * bh]; for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = GetPixel(x + i, y + j); return r; }
@@ -63,7 +59,6 @@ namespace UnityEngine
         public bool Resize(int width, int height, TextureFormat f, bool mip) { format = f; return Resize(width, height); }
         public void ReadPixels(Rect r, int x, int y) { }
         public void ReadPixels(Rect r, int x, int y, bool mip) { }
-        public byte[] GetRawTextureData() { return px.SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray(); }
         public void LoadRawTextureData(IntPtr data, int size) { byte[] d = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, d, 0, size); LoadRawTextureData(d); }
         public void LoadRawTextureData(byte[] d) { for (int i = 0; i < px.Length && i * 4 + 3 < d.Length; i++) px[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]); encoded = null; }
         public bool LoadImage(byte[] data) { return LoadImage(data, false); }
@@ -201,7 +196,6 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         public static Shader Find(string name) { return new Shader { name = name }; }
-        public static int PropertyToID(string name) { return name.GetHashCode(); }
         public bool isSupported { get { return true; } }
     }
 
@@ -215,8 +209,6 @@ namespace UnityEngine
         public int renderQueue { get; set; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; }
         T Get<T>(string n) { object v; return props.TryGetValue(n, out v) && v is T ? (T)v : default(T); }
         public bool HasProperty(string n) { return props.ContainsKey(n); }
         public void SetColor(string n, Color c) { props[n] = c; }
@@ -227,13 +219,6 @@ namespace UnityEngine
         public int GetInt(string n) { return (int)Get<float>(n); }
         public void SetTexture(string n, Texture t) { props[n] = t; }
         public Texture GetTexture(string n) { return Get<Texture>(n); }
-        public void SetVector(string n, Vector4 v) { props[n] = v; }
-        public Vector4 GetVector(string n) { return Get<Vector4>(n); }
-        public void SetMatrix(string n, Matrix4x4 v) { props[n] = v; }
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
-        public bool SetPass(int pass) { return true; }
-        public void CopyPropertiesFromMaterial(Material m) { props = new Dictionary<string, object>(m.props); }
     }
 
     public partial class Mesh : Object
@@ -249,45 +234,26 @@ namespace UnityEngine
         public int subMeshCount { get; set; }
         public void Clear() { vertices = normals = null; uv = null; triangles = null; colors = null; }
         public void RecalculateNormals() { }
-        public void RecalculateBounds() { if (vertices != null && vertices.Length > 0) { Bounds b = new Bounds(vertices[0], Vector3.zero); foreach (Vector3 v in vertices) b.Encapsulate(v); bounds = b; } }
         public void MarkDynamic() { }
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Color32[] colors32 { get { return colors == null ? null : colors.Select(c => (Color32)c).ToArray(); } set { colors = value == null ? null : value.Select(c => (Color)c).ToArray(); } }
-        public Vector4[] tangents { get; set; }
-        public Vector2[] uv2 { get; set; }
-        public int[] GetTriangles(int submesh) { return triangles ?? new int[0]; }
-        public void SetTriangles(int[] t, int submesh) { triangles = t; }
-        public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
-        public void SetColors(List<Color> c) { colors = c.ToArray(); }
-        public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); else uv2 = u.ToArray(); }
-        public void UploadMeshData(bool noLongerReadable) { }
     }
     public partial struct BoneWeight
     {
         public int boneIndex0 { get; set; }
-        public int boneIndex1 { get; set; }
-        public int boneIndex2 { get; set; }
-        public int boneIndex3 { get; set; }
         public float weight0 { get; set; }
-        public float weight1 { get; set; }
-        public float weight2 { get; set; }
-        public float weight3 { get; set; }
     }
     public partial class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get { return mesh; } set { mesh = value; } } }
 
     public partial class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public Material sharedMaterial { get { return materials.Length > 0 ? materials[0] : null; } set { materials = new[] { value }; } }
         public Material[] materials { get; set; } = new Material[0];
         public Material[] sharedMaterials { get { return materials; } set { materials = value; } }
         public Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
-        public bool castShadows { get; set; }
         public bool receiveShadows { get; set; }
-        public int sortingOrder { get; set; }
         public int lightmapIndex { get; set; }
     }
     public partial class MeshRenderer : Renderer { }
@@ -295,34 +261,12 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public Bounds localBounds { get; set; }
         public void BakeMesh(Mesh m)
         {
             Mesh s = sharedMesh; if (s == null) return;
             m.vertices = s.vertices == null ? null : (Vector3[])s.vertices.Clone(); m.normals = s.normals; m.uv = s.uv; m.triangles = s.triangles; m.colors = s.colors; m.boneWeights = s.boneWeights;
         }
-        public float GetBlendShapeWeight(int i) { return 0; }
-        public void SetBlendShapeWeight(int i, float w) { }
-    }
-    public partial class ParticleSystemRenderer : Renderer { public float maxParticleSize { get; set; } = 0.5f; public float minParticleSize { get; set; } public Mesh mesh { get; set; } }
-    public partial class LineRenderer : Renderer
-    {
-        Vector3[] pts = new Vector3[0];
-        public int positionCount { get { return pts.Length; } set { Array.Resize(ref pts, value); } }
-        public void SetVertexCount(int n) { positionCount = n; }
-        public void SetPosition(int i, Vector3 p) { pts[i] = p; }
-        public Vector3 GetPosition(int i) { return pts[i]; }
-        public void SetPositions(Vector3[] p) { pts = (Vector3[])p.Clone(); }
-        public void SetWidth(float a, float b) { startWidth = a; endWidth = b; }
-        public void SetColors(Color a, Color b) { startColor = a; endColor = b; }
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
-        public bool useWorldSpace { get; set; }
     }
     public partial class TrailRenderer : Renderer { public float time { get; set; } public float startWidth { get; set; } public float endWidth { get; set; } public void Clear() { } }
 
@@ -344,9 +288,6 @@ namespace UnityEngine
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public Rect pixelRect { get { return new Rect(0, 0, Screen.width, Screen.height); } }
-        public int pixelWidth { get { return Screen.width; } }
-        public int pixelHeight { get { return Screen.height; } }
         public RenderTexture targetTexture { get; set; }
         public bool useOcclusionCulling { get; set; }
         public bool hdr { get; set; }
@@ -358,14 +299,11 @@ namespace UnityEngine
             if (Math.Abs(l.z) < 1e-6f) return new Vector3(Screen.width / 2f, Screen.height / 2f, l.z);
             return new Vector3(Screen.width / 2f + l.x * f / l.z, Screen.height / 2f + l.y * f / l.z, l.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 p) { Vector3 s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 ScreenToWorldPoint(Vector3 s)
         {
             float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             return transform.TransformPoint(new Vector3((s.x - Screen.width / 2f) * s.z / f, (s.y - Screen.height / 2f) * s.z / f, s.z));
         }
-        public Vector3 ViewportToWorldPoint(Vector3 v) { return ScreenToWorldPoint(new Vector3(v.x * Screen.width, v.y * Screen.height, v.z)); }
-        public Vector3 ScreenToViewportPoint(Vector3 s) { return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 ViewportToScreenPoint(Vector3 v) { return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
         public Ray ScreenPointToRay(Vector3 s) { Vector3 p = ScreenToWorldPoint(new Vector3(s.x, s.y, 1)); return new Ray(transform.position, p - transform.position); }
         public Ray ViewportPointToRay(Vector3 v) { return ScreenPointToRay(ViewportToScreenPoint(v)); }
@@ -376,9 +314,6 @@ namespace UnityEngine
             transform.position = o.transform.position; transform.rotation = o.transform.rotation;
         }
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public RenderingPath actualRenderingPath { get { return RenderingPath.Forward; } }
-        public int eventMask { get; set; } = -1;
-        public Matrix4x4 worldToCameraMatrix { get { return transform.worldToLocalMatrix; } }
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull, onPreRender, onPostRender;
         public static int GetAllCameras(Camera[] cams) { Camera[] a = allCameras; int n = Math.Min(a.Length, cams.Length); Array.Copy(a, cams, n); return n; }
@@ -396,19 +331,13 @@ namespace UnityEngine
             }
         }
     }
-    public enum LightType { Spot, Directional, Point, Area }
-    public partial class Light : Behaviour { public LightType type { get; set; } public Color color { get; set; } public float intensity { get; set; } = 1f; public float range { get; set; } = 10f; public float spotAngle { get; set; } = 30f; }
-    public partial class GUILayer : Behaviour { }
-    public partial class FlareLayer : Behaviour { }
     public partial class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
 
     // Legacy animation.
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
     public enum QueueMode { CompleteOthers = 0, PlayNow = 2 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public enum AnimationBlendMode { Blend, Additive }
     public enum AnimationPlayMode { Stop, Queue, Mix }
-    public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers, BasedOnClipBounds, BasedOnUserBounds }
 
     [Serializable] public partial struct Keyframe
     {
@@ -423,13 +352,9 @@ namespace UnityEngine
         public Keyframe[] keys { get { return k.ToArray(); } set { k = new List<Keyframe>(value); } }
         public int length { get { return k.Count; } }
         public Keyframe this[int i] { get { return k[i]; } }
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
         public int AddKey(float time, float value) { return AddKey(new Keyframe(time, value)); }
         public int AddKey(Keyframe key) { k.Add(key); k.Sort((a, b) => a.time.CompareTo(b.time)); return k.IndexOf(key); }
-        public void MoveKey(int i, Keyframe key) { k[i] = key; }
         public void RemoveKey(int i) { k.RemoveAt(i); }
-        public void SmoothTangents(int i, float w) { }
         public float Evaluate(float t)
         {
             if (k.Count == 0) return 0; if (t <= k[0].time) return k[0].value; if (t >= k[k.Count - 1].time) return k[k.Count - 1].value;
@@ -438,7 +363,6 @@ namespace UnityEngine
             return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * dt * a.outTangent + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * dt * b.inTangent;
         }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1) { float g = (v1 - v0) / (t1 - t0); return new AnimationCurve(new Keyframe(t0, v0, 0, g), new Keyframe(t1, v1, g, 0)); }
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) { return new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1)); }
         public static AnimationCurve Constant(float t0, float t1, float v) { return new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v)); }
     }
     public partial class AnimationEvent { public float time; public string functionName; public string stringParameter; public float floatParameter; public int intParameter; public Object objectReferenceParameter; }
@@ -447,19 +371,15 @@ namespace UnityEngine
         internal Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
         float len;
         public float length { get { return curves.Count == 0 ? len : Math.Max(len, curves.Values.Max(c => c.length == 0 ? 0 : c[c.length - 1].time)); } set { len = value; } }
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; } = true;
         public bool empty { get { return curves.Count == 0; } }
-        public Bounds localBounds { get; set; }
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
             string p = propertyName.Replace("m_", "").Replace("LocalPosition", "localPosition").Replace("LocalRotation", "localRotation").Replace("LocalScale", "localScale");
             if (curve == null) curves.Remove(relativePath + "|" + p); else curves[relativePath + "|" + p] = curve;
         }
-        public void ClearCurves() { curves.Clear(); }
         public void AddEvent(AnimationEvent e) { }
-        public void EnsureQuaternionContinuity() { }
         public void SampleAnimation(GameObject go, float time) { Apply(go.transform, time, 1f); }
         internal void Apply(Transform root, float t, float weight)
         {
@@ -492,15 +412,10 @@ namespace UnityEngine
         public float time { get; set; }
         public float normalizedTime { get { return length > 0 ? time / length : 0; } set { time = value * length; } }
         public float speed { get; set; } = 1f;
-        public float normalizedSpeed { get { return length > 0 ? speed / length : 0; } set { speed = value * length; } }
         public float length { get { return clip == null ? 0 : clip.length; } }
         public int layer { get; set; }
         public AnimationClip clip { get; internal set; }
         public string name { get; set; }
-        public AnimationBlendMode blendMode { get; set; }
-        public void AddMixingTransform(Transform mix) { }
-        public void AddMixingTransform(Transform mix, bool recursive) { }
-        public void RemoveMixingTransform(Transform mix) { }
     }
     public partial class TrackedReference
     {
@@ -514,14 +429,9 @@ namespace UnityEngine
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
-        public bool animateOnlyIfVisible { get; set; }
-        public Bounds localBounds { get; set; }
         public AnimationState this[string name] { get { return states.FirstOrDefault(s => s.name == name); } }
         public IEnumerator GetEnumerator() { return states.Where(s => !s.queued).ToList().GetEnumerator(); }
         public int GetClipCount() { return states.Count(s => !s.queued); }
-        public AnimationClip GetClip(string name) { AnimationState s = this[name]; return s == null ? null : s.clip; }
         public void AddClip(AnimationClip c, string name) { RemoveClip(name); states.Add(new AnimationState { owner = this, clip = c, name = name, wrapMode = c.wrapMode, weight = 0 }); if (clip == null) clip = c; }
         public void AddClip(AnimationClip c, string name, int first, int last) { AddClip(c, name); }
         public void AddClip(AnimationClip c, string name, int first, int last, bool addLoopFrame) { AddClip(c, name); }
@@ -558,14 +468,10 @@ namespace UnityEngine
             else c.weight = -1;
             return c;
         }
-        public AnimationState CrossFadeQueued(string name) { return PlayQueued(name); }
-        public AnimationState CrossFadeQueued(string name, float fade, QueueMode q) { return PlayQueued(name, q); }
-        public AnimationState CrossFadeQueued(string name, float fade, QueueMode q, PlayMode m) { return PlayQueued(name, q, m); }
         public void Stop() { foreach (AnimationState s in states) { s.enabled = false; s.time = 0; } states.RemoveAll(s => s.queued); }
         public void Stop(string name) { AnimationState s = this[name]; if (s != null) { s.enabled = false; s.time = 0; } }
         public void Rewind() { foreach (AnimationState s in states) s.time = 0; }
         public void Rewind(string name) { AnimationState s = this[name]; if (s != null) s.time = 0; }
-        public void SyncLayer(int layer) { }
         public void Sample()
         {
             if (transform == null) return;
@@ -611,15 +517,10 @@ namespace UnityEngine
     {
         Dictionary<string, object> p = new Dictionary<string, object>();
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public void SetBool(string n, bool v) { p[n] = v; }
         public bool GetBool(string n) { object v; return p.TryGetValue(n, out v) && (bool)v; }
         public void SetFloat(string n, float v) { p[n] = v; }
         public float GetFloat(string n) { object v; return p.TryGetValue(n, out v) ? (float)v : 0; }
-        public void SetInteger(string n, int v) { p[n] = v; }
-        public int GetInteger(string n) { object v; return p.TryGetValue(n, out v) ? (int)v : 0; }
-        public void SetTrigger(string n) { p[n] = true; }
-        public void ResetTrigger(string n) { p.Remove(n); }
         public void Play(string state) { }
         public void Play(string state, int layer) { }
         public void Play(string state, int layer, float t) { }
@@ -633,25 +534,16 @@ namespace UnityEngine
         byte[] bytes;
         public static AssetBundle LoadFromMemory(byte[] binary) { return binary == null || binary.Length == 0 ? null : new AssetBundle { bytes = binary, name = "bundle" }; }
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) { return LoadFromMemory(binary); }
-        public static AssetBundle LoadFromFile(string path) { return File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null; }
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) { return new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) }; }
         public string[] GetAllAssetNames() { return new string[0]; }
-        public string[] GetAllScenePaths() { return new string[0]; }
         public bool Contains(string name) { return false; }
         public Object LoadAsset(string name) { return null; }
         public Object LoadAsset(string name, Type t) { return null; }
         public T LoadAsset<T>(string name) where T : Object { return null; }
-        public Object[] LoadAllAssets() { return new Object[0]; }
-        public Object mainAsset { get { return null; } }
         public void Unload(bool unloadAllLoadedObjects) { bytes = null; Loop.Kill(this); }
     }
-    public partial class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle { get; internal set; } }
 
     // Audio.
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSpeakerMode { Raw, Mono, Stereo, Quad, Surround, Mode5point1, Mode7point1, Prologic }
     public partial class AudioClip : Object
     {
         internal float[] data = new float[0];
@@ -667,11 +559,6 @@ namespace UnityEngine
         public int channels { get { return ch; } }
         public int frequency { get { return freq; } }
         public float length { get { return freq == 0 ? 0 : (float)samples / freq; } }
-        public bool isReadyToPlay { get { return true; } }
-        public AudioDataLoadState loadState { get { return AudioDataLoadState.Loaded; } }
-        public bool preloadAudioData { get { return true; } }
-        public bool LoadAudioData() { return true; }
-        public bool UnloadAudioData() { return true; }
         public bool GetData(float[] d, int offsetSamples)
         {
             if (data.Length == 0) return false;
@@ -702,7 +589,6 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public float panStereo { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -711,39 +597,26 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool bypassEffects { get; set; }
         public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get; set; }
         public bool ignoreListenerVolume { get; set; }
         public float time { get { return playing ? (Time.time - started) * pitch : 0; } set { started = Time.time - value; } }
-        public int timeSamples { get { return clip == null ? 0 : (int)(time * clip.frequency) % Math.Max(1, clip.samples); } set { time = clip == null ? 0 : (float)value / clip.frequency; } }
         public bool isPlaying { get { return playing && clip != null && (loop || time < clip.length); } }
         public void Play() { playing = true; started = Time.time; if (clip != null && clip.setPosition != null) clip.setPosition(0); }
         public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float d) { Play(); }
-        public void PlayScheduled(double t) { Play(); }
         public void Stop() { playing = false; }
         public void Pause() { playing = false; }
-        public void UnPause() { playing = true; }
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 p) { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 p, float v) { }
-        public void GetOutputData(float[] d, int channel) { Array.Clear(d, 0, d.Length); }
-        public void GetSpectrumData(float[] d, int channel, FFTWindow w) { Array.Clear(d, 0, d.Length); }
         Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         public void SetCustomCurve(AudioSourceCurveType t, AnimationCurve c) { curves[t] = c; }
         public AnimationCurve GetCustomCurve(AudioSourceCurveType t) { AnimationCurve c; return curves.TryGetValue(t, out c) ? c : new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 0)); }
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float spread { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
     }
     public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
     public static partial class AudioSettings
     {
         public static int outputSampleRate { get; set; } = 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
         public static double dspTime { get { return Time.realtimeSinceStartup; } }
         public static void GetDSPBufferSize(out int len, out int num) { len = 1024; num = 4; }
     }
@@ -758,9 +631,7 @@ namespace UnityEngine
             return rec;
         }
         public static void End(string device) { rec = null; dev = null; }
-        public static bool IsRecording(string device) { return rec != null; }
         public static int GetPosition(string device) { return rec == null ? 0 : pos; }
-        public static void GetDeviceCaps(string device, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
         internal static void Feed(float[] samples)
         {
             if (rec == null || samples == null) return;
@@ -784,18 +655,12 @@ namespace UnityEngine
         public static implicit operator int(LayerMask l) { return l.m; }
         public static implicit operator LayerMask(int i) { return new LayerMask { m = i }; }
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public static string LayerToName(int l) { return l >= 0 && l < names.Length ? names[l] : ""; }
-        public static int NameToLayer(string n) { return Array.IndexOf(names, n); }
-        public static int GetMask(params string[] n) { int r = 0; foreach (string s in n) { int l = NameToLayer(s); if (l >= 0) r |= 1 << l; } return r; }
     }
     public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex { get { return -1; } }
-        public Vector2 textureCoord { get { return Vector2.zero; } }
         public Collider collider { get; internal set; }
         public Transform transform { get { return collider == null ? null : collider.transform; } }
         public Rigidbody rigidbody { get { return collider == null ? null : collider.attachedRigidbody; } }
@@ -837,7 +702,6 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
         public override Bounds bounds { get { Vector3 s = new Vector3(radius * 2, radius * 2, radius * 2); s[direction] = Math.Max(height, radius * 2); return new Bounds(transform.TransformPoint(center), Vector3.Scale(s, transform.lossyScale)); } }
     }
-    public partial class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
     public partial class CharacterController : Collider
     {
         public float height { get; set; } = 2f;
@@ -847,47 +711,29 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public bool isGrounded { get; internal set; }
         public Vector3 velocity { get; internal set; }
-        public CollisionFlags collisionFlags { get; internal set; }
         public CollisionFlags Move(Vector3 motion) { transform.position += motion; velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero; return CollisionFlags.None; }
-        public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return isGrounded; }
     }
     public partial class PhysicMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } public float staticFriction { get; set; } }
     public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public Vector3 centerOfMass { get; set; }
-        public void MovePosition(Vector3 p) { transform.position = p; }
-        public void MoveRotation(Quaternion r) { transform.rotation = r; }
         public void AddForce(Vector3 f) { AddForce(f, ForceMode.Force); }
         public void AddForce(Vector3 f, ForceMode m) { velocity += m == ForceMode.Impulse ? f / mass : m == ForceMode.VelocityChange ? f : f * Time.fixedDeltaTime / (m == ForceMode.Acceleration ? 1 : mass); }
-        public void AddTorque(Vector3 t) { }
-        public void AddTorque(Vector3 t, ForceMode m) { }
-        public void AddExplosionForce(float force, Vector3 pos, float radius) { }
-        public void AddExplosionForce(float force, Vector3 pos, float radius, float up) { }
-        public void AddExplosionForce(float force, Vector3 pos, float radius, float up, ForceMode m) { }
         public void Sleep() { }
         public float maxAngularVelocity { get; set; } = 7f;
         public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
         public void AddForceAtPosition(Vector3 f, Vector3 p) { AddForce(f); }
         public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode m) { AddForce(f, m); }
-        public void AddRelativeForce(Vector3 f) { AddForce(transform.TransformDirection(f)); }
-        public void AddRelativeForce(Vector3 f, ForceMode m) { AddForce(transform.TransformDirection(f), m); }
-        public Vector3 GetPointVelocity(Vector3 p) { return velocity; }
         public void WakeUp() { }
-        public bool IsSleeping() { return false; }
     }
     public partial class ControllerColliderHit
     {
@@ -899,19 +745,13 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public Vector3 moveDirection { get; internal set; }
-        public float moveLength { get; internal set; }
     }
-    public partial class Collision { public Collider collider { get; internal set; } public GameObject gameObject { get { return collider == null ? null : collider.gameObject; } } public Transform transform { get { return collider == null ? null : collider.transform; } } public Vector3 relativeVelocity { get; internal set; } public Rigidbody rigidbody { get { return collider == null ? null : collider.attachedRigidbody; } } }
 
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static void IgnoreCollision(Collider a, Collider b) { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore) { }
-        public static void IgnoreLayerCollision(int a, int b) { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore) { }
         public static RaycastHit[] RaycastAll(Ray r) { return RaycastAll(r, float.PositiveInfinity, DefaultRaycastLayers); }
         public static RaycastHit[] RaycastAll(Ray r, float maxDistance) { return RaycastAll(r, maxDistance, DefaultRaycastLayers); }
         public static RaycastHit[] RaycastAll(Ray r, float maxDistance, int mask) { return RaycastAll(r, maxDistance, mask, QueryTriggerInteraction.UseGlobal); }
@@ -944,7 +784,6 @@ namespace UnityEngine
         {
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && c.bounds.SqrDistance(p) <= radius * radius).ToArray();
         }
-        public static bool CheckSphere(Vector3 p, float radius, int mask = DefaultRaycastLayers) { return OverlapSphere(p, radius, mask).Length > 0; }
         public static Collider[] OverlapSphere(Vector3 p, float radius, int mask, QueryTriggerInteraction q) { return OverlapSphere(p, radius, mask); }
         public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(OverlapSphere(p, radius, mask), results); }
         public static Collider[] OverlapCapsule(Vector3 a, Vector3 b, float radius, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -952,8 +791,6 @@ namespace UnityEngine
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && Segment(c.bounds, a, b) <= radius * radius).ToArray();
         }
         public static int OverlapCapsuleNonAlloc(Vector3 a, Vector3 b, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(OverlapCapsule(a, b, radius, mask), results); }
-        public static int RaycastNonAlloc(Ray r, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(RaycastAll(r, maxDistance, mask, q), results); }
-        public static int SphereCastNonAlloc(Ray r, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Fill(RaycastAll(r, maxDistance, mask, q), results); }
         static float Segment(Bounds bb, Vector3 a, Vector3 b)
         {
             float best = float.MaxValue; for (int i = 0; i <= 16; i++) best = Math.Min(best, bb.SqrDistance(Vector3.Lerp(a, b, i / 16f))); return best;
@@ -969,26 +806,13 @@ namespace UnityEngine
         public bool emit { get; set; } = true;
         public float minSize { get; set; } = 0.1f;
         public float maxSize { get; set; } = 0.1f;
-        public float minEnergy { get; set; } = 3f;
-        public float maxEnergy { get; set; } = 3f;
-        public float minEmission { get; set; } = 50f;
-        public float maxEmission { get; set; } = 50f;
-        public Vector3 localVelocity { get; set; }
-        public Vector3 worldVelocity { get; set; }
-        public bool useWorldSpace { get; set; }
-        public int particleCount { get { return 0; } }
         public void Emit() { }
         public void Emit(int count) { }
-        public void ClearParticles() { }
     }
     public partial class ParticleAnimator : Component
     {
         public Color[] colorAnimation { get; set; } = { Color.white, Color.white, Color.white, Color.white, Color.white };
-        public bool doesAnimateColor { get; set; } = true;
-        public bool autodestruct { get; set; }
         public Vector3 force { get; set; }
-        public float damping { get; set; } = 1f;
-        public float sizeGrow { get; set; }
     }
     public partial class Projector : Behaviour
     {
@@ -998,8 +822,6 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 10f;
         public float nearClipPlane { get; set; } = 0.1f;
         public float farClipPlane { get; set; } = 100f;
-        public float aspectRatio { get; set; } = 1f;
-        public int ignoreLayers { get; set; }
     }
     public partial class GUITexture : Behaviour
     {
@@ -1008,56 +830,16 @@ namespace UnityEngine
         public Rect pixelInset { get; set; }
         public RectOffset border { get; set; } = new RectOffset();
     }
-    public partial class GUIText : Behaviour { public string text { get; set; } public Color color { get; set; } public Font font { get; set; } public int fontSize { get; set; } }
     public partial class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
     }
     public partial class CharacterJoint : Joint { public Vector3 swingAxis { get; set; } = Vector3.up; }
-    public partial class HingeJoint : Joint { }
-    public partial class FixedJoint : Joint { }
 
-    public partial class ParticleSystem : Component
-    {
-        bool playing;
-        public bool isPlaying { get { return playing; } }
-        public bool isStopped { get { return !playing; } }
-        public bool isPaused { get { return false; } }
-        public bool loop { get; set; }
-        public float duration { get; set; } = 5f;
-        public float startLifetime { get; set; } = 5f;
-        public float startSpeed { get; set; } = 5f;
-        public float startSize { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public float emissionRate { get; set; } = 10f;
-        public bool enableEmission { get; set; } = true;
-        public bool playOnAwake { get; set; } = true;
-        public int maxParticles { get; set; } = 1000;
-        public int particleCount { get { return 0; } }
-        public float time { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
-        public void Play() { playing = true; }
-        public void Play(bool withChildren) { playing = true; }
-        public void Stop() { playing = false; }
-        public void Stop(bool withChildren) { playing = false; }
-        public void Pause() { playing = false; }
-        public void Pause(bool withChildren) { playing = false; }
-        public void Clear() { }
-        public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
-        public void Simulate(float t) { time += t; }
-        public bool IsAlive() { return playing; }
-        public bool IsAlive(bool withChildren) { return playing; }
-    }
 }
 
 namespace UnityEngine.Audio
 {
     public partial class AudioMixerGroup : Object { }
-    public partial class AudioMixer : Object { public bool SetFloat(string name, float v) { return false; } public bool GetFloat(string name, out float v) { v = 0; return false; } }
 }

@@ -133,20 +133,14 @@ namespace UnityEngine
         public string url { get { return u; } }
         public bool isDone { get { return h.done; } }
         public float progress { get { return isDone ? 1f : 0f; } }
-        public float uploadProgress { get { return isDone ? 1f : 0f; } }
-        public int bytesDownloaded { get { return isDone ? h.body.Length : 0; } }
         public string error { get { return isDone ? h.error : null; } }
         public byte[] bytes { get { return isDone ? h.body : new byte[0]; } }
         public string text { get { return isDone ? Http.Text(h.body) : ""; } }
         public Dictionary<string, string> responseHeaders { get { return isDone ? h.headers : new Dictionary<string, string>(); } }
         public Texture2D texture { get { Texture2D t = new Texture2D(2, 2); t.LoadImage(bytes); return t; } }
-        public Texture2D textureNonReadable { get { return texture; } }
-        public void LoadImageIntoTexture(Texture2D t) { t.LoadImage(bytes); }
-        public AudioClip audioClip { get { return GetAudioClip(); } }
         public AudioClip GetAudioClip() { return AudioClip.Create(u, 0, 1, 44100, false); }
         public AudioClip GetAudioClip(bool threeD) { return GetAudioClip(); }
         public AudioClip GetAudioClip(bool threeD, bool stream) { return GetAudioClip(); }
-        public ThreadPriority threadPriority { get; set; }
         public bool keepWaiting { get { return !isDone; } }
         public void Dispose() { }
         public static string EscapeURL(string s) { return EscapeURL(s, Encoding.UTF8); }
@@ -205,7 +199,6 @@ namespace UnityEngine.Networking
     public partial class DownloadHandlerFile : DownloadHandler
     {
         string path; public DownloadHandlerFile(string path) { this.path = path; }
-        public bool removeFileOnAbort { get; set; }
         internal override bool Received(byte[] b) { base.Received(b); File.WriteAllBytes(path, b); return true; }
     }
     public partial class DownloadHandlerTexture : DownloadHandler
@@ -242,11 +235,7 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; }
-        public bool chunkedTransfer { get; set; }
-        public bool useHttpContinue { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; }
-        public bool disposeUploadHandlerOnDispose { get; set; }
         public UnityWebRequest() : this(null, kHttpVerbGET) { }
         public UnityWebRequest(string url) : this(url, kHttpVerbGET) { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
@@ -272,10 +261,6 @@ namespace UnityEngine.Networking
         {
             WWWForm f = new WWWForm(); foreach (var kv in fields) f.AddField(kv.Key, kv.Value); return Post(url, f);
         }
-        public void SetRequestHeader(string name, string value) { head[name] = value; }
-        public string GetRequestHeader(string name) { string v; return head.TryGetValue(name, out v) ? v : null; }
-        public string GetResponseHeader(string name) { string v; return isDone && h.headers.TryGetValue(name.ToUpperInvariant(), out v) ? v : null; }
-        public Dictionary<string, string> GetResponseHeaders() { return isDone ? h.headers : null; }
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (!sent)
@@ -306,21 +291,12 @@ namespace UnityEngine.Networking
         public bool isNetworkError { get { return isDone && h.status == 0; } }
         public bool isHttpError { get { return isDone && h.status >= 400; } }
         public bool isError { get { return isNetworkError; } }
-        public bool isModifiable { get { return !sent; } }
         public Result result { get { return !isDone ? Result.InProgress : isNetworkError ? Result.ConnectionError : isHttpError ? Result.ProtocolError : Result.Success; } }
         public string error { get { return !isDone ? null : h.status == 0 ? h.error : h.status >= 400 ? "HTTP/1.1 " + h.status + " " + h.reason : null; } }
-        public float downloadProgress { get { return isDone ? 1f : 0f; } }
-        public float uploadProgress { get { return isDone ? 1f : 0f; } }
         public ulong downloadedBytes { get { return isDone ? (ulong)h.body.Length : 0; } }
-        public ulong uploadedBytes { get { return 0; } }
         public void Dispose() { }
         public static string EscapeURL(string s) { return WWW.EscapeURL(s); }
         public static string EscapeURL(string s, Encoding e) { return WWW.EscapeURL(s, e); }
         public static string UnEscapeURL(string s) { return WWW.UnEscapeURL(s); }
-    }
-    public static partial class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) { return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null); }
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) { return GetTexture(uri); }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public partial class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
@@ -47,7 +46,6 @@ namespace UnityEngine
         public static void Destroy(Object o, float t) { if (!Dead(o)) Loop.destroys.Add(new KeyValuePair<Object, float>(o, Time.time + t)); }
         public static void DestroyImmediate(Object o) { Loop.Kill(o); }
         public static void DestroyImmediate(Object o, bool allowAssets) { Loop.Kill(o); }
-        public static void DestroyObject(Object o) { Destroy(o); }
         public static void DontDestroyOnLoad(Object o)
         {
             GameObject g = o is Component ? ((Component)o).gameObject : o as GameObject;
@@ -95,10 +93,8 @@ namespace UnityEngine
         public string tag { get; set; }
         public int layer { get; set; }
         public bool isStatic { get; set; }
-        public bool activeSelf { get { return self; } }
         public bool activeInHierarchy { get { return self && (tr.parent == null || tr.parent.gameObject.activeInHierarchy); } }
         public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
-        public bool CompareTag(string t) { return tag == t; }
         public UnityEngine.SceneManagement.Scene scene { get { return UnityEngine.SceneManagement.SceneManager.GetActiveScene(); } }
         public void SetActiveRecursively(bool state)
         {
@@ -167,13 +163,6 @@ namespace UnityEngine
             }
             return Loop.Live().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag) { return Loop.Live().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy); }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { return Loop.Live().Where(g => g.tag == tag && g.activeInHierarchy).ToArray(); }
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            GameObject g = new GameObject(type.ToString()); g.AddComponent<MeshFilter>(); g.AddComponent<MeshRenderer>(); g.AddComponent<BoxCollider>(); return g;
-        }
     }
 
     public partial class Component : Object
@@ -184,7 +173,6 @@ namespace UnityEngine
         public Transform transform { get { return go == null ? null : go.tr; } }
         public override string name { get { return go == null ? base.name : go.name; } set { if (go != null) go.name = value; else base.name = value; } }
         public string tag { get { return go.tag; } set { go.tag = value; } }
-        public bool CompareTag(string t) { return go.tag == t; }
         public Component GetComponent(Type t) { return go.GetComponent(t); }
         public T GetComponent<T>() { return go.GetComponent<T>(); }
         public Component GetComponent(string t) { return go.GetComponent(t); }
@@ -243,7 +231,6 @@ namespace UnityEngine
             Coroutine c = Loop.Start(this, (IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
             c.method = method; return c;
         }
-        public Coroutine StartCoroutine_Auto(IEnumerator routine) { return StartCoroutine(routine); }
         public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in Loop.routines) if (c.owner == this && c.stack.Count > 0 && c.stack[0] == routine) c.done = true; }
         public void StopCoroutine(string method) { foreach (Coroutine c in Loop.routines) if (c.owner == this && c.method == method) c.done = true; }
@@ -293,7 +280,6 @@ namespace UnityEngine
         internal Func<bool> doneWhen;
         public bool isDone { get { return doneWhen == null || doneWhen(); } }
         public virtual float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; }
         public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void Complete() { if (completed != null) completed(this); }
@@ -375,10 +361,6 @@ namespace UnityEngine
         public void Rotate(Vector3 euler, Space s) { Quaternion q = Quaternion.Euler(euler); if (s == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void Rotate(Vector3 axis, float angle) { Rotate(axis, angle, Space.Self); }
         public void Rotate(Vector3 axis, float angle, Space s) { Quaternion q = Quaternion.AngleAxis(angle, axis); if (s == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation;
-        }
         public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
         public void LookAt(Vector3 p) { LookAt(p, Vector3.up); }
         public void LookAt(Transform target, Vector3 worldUp) { LookAt(target.position, worldUp); }
@@ -395,7 +377,6 @@ namespace UnityEngine
         public void SetSiblingIndex(int i) { if (par == null) return; par.kids.Remove(this); par.kids.Insert(Math.Max(0, Math.Min(i, par.kids.Count)), this); }
         public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void DetachChildren() { foreach (Transform k in kids.ToArray()) k.SetParent(null); }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
     public enum Space { World, Self }

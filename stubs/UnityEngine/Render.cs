@@ -16,7 +16,6 @@ namespace UnityEngine
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum ShadowQuality { Disable, HardOnly, All }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public static partial class QualitySettings
@@ -24,28 +23,20 @@ namespace UnityEngine
         static int level = 5;
         public static string[] names { get { return Enum.GetNames(typeof(QualityLevel)); } }
         public static int GetQualityLevel() { return level; }
-        public static void SetQualityLevel(int index) { level = index; }
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = index; }
-        public static QualityLevel currentLevel { get { return (QualityLevel)level; } set { level = (int)value; } }
-        public static void IncreaseLevel() { level = Math.Min(5, level + 1); }
-        public static void DecreaseLevel() { level = Math.Max(0, level - 1); }
         public static int pixelLightCount { get; set; } = 4;
         public static ShadowProjection shadowProjection { get; set; } = ShadowProjection.StableFit;
         public static int shadowCascades { get; set; } = 4;
         public static float shadowDistance { get; set; } = 150f;
-        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static bool softVegetation { get; set; } = true;
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int antiAliasing { get; set; }
         public static BlendWeights blendWeights { get; set; } = BlendWeights.FourBones;
-        public static SkinQuality skinWeights { get; set; } = SkinQuality.Bone4;
         public static int vSyncCount { get; set; } = 1;
         public static float lodBias { get; set; } = 2f;
         public static int maximumLODLevel { get; set; }
         public static int particleRaycastBudget { get; set; } = 4096;
         public static int maxQueuedFrames { get; set; } = 2;
         public static int masterTextureLimit { get; set; }
-        public static bool realtimeReflectionProbes { get; set; } = true;
         public static ColorSpace desiredColorSpace { get { return ColorSpace.Gamma; } }
         public static ColorSpace activeColorSpace { get { return ColorSpace.Gamma; } }
     }
@@ -55,13 +46,7 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogDensity { get; set; } = 0.01f;
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static Color ambientLight { get; set; } = Color.gray;
-        public static float ambientIntensity { get; set; } = 1f;
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
     }
     public sealed partial class LightProbes : Object { public int count { get { return 0; } } public Vector3[] positions { get { return new Vector3[0]; } } }
     public static partial class LightmapSettings { public static LightProbes lightProbes { get; set; } }
@@ -69,7 +54,6 @@ namespace UnityEngine
     public sealed partial class MaterialPropertyBlock
     {
         Dictionary<string, object> p = new Dictionary<string, object>();
-        public bool isEmpty { get { return p.Count == 0; } }
         public void Clear() { p.Clear(); }
         T Get<T>(string n) { object v; return p.TryGetValue(n, out v) && v is T ? (T)v : default(T); }
         public void SetTexture(string n, Texture t) { p[n] = t; }
@@ -81,9 +65,6 @@ namespace UnityEngine
         public void SetFloat(string n, float f) { p[n] = f; }
         public void SetFloat(int id, float f) { p[id.ToString()] = f; }
         public float GetFloat(string n) { return Get<float>(n); }
-        public void SetVector(string n, Vector4 v) { p[n] = v; }
-        public void SetVector(int id, Vector4 v) { p[id.ToString()] = v; }
-        public Vector4 GetVector(string n) { return Get<Vector4>(n); }
         internal MaterialPropertyBlock Copy() { return new MaterialPropertyBlock { p = new Dictionary<string, object>(p) }; }
         internal void From(MaterialPropertyBlock o) { p = o == null ? new Dictionary<string, object>() : new Dictionary<string, object>(o.p); }
     }
@@ -93,36 +74,23 @@ namespace UnityEngine
         MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock b) { block = b == null ? null : b.Copy(); }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.From(block); }
-        public bool HasPropertyBlock() { return block != null; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public Transform probeAnchor { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; }
     }
 
     public partial class Skybox : Behaviour { public Material material { get; set; } }
 
     public static partial class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadPixelMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
         public static void Color(Color c) { }
-        public static void TexCoord2(float x, float y) { }
         public static void Clear(bool clearDepth, bool clearColor, Color background) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 
     public static partial class Graphics
@@ -139,10 +107,6 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera camera, int submesh, MaterialPropertyBlock props) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera camera, int submesh, MaterialPropertyBlock props, ShadowCastingMode cast, bool receiveShadows, Transform probeAnchor, bool useLightProbes) { }
         public static void DrawMesh(Mesh mesh, Vector3 p, Quaternion r, Material mat, int layer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 m) { }
-        public static void DrawMeshNow(Mesh mesh, Vector3 p, Quaternion r) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
-        public static RenderTexture activeColorBuffer { get { return null; } }
     }
 
     public static partial class Gizmos
@@ -151,11 +115,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawCube(Vector3 c, Vector3 s) { }
         public static void DrawWireCube(Vector3 c, Vector3 s) { }
-        public static void DrawSphere(Vector3 c, float r) { }
-        public static void DrawWireSphere(Vector3 c, float r) { }
         public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Ray r) { }
         public static void DrawIcon(Vector3 c, string name) { }
         public static void DrawIcon(Vector3 c, string name, bool allowScaling) { }
     }
@@ -183,8 +143,6 @@ namespace UnityEngine
             c = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
             return true;
         }
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2"); }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return ToHtmlStringRGB(c) + k.a.ToString("X2"); }
     }
 }
 
@@ -192,7 +150,6 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D9 = 1, Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
 }
 
