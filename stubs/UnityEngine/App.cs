@@ -23,6 +23,7 @@ namespace UnityEngine
         internal static string click, typed = "";
         internal static List<KeyCode> presses = new List<KeyCode>();
         internal static bool inFrame;
+        internal static int main;
         internal static string sceneToLoad;
         public static string DataFolder
         {
@@ -41,7 +42,7 @@ namespace UnityEngine
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
         public static void Frame(float deltaTime = 1f / 60f)
         {
-            inFrame = true;
+            inFrame = true; main = Environment.CurrentManagedThreadId;
             try
             {
                 Time.Advance(deltaTime); Input.BeginFrame();
@@ -131,8 +132,9 @@ namespace UnityEngine
         internal static void Logged(string s, string st, LogType t)
         {
             LogCallback a = logMessageReceived, b = logMessageReceivedThreaded;
-            try { if (a != null) a(s, st, t); if (b != null) b(s, st, t); } catch (Exception) { }
-            try { if (legacy != null) legacy(s, st, t); } catch (Exception) { }
+            bool main = StandIn.main == 0 || StandIn.main == Environment.CurrentManagedThreadId;   // the main-thread callbacks hear the main thread only
+            try { if (a != null && main) a(s, st, t); if (b != null) b(s, st, t); } catch (Exception) { }
+            try { if (legacy != null && main) legacy(s, st, t); } catch (Exception) { }
         }
         public static string dataPath { get { return StandIn.DataFolder; } }
         public static string persistentDataPath { get { return StandIn.DataFolder; } }
