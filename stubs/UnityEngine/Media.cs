@@ -430,7 +430,7 @@ namespace UnityEngine
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
         public AnimationState this[string name] { get { return states.FirstOrDefault(s => s.name == name); } }
-        public IEnumerator GetEnumerator() { return states.Where(s => !s.queued).ToList().GetEnumerator(); }
+        public IEnumerator GetEnumerator() { return states.ToList().GetEnumerator(); }
         public int GetClipCount() { return states.Count(s => !s.queued); }
         public void AddClip(AnimationClip c, string name) { RemoveClip(name); states.Add(new AnimationState { owner = this, clip = c, name = name, wrapMode = c.wrapMode, weight = 0 }); if (clip == null) clip = c; }
         public void AddClip(AnimationClip c, string name, int first, int last) { AddClip(c, name); }
