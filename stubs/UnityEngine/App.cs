@@ -50,6 +50,7 @@ namespace UnityEngine
                 Loop.Starts();
                 int steps = 0;
                 while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f && steps++ < 10) { Time.fixedTime += Time.fixedDeltaTime; Time.inFixedTimeStep = true; Loop.Each("FixedUpdate", b => true); Time.inFixedTimeStep = false; }
+                if (Time.fixedTime + Time.fixedDeltaTime <= Time.time) Time.fixedTime = Time.time;   // a long frame runs at most ten fixed steps
                 Loop.Each("Update", b => b.started);
                 Loop.RunInvokes();
                 Loop.RunRoutines(false);
