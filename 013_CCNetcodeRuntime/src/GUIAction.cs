@@ -1,5 +1,6 @@
 using UnityEngine;
 using CCNetcodeRuntime;
+using ActionManager = u;
 
 public class GUIAction : MonoBehaviour {
 	

@@ -1,6 +1,7 @@
 // Stands in for the game's clan, league, achievement, offer and ability classes: cf (clan manager; ClanManager
 // and ClansManager in 013), bw (clan; Clan), bx (arm; ClanArm), ce (a page of clans), fv/mc/jy/lq (league,
-// its rows, the rating list, a profile view), AchievementManager, ActionManager, ActionPackageManager, q/p.
+// its rows, the rating list, a profile view), AchievementManager, u (the main page's offer;
+// ActionManager in 013), ActionPackageManager, q/p (abilities).
 // Lists are filled from the web server's answers; a click hands on where the game hands on.
 using System.Collections;
 using System.Collections.Generic;
@@ -332,16 +333,35 @@ public partial class AchievementManager
     public List<Achievement> get_ShowedList() { return ShowedList; }
 }
 
+// The main page's offer: its picture comes from an address; ButtonText names its button.
 public partial class ActionOffer
 {
     public Texture2D Ico;
-    public string ButtonText = "";
-    public Texture2D get_Ico() { return Ico; }
+    public string Picture = "", ButtonText = "";
+    WWW loading;
+
+    public ActionOffer() { }
+
+    public ActionOffer(string picture)
+    {
+        Picture = picture;
+        if (!string.IsNullOrEmpty(picture)) loading = new WWW(picture);
+    }
+
+    public Texture2D get_Ico()
+    {
+        if (Ico == null && loading != null && loading.isDone)
+        {
+            if (string.IsNullOrEmpty(loading.error)) Ico = loading.texture;
+            loading = null;
+        }
+        return Ico;
+    }
     public string get_ButtonText() { return ButtonText; }
     public void Click() { RecoveryBootstrap.ShopRedirect("actions", this); }
 }
 
-public static partial class ActionManager
+public static partial class u
 {
     public static ActionOffer Action = new ActionOffer();
     public static ActionOffer get_Action() { return Action; }

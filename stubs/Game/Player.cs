@@ -1,7 +1,9 @@
 // Stands in for the game's battle classes: PlayerManager (players of the room, the local one, room settings),
 // CombatPlayer and its parts (motor, soldier controller, camera, shot controller, weapon cn), the shot lb (Shot in
-// 013) and the straight-shot routine lc, GameHUD, TimeManager (network clock), EffectManager, Shooter, the
-// rocket base RocketTracer, ActorAnimator, flags and the small HUD pieces. Fields hold what the game would hold.
+// 013) with its target rows lf, the straight-shot routine lc and the shot raycasts y (which hand on to 013's
+// CCWeaponPassthrough), remote players' interpolation (NetworkTransformInterpolation, ix), GameHUD and its battle
+// GUI, TimeManager (network clock), EffectManager, Shooter, the rocket base RocketTracer, ActorAnimator, flags,
+// score rows, ragdoll forces, the late binder and the small HUD pieces. Fields hold what the game would hold.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -429,7 +431,7 @@ public partial class lc
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (Physics.Raycast(ray, out hit, distance))
+        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
         {
             shot.addPoint(hit.point);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
@@ -679,4 +681,14 @@ public partial class RigidBodyForce : MonoBehaviour
 public partial class Item : MonoBehaviour
 {
     public Transform Root;
+}
+
+// The game's shot raycasts, patched to let shots pass through teammates: they hand on to 013's CCWeaponPassthrough.
+public static partial class y
+{
+    public static bool Raycast(Ray ray, out RaycastHit hit, float distance, int mask, bool activeCombat) { return CCWeaponPassthrough.Raycast(ray, out hit, distance, mask, activeCombat); }
+    public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float distance, int mask, bool activeCombat) { return CCWeaponPassthrough.SphereCast(ray, radius, out hit, distance, mask, activeCombat); }
+    public static CombatPlayer GetLocalPlayer() { return CCWeaponPassthrough.GetLocalPlayer(); }
+    public static bool ShouldPassthroughAllyBodyForLocalShooter(CombatPlayer ally, Vector3 point) { return CCWeaponPassthrough.ShouldPassthroughAllyBodyForLocalShooter(ally, point); }
+    public static bool ShouldPassthroughTeammateOfShooter(CombatPlayer target, CombatPlayer shooter) { return CCWeaponPassthrough.ShouldPassthroughTeammateOfShooter(target, shooter); }
 }
