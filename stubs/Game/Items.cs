@@ -1,8 +1,9 @@
-// Stands in for the game's item catalogue and shop classes: mj (weapon; WeaponItem in 013), ml (the player's
-// loadout; Main.BuyMenu), fi (catalogue; DatabaseManager), la (shop; Manager), bo (enhancer base of 013's dd), ba,
-// mq, bp, kz, the price record, the wire enums the value serializer knows, the old Photon-style lobby shells
-// (LoadBalancingPeerBase, ServerClientBase, LobbyConnection, EventData, ...), and the game's protected-asset
-// helpers 扺 扰 扶 批, which here find nothing protected and load plain assets.
+// Stands in for the game's item classes: bo (the catalogue base of every item; 013's dd is its enhancer), mj
+// (weapon; WeaponItem in 013), mo (wear), lu (taunt), ml (the player's loadout; Main.BuyMenu), fi (the inventory as
+// the site sends it; DatabaseManager in 013), la (shop; Manager), ba, mq, bp, kz, the price record, the wire enums
+// the value serializer knows, the old Photon-style lobby shells (LoadBalancingPeerBase, ServerClientBase,
+// LobbyConnection, EventData, ...), and the game's protected-asset helpers 扺 扰 扶 批, which here find nothing
+// protected and load plain assets.
 using System;
 using System.Collections;
 using System.Collections.Generic;

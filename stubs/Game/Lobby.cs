@@ -1,9 +1,10 @@
 // Stands in for the game's lobby side: kx (server choice and connect; GUIConnect and NetworkLobbyController name
 // it elsewhere), kt/ku (server list and entry; PhotonSettings in BotCam), ii.a (game mode; eExcludeTeams and
-// GameMode.Mode elsewhere), ih/ig (maps; MapLoader/Map), @is (new room; RoomOptions), jb (options and the map
-// being joined; MapSession), jz (a listed room), js/dw/jf (the connection, its room peer, and the UDP peer, which
-// is 013's NEthereal), MainNetworkController (room list and lobby answers), NetworkManager, the console's
-// server objects (fa, cq, iv, fs, ls, bg) and the notices. The UDP peer sends and receives for real.
+// GameMode.Mode elsewhere), ih/ig (maps; MapLoader/Map), @is (new room; RoomOptions), jb (the player's options and
+// the map being joined; MapSession), ls/lt (key bindings), jz (a listed room), js/dw/jf (the connection, its room
+// peer, and the UDP peer, which is 013's NEthereal), MainNetworkController (room list and lobby answers),
+// NetworkManager (battle events out and in), the console's server objects (fa, cq, iv, fs, bg), the notices (iy,
+// dj, dk, NotificationWindow) and the map loading popup. The UDP peer sends and receives for real.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,8 @@
 // Stands in for the game's menu state and account classes: ip (menu tabs; MenuSelectManager, MenuState and
 // ClanMenuState are the readable views the 013 screens use on the same storage), ie (the signed-in player;
-// GameConnect, PlayerData and UserManager name it in 013), the menu's popups and the small managers the
-// main menu calls when it opens (ClansManager is cf, SocialManager is MasterNetworkEvent). Fields hold values; a "refresh" asks the web server again.
+// GameConnect, PlayerData and UserManager name it in 013), the options window (the runtime's settings screen draws
+// into it), the menu's pages the game itself draws, and the small managers the main menu calls when it opens
+// (ClansManager is cf, SocialManager is MasterNetworkEvent). Fields hold values; a "refresh" asks the web server.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
