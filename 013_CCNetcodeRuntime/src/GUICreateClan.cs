@@ -6,6 +6,7 @@ using TextUtils = eq;
 using ClanManager = cf;
 using Clan = bw;
 using ClanArm = bx;
+using ClanArms = by;
 
 public class GUICreateClan : MonoBehaviour
 {

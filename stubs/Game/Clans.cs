@@ -1,17 +1,35 @@
 // Stands in for the game's clan, league, achievement, offer and ability classes: cf (clan manager; ClanManager
-// and ClansManager in 013), bw (clan; Clan), bx (arm; ClanArm), ce (a page of clans), fv/mc/jy/lq (league,
-// its rows, the rating list, a profile view), AchievementManager, u (the main page's offer;
-// ActionManager in 013), ActionPackageManager, q/p (abilities).
+// and ClansManager in 013), bw (clan; Clan), bx (emblem; ClanArm), by (the emblems; ClanArms), ce (a page of
+// clans), fv/mc/jy/lq (league, its rows, the rating list, a profile view), AchievementManager, u (the main page's
+// offer; ActionManager in 013), ActionPackageManager, q/p (abilities).
 // Lists are filled from the web server's answers; a click hands on where the game hands on.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
+// A clan emblem: its picture (k) is fetched from its address (ov) on first sight; ou while it loads.
 public partial class bx
 {
-    public Texture2D Ico;
-    public int ID;
-    public Texture2D get_Ico() { return Ico; }
+    public int ArmID;
+    Texture2D k;
+    bool ou;
+    string ov = "";
+    WWW loading;
+
+    public bx() { }
+    public bx(int id, string address) { ArmID = id; ov = address ?? ""; }
+
+    public int get_ArmID() { return ArmID; }
+
+    public Texture2D Ico
+    {
+        get
+        {
+            if (k == null && !ou && ov != "") { ou = true; loading = new WWW(ov); }
+            if (ou && loading.isDone) { ou = false; if (string.IsNullOrEmpty(loading.error)) k = loading.texture; loading = null; }
+            return k;
+        }
+    }
 }
 
 public partial class bw
@@ -71,9 +89,33 @@ public partial class ce
     public List<bw> Clans = new List<bw>();
 }
 
-public static partial class ClanArms
+// The clan emblems (ClanArms in 013): all of them, the ones offered when a clan is made, and those out of the shop.
+public partial class by
 {
-    public static List<bx> DefaultArms = new List<bx> { new bx { ID = 1 }, new bx { ID = 2 }, new bx { ID = 3 } };
+    static by instance = new by();
+    List<bx> arms = new List<bx>();
+    List<bx> defaults = new List<bx>();
+    List<int> hided = new List<int>();
+
+    public static List<bx> Arms { get { return instance.arms; } }
+    public static List<bx> DefaultArms { get { return instance.defaults; } }
+    public static List<int> Hided { get { return instance.hided; } }
+
+    public static void Load() { WebCall.Get(mp.CLAN_ARMS_URL, delegate(string body) { instance.OnInit(body, null); }); }
+
+    // The site's emblem list: arms[] of {id, url, default, hidden}.
+    public void OnInit(object data, x request)
+    {
+        ln n = data as ln ?? lh.Parse(data as string);
+        if (n == null || n["arms"] == null) return;
+        foreach (ln a in n["arms"].Childs)
+        {
+            bx arm = new bx(a["id"].AsInt, a["url"] == null ? "" : a["url"].Value);
+            arms.Add(arm);
+            if (a["default"] != null && a["default"].AsBool) defaults.Add(arm);
+            if (a["hidden"] != null && a["hidden"].AsBool) hided.Add(arm.ArmID);
+        }
+    }
 }
 
 public static partial class ClanErrorInfo
@@ -164,7 +206,7 @@ public partial class cf
         if (string.IsNullOrEmpty(tag)) { CurrentLastError = ClanErrorInfo.ClanLastError.CLAN_TAG; return; }
         if (ie.Clan != null) { CurrentLastError = ClanErrorInfo.ClanLastError.CLAN_CREATE_YOU_ARE_IN_CLAN; return; }
         CurrentLastError = ClanErrorInfo.ClanLastError.NONE;
-        WebCall.Get(mp.CLAN_CREATE_URL + "&name=" + WWW.EscapeURL(name) + "&tag=" + WWW.EscapeURL(tag) + "&arm=" + (arm == null ? 0 : arm.ID), delegate(string body)
+        WebCall.Get(mp.CLAN_CREATE_URL + "&name=" + WWW.EscapeURL(name) + "&tag=" + WWW.EscapeURL(tag) + "&arm=" + (arm == null ? 0 : arm.ArmID), delegate(string body)
         {
             ln n = lh.Parse(body);
             if (n != null && n["id"] != null) { ie.Clan = bw.From(n); Instance.pt[ie.Clan.ClanID] = ie.Clan; }
@@ -185,6 +227,16 @@ public partial class cf
         pt[clan.ClanID] = clan;
         SelectedClan = clan;
         if (ie.Clan == null || ie.Clan.ClanID == clan.ClanID) ie.Clan = clan;
+    }
+
+    public static void ChangeArm(int clanId, int armId)
+    {
+        WebCall.Get(mp.CLAN_CHANGE_ARM_URL + "&clan=" + clanId + "&arm=" + armId, delegate(string body)
+        {
+            bw clan;
+            ln n = lh.Parse(body);
+            if (n != null && n["result"] != null && n["result"].AsBool && Instance.pt.TryGetValue(clanId, out clan)) clan.ArmsID = armId;
+        });
     }
 
     public static void AddMoney(int clanId, int amount)
