@@ -1,7 +1,7 @@
 // Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
 // FirstLoading, which goes on to MainMenu; MainMenu holds the menu (013's MainMenu draws it), the options window
-// and the lobby controller, and loads the inventory and the clan emblems once; every other scene is a battle map and holds the battle's
-// managers, the HUD, the chat and the local fighter.
+// and the lobby controller, and loads the inventory and the clan emblems once; every other scene is a battle map
+// and holds the battle's managers, the HUD, the chat and the local fighter.
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
 using UnityEngine;
