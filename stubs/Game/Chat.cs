@@ -66,7 +66,9 @@ public partial class bk : MonoBehaviour
         GUILayout.BeginArea(input);
         Event e = Event.current;
         bool send = Time.frameCount > openedFrame && e != null && e.type == EventType.KeyDown && (e.keyCode == KeyCode.Return || e.character == '\n');
+        GUI.SetNextControlName("ChatField");
         typed = CCNetcodeRuntime.Chat.InputField(typed, 100, GUI.skin.textField, null);
+        GUI.FocusControl("ChatField");
         GUILayout.EndArea();
         if (!send) return;
         if (typed.Trim().Length > 0)
