@@ -1,7 +1,7 @@
 using CCNetcodeRuntime;
 using UnityEngine;
 using SkinManager = ep;
-using SocialManager = MasterNetworkEvent;
+using SocialManager = io;
 
 public class GUIComrads : MonoBehaviour
 {

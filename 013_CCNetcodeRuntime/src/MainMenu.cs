@@ -5,6 +5,7 @@ using GameConnect = ie;
 using ClansManager = cf;
 using DebugUI = cy;
 using GUIConnect = kx;
+using MasterNetworkEvent = io;
 using eExcludeTeams = ii.a;
 
 public class MainMenu : MonoBehaviour

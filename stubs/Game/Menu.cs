@@ -2,7 +2,7 @@
 // ClanMenuState are the readable views the 013 screens use on the same storage), ie (the signed-in player;
 // GameConnect, PlayerData and UserManager name it in 013), the options window (the runtime's settings screen draws
 // into it), the menu's pages the game itself draws, and the small managers the main menu calls when it opens
-// (ClansManager is cf, SocialManager is MasterNetworkEvent). Fields hold values; a "refresh" asks the web server.
+// (ClansManager is cf). Fields hold values; a "refresh" asks the web server.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -193,20 +193,6 @@ public static partial class SetNamePopup
     {
         GUILayout.Label(LanguageManager.GetText("SetName"));
     }
-}
-
-public partial class FriendList
-{
-    public List<int> Request = new List<int>();
-}
-
-public partial class MasterNetworkEvent
-{
-    public static MasterNetworkEvent Instance = new MasterNetworkEvent();
-    public static bool NewPrivateMessages;
-    public FriendList FriendList = new FriendList();
-
-    public static void ConnectToMaster(MainMenu menu) { }
 }
 
 public static partial class GameLogicNetworkEvent

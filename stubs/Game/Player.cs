@@ -433,7 +433,7 @@ public partial class lc
         RaycastHit hit;
         if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
         {
-            shot.addPoint(hit.point);
+            RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
             if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
         }
