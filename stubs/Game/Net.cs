@@ -1,4 +1,4 @@
-// Stands in for the game's own copy of the UDP library under its short names (gx manager, hh peer, hs writer,
+// Stands in for the game's own copy of the UDP library under its short names (gx manager, hh peer, hs writer, gg listener,
 // hr/gv readers, gz packet, hj statistics, gn delivery, gb/gc disconnect, fz request, gd listener) and the
 // readable names of the same classes (Peer, IncomingData, ConnectionRequestInfo, DataWriter, DataReader,
 // NtpResponse). Each hands on to the LiteNetLib package, so a game client really sends and receives UDP.
@@ -40,7 +40,18 @@ public partial class hr : LiteNetLib.Utils.NetDataReader { }
 
 public partial class DataReader : hr { }
 
-public partial class hs : LiteNetLib.Utils.NetDataWriter { }
+public partial class hs : LiteNetLib.Utils.NetDataWriter
+{
+    public static new hs FromString(string text)
+    {
+        hs writer = new hs();
+        writer.Put(text);
+        return writer;
+    }
+}
+
+// A listener that does nothing by itself (a link kept warm for later use).
+public partial class gg : gd { }
 
 public partial class DataWriter : hs { }
 
@@ -85,6 +96,7 @@ public partial class hh
     }
 
     public int get_Ping() { return Inner.Ping; }
+    public LiteNetLib.ConnectionState get_ConnectionState() { return Inner.ConnectionState; }
 }
 
 public partial class Peer : hh
@@ -118,6 +130,7 @@ public partial class gx : LiteNetLib.INetEventListener
     public bool bss;
     public bool bsq;
     public int bsa;
+    public int bsb = 1000, bsc = 5000, bsm = 500, bsn = 10;
     public readonly Pool brx = new Pool();
     public readonly hj bsp = new hj();
 
@@ -131,15 +144,29 @@ public partial class gx : LiteNetLib.INetEventListener
 
     public void set_ChannelsCount(int count) { manager.ChannelsCount = (byte)count; }
 
-    public bool Start() { return manager.IsRunning || manager.Start(); }
+    public bool Start()
+    {
+        manager.PingInterval = bsb;
+        manager.DisconnectTimeout = bsc;
+        manager.ReconnectDelay = bsm;
+        manager.MaxConnectAttempts = bsn;
+        return manager.IsRunning || manager.Start();
+    }
 
-    public void Stop() { manager.Stop(); peers.Clear(); }
+    public void Stop() { Stop(true); }
+
+    public void Stop(bool sendDisconnect) { manager.Stop(sendDisconnect); peers.Clear(); }
 
     public void PollEvents() { manager.PollEvents(); }
 
     public hh Connect(string host, int port, string key)
     {
         return Wrap(manager.Connect(host, port, key));
+    }
+
+    public hh Connect(IPEndPoint target, hs key)
+    {
+        return Wrap(manager.Connect(target, key));
     }
 
     internal void RecycleEvent(NetEvent evt) { }
