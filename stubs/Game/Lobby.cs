@@ -339,10 +339,11 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void OnJoinRoom(object data) { }
 
-    // Lobby answers the UDP peer hands on: 86 is the room list, 82 a refusal.
+    // Lobby answers the UDP peer hands on (each also to the runtime's event hook): 86 is the room list, 82 a refusal.
     public void onConnectionEvent(jt e)
     {
         cac = e.get_Code();
+        CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
         if (e.get_Code() == 86 && e.get_Data() != null)
         {
             RoomList.Clear();
@@ -396,9 +397,10 @@ public partial class NetworkManager
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
     }
 
-    // Battle events the peer hands on: 155 is a chat line.
+    // Battle events the peer hands on: every one goes to the runtime's event hook; 155 is a chat line.
     public void onConnectionEvent(jt e)
     {
+        CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
         if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(e.get_Data());
     }
 
