@@ -290,8 +290,9 @@ public partial class GameHUD : MonoBehaviour
     public static bool ShowSelectTeam;
     public BattleGUI BattleGUI;
     public a PlayerState;
-    public static object bhx;
-    public static int bki;
+    public enum KickReason : byte { Cheating = 1, Insults = 2, Threats = 3, Instant = 4 }
+    public static KickList bhx = new KickList();
+    public static KickReason bki = KickReason.Threats;
     int bkh;
 
     public static GameHUD get_Instance() { return Instance; }
@@ -691,4 +692,11 @@ public static partial class y
     public static CombatPlayer GetLocalPlayer() { return CCWeaponPassthrough.GetLocalPlayer(); }
     public static bool ShouldPassthroughAllyBodyForLocalShooter(CombatPlayer ally, Vector3 point) { return CCWeaponPassthrough.ShouldPassthroughAllyBodyForLocalShooter(ally, point); }
     public static bool ShouldPassthroughTeammateOfShooter(CombatPlayer target, CombatPlayer shooter) { return CCWeaponPassthrough.ShouldPassthroughTeammateOfShooter(target, shooter); }
+}
+
+// The kick window's reason list.
+public partial class KickList
+{
+    public bool ShowList;
+    public bool get_ShowList() { return ShowList; }
 }
