@@ -360,7 +360,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
             }
             if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
         }
-        else if (e.get_Code() == 82) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
+        else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
     }
 
     public void DebugReturn(jg level, string message) { Debug.Log(message); }
@@ -397,11 +397,15 @@ public partial class NetworkManager
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
     }
 
-    // Battle events the peer hands on: every one goes to the runtime's event hook; 155 is a chat line.
+    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
+    // places the body), 96 an ammo count (the runtime may take it), 155 a chat line.
     public void onConnectionEvent(jt e)
     {
-        CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
-        if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(e.get_Data());
+        Hashtable data = e.get_Data();
+        CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
+        if (e.get_Code() == 95) CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data);
+        else if (e.get_Code() == 96) CCNetcodeRuntime.Ammo.OnCount(PlayerManager.Instance, e.get_ActorID(), data);
+        else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
     }
 
     public void SendShot(lb shot) { Send(97, shot.ToTable()); }
