@@ -1,5 +1,6 @@
 // 017's voice loop: push-to-talk capture, Opus, the relay, one speaker per talking player.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +11,7 @@ using UnityEngine;
 using VoiceRelay;
 using Xunit;
 
-public class VoiceTests
+public class VoiceTests : Tests.Run
 {
     [Fact]
     public void RelayForwardsToTheOtherPlayersOfTheSameRoomOnly()
@@ -59,60 +60,45 @@ public class VoiceTests
         Assert.Null(Talk(false, out shown));
     }
 
-    // Two clients through the relay: the runtime's own (the listener) and a talker.
-    // What the microphone gets while the talker holds V (or not) goes out; the
-    // listener's speaker under the runtime's root plays it and the listener draws the
-    // talker's row ("Voice": no game here to name the player). Returns what played.
-    private static float[] Talk(bool holdKey, out bool shown)
+    // Two players through the host's relay: this host (the listener; entering the battle starts
+    // its voice module) and a second host process (the talker), whose microphone gets a 440 Hz
+    // tone while it holds V (or not). The listener's speaker under the voice root plays what
+    // came and the listener draws the talker's row. Returns what played.
+    private float[] Talk(bool holdKey, out bool shown)
     {
-        shown = false;
-        Relay relay = Relay.Start(0);
-        string folder = Path.Combine(Path.GetTempPath(), "voice-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(VoiceClient).Assembly.Location), "ccvoice_v4.cfg"),
-            "127.0.0.1:" + relay.Port + "\nhttp://127.0.0.1:5000/api/game/voice/ticket\n");
-        try
-        {
-            StandIn.Reset();
-            StandIn.DataFolder = folder;
-            CCVoice.Runtime.Ensure();
-            GameObject root = GameObject.Find("CCVoice.Runtime");
-            VoiceClient listener = root.GetComponent<VoiceClient>();
-            VoiceClient talker = new GameObject("talker").AddComponent<VoiceClient>();
-            StandIn.Frames(2);
-            Assert.True(listener.networkStartAt > 0f && talker.networkStartAt > 0f);
-            Thread.Sleep(100);
+        CCVoice.Runtime.Stop();
+        Host.Program.Open(Data);
+        Host.Program.Run("battle enter");
+        GameObject root = GameObject.Find("CCVoice.Runtime");
+        Assert.True(root.GetComponent<VoiceClient>().networkStartAt > 0f);
 
-            listener.enabled = false;
-            if (holdKey)
-                StandIn.Press(KeyCode.V);
-            StandIn.Frame();
-            float[] tone = new float[4800];
-            for (int i = 0; i < tone.Length; i++)
-                tone[i] = 0.5f * (float)Math.Sin(2 * Math.PI * 440 * i / 12000.0);
-            StandIn.FeedMicrophone(tone);
-            StandIn.Frames(3);
-            Assert.Equal(holdKey, talker.localPushToTalk);
-            StandIn.Release(KeyCode.V);
-            StandIn.Frame();
-            Thread.Sleep(200);
-
-            talker.enabled = false;
-            listener.enabled = true;
-            StandIn.Frames(20);
-            shown = StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice");
-            StandIn.Frames(70);
-            CCVoiceSpeaker speaker = root.GetComponentInChildren<CCVoiceSpeaker>();
-            if (speaker == null)
-                return null;
-            return speaker.GetComponent<AudioSource>().Played.ToArray();
-        }
-        finally
+        byte[] tone = new byte[4800 * 4];
+        for (int i = 0; i < tone.Length / 4; i++)
+            BitConverter.GetBytes(0.5f * (float)Math.Sin(2 * Math.PI * 440 * i / 12000.0)).CopyTo(tone, i * 4);
+        File.WriteAllBytes(Path.Combine(Dir, "tone"), tone);
+        File.WriteAllLines(Path.Combine(Dir, "talk"), new[] { "battle enter", holdKey ? "press V" : "frames 1",
+            "mic " + Path.Combine(Dir, "tone"), "frames 3", "release V", "quit" });
+        ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
-            CCVoice.Runtime.Stop();
-            StandIn.Reset();
-            relay.Stop();
-        }
+            WorkingDirectory = Dir,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+        };
+        start.ArgumentList.Add(typeof(Host.Program).Assembly.Location);
+        foreach (string arg in new[] { "--data", Path.Combine(Dir, "talker"), "--script", Path.Combine(Dir, "talk") })
+            start.ArgumentList.Add(arg);
+        start.Environment["XDG_DATA_HOME"] = Dir;
+        Process talker = Process.Start(start);
+        StringBuilder said = new StringBuilder();
+        talker.OutputDataReceived += (o, e) => { lock (said) said.AppendLine(e.Data); };
+        talker.BeginOutputReadLine();
+        Assert.True(Until(() => talker.HasExited, 60), "the talker did not finish: " + said);
+
+        StandIn.Frames(20);
+        shown = StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice");
+        StandIn.Frames(70);
+        CCVoiceSpeaker speaker = root.GetComponentInChildren<CCVoiceSpeaker>();
+        return speaker == null ? null : speaker.GetComponent<AudioSource>().Played.ToArray();
     }
 
     private static Socket Join(int port, string room)

@@ -28,6 +28,7 @@ namespace Host
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponStabilityRuntime", "CCWeaponStabilityRuntime.Runtime", "Ensure" },
+            new[] { "battle", "CCVoice.Runtime", "CCVoice.Runtime", "Ensure" },
             new[] { "event", "Assembly-CSharp", "CCNetcodeRuntime.Perm", "OnEvent" } };
 
         static int logged;
@@ -75,9 +76,24 @@ namespace Host
             Directory.CreateDirectory(data);
             StandIn.DataFolder = Path.GetFullPath(data);
             foreach (string part in Parts) if (Load(part) == null) Console.WriteLine(part + ": not built, skipped");
+            Voice();
             Call("open", null);
             StandIn.SceneLoad -= Scene;
             StandIn.SceneLoad += Scene;
+        }
+
+        // The voice server stand-in on 127.0.0.1:18557 (a second host on the machine joins the first one's), named on the
+        // first line of ccvoice_v4.cfg beside the voice assembly, where the game's start puts the file.
+        static object relay;
+
+        static void Voice()
+        {
+            Assembly voice = Load("CCVoice.Runtime");
+            Type type = Type.GetType("VoiceRelay.Relay, VoiceRelay");
+            if (voice == null || type == null) return;
+            try { if (relay == null) relay = type.GetMethod("Start").Invoke(null, new object[] { 18557 }); }
+            catch (TargetInvocationException e) { Console.WriteLine("voice relay stand-in not started: " + e.InnerException.Message); }
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(voice.Location), "ccvoice_v4.cfg"), "127.0.0.1:18557\n");
         }
 
         static void Scene(string name)
@@ -115,6 +131,9 @@ namespace Host
                 case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
                 case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
                 case "type": StandIn.Type(rest); StandIn.Frame(); break;
+                case "mic":
+                    byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
+                    Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); StandIn.Frame(); break;
                 case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); StandIn.Frame(); break;
                 case "event": Call("event", Event(rest)); StandIn.Frame(); break;
                 case "screen": case "": break;

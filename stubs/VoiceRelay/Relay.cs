@@ -89,7 +89,7 @@ namespace VoiceRelay
         }
 
         // VoiceRelay [port | path of ccvoice_v4.cfg]: the port is the one on the
-        // settings file's first line (host:port), 28557 when there is none.
+        // settings file's first line (host:port), 18557 when there is none.
         public static void Main(string[] args)
         {
             string arg = args.Length > 0 ? args[0] : "ccvoice_v4.cfg";
@@ -98,7 +98,7 @@ namespace VoiceRelay
             {
                 string line = File.Exists(arg) ? File.ReadAllLines(arg)[0].Trim() : "";
                 if (!int.TryParse(line.Substring(line.LastIndexOf(':') + 1), out port))
-                    port = 28557;
+                    port = 18557;
             }
             Relay relay = Start(port);
             Console.WriteLine("voice relay on 127.0.0.1:" + relay.Port);
