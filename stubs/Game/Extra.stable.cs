@@ -2,7 +2,8 @@
 // stand-in does not hold: what 003 reads and writes on a remote actor's interpolation (NetworkTransformInterpolation, ix),
 // a shot's path (lb.Trajectory), the network mode (iv, fh), the weapon of a type, a fuse scan, the game's raycasts (y),
 // the grenade's tracer (GrenadeTracer, which ticks 013's Grenade.Tick as the game ticks a grenade), the transport's MTU,
-// the room peer's request, and the hand-off of the server's event 202 to 003 where the game dispatches events.
+// the room peer's request, and the hand-off of the server's event 202 to 003 where the game dispatches events; the local
+// player's move sends, and the game's calls into 003 and 014 (Stable), which build on this assembly.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,6 +11,23 @@ using System.Reflection;
 using UnityEngine;
 
 public enum fh { enl }
+
+// The game's calls into 003 and 014, reached by name: null while the part is not loaded.
+static class Stable
+{
+    static readonly Dictionary<string, MethodInfo> bound = new Dictionary<string, MethodInfo>();
+
+    internal static object Call(string type, string method, params object[] args)
+    {
+        MethodInfo m;
+        if (!bound.TryGetValue(type + method, out m) || m == null)
+        {
+            Type t = CCNetcodeRuntime.Game.Foreign(type, type.StartsWith("CCGrenadeContact") ? "CCGrenadeContact.Runtime" : "CCHitregV3");
+            bound[type + method] = m = t == null ? null : t.GetMethod(method);
+        }
+        return m == null ? null : m.Invoke(null, args);
+    }
+}
 
 public static partial class iv
 {
@@ -38,6 +56,31 @@ public partial class NetworkTransformInterpolation
     Vector3 Clerp(Vector3 from, Vector3 to, float t)
     {
         return new Vector3(Mathf.LerpAngle(from.x, to.x, t), Mathf.LerpAngle(from.y, to.y, t), Mathf.LerpAngle(from.z, to.z, t));
+    }
+
+    static int Capacity(string rule, int size)
+    {
+        object n = Stable.Call("CCStableWitness.Profile", rule, size);
+        return n == null ? size : (int)n;
+    }
+
+    void OnDestroy() { Stable.Call("CCStableWitness.Capture", "Reset", this); }
+}
+
+// The local player's moves go to the server (99) at the room's 20 a second, paced on the fixed step by 003's Profile.
+public partial class PlayerLocal
+{
+    long sent;
+
+    void FixedUpdate()
+    {
+        long now = TimeManager.Instance == null ? 0 : TimeManager.Instance.NetworkTime;
+        object due = Stable.Call("CCStableWitness.Profile", "SendDue", this, now, sent, 50L);
+        if (due == null ? now - sent <= 50 && sent != 0 : !(bool)due) return;
+        sent = now;
+        Vector3 p = transform.position;
+        if (js.Connection != null && js.Connection.Connected)
+            js.Connection.Peer.Send(99, new Hashtable { { 1, p.x }, { 2, p.y }, { 3, p.z }, { 7, transform.eulerAngles.y } });
     }
 }
 
@@ -80,11 +123,25 @@ public static partial class y
     }
 }
 
-// A thrown grenade: each frame 013's Grenade.Tick judges it (2 blows at the impact); left to the game (0), it blows at
-// the landing time.
+// A thrown grenade: each frame 013's Grenade.Tick judges it (2 blows at the impact); left to the game (0), it flies its
+// path and blows where 014's map raycast meets something or at the landing time. The owner's blow is guarded by 014
+// (once only), gives 014 the impact and sends the shot.
 public partial class GrenadeTracer : RocketTracer
 {
     object contact;
+
+    // The local player's throw: a 2 s arc from the chest along the view, points every 50 ms.
+    public static GrenadeTracer Throw(CombatPlayer player)
+    {
+        long now = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
+        Vector3 from = player.transform.position + Vector3.up * 3.5f, speed = player.transform.forward * 25f;
+        lb shot = new lb(from, player.transform.forward, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = now, LandingTimeStamp = now + 2000 };
+        for (int i = 0; i <= 40; i++) shot.addPoint(from + speed * (i * 0.05f) + Physics.gravity * (i * i * 0.00125f));
+        GrenadeTracer tracer = new GameObject("Grenade").AddComponent<GrenadeTracer>();
+        tracer.transform.position = from;
+        tracer.Launch(shot, player, true, 0f);
+        return tracer;
+    }
 
     public void setRocketVisible(bool visible)
     {
@@ -96,8 +153,40 @@ public partial class GrenadeTracer : RocketTracer
         if (!launched || rocketShot == null) return;
         Vector3 impact;
         int answer = CCNetcodeRuntime.Grenade.Tick(this, rocketShot, isOwner, launchingPlayer, ref contact, out impact);
-        if (answer == 0 && TimeManager.Instance != null && TimeManager.Instance.NetworkTime >= landingTime) { answer = 2; impact = rocketShot.Origin; }
-        if (answer == 2) { launched = false; Blow(impact); }
+        if (answer == 0 && TimeManager.Instance != null) answer = Fly(TimeManager.Instance.NetworkTime, out impact);
+        if (answer == 2) Detonate(impact);
+    }
+
+    int Fly(long now, out Vector3 impact)
+    {
+        impact = rocketShot.Origin;
+        IList path = rocketShot.Trajectory;
+        if (now >= landingTime || path.Count == 0) return 2;
+        Vector3 next = (Vector3)path[(int)Math.Max(0L, (now - TimeStamp) * (path.Count - 1) / Math.Max(1L, landingTime - TimeStamp))];
+        object[] a = { new Ray(transform.position, next - transform.position), null, Vector3.Distance(transform.position, next), Physics.DefaultRaycastLayers, isOwner, launchingPlayer, (int)rocketShot.WeaponType };
+        if (next != transform.position && Equals(Stable.Call("CCGrenadeContact.Runtime", "MapRaycast", a), true)) { impact = ((RaycastHit)a[1]).point; return 2; }
+        transform.position = next;
+        return 1;
+    }
+
+    void Detonate(Vector3 impact)
+    {
+        object[] a = { isOwner, rocketShot, contact };
+        object begin = Stable.Call("CCGrenadeContact.Runtime", "BeginBlow", a);
+        contact = a[2];
+        if (Equals(begin, false)) return;
+        launched = false;
+        if (isOwner)
+            try
+            {
+                rocketShot.Origin = impact;
+                Shooter.RadialShot(launchingPlayer, rocketShot, true);
+                Stable.Call("CCGrenadeContact.Runtime", "ObserveImpact", launchingPlayer, rocketShot, contact);
+                Stable.Call("CCGrenadeContact.Runtime", "MarkDispatch", contact);
+                if (NetworkManager.Instance != null) NetworkManager.Instance.SendShot(rocketShot);
+            }
+            catch (Exception e) { Stable.Call("CCGrenadeContact.Runtime", "AbortBlow", contact); launched = true; Debug.LogError("grenade blow failed: " + e.Message); return; }
+        Blow(impact);
     }
 }
 
@@ -114,6 +203,17 @@ public partial class dw
         envelope[244] = (int)code;
         envelope[245] = data;
         zz.triggerServerEvent("", envelope, method, channel);
+    }
+}
+
+// A server event as the connection's peer receives it (the host raises them): its envelope goes through the peer's
+// dispatch, the server as the actor.
+public partial class js
+{
+    public static void Receive(int code, Hashtable data)
+    {
+        jf peer = Connection != null && Connection.cjn != null ? Connection.cjn.zz : new jf(MainNetworkController.Ensure(), false);
+        peer.triggerClientEvent(code, new Hashtable { { 244, code }, { 245, data }, { 777, 0 } });
     }
 }
 

@@ -408,7 +408,13 @@ public partial class NetworkManager
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
     }
 
-    public void SendShot(lb shot) { Send(97, shot.ToTable()); }
+    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
+    public void SendShot(lb shot)
+    {
+        Hashtable data = shot.ToTable();
+        data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
+        Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
+    }
     public void SendTeamSelection(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(156, h); }
     public void SendSpawnRequest(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
     public void InitSpawn() { Send(84, null); }

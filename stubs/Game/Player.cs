@@ -220,7 +220,7 @@ public partial class ShotController : MonoBehaviour
     }
 
     void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
-    void DoLaunch() { DoShot(); }
+    void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null) { int take = Mathf.Min(30 - weapon.LoadedAmmo, weapon.AmmoReserve); weapon.LoadedAmmo += take; weapon.AmmoReserve -= take; } }
     void LaunchTaunt(int id, int slot) { }
 }
@@ -439,6 +439,7 @@ public partial class lc
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
             if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
         }
+        Stable.Call("CCStableWitness.Sidecar", "CaptureQuery", shot, ray, hit, !local);
         return shot;
     }
 
@@ -455,6 +456,7 @@ public partial class lc
         foreach (CombatPlayer p in PlayerManager.Instance.Players.Values)
             if (p != player && (p.transform.position - player.transform.position).magnitude < 2.5f)
                 shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = p.transform });
+        Stable.Call("CCStableWitness.Sidecar", "CaptureCone", player, shot);
     }
 
     public RaycastHit IgnoreSmertipodobnoAndContinue(Ray ray, RaycastHit hit, int mask, bool local) { return hit; }
@@ -594,11 +596,12 @@ public partial class ix
 }
 
 // Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
-// around that moment; cfm holds the states newest first and cfp how many are in it.
+// around that moment; cfm holds the states newest first and cfp how many are in it. 003 sizes the buffer, records each
+// step, and in test mode draws the actor at its own pose.
 public partial class NetworkTransformInterpolation : MonoBehaviour
 {
     public CombatPlayer player;
-    ix[] cfm = new ix[20];
+    ix[] cfm = new ix[Capacity("InitialCapacity", 20)];
     int cfp;
     long cfj = 100;
     public Vector3 lastPosition;
@@ -606,25 +609,30 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
 
     public void Push(Vector3 position, long stamp)
     {
+        if (cfp == cfm.Length && Equals(Stable.Call("CCStableWitness.Profile", "ShouldResize", cfp, cfj), true)) Array.Resize(ref cfm, Capacity("ResizeCapacity", cfm.Length));
         for (int i = cfm.Length - 1; i > 0; i--) cfm[i] = cfm[i - 1];
         cfm[0] = new ix { TimeStamp = stamp, Position = position };
         if (cfp < cfm.Length) cfp++;
-        lastPosition = position;
-        lastPositionTimeStamp = stamp;
+        cfl = true;
     }
 
     void Update()
     {
         if (cfp == 0 || TimeManager.Instance == null) return;
-        long at = TimeManager.Instance.NetworkTime - cfj;
-        for (int i = 0; i < cfp; i++)
-        {
-            if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
-            ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
-            float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
-            transform.position = Vector3.Lerp(older.Position, newer.Position, t);
-            return;
-        }
+        long at = TimeManager.Instance.NetworkTime - cfj - iv.cee;
+        Stable.Call("CCStableWitness.Capture", "Begin", this);
+        if (!Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true))
+            for (int i = 0; i < cfp; i++)
+            {
+                if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
+                Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
+                ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
+                float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
+                transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
+                lastPositionTimeStamp = at;
+                break;
+            }
+        Stable.Call("CCStableWitness.Capture", "End", this);
     }
 }
 

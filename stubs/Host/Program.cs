@@ -28,7 +28,7 @@ namespace Host
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponStabilityRuntime", "CCWeaponStabilityRuntime.Runtime", "Ensure" },
-            new[] { "event", "Assembly-CSharp", "CCNetcodeRuntime.Perm", "OnEvent" } };
+            new[] { "event", "Assembly-CSharp", "js", "Receive" } };
 
         static int logged;
 
@@ -130,7 +130,7 @@ namespace Host
             return o.ToString();
         }
 
-        // "CODE key=value ...": byte keys, values as int, float, bool or text.
+        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text.
         static object[] Event(string text)
         {
             string[] w = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -139,8 +139,8 @@ namespace Host
             {
                 string[] kv = w[i].Split(new[] { '=' }, 2);
                 string v = kv.Length > 1 ? kv[1] : "";
-                int n; float f; bool b;
-                data[byte.Parse(kv[0])] = int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f
+                int n; float f; bool b; byte k;
+                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f
                     : bool.TryParse(v, out b) ? (object)b : v;
             }
             return new object[] { int.Parse(w[0]), data };
