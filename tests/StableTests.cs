@@ -13,7 +13,8 @@ using Xunit;
 namespace Tests
 {
     // 003 (CCHitregV3) and 014 (CCGrenadeContact.Runtime) as the game joins them: the test netcode switched on where the
-    // menu does it, the game's connection to a room server on 127.0.0.1, its event dispatch and its grenade tracer.
+    // menu does it, the game's connection to a room server on 127.0.0.1, its event dispatch (also from the host), the
+    // remote players' interpolation, the local player's moves, shots and grenades.
     public class StableTests : Run
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -82,7 +83,7 @@ namespace Tests
 
         static ix Sample(long at, float x) { return new ix { TimeStamp = at, Position = new Vector3(x, 0f, 0f) }; }
 
-        // A remote player whose interpolation holds the given samples, newest first.
+        // A remote player whose interpolation has received the given samples, oldest first.
         static NetworkTransformInterpolation Actor(int id, params ix[] samples)
         {
             GameObject body = new GameObject("Enemy" + id);
@@ -90,9 +91,7 @@ namespace Tests
             player.playerID = id;
             player.SpawnTime = 500;
             NetworkTransformInterpolation actor = body.AddComponent<NetworkTransformInterpolation>();
-            typeof(NetworkTransformInterpolation).GetField("cfm", Any).SetValue(actor, samples);
-            typeof(NetworkTransformInterpolation).GetField("cfp", Any).SetValue(actor, samples.Length);
-            typeof(NetworkTransformInterpolation).GetField("cfl", Any).SetValue(actor, true);
+            foreach (ix sample in samples) actor.Push(sample.Position, sample.TimeStamp);
             if (PlayerManager.Instance != null) PlayerManager.Instance.Players[id] = player;
             return actor;
         }
@@ -107,21 +106,30 @@ namespace Tests
             return local;
         }
 
-        static TimeManager Clock(long now)
+        // The network clock, held where the test puts it unless it runs.
+        static TimeManager Clock(long now, bool runs = false)
         {
             TimeManager time = new GameObject("TimeManager").AddComponent<TimeManager>();
             time.NetworkTime = now;
+            time.enabled = runs;
             return time;
         }
 
-        [Fact] // 003 J2: the server's event 202 reaches the test netcode through the game's dispatch; 204 answers it
+        // The local player throws what it holds, as its launch key does.
+        static GrenadeTracer Throw(CombatPlayer owner)
+        {
+            typeof(ShotController).GetMethod("DoLaunch", Any).Invoke(owner.ShotController, null);
+            return UnityEngine.Object.FindObjectOfType<GrenadeTracer>();
+        }
+
+        [Fact] // 003 J2: the server's event 202 (here also typed at the host) reaches the test netcode through the game's dispatch; 204 answers it
         public void PoseCapabilityOfferedByEvent202IsAnsweredWith204()
         {
             using (RoomServer server = Connect())
             {
                 Assert.False(CCStableTest.Runtime.Model4Enabled);
                 server.Send(202, new Hashtable { { "cc_pose_caps", 11 }, { "cc_pose_caps_nonce", Nonce } });
-                server.Send(202, new Hashtable { { "cc_pose_caps", 12 }, { "cc_pose_caps_nonce", Nonce } });
+                Host.Program.Run("event 202 cc_pose_caps=12 cc_pose_caps_nonce=" + Nonce);
                 Assert.True(server.Pump(() => server.Sent(204).Count > 0));
                 Hashtable answer = (Hashtable)server.Sent(204)[0][245];
                 Assert.Equal(12, answer["cc_pose_caps"]);
@@ -158,23 +166,24 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J4: test mode sizes the interpolation buffer and paces sends by fixed steps
-        public void ProfileSizesTheBufferAndPacesSends()
+        [Fact] // 003 J4: in test mode the interpolation buffer starts at 64 and grows with the back time; moves go out every third fixed step
+        public void ProfileSizesTheBufferAndPacesMoves()
         {
-            iv.cee = 0;
-            Assert.Equal(64, Profile.InitialCapacity(20));
-            Assert.True(Profile.ShouldResize(63, Profile.InterpolationBackTimeMs));
-            Assert.False(Profile.ShouldResize(64, Profile.InterpolationBackTimeMs));
-            iv.cee = 1000;
-            Assert.True(Profile.ShouldResize(77, 400));
-            Assert.False(Profile.ShouldResize(78, 400));
-            Assert.Equal(69, Profile.ResizeCapacity(60));
-            object sender = new object();
-            Assert.True(Profile.SendDue(sender, 1000, 0, 50));
-            Assert.False(Profile.SendDue(sender, 1020, 1000, 50));
-            Assert.False(Profile.SendDue(sender, 1040, 1000, 50));
-            Assert.True(Profile.SendDue(sender, 1060, 1000, 50));
-            iv.cee = 0;
+            using (RoomServer server = Connect())
+            {
+                FieldInfo buffer = typeof(NetworkTransformInterpolation).GetField("cfm", Any);
+                NetworkTransformInterpolation actor = Actor(7);
+                Assert.Equal(64, ((ix[])buffer.GetValue(actor)).Length);
+                iv.cee = 1500;
+                for (int i = 1; i <= 100; i++) actor.Push(new Vector3(i, 0f, 0f), i * 50);
+                iv.cee = 0;
+                Assert.Equal(91, ((ix[])buffer.GetValue(actor)).Length);
+                TimeManager time = Clock(1000);
+                new GameObject("Me").AddComponent<PlayerLocal>();
+                for (int i = 0; i < 13; i++) { StandIn.Frame(0.02f); time.NetworkTime += 10; }
+                Assert.True(server.Pump(() => server.Sent(99).Count >= 5));
+                Assert.Equal(5, server.Sent(99).Count);
+            }
         }
 
         [Fact] // 003 J5: with the capability, the remote actor is drawn at the canonical pose and cited only while it stands there
@@ -182,15 +191,16 @@ namespace Tests
         {
             using (Handshake())
             {
-                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 1f), Sample(1000, 0f));
-                Canonical.Begin(actor);
-                Assert.True(Canonical.Render(actor, 1050));
+                NetworkTransformInterpolation actor = Actor(7, Sample(1000, 0f), Sample(1100, 1f));
+                TimeManager time = Clock(1150);
+                StandIn.Frame();
                 Assert.Equal(0.5f, actor.transform.position.x, 4);
                 Assert.Equal(1050, actor.lastPositionTimeStamp);
                 Canonical.Frame frame = Canonical.Snapshot(actor);
                 Assert.Equal((byte)CompactPoseKind.Interpolation, frame.Kind);
                 Assert.True(frame.Provable);
-                Assert.True(Canonical.Render(actor, 1300));
+                time.NetworkTime = 1400;
+                StandIn.Frame();
                 Assert.Equal(3f, actor.transform.position.x, 4);
                 Assert.Equal((byte)CompactPoseKind.Extrapolation, Canonical.Snapshot(actor).Kind);
                 actor.transform.position += Vector3.up;
@@ -198,19 +208,19 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J6: a direct shot at a rendered player carries the hit evidence under key 672
+        [Fact] // 003 J6: a direct shot at a drawn player goes out with the hit evidence under key 672
         public void DirectShotCarriesHitEvidence()
         {
-            using (Handshake())
+            using (RoomServer server = Handshake())
             {
-                Local();
-                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 10f), Sample(1000, 9f));
-                Canonical.Render(actor, 1050);
-                Clock(1060);
-                lb shot = new lb(Vector3.zero, Vector3.right, (byte)mm.pxw) { LaunchMode = ft.pzd };
-                shot.Targets.Add(new lf { cux = lg.pzk, cus = 7 });
-                Sidecar.CaptureQuery(shot, new Ray(Vector3.zero, Vector3.right), new RaycastHit { distance = 9.5f }, false);
-                Hashtable extra = Sidecar.Append(new Hashtable(), shot, NetworkManager.Instance)[Sidecar.Key] as Hashtable;
+                CombatPlayer local = Local();
+                NetworkTransformInterpolation actor = Actor(7, Sample(1000, 9f), Sample(1100, 10f));
+                actor.gameObject.AddComponent<BoxCollider>();
+                Clock(1160);
+                StandIn.Frame();
+                NetworkManager.Instance.SendShot(lc.StraightShot(new Ray(Vector3.zero, Vector3.right), local.transform, (int)mm.pxw, 100, true));
+                Assert.True(server.Pump(() => server.Sent(97).Count > 0));
+                Hashtable extra = ((Hashtable)server.Sent(97)[0][245])[Sidecar.Key] as Hashtable;
                 Assert.NotNull(extra);
                 Assert.Equal(7, extra[(byte)7]);
                 byte[] batch = (byte[])extra[(byte)8];
@@ -220,23 +230,14 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J7: without the capability, the interpolation steps of an actor are kept and encoded as a witness
+        [Fact] // 003 J7: without the capability, the interpolation steps the game draws are kept and encoded as a witness
         public void InterpolationStepsAreKeptAsAWitness()
         {
             js.Connection = null;
             iv.ceh = fh.enl;
             TimeManager time = Clock(0);
-            NetworkTransformInterpolation actor = Actor(7, Sample(1100, 1f), Sample(1000, 0f));
-            StandIn.Frame();
-            for (int i = 0; i < 32; i++)
-            {
-                long render = 1000 + i * 3;
-                time.NetworkTime = render + 100;
-                Capture.Begin(actor);
-                Capture.Interpolation(actor, render);
-                actor.transform.position = actor.lastPosition = new Vector3((render - 1000) / 100f, 0f, 0f);
-                Capture.End(actor);
-            }
+            NetworkTransformInterpolation actor = Actor(7, Sample(1000, 0f), Sample(1100, 1f));
+            for (int i = 0; i < 32; i++) { time.NetworkTime = 1100 + i * 3; StandIn.Frame(); }
             byte[] witness = WitnessCodec.Encode(actor, actor.transform.position);
             Assert.NotNull(witness);
             Assert.Equal(861034307u, BitConverter.ToUInt32(witness, 0));
@@ -245,44 +246,44 @@ namespace Tests
             Assert.Equal(1000, BitConverter.ToInt64(witness, 8));
         }
 
-        [Fact] // 014 J24: the game's grenade tracer, ticked through 013's Grenade.Tick, blows where the round meets a player
+        [Fact] // 014 J24: the local player's grenade, ticked through 013's Grenade.Tick, blows where its arc meets a player
         public void GrenadeBlowsWhereItMeetsAPlayer()
         {
             CombatPlayer owner = Local();
+            owner.ShotController.CurrentWeapon = new cn { Type = mm.GrenadeExplosion };
+            TimeManager time = Clock(0, true);
+            StandIn.Frame();
+            GrenadeTracer tracer = Throw(owner);
+            Vector3 meet = (Vector3)tracer.rocketShot.Trajectory[20];
             CombatPlayer enemy = new GameObject("Enemy7").AddComponent<CombatPlayer>();
             enemy.playerID = 7;
-            enemy.transform.position = new Vector3(50f, -3.5f, 0f);
+            enemy.transform.position = meet - Vector3.up * 3.5f;
             PlayerManager.Instance.Players[7] = enemy;
-            TimeManager time = Clock(0);
-            StandIn.Frame();
-            lb shot = new lb(new Vector3(100f, 0f, 0f), Vector3.right, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory };
-            for (int i = 0; i <= 40; i++) shot.addPoint(new Vector3(i * 2.5f, 0f, 0f));
-            shot.TimeStamp = time.NetworkTime;
-            shot.LandingTimeStamp = time.NetworkTime + 2000;
-            GrenadeTracer tracer = new GameObject("Grenade").AddComponent<GrenadeTracer>();
-            tracer.Launch(shot, owner, true, 0f);
             Assert.True(Until(() => !tracer.launched));
-            Assert.True(time.NetworkTime < shot.LandingTimeStamp);
-            Assert.InRange(Vector3.Distance(tracer.transform.position, new Vector3(50f, 0f, 0f)), 0f, 6.01f);
+            Assert.True(time.NetworkTime < tracer.rocketShot.LandingTimeStamp);
+            Assert.InRange(Vector3.Distance(tracer.transform.position, meet), 0f, 6.01f);
         }
 
-        [Fact] // 014 J25: a grenade's impact on a rendered player carries the evidence under key 673
+        [Fact] // 014 J25: the local grenade's blow by a drawn player goes out with the evidence under key 673
         public void GrenadeImpactCarriesEvidence()
         {
-            using (Handshake())
+            using (RoomServer server = Handshake())
             {
                 CombatPlayer owner = Local();
-                owner.ShotController.ei[0] = new cn { Type = mm.GrenadeExplosion, Distance = 20f };
-                NetworkTransformInterpolation actor = Actor(7, Sample(1100, 10f), Sample(1000, 9f));
-                Canonical.Render(actor, 1050);
-                Clock(1060);
-                lb shot = new lb(new Vector3(12f, 0f, 0f), Vector3.right, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = 1000 };
-                shot.Targets.Add(new lf { cux = lg.Player, cus = 7 });
-                CCGrenadeContact.Runtime.ObserveImpact(owner, shot, null);
-                Hashtable evidence = Impact.Append(new Hashtable(), shot, NetworkManager.Instance)[Impact.Key] as Hashtable;
+                owner.ShotController.ei[0] = owner.ShotController.CurrentWeapon = new cn { Type = mm.GrenadeExplosion, Distance = 20f };
+                Actor(7, Sample(1000, 9f), Sample(1100, 10f));
+                TimeManager time = Clock(1150);
+                StandIn.Frame();
+                GrenadeTracer tracer = Throw(owner);
+                // The players in the blow's reach, as the game's radial shot lists them.
+                tracer.rocketShot.Targets.Add(new lf { cux = lg.Player, cus = 7 });
+                StandIn.Frame();
+                time.NetworkTime = tracer.rocketShot.LandingTimeStamp;
+                Assert.True(server.Pump(() => server.Sent(97).Count > 0));
+                Hashtable evidence = ((Hashtable)server.Sent(97)[0][245])[Impact.Key] as Hashtable;
                 Assert.NotNull(evidence);
                 Assert.Equal(2, evidence[(byte)1]);
-                Assert.Equal(1060L, evidence[(byte)2]);
+                Assert.Equal(3150L, evidence[(byte)2]);
                 byte[] batch = (byte[])evidence[(byte)6];
                 Assert.Equal(0x34425743u, BitConverter.ToUInt32(batch, 0));
                 Assert.Equal(7, BitConverter.ToInt32(batch, 28));

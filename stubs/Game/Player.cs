@@ -621,17 +621,17 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
         if (cfp == 0 || TimeManager.Instance == null) return;
         long at = TimeManager.Instance.NetworkTime - cfj - iv.cee;
         Stable.Call("CCStableWitness.Capture", "Begin", this);
-        if (!Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true))
-            for (int i = 0; i < cfp; i++)
-            {
-                if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
-                Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
-                ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
-                float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
-                transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
-                lastPositionTimeStamp = at;
-                break;
-            }
+        if (Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true)) return;
+        for (int i = 0; i < cfp; i++)
+        {
+            if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
+            Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
+            ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
+            float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
+            transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
+            lastPositionTimeStamp = at;
+            break;
+        }
         Stable.Call("CCStableWitness.Capture", "End", this);
     }
 }
