@@ -12,7 +12,8 @@ using UnityEngine;
 
 public enum fh { enl }
 
-// The game's calls into 003 and 014, reached by name: null while the part is not loaded.
+// The game's calls into 003 and 014, reached by name: null while the part is not loaded. As at the lobby's events, the
+// test-battle preview is switched on (013's Model4Env) before 003 is first touched.
 static class Stable
 {
     static readonly Dictionary<string, MethodInfo> bound = new Dictionary<string, MethodInfo>();
@@ -22,6 +23,7 @@ static class Stable
         MethodInfo m;
         if (!bound.TryGetValue(type + method, out m) || m == null)
         {
+            CCNetcodeRuntime.Model4Env.Ensure();
             Type t = CCNetcodeRuntime.Game.Foreign(type, type.StartsWith("CCGrenadeContact") ? "CCGrenadeContact.Runtime" : "CCHitregV3");
             bound[type + method] = m = t == null ? null : t.GetMethod(method);
         }
@@ -219,18 +221,10 @@ public partial class js
 
 public partial class NEthereal
 {
-    static MethodInfo transport;
-
     // The server's event 202 goes to 003's CCStableTest.Runtime.ReceiveTransport, which takes it (true) while the test
-    // netcode is on; 003 builds on this assembly, so it is reached by name.
+    // netcode is on.
     bool Transport(int eventCode, Hashtable message)
     {
-        if (eventCode != 202) return false;
-        if (transport == null)
-        {
-            Type type = CCNetcodeRuntime.Game.Foreign("CCStableTest.Runtime", "CCHitregV3");
-            transport = type == null ? null : type.GetMethod("ReceiveTransport");
-        }
-        return transport != null && (bool)transport.Invoke(null, new object[] { eventCode, message });
+        return eventCode == 202 && Equals(Stable.Call("CCStableTest.Runtime", "ReceiveTransport", eventCode, message), true);
     }
 }
