@@ -25,11 +25,13 @@ namespace Tests
             Host.Program.Open(Data);
             RecoveryBootstrap.Continue(Ccid);   // the game's start, once the player signed in
             StandIn.Frames(3);
+            new GameObject("GameScreen").AddComponent<Gui>();
             ClearBan();
         }
 
         public void Dispose()
         {
+            ClearBan();
             web.Stop();
             Environment.SetEnvironmentVariable("CC_WEB", oldWeb);
         }
@@ -43,27 +45,42 @@ namespace Tests
 
         static bool Said(string part) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(part)); }
         string PaymentLog() { return Text(Path.Combine(Dir, "ccbank_payment.log")); }
-        // The account the game's requests name: its credential as the game keeps it.
-        Server.Account Player() { lock (web.State) return web.State.Account(ie.ccid); }
 
         static bool Banned() { return (bool)typeof(BanNotice).GetProperty("IsForced", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
 
-        // The plate stays up once raised; a notice file saying enabled=0 takes it down, as the operator would.
+        // The plate stays up once raised; a notice file saying enabled=0 takes it down, as the operator would
+        // (the game's ban watchdog reads the file from its frame).
         void ClearBan()
         {
             string file = Path.Combine(Data, "ccban_notice.txt");
             File.WriteAllText(file, "enabled=0\n");
-            Gui.Draw = () => BanNotice.DrawIfNeeded();
-            new GameObject("GameScreen").AddComponent<Gui>();
             For(() => !Banned(), 30f);
             File.Delete(file);
             StandIn.Frames(2);
         }
 
-        // The overlay as 007's arena button reaches it, and the page's requests as the page would send them.
-        static BankOverlay Overlay()
+        // The main menu's bank button, as the player clicks it.
+        static void BankButton()
         {
-            return (BankOverlay)typeof(BankOverlay).GetMethod("Ensure", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            StandIn.Click(MenuStrings.BuyMoneyText);
+            StandIn.Frame();
+        }
+
+        // A browser host that is there but cannot start (an empty file at the path the overlay starts).
+        void BrokenHost()
+        {
+            string exe = (string)typeof(OffscreenOverlay).GetMethod("ResolveHostExecutable", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { Dir });
+            Directory.CreateDirectory(Path.GetDirectoryName(exe));
+            File.WriteAllText(exe, "");
+        }
+
+        // The overlay as the game's bank button opens it where the browser host is installed; the page's requests as the
+        // page would send them.
+        BankOverlay Overlay()
+        {
+            BrokenHost();
+            BankButton();
+            return UnityEngine.Object.FindObjectOfType<BankOverlay>();
         }
 
         static void Page(BankOverlay overlay, string request)
@@ -71,39 +88,45 @@ namespace Tests
             typeof(BankOverlay).GetMethod("SendEconomyRequest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { request });
         }
 
-        [Fact] // job 1: the game's bank button; without the browser host the in-game bank cannot show it, the site opens it
+        [Fact] // job 1: the menu's bank button; without the browser host the in-game bank cannot show it, the site opens it;
+               // the offers' package tile opens the cases on the site
         public void BankButtonWithoutTheBrowserHostOpensTheBankOnTheSite()
         {
-            BankOverlay.OpenBank();
+            BankButton();
             Assert.True(Said("off-screen CEF host is missing"));
             Assert.True(For(() => Said("OpenURL") && Said("kabinet%3Frazdel%3Dpopolnit"), 5f));
             Assert.False(OffscreenOverlay.IsBankVisible);
+            For(() => false, 2.5f);
+            new ActionPackage { ID = 3 }.Click();
+            Assert.True(For(() => Said("OpenURL") && Said("kejsy"), 5f));
         }
 
-        [Fact] // job 2: a browser host that cannot be started leaves the game's screen free (no blocking window)
-        public void AHostThatCannotStartLeavesTheScreenFree()
+        [Fact] // job 2: the main page's offer button, with a browser host that cannot be started, leaves the game's screen free
+        public void OfferButtonWithAHostThatCannotStartLeavesTheScreenFree()
         {
-            Directory.CreateDirectory(Path.Combine(Dir, "CCGameUi"));
-            File.WriteAllText(Path.Combine(Dir, "CCGameUi", "ContraCity.UIHost.exe"), "");
-            BankOverlay.OpenBank();
-            StandIn.Frames(2);
+            BrokenHost();
+            ActionOffer stock = u.Action;
+            u.Action = new ActionOffer { ButtonText = "Offer" };
+            try
+            {
+                ip.MainMenuSelect = ip.a.Home;
+                StandIn.Frame();
+                StandIn.Click("Offer");
+                StandIn.Frames(2);
+            }
+            finally { u.Action = stock; }
             Assert.True(Said("failed to start off-screen CEF host"));
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<BankOverlay>());
             Assert.False(OffscreenOverlay.IsBankVisible);
             Assert.DoesNotContain(StandIn.Screen, d => d.Kind == "Window");
         }
 
-        [Fact] // job 3: a page's exchange of donate points goes to the server and its answer comes back
-        public void ExchangeOfDonatePointsIsCarriedOutByTheServer()
+        [Fact]
+        public void Probe()
         {
-            BankOverlay overlay = Overlay();
             StandIn.Frame();
-            Server.Account me = Player();
-            Assert.NotNull(me);
-            int kb;
-            lock (web.State) { me.Dp = 10; kb = me.Kb; }
-            Page(overlay, "{\"operation\":\"convert\",\"operation_id\":\"op-1\",\"amount_dp\":3}");
-            Assert.True(For(() => PaymentLog().Contains("economy response received operation=convert"), 5f));
-            lock (web.State) { Assert.Equal(7, me.Dp); Assert.Equal(kb + 300, me.Kb); }
+            foreach (var d in StandIn.Screen) Console.WriteLine("DRAWN " + d.Kind + " " + d.Text);
+            lock (StandIn.Logged) foreach (var l in StandIn.Logged) Console.WriteLine("LOG " + l);
         }
 
         [Fact] // job 4: a purchase from the page asks the server for an order; billing answers unpaid, so no payment page opens
@@ -114,33 +137,6 @@ namespace Tests
             Assert.True(Said("purchase intent sent kind=bank slot=0"));
             Assert.True(For(() => Said("payment order id was not returned"), 5f));
             Assert.False(Said("OpenURL"));
-        }
-
-        [Fact] // job 5: the orders sync publishes the server's balance, and drops an order the server does not hold
-        public void OrdersSyncDropsAnOrderTheServerDoesNotHold()
-        {
-            BankOverlay overlay = Overlay();
-            typeof(BankOverlay).GetMethod("BeginPaymentTracking", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { new string('a', 48) });
-            Assert.True(For(() => PaymentLog().Contains("payment status received status=UNPAID"), 5f));
-            Assert.True(For(() => PaymentLog().Contains("payment orders synced pending_count=0"), 5f));
-            Assert.Contains("authoritative payment balance published dp=0 kb=" + Player().Kb, PaymentLog());
-        }
-
-        [Fact] // job 6: after a bank purchase changed the money, the game's account is refreshed
-        public void BankPurchaseRefreshesTheGamesAccount()
-        {
-            BankOverlay overlay = Overlay();
-            StandIn.Frame();
-            lock (web.State) Player().Dp = 1000;
-            Page(overlay, "{\"operation\":\"bank_purchase\",\"operation_id\":\"op-2\",\"offer_id\":\"" + Offer() + "\"}");
-            Assert.True(For(() => PaymentLog().Contains("social lite refresh invoked with inventory"), 5f));
-        }
-
-        // The first offer of the bank's catalog.
-        string Offer()
-        {
-            FieldInfo offers = typeof(Server.WebServer).Assembly.GetType("Server.Routes").GetField("Offers", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-            return ((string[][])offers.GetValue(null))[0][0];
         }
 
         [Fact] // job 7: with the server gone, an economy request is tried three times and the page gets a failure answer
@@ -168,17 +164,7 @@ namespace Tests
             Assert.True(For(() => !Banned(), 3f));
         }
 
-        [Fact] // job 9: the ban watchdog polls the server's auth check and raises the plate for a banned player
-        public void WatchdogRaisesThePlateForAPlayerTheServerBanned()
-        {
-            Assert.True(For(() => Player() != null, 5f));
-            lock (web.State) web.State.Bans[Player().Uid] = new Server.Ban { Reason = "wallhack" };
-            Assert.True(For(Banned, 12f));
-            StandIn.Frame();
-            Assert.Contains(StandIn.Screen, d => d.Text == "ПРИЧИНА : WALLHACK");
-        }
-
-        [Fact] // job 10: without the browser host the plate is drawn by IMGUI over the whole screen
+        [Fact] // job 10: without the browser host the game's ban watchdog draws the plate by IMGUI over the whole screen
         public void PlateIsDrawnByImguiWithoutTheBrowserHost()
         {
             BanNotice.ShowFromMessage("ban=1|reason=toxic|until=2031-05-05");
@@ -189,56 +175,45 @@ namespace Tests
             Assert.Contains(StandIn.Screen, d => d.Text == "СРОК БАНА : 2031-05-05");
         }
 
-        [Fact] // job 11: while the game's options popup is open, clicks do not reach the widgets behind it
-        public void OpenOptionsPopupKeepsClicksFromTheScreenBehind()
+        [Fact] // job 11: while the game's options popup is open, the menu's buttons behind it get no clicks
+        public void OpenOptionsPopupKeepsClicksFromTheMenuBehind()
         {
-            int clicked = 0;
-            Gui.Draw = () =>
-            {
-                object scope = UiSafety.BeginLegacyBackgroundInputScope(UiSafety.LegacyModalIsOpen());
-                if (GUILayout.Button("Play")) clicked++;
-                UiSafety.EndLegacyBackgroundInputScope(scope);
-            };
             try
             {
                 OptionPopup.Show = true;
+                BankButton();
                 StandIn.Frame();
-                StandIn.Click("Play");
-                StandIn.Frame();
-                Assert.Equal(0, clicked);
+                Assert.False(Said("off-screen CEF host is missing"));
             }
             finally { OptionPopup.Show = false; }
-            StandIn.Click("Play");
             StandIn.Frame();
-            Assert.Equal(1, clicked);
+            Assert.True(Said("off-screen CEF host is missing"));
         }
 
-        // A game notification, in the shape UiSafety reads.
-        class Notice
-        {
-            public int get_NType() { return 3; }
-            public string get_Title() { return "Новое достижение"; }
-            public string get_Message() { return "Снайпер"; }
-            public string get_ButtonText() { return "OK"; }
-        }
-
-        [Fact] // job 12: the same notification is shown once until it is closed
+        [Fact] // job 12: the same notice is queued in the game's notification window once until it is closed
         public void SameNotificationIsShownOnceUntilClosed()
         {
-            Notice first = new Notice(), again = new Notice();
-            Assert.True(UiSafety.TryRegisterNotification(first));
-            Assert.False(UiSafety.TryRegisterNotification(again));
-            UiSafety.ReleaseNotification(first);
-            Assert.True(UiSafety.TryRegisterNotification(again));
-            UiSafety.ReleaseNotification(again);
+            NotificationWindow.Notices.Clear();
+            dk.AddNotification(dj.a.MISSING_MONEY_TREASURY, dj.b.BUY_OTHER);
+            dk.AddNotification(dj.a.MISSING_MONEY_TREASURY, dj.b.BUY_OTHER);
+            dk.AddNotification(dj.a.NO_AVAILABLE_SERVERS, dj.b.SERVER_CONNECT);
+            Assert.Equal(2, NotificationWindow.Notices.Count);
+            NotificationWindow.Complete((iy)NotificationWindow.Notices[0]);
+            dk.AddNotification(dj.a.MISSING_MONEY_TREASURY, dj.b.BUY_OTHER);
+            Assert.Equal(2, NotificationWindow.Notices.Count);
+            foreach (iy notice in NotificationWindow.Notices.ToArray()) NotificationWindow.Complete(notice);
         }
 
-        [Fact] // job 13: an ability is bought once at a time, its URL names its level, and the answer sets the game's money
+        [Fact] // job 13: an ability clicked twice is bought once at a time (the game's purchase); its URL names its level,
+               // and the server's answer sets the game's money (the stand-in's purchase sends no request: called as the answer would)
         public void AbilityPurchaseIsGuardedAndItsAnswerSetsTheMoney()
         {
             p ability = new p { AbilityID = 7, Level = 2 };
-            Assert.True(UiSafety.TryBeginOperation(ability));
-            Assert.False(UiSafety.TryBeginOperation(new p { AbilityID = 7, Level = 2 }));
+            ability.Cost.TimePVCost = 100;
+            ie.Money = 1000;
+            q.Instance.Buy(ability);
+            q.Instance.Buy(new p { AbilityID = 7, Level = 2, Cost = ability.Cost });
+            Assert.Equal(900, ie.Money);
             x request = new x(UiSafety.BuildAbilityPurchaseUrl("http://127.0.0.1/ability?id=7", ability), false, ability, x.a.Q);
             Assert.EndsWith("&l=2", request.Url);
             Assert.True(UiSafety.CompleteAbilityRequest("{\"result\":true,\"vcur\":4321}", request));

@@ -410,7 +410,7 @@ public partial class ActionOffer
         return Ico;
     }
     public string get_ButtonText() { return ButtonText; }
-    public void Click() { RecoveryBootstrap.ShopRedirect("actions", this); }
+    public void Click() { if (!BankPart.Open("OpenOffersFromAction", this)) RecoveryBootstrap.ShopRedirect("actions", this); }
 }
 
 public static partial class u
@@ -424,7 +424,7 @@ public partial class ActionPackage
     public int ID;
     public Texture2D Ico;
     public Texture2D get_Ico() { return Ico; }
-    public void Click() { RecoveryBootstrap.ShopRedirect("package", ID); }
+    public void Click() { if (!BankPart.Open("OpenPackage", ID)) RecoveryBootstrap.ShopRedirect("package", ID); }
 }
 
 public static partial class ActionPackageManager
@@ -450,7 +450,7 @@ public partial class q
 
     public void Buy(p ability)
     {
-        if (ability == null || ie.Money < ability.Cost.TimePVCost) return;
+        if (ability == null || ie.Money < ability.Cost.TimePVCost || !BankPart.Allow("TryBeginOperation", ability)) return;
         ie.Money -= (int)ability.Cost.TimePVCost;
         ability.IsBuyed = true;
     }

@@ -515,8 +515,8 @@ public static partial class dk
 public static partial class NotificationWindow
 {
     public static ArrayList Notices = new ArrayList();
-    public static void Add(iy notice) { Notices.Add(notice); Debug.Log("notice: " + notice.Title + " " + notice.Text); }
-    public static void Complete(x request) { }
+    public static void Add(iy notice) { if (!BankPart.Allow("TryRegisterNotification", notice)) return; Notices.Add(notice); Debug.Log("notice: " + notice.Title + " " + notice.Text); }
+    public static void Complete(iy notice) { Notices.Remove(notice); BankPart.Safety("ReleaseNotification", notice); }
 }
 
 public static partial class LoadingMapPopup

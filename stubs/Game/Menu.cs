@@ -174,6 +174,7 @@ public partial class OptionPopup : MonoBehaviour
     void OnGUI()
     {
         if (!Show) return;
+        BankPart.Safety("BeginLegacyModal");
         Rect rect = new Rect((Screen.width - 640) / 2f, (Screen.height - 480) / 2f, 640f, 480f);
         CCNetcodeRuntime.Settings.Window(40417, rect, Body, LanguageManager.GetText("Options"), GUI.skin.window);
     }

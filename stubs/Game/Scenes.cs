@@ -26,6 +26,7 @@ public static partial class GameScenes
 
     static void Loaded(string scene)
     {
+        BankPart.Watch();
         if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
         MainNetworkController.Ensure();
         if (scene == "MainMenu")
