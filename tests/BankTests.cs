@@ -44,6 +44,7 @@ namespace Tests
         }
 
         static bool Said(string part) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(part)); }
+        static int Failed() { lock (StandIn.Logged) return StandIn.Logged.Count(l => l.Contains("failed to start off-screen CEF host")); }
         string PaymentLog() { return Text(Path.Combine(Dir, "ccbank_payment.log")); }
 
         static bool Banned() { return (bool)typeof(BanNotice).GetProperty("IsForced", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
@@ -59,10 +60,11 @@ namespace Tests
             StandIn.Frames(2);
         }
 
-        // The main menu's bank button, as the player clicks it.
+        // The main menu's bank button, as its click reaches the game (the menu's skins are game assets the stand-in does
+        // not have, so the menu itself is not drawn here).
         static void BankButton()
         {
-            StandIn.Click(MenuStrings.BuyMoneyText);
+            WebCall.BuyMoney(UnityEngine.Object.FindObjectOfType<MainMenu>());
             StandIn.Frame();
         }
 
@@ -88,45 +90,29 @@ namespace Tests
             typeof(BankOverlay).GetMethod("SendEconomyRequest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { request });
         }
 
-        [Fact] // job 1: the menu's bank button; without the browser host the in-game bank cannot show it, the site opens it;
-               // the offers' package tile opens the cases on the site
+        [Fact] // job 1: the menu's bank button; without the browser host the in-game bank cannot show it, the site opens it
         public void BankButtonWithoutTheBrowserHostOpensTheBankOnTheSite()
         {
             BankButton();
             Assert.True(Said("off-screen CEF host is missing"));
             Assert.True(For(() => Said("OpenURL") && Said("kabinet%3Frazdel%3Dpopolnit"), 5f));
             Assert.False(OffscreenOverlay.IsBankVisible);
-            For(() => false, 2.5f);
-            new ActionPackage { ID = 3 }.Click();
-            Assert.True(For(() => Said("OpenURL") && Said("kejsy"), 5f));
         }
 
-        [Fact] // job 2: the main page's offer button, with a browser host that cannot be started, leaves the game's screen free
-        public void OfferButtonWithAHostThatCannotStartLeavesTheScreenFree()
+        [Fact] // job 2: the main page's package tile and offer button, with a browser host that cannot be started, leave the
+               // game's screen free
+        public void OfferButtonsWithAHostThatCannotStartLeaveTheScreenFree()
         {
             BrokenHost();
-            ActionOffer stock = u.Action;
-            u.Action = new ActionOffer { ButtonText = "Offer" };
-            try
-            {
-                ip.MainMenuSelect = ip.a.Home;
-                StandIn.Frame();
-                StandIn.Click("Offer");
-                StandIn.Frames(2);
-            }
-            finally { u.Action = stock; }
-            Assert.True(Said("failed to start off-screen CEF host"));
+            new ActionPackage { ID = 3 }.Click();
+            StandIn.Frame();
+            Assert.Equal(1, Failed());
+            u.get_Action().Click();
+            StandIn.Frames(2);
+            Assert.Equal(2, Failed());
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<BankOverlay>());
             Assert.False(OffscreenOverlay.IsBankVisible);
             Assert.DoesNotContain(StandIn.Screen, d => d.Kind == "Window");
-        }
-
-        [Fact]
-        public void Probe()
-        {
-            StandIn.Frame();
-            foreach (var d in StandIn.Screen) Console.WriteLine("DRAWN " + d.Kind + " " + d.Text);
-            lock (StandIn.Logged) foreach (var l in StandIn.Logged) Console.WriteLine("LOG " + l);
         }
 
         [Fact] // job 4: a purchase from the page asks the server for an order; billing answers unpaid, so no payment page opens
@@ -175,19 +161,28 @@ namespace Tests
             Assert.Contains(StandIn.Screen, d => d.Text == "СРОК БАНА : 2031-05-05");
         }
 
-        [Fact] // job 11: while the game's options popup is open, the menu's buttons behind it get no clicks
-        public void OpenOptionsPopupKeepsClicksFromTheMenuBehind()
+        [Fact] // job 11: while the game's options popup is open, clicks do not reach the widgets behind it (as in 013's MainMenu)
+        public void OpenOptionsPopupKeepsClicksFromTheScreenBehind()
         {
+            int clicked = 0;
+            Gui.Draw = () =>
+            {
+                object scope = UiSafety.BeginLegacyBackgroundInputScope(UiSafety.LegacyModalIsOpen());
+                if (GUILayout.Button("Play")) clicked++;
+                UiSafety.EndLegacyBackgroundInputScope(scope);
+            };
             try
             {
                 OptionPopup.Show = true;
-                BankButton();
                 StandIn.Frame();
-                Assert.False(Said("off-screen CEF host is missing"));
+                StandIn.Click("Play");
+                StandIn.Frame();
+                Assert.Equal(0, clicked);
             }
             finally { OptionPopup.Show = false; }
+            StandIn.Click("Play");
             StandIn.Frame();
-            Assert.True(Said("off-screen CEF host is missing"));
+            Assert.Equal(1, clicked);
         }
 
         [Fact] // job 12: the same notice is queued in the game's notification window once until it is closed

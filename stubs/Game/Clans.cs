@@ -410,7 +410,7 @@ public partial class ActionOffer
         return Ico;
     }
     public string get_ButtonText() { return ButtonText; }
-    public void Click() { if (!BankPart.Open("OpenOffersFromAction", this)) RecoveryBootstrap.ShopRedirect("actions", this); }
+    public void Click() { BankPart.Open("OpenOffersFromAction", this); }
 }
 
 public static partial class u
@@ -424,7 +424,7 @@ public partial class ActionPackage
     public int ID;
     public Texture2D Ico;
     public Texture2D get_Ico() { return Ico; }
-    public void Click() { if (!BankPart.Open("OpenPackage", ID)) RecoveryBootstrap.ShopRedirect("package", ID); }
+    public void Click() { BankPart.Open("OpenPackage", ID); }
 }
 
 public static partial class ActionPackageManager

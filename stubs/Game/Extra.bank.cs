@@ -22,13 +22,11 @@ internal static class BankPart
 {
     static Type Part(string name) { return CCNetcodeRuntime.Game.Foreign(name, "CCBanNotice.Runtime"); }
 
-    // BankOverlay's open call; false when 006 is not loaded.
-    internal static bool Open(string name, params object[] args)
+    // BankOverlay's open calls: the overlay itself sends the player to the site or the in-game bank when it cannot show.
+    internal static void Open(string name, params object[] args)
     {
         Type overlay = Part("CCBankRuntime.BankOverlay");
-        if (overlay == null) return false;
-        overlay.GetMethod(name).Invoke(null, args);
-        return true;
+        if (overlay != null) overlay.GetMethod(name).Invoke(null, args);
     }
 
     // A UiSafety hook that answers yes or no; yes when 006 is not loaded.

@@ -121,7 +121,7 @@ public static partial class WebCall
     public static void Analitic(string category, string action, object[] args) { }
     public static void GameAnalitic(string name, int value) { }
     public static void CheckOffer() { }
-    public static void BuyMoney(MainMenu menu) { if (!BankPart.Open("OpenBank")) RecoveryBootstrap.ShopRedirect("bank", null); }
+    public static void BuyMoney(MainMenu menu) { BankPart.Open("OpenBank"); }
 }
 
 public partial class ln : IEnumerable
