@@ -7,7 +7,7 @@ namespace SolviRa
     // Sprites are stored as base64-embedded PNGs and decoded on demand in-game.
     internal static partial class HalloweenArt
     {
-        private static readonly Dictionary<string, string> Data;
+        private static readonly Dictionary<string, string> Data = new Dictionary<string, string>();
         private static readonly Dictionary<string, Texture2D> Loaded = new Dictionary<string, Texture2D>();
 
         internal static Texture2D Get(string name)

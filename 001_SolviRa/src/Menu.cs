@@ -186,7 +186,7 @@ public static class Menu
     internal static bool UiReady { get { return ready; } }
     internal static Styles ClanStyles { get { return clanStyles; } }
     internal static Texture Coin { get { return ready && coin != null ? coin.normal.background : null; } }
-    internal static GUIStyle Native(string skin, string key) { return Skin(skin).GetStyle(Field("扸|" + key)); }
+    internal static GUIStyle Native(string skin, string key) { return Skin(skin).GetStyle(key); }
 
     internal static void OpenClanTasks()
     {

@@ -126,7 +126,7 @@ public static partial class WebCall
 
 public partial class ln : IEnumerable
 {
-    public string Value;
+    public string Value { get; set; }
 
     public virtual ln this[string key] { get { return null; } set { } }
     public virtual ln this[int index] { get { return null; } set { } }

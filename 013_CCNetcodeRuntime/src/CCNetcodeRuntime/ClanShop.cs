@@ -26,7 +26,7 @@ namespace CCNetcodeRuntime
             _bound = true;
             try
             {
-                var type = Game.Foreign("CCDailyQuests.Shop", "CCDailyQuests.Runtime");
+                var type = Game.Foreign("SolviRa.Shop", "CCDailyQuests.Runtime");
                 if (type == null)
                 {
                     UnityEngine.Debug.LogWarning(

@@ -201,7 +201,7 @@ namespace CCNetcodeRuntime
             if (!_animatedBound)
             {
                 _animatedBound = true;
-                try { Type holder = Game.Foreign("CCDailyQuests.ArmAnim", "CCDailyQuests.Runtime"); MethodInfo find = holder == null ? null : holder.GetMethod("Tab", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(int) }, null); if (find != null && find.ReturnType == typeof(Texture2D)) _animated = (Func<int, Texture2D>)Delegate.CreateDelegate(typeof(Func<int, Texture2D>), find, false); }
+                try { Type holder = Game.Foreign("SolviRa.ArmAnim", "CCDailyQuests.Runtime"); MethodInfo find = holder == null ? null : holder.GetMethod("Tab", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(int) }, null); if (find != null && find.ReturnType == typeof(Texture2D)) _animated = (Func<int, Texture2D>)Delegate.CreateDelegate(typeof(Func<int, Texture2D>), find, false); }
                 catch (Exception) { _animated = null; }
                 if (_animated == null) Debug.LogWarning("[CCNetcode] tab: CCDailyQuests.ArmAnim.Tab(int) not found, clan emblems in TAB stay still");
             }
