@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -18,12 +21,19 @@ namespace Tests
 
         static bool Drawn(string text) { return StandIn.Screen.Any(d => d.Text == text); }
 
+        // A part makes its runtime object once per game process; the engine's reset between tests destroyed it.
+        static void Again(string type, string flag = "installed")
+        {
+            Type.GetType(type, true).GetField(flag, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        }
+
         [Fact] // 001: the main menu shows the quests tab; opening it fetches the day's three tasks and draws their cards
         public void MainMenuQuestsTabShowsTheDaysTasks()
         {
             Server.WebServer web = Web();
             try
             {
+                Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");
                 Host.Program.Open(Data);
                 ie.ccid = new string('0', 31) + "7";
                 Host.Program.Run("battle leave");
@@ -34,6 +44,92 @@ namespace Tests
                 Assert.True(Drawn("Ежедневные"));
             }
             finally { web.Stop(); }
+        }
+
+        // A battle with the local fighter holding one weapon in slot 0 (as a spawn gives it); the weapon's model is given.
+        cn Battle()
+        {
+            Again("CCRespawnLifecycleRuntime.Runtime, CCRespawnLifecycleRuntime");
+            Again("CCWeaponTransportRuntime.Runtime, CCWeaponTransportRuntime");
+            Again("CCWeaponStabilityRuntime.Runtime, CCWeaponStabilityRuntime");
+            Host.Program.Open(Data);
+            Host.Program.Run("battle enter");
+            ShotController shots = PlayerManager.Instance.LocalPlayer.ShotController;
+            cn w = new cn { Type = mm.Sniper, Index = 0, LoadedAmmo = 5, AmmoReserve = 60 };
+            shots.ei[0] = w;
+            shots.SetWeapon(0);
+            Host.Program.Run("frames 10");
+            return w;
+        }
+
+        [Fact] // 005: the reload key's packet carries the operation id and the 1-based slot; the server's id-less progress for that slot ends the operation
+        public void ReloadPacketIsStampedAndItsProgressEndsTheOperation()
+        {
+            cn w = Battle();
+            Host.Program.Run("press R");
+            string log = Text(Path.Combine(Data, "cc_weapon_transport.log"));
+            Assert.Contains("packet ready op=", log);
+            Assert.Contains("index=0 slot=1", log);
+            Hashtable progress = new Hashtable { { (byte)78, 1 }, { (byte)81, 30 }, { (byte)80, 35 } };
+            jt e = new jt();
+            e.set_ActorID(PlayerManager.Instance.LocalPlayer.playerID);
+            e.set_Code(96);
+            e.set_Data(progress);
+            NetworkManager.Instance.onConnectionEvent(e);
+            Assert.Contains("legacy ammo progress", Text(Path.Combine(Data, "cc_weapon_transport.log")));
+        }
+
+        [Fact] // 015: a dead player's shot is not sent; the guard says why in the weapon log
+        public void DeadPlayersShotIsBlocked()
+        {
+            Battle();
+            PlayerManager.Instance.LocalPlayer.IsDead = true;
+            Host.Program.Run("press Mouse0");
+            Assert.True(Until(() => Text(Path.Combine(Data, "cc_weapon_stability.log")).Contains("block shot reason=dead")));
+        }
+
+        [Fact] // 004: a spawn request the server does not answer is sent again by the respawn watchdog
+        public void UnansweredSpawnRequestIsSentAgain()
+        {
+            Battle();
+            PlayerManager.Instance.LocalPlayer.IsDead = true;
+            NetworkManager.Instance.SendSpawnRequest(0);
+            Host.Program.Run("frames 120");
+            Assert.Contains("request retry generation=1 next_attempt=2", Text(Path.Combine(Data, "cc_respawn_lifecycle.log")));
+        }
+
+        [Fact] // 002: the Gadyuka's reload key plays its reload clips, and after them its drum closes to the "Reset" pose
+        public void GadyukaReloadClosesTheDrum()
+        {
+            cn w = Battle();
+            GameObject model = new GameObject("Weapon");
+            Transform drum = new GameObject("Drum").transform, milkor = new GameObject("GL_Milkor_A").transform;
+            milkor.parent = model.transform;
+            drum.parent = milkor;
+            new GameObject("MilkorMuzzle").transform.parent = drum;
+            drum.localPosition = new Vector3(0, 1, 0);
+            Animation animation = model.AddComponent<Animation>();
+            foreach (string clip in new[] { "ReloadStart", "ReloadAmmo", "ReloadEnd" }) animation.AddClip(new AnimationClip { length = 0.02f }, clip);
+            AnimationClip reset = new AnimationClip();
+            reset.SetCurve("GL_Milkor_A/Drum", typeof(Transform), "localPosition.y", AnimationCurve.Constant(0, 1, 0));
+            animation.AddClip(reset, "Reset");
+            w.Transform = model.transform;
+            w.ComplexReload = true;
+            Host.Program.Run("press R");
+            Assert.Equal(1f, drum.localPosition.y);
+            Host.Program.Run("frames 90");
+            Assert.Equal(0f, drum.localPosition.y);
+        }
+
+        [Fact] // 012: F10 hides the battle HUD's lines and brings them back
+        public void HudKeyHidesAndShowsTheBattleHud()
+        {
+            Battle();
+            Assert.Contains("HP 100", Host.Program.Run("frames 1"));
+            Host.Program.Run("release F10");
+            Assert.DoesNotContain("HP 100", Host.Program.Run("press F10"));
+            Host.Program.Run("release F10");
+            Assert.Contains("HP 100", Host.Program.Run("press F10"));
         }
     }
 }

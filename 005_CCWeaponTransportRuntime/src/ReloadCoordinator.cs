@@ -440,7 +440,7 @@ namespace CCWeaponTransportRuntime
                     if (status != 0 ||
                         (responseIndex >= 0 &&
                          pending.Index >= 0 &&
-                         responseIndex != pending.Index))
+                         responseIndex != pending.Index + 1))
                     {
                         return;
                     }

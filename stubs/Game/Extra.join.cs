@@ -1,6 +1,9 @@
 // Stands in for the game pieces the small parts reach: the GUI skins ep loads from the game's resources (with the
-// styles the menu add-ons name), ...
+// styles the menu add-ons name); the weapon controller the shot controller is, the weapon's slot and clip, the reload
+// (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines; the LiteNetLib
+// channel shapes the game keeps per peer.
 using System;
+using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -15,8 +18,18 @@ public static partial class GameSkins
     [ModuleInitializer]
     internal static void Install()
     {
+        Load(null);
+        StandIn.SceneLoad += Load;
+    }
+
+    // Each scene finds them loaded (again, once the engine dropped their pictures).
+    static void Load(string scene)
+    {
         foreach (FieldInfo f in typeof(ep).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
-            if (f.FieldType == typeof(GUISkin) && f.GetValue(null) == null) f.SetValue(null, Skin(f.Name));
+        {
+            GUISkin skin = f.GetValue(null) as GUISkin;
+            if (f.FieldType == typeof(GUISkin) && (skin == null || skin.customStyles.Length == 0 || skin.customStyles[0].normal.background == null)) f.SetValue(null, Skin(f.Name));
+        }
     }
 
     static GUISkin Skin(string name)
@@ -27,3 +40,132 @@ public static partial class GameSkins
         return skin;
     }
 }
+
+public partial class WeaponController : MonoBehaviour
+{
+    public cn CurrentWeapon;
+    public cn get_CurrentWeapon() { return CurrentWeapon; }
+}
+
+public partial class ShotController
+{
+    float cty;
+
+    public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
+    public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
+
+    // The fire key shoots; the reload key reloads the weapon in hand.
+    void Update()
+    {
+        if (CurrentWeapon == null) return;
+        if (Input.GetKeyDown(ls.cxw)) DoShot();
+        if (!Input.GetKeyDown(ls.cye)) return;
+        CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
+        Reload(CurrentWeapon);
+    }
+
+    // A reload: the server is told, the weapon's reload clips play, and after its reload time the clip is filled.
+    void Reloading(cn weapon)
+    {
+        int take = Mathf.Min(weapon.MaxLoadedAmmo - weapon.LoadedAmmo, weapon.AmmoReserve);
+        if (take <= 0 || weapon.Filling) return;
+        weapon.Filling = true;
+        NetworkManager.Instance.SendReload(weapon.Type);
+        ActorAnimator animator = GetComponent<ActorAnimator>();
+        if (animator != null && weapon.Transform != null) animator.ReloadWeaponAnimation(weapon.Transform, weapon.ComplexReload, take);
+        StartCoroutine(Fill(weapon, take));
+    }
+
+    IEnumerator Fill(cn weapon, int take)
+    {
+        yield return new WaitForSeconds(weapon.ReloadTime / 1000f);
+        weapon.Filling = false;
+        weapon.LoadedAmmo += take;
+        weapon.AmmoReserve -= take;
+    }
+}
+
+// A weapon's slot (Index from 0; GetIndex from 1, as the spawn blocks count) and its clip.
+public partial class cn
+{
+    public int Index, MaxLoadedAmmo = 30, ReloadTime = 2000;
+    public bool ComplexReload, Filling;
+
+    public int get_Index() { return Index; }
+    public int GetIndex() { return Index + 1; }
+    public int get_MaxLoadedAmmo() { return MaxLoadedAmmo; }
+    public bool get_ComplexReload() { return ComplexReload; }
+    public int get_ReloadTime() { return ReloadTime; }
+    public bool CanReload() { return LoadedAmmo < MaxLoadedAmmo && AmmoReserve > 0 && !Filling; }
+}
+
+public partial class NetworkManager
+{
+    bool cfc, cfd;
+
+    public float GetPacketLoss() { return 0f; }
+
+    public void SendReload(mm type)
+    {
+        if (!CCWeaponStabilityRuntime.Runtime.AllowSendReload(type)) return;
+        Hashtable h = new Hashtable();
+        h[(byte)89] = type;
+        if (CCWeaponTransportRuntime.Runtime.PrepareReloadPacket(h)) Send(96, h);
+    }
+}
+
+public partial class ActorAnimator
+{
+    // The weapon's reload clips: a plain one, or start, one per round put in, and the end (which the Gadyuka's drum closes).
+    public void ReloadWeaponAnimation(Transform weapon, bool complex, int count)
+    {
+        Animation a = weapon.GetComponentInChildren<Animation>();
+        if (a == null) return;
+        if (!complex) { a.Play("Reload"); return; }
+        a.Play("ReloadStart");
+        for (int i = 0; i < count; i++) a.PlayQueued("ReloadAmmo", QueueMode.CompleteOthers);
+        CCGadyukaReloadRuntime.ReloadClose.QueueClose(a, weapon, "ReloadStart", "ReloadAmmo", "ReloadEnd", count, QueueMode.CompleteOthers);
+    }
+}
+
+public partial class GameHUD
+{
+    float bji = 6f;
+
+    // A dead local player's health update starts the death flow.
+    public void UpdateHealth()
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me != null && me.IsDead) PlayerState = a.Dead;
+    }
+
+    // F10 hides the battle HUD and shows it again.
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.F10)) CCHudVisual.Runtime.SetHidden(this, BattleGUI, !CCHudVisual.Runtime.IsHidden());
+    }
+}
+
+public partial class BattleGUI
+{
+    void OnGUI()
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me == null) return;
+        bool clipped = CCHudVisual.Runtime.BeginGUI(CCHudVisual.Runtime.IsHidden());
+        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), "HP " + me.Health);
+        cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
+        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
+        CCHudVisual.Runtime.EndGUI(clipped);
+    }
+}
+
+namespace LiteNetLib
+{
+    public abstract partial class BaseChannel { public int PacketsInQueue { get { return 0; } } }
+}
+
+// The peer's channels, four delivery methods per channel: ordered ones (hm) and sequenced ones (hn).
+public partial class hm : LiteNetLib.BaseChannel { int bwb, bvz; }
+public partial class hn : LiteNetLib.BaseChannel { int bwj; object bwl; }
+public partial class hh { LiteNetLib.BaseChannel[] btz = new LiteNetLib.BaseChannel[12]; }

@@ -400,11 +400,12 @@ public partial class NetworkManager
     public void onConnectionEvent(jt e)
     {
         if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(e.get_Data());
+        if (e.get_Code() == 96) CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), e.get_Data());
     }
 
-    public void SendShot(lb shot) { Send(97, shot.ToTable()); }
+    public void SendShot(lb shot) { if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return; CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1); Send(97, shot.ToTable()); }
     public void SendTeamSelection(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(156, h); }
-    public void SendSpawnRequest(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
+    public void SendSpawnRequest(short team) { CCRespawnLifecycleRuntime.Runtime.ObserveSpawnRequest(team); Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
     public void InitSpawn() { Send(84, null); }
     public void SendAnimationKey(byte key) { Hashtable h = new Hashtable(); h[1] = key; Send(77, h); }
 }

@@ -200,27 +200,27 @@ public partial class cn
     public bool Launch() { return Fire(); }
 }
 
-public partial class ShotController : MonoBehaviour
+public partial class ShotController : WeaponController
 {
     public static ShotController Instance;
-    public cn CurrentWeapon;
     public bool Zoom;
     public cn[] ei = new cn[7];
     cn ko;
 
     public static ShotController get_Instance() { return Instance; }
-    public cn get_CurrentWeapon() { return CurrentWeapon; }
 
     void Awake() { Instance = this; }
 
     public void SetWeapon(int slot)
     {
+        CCWeaponStabilityRuntime.Runtime.BeforeWeaponChange(this, slot);
         if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+        CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
     void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
     void DoLaunch() { DoShot(); }
-    void Reload(cn weapon) { if (weapon != null) { int take = Mathf.Min(30 - weapon.LoadedAmmo, weapon.AmmoReserve); weapon.LoadedAmmo += take; weapon.AmmoReserve -= take; } }
+    void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }
 }
 

@@ -52,6 +52,7 @@ public static partial class GameScenes
         me.SoldierController = fighter.AddComponent<SoldierController>();
         me.ShotController = fighter.AddComponent<ShotController>();
         me.Audio = fighter.AddComponent<AudioSource>();
+        fighter.AddComponent<ActorAnimator>();
         me.Name = ie.Name;
         me.AuthID = ie.UserID;
         GameObject eye = new GameObject("Camera");
