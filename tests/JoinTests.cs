@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -130,6 +132,60 @@ namespace Tests
             Assert.DoesNotContain("HP 100", Host.Program.Run("press F10"));
             Host.Program.Run("release F10");
             Assert.Contains("HP 100", Host.Program.Run("press F10"));
+        }
+
+        [Fact] // 016: the own triple rocket's blast shows as it blows, and the server's echo of that shot shows no second one
+        public void OwnRocketBlastShowsOnceThoughTheServerEchoesIt()
+        {
+            Battle();
+            CombatPlayer me = PlayerManager.Instance.LocalPlayer;
+            GameObject rocket = new GameObject("TripleRocket");
+            GameObject trail = new GameObject("trail");
+            trail.transform.parent = rocket.transform;
+            trail.AddComponent<TrailRenderer>();
+            TripleRocketTracer tracer = rocket.AddComponent<TripleRocketTracer>();
+            long now = TimeManager.Instance.NetworkTime;
+            lb shot = new lb(Vector3.zero, Vector3.forward, (byte)mm.Laser) { Origin = new Vector3(0, 0, 30), TimeStamp = now, LandingTimeStamp = now + 50 };
+            tracer.Launch(shot, me, true, 0f);
+            int before = EffectManager.Instance.Blasts.Count;
+            Host.Program.Run("frames 10");
+            Assert.Equal(before + 1, EffectManager.Instance.Blasts.Count);
+            lb echo = new lb(shot.Origin, shot.Direction, (byte)mm.Laser) { TimeStamp = now };
+            EffectManager.Instance.launcherEffect(echo, me, me, false);
+            Assert.Equal(before + 1, EffectManager.Instance.Blasts.Count);
+        }
+
+        [Fact] // 009: a server above the player's level asks first; its "Войти" connects
+        public void HigherRealmServerAsksBeforeConnecting()
+        {
+            Host.Program.Open(Data);
+            Host.Program.Run("battle leave");
+            ie.Level = 3;
+            ku server = new ku { Name = "High", Host = "127.0.0.1", Ports = new[] { 9 }, LevelMin = 10, LevelMax = 100 };
+            kx.crj = null;
+            kx.Connect(server);
+            Assert.Null(kx.crj);
+            iy notice = (iy)NotificationWindow.Notices[NotificationWindow.Notices.Count - 1];
+            Assert.Equal("Войти", notice.Button);
+            notice.Action(notice.Tag);
+            Assert.Same(server, kx.crj);
+        }
+
+        [Fact] // 010: ccpickup_test.cfg beside the data folder sends the battle connection to the address it names
+        public void BattleConnectionGoesToThePickupTestAddress()
+        {
+            using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                int port = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
+                File.WriteAllText(Path.Combine(Dir, "ccpickup_test.cfg"), "127.0.0.1:" + port + "\n");
+                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                kx.Connect(new ku { Name = "Main", Host = "battle.example", Ports = new[] { 5055 }, LevelMax = 100 });
+                listener.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                Assert.NotEmpty(listener.Receive(ref from));
+            }
         }
     }
 }

@@ -91,6 +91,10 @@ namespace DaldaRix {
         private static int _lastAppliedSnapshotGeneration;
         private static int _lastAppliedOccupancy = -1;
         private static int _reconnectAttempts;
+        // True from a room-list request or a reconnect until the list arrives; 013 holds a join meanwhile.
+        public static bool testFetching;
+        // Whether this is the testers' build; it is not.
+        public static readonly bool TestProfile = false;
         private static int _connectedWithoutSnapshotRecoveries;
         private static float _connectedWithoutSnapshotSince = -1.0f;
         private static int _selectedRealm = HighRealm;
@@ -138,6 +142,7 @@ namespace DaldaRix {
                 _lastView = view;
                 _nextRefreshAt = now + RefreshIntervalSeconds;
                 if (EnsureBattleConnection(now, controller, connection)) {
+                    testFetching = true;
                     _updateRoomList.Invoke(controller, null);
                 }
                 if (string.Equals(view, "ServerList", StringComparison.Ordinal)) {
@@ -696,6 +701,7 @@ namespace DaldaRix {
             lock (Sync) {
                 if (!_transitionInProgress) {
                     _snapshotGeneration++;
+                    testFetching = false;
                 }
             }
         }
@@ -1355,6 +1361,7 @@ namespace DaldaRix {
                 AddRetiredPeer(retiredPeer);
             }
             _reconnectAttempts++;
+            testFetching = true;
             try {
                 _connectServer.Invoke(null, new object[] { server });
             } catch {

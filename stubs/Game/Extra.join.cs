@@ -1,9 +1,10 @@
 // Stands in for the game pieces the small parts reach: the GUI skins ep loads from the game's resources (with the
 // styles the menu add-ons name); the weapon controller the shot controller is, the weapon's slot and clip, the reload
 // (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines; the LiteNetLib
-// channel shapes the game keeps per peer.
+// channel shapes the game keeps per peer; the launcher blast; a notice with a button.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -159,6 +160,30 @@ public partial class BattleGUI
         CCHudVisual.Runtime.EndGUI(clipped);
     }
 }
+
+public partial class EffectManager
+{
+    public readonly List<Vector3> Blasts = new List<Vector3>();
+
+    // A launcher shot's blast where it lands; the server's echo of one the local player already saw is not shown again.
+    public void launcherEffect(lb shot, CombatPlayer owner, CombatPlayer affected, bool local)
+    {
+        if (CCProjectilePredictionRuntime.Runtime.ShouldSuppressEcho(shot, owner)) return;
+        Blasts.Add(shot.Origin);
+    }
+}
+
+// A notice may carry a button: its text, what it calls and with what.
+public partial class iy
+{
+    public delegate void c(object tag);
+    public string Button;
+    public c Action;
+    public object Tag;
+
+    public iy(a kind, string title, string text, string button, c action, object tag) : this(kind, title, text) { Button = button; Action = action; Tag = tag; }
+}
+
 
 namespace LiteNetLib
 {

@@ -77,6 +77,7 @@ public static partial class kx
 
     public static void Connect(ku server)
     {
+        if (!DaldaRix.Runtime.ShouldBeginServerConnect(server)) return;
         crj = server;
         js.Open(server);
         if (OnConnect != null) OnConnect(server);
@@ -265,7 +266,7 @@ public partial class js
         Connection.cjn = new dw();
         Connection.cjn.zz = new jf(MainNetworkController.Ensure(), false);
         NetworkManager.Instance.bac = Connection;
-        Connection.cjn.zz.Connect(server.Host + ":" + (server.Ports.Length > 0 ? server.Ports[0] : 0), "");
+        Connection.cjn.zz.Connect(CCPickupRuntime.Runtime.OverrideBattleEndpoint(server.Host + ":" + (server.Ports.Length > 0 ? server.Ports[0] : 0)), "");
     }
 
     public void JoinRoom(Hashtable room, Hashtable player) { cjn.JoinRoom(room, player); }
@@ -305,11 +306,12 @@ public partial class MainNetworkController : MonoBehaviour, jl
     void Update()
     {
         if (js.Connection != null && js.Connection.Peer != null) js.Connection.Peer.zz.Service();
+        DaldaRix.Runtime.Tick();
     }
 
     public void UpdateRoomList()
     {
-        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(86, null);
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(86, DaldaRix.Runtime.AttachRealmSession(new Hashtable()));
     }
 
     public void CreateRoom(@is room)
@@ -343,8 +345,9 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public void onConnectionEvent(jt e)
     {
         cac = e.get_Code();
+        DaldaRix.Runtime.ObserveMainConnectionEvent(e);
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
-        if (e.get_Code() == 86 && e.get_Data() != null)
+        if (e.get_Code() == 86 && e.get_Data() != null && DaldaRix.Runtime.ShouldAcceptRoomListSnapshot())
         {
             RoomList.Clear();
             foreach (DictionaryEntry row in e.get_Data())
@@ -358,6 +361,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
                 room.IsPassword = f[9] == "True";
                 RoomList[room.Name] = room;
             }
+            DaldaRix.Runtime.OnRoomListSnapshot();
             if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
         }
         else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
