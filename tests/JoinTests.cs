@@ -187,5 +187,42 @@ namespace Tests
                 Assert.NotEmpty(listener.Receive(ref from));
             }
         }
+
+        [Fact] // 001: the clan tasks sub-tab asks the clan tasks server and tells a player without a clan what it needs
+        public void ClanTasksTabAsksTheServer()
+        {
+            Server.WebServer web = Web();
+            try
+            {
+                Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");
+                Host.Program.Open(Data);
+                ie.ccid = new string('0', 31) + "9";
+                Host.Program.Run("battle leave");
+                Host.Program.Run("click Задания");
+                Host.Program.Run("click Клановые");
+                Assert.True(Until(() => StandIn.Screen.Any(d => d.Text != null && d.Text.StartsWith("Клановые задания доступны участникам клана"))));
+            }
+            finally { web.Stop(); }
+        }
+
+        [Fact] // 001: the clan hall's enhancer tab is the quests module's clan shop, with its sections and the clan tasks button
+        public void ClanHallShopIsTheQuestsModulesShop()
+        {
+            Server.WebServer web = Web();
+            try
+            {
+                Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");
+                Host.Program.Open(Data);
+                ie.ccid = new string('0', 31) + "8";
+                Host.Program.Run("battle leave");
+                cf.SelectedClan = new bw { ClanID = 1, Name = "Clan", FullLoad = true };
+                ip.ClanMenuSelect = ip.e.MenuClanHall;
+                Host.Program.Run("click ClanText");
+                Assert.True(Drawn("Clan shop"));
+                Host.Program.Run("click Clan shop");
+                Assert.True(Until(() => Drawn("Личные кейсы") && Drawn("Задания клана")));
+            }
+            finally { web.Stop(); }
+        }
     }
 }

@@ -1,7 +1,8 @@
 // Stands in for the game pieces the small parts reach: the GUI skins ep loads from the game's resources (with the
 // styles the menu add-ons name); the weapon controller the shot controller is, the weapon's slot and clip, the reload
 // (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines; the LiteNetLib
-// channel shapes the game keeps per peer; the launcher blast; a notice with a button.
+// channel shapes the game keeps per peer; the launcher blast; a notice with a button; the clan hall's shop and
+// treasury; the menu's money update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -184,6 +185,39 @@ public partial class iy
     public iy(a kind, string title, string text, string button, c action, object tag) : this(kind, title, text) { Button = button; Action = action; Tag = tag; }
 }
 
+
+// The hall of the selected clan: its enhancer shop tab and its treasury (money, deposits, history), each drawn by the
+// runtime's clan shop where it takes them over, else by the stock.
+public static partial class GUIClanHall
+{
+    static int tab;
+
+    public static void OnGUI()
+    {
+        bw clan = cf.SelectedClan;
+        GUILayout.BeginHorizontal();
+        if (GUILayout.Button(CCNetcodeRuntime.ClanShop.Label(LanguageManager.GetText("Enhancers")))) tab = 0;
+        if (GUILayout.Button(LanguageManager.GetText("Treasury"))) tab = 1;
+        GUILayout.EndHorizontal();
+        if (tab == 0)
+        {
+            if (!CCNetcodeRuntime.ClanShop.Section()) GUILayout.Label(LanguageManager.GetText("Enhancers"), GUILayout.Height(CCNetcodeRuntime.ClanShop.Height(400f)));
+            return;
+        }
+        GUILayout.Label(CCNetcodeRuntime.ClanShop.MoneyText(clan.Money.ToString()));
+        CCNetcodeRuntime.ClanShop.Fund();
+        CCNetcodeRuntime.ClanShop.Deposit();
+        if (!CCNetcodeRuntime.ClanShop.TreasuryBar() && GUILayout.Button(LanguageManager.GetText("AddMoney"))) cf.AddMoney(clan.ClanID, 100);
+        if (!CCNetcodeRuntime.ClanShop.TreasuryRows())
+            foreach (object e in clan.TreasuryEvents) GUILayout.Label(e.ToString(), GUILayout.Height(CCNetcodeRuntime.ClanShop.TreasuryListHeight(20f)));
+    }
+}
+
+public static partial class WebCall
+{
+    // The menu's money, asked again of the web server.
+    public static void UpdateMoney() { ie.RefreshLite(true); }
+}
 
 namespace LiteNetLib
 {

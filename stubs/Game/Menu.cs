@@ -241,6 +241,7 @@ public static partial class GUIClan
     public static void OnGUI()
     {
         if (ip.ClanMenuSelect == ip.e.MenuClanCreate) GUICreateClan.OnGUI();
+        else if (ip.ClanMenuSelect == ip.e.MenuClanHall && cf.SelectedClan != null) GUIClanHall.OnGUI();
         else GUIClanList.OnGUI();
     }
 }
