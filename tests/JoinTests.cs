@@ -224,5 +224,16 @@ namespace Tests
             }
             finally { web.Stop(); }
         }
+
+        [Fact] // 008: when the round's time is over the results count down from ten seconds
+        public void TimeOverCountsDownToTheNextRound()
+        {
+            Battle();
+            jt e = new jt();
+            e.set_Code(92);
+            e.set_Data(new Hashtable());
+            NetworkManager.Instance.onConnectionEvent(e);
+            Assert.Contains("NextRound 10", Host.Program.Run("frames 1"));
+        }
     }
 }

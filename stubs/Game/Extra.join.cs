@@ -107,6 +107,13 @@ public partial class NetworkManager
 
     public float GetPacketLoss() { return 0f; }
 
+    // The round's time is over: the HUD shows the results and counts down to the next round.
+    void TimeOver()
+    {
+        CCVoiceOptionsRuntime.ResultPanelCountdown.MarkTimeOver();
+        if (GameHUD.Instance != null) GameHUD.Instance.PlayerState = GameHUD.a.TimeUp;
+    }
+
     public void SendReload(mm type)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendReload(type)) return;
@@ -158,6 +165,8 @@ public partial class BattleGUI
         GUI.Label(new Rect(10, Screen.height - 40, 100, 30), "HP " + me.Health);
         cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
         if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
+        if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
+            GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());
         CCHudVisual.Runtime.EndGUI(clipped);
     }
 }
