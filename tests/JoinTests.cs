@@ -235,5 +235,26 @@ namespace Tests
             NetworkManager.Instance.onConnectionEvent(e);
             Assert.Contains("NextRound 10", Host.Program.Run("frames 1"));
         }
+
+        [Fact] // 010: a taken static pickup hides (its number from the agreed anchor order) and shows again when it is back
+        public void TakenStaticPickupHidesAndComesBack()
+        {
+            Battle();
+            GameObject far = new GameObject("Pickup"), near = new GameObject("Pickup");
+            far.transform.position = new Vector3(60, 0, 0);
+            near.transform.position = new Vector3(40, 0, 0);
+            far.AddComponent<ProximityPickup>();
+            near.AddComponent<ProximityPickup>();
+            jt e = new jt();
+            e.set_Code(93);
+            e.set_Data(new Hashtable { { (byte)75, 1000 } });
+            NetworkManager.Instance.onConnectionEvent(e);
+            Host.Program.Run("frames 1");
+            Assert.False(near.activeInHierarchy);
+            Assert.True(far.activeInHierarchy);
+            e.set_Code(94);
+            NetworkManager.Instance.onConnectionEvent(e);
+            Assert.True(near != null && near.activeInHierarchy);
+        }
     }
 }

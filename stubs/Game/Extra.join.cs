@@ -6,6 +6,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -106,6 +107,30 @@ public partial class NetworkManager
     bool cfc, cfd;
 
     public float GetPacketLoss() { return 0f; }
+
+    // The map's static pickups by id, numbered from 1000 in the anchor order every client agrees on.
+    public readonly Dictionary<int, GameObject> Items = new Dictionary<int, GameObject>();
+
+    Dictionary<int, GameObject> MapItems()
+    {
+        if (Items.Count > 0 && !Items.Values.Any(g => g == null)) return Items;
+        Items.Clear();
+        List<Transform> anchors = new List<Transform>();
+        foreach (ProximityPickup p in UnityEngine.Object.FindObjectsOfType<ProximityPickup>()) anchors.Add(p.transform);
+        CCPickupRuntime.Runtime.SortAnchors(anchors);
+        for (int i = 0; i < anchors.Count; i++) Items[1000 + i] = anchors[i].gameObject;
+        return Items;
+    }
+
+    // An item was taken (93: a static one hides, another is gone) or is back (94).
+    void ItemEvent(int code, Hashtable data)
+    {
+        int id = Convert.ToInt32(data[(byte)75]);
+        GameObject item;
+        if (!MapItems().TryGetValue(id, out item)) return;
+        if (code == 94) item.SetActive(true);
+        else if (!CCPickupRuntime.Runtime.TryHideStaticPickup(Items, id)) UnityEngine.Object.Destroy(item);
+    }
 
     // The round's time is over: the HUD shows the results and counts down to the next round.
     void TimeOver()

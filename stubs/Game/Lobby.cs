@@ -411,6 +411,7 @@ public partial class NetworkManager
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) CCNetcodeRuntime.Ammo.OnCount(PlayerManager.Instance, e.get_ActorID(), data); }
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
+        else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
     }
 
     public void SendShot(lb shot) { if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return; CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1); Send(97, shot.ToTable()); }
