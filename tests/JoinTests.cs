@@ -81,13 +81,15 @@ namespace Tests
             Assert.Contains("legacy ammo progress", Text(Path.Combine(Data, "cc_weapon_transport.log")));
         }
 
-        [Fact] // 015: a dead player's shot is not sent; the guard says why in the weapon log
+        [Fact] // 015: a dead player's shot is not sent, the guard says why, and the weapon state line tells the weapon in hand
         public void DeadPlayersShotIsBlocked()
         {
             Battle();
             PlayerManager.Instance.LocalPlayer.IsDead = true;
             Host.Program.Run("press Mouse0");
-            Assert.True(Until(() => Text(Path.Combine(Data, "cc_weapon_stability.log")).Contains("block shot reason=dead")));
+            string log = Path.Combine(Data, "cc_weapon_stability.log");
+            Assert.True(Until(() => Text(log).Contains("block shot reason=dead")));
+            Assert.True(Until(() => Text(log).Contains("state dead=1") && Text(log).Contains("index=0 type=10")));
         }
 
         [Fact] // 004: a spawn request the server does not answer is sent again by the respawn watchdog
