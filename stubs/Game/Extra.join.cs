@@ -1,0 +1,264 @@
+// Stands in for the game pieces the small parts reach: the GUI skins ep loads from the game's resources (with the
+// styles the menu add-ons name); the weapon controller the shot controller is, the weapon's slot and clip, the reload
+// (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines; the LiteNetLib
+// channel shapes the game keeps per peer; the launcher blast; a notice with a button; the clan hall's shop and
+// treasury; the menu's money update.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+// The game's skins, as Resources would give them to ep: every style the parts name, with a font and a picture.
+public static partial class GameSkins
+{
+    static readonly string[] Styles = { "friendName", "friendRoom", "partActiveSmall", "room", "normal01", "normal03", "normal04", "normal06",
+        "partActive", "partActiveShadow", "menuRow03", "menuRow03active", "btn01", "clanListText", "clan", "currency", "addCheck", "subCheck",
+        "panel", "header", "header_n", "combox", "resini", "block", 扸.嫜, 扸.嫟, 扸.嶣, 扸.嶡 + 扸.帬, 扸.嶡 + 扸.師, 扸.峿, 扸.塍, 扸.妰 };
+
+    [ModuleInitializer]
+    internal static void Install()
+    {
+        Load(null);
+        StandIn.SceneLoad += Load;
+    }
+
+    // Each scene finds them loaded (again, once the engine dropped their pictures).
+    static void Load(string scene)
+    {
+        foreach (FieldInfo f in typeof(ep).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+        {
+            GUISkin skin = f.GetValue(null) as GUISkin;
+            if (f.FieldType == typeof(GUISkin) && (skin == null || skin.customStyles.Length == 0 || skin.customStyles[0].normal.background == null)) f.SetValue(null, Skin(f.Name));
+        }
+    }
+
+    static GUISkin Skin(string name)
+    {
+        GUISkin skin = new GUISkin { name = name };
+        skin.font = new Font("Arial");
+        skin.customStyles = Array.ConvertAll(Styles, s => { GUIStyle g = new GUIStyle { name = s, font = skin.font }; g.normal.background = new Texture2D(4, 4); return g; });
+        return skin;
+    }
+}
+
+public partial class WeaponController : MonoBehaviour
+{
+    public cn CurrentWeapon;
+    public cn get_CurrentWeapon() { return CurrentWeapon; }
+}
+
+public partial class ShotController
+{
+    float cty;
+
+    public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
+    public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
+
+    // The fire key shoots; the reload key reloads the weapon in hand.
+    void Update()
+    {
+        if (CurrentWeapon == null) return;
+        if (Input.GetKeyDown(ls.cxw)) DoShot();
+        if (!Input.GetKeyDown(ls.cye)) return;
+        CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
+        Reload(CurrentWeapon);
+    }
+
+    // A reload: the server is told, the weapon's reload clips play, and after its reload time the clip is filled.
+    void Reloading(cn weapon)
+    {
+        int take = Mathf.Min(weapon.MaxLoadedAmmo - weapon.LoadedAmmo, weapon.AmmoReserve);
+        if (take <= 0 || weapon.Filling) return;
+        weapon.Filling = true;
+        NetworkManager.Instance.SendReload(weapon.Type);
+        ActorAnimator animator = GetComponent<ActorAnimator>();
+        if (animator != null && weapon.Transform != null) animator.ReloadWeaponAnimation(weapon.Transform, weapon.ComplexReload, take);
+        StartCoroutine(Fill(weapon, take));
+    }
+
+    IEnumerator Fill(cn weapon, int take)
+    {
+        yield return new WaitForSeconds(weapon.ReloadTime / 1000f);
+        weapon.Filling = false;
+        weapon.LoadedAmmo += take;
+        weapon.AmmoReserve -= take;
+    }
+}
+
+// A weapon's slot (Index from 0; GetIndex from 1, as the spawn blocks count) and its clip.
+public partial class cn
+{
+    public int Index, MaxLoadedAmmo = 30, ReloadTime = 2000;
+    public bool ComplexReload, Filling;
+
+    public int get_Index() { return Index; }
+    public int GetIndex() { return Index + 1; }
+    public int get_MaxLoadedAmmo() { return MaxLoadedAmmo; }
+    public bool get_ComplexReload() { return ComplexReload; }
+    public int get_ReloadTime() { return ReloadTime; }
+    public bool CanReload() { return LoadedAmmo < MaxLoadedAmmo && AmmoReserve > 0 && !Filling; }
+}
+
+public partial class NetworkManager
+{
+    bool cfc, cfd;
+
+    public float GetPacketLoss() { return 0f; }
+
+    // The map's static pickups by id, numbered from 1000 in the anchor order every client agrees on.
+    public readonly Dictionary<int, GameObject> Items = new Dictionary<int, GameObject>();
+
+    Dictionary<int, GameObject> MapItems()
+    {
+        if (Items.Count > 0 && !Items.Values.Any(g => g == null)) return Items;
+        Items.Clear();
+        List<Transform> anchors = new List<Transform>();
+        foreach (ProximityPickup p in UnityEngine.Object.FindObjectsOfType<ProximityPickup>()) anchors.Add(p.transform);
+        CCPickupRuntime.Runtime.SortAnchors(anchors);
+        for (int i = 0; i < anchors.Count; i++) Items[1000 + i] = anchors[i].gameObject;
+        return Items;
+    }
+
+    // An item was taken (93: a static one hides, another is gone) or is back (94).
+    void ItemEvent(int code, Hashtable data)
+    {
+        int id = Convert.ToInt32(data[(byte)75]);
+        GameObject item;
+        if (!MapItems().TryGetValue(id, out item)) return;
+        if (code == 94) item.SetActive(true);
+        else if (!CCPickupRuntime.Runtime.TryHideStaticPickup(Items, id)) UnityEngine.Object.Destroy(item);
+    }
+
+    // The round's time is over: the HUD shows the results and counts down to the next round.
+    void TimeOver()
+    {
+        CCVoiceOptionsRuntime.ResultPanelCountdown.MarkTimeOver();
+        if (GameHUD.Instance != null) GameHUD.Instance.PlayerState = GameHUD.a.TimeUp;
+    }
+
+    public void SendReload(mm type)
+    {
+        if (!CCWeaponStabilityRuntime.Runtime.AllowSendReload(type)) return;
+        Hashtable h = new Hashtable();
+        h[(byte)89] = type;
+        if (CCWeaponTransportRuntime.Runtime.PrepareReloadPacket(h)) Send(96, h);
+    }
+}
+
+public partial class ActorAnimator
+{
+    // The weapon's reload clips: a plain one, or start, one per round put in, and the end (which the Gadyuka's drum closes).
+    public void ReloadWeaponAnimation(Transform weapon, bool complex, int count)
+    {
+        Animation a = weapon.GetComponentInChildren<Animation>();
+        if (a == null) return;
+        if (!complex) { a.Play("Reload"); return; }
+        a.Play("ReloadStart");
+        for (int i = 0; i < count; i++) a.PlayQueued("ReloadAmmo", QueueMode.CompleteOthers);
+        CCGadyukaReloadRuntime.ReloadClose.QueueClose(a, weapon, "ReloadStart", "ReloadAmmo", "ReloadEnd", count, QueueMode.CompleteOthers);
+    }
+}
+
+public partial class GameHUD
+{
+    float bji = 6f;
+
+    // A dead local player's health update starts the death flow.
+    public void UpdateHealth()
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me != null && me.IsDead) PlayerState = a.Dead;
+    }
+
+    // F10 hides the battle HUD and shows it again.
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.F10)) CCHudVisual.Runtime.SetHidden(this, BattleGUI, !CCHudVisual.Runtime.IsHidden());
+    }
+}
+
+public partial class BattleGUI
+{
+    void OnGUI()
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me == null) return;
+        bool clipped = CCHudVisual.Runtime.BeginGUI(CCHudVisual.Runtime.IsHidden());
+        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), "HP " + me.Health);
+        cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
+        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
+        if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
+            GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());
+        CCHudVisual.Runtime.EndGUI(clipped);
+    }
+}
+
+public partial class EffectManager
+{
+    public readonly List<Vector3> Blasts = new List<Vector3>();
+
+    // A launcher shot's blast where it lands; the server's echo of one the local player already saw is not shown again.
+    public void launcherEffect(lb shot, CombatPlayer owner, CombatPlayer affected, bool local)
+    {
+        if (CCProjectilePredictionRuntime.Runtime.ShouldSuppressEcho(shot, owner)) return;
+        Blasts.Add(shot.Origin);
+    }
+}
+
+// A notice may carry a button: its text, what it calls and with what.
+public partial class iy
+{
+    public delegate void c(object tag);
+    public string Button;
+    public c Action;
+    public object Tag;
+
+    public iy(a kind, string title, string text, string button, c action, object tag) : this(kind, title, text) { Button = button; Action = action; Tag = tag; }
+}
+
+
+// The hall of the selected clan: its enhancer shop tab and its treasury (money, deposits, history), each drawn by the
+// runtime's clan shop where it takes them over, else by the stock.
+public static partial class GUIClanHall
+{
+    static int tab;
+
+    public static void OnGUI()
+    {
+        bw clan = cf.SelectedClan;
+        GUILayout.BeginHorizontal();
+        if (GUILayout.Button(CCNetcodeRuntime.ClanShop.Label(LanguageManager.GetText("Enhancers")))) tab = 0;
+        if (GUILayout.Button(LanguageManager.GetText("Treasury"))) tab = 1;
+        GUILayout.EndHorizontal();
+        if (tab == 0)
+        {
+            if (!CCNetcodeRuntime.ClanShop.Section()) GUILayout.Label(LanguageManager.GetText("Enhancers"), GUILayout.Height(CCNetcodeRuntime.ClanShop.Height(400f)));
+            return;
+        }
+        GUILayout.Label(CCNetcodeRuntime.ClanShop.MoneyText(clan.Money.ToString()));
+        CCNetcodeRuntime.ClanShop.Fund();
+        CCNetcodeRuntime.ClanShop.Deposit();
+        if (!CCNetcodeRuntime.ClanShop.TreasuryBar() && GUILayout.Button(LanguageManager.GetText("AddMoney"))) cf.AddMoney(clan.ClanID, 100);
+        if (!CCNetcodeRuntime.ClanShop.TreasuryRows())
+            foreach (object e in clan.TreasuryEvents) GUILayout.Label(e.ToString(), GUILayout.Height(CCNetcodeRuntime.ClanShop.TreasuryListHeight(20f)));
+    }
+}
+
+public static partial class WebCall
+{
+    // The menu's money, asked again of the web server.
+    public static void UpdateMoney() { ie.RefreshLite(true); }
+}
+
+namespace LiteNetLib
+{
+    public abstract partial class BaseChannel { public int PacketsInQueue { get { return 0; } } }
+}
+
+// The peer's channels, four delivery methods per channel: ordered ones (hm) and sequenced ones (hn).
+public partial class hm : LiteNetLib.BaseChannel { int bwb, bvz; }
+public partial class hn : LiteNetLib.BaseChannel { int bwj; object bwl; }
+public partial class hh { LiteNetLib.BaseChannel[] btz = new LiteNetLib.BaseChannel[12]; }
