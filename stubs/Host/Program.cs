@@ -2,6 +2,7 @@
 // does, runs frames and reads typed commands from standard input or a script file, printing what each drew and logged.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -42,7 +43,7 @@ namespace Host
             }
             object web = Load("Server") == null ? null : Web();
             Open(data);
-            Call("start", null);
+            Start(Environment.GetCommandLineArgs(), new Uri(Environment.GetEnvironmentVariable("CC_WEB") ?? "http://127.0.0.1:5000").Port);
             // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
             if (Type.GetType("RecoveryBootstrap, Assembly-CSharp") == null) SceneManager.LoadScene("MainMenu");
             TextReader input = script == null ? Console.In : new StreamReader(script);
@@ -78,6 +79,42 @@ namespace Host
             Call("open", null);
             StandIn.SceneLoad -= Scene;
             StandIn.SceneLoad += Scene;
+        }
+
+        // The game's start with the command line of its mode: a client on the local web server (API and site), or with
+        // -local-server the room server, its data files (007's data, copied once into the data folder) and state beside them.
+        public static void Start(string[] args, int webPort)
+        {
+            List<string> a = new List<string>(args);
+            string web = "http://127.0.0.1:" + webPort, room = Path.Combine(StandIn.DataFolder, "room"), maps = Path.Combine(room, "maps");
+            Add(a, "-local-api", web, "-local-site", web);
+            if (a.Contains("-local-server"))
+            {
+                if (!Directory.Exists(room)) for (string d = AppContext.BaseDirectory; d != null; d = Path.GetDirectoryName(d))
+                    if (Directory.Exists(Path.Combine(d, "007_part", "data"))) { Copy(Path.Combine(d, "007_part", "data"), room); break; }
+                Add(a, "-local-spawns", Path.Combine(maps, "Arena_3lvl-spawns.json"), "-local-items", Path.Combine(maps, "Arena_3lvl-items.json"),
+                    "-local-modes", Path.Combine(maps, "Arena_3lvl-modes.json"), "-local-maps", "Zombi", "-local-maps-dir", maps,
+                    "-local-catalog", Path.Combine(room, "catalog.txt"), "-local-wear", Path.Combine(room, "wear.txt"), "-local-sets", Path.Combine(room, "sets.txt"),
+                    "-local-player-state", Path.Combine(room, "players"), "-local-state", Path.Combine(room, "status.json"),
+                    "-local-server-log", Path.Combine(room, "server.log"));
+            }
+            // RecoveryBootstrap reads the command line once and keeps it, with the API root it settles on.
+            Type boot = Type.GetType("RecoveryBootstrap, Assembly-CSharp");
+            if (boot != null) foreach (string f in new[] { "argsCache", "apiChecked" })
+                boot.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, f == "argsCache" ? a.ToArray() : null);
+            Call("start", null);
+        }
+
+        static void Add(List<string> a, params string[] kv)
+        {
+            for (int i = 0; i < kv.Length; i += 2) if (!a.Contains(kv[i])) a.AddRange(new[] { kv[i], kv[i + 1] });
+        }
+
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+            foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
         }
 
         static void Scene(string name)
