@@ -153,8 +153,8 @@ public class BotCam : MonoBehaviour {
         }
 
         string rays2 = RecoveryBootstrap.Argument("-local-raytest2", "");
-        if (rays2 != "" && !rayDone) {
-            rayDone = true;
+        if (rays2 != "" && !rayDone2) {
+            rayDone2 = true;
             try {
                 CultureInfo ics = CultureInfo.InvariantCulture;
                 string[] lines = File.ReadAllLines(rays2);
@@ -492,5 +492,5 @@ public class BotCam : MonoBehaviour {
             (deadView ? "экран игрока после смерти" : "камера за ботом №" + (target.GetInstanceID() & 4095)) + "   кадр " + n, cap);
     }
 
-    bool rayDone;
+    bool rayDone, rayDone2;
 }

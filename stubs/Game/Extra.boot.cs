@@ -12,7 +12,12 @@ static class GameSkins
         StandIn.SceneLoad += delegate
         {
             foreach (FieldInfo f in typeof(ep).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
-                if (f.FieldType == typeof(GUISkin) && (GUISkin)f.GetValue(null) == null) f.SetValue(null, new GUISkin { name = f.Name });
+                if (f.FieldType == typeof(GUISkin) && (GUISkin)f.GetValue(null) == null)
+                {
+                    GUISkin skin = ScriptableObject.CreateInstance<GUISkin>();
+                    skin.name = f.Name;
+                    f.SetValue(null, skin);
+                }
         };
     }
 }

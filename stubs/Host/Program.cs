@@ -98,10 +98,10 @@ namespace Host
                     "-local-player-state", Path.Combine(room, "players"), "-local-state", Path.Combine(room, "status.json"),
                     "-local-server-log", Path.Combine(room, "server.log"));
             }
-            // RecoveryBootstrap reads the command line once and keeps it, with the API root it settles on.
-            Type boot = Type.GetType("RecoveryBootstrap, Assembly-CSharp");
-            if (boot != null) foreach (string f in new[] { "argsCache", "apiChecked" })
-                boot.GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, f == "argsCache" ? a.ToArray() : null);
+            // RecoveryBootstrap (and the room server's reader of it) reads the command line once and keeps it, with the API root.
+            foreach (string asm in new[] { "Assembly-CSharp", "LocalRoomServer" })
+                foreach (FieldInfo f in (Type.GetType("RecoveryBootstrap, " + asm) ?? typeof(object)).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+                    if (f.Name == "argsCache" || f.Name == "apiChecked" || f.Name == "api") f.SetValue(null, f.Name == "argsCache" ? a.ToArray() : null);
             Call("start", null);
         }
 

@@ -1,0 +1,299 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests
+{
+    // 007's game-side start: the program starts RecoveryBootstrap with the command line of its mode, on the web server stand-in.
+    public class BootTests : Run, IDisposable
+    {
+        readonly Server.WebServer web = Server.WebServer.Start(0);
+        string Api { get { return "http://127.0.0.1:" + web.Port; } }
+
+        // The program's start as the host runs it (client mode unless the switches say otherwise).
+        void Start(params string[] switches)
+        {
+            // A new program has opened no shop page yet (a second one within 2 s is taken for a double click).
+            typeof(RecoveryBootstrap).GetField("shopOpenedAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -10f);
+            Host.Program.Open(Data);
+            Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
+        }
+
+        void Menu()
+        {
+            Assert.True(Until(() => SceneManager.GetActiveScene().name == "MainMenu" && Drawn("Арена")));
+        }
+
+        static bool Drawn(string text) { return StandIn.Screen.Any(d => d.Text != null && d.Text.Contains(text)); }
+        static bool Logged(string text) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(text)); }
+
+        // Runs frames of the given length (seconds of game time) until done() holds.
+        static bool Run(Func<bool> done, float step, int frames)
+        {
+            for (int i = 0; i < frames && !done(); i++) { StandIn.Frame(step); System.Threading.Thread.Sleep(5); }
+            return done();
+        }
+
+        public void Dispose()
+        {
+            StandIn.Reset();
+            web.Stop();
+        }
+
+        [Fact] // job 1: -local-server starts the room server in place of the game, every scene behaviour switched off
+        public void ServerModeStartsTheRoomServerInsteadOfTheGame()
+        {
+            Gui scene = new GameObject("Scene").AddComponent<Gui>();
+            int port;
+            using (UdpClient free = new UdpClient(0)) port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            Start("-local-server", "-local-server-port", port.ToString(), "-local-master-port", (port + 1).ToString());
+            Assert.True(Logged("local room server mode"));
+            Assert.False(scene.enabled);
+            Assert.NotNull(GameObject.Find("ContraLocalRoomServer").GetComponent<LocalRoomServer>());
+            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
+        }
+
+        [Fact] // job 2: a client start on the local API opens a session and reaches the menu, where 013's menu and the arena button draw
+        public void ClientStartOpensASessionAndReachesTheMenu()
+        {
+            Start("-local-player", "7");
+            Assert.True(Logged("relay module off"));
+            Assert.True(Logged("master host ") && Logged(" -> 127.0.0.1"));
+            Assert.Equal("7".PadLeft(32, '0'), ie.ccid);
+            Assert.Equal("7", RecoveryBootstrap.SessionId);
+            Assert.StartsWith(Api, mp.MAIN_SERVER);
+            Menu();
+        }
+
+        [Fact] // job 3: the API root is the one given, the site follows the switch, and a runtime switch of the API holds
+        public void TheApiRootIsTheGivenOneUntilSwitched()
+        {
+            Start("-local-site", "http://127.0.0.1:9/");
+            Assert.Equal(Api, RecoveryBootstrap.Argument("-local-api", ""));
+            Assert.Equal("http://127.0.0.1:9", RecoveryBootstrap.Site());
+            Assert.Equal(Api + "/api/game/banner?k=offerBanner", RecoveryBootstrap.LocalText("offerBanner"));
+            RecoveryBootstrap.SwitchApi("http://127.0.0.1:8");
+            Assert.Equal("http://127.0.0.1:8", RecoveryBootstrap.Argument("-local-api", ""));
+            Assert.Equal(Api, RecoveryBootstrap.ApiGiven);
+        }
+
+        [Fact] // job 4: the login screen signs in through the site (device code), keeps the token and starts the session
+        public void LoginThroughTheSiteKeepsTheTokenAndStartsTheSession()
+        {
+            string session = Path.Combine(Dir, "session.dat");
+            Start("-local-login", "-local-session", session);
+            Assert.True(Until(() => Drawn("ВОЙТИ ЧЕРЕЗ САЙТ")));
+            Host.Program.Run("click ВОЙТИ ЧЕРЕЗ САЙТ");
+            Assert.True(Until(() => Logged("OpenURL " + Api + "/api/account/device/approve")));
+            string open;
+            lock (StandIn.Logged) open = StandIn.Logged.Last(l => l.StartsWith("OpenURL ")).Substring(8);
+            using (HttpClient browser = new HttpClient()) browser.GetAsync(open).Result.EnsureSuccessStatusCode();
+            Assert.True(Run(() => Logged("logged in as"), 0.5f, 40));
+            Assert.Equal(32, Text(session).Trim().Length);
+            Assert.Equal(Text(session).Trim(), RecoveryBootstrap.SessionId);
+            Menu();
+        }
+
+        [Fact] // job 6b: a newer version on the site is downloaded, checked and made ready for the next start
+        public void ANewerVersionIsDownloadedForTheNextStart()
+        {
+            File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
+            string dir = Path.Combine(Path.GetTempPath(), "ContraCityUpdate");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Start();
+            Assert.True(Until(() => Logged("downloaded, installs at the next start")));
+            string[] ready = File.ReadAllText(Path.Combine(dir, "ready.txt")).Split('\n');
+            Assert.True(File.Exists(ready[1]));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact] // job 7: without a tunnel address the UDP probe decides for the direct path and the report says so
+        public void TheTunnelStaysDirectWhenItHasNoAddress()
+        {
+            int port;
+            using (UdpClient closed = new UdpClient(0)) port = ((System.Net.IPEndPoint)closed.Client.LocalEndPoint).Port;
+            Start("-local-tunnel-probe", "127.0.0.1:" + port);
+            Assert.Equal("direct", Tunnel.Mode);
+            Assert.False(Tunnel.On);
+            Assert.True(Logged("[tunnel] direct (udp probe 0/16 0/16)"));
+            Assert.Contains("mode=direct&probe=0%2F16%200%2F16", Tunnel.PendingReport ?? "");
+        }
+
+        [Fact] // job 14: a banner is fetched once into the picture cache and served from the file after that
+        public void BannersAreCachedOnDiskAndServedFromThere()
+        {
+            Start();
+            string url = Api + "/api/game/banner?k=inviteBanner";
+            RecoveryBootstrap.GzWWW(url);
+            string file = Path.Combine(Dir, "cc-pics", "banner-inviteBanner");
+            Assert.True(Until(() => File.Exists(file)));
+            Assert.True(Logged("[pics] cached"));
+            Assert.StartsWith("file:///", RecoveryBootstrap.GzWWW(url).url);
+        }
+
+        [Fact] // job 15: the arena button in the menu opens the arena screen with the tournament the API sends
+        public void TheArenaButtonOpensTheArenaWithTheTournament()
+        {
+            Start();
+            Menu();
+            Host.Program.Run("click Арена");
+            Assert.True(Until(() => Drawn("Турнир выходного дня") && !Drawn("Загружаем арену")));
+            Host.Program.Run("click Районы");
+            Assert.True(Until(() => Drawn("Война районов")));
+        }
+
+        [Fact] // job 18: -local-state writes the state file every second
+        public void TheStateFileTellsTheScene()
+        {
+            string state = Path.Combine(Dir, "state.json");
+            Start("-local-state", state);
+            Menu();
+            Assert.True(Run(() => Text(state).Contains("\"scene\":\"MainMenu\""), 0.5f, 10));
+        }
+
+        [Fact] // job 19: the screenshot tour captures the menu pages one by one
+        public void TheScreenshotTourCapturesTheMenu()
+        {
+            string shots = Path.Combine(Dir, "tour");
+            Start("-local-screenshot-tour", shots);
+            Menu();
+            Assert.True(Run(() => File.Exists(Path.Combine(shots, "1-menu-home.png")) && Directory.GetFiles(shots).Length >= 3, 0.5f, 80));
+        }
+
+        [Fact] // job 20: -local-open-tab opens the named menu tab
+        public void AutomationOpensTheNamedTab()
+        {
+            Start("-local-open-tab", "Clan");
+            Menu();
+            Assert.True(Run(() => ip.MainMenuSelect == ip.a.Clan, 0.5f, 30));
+        }
+
+        [Fact] // job 9: the bank goes to the site (the in-game bank is not in this build), with the note on screen
+        public void TheBankOpensOnTheSiteWithANote()
+        {
+            Start("-local-site", "http://127.0.0.1:9");
+            Menu();
+            Assert.True(RecoveryBootstrap.ShopRedirect("bank", null));
+            Assert.True(Until(() => Logged("OpenURL http://127.0.0.1:9/kabinet?razdel=popolnit&from=game")));
+            Assert.True(Logged("shop on the site without a ticket"));
+            Assert.True(Until(() => Drawn("Открыли в браузере: game-portal.example/kabinet")));
+        }
+
+        [Fact] // job 11: the offers on the menu's home page get clickable tiles; the third says it opens in the game
+        public void OfferTilesSayWhereTheyOpen()
+        {
+            ActionPackageManager.PackageList.Clear();
+            for (int i = 1; i <= 3; i++) ActionPackageManager.PackageList.Add(new ActionPackage { ID = i });
+            try
+            {
+                Start();
+                Menu();
+                ip.MainMenuSelect = ip.a.Home;
+                Assert.True(Until(() => StandIn.Screen.Count(d => d.Text == "на сайте") == 2 && Drawn("в игре")), string.Join("|", StandIn.Screen.Select(d => d.Kind + ":" + d.Text)));
+            }
+            finally { ActionPackageManager.PackageList.Clear(); }
+        }
+
+        [Fact] // job 16 (and 37): the box QA tour opens each named tier through the normal sequence and counts the clicks
+        public void TheBoxTourOpensEachTier()
+        {
+            Start("-local-box-test", "grey,gold");
+            Menu();
+            Assert.True(Run(() => Logged("[box] qa done"), 0.1f, 1200));
+            Assert.True(Logged("[box] qa grey: burst at"));
+            Assert.True(Logged("[box] qa gold: burst at"));
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<BoxLeakProbe>());
+        }
+
+        [Fact] // job 25: -local-measure logs the local fighter's controller geometry once in a battle
+        public void MeasureLogsTheFighter()
+        {
+            Start("-local-measure");
+            Menu();
+            Host.Program.Run("battle enter");
+            Assert.True(Run(() => Logged("[ContraRecovery] measure: cc.height="), 0.5f, 10));
+        }
+
+        [Fact] // job 27: entering the menu re-themes the game's skins, unless the classic look is asked for
+        public void TheMenuIsReThemed()
+        {
+            Start();
+            Menu();
+            Assert.True(Regex.IsMatch(string.Join("\n", StandIn.Logged), "theme: [1-9][0-9]* skins"));
+        }
+
+        [Fact] // job 28: -local-film films the screen while the on file is there
+        public void FilmModeCapturesWhileSwitchedOn()
+        {
+            string film = Path.Combine(Dir, "film");
+            Directory.CreateDirectory(film);
+            typeof(LobbyKeeper).GetField("filmLooked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Start("-local-film", film);
+            Menu();
+            File.WriteAllText(Path.Combine(film, "on"), "");
+            Assert.True(Run(() => File.Exists(Path.Combine(film, "f0003-MainMenu.png")), 0.1f, 20));
+            File.Delete(Path.Combine(film, "on"));
+            Run(() => false, 0.1f, 10);
+            int n = Directory.GetFiles(film, "*.png").Length;
+            Run(() => false, 0.1f, 10);
+            Assert.Equal(n, Directory.GetFiles(film, "*.png").Length);
+        }
+
+        [Fact] // job 29: -local-record films a battle into numbered frames, the audio and a done note
+        public void TheRecorderFilmsABattle()
+        {
+            string film = Path.Combine(Dir, "film");
+            Start("-local-record", film, "-local-record-sec", "5", "-local-record-fps", "5");
+            Menu();
+            Host.Program.Run("battle enter");
+            Assert.True(Run(() => File.Exists(Path.Combine(film, "done.txt")), 0.1f, 200));
+            Assert.True(Directory.GetFiles(film, "*.jpg").Length >= 10);
+            Assert.True(File.Exists(Path.Combine(film, "audio.wav")));
+        }
+
+        [Fact] // job 30: the bot camera answers both ray tests in a battle
+        public void BotCamAnswersBothRayTests()
+        {
+            string rays = Path.Combine(Dir, "rays.txt"), rays2 = Path.Combine(Dir, "rays2.txt");
+            File.WriteAllText(rays, "0 1 0 0 1 10\n");
+            File.WriteAllText(rays2, "0 1 0 0 1 10\n0 1 0 10 1 0\n");
+            Start("-local-botcam", Path.Combine(Dir, "cam"), "-local-raytest", rays, "-local-raytest2", rays2, "-local-botcam-map", "none");
+            Menu();
+            Host.Program.Run("battle enter");
+            Assert.True(Run(() => File.Exists(rays + ".client") && File.Exists(rays2 + ".client"), 0.5f, 30));
+            Assert.Equal("1", File.ReadAllText(rays + ".client").Trim());
+            Assert.Equal(2, File.ReadAllLines(rays2 + ".client").Length);
+        }
+
+        [Fact] // job 32: the first hip shot with a sniper rifle shows the hint once and remembers it
+        public void TheFirstHipShotWithASniperRifleShowsTheHint()
+        {
+            Start();
+            Menu();
+            Host.Program.Run("battle enter");
+            ShotController.Instance.ei[2] = new cn { Type = (mm)10 };
+            ShotController.Instance.SetWeapon(2);
+            Host.Program.Run("press Mouse0");
+            Assert.Contains("Снайперская винтовка точна только в прицеле", Host.Program.Run("release Mouse0"));
+            Assert.Equal(1, PlayerPrefs.GetInt("cc_sniper_hint", 0));
+            Run(() => false, 0.5f, 12);
+            Assert.False(Drawn("Снайперская винтовка"));
+        }
+
+        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does and keeps the note up
+        public void TheTileTestOpensTheCasesPage()
+        {
+            Start("-local-tile-test");
+            Menu();
+            Assert.True(Run(() => Drawn("Открыли в браузере: game-portal.example/kejsy") && Logged("/kejsy?from=game"), 0.5f, 30));
+        }
+    }
+}
