@@ -1,7 +1,9 @@
 // Stands in for the game's battle classes: PlayerManager (players of the room, the local one, room settings),
 // CombatPlayer and its parts (motor, soldier controller, camera, shot controller, weapon cn), the shot lb (Shot in
-// 013) and the straight-shot routine lc, GameHUD, TimeManager (network clock), EffectManager, Shooter, the
-// rocket base RocketTracer, ActorAnimator, flags and the small HUD pieces. Fields hold what the game would hold.
+// 013) with its target rows lf, the straight-shot routine lc and the shot raycasts y (which hand on to 013's
+// CCWeaponPassthrough), remote players' interpolation (NetworkTransformInterpolation, ix), GameHUD and its battle
+// GUI, TimeManager (network clock), EffectManager, Shooter, the rocket base RocketTracer, ActorAnimator, flags,
+// score rows, ragdoll forces, the late binder and the small HUD pieces. Fields hold what the game would hold.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -288,8 +290,9 @@ public partial class GameHUD : MonoBehaviour
     public static bool ShowSelectTeam;
     public BattleGUI BattleGUI;
     public a PlayerState;
-    public static object bhx;
-    public static int bki;
+    public enum KickReason : byte { Cheating = 1, Insults = 2, Threats = 3, Instant = 4 }
+    public static KickList bhx = new KickList();
+    public static KickReason bki = KickReason.Threats;
     int bkh;
 
     public static GameHUD get_Instance() { return Instance; }
@@ -429,9 +432,9 @@ public partial class lc
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (Physics.Raycast(ray, out hit, distance))
+        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
         {
-            shot.addPoint(hit.point);
+            RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
             if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
         }
@@ -659,4 +662,41 @@ public partial class CharacterCameraManager : MonoBehaviour
     public QualityLevel Quality = QualityLevel.Good;
     void Awake() { Instance = this; }
     public void SetCharacterQuality(QualityLevel level) { Quality = level; }
+}
+
+// A ragdoll body's push: a steady force (Vector) on its rigidbody; it stays kinematic until lastKinematic.
+public partial class RigidBodyForce : MonoBehaviour
+{
+    public long lastKinematic;
+    public Vector3 Vector;
+
+    void FixedUpdate()
+    {
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body == null || TimeManager.Instance != null && TimeManager.Instance.NetworkTime < lastKinematic) return;
+        body.AddForce(Vector, ForceMode.Force);
+    }
+}
+
+// A hit-box part of a player; Root is the player's top transform.
+public partial class Item : MonoBehaviour
+{
+    public Transform Root;
+}
+
+// The game's shot raycasts, patched to let shots pass through teammates: they hand on to 013's CCWeaponPassthrough.
+public static partial class y
+{
+    public static bool Raycast(Ray ray, out RaycastHit hit, float distance, int mask, bool activeCombat) { return CCWeaponPassthrough.Raycast(ray, out hit, distance, mask, activeCombat); }
+    public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float distance, int mask, bool activeCombat) { return CCWeaponPassthrough.SphereCast(ray, radius, out hit, distance, mask, activeCombat); }
+    public static CombatPlayer GetLocalPlayer() { return CCWeaponPassthrough.GetLocalPlayer(); }
+    public static bool ShouldPassthroughAllyBodyForLocalShooter(CombatPlayer ally, Vector3 point) { return CCWeaponPassthrough.ShouldPassthroughAllyBodyForLocalShooter(ally, point); }
+    public static bool ShouldPassthroughTeammateOfShooter(CombatPlayer target, CombatPlayer shooter) { return CCWeaponPassthrough.ShouldPassthroughTeammateOfShooter(target, shooter); }
+}
+
+// The kick window's reason list.
+public partial class KickList
+{
+    public bool ShowList;
+    public bool get_ShowList() { return ShowList; }
 }
