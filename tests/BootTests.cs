@@ -176,6 +176,28 @@ namespace Tests
             Assert.True(Run(() => ip.MainMenuSelect == ip.a.Clan, 0.5f, 30));
         }
 
+        [Fact] // job 8: a game request left unanswered for 12 s is asked again over the other address, which the run then keeps
+        public void AStuckRequestIsAskedAgainOverTheOtherAddress()
+        {
+            TcpListener mute = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            mute.Start();
+            try
+            {
+                Start("-local-api-alt", Api + "/");
+                Menu();
+                string got = null;
+                x stuck = new x("http://127.0.0.1:" + ((System.Net.IPEndPoint)mute.LocalEndpoint).Port + "/api/game/player/info?ccid=1");
+                stuck.OnComplete += delegate(object text, x r) { got = text as string; };
+                Ajax.Request(stuck);
+                Assert.True(Run(() => got != null, 1f, 30));
+                Assert.Contains("Игрок", got);
+                Assert.True(Logged("[load] no answer for 1"));
+                Assert.Equal(Api, RecoveryBootstrap.Argument("-local-api", ""));
+                Assert.StartsWith(Api, mp.MAIN_SERVER);
+            }
+            finally { mute.Stop(); }
+        }
+
         [Fact] // job 9: the bank goes to the site (the in-game bank is not in this build), with the note on screen
         public void TheBankOpensOnTheSiteWithANote()
         {
@@ -185,6 +207,20 @@ namespace Tests
             Assert.True(Until(() => Logged("OpenURL http://127.0.0.1:9/kabinet?razdel=popolnit&from=game")));
             Assert.True(Logged("shop on the site without a ticket"));
             Assert.True(Until(() => Drawn("Открыли в браузере: game-portal.example/kabinet")));
+        }
+
+        [Fact] // job 10: the switch-account button (team accounts) asks once more, then forgets the session and restarts the game
+        public void SwitchingTheAccountForgetsTheSession()
+        {
+            string session = Path.Combine(Dir, "session.dat");
+            File.WriteAllText(session, new string('a', 32));
+            Start("-local-team-ui", "-local-session", session);
+            Menu();
+            Assert.True(Until(() => Drawn("Сменить аккаунт")));
+            Assert.Contains("Точно? Нажми ещё раз", Host.Program.Run("click Сменить аккаунт"));
+            Host.Program.Run("click Точно? Нажми ещё раз");
+            Assert.False(File.Exists(session));
+            Assert.True(Logged("[account] switch: session forgotten, restarting"));
         }
 
         [Fact] // job 11: the offers on the menu's home page get clickable tiles; the third says it opens in the game
