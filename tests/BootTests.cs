@@ -249,6 +249,28 @@ namespace Tests
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<BoxLeakProbe>());
         }
 
+        // The room server as its own program would run it (-local-server), then the client's start with the given switches
+        // and the room server's ports, its address in the game's server list.
+        void ClientOfRoomServer(params string[] switches)
+        {
+            int port, master;
+            using (UdpClient a = new UdpClient(0)) using (UdpClient b = new UdpClient(0))
+            { port = ((System.Net.IPEndPoint)a.Client.LocalEndPoint).Port; master = ((System.Net.IPEndPoint)b.Client.LocalEndPoint).Port; }
+            string[] ports = { "-local-server-port", port.ToString(), "-local-master-port", master.ToString() };
+            Start(new[] { "-local-server" }.Concat(ports).ToArray());
+            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
+            kx.EnsureServerInListFromAddress("127.0.0.1:" + port);
+            Start(switches.Concat(ports).ToArray());
+            Menu();
+        }
+
+        [Fact] // job 21: -local-auto-join connects to the room server on the given port and joins its arena room
+        public void AutoJoinEntersARoomOnTheRoomServer()
+        {
+            ClientOfRoomServer("-local-auto-join");
+            Assert.True(Until(() => Logged("[ContraRecovery] auto: JoinRoom") && SceneManager.GetActiveScene().name != "MainMenu", 20));
+        }
+
         [Fact] // job 25: -local-measure logs the local fighter's controller geometry once in a battle
         public void MeasureLogsTheFighter()
         {
