@@ -115,6 +115,25 @@ namespace Tests
             Directory.Delete(dir, true);
         }
 
+        [Fact] // job 6b, public site: the update fetcher downloads the installer in ranged pieces, checks it and makes it ready
+        public void TheUpdateFetcherDownloadsFromThePublicSiteInPieces()
+        {
+            File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
+            string dir = Path.Combine(Path.GetTempPath(), "ContraCityUpdate");
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            string web0 = Environment.GetEnvironmentVariable("CC_WEB");
+            Environment.SetEnvironmentVariable("CC_WEB", Api);
+            try
+            {
+                Start("-local-site", RecoveryBootstrap.PublicSite);
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<UpdateFetch>());
+                Assert.True(Run(() => Logged("downloaded, installs at the next start"), 1f, 60));
+                string[] ready = File.ReadAllText(Path.Combine(dir, "ready.txt")).Split('\n');
+                Assert.True(File.Exists(ready[1]));
+            }
+            finally { Environment.SetEnvironmentVariable("CC_WEB", web0); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+        }
+
         [Fact] // job 7: without a tunnel address the UDP probe decides for the direct path and the report says so
         public void TheTunnelStaysDirectWhenItHasNoAddress()
         {
@@ -329,6 +348,32 @@ namespace Tests
             Assert.True(Run(() => File.Exists(rays + ".client") && File.Exists(rays2 + ".client"), 0.5f, 30));
             Assert.Equal("1", File.ReadAllText(rays + ".client").Trim());
             Assert.Equal(2, File.ReadAllLines(rays2 + ".client").Length);
+        }
+
+        // Where a camera stands while it renders (between the pre-cull and post-render callbacks).
+        public sealed class Seen : MonoBehaviour { public Vector3 At; void OnPreRender() { At = transform.position; } }
+
+        [Fact] // job 31: the death camera is pulled in front of a wall while it renders, and put back after
+        public void TheDeathCameraIsKeptOutOfWalls()
+        {
+            Start();
+            Menu();
+            Host.Program.Run("battle enter");
+            GameObject body = new GameObject("Body");
+            GameObject anchor = new GameObject("Holder");
+            anchor.transform.SetParent(body.transform, false);
+            GameObject eye = new GameObject("DeathCamera");
+            eye.transform.SetParent(anchor.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.5f, -6f);
+            eye.AddComponent<Camera>();
+            eye.AddComponent<TPSCamera>();
+            Seen seen = eye.AddComponent<Seen>();
+            GameObject wall = new GameObject("Wall");
+            wall.AddComponent<BoxCollider>().size = new Vector3(10f, 10f, 0.5f);
+            wall.transform.position = new Vector3(0f, 1.5f, -3f);
+            StandIn.Frame();
+            Assert.True(seen.At.z > -3f && seen.At.z < -2f, "rendered at " + seen.At);
+            Assert.Equal(new Vector3(0f, 1.5f, -6f), eye.transform.localPosition);
         }
 
         [Fact] // job 32: the first hip shot with a sniper rifle shows the hint once and remembers it
