@@ -307,6 +307,17 @@ namespace Tests
             Assert.True(Regex.IsMatch(string.Join("\n", StandIn.Logged), "theme: [1-9][0-9]* skins"));
         }
 
+        [Fact] // job 28: a lobby connection lost in the menu comes back by itself once the server is there again
+        public void TheLobbyReconnectsInTheMenu()
+        {
+            ClientOfRoomServer("-local-auto-join", "-local-auto-menu");
+            Assert.True(Until(() => js.Connection != null && js.Connection.Connected && MainNetworkController.Instance.RoomList.Count > 0));
+            UnityEngine.Object.Destroy(GameObject.Find("ContraLocalRoomServer"));
+            Assert.True(Until(() => Logged("[lobby] lost in the menu"), 20));
+            new GameObject("ContraLocalRoomServer").AddComponent<LocalRoomServer>();   // the room server's program, started again
+            Assert.True(Until(() => Logged("[lobby] reconnect try 1 to 127.0.0.1") && Logged("[lobby] back after"), 30));
+        }
+
         [Fact] // job 28: -local-film films the screen while the on file is there
         public void FilmModeCapturesWhileSwitchedOn()
         {
