@@ -402,12 +402,13 @@ namespace Tests
             Assert.False(Drawn("Снайперская винтовка"));
         }
 
-        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does and keeps the note up
-        public void TheTileTestOpensTheCasesPage()
+        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does and keeps the note up; -local-share-test calls the share
+        public void TheDiagnosticsOpenTheCasesPageAndShare()
         {
-            Start("-local-tile-test");
+            Start("-local-tile-test", "-local-share-test");
             Menu();
             Assert.True(Run(() => Drawn("Открыли в браузере: game-portal.example/kejsy") && Logged("/kejsy?from=game"), 0.5f, 30));
+            Assert.True(Run(() => Logged("[share] test call done"), 0.5f, 40));
         }
     }
 }
