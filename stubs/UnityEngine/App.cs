@@ -33,6 +33,8 @@ namespace UnityEngine
         public static List<Drawn> Screen { get { return screen; } }
         public static List<string> Logged { get { return logged; } }
         public static event Action<string> SceneLoad;
+        // The game's Resources folder: what the game's side registers under a path, made at the first load and again once destroyed.
+        public static readonly Dictionary<string, Func<Object>> Assets = new Dictionary<string, Func<Object>>();
         internal static void RaiseSceneLoad(string name) { if (SceneLoad != null) SceneLoad(name); }
         public static void Click(string text) { click = text; }
         public static void Press(KeyCode key) { Input.Down(key); }
@@ -250,17 +252,24 @@ namespace UnityEngine
         public byte[] bytes { get { return b; } }
         public override string ToString() { return text; }
     }
-    public partial class ResourceRequest : AsyncOperation { public Object asset { get { return null; } } }
+    public partial class ResourceRequest : AsyncOperation { public Object asset { get; internal set; } }
     public static partial class Resources
     {
-        public static Object Load(string path) { return null; }
-        public static Object Load(string path, Type t) { return null; }
-        public static T Load<T>(string path) where T : Object { return null; }
+        static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
+        public static Object Load(string path) { return Load(path, typeof(Object)); }
+        public static Object Load(string path, Type t)
+        {
+            Object o; Func<Object> make;
+            if (path == null || !StandIn.Assets.TryGetValue(path, out make)) return null;
+            if (!loaded.TryGetValue(path, out o) || o == null) { loaded[path] = o = make(); o.name = Path.GetFileName(path); }
+            return t.IsInstanceOfType(o) ? o : null;
+        }
+        public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
         public static Object[] FindObjectsOfTypeAll(Type t) { return Object.FindObjectsOfTypeAll(t); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
-        public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(); }
-        public static ResourceRequest LoadAsync(string path, Type t) { return new ResourceRequest(); }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return new ResourceRequest(); }
+        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
+        public static ResourceRequest LoadAsync(string path, Type t) { return new ResourceRequest { asset = Load(path, t) }; }
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
         public static Object GetBuiltinResource(Type t, string path) { return t == typeof(Font) ? new Font(Path.GetFileNameWithoutExtension(path)) : null; }
         public static T GetBuiltinResource<T>(string path) where T : Object { return GetBuiltinResource(typeof(T), path) as T; }
     }
