@@ -35,6 +35,8 @@ namespace UnityEngine
         public static event Action<string> SceneLoad;
         // The game's Resources folder: what the game's side registers under a path, made at the first load and again once destroyed.
         public static readonly Dictionary<string, Func<Object>> Assets = new Dictionary<string, Func<Object>>();
+        // A skin standing for one of the game's that is not here: every style asked of it is there, blank (its font, a small clear background).
+        public static GUISkin BlankSkin() { GUISkin s = ScriptableObject.CreateInstance<GUISkin>(); s.font = new Font("Arial"); s.blank = new Texture2D(4, 4); return s; }
         internal static void RaiseSceneLoad(string name) { if (SceneLoad != null) SceneLoad(name); }
         public static void Click(string text) { click = text; }
         public static void Press(KeyCode key) { Input.Down(key); }

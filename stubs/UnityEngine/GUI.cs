@@ -204,7 +204,15 @@ namespace UnityEngine
                 horizontalScrollbar, horizontalScrollbarThumb, horizontalScrollbarLeftButton, horizontalScrollbarRightButton, verticalScrollbar, verticalScrollbarThumb,
                 verticalScrollbarUpButton, verticalScrollbarDownButton, scrollView }.Concat(customStyles ?? new GUIStyle[0]).Where(x => x != null);
         }
-        public GUIStyle FindStyle(string name) { return All().FirstOrDefault(x => string.Equals(x.name, name, StringComparison.OrdinalIgnoreCase)); }
+        internal Texture2D blank;   // set on a placeholder skin (StandIn.BlankSkin): it holds a blank style under every name asked
+        public GUIStyle FindStyle(string name)
+        {
+            GUIStyle s = All().FirstOrDefault(x => string.Equals(x.name, name, StringComparison.OrdinalIgnoreCase));
+            if (s != null || blank == null || name == null) return s;
+            s = new GUIStyle { name = name, font = font }; s.normal.background = blank;
+            customStyles = (customStyles ?? new GUIStyle[0]).Concat(new[] { s }).ToArray();
+            return s;
+        }
         public GUIStyle GetStyle(string name)
         {
             GUIStyle s = FindStyle(name); if (s != null) return s;
