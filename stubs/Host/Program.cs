@@ -30,8 +30,6 @@ namespace Host
             new[] { "battle", "CCWeaponStabilityRuntime", "CCWeaponStabilityRuntime.Runtime", "Ensure" },
             new[] { "event", "Assembly-CSharp", "CCNetcodeRuntime.Perm", "OnEvent" } };
 
-        static int logged;
-
         public static void Main(string[] args)
         {
             string data = "data", script = null;
@@ -103,7 +101,7 @@ namespace Host
             }
         }
 
-        // One typed command; returns what the frame drew and what was logged since the last command.
+        // One typed command; returns what the frame drew (the engine writes what is logged as it is logged).
         public static string Run(string line)
         {
             string[] w = line.Trim().Split(new[] { ' ' }, 2);
@@ -122,11 +120,6 @@ namespace Host
             }
             StringWriter o = new StringWriter();
             foreach (StandIn.Drawn d in StandIn.Screen) o.WriteLine("  " + d);
-            lock (StandIn.Logged)
-            {
-                if (logged > StandIn.Logged.Count) logged = 0;
-                for (; logged < StandIn.Logged.Count; logged++) o.WriteLine("log: " + StandIn.Logged[logged]);
-            }
             return o.ToString();
         }
 
