@@ -1,6 +1,11 @@
 using System.Collections.Generic;
 using CCNetcodeRuntime;
 using UnityEngine;
+using SkinManager = ep;
+using TextUtils = eq;
+using ClanManager = cf;
+using Clan = bw;
+using ClanArm = bx;
 
 public class GUICreateClan : MonoBehaviour
 {

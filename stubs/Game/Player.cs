@@ -1,0 +1,662 @@
+// Stands in for the game's battle classes: PlayerManager (players of the room, the local one, room settings),
+// CombatPlayer and its parts (motor, soldier controller, camera, shot controller, weapon cn), the shot lb (Shot in
+// 013) and the straight-shot routine lc, GameHUD, TimeManager (network clock), EffectManager, Shooter, the
+// rocket base RocketTracer, ActorAnimator, flags and the small HUD pieces. Fields hold what the game would hold.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum mm : byte { Кулаки = 0, Melee = 1, Rifle = 2, Скат = 3, Соболий = 4, М72 = 5, FlameBow = 6, Hammer = 7, Laser = 8, Sniper = 10 }
+
+public partial class RoomSettings
+{
+    public string Name = "";
+    public ii.a GameMode = ii.a.DeathMatch;
+    public bool FriendlyFire;
+    public long StartTime;
+    public int TimeLimit = 10;
+
+    public string get_Name() { return Name; }
+    public ii.a get_GameMode() { return GameMode; }
+    public bool get_FriendlyFire() { return FriendlyFire; }
+    public long get_StartTime() { return StartTime; }
+    public int get_TimeLimit() { return TimeLimit; }
+}
+
+public partial class TeamScore
+{
+    public int FlagState;
+    public int Score;
+}
+
+public partial class ff
+{
+    public TeamScore[] Teams = { new TeamScore(), new TeamScore(), new TeamScore() };
+    public Dictionary<int, kq> Rows = new Dictionary<int, kq>();
+    public bool ContainsUser(int userId) { return Rows.ContainsKey(userId); }
+    public kq this[int userId] { get { kq r; return Rows.TryGetValue(userId, out r) ? r : null; } }
+    public int GetTeamCount(short team)
+    {
+        int n = 0;
+        if (PlayerManager.Instance != null) foreach (CombatPlayer p in PlayerManager.Instance.Players.Values) if (p.Team == team) n++;
+        return n;
+    }
+}
+
+public partial class PlayerManager : MonoBehaviour
+{
+    public static PlayerManager Instance;
+    public static long LastLocalRespawnNetworkTime;
+    public static ff GameScore = new ff();
+
+    public CombatPlayer LocalPlayer;
+    public Dictionary<int, CombatPlayer> Players = new Dictionary<int, CombatPlayer>();
+    public RoomSettings RoomSettings = new RoomSettings();
+    public Camera ActiveCamera;
+    public bool hasKills;
+    public Material flagRed, flagBlue;
+    public GameObject flagPrefab;
+    int cku;
+    public int killSeries;
+    Transform[] byn = new Transform[0];
+    FlagPoint[] bym = new FlagPoint[0];
+
+    public static PlayerManager get_Instance() { return Instance; }
+    public static ff get_GameScore() { return GameScore; }
+    public RoomSettings get_RoomSettings() { return RoomSettings; }
+    public Camera get_ActiveCamera() { return ActiveCamera; }
+
+    void Awake() { Instance = this; }
+
+    void OnDestroy() { if (Instance == this) Instance = null; }
+
+    void Send(int code, Hashtable data)
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
+    }
+
+    public void SendEnterBaseRequest(int team) { SendEnterBaseRequest(team, new Hashtable()); }
+
+    public void SendEnterBaseRequest(int team, Hashtable data)
+    {
+        data[239] = (short)team;
+        Send(88, data);
+    }
+
+    // Key 99 of a server message: actor id -> state table of each enemy.
+    public void InitEnemysServer(Hashtable message)
+    {
+        Hashtable actors = message[99] as Hashtable;
+        if (actors == null) return;
+        foreach (DictionaryEntry e in actors)
+        {
+            int id = Convert.ToInt32(e.Key);
+            if (LocalPlayer != null && id == LocalPlayer.playerID) continue;
+            CombatPlayer p;
+            if (!Players.TryGetValue(id, out p))
+            {
+                GameObject body = new GameObject("Enemy" + id);
+                body.AddComponent<PlayerRemote>();
+                p = body.AddComponent<CombatPlayer>();
+                p.playerID = id;
+                body.AddComponent<NetworkTransformInterpolation>().player = p;
+                Players[id] = p;
+            }
+            Hashtable state = e.Value as Hashtable;
+            if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
+                p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
+                    TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
+        }
+    }
+
+    public void UpdateFlag(Hashtable data) { }
+
+    public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
+
+    // Looks through the eyes of the player the spectator picked (cku).
+    public void CameraSwitch()
+    {
+        int n = 0;
+        foreach (CombatPlayer p in Players.Values)
+            if (n++ == cku && p.Camera != null) { ActiveCamera = p.Camera; return; }
+    }
+
+    public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
+}
+
+public partial class LocalPlayerManager
+{
+    public static PlayerManager Instance { get { return PlayerManager.Instance; } }
+    public static RoomSettings get_RoomSettings() { return PlayerManager.Instance == null ? null : PlayerManager.Instance.RoomSettings; }
+}
+
+public partial class CharacterMotor : MonoBehaviour
+{
+    public partial class Movement { public float maxForwardSpeed = 6f; }
+    public partial class Jumping { public Vector3 jumpDir = Vector3.up; public float baseHeight = 1f; public float extraHeight = 0.5f; }
+
+    public Movement movement = new Movement();
+    public bool grounded = true;
+    public Vector3 inputMoveDirection;
+    public bool useFixedUpdate = true;
+    bool mt;
+    public Jumping jumping = new Jumping();
+    public float reportMaxSpeedInDirection;
+    public float reportMaxSidewaySpeed;
+    public Vector3 reportDesiredLocalDirection;
+    public Vector3 reportExplosionForce;
+}
+
+public partial class SoldierController : MonoBehaviour
+{
+    public float runSpeed = 6f;
+    public float customAxisAcceleration = 10f;
+    float cwt, cwu;
+    public bool fire;
+    public bool crouch;
+}
+
+public partial class SoldierCamera : MonoBehaviour
+{
+    public float yaw, pitch;
+    public void ResetRotation(float y, float p) { yaw = y; pitch = p; }
+}
+
+public partial class cn
+{
+    public mm Type;
+    public string SystemName = "";
+    public int WeaponID;
+    public int LoadedAmmo = 30;
+    public int AmmoReserve = 90;
+    public float Distance = 100f;
+    public float Angle;
+    public Transform Transform;
+    public bool Blocked;
+
+    public mm get_Type() { return Type; }
+    public string get_SystemName() { return SystemName; }
+    public int get_WeaponID() { return WeaponID; }
+    public int get_LoadedAmmo() { return LoadedAmmo; }
+    public int get_AmmoReserve() { return AmmoReserve; }
+    public float get_Distance() { return Distance; }
+    public float get_Angle() { return Angle; }
+    public Transform get_Transform() { return Transform; }
+    public Vector3 get_Velocity() { return Vector3.zero; }
+
+    public bool IsWeaponBlocked() { return Blocked; }
+    public int CalcMode() { return 0; }
+
+    public bool Fire()
+    {
+        if (LoadedAmmo <= 0) return false;
+        LoadedAmmo--;
+        return true;
+    }
+
+    public bool Launch() { return Fire(); }
+}
+
+public partial class ShotController : MonoBehaviour
+{
+    public static ShotController Instance;
+    public cn CurrentWeapon;
+    public bool Zoom;
+    public cn[] ei = new cn[7];
+    cn ko;
+
+    public static ShotController get_Instance() { return Instance; }
+    public cn get_CurrentWeapon() { return CurrentWeapon; }
+
+    void Awake() { Instance = this; }
+
+    public void SetWeapon(int slot)
+    {
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+    }
+
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoLaunch() { DoShot(); }
+    void Reload(cn weapon) { if (weapon != null) { int take = Mathf.Min(30 - weapon.LoadedAmmo, weapon.AmmoReserve); weapon.LoadedAmmo += take; weapon.AmmoReserve -= take; } }
+    void LaunchTaunt(int id, int slot) { }
+}
+
+public partial class CombatPlayer : MonoBehaviour
+{
+    public int playerID;
+    public int AuthID;
+    public long SpawnTime;
+    public string Name = "";
+    public short Team = -1;
+    public int Health = 100;
+    public bool IsDead;
+    public bool IsGuest;
+    public bool IsZombie;
+    public bool IsDominator;
+    public IDictionary WeaponInfo = new Hashtable();
+    public PlayerRemote PlayerRemote;
+    string h = "";
+    bool rg, sc;
+    object sa;
+    Dictionary<int, int> rn = new Dictionary<int, int>();
+    public Camera Camera;
+    public CharacterMotor CharacterMotor;
+    public SoldierController SoldierController;
+    public SoldierCamera SoldierCamera;
+    public ShotController ShotController;
+    public AudioSource Audio;
+    bool re;
+    Dictionary<int, int> taunts = new Dictionary<int, int>();
+
+    public int get_AuthID() { return AuthID; }
+    public string get_Name() { return Name; }
+    public short get_Team() { return Team; }
+    public bool get_IsDead() { return IsDead; }
+    public bool get_IsGuest() { return IsGuest; }
+    public bool get_IsZombie() { return IsZombie; }
+    public long get_SpawnTime() { return SpawnTime; }
+    public IDictionary get_WeaponInfo() { return WeaponInfo; }
+    public PlayerRemote get_PlayerRemote() { return PlayerRemote; }
+    public void set_IsDominator(bool value) { IsDominator = value; }
+    public cn GetWeaponByType(mm type) { if (ShotController != null) foreach (cn w in ShotController.ei) if (w != null && w.Type == type) return w; return null; }
+    public void Hide() { foreach (Renderer r in GetComponentsInChildren<Renderer>()) r.enabled = false; }
+    public void InitEnemyWeapon() { }
+    public void InitWear(bool local, bool force) { }
+    public CharacterMotor get_CharacterMotor() { return CharacterMotor; }
+    public SoldierController get_SoldierController() { return SoldierController; }
+    public ShotController get_ShotController() { return ShotController; }
+    public AudioSource get_Audio() { return Audio; }
+
+    public int GetTauntID(int slot) { int id; return taunts.TryGetValue(slot, out id) ? id : 0; }
+    public void UnregisterItem(long timeStamp) { }
+}
+
+public partial class FlagPoint : MonoBehaviour
+{
+    public int team;
+    public int bearerID = -1;
+    public GameObject flagObject;
+}
+
+public partial class GameHUD : MonoBehaviour
+{
+    public enum a { Waiting, Joining, Spawn, Kill, Dead, DeathCam, TimeUp }
+
+    public static GameHUD Instance;
+    public static bool IsShowMenu;
+    public static bool ShowSelectTeam;
+    public BattleGUI BattleGUI;
+    public a PlayerState;
+    public static object bhx;
+    public static int bki;
+    int bkh;
+
+    public static GameHUD get_Instance() { return Instance; }
+    public static bool get_IsShowMenu() { return IsShowMenu; }
+    public static bool get_ShowSelectTeam() { return ShowSelectTeam; }
+    public static void set_ShowSelectTeam(bool value) { ShowSelectTeam = value; }
+    public a get_PlayerState() { return PlayerState; }
+    public BattleGUI get_BattleGUI() { return BattleGUI; }
+    public void set_PlayerState(a value) { PlayerState = value; }
+
+    void Awake() { Instance = this; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
+
+    public void ExitToMenu()
+    {
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(106, null);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+    }
+
+    public void CheatMessage() { Debug.Log("cheat message"); }
+    public void Play() { PlayerState = a.Spawn; }
+    public void ShowCursor() { Cursor.visible = true; }
+    public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
+    public void DrawScore() { }
+    public void DrawUpTimer() { }
+    public void DrawUpTeamScores() { }
+    public void DrawPointStates() { }
+    public void Message(er message) { Debug.Log("hud message " + message); }
+    public static void HideCursor() { Cursor.visible = false; }
+}
+
+public enum er : byte { None }
+
+public static partial class LocalGameHUD
+{
+    public static bool isShowMenu { get { return GameHUD.IsShowMenu; } }
+}
+
+public partial class GameHUDFPS
+{
+    static readonly GameHUDFPS instance = new GameHUDFPS();
+    public string[] Lines = new string[3];
+    public static GameHUDFPS get_Instance() { return instance; }
+    public void SetDebugLine(string text, int line) { if (line >= 0 && line < Lines.Length) Lines[line] = text; }
+}
+
+public partial class FrameStats
+{
+    public int cuo;
+    public float cur;
+    public int cuq;
+}
+
+public partial class TimeManager : MonoBehaviour
+{
+    public static TimeManager Instance;
+    public long NetworkTime;
+    public int AveragePing;
+
+    public static TimeManager get_Instance() { return Instance; }
+    public long get_NetworkTime() { return NetworkTime; }
+    public int get_AveragePing() { return AveragePing; }
+
+    void Awake() { Instance = this; }
+
+    void Update()
+    {
+        NetworkTime = (long)(Time.realtimeSinceStartup * 1000f);
+    }
+}
+
+public partial class EffectManager
+{
+    public static EffectManager Instance = new EffectManager();
+    public static EffectManager get_Instance() { return Instance; }
+    public void gatlingGunEffect(ft mode, CombatPlayer player, bool on) { }
+}
+
+// The shot: its fields keep the game's names (cte where it starts, ctb where it ends, ctc its direction, cfh when it
+// leaves, ctd when it lands, kj the points it passes); the readable properties are the same values.
+public enum ft : byte { pzc = 0, pzd = 1, Blow = 2 }
+
+public partial class lb
+{
+    public Vector3 cte, ctb, ctc;
+    public long cfh, ctd;
+    public ArrayList kj = new ArrayList();
+    public mm WeaponType;
+    public ft LaunchMode = ft.pzd;
+    public List<lf> Targets = new List<lf>();
+
+    public Vector3 StartOrigin { get { return cte; } set { cte = value; } }
+    public Vector3 Origin { get { return ctb; } set { ctb = value; } }
+    public Vector3 Direction { get { return ctc; } set { ctc = value; } }
+    public long TimeStamp { get { return cfh; } set { cfh = value; } }
+    public long LandingTimeStamp { get { return ctd; } set { ctd = value; } }
+    public bool HasTargets { get { return Targets.Count > 0; } }
+    public bool HasDirection { get { return ctc != Vector3.zero; } }
+
+    public lb(Vector3 origin, Vector3 direction, byte weaponType)
+    {
+        cte = ctb = origin;
+        ctc = direction;
+        WeaponType = (mm)weaponType;
+    }
+
+    public mm get_WeaponType() { return WeaponType; }
+    public ft get_LaunchMode() { return LaunchMode; }
+    public List<lf> get_Targets() { return Targets; }
+
+    public void addPoint(Vector3 point) { kj.Add(point); }
+
+    public void Launch(Vector3 origin, Vector3 direction, long timeStamp, long landing)
+    {
+        ctb = origin;
+        ctc = direction;
+        cfh = timeStamp;
+        ctd = landing;
+    }
+
+    internal Hashtable ToTable()
+    {
+        Hashtable h = new Hashtable();
+        h[91] = (byte)WeaponType;
+        h[16] = Targets.Count;
+        Hashtable[] hits = new Hashtable[Targets.Count];
+        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)Targets[i].cuz; }
+        h[86] = hits;
+        h[11] = ctb.x + "," + ctb.y + "," + ctb.z;
+        h[12] = ctc.x + "," + ctc.y + "," + ctc.z;
+        return h;
+    }
+}
+
+public partial class lc
+{
+    public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
+    {
+        lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
+        RaycastHit hit;
+        if (Physics.Raycast(ray, out hit, distance))
+        {
+            shot.addPoint(hit.point);
+            CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
+            if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
+        }
+        return shot;
+    }
+
+    public static bool CheckShotRay(Ray ray, float distance, bool local)
+    {
+        RaycastHit hit;
+        return Physics.Raycast(ray, out hit, distance);
+    }
+
+    // A melee swing: every player within reach in front of the swinger is a target.
+    public static void SegmentShot(CombatPlayer player, lb shot)
+    {
+        if (player == null || PlayerManager.Instance == null) return;
+        foreach (CombatPlayer p in PlayerManager.Instance.Players.Values)
+            if (p != player && (p.transform.position - player.transform.position).magnitude < 2.5f)
+                shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = p.transform });
+    }
+
+    public RaycastHit IgnoreSmertipodobnoAndContinue(Ray ray, RaycastHit hit, int mask, bool local) { return hit; }
+
+    public static bool CheckStraightShot(Vector3 from, Vector3 to, ref Vector3 hitPoint)
+    {
+        RaycastHit hit;
+        if (!Physics.Linecast(from, to, out hit)) return false;
+        hitPoint = hit.point;
+        return true;
+    }
+}
+
+public static partial class Shooter
+{
+    public static void RadialShot(CombatPlayer player, lb shot, bool local) { }
+}
+
+public partial class RocketTracer : MonoBehaviour
+{
+    public lb rocketShot;
+    public Vector3 startPosition;
+    public long launchTime, landingTime, lastFuseCheck;
+    public bool isOwner, launched;
+    public CombatPlayer launchingPlayer;
+    public float missileDelay;
+    public int destroyDelay = 1000;
+    public long TimeStamp;
+    object it;
+
+    public void Launch(lb shot, CombatPlayer player, bool owner, float delay)
+    {
+        rocketShot = shot;
+        launchingPlayer = player;
+        isOwner = owner;
+        missileDelay = delay;
+        startPosition = transform.position;
+        launchTime = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
+        landingTime = shot.LandingTimeStamp;
+        TimeStamp = shot.TimeStamp;
+        launched = true;
+    }
+
+    public void Launch(lb shot) { Launch(shot, null, false, 0f); }
+
+    public void Blow(Vector3 position) { Destroy(); }
+
+    public virtual void gva() { Destroy(); }
+
+    public virtual void Destroy() { UnityEngine.Object.Destroy(gameObject, destroyDelay / 1000f); }
+}
+
+public partial class ActorAnimator : MonoBehaviour
+{
+    public bool isRunning;
+    public float BendAnimationAngle;
+    public string RunAnimationName = "run", ShotAnimationName = "shot", ReloadAnimationName = "reload";
+    string BendAnimationName { get { return "bend"; } }
+    string IdleAnimationName { get { return "idle"; } }
+
+    public void ApplyDeathRagdoll(Vector3 force) { }
+    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) weapon.Play(RunAnimationName); }
+    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) weapon.Play(IdleAnimationName); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
+    public void Ressurrect() { Refresh(); }
+    public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
+}
+
+public partial class PlayerRemote : MonoBehaviour
+{
+    public TPSCamera TPSCamera;
+    public string Name = "";
+    public bool Reload, Fire, Aim;
+    public int currentWeapon;
+}
+
+public partial class PlayerLocal : MonoBehaviour { }
+
+public partial class TPSCamera : MonoBehaviour { }
+
+public static partial class WallManager
+{
+    public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
+}
+
+// The game's late-binding helper: reads and writes a member of an object by name.
+public static partial class LateBinder
+{
+    const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+
+    public static object SetPropertyEx(Type type, object target, object index, string name, object value)
+    {
+        (type ?? target.GetType()).GetProperty(name, Any).SetValue(target, value, null);
+        return value;
+    }
+
+    public static object GetPropertyEx(Type type, object target, object index, string name)
+    {
+        return (type ?? target.GetType()).GetProperty(name, Any).GetValue(target, null);
+    }
+
+    public static object SetFieldEx(Type type, object target, object index, string name, object value)
+    {
+        (type ?? target.GetType()).GetField(name, Any).SetValue(target, value);
+        return value;
+    }
+
+    public static object GetFieldEx(Type type, object target, object index, string name)
+    {
+        return (type ?? target.GetType()).GetField(name, Any).GetValue(target);
+    }
+
+    public static object CallMethodEx(Type type, object target, object index, string name, object[] args)
+    {
+        return (type ?? target.GetType()).GetMethod(name, Any).Invoke(target, args);
+    }
+}
+
+// A target row of a shot: the actor hit (cus), what was hit (cux), the part hit (cuw) and its zone (cuz).
+public enum lg { None = 0, pzk = 1, PlayerItem = 2, Player = pzk }
+
+public partial class lf
+{
+    public int cus;
+    public lg cux;
+    public Transform cuw;
+    public int cuz;
+}
+
+// One received state of a remote player: when and where.
+public partial class ix
+{
+    public long TimeStamp;
+    public Vector3 Position;
+    public Quaternion Rotation = Quaternion.identity;
+}
+
+// Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
+// around that moment; cfm holds the states newest first and cfp how many are in it.
+public partial class NetworkTransformInterpolation : MonoBehaviour
+{
+    public CombatPlayer player;
+    ix[] cfm = new ix[20];
+    int cfp;
+    long cfj = 100;
+    public Vector3 lastPosition;
+    public long lastPositionTimeStamp;
+
+    public void Push(Vector3 position, long stamp)
+    {
+        for (int i = cfm.Length - 1; i > 0; i--) cfm[i] = cfm[i - 1];
+        cfm[0] = new ix { TimeStamp = stamp, Position = position };
+        if (cfp < cfm.Length) cfp++;
+        lastPosition = position;
+        lastPositionTimeStamp = stamp;
+    }
+
+    void Update()
+    {
+        if (cfp == 0 || TimeManager.Instance == null) return;
+        long at = TimeManager.Instance.NetworkTime - cfj;
+        for (int i = 0; i < cfp; i++)
+        {
+            if (cfm[i].TimeStamp > at && i + 1 < cfp) continue;
+            ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
+            float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
+            transform.position = Vector3.Lerp(older.Position, newer.Position, t);
+            return;
+        }
+    }
+}
+
+// The battle screen's side bar and hit marks.
+public partial class BattleGUIImpact
+{
+    public enum a { None, Hit, Head, Kill, Shield, Heal, Flag, Point }
+    public Dictionary<a, float> Shown = new Dictionary<a, float>();
+}
+
+public partial class BattleGUI : MonoBehaviour
+{
+    public BattleGUIImpact Impact = new BattleGUIImpact();
+    public short Team;
+    public ii.a Mode;
+
+    public void ShowImpact(BattleGUIImpact.a kind, float seconds) { Impact.Shown[kind] = Time.time + seconds; }
+    public void HideState(BattleGUIImpact.a kind) { Impact.Shown.Remove(kind); }
+    public void SetTeam(short team, ii.a mode) { Team = team; Mode = mode; }
+}
+
+// A row of the score board: the player's marks against the local one.
+public partial class kq
+{
+    public int UserID, Point, TeamNum;
+    public bool IsDead, cov, cou;
+    public int get_UserID() { return UserID; }
+    public int get_Point() { return Point; }
+    public bool get_IsDead() { return IsDead; }
+    public void set_IsDead(bool value) { IsDead = value; }
+}
+
+public partial class CharacterCameraManager : MonoBehaviour
+{
+    public static CharacterCameraManager Instance;
+    public QualityLevel Quality = QualityLevel.Good;
+    void Awake() { Instance = this; }
+    public void SetCharacterQuality(QualityLevel level) { Quality = level; }
+}
