@@ -54,7 +54,7 @@ namespace Tests
                 if (master) { env[(byte)244] = code; env[(byte)245] = data; } else { env[244] = code; env[245] = data; }
                 MemoryStream ms = new MemoryStream();
                 Protocol.Serialize(ms, env, true);
-                Peer.Send(ms.ToArray(), 0, DeliveryMethod.ReliableOrdered);
+                Peer.Send(ms.ToArray(), 0, LiteNetLib.DeliveryMethod.ReliableOrdered);
             }
 
             public IEnumerable<Hashtable> Of(int code)
