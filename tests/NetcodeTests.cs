@@ -1,6 +1,10 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using CCNetcodeRuntime;
 using UnityEngine;
 using Xunit;
@@ -74,6 +78,58 @@ namespace Tests
             Assert.Equal(12, ie.Level);
             Assert.Equal(3400, ie.Exp);
             Assert.Equal(new[] { 5, 9 }, new[] { ie.get_Instance().bog, ie.get_Instance().boh });
+        }
+
+        [Fact] // team window: with the ESC menu up, the game's menu is drawn in its place
+        public void TeamWindowGivesWayToTheEscMenu()
+        {
+            Battle();
+            GameHUD.IsShowMenu = true;
+            new GameObject("Team window").AddComponent<Gui>();
+            Gui.Draw = delegate { TeamPick.Draw(GameHUD.Instance); };
+            Host.Program.Run("click ExitToMenu");
+            Assert.NotNull(GameObject.Find("MainMenu"));
+        }
+
+        [Fact] // ban plate: a connection event naming the ban puts up the plate with its reason and term
+        public void BanNoticeShowsThePlate()
+        {
+            Battle();
+            jt notice = new jt();
+            notice.set_ReturnCode(-16);
+            notice.set_Data(new Hashtable { { (byte)3, "account-banned" }, { (byte)5, "cheating" }, { (byte)6, 0 } });
+            Assert.True(Resume.Notice(notice));
+            string screen = Host.Program.Run("frames 1");
+            Assert.Contains("ВЫ ЗАБАНЕНЫ!", screen);
+            Assert.Contains("Причина: cheating", screen);
+            Assert.Contains("Срок: навсегда", screen);
+        }
+
+        static string B64(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+
+        [Fact] // relay list: a list signed with a pinned key opens with its relays; one altered after signing is refused
+        public void SignedRelayListOpensAndAnAlteredOneIsRefused()
+        {
+            RSA rsa = RSA.Create(2048);
+            RSAParameters k = rsa.ExportParameters(false);
+            Dictionary<string, string> keys = RelayListCheck.KeysFor("main", B64(k.Modulus) + "." + B64(k.Exponent), null, null, null);
+            string payload = B64(Encoding.UTF8.GetBytes("{\"schema\":\"cc-relays-v1\",\"aud\":\"main\",\"mode\":\"on\",\"iat\":1000,\"exp\":9000,"
+                + "\"relays\":[{\"id\":\"r1\",\"ip\":\"127.0.0.1\",\"port\":52550}]}"));
+            string sig = B64(rsa.SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), why;
+            RelayListData list = RelayListCheck.Open("{\"kid\":\"k1\",\"payload\":\"" + payload + "\",\"sig\":\"" + sig + "\"}", "main", keys, 2000, true, 0, out why);
+            Assert.Equal("127.0.0.1:52550", list.Relays.Single().Ip + ":" + list.Relays[0].Port);
+            Assert.Null(RelayListCheck.Open("{\"kid\":\"k1\",\"payload\":\"" + "f" + payload.Substring(1) + "\",\"sig\":\"" + sig + "\"}", "main", keys, 2000, true, 0, out why));
+            Assert.Equal("bad signature", why);
+        }
+
+        [Fact] // domination: the account that dominates this player is marked nemesis on the board
+        public void DominationMarksTheNemesisRow()
+        {
+            Battle();
+            Perm.OnEvent(197, new Hashtable { { (byte)3, 500 } });
+            kq row = PlayerManager.GameScore.Rows[600] = new kq { UserID = 600 };
+            Assert.True(Domination.Message(2, new Hashtable { { 2, 600 }, { 3, 500 } }));
+            Assert.True(row.cov);
         }
     }
 }
