@@ -23,6 +23,16 @@ namespace Tests
             return PlayerManager.Instance.LocalPlayer;
         }
 
+        // Host commands in turn; what the last one drew and logged.
+        static string Do(params string[] lines)
+        {
+            string shown = "";
+            foreach (string line in lines) shown = Host.Program.Run(line);
+            return shown;
+        }
+
+        static string Field() { return StandIn.Screen.Last(d => d.Kind == "TextField").Text; }
+
         static bool Said(string text) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(text)); }
 
         [Fact] // J1 start: Bootstrap.Init through the host logs its revision bound to the game, and the Driver runs every frame
@@ -130,6 +140,17 @@ namespace Tests
             kq row = PlayerManager.GameScore.Rows[600] = new kq { UserID = 600 };
             Assert.True(Domination.Message(2, new Hashtable { { 2, 600 }, { 3, 500 } }));
             Assert.True(row.cov);
+        }
+
+        [Fact] // battle chat: a sent line comes back with the up arrow in the reopened input line
+        public void SentChatLineComesBackWithTheUpArrow()
+        {
+            Battle();
+            Do("press Return", "release Return", "type hello all", "press Return", "release Return");
+            Do("press Return", "release Return");
+            Assert.Equal("", Field());
+            Do("press UpArrow");
+            Assert.Equal("hello all", Field());
         }
     }
 }
