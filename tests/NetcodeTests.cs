@@ -101,18 +101,25 @@ namespace Tests
             Assert.NotNull(GameObject.Find("MainMenu"));
         }
 
-        [Fact] // ban plate: a connection event naming the ban puts up the plate with its reason and term
-        public void BanNoticeShowsThePlate()
+        // A connection event as the server sends it (code -16) to the game's connection handler.
+        static jt Notice(Hashtable data)
         {
-            Battle();
             jt notice = new jt();
             notice.set_ReturnCode(-16);
-            notice.set_Data(new Hashtable { { (byte)3, "account-banned" }, { (byte)5, "cheating" }, { (byte)6, 0 } });
-            Assert.True(Resume.Notice(notice));
-            string screen = Host.Program.Run("frames 1");
-            Assert.Contains("ВЫ ЗАБАНЕНЫ!", screen);
-            Assert.Contains("Причина: cheating", screen);
-            Assert.Contains("Срок: навсегда", screen);
+            notice.set_Data(data);
+            return notice;
+        }
+
+        [Fact] // ban plate: a call to a check puts up the plate with its reason; the call's end takes it down
+        public void CheckCallShowsThePlateUntilItsEnd()
+        {
+            Battle();
+            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "check-call" }, { (byte)5, "скриншоты" } })));
+            string screen = Do("frames 1");
+            Assert.Contains("ВЫЗОВ НА ПРОВЕРКУ", screen);
+            Assert.Contains("скриншоты", screen);
+            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "check-call-end" } })));
+            Assert.DoesNotContain("ВЫЗОВ НА ПРОВЕРКУ", Do("frames 1"));
         }
 
         static string B64(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
@@ -151,6 +158,18 @@ namespace Tests
             Assert.Equal("", Field());
             Do("press UpArrow");
             Assert.Equal("hello all", Field());
+        }
+
+        [Fact] // outdated client: the server's notice puts up the update plaque in battle, and "В штаб" leaves the battle
+        public void OutdatedClientNoticeShowsThePlaqueAndLeavesToTheMenu()
+        {
+            Battle();
+            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "client-outdated" }, { (byte)2, "Версия 36 вышла" } })));
+            string screen = Do("frames 1");
+            Assert.Contains("Нужно обновить клиент", screen);
+            Assert.Contains("Версия 36 вышла", screen);
+            Do("click В штаб", "frames 1");
+            Assert.NotNull(GameObject.Find("MainMenu"));
         }
     }
 }
