@@ -98,6 +98,7 @@ namespace Tests
             new GameObject("Team window").AddComponent<Gui>();
             Gui.Draw = delegate { TeamPick.Draw(GameHUD.Instance); };
             Host.Program.Run("click ExitToMenu");
+            GameHUD.IsShowMenu = false;
             Assert.NotNull(GameObject.Find("MainMenu"));
         }
 
@@ -158,6 +159,7 @@ namespace Tests
             Assert.Equal("", Field());
             Do("press UpArrow");
             Assert.Equal("hello all", Field());
+            Do("press Return", "release Return"); // sent again: the chat closes and the voice key comes back
         }
 
         [Fact] // outdated client: the server's notice puts up the update plaque in battle, and "В штаб" leaves the battle
