@@ -173,5 +173,46 @@ namespace Tests
             Do("click В штаб", "frames 1");
             Assert.NotNull(GameObject.Find("MainMenu"));
         }
+
+        [Fact] // mute while a battle loads: the listener is silent as the battle scene starts, then fades back in
+        public void BattleLoadIsMutedThenFadesIn()
+        {
+            AudioListener.volume = 1f;
+            typeof(Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Host.Program.Open(Data);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Battle");
+            Assert.Equal(0f, AudioListener.volume);
+            Assert.True(Until(() => AudioListener.volume == 1f, 3));
+        }
+
+        [Fact] // speed readout: the server's event 210 shows the speeds on the right for a moment
+        public void SpeedEventShowsTheReadoutForAMoment()
+        {
+            Battle();
+            string screen = Do("event 210 1=7.5 2=6 3=8 4=15");
+            Assert.Contains("Скорость, ед/с", screen);
+            Assert.Contains("-15 %", screen);
+            StandIn.Frame(1.6f);
+            Assert.DoesNotContain(StandIn.Screen, d => d.Text == "Скорость, ед/с");
+        }
+
+        [Fact] // cursor guard: a cursor left locked with no battle on screen is given back; in battle it stays locked
+        public void CursorLockedWithNoBattleIsGivenBack()
+        {
+            Battle();
+            Screen.lockCursor = true;
+            Do("frames 1");
+            Assert.True(Screen.lockCursor);
+            Do("battle leave", "frames 1");
+            Assert.False(Screen.lockCursor);
+        }
+
+        [Fact] // battle weapon numbers: event 197 key 26 gives the clip and total the battle uses; other weapons keep the site's
+        public void BattleWeaponNumbersReplaceTheSitesForTheWeaponsSent()
+        {
+            Battle();
+            Do("event 197 26=7\u001F12\u001F48\u001E9\u001F5\u001F20");
+            Assert.Equal(new uint[] { 12, 48, 30 }, new[] { LobbyAmmo.Clip(7, 30), LobbyAmmo.Total(7, 90), LobbyAmmo.Clip(8, 30) });
+        }
     }
 }
