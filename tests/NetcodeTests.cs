@@ -48,6 +48,15 @@ namespace Tests
             }
         }
 
+        // The game server's peer (013's own client); Server hands it an event as its receive does, with the actor in key 777.
+        NEthereal peer;
+
+        void Server(int code, Hashtable data, int actor = 1)
+        {
+            if (peer == null) peer = new NEthereal(MainNetworkController.get_Instance(), false);
+            peer.DispatchClientEvent(code, new Hashtable { { 245, data }, { 777, actor } });
+        }
+
         [Fact] // ammo ledger: a count takes off the sent shots it does not cover yet; a dead player's reload is dropped
         public void AmmoCountTakesOffUncoveredShotsAndDropsADeadPlayersReload()
         {
@@ -56,35 +65,44 @@ namespace Tests
             me.ShotController.ei[1] = new cn { LoadedAmmo = 30 };
             for (int shot = 1; shot <= 3; shot++) Shot.Append(new Hashtable { { (byte)251, shot }, { (byte)78, 2 }, { (byte)91, 3 } }, null);
             Hashtable count = new Hashtable { { (byte)249, 1 }, { (byte)78, 1 }, { (byte)81, 29 }, { (byte)80, 90 }, { (byte)251, 1 } };
-            Assert.False(Ammo.OnCount(PlayerManager.Instance, 7, count));
+            Server(96, count, 7);
             Assert.Equal(27, count[(byte)81]);
 
             CombatPlayer dead = new GameObject("Enemy").AddComponent<CombatPlayer>();
             dead.playerID = 9;
             dead.IsDead = true;
             PlayerManager.Instance.Players[9] = dead;
-            Assert.True(Ammo.OnCount(PlayerManager.Instance, 9, new Hashtable { { (byte)78, 1 } }));
+            Server(96, new Hashtable { { (byte)78, 1 } }, 9);
+            Assert.True(Said("reload of actor 9 arrived after his death"));
+        }
+
+        [Fact] // kill: the server's kill event puts the remote victim's body where the server saw him die
+        public void KillEventPlacesTheVictimsBodyWhereTheServerSawIt()
+        {
+            Battle();
+            CombatPlayer victim = new GameObject("Enemy").AddComponent<CombatPlayer>();
+            PlayerManager.Instance.Players[9] = victim;
+            Server(95, new Hashtable { { (byte)94, 9 }, { (byte)56, new Hashtable { { (byte)1, 2f }, { (byte)2, 0f }, { (byte)3, 3f } } }, { (byte)57, 90f } }, 4);
+            Assert.Equal(new Vector3(2f, 0f, 3f), victim.transform.position);
+            Assert.Equal(90f, victim.transform.localEulerAngles.y, 3);
         }
 
         [Fact] // clock filter: a lone jump of the server's time sync is refused, a second sync agreeing with it is taken
         public void ServerClockJumpIsTakenOnlyWhenASecondSyncAgrees()
         {
             Battle();
-            NEthereal peer = new NEthereal(MainNetworkController.get_Instance(), false);
-            Sync(peer, 1000000);
-            Sync(peer, 1060000);
+            Server(555, new Hashtable { { 1, 1000000L } });
+            Server(555, new Hashtable { { 1, 1060000L } });
             Assert.InRange(peer.get_ServerTimeInMilliSeconds(), 1000000, 1010000);
-            Sync(peer, 1060000);
+            Server(555, new Hashtable { { 1, 1060000L } });
             Assert.InRange(peer.get_ServerTimeInMilliSeconds(), 1060000, 1070000);
         }
-
-        static void Sync(NEthereal peer, long ms) { peer.DispatchClientEvent(555, new Hashtable { { 245, new Hashtable { { 1, ms } } } }); }
 
         [Fact] // server progress: event 197 key 16 sets the account's level, exp and rank range
         public void ServerProgressEventSetsLevelExpAndRank()
         {
             Battle();
-            Perm.OnEvent(197, new Hashtable { { (byte)16, new[] { 12, 3400, 5, 9 } } });
+            Server(197, new Hashtable { { (byte)16, new[] { 12, 3400, 5, 9 } } });
             Assert.Equal(12, ie.Level);
             Assert.Equal(3400, ie.Exp);
             Assert.Equal(new[] { 5, 9 }, new[] { ie.get_Instance().bog, ie.get_Instance().boh });
@@ -102,24 +120,15 @@ namespace Tests
             Assert.NotNull(GameObject.Find("MainMenu"));
         }
 
-        // A connection event as the server sends it (code -16) to the game's connection handler.
-        static jt Notice(Hashtable data)
-        {
-            jt notice = new jt();
-            notice.set_ReturnCode(-16);
-            notice.set_Data(data);
-            return notice;
-        }
-
         [Fact] // ban plate: a call to a check puts up the plate with its reason; the call's end takes it down
         public void CheckCallShowsThePlateUntilItsEnd()
         {
             Battle();
-            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "check-call" }, { (byte)5, "скриншоты" } })));
+            Server(82, new Hashtable { { (byte)1, -16 }, { (byte)3, "check-call" }, { (byte)5, "скриншоты" } });
             string screen = Do("frames 1");
             Assert.Contains("ВЫЗОВ НА ПРОВЕРКУ", screen);
             Assert.Contains("скриншоты", screen);
-            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "check-call-end" } })));
+            Server(82, new Hashtable { { (byte)1, -16 }, { (byte)3, "check-call-end" } });
             Assert.DoesNotContain("ВЫЗОВ НА ПРОВЕРКУ", Do("frames 1"));
         }
 
@@ -144,7 +153,7 @@ namespace Tests
         public void DominationMarksTheNemesisRow()
         {
             Battle();
-            Perm.OnEvent(197, new Hashtable { { (byte)3, 500 } });
+            Server(197, new Hashtable { { (byte)3, 500 } });
             kq row = PlayerManager.GameScore.Rows[600] = new kq { UserID = 600 };
             Assert.True(Domination.Message(2, new Hashtable { { 2, 600 }, { 3, 500 } }));
             Assert.True(row.cov);
@@ -166,7 +175,7 @@ namespace Tests
         public void OutdatedClientNoticeShowsThePlaqueAndLeavesToTheMenu()
         {
             Battle();
-            Assert.True(Resume.Notice(Notice(new Hashtable { { (byte)3, "client-outdated" }, { (byte)2, "Версия 36 вышла" } })));
+            Server(82, new Hashtable { { (byte)1, -16 }, { (byte)3, "client-outdated" }, { (byte)2, "Версия 36 вышла" } });
             string screen = Do("frames 1");
             Assert.Contains("Нужно обновить клиент", screen);
             Assert.Contains("Версия 36 вышла", screen);
