@@ -68,10 +68,7 @@ namespace Tests
             Server(96, count, 7);
             Assert.Equal(27, count[(byte)81]);
 
-            CombatPlayer dead = new GameObject("Enemy").AddComponent<CombatPlayer>();
-            dead.playerID = 9;
-            dead.IsDead = true;
-            PlayerManager.Instance.Players[9] = dead;
+            Body(9, 2, 0f).IsDead = true;
             Server(96, new Hashtable { { (byte)78, 1 } }, 9);
             Assert.True(Said("reload of actor 9 arrived after his death"));
         }
@@ -80,8 +77,7 @@ namespace Tests
         public void KillEventPlacesTheVictimsBodyWhereTheServerSawIt()
         {
             Battle();
-            CombatPlayer victim = new GameObject("Enemy").AddComponent<CombatPlayer>();
-            PlayerManager.Instance.Players[9] = victim;
+            CombatPlayer victim = Body(9, 2, 0f);
             Server(95, new Hashtable { { (byte)94, 9 }, { (byte)56, new Hashtable { { (byte)1, 2f }, { (byte)2, 0f }, { (byte)3, 3f } } }, { (byte)57, 90f } }, 4);
             Assert.Equal(new Vector3(2f, 0f, 3f), victim.transform.position);
             Assert.Equal(90f, victim.transform.localEulerAngles.y, 3);
@@ -222,6 +218,28 @@ namespace Tests
             Battle();
             Do("event 197 26=7\u001F12\u001F48\u001E9\u001F5\u001F20");
             Assert.Equal(new uint[] { 12, 48, 30 }, new[] { LobbyAmmo.Clip(7, 30), LobbyAmmo.Total(7, 90), LobbyAmmo.Clip(8, 30) });
+        }
+
+        [Fact] // friendly fire off: the game's straight shot passes through a teammate and hits the opponent behind him
+        public void ShotPassesThroughATeammateToTheOpponentBehind()
+        {
+            Battle().Team = 1;
+            Body(5, 1, 4f);
+            Body(6, 2, 8f);
+            lb shot = lc.StraightShot(new Ray(new Vector3(0f, 1.6f, 1f), Vector3.forward), null, 3, 100, true);
+            Assert.Equal(6, shot.Targets.Single().cus);
+        }
+
+        // A remote player's body, registered with the battle's players.
+        static CombatPlayer Body(int id, short team, float z)
+        {
+            CombatPlayer p = new GameObject("Player" + id).AddComponent<CombatPlayer>();
+            p.playerID = id;
+            p.Team = team;
+            p.transform.position = new Vector3(0f, 1.6f, z);
+            p.gameObject.AddComponent<BoxCollider>();
+            PlayerManager.Instance.Players[id] = p;
+            return p;
         }
     }
 }
