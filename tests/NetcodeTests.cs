@@ -241,5 +241,25 @@ namespace Tests
             PlayerManager.Instance.Players[id] = p;
             return p;
         }
+
+        [Fact] // server correction: event 195 puts the local soldier where the server has him
+        public void ServerCorrectionMovesTheLocalSoldier()
+        {
+            CombatPlayer me = Battle();
+            Server(195, new Hashtable { { (byte)1, 10f }, { (byte)2, 0f }, { (byte)3, 5f } });
+            Assert.Equal(new Vector3(10f, 0f, 5f), me.SoldierController.transform.position);
+        }
+
+        [Fact] // host kick: a room moderator's instant kick carries the reason typed in the kick card
+        public void ModeratorsInstantKickCarriesTheTypedReason()
+        {
+            Battle();
+            Server(197, new Hashtable { { (byte)1, true } });
+            Hashtable kick = new Hashtable { { (byte)9, (byte)4 } };
+            new GameObject("Kick card").AddComponent<Gui>();
+            Gui.Draw = delegate { KickUi.ReasonField(4); if (KickUi.Button("Kick", GUI.skin.button, null)) KickUi.Stamp(kick); };
+            Do("frames 1", "type Читер", "click Kick");
+            Assert.Equal("Читер", kick[(byte)13]);
+        }
     }
 }
