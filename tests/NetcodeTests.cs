@@ -261,5 +261,27 @@ namespace Tests
             Do("frames 1", "type Читер", "click Kick");
             Assert.Equal("Читер", kick[(byte)13]);
         }
+
+        [Fact] // menu links: a portal address opens in the browser, any other address is left to the stock click
+        public void MenuLinkOpensOnlyPortalAddresses()
+        {
+            Assert.True(MenuLink.Open("url:https://news.portal.example/event?id=3"));
+            Assert.True(Said("OpenURL https://news.portal.example/event?id=3"));
+            Assert.False(MenuLink.Open("url:https://portal.example.evil.example/"));
+        }
+
+        [Fact] // room names: invisible characters and runs of three are dropped; a name left empty becomes the player's
+        public void RoomNameIsCleanedAndNeverEmpty()
+        {
+            Assert.Equal("Arena of fun", RoomName.Sendable("\u00A0Arena\u200B of fun!!!", "Petya"));
+            Assert.StartsWith("Petya", RoomName.Sendable("\u200B!!!!", "Petya"));
+        }
+
+        [Fact] // vote timer: the vote's start is set back by the time the server says has passed, shown in seconds
+        public void VoteTimerStartsBackdatedAndShowsSeconds()
+        {
+            long start = VoteTimer.Start(100000, new Hashtable { { (byte)12, 5000L } });
+            Assert.Equal("25.0 s.", VoteTimer.Text("{0}", 30000 - (100000 - start)));
+        }
     }
 }
