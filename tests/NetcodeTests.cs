@@ -283,5 +283,16 @@ namespace Tests
             long start = VoteTimer.Start(100000, new Hashtable { { (byte)12, 5000L } });
             Assert.Equal("25.0 s.", VoteTimer.Text("{0}", 30000 - (100000 - start)));
         }
+
+        [Fact] // electric slow: a hit on this player caps his walk speed for the time the server gives, then lets go
+        public void ElectricSlowCapsTheWalkSpeedForItsTime()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 3;
+            Slow.OnImpact(new Hashtable { { (byte)94, 3 }, { (byte)70, 40 }, { (byte)71, 2000 } });
+            Assert.Equal(6f, Slow.MaxSpeed(10f, me.CharacterMotor), 3);
+            StandIn.Frame(2.1f);
+            Assert.Equal(10f, Slow.MaxSpeed(10f, me.CharacterMotor));
+        }
     }
 }
