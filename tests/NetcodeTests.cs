@@ -35,6 +35,27 @@ namespace Tests
 
         static bool Said(string text) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(text)); }
 
+        // The game server's peer (013's own client); Server hands it an event as its receive does, with the actor in key 777.
+        NEthereal peer;
+
+        void Server(int code, Hashtable data, int actor = 1)
+        {
+            if (peer == null) peer = new NEthereal(MainNetworkController.get_Instance(), false);
+            peer.DispatchClientEvent(code, new Hashtable { { 245, data }, { 777, actor } });
+        }
+
+        // A remote player's body, registered with the battle's players.
+        static CombatPlayer Body(int id, short team, float z)
+        {
+            CombatPlayer p = new GameObject("Player" + id).AddComponent<CombatPlayer>();
+            p.playerID = id;
+            p.Team = team;
+            p.transform.position = new Vector3(0f, 1.6f, z);
+            p.gameObject.AddComponent<BoxCollider>();
+            PlayerManager.Instance.Players[id] = p;
+            return p;
+        }
+
         [Fact] // J1 start: Bootstrap.Init through the host logs its revision bound to the game, and the Driver runs every frame
         public void StartLogsTheRevisionAndTheDriverTicksEveryFrame()
         {
@@ -46,15 +67,6 @@ namespace Tests
                 StandIn.Frame();
                 Assert.Equal(96, me.Audio.priority);
             }
-        }
-
-        // The game server's peer (013's own client); Server hands it an event as its receive does, with the actor in key 777.
-        NEthereal peer;
-
-        void Server(int code, Hashtable data, int actor = 1)
-        {
-            if (peer == null) peer = new NEthereal(MainNetworkController.get_Instance(), false);
-            peer.DispatchClientEvent(code, new Hashtable { { 245, data }, { 777, actor } });
         }
 
         [Fact] // ammo ledger: a count takes off the sent shots it does not cover yet; a dead player's reload is dropped
@@ -229,19 +241,6 @@ namespace Tests
             lb shot = lc.StraightShot(new Ray(new Vector3(0f, 1.6f, 1f), Vector3.forward), null, 3, 100, true);
             Assert.Equal(6, shot.Targets.Single().cus);
         }
-
-        // A remote player's body, registered with the battle's players.
-        static CombatPlayer Body(int id, short team, float z)
-        {
-            CombatPlayer p = new GameObject("Player" + id).AddComponent<CombatPlayer>();
-            p.playerID = id;
-            p.Team = team;
-            p.transform.position = new Vector3(0f, 1.6f, z);
-            p.gameObject.AddComponent<BoxCollider>();
-            PlayerManager.Instance.Players[id] = p;
-            return p;
-        }
-
         [Fact] // server correction: event 195 puts the local soldier where the server has him
         public void ServerCorrectionMovesTheLocalSoldier()
         {
