@@ -241,6 +241,7 @@ namespace Tests
             lb shot = lc.StraightShot(new Ray(new Vector3(0f, 1.6f, 1f), Vector3.forward), null, 3, 100, true);
             Assert.Equal(6, shot.Targets.Single().cus);
         }
+
         [Fact] // server correction: event 195 puts the local soldier where the server has him
         public void ServerCorrectionMovesTheLocalSoldier()
         {
