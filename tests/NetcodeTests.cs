@@ -294,5 +294,13 @@ namespace Tests
             StandIn.Frame(2.1f);
             Assert.Equal(10f, Slow.MaxSpeed(10f, me.CharacterMotor));
         }
+
+        [Fact] // workshop texts: the battle's upgrade lines (event 197 key 22) answer for the weapons they name
+        public void BattleUpgradeLinesAnswerForTheirWeapons()
+        {
+            Battle();
+            Do("event 197 22=7\u001FУрон+10%");
+            Assert.Equal("Урон+10%", Workshop.UpgradeText(7));
+        }
     }
 }
