@@ -6,7 +6,7 @@ using UnityEngine;
 public static partial class GameResources
 {
     [ModuleInitializer]
-    public static void Install()
+    internal static void Install()
     {
         foreach (string path in new[] { 扸.州, 扸.工, 扸.巫, 扸.巟, 扸.巪, 扸.巣, 扸.巜, 扸.巭, 扸.巢, 扸.左, 扸.巙, 扸.巛, 扸.巠, 扸.巚, 扸.巬, 扸.川, 扸.巧,
             扸.巡, 扸.巨, 扸.巩, 扸.巤, "GUI/Skins/Main", "GUI/Skins/BattleText", "GUI/Skins/Backgound", "GUI/Skins/Text", "GUI/Skins/Label", "GUI/Skins/Buttons" })
