@@ -23,12 +23,6 @@ namespace Tests
 
         static bool Drawn(string text) { return StandIn.Screen.Any(d => d.Text == text); }
 
-        // A part makes its runtime object once per game process; the engine's reset between tests destroyed it.
-        static void Again(string type, string flag = "installed")
-        {
-            Type.GetType(type, true).GetField(flag, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        }
-
         [Fact] // 001: the main menu shows the quests tab; opening it fetches the day's three tasks and draws their cards
         public void MainMenuQuestsTabShowsTheDaysTasks()
         {

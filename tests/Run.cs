@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -29,6 +30,12 @@ namespace Tests
         {
             if (!File.Exists(path)) return "";
             using (StreamReader r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd();
+        }
+
+        // A part makes its runtime object once per game process; the engine's reset between tests destroyed it.
+        protected static void Again(string type, string flag = "installed")
+        {
+            Type.GetType(type, true).GetField(flag, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         // Runs frames until done() holds, for at most the given wall-clock seconds.

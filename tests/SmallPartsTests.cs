@@ -173,6 +173,7 @@ namespace Tests
         [Fact] // host: entering a battle starts 004's respawn watchdog, 005's reload coordinator and 015's weapon observer
         public void EnteringABattleStartsTheBattleRuntimes()
         {
+            foreach (string part in new[] { "CCRespawnLifecycleRuntime", "CCWeaponTransportRuntime", "CCWeaponStabilityRuntime" }) Again(part + ".Runtime, " + part);
             Host.Program.Open(Data);
             Host.Program.Run("battle enter");
             Assert.Contains("loaded version=4", Text(Path.Combine(Data, "cc_respawn_lifecycle.log")));
