@@ -82,6 +82,7 @@ namespace Tests
         public void PickupTestConfigOverridesTheBattleEndpoint()
         {
             File.WriteAllText(Path.Combine(Dir, "ccpickup_test.cfg"), "# local battle\n\n127.0.0.1:7777\n");
+            Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
             Assert.Equal("127.0.0.1:7777", CCPickupRuntime.Runtime.OverrideBattleEndpoint("battle.example:5055"));
         }
 
