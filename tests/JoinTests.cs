@@ -30,6 +30,7 @@ namespace Tests
             try
             {
                 Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");
+                Again("SolviRa.Clan, CCDailyQuests.Runtime", "Shown");   // the daily sub-tab, as a new game opens the tab
                 Host.Program.Open(Data);
                 ie.ccid = new string('0', 31) + "7";
                 Host.Program.Run("battle leave");
