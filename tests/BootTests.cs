@@ -23,6 +23,7 @@ namespace Tests
         {
             // A new program has opened no shop page yet (a second one within 2 s is taken for a double click).
             typeof(RecoveryBootstrap).GetField("shopOpenedAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -10f);
+            Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");   // nor read a ccpickup_test.cfg
             Host.Program.Open(Data);
             Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
         }
