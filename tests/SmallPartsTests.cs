@@ -82,6 +82,7 @@ namespace Tests
         public void PickupTestConfigOverridesTheBattleEndpoint()
         {
             File.WriteAllText(Path.Combine(Dir, "ccpickup_test.cfg"), "# local battle\n\n127.0.0.1:7777\n");
+            Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
             Assert.Equal("127.0.0.1:7777", CCPickupRuntime.Runtime.OverrideBattleEndpoint("battle.example:5055"));
         }
 
@@ -173,6 +174,7 @@ namespace Tests
         [Fact] // host: entering a battle starts 004's respawn watchdog, 005's reload coordinator and 015's weapon observer
         public void EnteringABattleStartsTheBattleRuntimes()
         {
+            foreach (string part in new[] { "CCRespawnLifecycleRuntime", "CCWeaponTransportRuntime", "CCWeaponStabilityRuntime" }) Again(part + ".Runtime, " + part);
             Host.Program.Open(Data);
             Host.Program.Run("battle enter");
             Assert.Contains("loaded version=4", Text(Path.Combine(Data, "cc_respawn_lifecycle.log")));
