@@ -302,5 +302,33 @@ namespace Tests
             Do("event 197 22=7\u001FУрон+10%");
             Assert.Equal("Урон+10%", Workshop.UpgradeText(7));
         }
+
+        [Fact] // J1 main menu frame: a tab click turns the menu to its page; the bottom bar shows the player's money
+        public void MainMenuTabTurnsThePageAndTheBarShowsTheMoney()
+        {
+            Host.Program.Open(Data);
+            MenuSelectManager.MainMenuSelect = MenuSelectManager.State.Home;
+            ie.Money = 4321;
+            string screen = Do("battle leave", "frames 1", "click " + MenuStrings.FightText);
+            Assert.Equal(MenuSelectManager.State.Fight, MenuSelectManager.MainMenuSelect);
+            Assert.Contains("4321", screen);
+        }
+
+        [Fact] // settings: the options popup draws 013's window; its audio tab mutes the game, OK (under the video tab) closes it
+        public void OptionsWindowAudioTabMutesAndOkCloses()
+        {
+            Host.Program.Open(Data);
+            jb.SoundIsMute = false;
+            OptionPopup.Show = true;
+            try
+            {
+                Assert.Contains("Master Volume", Do("battle leave", "frames 1", "click AUDIO"));
+                Do("click YES");
+                Assert.True(jb.SoundIsMute);
+                Do("click VIDEO", "click OK");
+                Assert.False(OptionPopup.Show);
+            }
+            finally { OptionPopup.Show = false; jb.SoundIsMute = false; }
+        }
     }
 }
