@@ -24,9 +24,10 @@ namespace Tests
             Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
             Host.Program.Open(Data);
             // A new program: the game's own command line read afresh (the live server, which the engine sends to the
-            // stand-in), no shop page opened yet.
+            // stand-in), no shop page opened yet, the ban notice file due for its first read.
             foreach (string f in new[] { "argsCache", "apiChecked", "api" }) typeof(RecoveryBootstrap).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(RecoveryBootstrap).GetField("shopOpenedAt", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -10f);
+            typeof(BanNotice).GetField("_nextFileCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             RecoveryBootstrap.Continue(Ccid);   // the game's start, once the player signed in
             StandIn.Frames(3);
             new GameObject("GameScreen").AddComponent<Gui>();
