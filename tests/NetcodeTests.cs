@@ -312,6 +312,7 @@ namespace Tests
             string screen = Do("battle leave", "frames 1", "click " + MenuStrings.FightText);
             Assert.Equal(MenuSelectManager.State.Fight, MenuSelectManager.MainMenuSelect);
             Assert.Contains("4321", screen);
+            MenuSelectManager.MainMenuSelect = MenuSelectManager.State.Home;
         }
 
         [Fact] // settings: the options popup draws 013's window; its audio tab mutes the game, OK (under the video tab) closes it
