@@ -2,6 +2,7 @@
 // FirstLoading, which goes on to MainMenu; MainMenu holds the menu (013's MainMenu draws it), the options window
 // and the lobby controller, and loads the inventory and the clan emblems once; every other scene is a battle map
 // and holds the battle's managers, the HUD, the chat and the local fighter.
+// The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game.
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -24,8 +25,16 @@ public static partial class GameScenes
         void Update() { SceneManager.LoadScene("MainMenu"); Destroy(this); }
     }
 
+    // The game's expiry check: every frame it may quit the game, and its notice is drawn over every scene.
+    sealed class Expiry : MonoBehaviour
+    {
+        void Update() { Res.Runtime.VersionGuard.CheckQuit(); }
+        void OnGUI() { Res.Runtime.VersionGuard.DrawNotice(); }
+    }
+
     static void Loaded(string scene)
     {
+        if (Object.FindObjectOfType<Expiry>() == null) Object.DontDestroyOnLoad(new GameObject("Expiry").AddComponent<Expiry>().gameObject);
         BankPart.Watch();
         if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
         MainNetworkController.Ensure();
