@@ -291,6 +291,37 @@ namespace Tests
             Assert.True(Until(() => Logged("[ContraRecovery] auto: JoinRoom") && SceneManager.GetActiveScene().name != "MainMenu", 20));
         }
 
+        static CombatPlayer Me { get { return PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer; } }
+        static bool Playing { get { return Me != null && GameHUD.Instance.PlayerState == GameHUD.a.Spawn; } }
+
+        [Fact] // job 22: in a team room the local fighter picks its team by its actor id and spawns on the room server in it
+        public void AutoSpawnPicksATeamAndSpawns()
+        {
+            ClientOfRoomServer("-local-auto-join", "-local-auto-spawn", "-local-auto-room", "Local Arena TDM");
+            Assert.True(Until(() => Playing, 20));
+            Assert.Equal(ii.a.TeamDeathMatch, PlayerManager.Instance.RoomSettings.GameMode);
+            Assert.Equal(Me.playerID % 2 == 0 ? 2 : 1, Me.Team);
+            Assert.True(Logged("[ContraRecovery] auto: team select " + Me.Team));
+        }
+
+        [Fact] // job 23: the spawned local fighter walks in a circle
+        public void AutoWalkDrivesTheSpawnedFighter()
+        {
+            ClientOfRoomServer("-local-auto-join", "-local-auto-walk");
+            Assert.True(Until(() => Playing, 20));
+            Vector3 at = Me.transform.position;
+            Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
+        }
+
+        [Fact] // job 24: a bot joins, spawns and goes its way
+        public void TheBotPlays()
+        {
+            ClientOfRoomServer("-local-bot");
+            Assert.True(Until(() => Playing, 20));
+            Vector3 at = Me.transform.position;
+            Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
+        }
+
         [Fact] // job 25: -local-measure logs the local fighter's controller geometry once in a battle
         public void MeasureLogsTheFighter()
         {

@@ -131,6 +131,7 @@ public partial class ActorAnimator
 public partial class GameHUD
 {
     float bji = 6f;
+    internal bool InRoom;
 
     // A dead local player's health update starts the death flow.
     public void UpdateHealth()
@@ -139,10 +140,15 @@ public partial class GameHUD
         if (me != null && me.IsDead) PlayerState = a.Dead;
     }
 
-    // F10 hides the battle HUD and shows it again.
+    // F10 hides the battle HUD and shows it again. A fighter waiting in the room (its state in, a team chosen where the
+    // mode has teams) asks to spawn.
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.F10)) CCHudVisual.Runtime.SetHidden(this, BattleGUI, !CCHudVisual.Runtime.IsHidden());
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (!InRoom || PlayerState != a.Waiting || me == null || me.Team < 0 && PlayerManager.Instance.RoomSettings.GameMode >= ii.a.TeamDeathMatch) return;
+        PlayerState = a.Joining;
+        NetworkManager.Instance.SendSpawnRequest(me.Team);
     }
 }
 

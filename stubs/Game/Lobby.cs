@@ -285,6 +285,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public static MainNetworkController Instance;
     public Dictionary<string, jz> RoomList = new Dictionary<string, jz>();
     public string JoinedRoom;
+    internal Hashtable JoinedSettings;
     int cac;
 
     // The controller lives across scenes; it is made again after everything was destroyed.
@@ -374,6 +375,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
     {
         if (eventData.Code != 255) return;
         JoinedRoom = js.Connection.Peer.zs;
+        JoinedSettings = eventData.Parameters[249] as Hashtable;
         jz room;
         string map = jb.ConnectingMap != null ? jb.ConnectingMap.SystemName : RoomList.TryGetValue(JoinedRoom, out room) ? room.MapSystemName : "";
         Debug.Log("joined room " + JoinedRoom + " on " + map);
@@ -402,7 +404,9 @@ public partial class NetworkManager
     }
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
-    // places the body), 96 an ammo count (the runtime may take it), 155 a chat line.
+    // places the body), 96 an ammo count (the runtime may take it), 155 a chat line; 84 is the room's state for the
+    // local fighter (with the settings of the room joined, its actor id, the others), 100 a spawn, the local
+    // fighter's own put in place and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -411,6 +415,8 @@ public partial class NetworkManager
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) CCNetcodeRuntime.Ammo.OnCount(PlayerManager.Instance, e.get_ActorID(), data); }
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
+        else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
+        else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
     }
 
@@ -423,6 +429,26 @@ public partial class NetworkManager
         data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
         Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
     }
+
+    void InRoom(PlayerManager pm, int actor, Hashtable data)
+    {
+        Hashtable room = MainNetworkController.Instance.JoinedSettings;
+        if (room != null) { pm.RoomSettings.Name = (string)room["name"]; pm.RoomSettings.GameMode = (ii.a)Convert.ToByte(room["game_mode"]); }
+        pm.LocalPlayer.playerID = actor;
+        pm.InitEnemysServer(data);
+        GameHUD.Instance.InRoom = true;
+    }
+
+    void Spawned(CombatPlayer me, Hashtable data)
+    {
+        Hashtable at = (Hashtable)data[(byte)237];
+        me.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
+        me.Team = Convert.ToInt16(data[(byte)239]);
+        me.Health = Convert.ToInt32(data[(byte)100]);
+        me.IsDead = false;
+        GameHUD.Instance.PlayerState = GameHUD.a.Spawn;
+    }
+
     public void SendTeamSelection(short team) { Hashtable h = new Hashtable(); h[239] = team; Send(156, h); }
     public void SendSpawnRequest(short team) { CCRespawnLifecycleRuntime.Runtime.ObserveSpawnRequest(team); Hashtable h = new Hashtable(); h[239] = team; Send(100, h); }
     public void InitSpawn() { Send(84, null); }
