@@ -23,6 +23,16 @@ namespace Server
         static int Int(JsonObject o, string k, int otherwise) { int v; return int.TryParse(Str(o, k), out v) ? v : otherwise; }
         static bool Rid(string r) { return r.Length == 32 && r.All(Uri.IsHexDigit); }
         static JsonObject Request(Req q) { try { return JsonNode.Parse(q["request"] ?? "") as JsonObject; } catch (Exception) { return null; } }
+
+        // The player a request comes from (signed in, not banned) and its request body; a refusal where either is missing.
+        static Reply Open(State s, Req q, out Account a, out JsonObject r)
+        {
+            a = q.Ccid.Length == 32 ? s.Account(q.Ccid) : null;
+            r = null;
+            if (a == null || s.BanOf(a.Uid) != null) return Reply.Fail("access_denied");
+            r = Request(q);
+            return r == null ? Reply.Fail("invalid_request") : null;
+        }
         static int Hash(string s) { int h = 17; foreach (char c in s) h = h * 31 + c; return h & 0x7fffffff; }
         static long Midnight { get { return new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeSeconds(); } }
 
@@ -101,10 +111,9 @@ namespace Server
         // POST /api/game/quests
         internal static Reply Daily(State s, Req q)
         {
-            var a = q.Ccid.Length == 32 ? s.Account(q.Ccid) : null;
-            if (a == null || s.BanOf(a.Uid) != null) return Reply.Fail("access_denied");
-            var r = Request(q);
-            if (r == null) return Reply.Fail("invalid_request");
+            Account a; JsonObject r;
+            Reply refused = Open(s, q, out a, out r);
+            if (refused != null) return refused;
             string action = Str(r, "action"), rid = Str(r, "request_id");
             if (action != "state")
             {
@@ -236,10 +245,9 @@ namespace Server
         // POST /api/game/clan-tasks
         internal static Reply ClanTasks(State s, Req q)
         {
-            var a = q.Ccid.Length == 32 ? s.Account(q.Ccid) : null;
-            if (a == null || s.BanOf(a.Uid) != null) return Reply.Fail("access_denied");
-            var r = Request(q);
-            if (r == null) return Reply.Fail("invalid_request");
+            Account a; JsonObject r;
+            Reply refused = Open(s, q, out a, out r);
+            if (refused != null) return refused;
             string action = Str(r, "action"), rid = Str(r, "request_id");
             if (action != "state")
             {
@@ -396,10 +404,9 @@ namespace Server
 
         internal static Reply ClanCases(State s, Req q)
         {
-            var a = q.Ccid.Length == 32 ? s.Account(q.Ccid) : null;
-            if (a == null || s.BanOf(a.Uid) != null) return Reply.Fail("access_denied");
-            var r = Request(q);
-            if (r == null) return Reply.Fail("invalid_request");
+            Account a; JsonObject r;
+            Reply refused = Open(s, q, out a, out r);
+            if (refused != null) return refused;
             string action = Str(r, "action"), rid = Str(r, "request_id");
             JsonObject extra = null;
             if (action != "cases")
