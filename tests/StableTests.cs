@@ -28,7 +28,7 @@ namespace Tests
         }
 
         // The game server's end of the connection: accepts the client, keeps the envelopes it sends, sends it events.
-        sealed class RoomServer : IDisposable
+        internal sealed class RoomServer : IDisposable
         {
             readonly EventBasedNetListener listener = new EventBasedNetListener();
             public readonly NetManager Manager;

@@ -9,9 +9,11 @@ using UnityEngine;
 
 public static partial class ip
 {
-    public enum a { Home = 0, Hq = 1, Сervice = 2, Rooms = 3, Stats = 4, Warn = 5, Rating = 6, Clan = 8, Soldat = 9 }
+    // Tab 3 is Fight to 013 and 009 and Rooms to 007: Fight is named first, so the tab's name reads Fight.
+    public enum a { Home = 0, Hq = 1, Сervice = 2, Fight = 3, Rooms = Fight, Stats = 4, Warn = 5, Rating = 6, Clan = 8, Soldat = 9 }
     public enum b { Weapon, AlShooter, AlSoldier, SkinSoldier, TabTaunts }
     public enum c { Оружие, Одежда, Танты, Усилители }
+    public enum d { RoomList, ServerList }
     public enum e { MenuClanHall, MenuClanCreate, MenuClanJoin }
     public enum h { Achievements, Main, StatisticsWeapon, Rating }
 
@@ -20,12 +22,12 @@ public static partial class ip
     public static c ShopMenuSelect;
     public static e ClanMenuSelect;
     public static h StatisticsMenuSelect;
-    public static int RoomListMenuSelect;
+    public static d RoomListMenuSelect;
 
     public static a get_MainMenuSelect() { return MainMenuSelect; }
     public static void set_MainMenuSelect(a value) { MainMenuSelect = value; }
     public static e get_ClanMenuSelect() { return ClanMenuSelect; }
-    public static int get_RoomListMenuSelect() { return RoomListMenuSelect; }
+    public static d get_RoomListMenuSelect() { return RoomListMenuSelect; }
 }
 
 public static partial class MenuSelectManager
