@@ -196,6 +196,7 @@ namespace Tests
         {
             AudioListener.volume = 1f;
             typeof(Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(CCNetcodeRuntime.Audio).GetField("_muted", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);   // an earlier battle's mute, in this process
             Host.Program.Open(Data);
             UnityEngine.SceneManagement.SceneManager.LoadScene("Battle");
             Assert.Equal(0f, AudioListener.volume);

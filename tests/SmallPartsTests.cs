@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -109,6 +110,24 @@ namespace Tests
             Assert.False(DaldaRix.Runtime.ShouldPublishSocialGameStatus("Room", "Map", 3, 8));
             DaldaRix.Runtime.ObserveNormalBattleCreate();
             Assert.True(DaldaRix.Runtime.ShouldPublishSocialGameStatus("Room", "Map", 3, 8));
+        }
+
+        [Fact] // 009 J17: a guest's fire key looks through the living players' cameras in turn, by actor id, the dead skipped
+        public void GuestFireKeyLooksThroughTheLivingPlayersInTurn()
+        {
+            Host.Program.Open(Data);
+            Host.Program.Run("battle enter");
+            PlayerManager players = PlayerManager.Instance;
+            players.LocalPlayer.IsGuest = players.LocalPlayer.IsDead = true;
+            players.InitEnemysServer(new Hashtable { { 99, new Hashtable { { 5, new Hashtable() }, { 3, new Hashtable() }, { 4, new Hashtable() } } } });
+            Host.Program.Run("frames 1");
+            players.Players[4].IsDead = true;
+            foreach (int id in new[] { 3, 5, 3 })
+            {
+                Host.Program.Run("press Mouse0");
+                Host.Program.Run("release Mouse0");
+                Assert.Same(players.Players[id].PlayerRemote.TPSCamera, players.ActiveCamera);
+            }
         }
 
         [Fact] // 004: a lost spawn request is retried, and after three attempts the manual prompt reopens

@@ -60,7 +60,7 @@ public partial class PlayerManager : MonoBehaviour
     public bool hasKills;
     public Material flagRed, flagBlue;
     public GameObject flagPrefab;
-    int cku;
+    CombatPlayer cku;
     public int killSeries;
     Transform[] byn = new Transform[0];
     FlagPoint[] bym = new FlagPoint[0];
@@ -117,13 +117,8 @@ public partial class PlayerManager : MonoBehaviour
 
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
-    // Looks through the eyes of the player the spectator picked (cku).
-    public void CameraSwitch()
-    {
-        int n = 0;
-        foreach (CombatPlayer p in Players.Values)
-            if (n++ == cku && p.Camera != null) { ActiveCamera = p.Camera; return; }
-    }
+    // Looks through the given camera (a player's the spectator picked, cku).
+    public void CameraSwitch(Camera camera) { ActiveCamera = camera; }
 
     public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
 }
@@ -528,7 +523,7 @@ public partial class ActorAnimator : MonoBehaviour
 
 public partial class PlayerRemote : MonoBehaviour
 {
-    public TPSCamera TPSCamera;
+    public Camera TPSCamera;
     public string Name = "";
     public bool Reload, Fire, Aim;
     public int currentWeapon;
