@@ -130,6 +130,19 @@ namespace Tests
             }
         }
 
+        [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109); the weapon of that slot and id takes it
+        public void SpawnGivesTheWeaponItsLiveBalance()
+        {
+            Host.Program.Open(Data);
+            Host.Program.Run("battle enter");
+            cn rifle = new cn { WeaponID = 12, Index = 1, ShotTime = 100, ReloadTime = 2000, Distance = 100f };
+            PlayerManager.Instance.LocalPlayer.ShotController.ei[1] = rifle;
+            Hashtable balance = new Hashtable { { 1, new Hashtable { { (byte)80, 12 }, { (byte)94, 80 }, { (byte)93, 2500 }, { (byte)97, 300 } } } };
+            js.Receive(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 },
+                { (byte)100, 100 }, { (byte)109, balance } });
+            Assert.Equal(new object[] { 80, 2500, 300f, 100f }, new object[] { rifle.ShotTime, rifle.ReloadTime, rifle.Velocity, rifle.Distance });
+        }
+
         [Fact] // 004: a lost spawn request is retried, and after three attempts the manual prompt reopens
         public void LostSpawnRequestIsRetriedThenTheManualPromptReopens()
         {

@@ -181,7 +181,7 @@ public partial class cn
     public float get_Distance() { return Distance; }
     public float get_Angle() { return Angle; }
     public Transform get_Transform() { return Transform; }
-    public Vector3 get_Velocity() { return Vector3.zero; }
+    public float get_Velocity() { return Velocity; }
 
     public bool IsWeaponBlocked() { return Blocked; }
     public int CalcMode() { return 0; }
