@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -204,55 +205,62 @@ namespace Tests
             foreach (iy notice in NotificationWindow.Notices.ToArray()) NotificationWindow.Complete(notice);
         }
 
-        [Fact] // job 13: an ability clicked twice is bought once at a time (the game's purchase); its URL names its level,
-               // and the server's answer sets the game's money (the stand-in's purchase sends no request: called as the answer would)
+        // The game's ability purchases in flight (the request queue's own list).
+        static x[] Purchases()
+        {
+            IDictionary queue = (IDictionary)typeof(Ajax).GetField("dd", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Ajax.Instance);
+            lock (queue.SyncRoot) return queue.Values.Cast<x>().Where(r => r.Tag is p).ToArray();
+        }
+
+        static bool Frozen() { return (bool)typeof(UiSafety).GetField("_popupSnapshotVisible", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
+
+        [Fact] // job 13: an ability clicked twice is asked for once at a time, its request naming its level; the game's address
+               // is a placeholder here, so the request fails and frees the ability; the server's answer sets the game's money
         public void AbilityPurchaseIsGuardedAndItsAnswerSetsTheMoney()
         {
-            p ability = new p { AbilityID = 7, Level = 2 };
-            ability.Cost.TimePVCost = 100;
             ie.Money = 1000;
+            p ability = new p { AbilityID = 7, Level = 2 };
             q.Instance.Buy(ability);
-            q.Instance.Buy(new p { AbilityID = 7, Level = 2, Cost = ability.Cost });
-            Assert.Equal(900, ie.Money);
-            x request = new x(UiSafety.BuildAbilityPurchaseUrl("http://127.0.0.1/ability?id=7", ability), false, ability, x.a.Q);
-            Assert.EndsWith("&l=2", request.Url);
-            Assert.True(UiSafety.CompleteAbilityRequest("{\"result\":true,\"vcur\":4321}", request));
+            q.Instance.Buy(new p { AbilityID = 7, Level = 2 });
+            Assert.EndsWith("&l=2", Purchases().Single().Url);
+            Assert.True(For(() => Purchases().Length == 0, 5f));
+            q.Instance.Buy(ability);
+            x request = Purchases().Single();
+            request.dl("{\"result\":true,\"vcur\":4321}", request);   // the answer, as the request queue hands it on
             Assert.Equal(4321, ie.Money);
-            Assert.True(UiSafety.TryBeginOperation(ability));
-            UiSafety.EndOperationFromRequest(request);
-            Assert.True(UiSafety.TryBeginOperation(ability));
-            UiSafety.EndOperationFromRequest(request);
+            Assert.True(ability.IsBuyed);
         }
 
-        [Fact] // job 14: a popup opening captures the screen behind it and shows it until the popup closes
-        public void PopupOpeningFreezesTheScreenBehindIt()
+        [Fact] // job 14: a notice opens once the screen behind it is captured, over that picture, which goes when it closes
+        public void NoticeOpensOverAFrozenPictureOfTheScreen()
         {
-            bool committed = false;
-            Gui.Draw = () => { if (UiSafety.PumpPopupVisibility()) committed = true; };
-            UiSafety.RequestPopupVisibility(true);
-            StandIn.Frames(2);
-            Assert.True(committed);
-            Assert.True(Said("[UiSnapshot] captured " + Screen.width + "x" + Screen.height));
-            Assert.NotNull(GameObject.Find("CCUiSnapshotOverlay").GetComponent<Camera>());
-            UiSafety.DrawPopupSnapshotOverlay();
-            Assert.True(Said("[UiSnapshot] camera overlay drawing"));
-            UiSafety.PopupVisibilityCommitted(false);
-        }
-
-        [Fact] // job 15: the window helpers draw a popup window, or its content in place, on top of the game
-        public void WindowHelpersDrawThePopup()
-        {
-            int drawn = 0;
-            Gui.Draw = () =>
-            {
-                UiSafety.SnapshotWindow(5, new Rect(10, 10, 200, 100), id => { drawn++; GUILayout.Label("inside"); }, "Popup", null);
-                UiSafety.StableWindow(6, new Rect(300, 10, 200, 100), id => { drawn++; GUILayout.Label("stable"); }, "", null);
-            };
+            NotificationWindow.Notices.Clear();
+            dk.AddNotification(dj.a.NO_AVAILABLE_SERVERS, dj.b.SERVER_CONNECT);
             StandIn.Frame();
-            Assert.Contains(StandIn.Screen, d => d.Kind == "Window" && d.Text == "Popup");
-            Assert.Contains(StandIn.Screen, d => d.Text == "inside");
-            Assert.Contains(StandIn.Screen, d => d.Text == "stable");
-            Assert.True(drawn > 0);
+            Assert.True(Said("[UiSnapshot] captured " + Screen.width + "x" + Screen.height));
+            Assert.DoesNotContain(StandIn.Screen, d => d.Kind == "Window");
+            StandIn.Frame();
+            Assert.Contains(StandIn.Screen, d => d.Kind == "Window");
+            Assert.True(Frozen());
+            NotificationWindow.Complete((iy)NotificationWindow.Notices[0]);
+            StandIn.Frame();
+            Assert.False(Frozen());
+        }
+
+        [Fact] // job 15: the notice is drawn in a window on top, with no button over the screen behind it; the set-name popup
+               // draws its content in place, without a window
+        public void PopupsDrawTheirWindows()
+        {
+            NotificationWindow.Notices.Clear();
+            dk.AddNotification(dj.a.NO_AVAILABLE_SERVERS, dj.b.SERVER_CONNECT);
+            iy notice = (iy)NotificationWindow.Notices[0];
+            Gui.Draw = SetNamePopup.OnGUI;
+            StandIn.Frames(2);
+            Assert.Equal(notice.Title, StandIn.Screen.Single(d => d.Kind == "Window").Text);
+            Assert.Contains(StandIn.Screen, d => d.Text == notice.Text);
+            Assert.DoesNotContain(StandIn.Screen, d => d.Kind == "Button" && d.Rect.width == Screen.width);
+            Assert.Contains(StandIn.Screen, d => d.Text == "SetName");
+            NotificationWindow.Complete(notice);
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stands in for the game's clan, league, achievement, offer and ability classes: cf (clan manager; ClanManager
 // and ClansManager in 013), bw (clan; Clan), bx (emblem; ClanArm), by (the emblems; ClanArms), ce (a page of
 // clans), fv/mc/jy/lq (league, its rows, the rating list, a profile view), AchievementManager, u (the main page's
-// offer; ActionManager in 013), ActionPackageManager, q/p (abilities).
+// offer; ActionManager in 013), ActionPackageManager, q/p (abilities; a purchase is a request to the web server).
 // Lists are filled from the web server's answers; a click hands on where the game hands on.
 using System.Collections;
 using System.Collections.Generic;
@@ -448,10 +448,14 @@ public partial class q
     public static q Instance = new q();
     public List<p> ShowedList = new List<p>();
 
+    // The request carries the ability as its tag; the answer sets the money and marks the ability bought.
     public void Buy(p ability)
     {
         if (ability == null || ie.Money < ability.Cost.TimePVCost || !BankPart.Allow("TryBeginOperation", ability)) return;
-        ie.Money -= (int)ability.Cost.TimePVCost;
-        ability.IsBuyed = true;
+        string url = mp.ABILITY_URL + "&id=" + ability.AbilityID;
+        x request = new x(BankPart.Safety("BuildAbilityPurchaseUrl", url, ability) as string ?? url, false, ability, x.a.Q);
+        request.OnComplete += (answer, r) => { if (BankPart.Allow("CompleteAbilityRequest", answer, r)) ability.IsBuyed = true; };
+        request.OnFail += (error, r) => BankPart.Safety("EndOperationFromRequest", r);
+        Ajax.Request(request);
     }
 }

@@ -1,7 +1,8 @@
 // Stands in for the game's classes: the members 006 (UI safety) looks up by reflection that the game stand-in does not
 // have in that shape (an ability's id and level getters, a notice's title and text), and the game's calls into 006
 // (assembly CCBanNotice.Runtime), reached by name as MainMenu reaches it: the bank overlay from the bank and offer buttons,
-// the ban watchdog from the first scene on, and the UI safety hooks at the notices, the ability purchase and the options popup.
+// the ban watchdog from the first scene on, and the UI safety hooks at the notices and their window, the ability purchase,
+// the options popup and the set-name popup.
 using System;
 using UnityEngine;
 
@@ -30,10 +31,16 @@ internal static class BankPart
     }
 
     // A UiSafety hook that answers yes or no; yes when 006 is not loaded.
-    internal static bool Allow(string hook, object arg)
+    internal static bool Allow(string hook, params object[] args)
     {
-        object r = Safety(hook, arg);
+        object r = Safety(hook, args);
         return !(r is bool) || (bool)r;
+    }
+
+    // A UiSafety hook in the place of the game's own call, with its arguments; the game's call when 006 is not loaded.
+    internal static object Instead(string hook, Delegate stock, params object[] args)
+    {
+        return Part("CCGameSafetyRuntime.UiSafety") != null ? Safety(hook, args) : stock.DynamicInvoke(args);
     }
 
     internal static object Safety(string hook, params object[] args)

@@ -4,7 +4,8 @@
 // the map being joined; MapSession), ls/lt (key bindings), jz (a listed room), js/dw/jf (the connection, its room
 // peer, and the UDP peer, which is 013's NEthereal), MainNetworkController (room list and lobby answers),
 // NetworkManager (battle events out and in), the console's server objects (fa, cq, iv, fs, bg), the notices (iy,
-// dj, dk, NotificationWindow) and the map loading popup. The UDP peer sends and receives for real.
+// dj, dk, NotificationWindow, which shows the first queued notice in a popup window) and the map loading popup.
+// The UDP peer sends and receives for real.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -558,11 +559,55 @@ public static partial class dk
     }
 }
 
+// The window comes with the first notice and stays across scenes. It opens once 006 has taken a picture of the screen
+// behind it; a button over the whole screen behind the window keeps clicks from that screen (006 makes it passive).
 public static partial class NotificationWindow
 {
     public static ArrayList Notices = new ArrayList();
-    public static void Add(iy notice) { if (!BankPart.Allow("TryRegisterNotification", notice)) return; Notices.Add(notice); Debug.Log("notice: " + notice.Title + " " + notice.Text); }
+    static View view;
+
+    public static void Add(iy notice)
+    {
+        if (!BankPart.Allow("TryRegisterNotification", notice)) return;
+        Notices.Add(notice); Debug.Log("notice: " + notice.Title + " " + notice.Text);
+        if (view == null) UnityEngine.Object.DontDestroyOnLoad((view = new GameObject("NotificationWindow").AddComponent<View>()).gameObject);
+    }
+
     public static void Complete(iy notice) { Notices.Remove(notice); BankPart.Safety("ReleaseNotification", notice); }
+
+    sealed class View : MonoBehaviour
+    {
+        bool asked, shown;
+        iy notice;
+
+        void OnGUI()
+        {
+            if (Notices.Count == 0)
+            {
+                if (asked) { asked = shown = false; BankPart.Safety("RequestPopupVisibility", false); BankPart.Safety("PopupVisibilityCommitted", false); }
+                return;
+            }
+            if (!asked) { asked = true; BankPart.Safety("RequestPopupVisibility", true); }
+            if (!shown)
+            {
+                if (!BankPart.Allow("PumpPopupVisibility")) return;
+                shown = true;
+                BankPart.Safety("PopupVisibilityCommitted", true);
+            }
+            notice = (iy)Notices[0];
+            BankPart.Instead("PassiveRect", (Func<Rect, GUIContent, GUIStyle, bool>)GUI.Button, new Rect(0f, 0f, Screen.width, Screen.height), GUIContent.none, GUIStyle.none);
+            Rect rect = new Rect((Screen.width - 400) / 2f, (Screen.height - 200) / 2f, 400f, 200f);
+            BankPart.Instead("SnapshotWindow", (Func<int, Rect, GUI.WindowFunction, string, GUIStyle, Rect>)GUI.Window, 40419, rect, (GUI.WindowFunction)Body, notice.Title, GUI.skin.window);
+        }
+
+        void Body(int id)
+        {
+            GUILayout.Label(notice.Text);
+            if (!GUILayout.Button(notice.Button ?? LanguageManager.GetText("OK"))) return;
+            Complete(notice);
+            if (notice.Action != null) notice.Action(notice.Tag);
+        }
+    }
 }
 
 public static partial class LoadingMapPopup

@@ -1,8 +1,8 @@
 // Stands in for the game's menu state and account classes: ip (menu tabs; MenuSelectManager, MenuState and
 // ClanMenuState are the readable views the 013 screens use on the same storage), ie (the signed-in player;
 // GameConnect, PlayerData and UserManager name it in 013), the options window (the runtime's settings screen draws
-// into it), the menu's pages the game itself draws, and the small managers the main menu calls when it opens
-// (ClansManager is cf). Fields hold values; a "refresh" asks the web server.
+// into it), the set-name popup, the menu's pages the game itself draws, and the small managers the main menu calls
+// when it opens (ClansManager is cf). Fields hold values; a "refresh" asks the web server.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -188,12 +188,16 @@ public partial class OptionPopup : MonoBehaviour
     public void clickReset() { Show = false; }
 }
 
+// Drawn by the menu in its own frame: 006's stable window draws its content in place, without a window of its own.
 public static partial class SetNamePopup
 {
     public static void OnGUI()
     {
-        GUILayout.Label(LanguageManager.GetText("SetName"));
+        Rect rect = new Rect((Screen.width - 320) / 2f, (Screen.height - 120) / 2f, 320f, 120f);
+        BankPart.Instead("StableWindow", (System.Func<int, Rect, GUI.WindowFunction, string, GUIStyle, Rect>)GUI.Window, 40418, rect, (GUI.WindowFunction)Body, "", GUI.skin.window);
     }
+
+    static void Body(int id) { GUILayout.Label(LanguageManager.GetText("SetName")); }
 }
 
 public static partial class GameLogicNetworkEvent
