@@ -452,8 +452,7 @@ public partial class q
     public void Buy(p ability)
     {
         if (ability == null || ie.Money < ability.Cost.TimePVCost || !BankPart.Allow("TryBeginOperation", ability)) return;
-        string url = mp.ABILITY_URL + "&id=" + ability.AbilityID;
-        x request = new x(BankPart.Safety("BuildAbilityPurchaseUrl", url, ability) as string ?? url, false, ability, x.a.Q);
+        x request = new x(BankPart.Safety("BuildAbilityPurchaseUrl", mp.ABILITY_URL, ability) as string ?? mp.ABILITY_URL, false, ability, x.a.Q);
         request.OnComplete += (answer, r) => { if (BankPart.Allow("CompleteAbilityRequest", answer, r)) ability.IsBuyed = true; };
         request.OnFail += (error, r) => BankPart.Safety("EndOperationFromRequest", r);
         Ajax.Request(request);
