@@ -442,5 +442,111 @@ namespace Tests
             Assert.True(Run(() => Drawn("Открыли в браузере: game-portal.example/kejsy") && Logged("/kejsy?from=game"), 0.5f, 30));
             Assert.True(Run(() => Logged("[share] test call done"), 0.5f, 40));
         }
+
+        [Fact] // jobs 10 and 13: the battle HUD shows only the ping, the UDP probe's round trip, in place of the game's debug lines
+        public void TheBattleHudShowsOnlyTheProbesPing()
+        {
+            using (UdpClient echo = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            {
+                echo.BeginReceive(Echo, echo);
+                Start("-local-tunnel-probe", "127.0.0.1:" + ((System.Net.IPEndPoint)echo.Client.LocalEndPoint).Port);
+            }
+            Assert.True(Tunnel.PingMs >= 50, "ping " + Tunnel.PingMs);
+            Menu();
+            Host.Program.Run("battle enter");
+            GameHUDFPS.get_Instance().SetDebugLine("debug line", 0);
+            string hud = Host.Program.Run("frames 1");
+            Assert.Contains("Пинг: " + Tunnel.PingMs + " мс", hud);
+            Assert.DoesNotContain("debug line", hud);
+        }
+
+        // A probe's echo, 50 ms late.
+        static void Echo(IAsyncResult r)
+        {
+            UdpClient echo = (UdpClient)r.AsyncState;
+            System.Net.IPEndPoint from = null;
+            try { byte[] b = echo.EndReceive(r, ref from); b[4] = 0x45; echo.BeginReceive(Echo, echo); System.Threading.Thread.Sleep(50); echo.Send(b, b.Length, from); }
+            catch (Exception) { }
+        }
+
+        [Fact] // jobs 26 and 13: a window that loses focus frees the cursor, and the battle's cursor lock waits until focus is back
+        public void LosingFocusFreesTheCursorUntilFocusIsBack()
+        {
+            Start();
+            Menu();
+            Host.Program.Run("battle enter");
+            try
+            {
+                GameHUD.HideCursor();
+                Assert.True(Screen.lockCursor);
+                Host.Program.Run("focus off");
+                Assert.False(Screen.lockCursor);
+                Assert.True(Cursor.visible);
+                Assert.False(RecoveryBootstrap.CursorAllowed());
+                GameHUD.HideCursor();
+                Assert.False(Screen.lockCursor);
+                Host.Program.Run("focus on");
+                GameHUD.HideCursor();
+                Assert.True(Screen.lockCursor);
+            }
+            finally { Host.Program.Run("focus on"); Screen.lockCursor = false; }
+        }
+
+        [Fact] // job 12: a clan's answer takes its row's place in the clan list; a join answer asks for the clan again
+        public void ClanAnswersReplaceTheRowAndAJoinReloads()
+        {
+            Start("-local-player", "7");
+            cf.IsSearchResult = false;
+            cf.SelectedClanList.Clans.Clear();
+            cf.SelectedClanList.Clans.Add(new bw { ClanID = 5, Name = "Old" });
+            cf.Instance.OnInit("{\"clan\":{\"id\":5,\"founder\":1,\"name\":\"New\",\"tag\":\"NW\",\"level\":2,\"exp\":0,\"members\":3,\"money\":0}}", null);
+            Assert.Same(cf.SelectedClan, cf.SelectedClanList.Clans.Single());
+            cf.Join(5);
+            Func<x[]> pending = () => ((IDictionary)typeof(Ajax).GetField("dd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Ajax.Instance)).Values.Cast<x>().ToArray();
+            x join = pending().Single(r => r.Url.EndsWith("&clan=5"));
+            join.dl("{\"id\":5,\"result\":true}", join);   // the web server's join answer
+            Assert.Contains(pending(), r => r.Url == mp.CLAN_GET_URL && r.dl.Target == cf.Instance);
+            cf.SelectedClanList.Clans.Clear();
+        }
+
+        [Fact] // job 35: the results' share button saves the result screenshot among the player's pictures and says so
+        public void TheResultsShareButtonSavesTheScreenshot()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Directory.CreateDirectory(Path.Combine(Dir, "Pictures"));
+            Environment.SetEnvironmentVariable("HOME", Dir);
+            try
+            {
+                Start();
+                Menu();
+                Host.Program.Run("battle enter");
+                Host.Program.Run("event 92");
+                Host.Program.Run("click Share");
+                Assert.True(Until(() => Drawn("Снимок итогов сохранён")));
+                Assert.Single(Directory.GetFiles(Path.Combine(Dir, "Pictures", "Contra City"), "итоги-*.png"));
+            }
+            finally { Environment.SetEnvironmentVariable("HOME", home); }
+        }
+
+        [Fact] // job 36: the friends page's invite button opens the site's friends page
+        public void TheInviteButtonOpensTheFriendsPageOnTheSite()
+        {
+            Start("-local-site", "http://127.0.0.1:9");
+            Menu();
+            ip.MainMenuSelect = ip.a.Rating;
+            Assert.True(Until(() => Drawn("InviteFriends")));
+            Host.Program.Run("click InviteFriends");
+            ip.MainMenuSelect = ip.a.Home;
+            Assert.True(Logged("OpenURL http://127.0.0.1:9/kabinet?razdel=druzya&from=game"));
+        }
+
+        [Fact] // job 36: the game's text lookup gives the clan level rule in Russian and a banner key as the banner's address on the API
+        public void TheTextLookupGivesTheClanRuleAndTheBannerAddress()
+        {
+            Start();
+            Func<string, string> text = k => (string)Type.GetType("LanguageManager, Assembly-CSharp").GetMethod("GetText").Invoke(null, new object[] { k });
+            Assert.Equal("Создать клан можно с 10 уровня", text("You need to be at leat at level 30 to create the clan"));
+            Assert.Equal(Api + "/api/game/banner?k=inviteBanner", text("inviteBanner"));
+        }
     }
 }

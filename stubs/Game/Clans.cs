@@ -191,7 +191,7 @@ public partial class cf
     {
         if (!LocalInvites.Contains(clanId)) LocalInvites.Add(clanId);
         ClanUsedRequest++;
-        WebCall.Get(mp.CLAN_JOIN_REQUEST_URL + "&clan=" + clanId, null);
+        WebCall.Get(mp.CLAN_JOIN_REQUEST_URL + "&clan=" + clanId, RecoveryBootstrap.AfterClanJoin);
     }
 
     public static void BuyRequests()
@@ -215,8 +215,8 @@ public partial class cf
 
     public static void OnServerRequest(Hashtable data) { }
 
-    // A clan's answer (its page or a reload after joining): the clan becomes the one shown, and the player's
-    // own when the player is in it.
+    // A clan's answer (its page or a reload after joining): the clan becomes the one shown, takes its row's place in
+    // the list shown, and becomes the player's own when the player is in it.
     public void OnInit(object data, x request)
     {
         ln n = data as ln ?? lh.Parse(data as string);
@@ -225,6 +225,7 @@ public partial class cf
         if (c["id"] == null) return;
         bw clan = bw.From(c);
         pt[clan.ClanID] = clan;
+        RecoveryBootstrap.ClanReplace(IsSearchResult ? SearchResult : SelectedClanList, clan);
         SelectedClan = clan;
         if (ie.Clan == null || ie.Clan.ClanID == clan.ClanID) ie.Clan = clan;
     }

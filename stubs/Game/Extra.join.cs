@@ -1,7 +1,7 @@
 // Stands in for the game pieces the small parts reach: the weapon controller the shot controller is, the weapon's slot and clip, the reload
-// (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines; the LiteNetLib
-// channel shapes the game keeps per peer; the launcher blast; a notice with a button; the clan hall's shop and
-// treasury; the menu's money update.
+// (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines (the results with their
+// share button, the ping or debug lines); the LiteNetLib channel shapes the game keeps per peer; the launcher blast; a
+// notice with a button; the clan hall's shop and treasury; the menu's money update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -163,7 +163,11 @@ public partial class BattleGUI
         cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
         if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
         if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
+        {
             GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());
+            if (GUI.Button(new Rect(Screen.width / 2 - 100, 140, 200, 30), LanguageManager.GetText("Share"))) RecoveryBootstrap.ShareResult(new Rect(0, 0, Screen.width, Screen.height));
+        }
+        if (!RecoveryBootstrap.HudPingOnly()) foreach (string line in GameHUDFPS.get_Instance().Lines) if (line != null) GUILayout.Label(line);
         CCHudVisual.Runtime.EndGUI(clipped);
     }
 }

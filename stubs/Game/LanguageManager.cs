@@ -1,5 +1,6 @@
 // Stands in for the game's text lookup that 013's language-pack loader (LanguageManager.cs) sits in:
 // bod is the game's key -> text table; a key missing there is looked up in the loaded packs, else shown as is.
+// The clan level rules and the banner keys come from RecoveryBootstrap.LocalText first, as in the game.
 using System.Collections;
 
 internal partial class LanguageManager
@@ -8,7 +9,7 @@ internal partial class LanguageManager
 
     public static string GetText(string key)
     {
-        string text = key == null ? null : bod[key] as string;
+        string text = key == null ? null : RecoveryBootstrap.LocalText(key) ?? bod[key] as string;
         if (text == null && key != null) text = Translate(key);
         return text ?? key;
     }

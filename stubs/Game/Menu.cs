@@ -246,7 +246,14 @@ public static partial class GUIClan
         else GUIClanList.OnGUI();
     }
 }
-public static partial class GUIFriends { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Friends")); } }
+public static partial class GUIFriends
+{
+    public static void OnGUI()
+    {
+        GUILayout.Label(LanguageManager.GetText("Friends"));
+        if (GUILayout.Button(LanguageManager.GetText("InviteFriends"))) RecoveryBootstrap.InviteFriend(null);
+    }
+}
 public static partial class GUIStatMain { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Statistic")); } }
 public static partial class GUIStatWeapon { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("WeaponStatistic")); } }
 

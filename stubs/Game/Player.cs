@@ -321,7 +321,7 @@ public partial class GameHUD : MonoBehaviour
     public void DrawUpTeamScores() { }
     public void DrawPointStates() { }
     public void Message(er message) { Debug.Log("hud message " + message); }
-    public static void HideCursor() { Cursor.visible = false; }
+    public static void HideCursor() { if (RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
 }
 
 public enum er : byte { None }
@@ -361,6 +361,7 @@ public partial class TimeManager : MonoBehaviour
     void Update()
     {
         NetworkTime = (long)(Time.realtimeSinceStartup * 1000f);
+        if (RecoveryBootstrap.Latency() >= 0) AveragePing = RecoveryBootstrap.Latency();
     }
 }
 

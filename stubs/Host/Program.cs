@@ -171,6 +171,7 @@ namespace Host
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); StandIn.Frame(); break;
                 case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); StandIn.Frame(); break;
                 case "event": Call("event", Event(rest)); StandIn.Frame(); break;
+                case "focus": StandIn.Focus(rest != "off"); StandIn.Frame(); break;
                 case "screen": case "": break;
                 default: return "unknown command: " + w[0] + "\n";
             }

@@ -43,6 +43,12 @@ namespace UnityEngine
         public static void Release(KeyCode key) { Input.Up(key); }
         public static void Type(string text) { typed += text; Input.typed += text; }
         public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
+        // The window gains or loses focus: Application.isFocused follows, and every live behaviour hears OnApplicationFocus.
+        public static void Focus(bool on)
+        {
+            Application.isFocused = on;
+            foreach (MonoBehaviour b in Loop.behaviours.ToArray()) if (!b.destroyed && b.awake) Loop.Send(b, "OnApplicationFocus", on);
+        }
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
         public static void Frame(float deltaTime = 1f / 60f)
         {
@@ -78,7 +84,7 @@ namespace UnityEngine
             Loop.objects.Clear(); Loop.behaviours.Clear(); Loop.destroys.Clear(); Loop.routines.Clear(); Loop.invokes.Clear(); Loop.assets.Clear();
             lock (logged) logged.Clear();
             screen.Clear(); drawing.Clear(); click = null; typed = ""; sceneToLoad = null;
-            Input.Clear(); GUI.Clear(); Time.Clear(); SceneManager.active = "Main";
+            Input.Clear(); GUI.Clear(); Time.Clear(); SceneManager.active = "Main"; Application.isFocused = true;
             PlayerPrefs.Load();
         }
         internal static void Log(string line, string prefix)
@@ -145,7 +151,7 @@ namespace UnityEngine
         public static string persistentDataPath { get { return StandIn.DataFolder; } }
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
-        public static bool isFocused { get { return true; } }
+        public static bool isFocused { get; internal set; } = true;
         public static RuntimePlatform platform { get { return RuntimePlatform.WindowsPlayer; } }
         public static string version { get { return "1.0"; } }
         public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
