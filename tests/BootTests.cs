@@ -512,9 +512,9 @@ namespace Tests
         [Fact] // job 35: the results' share button saves the result screenshot among the player's pictures and says so
         public void TheResultsShareButtonSavesTheScreenshot()
         {
-            string home = Environment.GetEnvironmentVariable("HOME");
+            string pictures = Environment.GetEnvironmentVariable("XDG_PICTURES_DIR");
             Directory.CreateDirectory(Path.Combine(Dir, "Pictures"));
-            Environment.SetEnvironmentVariable("HOME", Dir);
+            Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", Path.Combine(Dir, "Pictures"));
             try
             {
                 Start();
@@ -525,7 +525,7 @@ namespace Tests
                 Assert.True(Until(() => Drawn("Снимок итогов сохранён")));
                 Assert.Single(Directory.GetFiles(Path.Combine(Dir, "Pictures", "Contra City"), "итоги-*.png"));
             }
-            finally { Environment.SetEnvironmentVariable("HOME", home); }
+            finally { Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures); }
         }
 
         [Fact] // job 36: the friends page's invite button opens the site's friends page

@@ -2,7 +2,8 @@
 // CombatPlayer and its parts (motor, soldier controller, camera, shot controller, weapon cn), the shot lb (Shot in
 // 013) with its target rows lf, the straight-shot routine lc and the shot raycasts y (which hand on to 013's
 // CCWeaponPassthrough), remote players' interpolation (NetworkTransformInterpolation, ix), GameHUD and its battle
-// GUI, TimeManager (network clock), EffectManager, Shooter, the rocket base RocketTracer, ActorAnimator, flags,
+// GUI (its cursor lock asks RecoveryBootstrap.CursorAllowed), TimeManager (network clock; the ping is
+// RecoveryBootstrap.Latency's), EffectManager, Shooter, the rocket base RocketTracer, ActorAnimator, flags,
 // score rows, ragdoll forces, the late binder and the small HUD pieces. Fields hold what the game would hold.
 using System;
 using System.Collections;
