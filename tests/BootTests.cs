@@ -103,6 +103,29 @@ namespace Tests
             Menu();
         }
 
+        [Fact] // job 5: an API that gives a whole bank catalog (the stand-in's is too short for the size check) refreshes the installed one
+        public void AWholeBankCatalogReplacesTheInstalledOne()
+        {
+            string file = Path.Combine(Dir, "CCGameUi", "bank-catalog.js"), whole = "Promise.resolve(" + new string(' ', 10000) + "{});";
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "Promise.resolve({});");
+            int port;
+            using (TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0)) { free.Start(); port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port; }
+            using (System.Net.HttpListener api = new System.Net.HttpListener())
+            {
+                api.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                api.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (System.Net.HttpListenerContext c; (c = api.GetContext()) != null; c.Response.Close())
+                        if (c.Request.Url.AbsolutePath == "/api/game/bank/catalog.js") c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(whole));
+                });
+                Start("-local-api", "http://127.0.0.1:" + port, "-local-player", "7");
+                Assert.True(Until(() => Logged("bank catalog refreshed")));
+            }
+            Assert.Equal(whole, File.ReadAllText(file));
+        }
+
         [Fact] // job 6b: a newer version on the site is downloaded, checked and made ready for the next start
         public void ANewerVersionIsDownloadedForTheNextStart()
         {

@@ -45,7 +45,7 @@ public partial class x : AjaxCall
     {
         if (string.IsNullOrEmpty(dg.error))
         {
-            if (dl != null) dl(p == a.Bytes ? (object)dg.bytes : RecoveryBootstrap.WText(dg), this);
+            if (dl != null) dl(p == a.Bytes ? (object)RecoveryBootstrap.WBytes(dg) : RecoveryBootstrap.WText(dg), this);
         }
         else if (x != null) x.DynamicInvoke(dg.error, this);
     }
