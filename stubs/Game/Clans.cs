@@ -1,7 +1,7 @@
 // Stands in for the game's clan, league, achievement, offer and ability classes: cf (clan manager; ClanManager
 // and ClansManager in 013), bw (clan; Clan), bx (emblem; ClanArm), by (the emblems; ClanArms), ce (a page of
 // clans), fv/mc/jy/lq (league, its rows, the rating list, a profile view), AchievementManager, u (the main page's
-// offer; ActionManager in 013), ActionPackageManager, q/p (abilities).
+// offer; ActionManager in 013), ActionPackageManager, q/p (abilities; a purchase is a request to the web server).
 // Lists are filled from the web server's answers; a click hands on where the game hands on.
 using System.Collections;
 using System.Collections.Generic;
@@ -191,7 +191,7 @@ public partial class cf
     {
         if (!LocalInvites.Contains(clanId)) LocalInvites.Add(clanId);
         ClanUsedRequest++;
-        WebCall.Get(mp.CLAN_JOIN_REQUEST_URL + "&clan=" + clanId, null);
+        WebCall.Get(mp.CLAN_JOIN_REQUEST_URL + "&clan=" + clanId, RecoveryBootstrap.AfterClanJoin);
     }
 
     public static void BuyRequests()
@@ -215,8 +215,8 @@ public partial class cf
 
     public static void OnServerRequest(Hashtable data) { }
 
-    // A clan's answer (its page or a reload after joining): the clan becomes the one shown, and the player's
-    // own when the player is in it.
+    // A clan's answer (its page or a reload after joining): the clan becomes the one shown, takes its row's place in
+    // the list shown, and becomes the player's own when the player is in it.
     public void OnInit(object data, x request)
     {
         ln n = data as ln ?? lh.Parse(data as string);
@@ -225,6 +225,7 @@ public partial class cf
         if (c["id"] == null) return;
         bw clan = bw.From(c);
         pt[clan.ClanID] = clan;
+        RecoveryBootstrap.ClanReplace(IsSearchResult ? SearchResult : SelectedClanList, clan);
         SelectedClan = clan;
         if (ie.Clan == null || ie.Clan.ClanID == clan.ClanID) ie.Clan = clan;
     }
@@ -448,10 +449,13 @@ public partial class q
     public static q Instance = new q();
     public List<p> ShowedList = new List<p>();
 
+    // The request carries the ability as its tag; the answer sets the money and marks the ability bought.
     public void Buy(p ability)
     {
         if (ability == null || ie.Money < ability.Cost.TimePVCost || !BankPart.Allow("TryBeginOperation", ability)) return;
-        ie.Money -= (int)ability.Cost.TimePVCost;
-        ability.IsBuyed = true;
+        x request = new x(BankPart.Safety("BuildAbilityPurchaseUrl", mp.ABILITY_URL, ability) as string ?? mp.ABILITY_URL, false, ability, x.a.Q);
+        request.OnComplete += (answer, r) => { if (BankPart.Allow("CompleteAbilityRequest", answer, r)) ability.IsBuyed = true; };
+        request.OnFail += (error, r) => BankPart.Safety("EndOperationFromRequest", r);
+        Ajax.Request(request);
     }
 }
