@@ -112,7 +112,7 @@ namespace Tests
             Assert.True(DaldaRix.Runtime.ShouldPublishSocialGameStatus("Room", "Map", 3, 8));
         }
 
-        [Fact] // 009 J17: a guest's fire key looks through the living players' cameras in turn, by actor id, the dead skipped
+        [Fact] // 009 J17: a guest's fire key looks through the living players' cameras in turn, by actor id, the dead skipped; jump frees the camera
         public void GuestFireKeyLooksThroughTheLivingPlayersInTurn()
         {
             Host.Program.Open(Data);
@@ -128,6 +128,8 @@ namespace Tests
                 Host.Program.Run("release Mouse0");
                 Assert.Same(players.Players[id].PlayerRemote.TPSCamera, players.ActiveCamera);
             }
+            Host.Program.Run("press Space");   // jump frees the camera
+            Assert.True(DeathFreeCamera.get_Instance().GetComponentInChildren<Camera>().enabled);
         }
 
         [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109); the weapon of that slot and id takes it
