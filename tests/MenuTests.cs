@@ -42,25 +42,89 @@ namespace Tests
                 kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
                 Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
                 Host.Program.Run("click " + MenuStrings.FightText);
-                int answered = 0;
-                Func<float, int> seconds = delegate(float time)  // frames of 0.1 s; each room list asked for is answered
-                {
-                    for (float t = 0f; t < time; t += 0.1f)
-                    {
-                        StandIn.Frame(0.1f);
-                        Thread.Sleep(5);
-                        lobby.Manager.PollEvents();
-                        for (; answered < lobby.Sent(86).Count; answered++)
-                            lobby.Send(86, new Hashtable { { "Arena", new[] { "Arena_3lvl", "", "", "1", "", "", "1", "8", "", "False" } } });
-                    }
-                    for (int i = 0; i < 20; i++) { StandIn.Frame(0f); Thread.Sleep(10); lobby.Manager.PollEvents(); }
-                    return lobby.Sent(86).Count;
-                };
-                int opened = seconds(1f);
+                int opened = Browse(lobby, 1f, "Arena");
                 Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "Arena 1/8");
-                Assert.Equal(opened + 3, seconds(9.5f));
+                Assert.Equal(opened + 3, Browse(lobby, 9.5f, "Arena"));
             }
             finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+        }
+
+        int answered;
+
+        // Frames of 0.1 s for the given time, each room list asked for answered with the one room; the room lists asked for so far.
+        int Browse(StableTests.RoomServer lobby, float time, string room)
+        {
+            for (float t = 0f; t < time; t += 0.1f)
+            {
+                StandIn.Frame(0.1f);
+                Thread.Sleep(5);
+                lobby.Manager.PollEvents();
+                for (; answered < lobby.Sent(86).Count; answered++)
+                    lobby.Send(86, new Hashtable { { room, new[] { "Arena_3lvl", "", "", "1", "", "", "1", "8", "", "False" } } });
+            }
+            for (int i = 0; i < 20; i++) { StandIn.Frame(0f); Thread.Sleep(10); lobby.Manager.PollEvents(); }
+            return lobby.Sent(86).Count;
+        }
+
+        [Fact] // 009 J14: a battle joined from the browser pauses it (no room list asked for, not even on the battle's own reconnect) until it is shown again
+        public void ABattleJoinedFromTheBrowserPausesItUntilItIsShownAgain()
+        {
+            Server.WebServer web = Server.WebServer.Start(0);
+            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
+            StableTests.RoomServer lobby = new StableTests.RoomServer();
+            try
+            {
+                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
+                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
+                Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                Host.Program.Run("click " + MenuStrings.FightText);
+                Browse(lobby, 1f, "Arena");
+                Host.Program.Run("click Arena 1/8");
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                lobby.Send(125, new Hashtable { { "name", "Arena" } });
+                Assert.True(Until(() => PlayerManager.Instance != null));
+                int asked = lobby.Sent(86).Count;
+                Assert.Equal(asked, Browse(lobby, 10f, "Arena"));
+                var first = lobby.Client;
+                kx.Connect(kx.crj);   // the battle's own reconnect (013's resume connects the same way)
+                Assert.True(lobby.Pump(() => lobby.Client != null && lobby.Client != first));
+                Assert.Equal(asked, Browse(lobby, 1f, "Arena"));
+                Host.Program.Run("battle leave");
+                Assert.True(Browse(lobby, 1f, "Dome") > asked);
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "Dome 1/8");
+            }
+            finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+        }
+
+        [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
+        public void QuickPlayAndTheBattleTellTheLobbyTheRealm()
+        {
+            Server.WebServer web = Server.WebServer.Start(0);
+            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB"), oldCcid = ie.ccid;
+            StableTests.RoomServer lobby = new StableTests.RoomServer();
+            try
+            {
+                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
+                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                ie.ccid = "ccid-1";
+                kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
+                Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                Browse(lobby, 0.5f, "Arena");
+                Host.Program.Run("click " + MenuStrings.QuickPlayText);
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                Assert.Equal(2, ((Hashtable)lobby.Sent(124)[0][245])[501]);
+                Host.Program.Run("battle enter");
+                Assert.True(lobby.Pump(() => lobby.Sent(84).Count > 0));
+                Hashtable state = (Hashtable)lobby.Sent(84)[0][245];
+                Assert.Equal(2, state[501]);
+                Assert.Equal("ccid-1", state[500]);
+            }
+            finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ie.ccid = oldCcid; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
         }
     }
 }

@@ -238,7 +238,7 @@ public partial class dw
         foreach (DictionaryEntry e in room) data[e.Key] = e.Value;
         if (player != null) foreach (DictionaryEntry e in player) data[e.Key] = e.Value;
         zs = data["name"] as string ?? "";
-        Send(124, data);
+        Send(124, DaldaRix.Runtime.AttachRealmSelector(data));
     }
 
     public void Send(int code, Hashtable data)
@@ -313,7 +313,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void UpdateRoomList()
     {
-        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(86, DaldaRix.Runtime.AttachRealmSession(new Hashtable()));
+        if (js.Connection != null && js.Connection.Connected && DaldaRix.Runtime.ShouldRunBrowserTraffic()) js.Connection.Peer.Send(86, DaldaRix.Runtime.AttachRealmSession(new Hashtable()));
     }
 
     public void CreateRoom(@is room)
@@ -371,7 +371,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void DebugReturn(jg level, string message) { Debug.Log(message); }
 
-    // Code 255 is the room joined (the server's 125).
+    // Code 255 is the room joined (the server's 125); its map loads as the battle, the battle browser paused meanwhile.
     public void OnEvent(EtherealEventData eventData)
     {
         if (eventData.Code != 255) return;
@@ -380,7 +380,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
         jz room;
         string map = jb.ConnectingMap != null ? jb.ConnectingMap.SystemName : RoomList.TryGetValue(JoinedRoom, out room) ? room.MapSystemName : "";
         Debug.Log("joined room " + JoinedRoom + " on " + map);
-        if (map != "") UnityEngine.SceneManagement.SceneManager.LoadScene(map);
+        if (map != "") { DaldaRix.Runtime.NotifyBattleTransitionStarted(); UnityEngine.SceneManagement.SceneManager.LoadScene(map); }
     }
 
     public void OnOperationResponse(EtherealResponse response) { }
@@ -401,7 +401,7 @@ public partial class NetworkManager
 
     void Send(int code, Hashtable data)
     {
-        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, data);
+        if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, DaldaRix.Runtime.AttachRealmSelectorToEvent(code, data));
     }
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime

@@ -266,9 +266,13 @@ public static partial class GUIStatWeapon { public static void OnGUI() { GUILayo
 public static partial class GUIRoomList
 {
     public static int TotalPlayers;
+    static int drawn = -2;
 
+    // Drawn again after a frame or more without it, the battle browser tells the runtime it is shown.
     public static void OnGUI()
     {
+        if (Time.frameCount != drawn && Time.frameCount != drawn + 1) DaldaRix.Runtime.NotifyBrowserActivated();
+        drawn = Time.frameCount;
         MainNetworkController mn = MainNetworkController.Instance;
         if (mn == null) return;
         foreach (KeyValuePair<string, jz> room in mn.RoomList)
