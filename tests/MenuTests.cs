@@ -66,7 +66,8 @@ namespace Tests
             return lobby.Sent(86).Count;
         }
 
-        [Fact] // 009 J14: a battle joined from the browser pauses it (no room list asked for, not even on the battle's own reconnect) until it is shown again
+        [Fact] // 009 J14: a battle joined from the browser pauses it (no room list asked for, not even on the battle's own reconnect) until it is
+        // shown again, or the lobby is lost (104): quick play after a battle then connects anew and joins from the list it gets
         public void ABattleJoinedFromTheBrowserPausesItUntilItIsShownAgain()
         {
             Server.WebServer web = Server.WebServer.Start(0);
@@ -95,8 +96,20 @@ namespace Tests
                 Host.Program.Run("battle leave");
                 Assert.True(Browse(lobby, 1f, "Dome") > asked);
                 Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "Dome 1/8");
+                Host.Program.Run("click Dome 1/8");   // again, then home; the lobby is lost and quick play connects anew
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 1));
+                lobby.Send(125, new Hashtable { { "name", "Dome" } });
+                Assert.True(Until(() => PlayerManager.Instance != null));
+                Host.Program.Run("battle leave");
+                Host.Program.Run("click " + MenuStrings.HomeText);
+                lobby.Client.Disconnect();
+                Assert.True(Until(() => !js.Connection.Connected));
+                kt.ServerList.Add(kx.crj);
+                Host.Program.Run("click " + MenuStrings.QuickPlayText);
+                Browse(lobby, 1f, "Dome");
+                Assert.Equal(3, lobby.Sent(124).Count);
             }
-            finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
         }
 
         [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)

@@ -385,9 +385,11 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void OnOperationResponse(EtherealResponse response) { }
 
+    // A lost peer comes as a status; the game's handler takes it as its event 104 (disconnected).
     public void OnStatusChanged(jh status)
     {
         if (status == jh.Connect) UpdateRoomList();
+        else { jt e = new jt(); e.set_Code(104); e.set_Data(new Hashtable()); onConnectionEvent(e); }
     }
 }
 
