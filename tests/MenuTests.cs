@@ -30,8 +30,20 @@ namespace Tests
         [Fact] // 009 J14: while the battle browser (the fight tab's room list) is open, the room list is asked for every 3 s
         public void TheFightTabAsksForTheRoomListEveryThreeSeconds()
         {
+            InLobby(lobby =>
+            {
+                Host.Program.Run("click " + MenuStrings.FightText);
+                int opened = Browse(lobby, 1f, "Arena");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "Arena 1/8");
+                Assert.Equal(opened + 3, Browse(lobby, 9.5f, "Arena"));
+            });
+        }
+
+        // The menu on the web server stand-in, connected to a lobby (the fake room server); after the test, no lobby, the home tab.
+        void InLobby(Action<StableTests.RoomServer> test)
+        {
             Server.WebServer web = Server.WebServer.Start(0);
-            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
+            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB"), oldCcid = ie.ccid;
             StableTests.RoomServer lobby = new StableTests.RoomServer();
             try
             {
@@ -39,14 +51,16 @@ namespace Tests
                 Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");   // no test address here
                 Host.Program.Open(Data);
                 Host.Program.Run("battle leave");
+                ie.ccid = "ccid-1";
                 kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
                 Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
-                Host.Program.Run("click " + MenuStrings.FightText);
-                int opened = Browse(lobby, 1f, "Arena");
-                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "Arena 1/8");
-                Assert.Equal(opened + 3, Browse(lobby, 9.5f, "Arena"));
+                test(lobby);
             }
-            finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            finally
+            {
+                lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; ie.ccid = oldCcid; ip.MainMenuSelect = ip.a.Home;
+                web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb);
+            }
         }
 
         int answered;
@@ -70,17 +84,8 @@ namespace Tests
         // shown again, or the lobby is lost (104): quick play after a battle then connects anew and joins from the list it gets
         public void ABattleJoinedFromTheBrowserPausesItUntilItIsShownAgain()
         {
-            Server.WebServer web = Server.WebServer.Start(0);
-            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
-            StableTests.RoomServer lobby = new StableTests.RoomServer();
-            try
+            InLobby(lobby =>
             {
-                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
-                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
-                Host.Program.Open(Data);
-                Host.Program.Run("battle leave");
-                kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
-                Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
                 Host.Program.Run("click " + MenuStrings.FightText);
                 Browse(lobby, 1f, "Arena");
                 Host.Program.Run("click Arena 1/8");
@@ -108,25 +113,14 @@ namespace Tests
                 Host.Program.Run("click " + MenuStrings.QuickPlayText);
                 Browse(lobby, 1f, "Dome");
                 Assert.Equal(3, lobby.Sent(124).Count);
-            }
-            finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            });
         }
 
         [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
         public void QuickPlayAndTheBattleTellTheLobbyTheRealm()
         {
-            Server.WebServer web = Server.WebServer.Start(0);
-            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB"), oldCcid = ie.ccid;
-            StableTests.RoomServer lobby = new StableTests.RoomServer();
-            try
+            InLobby(lobby =>
             {
-                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
-                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
-                Host.Program.Open(Data);
-                Host.Program.Run("battle leave");
-                ie.ccid = "ccid-1";
-                kx.Connect(new ku { Name = "Main", Host = "127.0.0.1", Ports = new[] { lobby.Manager.LocalPort } });
-                Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
                 Browse(lobby, 0.5f, "Arena");
                 Host.Program.Run("click " + MenuStrings.QuickPlayText);
                 Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
@@ -136,8 +130,7 @@ namespace Tests
                 Hashtable state = (Hashtable)lobby.Sent(84)[0][245];
                 Assert.Equal(2, state[501]);
                 Assert.Equal("ccid-1", state[500]);
-            }
-            finally { lobby.Dispose(); js.Connection = null; kx.crj = null; ie.ccid = oldCcid; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            });
         }
     }
 }
