@@ -116,6 +116,30 @@ namespace Tests
             });
         }
 
+        [Fact] // 009 J18 and 013's presence: a battle joined as a guest is not the player's status; one joined from the browser is, until left
+        public void OnlyANonGuestBattleIsPublishedUntilItIsLeft()
+        {
+            InLobby(lobby =>
+            {
+                Host.Program.Run("click " + MenuStrings.FightText);
+                Browse(lobby, 1f, "Arena");
+                MainNetworkController.Instance.JoinRoom("Arena", "", true);   // the game's guest join
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                lobby.Send(125, new Hashtable { { "name", "Arena" } });
+                Assert.True(Until(() => PlayerManager.Instance != null));
+                Assert.Contains("armed=no", CCNetcodeRuntime.Presence.Report());
+                Host.Program.Run("battle leave");
+                Browse(lobby, 1f, "Arena");
+                Host.Program.Run("click Arena 1/8");
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 1));
+                lobby.Send(125, new Hashtable { { "name", "Arena" } });
+                Assert.True(Until(() => PlayerManager.Instance != null));
+                Assert.Contains("armed=yes room=\"Arena\" host=Arena_3lvl", CCNetcodeRuntime.Presence.Report());
+                Host.Program.Run("battle leave");
+                Assert.Contains("armed=no", CCNetcodeRuntime.Presence.Report());
+            });
+        }
+
         [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
         public void QuickPlayAndTheBattleTellTheLobbyTheRealm()
         {

@@ -318,6 +318,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void CreateRoom(@is room)
     {
+        DaldaRix.Runtime.ObserveNormalBattleCreate();
         Hashtable data = new Hashtable();
         data["name"] = room.Name;
         data["game_mode"] = (byte)room.GameMode;
@@ -329,6 +330,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void JoinRoom(string name, string password, bool guest)
     {
+        DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
         if (!string.IsNullOrEmpty(password)) data["password"] = password;
@@ -371,16 +373,22 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void DebugReturn(jg level, string message) { Debug.Log(message); }
 
-    // Code 255 is the room joined (the server's 125); its map loads as the battle, the battle browser paused meanwhile.
+    // Code 255 is the room joined (the server's 125); its map loads as the battle, the battle browser paused meanwhile,
+    // and the room goes to the player's comrades as the player's status (not a guest's).
     public void OnEvent(EtherealEventData eventData)
     {
         if (eventData.Code != 255) return;
         JoinedRoom = js.Connection.Peer.zs;
         JoinedSettings = eventData.Parameters[249] as Hashtable;
         jz room;
-        string map = jb.ConnectingMap != null ? jb.ConnectingMap.SystemName : RoomList.TryGetValue(JoinedRoom, out room) ? room.MapSystemName : "";
+        RoomList.TryGetValue(JoinedRoom, out room);
+        string map = jb.ConnectingMap != null ? jb.ConnectingMap.SystemName : room != null ? room.MapSystemName : "";
         Debug.Log("joined room " + JoinedRoom + " on " + map);
-        if (map != "") { DaldaRix.Runtime.NotifyBattleTransitionStarted(); UnityEngine.SceneManagement.SceneManager.LoadScene(map); }
+        if (map == "") return;
+        DaldaRix.Runtime.NotifyBattleTransitionStarted();
+        UnityEngine.SceneManagement.SceneManager.LoadScene(map);
+        byte online = (byte)(room != null ? room.UserOnline + 1 : 1), max = (byte)(room != null ? room.UserMax : 0);
+        if (DaldaRix.Runtime.ShouldPublishSocialGameStatus(JoinedRoom, map, online, max)) CCNetcodeRuntime.Presence.Publish(JoinedRoom, map, online, max);
     }
 
     public void OnOperationResponse(EtherealResponse response) { }
