@@ -140,6 +140,23 @@ namespace Tests
             });
         }
 
+        [Fact] // 013's lobby order: with the player's score and bucket from the lobby (197, key 21) the room list shows the joinable rooms
+        // first, then those nearest the player's score (row field 10) in buckets, then the fuller
+        public void TheRoomListIsOrderedByFit()
+        {
+            InLobby(lobby =>
+            {
+                lobby.Send(197, new Hashtable { { (byte)21, new[] { 50, 10 } } });
+                Host.Program.Run("click " + MenuStrings.FightText);
+                Hashtable rooms = new Hashtable();
+                foreach (string[] r in new[] { new[] { "Far", "2", "90" }, new[] { "Full", "8", "50" }, new[] { "Near", "1", "52" }, new[] { "Busy", "3", "55" } })
+                    rooms[r[0]] = new[] { "Arena_3lvl", "", "", "1", "", "", r[1], "8", "", "False", r[2] };
+                lobby.Send(86, rooms);
+                Assert.True(lobby.Pump(() => MainNetworkController.Instance.RoomList.Count == 4));
+                Assert.Equal(new[] { "Busy", "Near", "Far", "Full" }, new System.Collections.Generic.List<string>(MainNetworkController.Instance.RoomList.Keys));
+            });
+        }
+
         [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
         public void QuickPlayAndTheBattleTellTheLobbyTheRealm()
         {

@@ -201,6 +201,7 @@ public partial class jz
     public int get_UserOnline() { return UserOnline; }
     public int get_UserMax() { return UserMax; }
     public bool get_IsPassword() { return IsPassword; }
+    public bool get_IsAvail() { return UserOnline < UserMax; }
     public void set_IsGuest(bool value) { IsGuest = value; }
 }
 
@@ -345,7 +346,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void OnJoinRoom(object data) { }
 
-    // Lobby answers the UDP peer hands on (each also to the runtime's event hook): 86 is the room list, 82 a refusal.
+    // Lobby answers the UDP peer hands on (each also to the runtime's event hook): 86 is the room list (in the runtime's
+    // order), 82 a refusal.
     public void onConnectionEvent(jt e)
     {
         cac = e.get_Code();
@@ -365,6 +367,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
                 room.IsPassword = f[9] == "True";
                 RoomList[room.Name] = room;
             }
+            CCNetcodeRuntime.Lobby.Order(RoomList, e.get_Data());
             DaldaRix.Runtime.OnRoomListSnapshot();
             if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
         }
