@@ -336,11 +336,12 @@ namespace Tests
             Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
         }
 
-        [Fact] // job 24: a bot joins, spawns and goes its way
+        [Fact] // job 24: a bot joins, spawns, takes the weapon of its slot and goes its way
         public void TheBotPlays()
         {
-            ClientOfRoomServer("-local-bot");
+            ClientOfRoomServer("-local-bot", "-local-bot-slots", "2");
             Assert.True(Until(() => Playing, 20));
+            Assert.True(Until(() => Me.ShotController.CurrentWeapon == Me.ShotController.ei[2] && Me.ShotController.ei[2] != null));
             Vector3 at = Me.transform.position;
             Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
         }

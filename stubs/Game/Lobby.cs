@@ -419,7 +419,7 @@ public partial class NetworkManager
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body), 96 an ammo count (the runtime may take it), 155 a chat line; 84 is the room's state for the
-    // local fighter (with the settings of the room joined, its actor id, the others), 100 a spawn, the local
+    // local fighter (with the settings of the room joined, its actor id, its loadout, the others), 100 a spawn, the local
     // fighter's own put in place, its weapons given the live balance the spawn carries (005), and playing.
     public void onConnectionEvent(jt e)
     {
@@ -450,6 +450,15 @@ public partial class NetworkManager
         if (room != null) { pm.RoomSettings.Name = (string)room["name"]; pm.RoomSettings.GameMode = (ii.a)Convert.ToByte(room["game_mode"]); }
         pm.LocalPlayer.playerID = actor;
         pm.InitEnemysServer(data);
+        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91).
+        IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
+        if (arms != null)
+            foreach (DictionaryEntry w in arms)
+            {
+                Hashtable b = (Hashtable)w.Value;
+                pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
+                    SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
+            }
         GameHUD.Instance.InRoom = true;
     }
 

@@ -88,10 +88,10 @@ public partial class PlayerManager : MonoBehaviour
         Send(88, data);
     }
 
-    // Key 99 of a server message: actor id -> state table of each enemy.
+    // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy.
     public void InitEnemysServer(Hashtable message)
     {
-        Hashtable actors = message[99] as Hashtable;
+        Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
         if (actors == null) return;
         foreach (DictionaryEntry e in actors)
         {
