@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -93,6 +94,32 @@ namespace Tests
             Server(95, new Hashtable { { (byte)94, 9 }, { (byte)56, new Hashtable { { (byte)1, 2f }, { (byte)2, 0f }, { (byte)3, 3f } } }, { (byte)57, 90f } }, 4);
             Assert.Equal(new Vector3(2f, 0f, 3f), victim.transform.position);
             Assert.Equal(90f, victim.transform.localEulerAngles.y, 3);
+        }
+
+        [Fact] // announcer: the fourth kill in a row says the pack's UltraKill through the game's sound player, after the game's own voices
+        public void FourthKillInARowSaysUltraKillAfterTheGamesVoices()
+        {
+            // the pack's UltraKill: 0.1 s of silence, 8 kHz mono 16-bit
+            Directory.CreateDirectory(Path.Combine(Data, "cc_sounds"));
+            byte[] wav = new byte[44 + 1600];
+            Encoding.ASCII.GetBytes("RIFF").CopyTo(wav, 0); BitConverter.GetBytes(wav.Length - 8).CopyTo(wav, 4);
+            Encoding.ASCII.GetBytes("WAVEfmt ").CopyTo(wav, 8); BitConverter.GetBytes(16).CopyTo(wav, 16);
+            new byte[] { 1, 0, 1, 0, 0x40, 0x1f, 0, 0, 0x80, 0x3e, 0, 0, 2, 0, 16, 0 }.CopyTo(wav, 20);
+            Encoding.ASCII.GetBytes("data").CopyTo(wav, 36); BitConverter.GetBytes(1600).CopyTo(wav, 40);
+            File.WriteAllBytes(Path.Combine(Data, "cc_sounds", "UltraKill.wav"), wav);
+            // the pack loads once a process: this battle's folder is read anew
+            typeof(SoundPack).GetField("_waiting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
+            CombatPlayer me = Battle();
+            me.playerID = 7;
+            Assert.True(Until(() => Said("sound pack: 1 of 22 clips")));
+            for (int kill = 1; kill <= 4; kill++) Server(95, new Hashtable { { (byte)94, 10 + kill } }, 7);
+            Assert.Equal(4, PlayerManager.Instance.killSeries);
+            StandIn.Frames(60);
+            Assert.Null(me.transform.Find("CCVoiceSound"));
+            Assert.True(Until(() => me.transform.Find("CCVoiceSound") != null));
+            AudioSource voice = me.transform.Find("CCVoiceSound").GetComponent<AudioSource>();
+            Assert.Equal("UltraKill", voice.clip.name);
+            Assert.True(voice.isPlaying);
         }
 
         [Fact] // clock filter: a lone jump of the server's time sync is refused, a second sync agreeing with it is taken

@@ -141,8 +141,31 @@ public static partial class ToolManager
     public static void ReDownload() { }
 }
 
-public static partial class SoundManager
+// The game's sound player, made once in the first scene: its clips, loaded from the game's Sounds folder into one
+// table by name, play on the source a caller names.
+public partial class SoundManager : MonoBehaviour
 {
+    public enum Mode { Play }
+    static readonly string[] Names = { "Winchester1887_Shot", "DB_Shot", "SVD_Shot", "SnowLauncher_Shot", "M134_Spin", "RPG26_Reload",
+        "RPG26_Explosion", "Bat_Launch", "Bat_Shot_Enemy", "BulletImpact", "Taunt5", "Taunt6", "pick up ammo container",
+        "pick up energy container", "pick up flag", "Run_Concrete", "DoubleKill", "TripleKill", "FirstBlood", "HeadShot", "NutShot" };
+    public static SoundManager Instance;
+    Dictionary<string, AudioClip> clips = new Dictionary<string, AudioClip>();
+
+    void Awake()
+    {
+        Instance = this;
+        foreach (string name in Names) clips[name] = Resources.Load("Sounds/" + name) as AudioClip;
+    }
+
+    public void Play(AudioSource source, string name, Mode mode)
+    {
+        AudioClip clip;
+        if (source == null || SoundIsMute || !clips.TryGetValue(name, out clip) || clip == null) return;
+        source.clip = clip;
+        source.Play();
+    }
+
     public static bool SoundIsMute;
     public static bool FullScreen
     {

@@ -3,7 +3,7 @@
 // (013's MainMenu draws it), the options window and the lobby controller, and loads the inventory and the clan emblems
 // once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
 // dead and the local fighter.
-// The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game.
+// The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game.; so does its sound player (SoundManager).
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -37,6 +37,7 @@ public static partial class GameScenes
     {
         if (Object.FindObjectOfType<Expiry>() == null) Object.DontDestroyOnLoad(new GameObject("Expiry").AddComponent<Expiry>().gameObject);
         BankPart.Watch();
+        if (SoundManager.Instance == null) Object.DontDestroyOnLoad(new GameObject("SoundManager").AddComponent<SoundManager>().gameObject);
         if (scene == "FirstLoading") { new GameObject("Loading").AddComponent<Loading>(); return; }
         MainNetworkController.Ensure();
         if (scene == "MainMenu")
