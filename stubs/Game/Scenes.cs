@@ -3,7 +3,7 @@
 // (013's MainMenu draws it), the options window and the lobby controller, and loads the inventory and the clan emblems
 // once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
 // dead and the local fighter.
-// The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game.; so does its sound player (SoundManager).
+// The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game; so does its sound player (SoundManager).
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
 using UnityEngine;
