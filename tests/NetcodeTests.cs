@@ -96,7 +96,8 @@ namespace Tests
             Assert.Equal(90f, victim.transform.localEulerAngles.y, 3);
         }
 
-        [Fact] // announcer: the fourth kill in a row says the pack's UltraKill through the game's sound player, after the game's own voices
+        [Fact] // announcer: the fourth kill in a row says the pack's UltraKill through the game's sound player, after the game's own voices;
+        // the next spawn ends the series
         public void FourthKillInARowSaysUltraKillAfterTheGamesVoices()
         {
             // the pack's UltraKill: 0.1 s of silence, 8 kHz mono 16-bit
@@ -120,6 +121,8 @@ namespace Tests
             AudioSource voice = me.transform.Find("CCVoiceSound").GetComponent<AudioSource>();
             Assert.Equal("UltraKill", voice.clip.name);
             Assert.True(voice.isPlaying);
+            Server(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 }, { (byte)100, 100 } }, 7);
+            Assert.Equal(0, PlayerManager.Instance.killSeries);   // a spawn ends the series
         }
 
         [Fact] // clock filter: a lone jump of the server's time sync is refused, a second sync agreeing with it is taken

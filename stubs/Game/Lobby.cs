@@ -420,8 +420,8 @@ public partial class NetworkManager
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body, the game counts the killer's series), 96 an ammo count (the runtime may take it), 155 a chat
     // line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
-    // loadout, the others), 100 a spawn, the local fighter's own put in place, its weapons given the live balance the
-    // spawn carries (005), and playing.
+    // loadout, the others), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
+    // given the live balance the spawn carries (005), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -466,6 +466,7 @@ public partial class NetworkManager
     void Spawned(CombatPlayer me, Hashtable data)
     {
         CCWeaponTransportRuntime.Runtime.UpdatePersistentEnhancers(me, data);
+        CCNetcodeRuntime.Ragdoll.OnSpawn(me);
         Hashtable at = (Hashtable)data[(byte)237];
         me.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
         me.Team = Convert.ToInt16(data[(byte)239]);
