@@ -102,16 +102,7 @@ namespace Tests
         {
             cn w = Battle();
             GameObject model = new GameObject("Weapon");
-            Transform drum = new GameObject("Drum").transform, milkor = new GameObject("GL_Milkor_A").transform;
-            milkor.parent = model.transform;
-            drum.parent = milkor;
-            new GameObject("MilkorMuzzle").transform.parent = drum;
-            drum.localPosition = new Vector3(0, 1, 0);
-            Animation animation = model.AddComponent<Animation>();
-            foreach (string clip in new[] { "ReloadStart", "ReloadAmmo", "ReloadEnd" }) animation.AddClip(new AnimationClip { length = 0.02f }, clip);
-            AnimationClip reset = new AnimationClip();
-            reset.SetCurve("GL_Milkor_A/Drum", typeof(Transform), "localPosition.y", AnimationCurve.Constant(0, 1, 0));
-            animation.AddClip(reset, "Reset");
+            Transform drum = Gadyuka(model, 0.02f);
             w.Transform = model.transform;
             w.ComplexReload = true;
             Host.Program.Run("press R");

@@ -38,6 +38,23 @@ namespace Tests
             Type.GetType(type, true).GetField(flag, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
+        // A Gadyuka model on the object: the launcher's drum (open, y = 1) with its muzzle, the three reload clips of the
+        // given length and the "Reset" pose that closes the drum (y = 0); its drum.
+        protected static Transform Gadyuka(GameObject weapon, float clip)
+        {
+            Transform milkor = new GameObject("GL_Milkor_A").transform, drum = new GameObject("Drum").transform;
+            milkor.parent = weapon.transform;
+            drum.parent = milkor;
+            new GameObject("MilkorMuzzle").transform.parent = drum;
+            drum.localPosition = new Vector3(0, 1, 0);
+            Animation animation = weapon.AddComponent<Animation>();
+            foreach (string name in new[] { "ReloadStart", "ReloadAmmo", "ReloadEnd" }) animation.AddClip(new AnimationClip { length = clip }, name);
+            AnimationClip reset = new AnimationClip();
+            reset.SetCurve("GL_Milkor_A/Drum", typeof(Transform), "localPosition.y", AnimationCurve.Constant(0, 1, 0));
+            animation.AddClip(reset, "Reset");
+            return drum;
+        }
+
         // Runs frames until done() holds, for at most the given wall-clock seconds.
         protected static bool Until(Func<bool> done, int seconds = 10)
         {

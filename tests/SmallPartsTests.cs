@@ -162,29 +162,14 @@ namespace Tests
         public void GadyukaDrumClosesToTheResetPoseAfterTheReload()
         {
             GameObject weapon = new GameObject("Weapon");
-            Transform drum = Child(Child(weapon.transform, "GL_Milkor_A"), "Drum");
-            Child(drum, "MilkorMuzzle");
-            drum.localPosition = new Vector3(0, 1, 0);
-            Animation animation = weapon.AddComponent<Animation>();
-            foreach (string name in new[] { "ReloadStart", "ReloadAmmo", "ReloadEnd" }) animation.AddClip(new AnimationClip { length = 0.2f }, name);
-            AnimationClip reset = new AnimationClip();
-            reset.SetCurve("GL_Milkor_A/Drum", typeof(Transform), "localPosition.y", AnimationCurve.Constant(0, 1, 0));
-            animation.AddClip(reset, "Reset");
-
-            CCGadyukaReloadRuntime.ReloadClose.QueueClose(animation, weapon.transform, "ReloadStart", "ReloadAmmo", "ReloadEnd", 2, QueueMode.CompleteOthers);
+            Transform drum = Gadyuka(weapon, 0.2f);
+            CCGadyukaReloadRuntime.ReloadClose.QueueClose(weapon.GetComponent<Animation>(), weapon.transform, "ReloadStart", "ReloadAmmo", "ReloadEnd", 2, QueueMode.CompleteOthers);
             StandIn.Frames(30); // 0.5 s: the reload (0.2 + 2 x 0.2 s) still runs
             Assert.Equal(1f, drum.localPosition.y);
             StandIn.Frames(24); // 0.9 s: closing
             Assert.InRange(drum.localPosition.y, 0.01f, 0.99f);
             StandIn.Frames(30);
             Assert.Equal(0f, drum.localPosition.y);
-        }
-
-        static Transform Child(Transform parent, string name)
-        {
-            Transform t = new GameObject(name).transform;
-            t.parent = parent;
-            return t;
         }
 
         [Fact] // 011: in the menu, MenuSync polls the player state at the server and credential ccserver.cfg names
