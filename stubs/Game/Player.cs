@@ -357,7 +357,8 @@ public partial class TimeManager : MonoBehaviour
     void Update()
     {
         NetworkTime = (long)(Time.realtimeSinceStartup * 1000f);
-        if (RecoveryBootstrap.Latency() >= 0) AveragePing = RecoveryBootstrap.Latency();
+        int ping = RecoveryBootstrap.Latency();
+        if (ping >= 0) AveragePing = ping;
     }
 }
 
