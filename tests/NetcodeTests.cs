@@ -362,5 +362,19 @@ namespace Tests
             }
             finally { OptionPopup.Show = false; jb.SoundIsMute = false; }
         }
+
+        [Fact] // rental time: the headquarters' weapon tab shows the time left of a rented weapon under it, none for an expired one
+        public void HeadquartersShowsTheTimeLeftOfARentedWeaponOnly()
+        {
+            Host.Program.Open(Data);
+            fi.Instance.pn = 1700000000;
+            fi.Instance.JsonItems2Inventory(new fl("[{\"itype\":1,\"id\":71,\"w_id\":71,\"eD\":1700187300,\"xe\":1700187300},"
+                + "{\"itype\":1,\"id\":72,\"w_id\":72,\"eD\":1699990000,\"xe\":1699990000}]"), true);
+            ip.HeadquaterMenuSelect = ip.b.Weapon;
+            Do("battle leave", "frames 1", "click " + MenuStrings.HeadquartersText);
+            string[] rows = StandIn.Screen.Select(d => d.Text).SkipWhile(t => t != "#71").ToArray();
+            try { Assert.Equal(new[] { "#71", "Remains: 2 d. 4 h.", "#72" }, rows.Take(3)); Assert.DoesNotContain(rows.Skip(3), t => t.StartsWith("Remains")); }
+            finally { MenuSelectManager.MainMenuSelect = MenuSelectManager.State.Home; fi.Instance.JsonItems2Inventory(null, true); }
+        }
     }
 }

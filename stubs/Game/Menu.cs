@@ -85,7 +85,7 @@ public partial class ie
     public static bw Clan;
     public static bool NeedLiteRefresh = true;
     public static ml bzs = new ml();
-    public static object bzr;
+    public static WearLoadout bzr = new WearLoadout();
 
     public static string get_ccid() { return ccid; }
     public static string get_hwid() { return hwid; }
@@ -253,7 +253,8 @@ public static partial class GUIHover
     }
 }
 
-// The menu pages that live in the game only: each draws its title, so the host sees which page is open.
+// The menu pages that live in the game only: each draws its title, so the host sees which page is open; the
+// headquarters also the owned items of its weapon and wear tabs (Extra.term.cs).
 public static partial class GUIInventory
 {
     public static bool IsInit = true;
@@ -262,7 +263,7 @@ public static partial class GUIInventory
     {
         if (ip.HeadquaterMenuSelect == ip.b.AlSoldier) GUIWorkshop.OnGUI();
         else if (ip.HeadquaterMenuSelect == ip.b.AlShooter) GUIAbility.OnGUI();
-        else GUILayout.Label(LanguageManager.GetText("Headquarters"));
+        else { GUILayout.Label(LanguageManager.GetText("Headquarters")); Owned(); }
     }
 }
 public static partial class GUIShop { public static void OnGUI() { GUILayout.Label(LanguageManager.GetText("Shop")); } }
