@@ -362,5 +362,23 @@ namespace Tests
             }
             finally { OptionPopup.Show = false; jb.SoundIsMute = false; }
         }
+
+        [Fact] // warm-up: the game state on joining draws the loadout's weapons and asks their textures before the spawn;
+        // a newcomer's body is built ahead of his spawn
+        public void GameStateWarmsTheLoadoutAndANewcomersBodyAhead()
+        {
+            foreach (string off in new[] { "_joinOff", "_bodiesOff" }) typeof(WarmUp).GetField(off, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Battle();
+            Hashtable arms = new Hashtable();
+            foreach (string name in new[] { "Knife", "AK47" }) arms[arms.Count] = new Hashtable { { (byte)98, (byte)2 }, { (byte)99, name }, { (byte)92, 30 }, { (byte)91, 90 } };
+            Server(84, new Hashtable { { (byte)96, new Hashtable { { (byte)94, arms } } } }, 7);
+            Do("frames 3");
+            Assert.True(Said("warm-up: join done") && Said("weapons 2, textures asked 2") && Said("meshes drawn 2 in 2 render(s)"));
+            PlayerManager.Instance.InitEnemysServer(new Hashtable { { 99, new Hashtable { { 5, new Hashtable() } } } });
+            PlayerManager.Instance.Players[5].IsDead = true;   // not spawned yet
+            Do("frames 5");
+            Cmd.Allow(new object[] { "warmup" });
+            Assert.True(Said("newcomers this scene 1 prepared"));
+        }
     }
 }

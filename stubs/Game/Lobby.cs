@@ -420,7 +420,7 @@ public partial class NetworkManager
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body, the game counts the killer's series), 96 an ammo count (the runtime may take it), 155 a chat
     // line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
-    // loadout, the others), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
+    // loadout, the others; then 013 warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
     // given the live balance the spawn carries (005), and playing.
     public void onConnectionEvent(jt e)
     {
@@ -460,7 +460,9 @@ public partial class NetworkManager
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
             }
+        if (arms != null) pm.LocalPlayer.Arm(arms);
         GameHUD.Instance.InRoom = true;
+        CCNetcodeRuntime.WarmUp.OnGameState();
     }
 
     void Spawned(CombatPlayer me, Hashtable data)

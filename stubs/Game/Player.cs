@@ -88,7 +88,8 @@ public partial class PlayerManager : MonoBehaviour
         Send(88, data);
     }
 
-    // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy.
+    // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
+    // goes to 013's warm-up.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -106,6 +107,7 @@ public partial class PlayerManager : MonoBehaviour
                 p.playerID = id;
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
+                CCNetcodeRuntime.WarmUp.OnBody(p);
             }
             Hashtable state = e.Value as Hashtable;
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
