@@ -420,8 +420,8 @@ public partial class NetworkManager
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body, the game counts the killer's series), 96 an ammo count (the runtime may take it), 155 a chat
     // line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
-    // loadout, the others; then 013 warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005), and playing.
+    // loadout, the others; then 013 warms up for the match), 100 a spawn, the local fighter's own put in place (its
+    // kill series over, 013), its weapons given the live balance the spawn carries (005), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
