@@ -362,5 +362,32 @@ namespace Tests
             }
             finally { OptionPopup.Show = false; jb.SoundIsMute = false; }
         }
+
+        [Fact] // local reload: once the server answers reloads, the reload key's reload runs on the schedule of the weapon's block
+        // (first round 300 ms, then every 200 ms): the weapon's timer, the plan's hold on the launcher's clips and its sound, the
+        // drum closed at the schedule's end
+        public void ReloadKeyRunsTheLaunchersReloadOnTheServersSchedule()
+        {
+            CombatPlayer me = Battle();
+            Reload.Reset();
+            Hashtable block = new Hashtable { { (byte)80, 12 }, { (byte)98, (byte)9 }, { (byte)99, "GL_Milkor_A" }, { (byte)92, 3 }, { (byte)91, 2 },
+                { (byte)100, 300 }, { (byte)101, 200 } };
+            Server(84, new Hashtable { { (byte)96, new Hashtable { { (byte)94, new Hashtable { { 0, block } } } } } }, 7);
+            Server(96, new Hashtable { { (byte)78, 1 }, { (byte)81, 3 }, { (byte)80, 2 }, { (byte)252, 1 }, { (byte)253, 3 } }, 7);   // an earlier reload's end
+            cn w = me.ShotController.ei[0];
+            GameObject model = new GameObject("Weapon");
+            Transform drum = Gadyuka(model, 0.02f);
+            w.Transform = model.transform;
+            w.ComplexReload = true;
+            me.ShotController.SetWeapon(0);
+            Do("frames 2", "press R");
+            Assert.Equal(5100000, w.ReloadTime);   // 2 rounds: 500 ms and a tick's pad, in 100 ns ticks
+            Assert.Equal(0f, model.GetComponent<Animation>()["ReloadStart"].speed);
+            Assert.NotNull(me.transform.Find("CCReloadSound.0"));
+            Assert.Equal(1f, drum.localPosition.y);
+            Do("frames 40");   // 0.67 s: the clip is filled and the drum closed on the schedule, not after the weapon's own 2 s
+            Assert.Equal(5, w.LoadedAmmo);
+            Assert.Equal(0f, drum.localPosition.y);
+        }
     }
 }

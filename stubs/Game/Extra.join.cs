@@ -33,13 +33,16 @@ public partial class ShotController
         Reload(CurrentWeapon);
     }
 
-    // A reload: the server is told, the weapon's reload clips play, and after its reload time the clip is filled.
+    // A reload: 013 paces it (its timers), the server is told, the weapon's reload sound and clips play, and after its
+    // reload time (in 100 ns ticks) the clip is filled.
     void Reloading(cn weapon)
     {
         int take = Mathf.Min(weapon.MaxLoadedAmmo - weapon.LoadedAmmo, weapon.AmmoReserve);
         if (take <= 0 || weapon.Filling) return;
         weapon.Filling = true;
+        CCNetcodeRuntime.Reload.Begin(weapon);
         NetworkManager.Instance.SendReload(weapon.Type);
+        CCNetcodeRuntime.Sound.ReloadPlay(SoundManager.Instance, CCNetcodeRuntime.Sound.ReloadSource(GetComponent<CombatPlayer>()), weapon.SystemName + "_Reload", 0);
         ActorAnimator animator = GetComponent<ActorAnimator>();
         if (animator != null && weapon.Transform != null) animator.ReloadWeaponAnimation(weapon.Transform, weapon.ComplexReload, take);
         StartCoroutine(Fill(weapon, take));
@@ -47,7 +50,7 @@ public partial class ShotController
 
     IEnumerator Fill(cn weapon, int take)
     {
-        yield return new WaitForSeconds(weapon.ReloadTime / 1000f);
+        yield return new WaitForSeconds(weapon.ReloadTime / 10000000f);
         weapon.Filling = false;
         weapon.LoadedAmmo += take;
         weapon.AmmoReserve -= take;
@@ -57,7 +60,7 @@ public partial class ShotController
 // A weapon's slot (Index from 0; GetIndex from 1, as the spawn blocks count) and its clip.
 public partial class cn
 {
-    public int Index, MaxLoadedAmmo = 30, ReloadTime = 2000;
+    public int Index, MaxLoadedAmmo = 30, ReloadTime = 20000000;
     public bool ComplexReload, Filling;
 
     public int get_Index() { return Index; }
@@ -116,12 +119,14 @@ public partial class NetworkManager
 
 public partial class ActorAnimator
 {
-    // The weapon's reload clips: a plain one, or start, one per round put in, and the end (which the Gadyuka's drum closes).
+    // The weapon's reload clips, unless 013's reload plan plays them: a plain one, or start, one per round put in, and the
+    // end (which the Gadyuka's drum closes).
     public void ReloadWeaponAnimation(Transform weapon, bool complex, int count)
     {
+        if (CCNetcodeRuntime.Reload.TakeAnimation(weapon, complex, count)) return;
         Animation a = weapon.GetComponentInChildren<Animation>();
         if (a == null) return;
-        if (!complex) { a.Play("Reload"); return; }
+        if (!complex) { CCNetcodeRuntime.Reload.NoteSingle(a, "Reload"); a.Play("Reload"); return; }
         a.Play("ReloadStart");
         for (int i = 0; i < count; i++) a.PlayQueued("ReloadAmmo", QueueMode.CompleteOthers);
         CCGadyukaReloadRuntime.ReloadClose.QueueClose(a, weapon, "ReloadStart", "ReloadAmmo", "ReloadEnd", count, QueueMode.CompleteOthers);

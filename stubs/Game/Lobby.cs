@@ -451,12 +451,14 @@ public partial class NetworkManager
         if (room != null) { pm.RoomSettings.Name = (string)room["name"]; pm.RoomSettings.GameMode = (ii.a)Convert.ToByte(room["game_mode"]); }
         pm.LocalPlayer.playerID = actor;
         pm.InitEnemysServer(data);
-        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91).
+        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
+        // 013 reads too (its zoom, spin and reload schedule).
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)
             {
                 Hashtable b = (Hashtable)w.Value;
+                CCNetcodeRuntime.Zoom.ReadLocal(b);
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
             }
