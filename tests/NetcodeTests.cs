@@ -362,5 +362,39 @@ namespace Tests
             }
             finally { OptionPopup.Show = false; jb.SoundIsMute = false; }
         }
+
+        [Fact] // resume: in a room on the local room server, the master's resumable restart notice leaves the battle, connects
+        // again once the server is back and joins the room of the same name
+        public void RestartNoticeLeavesReconnectsAndJoinsTheSameRoom()
+        {
+            global::Server.WebServer web = global::Server.WebServer.Start(0);
+            try
+            {
+                int port;
+                using (System.Net.Sockets.UdpClient free = new System.Net.Sockets.UdpClient(0)) port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+                Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");   // no test address here
+                Host.Program.Open(Data);
+                Host.Program.Start(new[] { "game", "-local-server", "-local-server-port", port.ToString(), "-local-master-port", (port + 1).ToString() }, web.Port);
+                Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains(":" + port + " ok=True")));
+                ie.ccid = new string('0', 31) + "5";
+                Do("battle leave");
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { port } });
+                Assert.True(Until(() => MainNetworkController.Instance.RoomList.Count > 0));
+                string room = MainNetworkController.Instance.RoomList.Keys.First();
+                typeof(Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                MainNetworkController.Instance.JoinRoom(room, "", false);
+                Assert.True(Until(() => PlayerManager.Instance != null));
+                js first = js.Connection;
+                Do("event 82 1=-16 3=server-restart-resume");
+                UnityEngine.Object.Destroy(GameObject.Find("ContraLocalRoomServer"));   // the master restarts
+                Do("frames 1");
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject("ContraLocalRoomServer").AddComponent<LocalRoomServer>().gameObject);
+                Assert.True(Until(() => Said("[CCNetcode] resume: back in"), 30));
+                Assert.NotSame(first, js.Connection);
+                Assert.Equal(room, MainNetworkController.Instance.JoinedRoom);
+                Assert.NotNull(PlayerManager.Instance);
+            }
+            finally { js.Connection = null; kx.crj = null; web.Stop(); }
+        }
     }
 }

@@ -329,12 +329,11 @@ public partial class MainNetworkController : MonoBehaviour, jl
         js.Connection.JoinRoom(data, null);
     }
 
-    public void JoinRoom(string name, string password, bool guest)
+    public void JoinRoom(string name, string map, bool guest)
     {
         DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
-        if (!string.IsNullOrEmpty(password)) data["password"] = password;
         js.Connection.JoinRoom(data, null);
     }
 
@@ -396,11 +395,11 @@ public partial class MainNetworkController : MonoBehaviour, jl
 
     public void OnOperationResponse(EtherealResponse response) { }
 
-    // A lost peer comes as a status; the game's handler takes it as its event 104 (disconnected).
+    // A lost peer comes as a status: its room list goes, and the game's handler takes it as its event 104 (disconnected).
     public void OnStatusChanged(jh status)
     {
         if (status == jh.Connect) UpdateRoomList();
-        else { jt e = new jt(); e.set_Code(104); e.set_Data(new Hashtable()); onConnectionEvent(e); }
+        else { RoomList.Clear(); jt e = new jt(); e.set_Code(104); e.set_Data(new Hashtable()); onConnectionEvent(e); }
     }
 }
 
