@@ -455,5 +455,31 @@ namespace Tests
             }
             finally { js.Connection = null; kx.crj = null; web.Stop(); }
         }
+
+        [Fact] // remote reload: another player's reload event plays on the battle's schedule (3 rounds, first 300 ms, then every
+        // 200 ms): his weapon's clip paced to its 700 ms, a round's sound from his own source; his shot cuts it
+        public void AnotherPlayersReloadRunsOnTheBattlesScheduleAndHisShotCutsIt()
+        {
+            Battle();
+            Reload.Reset();
+            Server(96, new Hashtable { { (byte)78, 1 }, { (byte)81, 3 }, { (byte)80, 2 }, { (byte)252, 1 }, { (byte)253, 3 } }, 7);   // the server answers reloads
+            CombatPlayer him = Body(9, 2, 5f);
+            him.Audio = him.gameObject.AddComponent<AudioSource>();
+            GameObject model = new GameObject("RPG26");
+            model.transform.parent = him.transform;
+            model.AddComponent<Animation>().AddClip(new AnimationClip { length = 1.4f }, "Reload");
+            him.gameObject.AddComponent<WeaponController>().CurrentWeapon = new cn { SystemName = "RPG26", Transform = model.transform };
+            Server(96, new Hashtable { { (byte)78, 0 }, { (byte)100, 300 }, { (byte)101, 200 }, { (byte)103, 3 } }, 9);
+            AnimationState clip = model.GetComponent<Animation>()["Reload"];
+            Assert.Equal(2f, clip.speed, 3);   // the 1.4 s clip in 700 ms
+            Assert.Null(him.transform.Find("CCReloadSound.0"));
+            Do("frames 10");   // past the first round's sound (at 120 ms)
+            Assert.Equal("RPG26_Reload", him.transform.Find("CCReloadSound.0").GetComponent<AudioSource>().clip.name);
+            Assert.Equal(1f, clip.weight);
+            Server(97, new Hashtable { { (byte)78, 1 }, { (byte)91, (byte)5 }, { (byte)16, 0 } }, 9);
+            Assert.Equal(0f, clip.weight);
+            Assert.True(Said("remote reload: actor 9 cut by his shot at 166 of 700 ms"));
+            Assert.True(Said("another player's reload sound cut by his shot, 2 delayed clip(s) dropped"));
+        }
     }
 }
