@@ -57,6 +57,21 @@ namespace Tests
             return p;
         }
 
+        // The sound pack's clips in the game's folder (0.1 s of silence each, 8 kHz mono 16-bit); the pack loads once a
+        // process: the next battle's folder is read anew, alone.
+        void Pack(params string[] names)
+        {
+            Directory.CreateDirectory(Path.Combine(Data, "cc_sounds"));
+            byte[] wav = new byte[44 + 1600];
+            Encoding.ASCII.GetBytes("RIFF").CopyTo(wav, 0); BitConverter.GetBytes(wav.Length - 8).CopyTo(wav, 4);
+            Encoding.ASCII.GetBytes("WAVEfmt ").CopyTo(wav, 8); BitConverter.GetBytes(16).CopyTo(wav, 16);
+            new byte[] { 1, 0, 1, 0, 0x40, 0x1f, 0, 0, 0x80, 0x3e, 0, 0, 2, 0, 16, 0 }.CopyTo(wav, 20);
+            Encoding.ASCII.GetBytes("data").CopyTo(wav, 36); BitConverter.GetBytes(1600).CopyTo(wav, 40);
+            foreach (string name in names) File.WriteAllBytes(Path.Combine(Data, "cc_sounds", name + ".wav"), wav);
+            typeof(SoundPack).GetField("_waiting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
+            ((IDictionary)typeof(SoundPack).GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+
         [Fact] // J1 start: Bootstrap.Init through the host logs its revision bound to the game, and the Driver runs every frame
         public void StartLogsTheRevisionAndTheDriverTicksEveryFrame()
         {
@@ -100,16 +115,7 @@ namespace Tests
         // the next spawn ends the series
         public void FourthKillInARowSaysUltraKillAfterTheGamesVoices()
         {
-            // the pack's UltraKill: 0.1 s of silence, 8 kHz mono 16-bit
-            Directory.CreateDirectory(Path.Combine(Data, "cc_sounds"));
-            byte[] wav = new byte[44 + 1600];
-            Encoding.ASCII.GetBytes("RIFF").CopyTo(wav, 0); BitConverter.GetBytes(wav.Length - 8).CopyTo(wav, 4);
-            Encoding.ASCII.GetBytes("WAVEfmt ").CopyTo(wav, 8); BitConverter.GetBytes(16).CopyTo(wav, 16);
-            new byte[] { 1, 0, 1, 0, 0x40, 0x1f, 0, 0, 0x80, 0x3e, 0, 0, 2, 0, 16, 0 }.CopyTo(wav, 20);
-            Encoding.ASCII.GetBytes("data").CopyTo(wav, 36); BitConverter.GetBytes(1600).CopyTo(wav, 40);
-            File.WriteAllBytes(Path.Combine(Data, "cc_sounds", "UltraKill.wav"), wav);
-            // the pack loads once a process: this battle's folder is read anew
-            typeof(SoundPack).GetField("_waiting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
+            Pack("UltraKill");
             CombatPlayer me = Battle();
             me.playerID = 7;
             Assert.True(Until(() => Said("sound pack: 1 of 22 clips")));
@@ -454,6 +460,32 @@ namespace Tests
                 Assert.NotNull(PlayerManager.Instance);
             }
             finally { js.Connection = null; kx.crj = null; web.Stop(); }
+        }
+
+        [Fact] // sound pack hit sounds: the player's own rocket strikes with the game's BulletImpact and Bat_Shot_Enemy, another
+        // player's shot with the pack's
+        public void OwnShotStrikesWithTheGamesClipsAnothersWithThePacks()
+        {
+            Pack("BulletImpact", "Bat_Shot_Enemy");
+            ClientPrefs.ClassicSounds = true;   // the pack's newer weapon sounds play
+            CombatPlayer me = Battle();
+            Assert.True(Until(() => Said("sound pack: 2 of 22 clips")));
+            GameObject rocket = new GameObject("TripleRocket");
+            new GameObject("trail").AddComponent<TrailRenderer>().transform.parent = rocket.transform;
+            long now = TimeManager.Instance.NetworkTime;
+            rocket.AddComponent<TripleRocketTracer>().Launch(new lb(Vector3.zero, Vector3.forward, (byte)mm.Laser)
+                { Origin = new Vector3(0, 0, 30), TimeStamp = now, LandingTimeStamp = now + 50 }, me, true, 0f);
+            Do("frames 10");
+            AudioClip impact = (AudioClip)Resources.Load("Sounds/BulletImpact"), hit = (AudioClip)Resources.Load("Sounds/Bat_Shot_Enemy");
+            AudioSource own = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Impact");
+            Assert.Same(impact, own.clip);
+            Assert.Same(hit, me.Audio.clip);
+            EffectManager.Instance.launcherEffect(new lb(new Vector3(0, 0, 5), Vector3.back, (byte)mm.Laser) { TimeStamp = now }, Body(9, 2, 20f), me, false);
+            AudioSource theirs = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Impact" && s != own);
+            Assert.Equal("BulletImpact", theirs.clip.name);
+            Assert.NotSame(impact, theirs.clip);
+            Assert.Equal("Bat_Shot_Enemy", me.Audio.clip.name);
+            Assert.NotSame(hit, me.Audio.clip);
         }
     }
 }
