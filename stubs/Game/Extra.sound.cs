@@ -1,7 +1,8 @@
-// Stands in for the game's sounds and its kill streak: the Sounds folder's clips the sound player loads (blank
-// placeholders), and the kill the game counts: a kill by the local fighter adds one to his series, and after the game's
-// own streak voices the runtime's announcer hears of it (013's hook).
+// Stands in for the game's sounds and its kill streak: the Sounds folder's clips the sound player loads and the
+// footsteps 013's warm-up asks for (blank placeholders), and the kill the game counts: a kill by the local fighter adds
+// one to his series, and after the game's own streak voices the runtime's announcer hears of it (013's hook).
 using System.Collections;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,7 +11,7 @@ public partial class SoundManager
     [ModuleInitializer]
     internal static void Blank()
     {
-        foreach (string name in Names) StandIn.Assets["Sounds/" + name] = () => AudioClip.Create(name, 0, 1, 44100, false);
+        foreach (string name in Names.Concat(CCNetcodeRuntime.WarmUp.SoundNames())) StandIn.Assets["Sounds/" + name] = () => AudioClip.Create(name, 0, 1, 44100, false);
     }
 }
 

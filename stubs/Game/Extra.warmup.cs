@@ -1,33 +1,8 @@
-// Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter keeps the weapons
-// of his loadout (WeaponInfo, slot -> the weapon's block, key 99 its system name) and his hands hold the weapon look
-// (WeaponLook), one model a weapon named by its system name, hidden until held; a model's texture loads at run time
-// (RuntimeTextureLoader: Textures/<Folder><textureID>). The Textures and Sounds folders' art (the weapons' textures, the
-// footstep clips) are blank placeholders.
-using System.Collections;
-using System.Runtime.CompilerServices;
+// Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter's hands hold
+// the weapon look (WeaponLook), one model for each weapon of his loadout (made as the loadout arrives, in
+// NetworkManager.InRoom) named by its system name, hidden until held; a model's texture loads at run time
+// (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder.
 using UnityEngine;
-
-public partial class CombatPlayer
-{
-    // The loadout as it arrives: each weapon kept, and its model made.
-    internal void Arm(IDictionary arms)
-    {
-        foreach (DictionaryEntry w in arms)
-        {
-            WeaponInfo[w.Key] = w.Value;
-            WeaponLook.Model(ShotController, (string)((Hashtable)w.Value)[(byte)99]);
-        }
-    }
-}
-
-public partial class SoundManager
-{
-    [ModuleInitializer]
-    internal static void Footsteps()
-    {
-        foreach (string name in CCNetcodeRuntime.WarmUp.SoundNames()) StandIn.Assets["Sounds/" + name] = () => AudioClip.Create(name, 0, 1, 44100, false);
-    }
-}
 
 public partial class WeaponLook : MonoBehaviour
 {

@@ -454,7 +454,7 @@ public partial class NetworkManager
         pm.LocalPlayer.playerID = actor;
         pm.InitEnemysServer(data);
         // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
-        // 013 reads too (its zoom, spin and reload schedule).
+        // 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and its model made.
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)
@@ -463,8 +463,9 @@ public partial class NetworkManager
                 CCNetcodeRuntime.Zoom.ReadLocal(b);
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
+                pm.LocalPlayer.WeaponInfo[w.Key] = b;
+                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
             }
-        if (arms != null) pm.LocalPlayer.Arm(arms);
         GameHUD.Instance.InRoom = true;
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
