@@ -53,8 +53,7 @@ namespace Tests
         public void ServerModeStartsTheRoomServerInsteadOfTheGame()
         {
             Gui scene = new GameObject("Scene").AddComponent<Gui>();
-            int port;
-            using (UdpClient free = new UdpClient(0)) port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+            int port = FreeUdp();
             Start("-local-server", "-local-server-port", port.ToString(), "-local-master-port", (port + 1).ToString());
             Assert.True(Logged("local room server mode"));
             Assert.False(scene.enabled);
@@ -161,8 +160,7 @@ namespace Tests
         [Fact] // job 7: without a tunnel address the UDP probe decides for the direct path and the report says so
         public void TheTunnelStaysDirectWhenItHasNoAddress()
         {
-            int port;
-            using (UdpClient closed = new UdpClient(0)) port = ((System.Net.IPEndPoint)closed.Client.LocalEndPoint).Port;
+            int port = FreeUdp();
             Start("-local-tunnel-probe", "127.0.0.1:" + port);
             Assert.Equal("direct", Tunnel.Mode);
             Assert.False(Tunnel.On);

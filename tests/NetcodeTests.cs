@@ -435,8 +435,7 @@ namespace Tests
             global::Server.WebServer web = global::Server.WebServer.Start(0);
             try
             {
-                int port;
-                using (System.Net.Sockets.UdpClient free = new System.Net.Sockets.UdpClient(0)) port = ((System.Net.IPEndPoint)free.Client.LocalEndPoint).Port;
+                int port = FreeUdp();
                 Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");   // no test address here
                 Host.Program.Open(Data);
                 Host.Program.Start(new[] { "game", "-local-server", "-local-server-port", port.ToString(), "-local-master-port", (port + 1).ToString() }, web.Port);

@@ -73,7 +73,6 @@ namespace Tests
             return h;
         }
 
-        static int FreeUdp() { using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
         static int FreeTcp() { TcpListener t = new TcpListener(IPAddress.Loopback, 0); t.Start(); int p = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop(); return p; }
 
         static string Source()

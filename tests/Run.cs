@@ -55,6 +55,13 @@ namespace Tests
             return drum;
         }
 
+        // A UDP port on this machine that nothing holds now.
+        protected static int FreeUdp()
+        {
+            using (System.Net.Sockets.UdpClient u = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+                return ((System.Net.IPEndPoint)u.Client.LocalEndPoint).Port;
+        }
+
         // Runs frames until done() holds, for at most the given wall-clock seconds.
         protected static bool Until(Func<bool> done, int seconds = 10)
         {
