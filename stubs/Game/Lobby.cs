@@ -370,7 +370,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
             DaldaRix.Runtime.OnRoomListSnapshot();
             if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
         }
-        else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
+        else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Refused(e);
     }
 
     public void DebugReturn(jg level, string message) { Debug.Log(message); }
@@ -435,6 +435,7 @@ public partial class NetworkManager
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
+        else Notices(e.get_Code(), e.get_ActorID(), data);
     }
 
     // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
@@ -614,7 +615,8 @@ public static partial class NotificationWindow
 
         void OnGUI()
         {
-            if (Notices.Count == 0)
+            object current = CCNetcodeRuntime.Kick.Or(Notices.Count > 0 ? Notices[0] : null);
+            if (!(current is iy))
             {
                 if (asked) { asked = shown = false; BankPart.Safety("RequestPopupVisibility", false); BankPart.Safety("PopupVisibilityCommitted", false); }
                 return;
@@ -626,7 +628,7 @@ public static partial class NotificationWindow
                 shown = true;
                 BankPart.Safety("PopupVisibilityCommitted", true);
             }
-            notice = (iy)Notices[0];
+            notice = (iy)current;
             BankPart.Instead("PassiveRect", (Func<Rect, GUIContent, GUIStyle, bool>)GUI.Button, new Rect(0f, 0f, Screen.width, Screen.height), GUIContent.none, GUIStyle.none);
             Rect rect = new Rect((Screen.width - 400) / 2f, (Screen.height - 200) / 2f, 400f, 200f);
             BankPart.Instead("SnapshotWindow", (Func<int, Rect, GUI.WindowFunction, string, GUIStyle, Rect>)GUI.Window, 40419, rect, (GUI.WindowFunction)Body, notice.Title, GUI.skin.window);

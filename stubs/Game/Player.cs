@@ -110,6 +110,7 @@ public partial class PlayerManager : MonoBehaviour
                 CCNetcodeRuntime.WarmUp.OnBody(p);
             }
             Hashtable state = e.Value as Hashtable;
+            NetworkManager.Profile(p, state);
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
                 p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
