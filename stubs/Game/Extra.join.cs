@@ -26,8 +26,9 @@ public partial class ShotController
     // The fire key shoots; the reload key reloads the weapon in hand.
     void Update()
     {
+        Taunts();
         if (CurrentWeapon == null) return;
-        if (Input.GetKeyDown(ls.cxw)) DoShot();
+        if (Input.GetKeyDown(ls.cxw) && !CCTabAimRelease.ShouldBlockWeapon()) DoShot();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
         Reload(CurrentWeapon);
@@ -45,6 +46,7 @@ public partial class ShotController
         CCNetcodeRuntime.Sound.ReloadPlay(SoundManager.Instance, CCNetcodeRuntime.Sound.ReloadSource(GetComponent<CombatPlayer>()), weapon.SystemName + "_Reload", 0);
         ActorAnimator animator = GetComponent<ActorAnimator>();
         if (animator != null && weapon.Transform != null) animator.ReloadWeaponAnimation(weapon.Transform, weapon.ComplexReload, take);
+        WeaponLook.HoldReload(this, weapon);
         StartCoroutine(Fill(weapon, take));
     }
 
@@ -164,9 +166,9 @@ public partial class BattleGUI
         CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
         if (me == null) return;
         bool clipped = CCHudVisual.Runtime.BeginGUI(CCHudVisual.Runtime.IsHidden());
-        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), "HP " + me.Health);
+        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Single("HP {0}", me.Health, 0));
         cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
-        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
+        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Pair("{0} / {1}", w.LoadedAmmo, w.AmmoReserve, 1));
         if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
         {
             GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());

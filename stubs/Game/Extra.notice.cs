@@ -2,6 +2,7 @@
 // a kick's), the battle feed (013's domination marks), the players' team lines (013's team notices).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class MainNetworkController
@@ -78,4 +79,83 @@ public partial class NetworkManager
 public partial class kq
 {
     public int get_TeamNum() { return TeamNum; }
+}
+
+// The hands (the weapon look's container) are the rig 013's guard watches: they play the draw of a weapon taken in hand
+// and hold the reload clip while the weapon reloads.
+public partial class WeaponLook
+{
+    const string DrawClip = "WeaponChangeAnimation", ReloadClip = "reload";
+
+    static void Clips(GameObject hands)
+    {
+        Animation rig = hands.AddComponent<Animation>();
+        rig.AddClip(new AnimationClip { length = 0.5f }, DrawClip);
+        rig.AddClip(new AnimationClip { length = 0.5f }, ReloadClip);
+    }
+
+    internal static Animation Hands(ShotController controller)
+    {
+        WeaponLook look = controller == null ? null : controller.GetComponentInChildren<WeaponLook>(true);
+        return look == null || look.transform.parent == null ? null : CCNetcodeRuntime.AnimCache.Body(look.transform.parent);
+    }
+
+    internal static void Draw(ShotController controller)
+    {
+        Animation hands = Hands(controller);
+        if (hands != null && CCNetcodeRuntime.AnimCache.State(hands, DrawClip) != null) CCNetcodeRuntime.Anim.PlayDraw(hands, DrawClip, PlayMode.StopAll);
+    }
+
+    internal static void HoldReload(ShotController controller, cn weapon)
+    {
+        CCNetcodeRuntime.ReloadDraw.Begin(Hands(controller), ReloadClip, weapon.ReloadTime / 10000000f, weapon, typeof(cn).GetMethod("get_WeaponMode"));
+    }
+}
+
+public partial class ShotController
+{
+    const float TauntTime = 2f;
+    public bool IsTaunt;
+    public bool get_IsTaunt() { return IsTaunt; }
+
+    // The taunt keys (Taunt1-3) launch the taunt of their slot.
+    void Taunts()
+    {
+        KeyCode[] keys = { ls.cxy, ls.cxz, ls.cya };
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        for (int slot = 0; me != null && slot < keys.Length; slot++) if (Input.GetKeyDown(keys[slot])) LaunchTaunt(slot, me.GetTauntID(slot));
+    }
+
+    // A taunt: the others are told (77), the hands are put away while its sound plays and come back after it.
+    IEnumerator Taunt(int id)
+    {
+        IsTaunt = true;
+        Debug.Log("taunt " + id);
+        NetworkManager.Instance.SendTaunt(id);
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        if (SoundManager.Instance != null && me != null) SoundManager.Instance.Play(me.Audio, "Taunt" + id, SoundManager.Mode.Play);
+        Animation hands = WeaponLook.Hands(this);
+        if (hands != null) hands.gameObject.SetActive(false);
+        yield return new WaitForSeconds(TauntTime);
+        CCNetcodeRuntime.Rig.NoteTauntReturn();
+        if (hands != null) hands.gameObject.SetActive(true);
+        IsTaunt = false;
+    }
+}
+
+public partial class CombatPlayer
+{
+    // The taunt of each slot (0-2), as the join's own state gives them (96: 106).
+    internal void Slots(IDictionary slots)
+    {
+        if (slots == null) return;
+        rn = new Dictionary<int, int>();
+        foreach (DictionaryEntry s in slots) rn[Convert.ToInt32(s.Key)] = Convert.ToInt32(s.Value);
+    }
+}
+
+public partial class NetworkManager
+{
+    // A taunt, for the others to see (55 the taunt, 45 its kind).
+    internal void SendTaunt(int id) { Send(77, new Hashtable { { (byte)55, id }, { (byte)45, 0 } }); }
 }

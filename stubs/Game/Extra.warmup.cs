@@ -18,7 +18,9 @@ public partial class WeaponLook : MonoBehaviour
             hands.transform.SetParent(controller.transform, false);
             look = new GameObject("Weapons").AddComponent<WeaponLook>();
             look.transform.SetParent(hands.transform, false);
+            Clips(hands);
         }
+        CCNetcodeRuntime.Rig.Ensure(controller);
         if (look.transform.Find(name) != null) return;
         GameObject model = new GameObject(name);
         model.transform.SetParent(look.transform, false);

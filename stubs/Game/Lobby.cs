@@ -456,6 +456,7 @@ public partial class NetworkManager
         pm.InitEnemysServer(data);
         // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
         // 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and its model made.
+        pm.LocalPlayer.Slots((data[(byte)96] as Hashtable)?[(byte)106] as IDictionary);
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)

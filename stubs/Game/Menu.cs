@@ -155,7 +155,7 @@ public partial class SoundManager : MonoBehaviour
     void Awake()
     {
         Instance = this;
-        foreach (string name in Names) clips[name] = Resources.Load("Sounds/" + name) as AudioClip;
+        foreach (string name in Names) clips[name] = Resources.Load(CCNetcodeRuntime.AnimCache.SoundPath("Sounds/", name)) as AudioClip;
     }
 
     public void Play(AudioSource source, string name, Mode mode)

@@ -214,14 +214,14 @@ public partial class ShotController : WeaponController
     public void SetWeapon(int slot)
     {
         CCWeaponStabilityRuntime.Runtime.BeforeWeaponChange(this, slot);
-        if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) { ko = CurrentWeapon = ei[slot]; WeaponLook.Draw(this); }
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
     void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
-    void LaunchTaunt(int id, int slot) { }
+    void LaunchTaunt(int slot, int id) { if (id > 0 && !IsTaunt) StartCoroutine(Taunt(id)); }
 }
 
 public partial class CombatPlayer : MonoBehaviour
@@ -249,7 +249,6 @@ public partial class CombatPlayer : MonoBehaviour
     public ShotController ShotController;
     public AudioSource Audio;
     bool re;
-    Dictionary<int, int> taunts = new Dictionary<int, int>();
 
     public int get_AuthID() { return AuthID; }
     public string get_Name() { return Name; }
@@ -270,7 +269,7 @@ public partial class CombatPlayer : MonoBehaviour
     public ShotController get_ShotController() { return ShotController; }
     public AudioSource get_Audio() { return Audio; }
 
-    public int GetTauntID(int slot) { int id; return taunts.TryGetValue(slot, out id) ? id : 0; }
+    public int GetTauntID(int slot) { int id; return rn.TryGetValue(slot, out id) ? id : 0; }
     public void UnregisterItem(long timeStamp) { }
 }
 
@@ -319,8 +318,8 @@ public partial class GameHUD : MonoBehaviour
     public void DrawUpTimer() { }
     public void DrawUpTeamScores() { }
     public void DrawPointStates() { }
-    public void Message(er message) { Debug.Log("hud message " + message); }
-    public static void HideCursor() { if (RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
+    public void Message(er message) { Debug.Log(CCNetcodeRuntime.HudText.Concat("hud message ", message)); }
+    public static void HideCursor() { if (!CCTabAimRelease.ApplyCursor() && RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
 }
 
 public enum er : byte { None }
@@ -519,8 +518,8 @@ public partial class ActorAnimator : MonoBehaviour
     string IdleAnimationName { get { return "idle"; } }
 
     public void ApplyDeathRagdoll(Vector3 force) { }
-    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) weapon.Play(RunAnimationName); }
-    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) weapon.Play(IdleAnimationName); }
+    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, RunAnimationName, AnimationPlayMode.Stop); }
+    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, IdleAnimationName, AnimationPlayMode.Stop); }
     public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
     public void Ressurrect() { Refresh(); }
