@@ -291,7 +291,7 @@ namespace Tests
         }
 
         // The room server as its own program would run it (-local-server), then the client's start with the given switches
-        // and the room server's ports, its address in the game's server list.
+        // and the room server's ports.
         void ClientOfRoomServer(params string[] switches)
         {
             int port, master;
@@ -300,7 +300,6 @@ namespace Tests
             string[] ports = { "-local-server-port", port.ToString(), "-local-master-port", master.ToString() };
             Start(new[] { "-local-server" }.Concat(ports).ToArray());
             Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
-            kx.EnsureServerInListFromAddress("127.0.0.1:" + port);
             Start(switches.Concat(ports).ToArray());
             Menu();
         }

@@ -1,7 +1,7 @@
 // Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
 // FirstLoading, which goes on to MainMenu; MainMenu (the battle left, its room off the comrades' list) holds the menu
-// (013's MainMenu draws it), the options window and the lobby controller, and loads the inventory and the clan emblems
-// once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
+// (013's MainMenu draws it), the options window and the lobby controller, puts the local room server (127.0.0.1 on
+// -local-server-port, default 18555) in the server list, and loads the inventory and the clan emblems once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
 // dead and the local fighter.
 // The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game; so does its sound player (SoundManager).
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
@@ -43,6 +43,7 @@ public static partial class GameScenes
         if (scene == "MainMenu")
         {
             CCNetcodeRuntime.Presence.OnLeaveBattle();
+            kx.EnsureServerInListFromAddress("127.0.0.1:" + RecoveryBootstrap.Argument("-local-server-port", "18555"));
             GameObject menu = new GameObject("MainMenu");
             menu.AddComponent<OptionPopup>();
             menu.AddComponent<MainMenu>();

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests
+{
+    // The game's executable (stubs/Host): the program's start and the commands a user or a script types.
+    public class HostTests : Run, IDisposable
+    {
+        readonly Server.WebServer web = Server.WebServer.Start(0);
+
+        void Start(params string[] switches)
+        {
+            Host.Program.Open(Data);
+            Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
+        }
+
+        public void Dispose()
+        {
+            StandIn.Reset();
+            web.Stop();
+        }
+
+        [Fact] // the server list holds the local room server from the menu's start, and QuickPlay joins a room of it in the host's frames
+        public void QuickPlayJoinsTheLocalRoomServer()
+        {
+            string[] ports = { "-local-server-port", FreeUdp().ToString(), "-local-master-port", FreeUdp().ToString() };
+            Start(new[] { "-local-server" }.Concat(ports).ToArray());
+            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("ok=True")));
+            Start(ports);
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            Host.Program.Run("click QuickPlayText");
+            Host.Program.Run("frames 300");
+            Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
+        }
+    }
+}
