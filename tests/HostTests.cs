@@ -36,5 +36,13 @@ namespace Tests
             Host.Program.Run("frames 300");
             Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
         }
+
+        [Fact] // a script's frames pass real time, as the engine's do, so a connection's traffic has time to come and go
+        public void ScriptFramesPassRealTime()
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            Host.Program.Run("frames 30");
+            Assert.True(clock.Elapsed.TotalSeconds >= 0.45);
+        }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -161,23 +162,36 @@ namespace Host
             string rest = w.Length > 1 ? w[1] : "";
             switch (w[0])
             {
-                case "frames": StandIn.Frames(int.Parse(rest)); break;
-                case "click": StandIn.Click(rest); StandIn.Frame(); break;
-                case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
-                case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
-                case "type": StandIn.Type(rest); StandIn.Frame(); break;
+                case "frames": for (int n = int.Parse(rest); n > 0; n--) Frame(); break;
+                case "click": StandIn.Click(rest); Frame(); break;
+                case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
+                case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
+                case "type": StandIn.Type(rest); Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
-                    Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); StandIn.Frame(); break;
-                case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); StandIn.Frame(); break;
-                case "event": Call("event", Event(rest)); StandIn.Frame(); break;
-                case "focus": StandIn.Focus(rest != "off"); StandIn.Frame(); break;
+                    Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;
+                case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); Frame(); break;
+                case "event": Call("event", Event(rest)); Frame(); break;
+                case "focus": StandIn.Focus(rest != "off"); Frame(); break;
                 case "screen": case "": break;
                 default: return "unknown command: " + w[0] + "\n";
             }
             StringWriter o = new StringWriter();
             foreach (StandIn.Drawn d in StandIn.Screen) o.WriteLine("  " + d);
             return o.ToString();
+        }
+
+        // A frame of the engine lasts its 1/60 s of real time (a slower one longer), so a script's frames pass real time and
+        // the network and the parts' clocks see it pass, as a live run's do.
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        static double due;
+
+        static void Frame()
+        {
+            StandIn.Frame();
+            due = Math.Max(due + 1000.0 / 60, clock.Elapsed.TotalMilliseconds);
+            int wait = (int)(due - clock.Elapsed.TotalMilliseconds);
+            if (wait > 0) Thread.Sleep(wait);
         }
 
         // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text.
