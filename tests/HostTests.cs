@@ -21,6 +21,7 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
+            js.Connection = null; kx.crj = null;
             web.Stop();
         }
 
@@ -43,6 +44,19 @@ namespace Tests
             System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
             Host.Program.Run("frames 30");
             Assert.True(clock.Elapsed.TotalSeconds >= 0.45);
+        }
+
+        [Fact] // event gives the types the handlers read: a short and a nested table (the fighter's spawn), a list (level, exp, ranks)
+        public void EventGivesTypedValuesListsAndTables()
+        {
+            Start();
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            Host.Program.Run("event 197 16=[(short)7,120,1,5]");
+            Assert.Equal(7, ie.Level);
+            Host.Program.Run("battle enter");
+            Host.Program.Run("event 100 239=(short)2 100=90 237={1=1.5 2=0 3=(double)-4}");
+            Assert.Equal(2, PlayerManager.Instance.LocalPlayer.Team);
+            Assert.Equal(new Vector3(1.5f, 0, -4), PlayerManager.Instance.LocalPlayer.transform.position);
         }
     }
 }

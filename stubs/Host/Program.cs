@@ -194,20 +194,58 @@ namespace Host
             if (wait > 0) Thread.Sleep(wait);
         }
 
-        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text.
+        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text, or typed: (short)N, (byte)N,
+        // (long)N, (double)X; [v,v,...] an array (of its items' one type, else object[]); {key=value ...} a nested table.
         static object[] Event(string text)
         {
-            string[] w = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] w = text.Trim().Split(new[] { ' ' }, 2);
+            return new object[] { int.Parse(w[0]), Table(w.Length > 1 ? w[1] : "") };
+        }
+
+        static Hashtable Table(string text)
+        {
             Hashtable data = new Hashtable();
-            for (int i = 1; i < w.Length; i++)
+            foreach (string item in Items(text, ' '))
             {
-                string[] kv = w[i].Split(new[] { '=' }, 2);
-                string v = kv.Length > 1 ? kv[1] : "";
-                int n; float f; bool b; byte k;
-                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f
-                    : bool.TryParse(v, out b) ? (object)b : v;
+                string[] kv = item.Split(new[] { '=' }, 2);
+                byte k;
+                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = Value(kv.Length > 1 ? kv[1] : "");
             }
-            return new object[] { int.Parse(w[0]), data };
+            return data;
+        }
+
+        static readonly string[] Casts = { "(short)", "(byte)", "(long)", "(double)" };
+        static readonly Type[] CastTypes = { typeof(short), typeof(byte), typeof(long), typeof(double) };
+
+        static object Value(string v)
+        {
+            if (v.StartsWith("{") && v.EndsWith("}")) return Table(v.Substring(1, v.Length - 2));
+            if (v.StartsWith("[") && v.EndsWith("]"))
+            {
+                List<object> items = Items(v.Substring(1, v.Length - 2), ',').ConvertAll(Value);
+                Array a = Array.CreateInstance(items.Count > 0 && items.TrueForAll(o => o.GetType() == items[0].GetType()) ? items[0].GetType() : typeof(object), items.Count);
+                for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i);
+                return a;
+            }
+            for (int i = 0; i < Casts.Length; i++)
+                if (v.StartsWith(Casts[i])) return Convert.ChangeType(v.Substring(Casts[i].Length), CastTypes[i], CultureInfo.InvariantCulture);
+            int n; float f; bool b;
+            return int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : bool.TryParse(v, out b) ? (object)b : v;
+        }
+
+        // The items of a list split at sep outside brackets and braces.
+        static List<string> Items(string text, char sep)
+        {
+            List<string> items = new List<string>();
+            int depth = 0, from = 0;
+            for (int i = 0; i <= text.Length; i++)
+            {
+                char c = i < text.Length ? text[i] : sep;
+                if (c == '[' || c == '{') depth++;
+                else if (c == ']' || c == '}') depth--;
+                else if (c == sep && depth == 0) { if (text.Substring(from, i - from).Trim() != "") items.Add(text.Substring(from, i - from).Trim()); from = i + 1; }
+            }
+            return items;
         }
     }
 }
