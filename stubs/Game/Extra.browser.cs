@@ -18,11 +18,13 @@ public partial class PlayerManager
 
 public partial class PlayerRemote
 {
-    // The remote player's third-person camera, off until a spectator looks through it.
+    // The remote player's third-person camera, behind him and off until a spectator (or his victim) looks through it.
     void Start()
     {
         TPSCamera = new GameObject("TPSCamera").AddComponent<Camera>();
         TPSCamera.transform.SetParent(transform, false);
+        TPSCamera.transform.localPosition = new Vector3(0f, 2f, -4f);
+        TPSCamera.gameObject.AddComponent<global::TPSCamera>();
         TPSCamera.enabled = false;
         CombatPlayer player = GetComponent<CombatPlayer>();
         if (player != null) player.PlayerRemote = this;

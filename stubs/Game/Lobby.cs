@@ -435,6 +435,7 @@ public partial class NetworkManager
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
+        Others(e.get_Code(), e.get_ActorID(), data);
     }
 
     // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.

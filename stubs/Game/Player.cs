@@ -110,6 +110,7 @@ public partial class PlayerManager : MonoBehaviour
                 CCNetcodeRuntime.WarmUp.OnBody(p);
             }
             Hashtable state = e.Value as Hashtable;
+            if (state != null) p.FromState(state);
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
                 p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
@@ -121,7 +122,7 @@ public partial class PlayerManager : MonoBehaviour
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
     // Looks through the given camera (a player's the spectator picked, cku).
-    public void CameraSwitch(Camera camera) { ActiveCamera = camera; }
+    public void CameraSwitch(Camera camera) { if (ActiveCamera != null && ActiveCamera != camera) ActiveCamera.enabled = false; ActiveCamera = camera; if (camera != null) camera.enabled = true; }
 
     public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
 }
@@ -161,7 +162,7 @@ public partial class SoldierController : MonoBehaviour
 public partial class SoldierCamera : MonoBehaviour
 {
     public float yaw, pitch;
-    public void ResetRotation(float y, float p) { yaw = y; pitch = p; }
+    public void ResetRotation(float y, float p) { yaw = y; pitch = p; transform.rotation = Quaternion.Euler(p, y, 0f); }
 }
 
 public partial class cn
@@ -314,7 +315,7 @@ public partial class GameHUD : MonoBehaviour
     public void Play() { PlayerState = a.Spawn; }
     public void ShowCursor() { Cursor.visible = true; }
     public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
-    public void DrawScore() { }
+    public void DrawScore() { DrawBoard(); }
     public void DrawUpTimer() { }
     public void DrawUpTeamScores() { }
     public void DrawPointStates() { }
@@ -597,7 +598,8 @@ public partial class ix
 
 // Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
 // around that moment; cfm holds the states newest first and cfp how many are in it. 003 sizes the buffer, records each
-// step, and in test mode draws the actor at its own pose.
+// step, and in test mode draws the actor at its own pose; 013 sets how far back from each state's age, moves the moment
+// drawn smoothly, may run ahead of the newest state and places the body.
 public partial class NetworkTransformInterpolation : MonoBehaviour
 {
     public CombatPlayer player;
@@ -614,12 +616,13 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
         cfm[0] = new ix { TimeStamp = stamp, Position = position };
         if (cfp < cfm.Length) cfp++;
         cfl = true;
+        CCNetcodeRuntime.Interp.OnSnapshot(this, cfm[0]);
     }
 
     void Update()
     {
         if (cfp == 0 || TimeManager.Instance == null) return;
-        long at = TimeManager.Instance.NetworkTime - cfj - iv.cee;
+        long at = CCNetcodeRuntime.Interp.Cursor(TimeManager.Instance.NetworkTime - cfj - iv.cee, this);
         Stable.Call("CCStableWitness.Capture", "Begin", this);
         if (Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true)) return;
         for (int i = 0; i < cfp; i++)
@@ -628,7 +631,8 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
             Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
             ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
             float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
-            transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
+            if (at > cfm[0].TimeStamp && CCNetcodeRuntime.Interp.Extrapolate(this, at)) break;
+            CCNetcodeRuntime.Interp.Place(transform, lastPosition = Vector3.Lerp(older.Position, newer.Position, t));
             lastPositionTimeStamp = at;
             break;
         }

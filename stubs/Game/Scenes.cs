@@ -75,6 +75,7 @@ public static partial class GameScenes
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         me.Camera = eye.AddComponent<Camera>();
         me.SoldierCamera = eye.AddComponent<SoldierCamera>();
+        eye.AddComponent<AudioListener>();
         PlayerManager.Instance.LocalPlayer = me;
         PlayerManager.Instance.ActiveCamera = me.Camera;
         GameHUD.Instance.PlayerState = GameHUD.a.Waiting;
