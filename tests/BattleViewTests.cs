@@ -132,13 +132,22 @@ namespace Tests
             Assert.DoesNotContain("Voting time left", Host.Program.Run("frames 1"));
         }
 
-        [Fact] // 8: Shift+BackQuote opens 013's console in battle too
-        public void ConsoleOpensInBattle()
+        [Fact] // 8: Shift+BackQuote opens 013's console in battle too, and its DeathFreeCam frees a dead player's camera; the
+               // chat stays shut meanwhile
+        public void ConsoleFreesTheDeadPlayersCamera()
         {
             Joined();
             Host.Program.Run("press LeftShift");
             Host.Program.Run("press BackQuote");
             Assert.Contains("ConsoleWindowTitle", Host.Program.Run("release BackQuote"));
+            Host.Program.Run("release LeftShift");
+            PlayerManager.Instance.LocalPlayer.IsDead = true;
+            Host.Program.Run("frames 2");
+            Camera eye = PlayerManager.Instance.ActiveCamera;
+            Host.Program.Run("type DeathFreeCam");
+            Host.Program.Run("press Return");
+            Assert.False(eye.enabled);
+            Assert.False(bk.IsWrite);
         }
     }
 }

@@ -42,7 +42,7 @@ public partial class bk : MonoBehaviour
 
     void Update()
     {
-        if (!IsWrite && Input.GetKeyDown(KeyCode.Return)) { IsWrite = true; typed = ""; openedFrame = Time.frameCount; }
+        if (!IsWrite && !cy.IsShow && Input.GetKeyDown(KeyCode.Return)) { IsWrite = true; typed = ""; openedFrame = Time.frameCount; }
     }
 
     void OnGUI()
