@@ -8,21 +8,23 @@ using UnityEngine;
 public partial class PlayerManager
 {
     // While the local player is out of play, fire looks through the next player's eyes and jump frees the camera. A
-    // guest's keys go to the battle browser runtime, which handles them; the game's own spectating is not stood in.
+    // guest's keys go to the battle browser runtime, which handles them; another's fire looks through the next player's.
     void Update()
     {
         int action = Input.GetKeyDown(ls.cxw) ? 1 : Input.GetKeyDown(ls.cxl) ? 2 : 0;
-        if (action != 0 && LocalPlayer != null && LocalPlayer.IsDead) DaldaRix.Runtime.TryHandleGuestCameraInput(this, action);
+        if (action != 0 && LocalPlayer != null && LocalPlayer.IsDead && !DaldaRix.Runtime.TryHandleGuestCameraInput(this, action) && action == 1) LookNext();
     }
 }
 
 public partial class PlayerRemote
 {
-    // The remote player's third-person camera, off until a spectator looks through it.
+    // The remote player's third-person camera on its rig over his body, off until a spectator looks through it.
     void Start()
     {
+        Transform rig = new GameObject("TPSRig").transform;
+        rig.SetParent(transform, false);
         TPSCamera = new GameObject("TPSCamera").AddComponent<Camera>();
-        TPSCamera.transform.SetParent(transform, false);
+        TPSCamera.transform.SetParent(rig, false);
         TPSCamera.enabled = false;
         CombatPlayer player = GetComponent<CombatPlayer>();
         if (player != null) player.PlayerRemote = this;

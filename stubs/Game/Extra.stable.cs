@@ -69,7 +69,8 @@ public partial class NetworkTransformInterpolation
     void OnDestroy() { Stable.Call("CCStableWitness.Capture", "Reset", this); }
 }
 
-// The local player's moves go to the server (99) at the room's 20 a second, paced on the fixed step by 003's Profile.
+// The local player's moves go to the server (99) at the room's 20 a second (or 013's shorter interval), paced on the fixed
+// step by 003's Profile, with 013's pose stamp (the camera's pitch, the body's animation phase).
 public partial class PlayerLocal
 {
     long sent;
@@ -77,12 +78,13 @@ public partial class PlayerLocal
     void FixedUpdate()
     {
         long now = TimeManager.Instance == null ? 0 : TimeManager.Instance.NetworkTime;
-        object due = Stable.Call("CCStableWitness.Profile", "SendDue", this, now, sent, 50L);
-        if (due == null ? now - sent <= 50 && sent != 0 : !(bool)due) return;
+        long interval = CCNetcodeRuntime.Net.MoveInterval(50L);
+        object due = Stable.Call("CCStableWitness.Profile", "SendDue", this, now, sent, interval);
+        if (due == null ? now - sent <= interval && sent != 0 : !(bool)due) return;
         sent = now;
         Vector3 p = transform.position;
         if (js.Connection != null && js.Connection.Connected)
-            js.Connection.Peer.Send(99, new Hashtable { { 1, p.x }, { 2, p.y }, { 3, p.z }, { 7, transform.eulerAngles.y } });
+            js.Connection.Peer.Send(99, CCNetcodeRuntime.Pose.Stamp(new Hashtable { { 1, p.x }, { 2, p.y }, { 3, p.z }, { 7, transform.eulerAngles.y } }));
     }
 }
 

@@ -1,0 +1,82 @@
+// Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
+// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
+// watched body (a dead player looks through the next player's camera).
+using System.Collections.Generic;
+using UnityEngine;
+
+// The local fighter's keys: each frame the soldier reads the four move keys (013 cancels opposite ones and stops them
+// under the menu or a ban), ramps its two axes toward them at its axis acceleration, lets 013 settle the axes, and gives
+// the motor its walk direction and its caps: the run speed ahead, 013's strafe speed aside.
+public partial class SoldierController
+{
+    void Update()
+    {
+        CharacterMotor motor = GetComponent<CharacterMotor>();
+        if (motor == null || GetComponent<PlayerLocal>() == null) return;
+        float step = CCNetcodeRuntime.Frame.AxisAccel(customAxisAcceleration);
+        cwt = Mathf.MoveTowards(cwt, Axis(ls.cxk, ls.cxj), step);
+        cwu = Mathf.MoveTowards(cwu, Axis(ls.cxh, ls.cxi), step);
+        CCNetcodeRuntime.Movement.AfterInput(this);
+        motor.movement.maxForwardSpeed = runSpeed;
+        motor.movement.maxSidewaysSpeed = CCNetcodeRuntime.Movement.StrafeSpeed(runSpeed);
+        Vector3 axes = new Vector3(cwt, 0f, cwu);
+        motor.inputMoveDirection = transform.rotation * (axes.sqrMagnitude > 1f ? axes.normalized : axes);
+    }
+
+    static float Axis(KeyCode plus, KeyCode minus)
+    {
+        return (CCNetcodeRuntime.Movement.KeyHeld(plus) ? 1f : 0f) - (CCNetcodeRuntime.Movement.KeyHeld(minus) ? 1f : 0f);
+    }
+}
+
+// The motor: its velocity goes toward the wanted walk (the input direction at its caps, the one ahead through 013's slow)
+// by at most its ground acceleration, or its brake rate where it slows down, each as 013 scales it, a reference frame's
+// share scaled to this frame by 013; on the ground 013 turns it along the surface. The stand-in's scene has no floor,
+// so the motor adds no gravity.
+public partial class CharacterMotor
+{
+    public partial class Movement
+    {
+        public float maxSidewaysSpeed = 6f, maxGroundAcceleration = 100f, maxGroundBrake = 360f;
+        public Vector3 velocity;
+    }
+
+    Vector3 groundNormal = Vector3.up;
+
+    void Update()
+    {
+        Vector3 local = transform.InverseTransformDirection(inputMoveDirection);
+        Vector3 want = transform.TransformDirection(new Vector3(local.x * movement.maxSidewaysSpeed, 0f,
+            local.z * CCNetcodeRuntime.Slow.MaxSpeed(movement.maxForwardSpeed, this)));
+        Vector3 v = movement.velocity;
+        float rate = want.sqrMagnitude >= v.sqrMagnitude ? CCNetcodeRuntime.Ground.Accelerate(movement.maxGroundAcceleration)
+            : CCNetcodeRuntime.Ground.Brake(movement.maxGroundBrake);
+        Vector3 change = want - v;
+        float most = CCNetcodeRuntime.Frame.Scale(rate * CCNetcodeRuntime.Frame.RefDt());
+        v += change.magnitude > most ? change.normalized * most : change;
+        if (grounded) v = CCNetcodeRuntime.Movement.GroundVelocity(this, v, groundNormal);
+        movement.velocity = v;
+        CharacterController cc = GetComponent<CharacterController>();
+        if (cc != null && v != Vector3.zero) cc.Move(v * Time.deltaTime);
+    }
+}
+
+// The spectator: a dead player's fire looks through the next other player's third-person camera; each frame after the
+// bodies have moved the watched camera's rig is put on the watched body, which 013 eases between the server's samples.
+public partial class PlayerManager
+{
+    void LookNext()
+    {
+        List<CombatPlayer> others = new List<CombatPlayer>();
+        foreach (CombatPlayer p in Players.Values) if (p != null && p != LocalPlayer && p.PlayerRemote != null && p.PlayerRemote.TPSCamera != null) others.Add(p);
+        if (others.Count == 0) return;
+        cku = others[(others.IndexOf(cku) + 1) % others.Count];
+        CameraSwitch(cku.PlayerRemote.TPSCamera);
+    }
+
+    void LateUpdate()
+    {
+        if (cku != null && cku != LocalPlayer && ActiveCamera != null && cku.PlayerRemote != null && ActiveCamera == cku.PlayerRemote.TPSCamera)
+            CCNetcodeRuntime.Spectator.Follow(ActiveCamera, cku.transform);
+    }
+}

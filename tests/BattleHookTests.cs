@@ -1,0 +1,69 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using CCNetcodeRuntime;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 013's battle hooks where the game stand-in calls them: the fighter's walk and move sends, the spectator's camera.
+    public class BattleHookTests : Run
+    {
+        // A battle as the host enters it, with 013's settings file beside the data folder; Bootstrap's first start runs again.
+        CombatPlayer Battle(string config = "")
+        {
+            File.WriteAllText(Path.Combine(Dir, Config.FileName), config);
+            typeof(Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Host.Program.Open(StandIn.DataFolder);
+            Host.Program.Run("battle enter");
+            return PlayerManager.Instance.LocalPlayer;
+        }
+
+        static void Do(params string[] lines) { foreach (string line in lines) Host.Program.Run(line); }
+
+        [Fact] // movement: a held key walks the fighter at the run speed ahead, at the server's strafe share aside
+        public void WalkKeysMoveAtTheRunSpeedAheadAndTheStrafeShareAside()
+        {
+            CombatPlayer me = Battle("strafe_speed_percent = 50");
+            Do("press W", "frames 59", "release W", "frames 10");
+            float ahead = me.transform.position.z;
+            Do("press D", "frames 59", "release D", "frames 10");
+            Assert.InRange(ahead, 5.5f, 6.5f);
+            Assert.InRange(me.transform.position.x / ahead, 0.45f, 0.55f);
+        }
+
+        [Fact] // move send: the moves go out at the server's shorter interval, stamped with the camera's pitch
+        public void MovesGoOutAtTheShorterIntervalStampedWithThePitch()
+        {
+            CombatPlayer me = Battle("move_interval_ms = 25");
+            me.Camera.transform.localEulerAngles = new Vector3(10f, 0f, 0f);
+            using (StableTests.RoomServer server = new StableTests.RoomServer())
+            {
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+                Assert.True(server.Pump(() => server.Sent(99).Count > 0));
+                int before = server.Sent(99).Count;
+                StandIn.Frames(60);
+                System.Threading.Thread.Sleep(300);
+                server.Manager.PollEvents();
+                Assert.InRange(server.Sent(99).Count - before, 23, 27);
+                Assert.Equal(10f, Convert.ToSingle(((Hashtable)server.Sent(99)[before][245])[(byte)236]), 3);
+            }
+        }
+
+        [Fact] // spectator: a dead player's fire looks through another's camera, which eases after his body instead of jumping with it
+        public void DeadPlayersFireWatchesAnotherWhoseCameraEasesAfterHisBody()
+        {
+            CombatPlayer me = Battle();
+            PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
+            CombatPlayer him = PlayerManager.Instance.Players[5];
+            me.IsDead = true;
+            Do("press Mouse0", "release Mouse0", "frames 2");
+            Assert.Equal(him.PlayerRemote.TPSCamera, PlayerManager.Instance.ActiveCamera);
+            him.transform.position = new Vector3(1f, 0f, 0f);
+            Do("frames 1");
+            Assert.InRange(him.PlayerRemote.TPSCamera.transform.position.x, 0.05f, 0.5f);
+        }
+    }
+}
