@@ -65,5 +65,39 @@ namespace Tests
             Do("frames 1");
             Assert.InRange(him.PlayerRemote.TPSCamera.transform.position.x, 0.05f, 0.5f);
         }
+
+        // The game server's event through the game's dispatch (013's own peer), the actor in key 777.
+        static void Server(int code, Hashtable data, int actor = 1)
+        {
+            new NEthereal(MainNetworkController.get_Instance(), false).DispatchClientEvent(code, new Hashtable { { 245, data }, { 777, actor } });
+        }
+
+        [Fact] // team pass-through: in a team room a newcomer's grab collider is switched off, in a free-for-all it stays
+        public void NewcomersGrabColliderIsOffInATeamRoomOnly()
+        {
+            Battle();
+            foreach (ii.a mode in new[] { ii.a.DeathMatch, ii.a.TeamDeathMatch })
+            {
+                PlayerManager.Instance.RoomSettings.GameMode = mode;
+                Server(84, new Hashtable { { (byte)99, new Hashtable { { 10 + (int)mode, new Hashtable() } } } });
+                Do("frames 1");
+                Assert.Equal(mode == ii.a.DeathMatch, PlayerManager.Instance.Players[10 + (int)mode].transform.Find("Grab").GetComponent<Collider>().enabled);
+            }
+        }
+
+        [Fact] // zoom: a spawn's live block turns the rifle's zoom on; the aim key then narrows the view by the optics factor
+        public void SpawnBlockLetsTheRifleZoomAtTheOpticsFactor()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 1;
+            me.ShotController.ei[2] = new cn { Index = 2, Type = mm.Rifle, WeaponID = 3 };
+            me.ShotController.SetWeapon(2);
+            Do("press Mouse1", "release Mouse1");
+            Assert.Equal(60f, me.Camera.fieldOfView);
+            Server(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 }, { (byte)100, 100 },
+                { (byte)109, new Hashtable { { 2, new Hashtable { { (byte)80, 3 }, { (byte)88, (byte)1 } } } } } });
+            Do("press Mouse1", "release Mouse1");
+            Assert.Equal(30f, me.Camera.fieldOfView);
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
-// watched body (a dead player looks through the next player's camera).
+// watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -78,5 +78,31 @@ public partial class PlayerManager
     {
         if (cku != null && cku != LocalPlayer && ActiveCamera != null && cku.PlayerRemote != null && ActiveCamera == cku.PlayerRemote.TPSCamera)
             CCNetcodeRuntime.Spectator.Follow(ActiveCamera, cku.transform);
+    }
+}
+
+// A remote body's grab collider, out of the shots' way (Ignore Raycast): 013 switches it off while the room's mode lets
+// teammates pass through each other.
+public partial class PlayerManager
+{
+    static void Grab(GameObject body)
+    {
+        GameObject grab = new GameObject("Grab");
+        grab.layer = 2;
+        grab.transform.SetParent(body.transform, false);
+        CCNetcodeRuntime.Teams.Body(grab.AddComponent<CapsuleCollider>(), true);
+    }
+}
+
+// The aim key zooms where the weapon may (a sniper's optics in stock, else as its block's zoom mode says to 013) and
+// narrows the view by the weapon's optics factor (013's where the block turns zoom on).
+public partial class ShotController
+{
+    void Aim()
+    {
+        bool stock = CurrentWeapon.Type == mm.Sniper;
+        Zoom = !Zoom && CCNetcodeRuntime.Zoom.Allowed(stock, CurrentWeapon);
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        if (me != null && me.Camera != null) me.Camera.fieldOfView = Zoom ? 60f * CCNetcodeRuntime.Zoom.Factor(stock ? 0.25f : 1f, CurrentWeapon) : 60f;
     }
 }

@@ -23,11 +23,12 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // The fire key shoots; the reload key reloads the weapon in hand.
+    // The fire key shoots, the aim key zooms; the reload key reloads the weapon in hand.
     void Update()
     {
         if (CurrentWeapon == null) return;
         if (Input.GetKeyDown(ls.cxw)) DoShot();
+        if (Input.GetKeyDown(ls.bbj)) Aim();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
         Reload(CurrentWeapon);

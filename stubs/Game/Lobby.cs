@@ -421,7 +421,7 @@ public partial class NetworkManager
     // player's shot and 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
     // state for the local fighter (with the settings of the room joined, its actor id, its loadout, the others; then 013
     // warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005), and playing.
+    // given the live balance the spawn carries (005, and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -474,6 +474,7 @@ public partial class NetworkManager
     {
         CCWeaponTransportRuntime.Runtime.UpdatePersistentEnhancers(me, data);
         CCNetcodeRuntime.Ragdoll.OnSpawn(me);
+        CCNetcodeRuntime.Zoom.ReadLive(data[(byte)109] as IDictionary);
         Hashtable at = (Hashtable)data[(byte)237];
         me.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
         me.Team = Convert.ToInt16(data[(byte)239]);

@@ -89,7 +89,7 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
-    // goes to 013's warm-up.
+    // goes to 013's warm-up and gets its grab collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -108,6 +108,7 @@ public partial class PlayerManager : MonoBehaviour
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
                 CCNetcodeRuntime.WarmUp.OnBody(p);
+                Grab(body);
             }
             Hashtable state = e.Value as Hashtable;
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
