@@ -99,5 +99,35 @@ namespace Tests
             Do("press Mouse1", "release Mouse1");
             Assert.Equal(30f, me.Camera.fieldOfView);
         }
+
+        // The fighter's loadout: a weapon in each of the given slots, the first one in hand.
+        static CombatPlayer Armed(CombatPlayer me, params int[] slots)
+        {
+            foreach (int slot in slots) me.ShotController.ei[slot] = new cn { Index = slot, Type = mm.Rifle, WeaponID = slot };
+            me.ShotController.SetWeapon(slots[0]);
+            return me;
+        }
+
+        [Fact] // wheel: the wheel steps in whole notches: a notch takes the next weapon, half a notch none, the second half the next
+        public void WheelStepsInWholeNotches()
+        {
+            CombatPlayer me = Armed(Battle(), 1, 2, 3);
+            Do("scroll 1", "frames 5");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+            Do("scroll 0.5", "frames 1");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+            Do("scroll 0.5", "frames 5");
+            Assert.Equal(3, me.ShotController.CurrentWeapon.Index);
+        }
+
+        [Fact] // empty weapon: the shot that fires the last round takes the next weapon into the hand
+        public void LastRoundTakesTheNextWeapon()
+        {
+            CombatPlayer me = Armed(Battle(), 1, 2);
+            me.ShotController.CurrentWeapon.LoadedAmmo = 1;
+            me.ShotController.CurrentWeapon.AmmoReserve = 0;
+            Do("press Mouse0", "release Mouse0");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+        }
     }
 }

@@ -1,6 +1,8 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
-// watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key.
+// watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
+// weapon switch by wheel and after the last round.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -104,5 +106,35 @@ public partial class ShotController
         Zoom = !Zoom && CCNetcodeRuntime.Zoom.Allowed(stock, CurrentWeapon);
         CombatPlayer me = GetComponent<CombatPlayer>();
         if (me != null && me.Camera != null) me.Camera.fieldOfView = Zoom ? 60f * CCNetcodeRuntime.Zoom.Factor(stock ? 0.25f : 1f, CurrentWeapon) : 60f;
+    }
+}
+
+// The weapons turned over: the wheel's steps (013 counts them in whole notches) take the next or the previous weapon of
+// the loadout; a shot that empties the weapon in hand (clip and reserve) has 013 take the next one while it is still held.
+public partial class ShotController
+{
+    void WheelSwitch()
+    {
+        float step = CCNetcodeRuntime.Wheel.Axis("Mouse ScrollWheel");
+        if (step > 0f) SetNextWeapon();
+        else if (step < 0f) SetPreviousWeapon();
+    }
+
+    void Emptied()
+    {
+        if (CurrentWeapon != null && CurrentWeapon.LoadedAmmo == 0 && CurrentWeapon.AmmoReserve == 0) CCNetcodeRuntime.AutoSwitch.Next(this, CurrentWeapon);
+    }
+
+    public void SetNextWeapon() { Turn(1); }
+    public void SetPreviousWeapon() { Turn(-1); }
+
+    void Turn(int way)
+    {
+        int at = ko == null ? (way > 0 ? -1 : 0) : Array.IndexOf(ei, ko);
+        for (int i = 1; i <= ei.Length; i++)
+        {
+            int slot = ((at + way * i) % ei.Length + ei.Length) % ei.Length;
+            if (ei[slot] != null && ei[slot] != ko) { SetWeapon(slot); return; }
+        }
     }
 }

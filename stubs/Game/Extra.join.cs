@@ -23,9 +23,10 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // The fire key shoots, the aim key zooms; the reload key reloads the weapon in hand.
+    // The wheel turns the weapons over; the fire key shoots, the aim key zooms; the reload key reloads the weapon in hand.
     void Update()
     {
+        WheelSwitch();
         if (CurrentWeapon == null) return;
         if (Input.GetKeyDown(ls.cxw)) DoShot();
         if (Input.GetKeyDown(ls.bbj)) Aim();

@@ -166,6 +166,7 @@ namespace Host
                 case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
                 case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
                 case "type": StandIn.Type(rest); StandIn.Frame(); break;
+                case "scroll": StandIn.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); StandIn.Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); StandIn.Frame(); break;

@@ -42,6 +42,8 @@ namespace UnityEngine
         public static void Press(KeyCode key) { Input.Down(key); }
         public static void Release(KeyCode key) { Input.Up(key); }
         public static void Type(string text) { typed += text; Input.typed += text; }
+        // The mouse wheel turns by notches (up positive): the axis "Mouse ScrollWheel" reads 0.1 a notch, the GUI gets a ScrollWheel event.
+        public static void Scroll(float notches) { Input.pendingScroll += notches * 0.1f; }
         public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
         // The window gains or loses focus: Application.isFocused follows, and every live behaviour hears OnApplicationFocus.
         public static void Focus(bool on)

@@ -331,6 +331,7 @@ namespace UnityEngine
                 evs.Add(new Event { type = EventType.MouseDown, mouse = at, clickCount = 1 });
                 evs.Add(new Event { type = EventType.MouseUp, mouse = at, clickCount = 1 });
             }
+            if (Input.scroll != 0) evs.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, -Input.scroll * 30f) });
             evs.Add(new Event { type = EventType.Repaint });
             EventModifiers mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
                 | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)

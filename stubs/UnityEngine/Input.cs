@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: keyboard and mouse input (KeyCode, Input, Cursor), fed by the host through StandIn.Press/Release/Type/Click.
+// Stands in for the Unity engine: keyboard and mouse input (KeyCode, Input, Cursor), fed by the host through StandIn.Press/Release/Type/Click/Scroll.
 using System;
 using System.Collections.Generic;
 
@@ -34,8 +34,9 @@ namespace UnityEngine
         internal static List<KeyCode> pendingUp = new List<KeyCode>();
         internal static void Up(KeyCode k) { if (held.Remove(k)) { up.Add(k); pendingUp.Add(k); } }
         internal static void Clear() { held.Clear(); down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); typed = frameTyped = ""; }
-        internal static void BeginFrame() { frameTyped = typed; typed = ""; if (StandIn.click != null) { down.Add(KeyCode.Mouse0); up.Add(KeyCode.Mouse0); } }
-        internal static void EndFrame() { down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); frameTyped = ""; }
+        internal static float pendingScroll, scroll;
+        internal static void BeginFrame() { frameTyped = typed; typed = ""; scroll = pendingScroll; pendingScroll = 0; if (StandIn.click != null) { down.Add(KeyCode.Mouse0); up.Add(KeyCode.Mouse0); } }
+        internal static void EndFrame() { scroll = 0; down.Clear(); up.Clear(); pendingDown.Clear(); pendingUp.Clear(); frameTyped = ""; }
         static KeyCode Code(string name)
         {
             name = name.Trim();
@@ -65,6 +66,7 @@ namespace UnityEngine
             {
                 case "Horizontal": return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0);
                 case "Vertical": return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0);
+                case "Mouse ScrollWheel": return scroll;
                 default: return 0;
             }
         }
