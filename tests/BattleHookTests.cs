@@ -129,5 +129,15 @@ namespace Tests
             Do("press Mouse0", "release Mouse0");
             Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
         }
+
+        [Fact] // electric slow: while the server's slow holds, the fighter walks ahead at its share of the run speed
+        public void ElectricSlowHoldsTheWalkToItsShare()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 3;
+            Slow.OnImpact(new Hashtable { { (byte)94, 3 }, { (byte)70, 40 }, { (byte)71, 5000 } });
+            Do("press W", "frames 59", "release W", "frames 10");
+            Assert.InRange(me.transform.position.z, 3.3f, 3.9f);
+        }
     }
 }
