@@ -139,5 +139,16 @@ namespace Tests
             Do("press W", "frames 59", "release W", "frames 10");
             Assert.InRange(me.transform.position.z, 3.3f, 3.9f);
         }
+
+        [Fact] // explosion: a grenade that lands blows with its smoke cloud thinned by 013
+        public void LandedGrenadeBlowsWithItsSmokeThinned()
+        {
+            CombatPlayer me = Battle();
+            me.ShotController.ei[5] = new cn { Index = 5, Type = mm.GrenadeExplosion };
+            me.ShotController.SetWeapon(5);
+            typeof(ShotController).GetMethod("DoLaunch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(me.ShotController, null);
+            Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<ParticleEmitter>() != null));
+            Assert.Equal(0.055f, UnityEngine.Object.FindObjectOfType<ParticleEmitter>().maxSize, 4);
+        }
     }
 }

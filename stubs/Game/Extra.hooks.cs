@@ -1,7 +1,7 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round.
+// weapon switch by wheel and after the last round, a launcher round's explosion.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -136,5 +136,33 @@ public partial class ShotController
             int slot = ((at + way * i) % ei.Length + ei.Length) % ei.Length;
             if (ei[slot] != null && ei[slot] != ko) { SetWeapon(slot); return; }
         }
+    }
+}
+
+// A launcher round that blows shows its landing there (EffectManager.launcherEffect): the explosion (blank art: its smoke
+// cloud), which 013 thins for the grenade and bomb launchers, and its push on the bodies around (013's ragdoll).
+public partial class RocketTracer
+{
+    void Landed(Vector3 position)
+    {
+        if (rocketShot == null || EffectManager.Instance == null) return;
+        rocketShot.Origin = position;
+        EffectManager.Instance.launcherEffect(rocketShot, launchingPlayer, null, isOwner);
+    }
+}
+
+public partial class EffectManager
+{
+    void Explosion(lb shot, CombatPlayer owner)
+    {
+        GameObject explosion = new GameObject("Explo(Clone)"), smoke = new GameObject("Smoke");
+        explosion.transform.position = shot.Origin;
+        smoke.transform.SetParent(explosion.transform, false);
+        smoke.AddComponent<ParticleRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Alpha Blended")) { name = "Smoke" };
+        smoke.AddComponent<ParticleEmitter>();
+        smoke.AddComponent<ParticleAnimator>();
+        CCNetcodeRuntime.Smoke.OnExplosion(explosion, (int)shot.WeaponType);
+        CCNetcodeRuntime.Ragdoll.OnBlast(shot, owner);
+        UnityEngine.Object.Destroy(explosion, 3f);
     }
 }

@@ -183,12 +183,13 @@ public partial class EffectManager
 {
     public readonly List<Vector3> Blasts = new List<Vector3>();
 
-    // A launcher shot's blast where it lands, with its hit sounds; the server's echo of one the local player already saw is
-    // not shown again.
+    // A launcher shot's blast where it lands, its explosion and its hit sounds; the server's echo of one the local player
+    // already saw is not shown again.
     public void launcherEffect(lb shot, CombatPlayer owner, CombatPlayer affected, bool local)
     {
         if (CCProjectilePredictionRuntime.Runtime.ShouldSuppressEcho(shot, owner)) return;
         Blasts.Add(shot.Origin);
+        Explosion(shot, owner);
         Struck(shot, owner, affected);
     }
 }

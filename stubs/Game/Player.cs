@@ -503,7 +503,7 @@ public partial class RocketTracer : MonoBehaviour
 
     public void Launch(lb shot) { Launch(shot, null, false, 0f); }
 
-    public void Blow(Vector3 position) { Destroy(); }
+    public void Blow(Vector3 position) { Landed(position); Destroy(); }
 
     public virtual void gva() { Destroy(); }
 
