@@ -89,7 +89,7 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
-    // goes to 013's warm-up.
+    // goes to 013's warm-up and gets its grab collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -108,6 +108,7 @@ public partial class PlayerManager : MonoBehaviour
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
                 CCNetcodeRuntime.WarmUp.OnBody(p);
+                Grab(body);
             }
             Hashtable state = e.Value as Hashtable;
             if (state != null) p.FromState(state);
@@ -218,7 +219,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }
@@ -503,7 +504,7 @@ public partial class RocketTracer : MonoBehaviour
 
     public void Launch(lb shot) { Launch(shot, null, false, 0f); }
 
-    public void Blow(Vector3 position) { Destroy(); }
+    public void Blow(Vector3 position) { Landed(position); Destroy(); }
 
     public virtual void gva() { Destroy(); }
 
