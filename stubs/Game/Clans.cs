@@ -178,7 +178,7 @@ public partial class cf
                 Instance.pt[clan.ClanID] = clan;
             }
             if (n["pages"] != null) MaxPage = Mathf.Max(1, n["pages"].AsInt);
-        });
+        }, delegate(string error) { IsSearchInProgess = false; });
     }
 
     public static void View(int clanId)
@@ -197,7 +197,8 @@ public partial class cf
     public static void BuyRequests()
     {
         BuyRequestInProgress = true;
-        WebCall.Get(mp.CLAN_BUY_REQUEST_URL, delegate(string body) { BuyRequestInProgress = false; ClanUsedRequest = 0; });
+        WebCall.Get(mp.CLAN_BUY_REQUEST_URL, delegate(string body) { BuyRequestInProgress = false; ClanUsedRequest = 0; },
+            delegate(string error) { BuyRequestInProgress = false; });
     }
 
     public static void Create(string name, string tag, bx arm)

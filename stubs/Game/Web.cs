@@ -112,9 +112,12 @@ public partial class Ajax : MonoBehaviour
 
 public static partial class WebCall
 {
-    internal static void Get(string url, Action<string> done)
+    internal static void Get(string url, Action<string> done, Action<string> failed = null)
     {
-        Ajax.Request(url, delegate(object text, x request) { if (done != null) done(text as string); });
+        x call = new x(url);
+        call.OnComplete += delegate(object text, x request) { if (done != null) done(text as string); };
+        call.OnFail += delegate(object error, x request) { if (failed != null) failed(error as string); };
+        Ajax.Request(call);
     }
 
     public static void Init() { }
