@@ -21,6 +21,32 @@ namespace Tests
             });
         }
 
+        [Fact] // 013-top J6: a player in no clan opens the create-clan form from the clan page, and goes back
+        public void TheCreateClanFormOpensByClick()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("click " + MenuStrings.ClanText);
+                Host.Program.Run("click CreateClan");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "btn_CreateClan_btnCreateClan_Label");
+                Host.Program.Run("click Back");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "CreateClan");
+            });
+        }
+
+        [Fact] // 013-top J7/J9: the headquarters' sub-tabs open the abilities shop and the workshop
+        public void TheHeadquartersSubTabsOpenByClick()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("click " + MenuStrings.HeadquartersText);
+                Host.Program.Run("click AlSoldier");
+                Assert.Contains(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
+                Host.Program.Run("click Weapon");
+                Assert.DoesNotContain(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
+            });
+        }
+
         // The menu on the web server stand-in; after the test, the home tab.
         void InMenu(Action test)
         {
@@ -34,7 +60,7 @@ namespace Tests
                 Host.Program.Run("frames 3");
                 test();
             }
-            finally { ip.MainMenuSelect = ip.a.Home; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
         }
     }
 }

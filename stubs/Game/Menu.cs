@@ -259,8 +259,12 @@ public static partial class GUIInventory
 {
     public static bool IsInit = true;
 
+    // The headquarters' sub-tabs, one button each, above the page of the one chosen.
     public static void OnGUI()
     {
+        GUILayout.BeginHorizontal();
+        foreach (ip.b tab in System.Enum.GetValues(typeof(ip.b))) if (GUILayout.Button(LanguageManager.GetText(tab.ToString()))) ip.HeadquaterMenuSelect = tab;
+        GUILayout.EndHorizontal();
         if (ip.HeadquaterMenuSelect == ip.b.AlSoldier) GUIWorkshop.OnGUI();
         else if (ip.HeadquaterMenuSelect == ip.b.AlShooter) GUIAbility.OnGUI();
         else { GUILayout.Label(LanguageManager.GetText("Headquarters")); Owned(); }
@@ -271,9 +275,18 @@ public static partial class GUIClan
 {
     public static void OnGUI()
     {
-        if (ip.ClanMenuSelect == ip.e.MenuClanCreate) GUICreateClan.OnGUI();
+        // A player in no clan finds the create form under the list; the form leads back to it.
+        if (ip.ClanMenuSelect == ip.e.MenuClanCreate)
+        {
+            GUICreateClan.OnGUI();
+            if (GUILayout.Button(LanguageManager.GetText("Back"))) ip.ClanMenuSelect = ip.e.MenuClanHall;
+        }
         else if (ip.ClanMenuSelect == ip.e.MenuClanHall && cf.SelectedClan != null) GUIClanHall.OnGUI();
-        else GUIClanList.OnGUI();
+        else
+        {
+            GUIClanList.OnGUI();
+            if (ie.Clan == null && GUILayout.Button(LanguageManager.GetText("CreateClan"))) ip.ClanMenuSelect = ip.e.MenuClanCreate;
+        }
     }
 }
 public static partial class GUIFriends
