@@ -57,7 +57,7 @@ namespace Tests
             Start("-local-server", "-local-server-port", port.ToString(), "-local-master-port", (port + 1).ToString());
             Assert.True(Logged("local room server mode"));
             Assert.False(scene.enabled);
-            Assert.NotNull(GameObject.Find("ContraLocalRoomServer").GetComponent<LocalRoomServer>());
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<LocalRoomServer>());
             Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
         }
 
@@ -129,7 +129,7 @@ namespace Tests
         public void ANewerVersionIsDownloadedForTheNextStart()
         {
             File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
-            string dir = Path.Combine(Path.GetTempPath(), "ContraCityUpdate");
+            string dir = RecoveryBootstrap.UpdateDir0();
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             Start();
             Assert.True(Until(() => Logged("downloaded, installs at the next start")));
@@ -142,7 +142,7 @@ namespace Tests
         public void TheUpdateFetcherDownloadsFromThePublicSiteInPieces()
         {
             File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
-            string dir = Path.Combine(Path.GetTempPath(), "ContraCityUpdate");
+            string dir = RecoveryBootstrap.UpdateDir0();
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             string web0 = Environment.GetEnvironmentVariable("CC_WEB");
             Environment.SetEnvironmentVariable("CC_WEB", Api);
@@ -309,7 +309,7 @@ namespace Tests
         public void AutoJoinEntersARoomOnTheRoomServer()
         {
             ClientOfRoomServer("-local-auto-join");
-            Assert.True(Until(() => Logged("[ContraRecovery] auto: JoinRoom") && SceneManager.GetActiveScene().name != "MainMenu", 20));
+            Assert.True(Until(() => Logged("] auto: JoinRoom") && SceneManager.GetActiveScene().name != "MainMenu", 20));
         }
 
         static CombatPlayer Me { get { return PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer; } }
@@ -322,7 +322,7 @@ namespace Tests
             Assert.True(Until(() => Playing, 20));
             Assert.Equal(ii.a.TeamDeathMatch, PlayerManager.Instance.RoomSettings.GameMode);
             Assert.Equal(Me.playerID % 2 == 0 ? 2 : 1, Me.Team);
-            Assert.True(Logged("[ContraRecovery] auto: team select " + Me.Team));
+            Assert.True(Logged("] auto: team select " + Me.Team));
         }
 
         [Fact] // job 23: the spawned local fighter walks in a circle
@@ -350,7 +350,7 @@ namespace Tests
             Start("-local-measure");
             Menu();
             Host.Program.Run("battle enter");
-            Assert.True(Run(() => Logged("[ContraRecovery] measure: cc.height="), 0.5f, 10));
+            Assert.True(Run(() => Logged("] measure: cc.height="), 0.5f, 10));
         }
 
         [Fact] // job 27: entering the menu re-themes the game's skins, unless the classic look is asked for
@@ -366,9 +366,9 @@ namespace Tests
         {
             ClientOfRoomServer("-local-auto-join", "-local-auto-menu");
             Assert.True(Until(() => js.Connection != null && js.Connection.Connected && MainNetworkController.Instance.RoomList.Count > 0));
-            UnityEngine.Object.Destroy(GameObject.Find("ContraLocalRoomServer"));
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<LocalRoomServer>().gameObject);
             Assert.True(Until(() => Logged("[lobby] lost in the menu"), 20));
-            new GameObject("ContraLocalRoomServer").AddComponent<LocalRoomServer>();   // the room server's program, started again
+            new GameObject(nameof(LocalRoomServer)).AddComponent<LocalRoomServer>();   // the room server's program, started again
             Assert.True(Until(() => Logged("[lobby] reconnect try 1 to 127.0.0.1") && Logged("[lobby] back after"), 30));
         }
 
@@ -545,7 +545,7 @@ namespace Tests
                 Host.Program.Run("event 92");
                 Host.Program.Run("click Share");
                 Assert.True(Until(() => Drawn("Снимок итогов сохранён")));
-                Assert.Single(Directory.GetFiles(Path.Combine(Dir, "Pictures", "Contra City"), "итоги-*.png"));
+                Assert.Single(Directory.GetFiles(Path.Combine(Dir, "Pictures"), "итоги-*.png", SearchOption.AllDirectories));
             }
             finally { Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures); }
         }

@@ -450,9 +450,9 @@ namespace Tests
                 Assert.True(Until(() => PlayerManager.Instance != null));
                 js first = js.Connection;
                 Do("event 82 1=-16 3=server-restart-resume");
-                UnityEngine.Object.Destroy(GameObject.Find("ContraLocalRoomServer"));   // the master restarts
+                UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<LocalRoomServer>().gameObject);   // the master restarts
                 Do("frames 1");
-                UnityEngine.Object.DontDestroyOnLoad(new GameObject("ContraLocalRoomServer").AddComponent<LocalRoomServer>().gameObject);
+                UnityEngine.Object.DontDestroyOnLoad(new GameObject(nameof(LocalRoomServer)).AddComponent<LocalRoomServer>().gameObject);
                 Assert.True(Until(() => Said("[CCNetcode] resume: back in"), 30));
                 Assert.NotSame(first, js.Connection);
                 Assert.Equal(room, MainNetworkController.Instance.JoinedRoom);

@@ -106,7 +106,7 @@ namespace Tests
                 "-local-server-log", Path.Combine(rs, "server.log") };
             a.AddRange(extra);
             typeof(LocalRoomServer).Assembly.GetType("RecoveryBootstrap").GetField("argsCache", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, a.ToArray());
-            host = new GameObject("ContraLocalRoomServer");
+            host = new GameObject(nameof(LocalRoomServer));
             host.AddComponent<LocalRoomServer>();
             Assert.True(Pump(() => Text(Path.Combine(rs, "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
         }
