@@ -213,7 +213,14 @@ public partial class cf
         });
     }
 
-    public static void OnServerRequest(Hashtable data) { }
+    // A clan request settled on the master link (209: 0 its kind, 1 the clan): the clan's sent request is no longer
+    // pending, and the player's account and the clan list are read again.
+    public static void OnServerRequest(Hashtable data)
+    {
+        LocalInvites.Remove(System.Convert.ToInt32(data[1]));
+        ie.RefreshLite();
+        RefreshLite();
+    }
 
     // A clan's answer (its page or a reload after joining): the clan becomes the one shown, takes its row's place in
     // the list shown, and becomes the player's own when the player is in it.

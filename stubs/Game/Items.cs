@@ -31,9 +31,7 @@ public partial class mj : bo
 {
     public int WeaponID;
     public string SystemName = "";
-    public string Name = "";
     public int WeaponSlot;
-    public Texture2D Ico;
     public bool IsUpgrade, IsDefault;
     public mj Upgrade;
     public string UpgradeTxt = "";
@@ -221,7 +219,11 @@ public partial class bo
     public string ccAdminName, ccAdminDesc, ccAdminDescAdditional;
     public bool IsBuyed;
     public ItemCost Shop_Cost = new ItemCost();
+    public string Name = "";
+    public Texture2D Ico;   // the item's picture; missing art is a blank placeholder
 
+    public string get_Name() { return Name; }
+    public Texture2D get_Ico() { return Ico ?? (Ico = new Texture2D(2, 2)); }
     public bool get_IsBuyed() { return IsBuyed; }
     public void set_IsBuyed(bool value) { IsBuyed = value; }
     public ItemCost get_Shop_Cost() { return Shop_Cost; }

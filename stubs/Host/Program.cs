@@ -25,6 +25,7 @@ namespace Host
             new[] { "open", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
+            new[] { "menu", "CCVoice.Runtime", "CCVoice.Runtime", "Stop" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },

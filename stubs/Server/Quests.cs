@@ -91,7 +91,7 @@ namespace Server
         {
             return new JsonObject { ["slot"] = t.Slot, ["revision"] = t.Revision, ["goal"] = t.Goal, ["progress"] = t.Progress,
                 ["reward_kb"] = t.Kb, ["reward_xp"] = t.Xp, ["id"] = t.Id, ["title"] = t.Title, ["description"] = t.Text,
-                ["metric"] = t.Metric, ["reward_item"] = "", ["reward_item_ref"] = "", ["bonus_item"] = "", ["bonus_item_ref"] = "",
+                ["metric"] = t.Metric, ["reward_item"] = t.Slot == 2 ? "Оружие на 7 дней" : "", ["reward_item_ref"] = t.Slot == 2 ? "1:5:0" : "", ["bonus_item"] = "", ["bonus_item_ref"] = "",
                 ["done"] = t.Complete, ["claimed"] = t.Claimed };
         }
 
@@ -149,7 +149,7 @@ namespace Server
                     if (action == "claim")
                     {
                         if (!q.Complete) return "not_completed";
-                        if (!q.Claimed) { q.Claimed = true; Pay(a, q.Kb, q.Xp); }
+                        if (!q.Claimed) { q.Claimed = true; Pay(a, q.Kb, q.Xp); if (slot == 2) Grant(a, 1, 5, State.Now + 7 * 86400L); }
                         return null;
                     }
                     if (q.Complete) return "completed_task";

@@ -57,8 +57,12 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Resize(int width, int height) { w = width; h = height; px = new Color32[width * height]; encoded = null; return true; }
         public bool Resize(int width, int height, TextureFormat f, bool mip) { format = f; return Resize(width, height); }
-        public void ReadPixels(Rect r, int x, int y) { }
-        public void ReadPixels(Rect r, int x, int y, bool mip) { }
+        public void ReadPixels(Rect r, int x, int y)
+        {
+            Texture2D s = RenderTexture.active == null ? null : RenderTexture.active.shown;   // what was blitted there
+            if (s != null) for (int j = 0; j < (int)r.height; j++) for (int i = 0; i < (int)r.width; i++) SetPixel(x + i, y + j, s.GetPixel((int)r.x + i, (int)r.y + j));
+        }
+        public void ReadPixels(Rect r, int x, int y, bool mip) { ReadPixels(r, x, y); }
         public void LoadRawTextureData(IntPtr data, int size) { byte[] d = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, d, 0, size); LoadRawTextureData(d); }
         public void LoadRawTextureData(byte[] d) { for (int i = 0; i < px.Length && i * 4 + 3 < d.Length; i++) px[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]); encoded = null; }
         public bool LoadImage(byte[] data) { return LoadImage(data, false); }
@@ -172,6 +176,7 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
+        internal Texture2D shown;
         public RenderTexture(int width, int height, int depth) { w = width; h = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat f) : this(width, height, depth) { }
         public static RenderTexture active { get; set; }

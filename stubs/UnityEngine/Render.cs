@@ -95,7 +95,7 @@ namespace UnityEngine
 
     public static partial class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest) { if (dest != null) dest.shown = source is RenderTexture ? ((RenderTexture)source).shown : source as Texture2D; }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
         public static void Blit(Texture source, Material mat) { }
