@@ -64,7 +64,6 @@ public partial class NetworkManager
         if (row == null) PlayerManager.GameScore.Rows[p.AuthID] = row = new kq { UserID = p.AuthID, TeamNum = p.Team };
         return row;
     }
-
 }
 
 public partial class kq
