@@ -23,12 +23,15 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // The fire key shoots; the reload key reloads the weapon in hand.
+    // The wheel turns the weapons over, the taunt keys taunt; the fire key shoots, the aim key zooms (neither while the chat or a
+    // menu holds the cursor); the reload key reloads the weapon in hand.
     void Update()
     {
+        WheelSwitch();
         Taunts();
         if (CurrentWeapon == null) return;
         if (Input.GetKeyDown(ls.cxw) && !CCTabAimRelease.ShouldBlockWeapon()) DoShot();
+        if (Input.GetKeyDown(ls.bbj) && !CCTabAimRelease.ShouldBlockWeapon()) Aim();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
         Reload(CurrentWeapon);
@@ -183,12 +186,13 @@ public partial class EffectManager
 {
     public readonly List<Vector3> Blasts = new List<Vector3>();
 
-    // A launcher shot's blast where it lands, with its hit sounds; the server's echo of one the local player already saw is
-    // not shown again.
+    // A launcher shot's blast where it lands, its explosion and its hit sounds; the server's echo of one the local player
+    // already saw is not shown again.
     public void launcherEffect(lb shot, CombatPlayer owner, CombatPlayer affected, bool local)
     {
         if (CCProjectilePredictionRuntime.Runtime.ShouldSuppressEcho(shot, owner)) return;
         Blasts.Add(shot.Origin);
+        Explosion(shot, owner);
         Struck(shot, owner, affected);
     }
 }

@@ -65,15 +65,6 @@ public partial class NetworkManager
         if (row == null) PlayerManager.GameScore.Rows[p.AuthID] = row = new kq { UserID = p.AuthID, TeamNum = p.Team };
         return row;
     }
-
-    // Another player's state: his name, account (96: 242, 241) and team (239).
-    internal static void Profile(CombatPlayer p, Hashtable state)
-    {
-        Hashtable profile = state == null ? null : state[(byte)96] as Hashtable;
-        if (profile != null && profile[(byte)242] is string) p.Name = (string)profile[(byte)242];
-        if (profile != null && profile.ContainsKey((byte)241)) p.AuthID = Convert.ToInt32(profile[(byte)241]);
-        if (state != null && state.ContainsKey((byte)239)) p.Team = Convert.ToInt16(state[(byte)239]);
-    }
 }
 
 public partial class kq

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -25,6 +26,7 @@ namespace Host
             new[] { "open", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
+            new[] { "menu", "CCVoice.Runtime", "CCVoice.Runtime", "Stop" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },
@@ -161,17 +163,18 @@ namespace Host
             string rest = w.Length > 1 ? w[1] : "";
             switch (w[0])
             {
-                case "frames": StandIn.Frames(int.Parse(rest)); break;
-                case "click": StandIn.Click(rest); StandIn.Frame(); break;
-                case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
-                case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); StandIn.Frame(); break;
-                case "type": StandIn.Type(rest); StandIn.Frame(); break;
+                case "frames": for (int n = int.Parse(rest); n > 0; n--) Frame(); break;
+                case "click": StandIn.Click(rest); Frame(); break;
+                case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
+                case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
+                case "type": StandIn.Type(rest); Frame(); break;
+                case "scroll": StandIn.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
-                    Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); StandIn.Frame(); break;
-                case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); StandIn.Frame(); break;
-                case "event": Call("event", Event(rest)); StandIn.Frame(); break;
-                case "focus": StandIn.Focus(rest != "off"); StandIn.Frame(); break;
+                    Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;
+                case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); Frame(); break;
+                case "event": Call("event", Event(rest)); Frame(); break;
+                case "focus": StandIn.Focus(rest != "off"); Frame(); break;
                 case "screen": case "": break;
                 default: return "unknown command: " + w[0] + "\n";
             }
@@ -180,20 +183,71 @@ namespace Host
             return o.ToString();
         }
 
-        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text.
+        // A frame of the engine lasts its 1/60 s of real time (a slower one longer), so a script's frames pass real time and
+        // the network and the parts' clocks see it pass, as a live run's do.
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        static double due;
+
+        static void Frame()
+        {
+            StandIn.Frame();
+            due = Math.Max(due + 1000.0 / 60, clock.Elapsed.TotalMilliseconds);
+            int wait = (int)(due - clock.Elapsed.TotalMilliseconds);
+            if (wait > 0) Thread.Sleep(wait);
+        }
+
+        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text, or typed: (short)N, (byte)N,
+        // (long)N, (double)X; [v,v,...] an array (of its items' one type, else object[]); {key=value ...} a nested table.
         static object[] Event(string text)
         {
-            string[] w = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] w = text.Trim().Split(new[] { ' ' }, 2);
+            return new object[] { int.Parse(w[0]), Table(w.Length > 1 ? w[1] : "") };
+        }
+
+        static Hashtable Table(string text)
+        {
             Hashtable data = new Hashtable();
-            for (int i = 1; i < w.Length; i++)
+            foreach (string item in Items(text, ' '))
             {
-                string[] kv = w[i].Split(new[] { '=' }, 2);
-                string v = kv.Length > 1 ? kv[1] : "";
-                int n; float f; bool b; byte k;
-                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f
-                    : bool.TryParse(v, out b) ? (object)b : v;
+                string[] kv = item.Split(new[] { '=' }, 2);
+                byte k;
+                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = Value(kv.Length > 1 ? kv[1] : "");
             }
-            return new object[] { int.Parse(w[0]), data };
+            return data;
+        }
+
+        static readonly string[] Casts = { "(short)", "(byte)", "(long)", "(double)" };
+        static readonly Type[] CastTypes = { typeof(short), typeof(byte), typeof(long), typeof(double) };
+
+        static object Value(string v)
+        {
+            if (v.StartsWith("{") && v.EndsWith("}")) return Table(v.Substring(1, v.Length - 2));
+            if (v.StartsWith("[") && v.EndsWith("]"))
+            {
+                List<object> items = Items(v.Substring(1, v.Length - 2), ',').ConvertAll(Value);
+                Array a = Array.CreateInstance(items.Count > 0 && items.TrueForAll(o => o.GetType() == items[0].GetType()) ? items[0].GetType() : typeof(object), items.Count);
+                for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i);
+                return a;
+            }
+            for (int i = 0; i < Casts.Length; i++)
+                if (v.StartsWith(Casts[i])) return Convert.ChangeType(v.Substring(Casts[i].Length), CastTypes[i], CultureInfo.InvariantCulture);
+            int n; float f; bool b;
+            return int.TryParse(v, out n) ? n : float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? f : bool.TryParse(v, out b) ? (object)b : v;
+        }
+
+        // The items of a list split at sep outside brackets and braces.
+        static List<string> Items(string text, char sep)
+        {
+            List<string> items = new List<string>();
+            int depth = 0, from = 0;
+            for (int i = 0; i <= text.Length; i++)
+            {
+                char c = i < text.Length ? text[i] : sep;
+                if (c == '[' || c == '{') depth++;
+                else if (c == ']' || c == '}') depth--;
+                else if (c == sep && depth == 0) { if (text.Substring(from, i - from).Trim() != "") items.Add(text.Substring(from, i - from).Trim()); from = i + 1; }
+            }
+            return items;
         }
     }
 }
