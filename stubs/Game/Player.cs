@@ -303,7 +303,7 @@ public partial class GameHUD : MonoBehaviour
     public BattleGUI get_BattleGUI() { return BattleGUI; }
     public void set_PlayerState(a value) { PlayerState = value; }
 
-    void Awake() { Instance = this; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
+    void Awake() { Instance = this; IsShowMenu = ShowSelectTeam = false; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
 
     public void ExitToMenu()
     {
