@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CCNetcodeRuntime;
@@ -33,6 +35,22 @@ namespace Tests
             PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { actor, new Hashtable { { (byte)96, profile }, { (byte)239, (short)-1 } } } } } });
             return PlayerManager.Instance.Players[actor];
         }
+
+
+        // The room's state for the local fighter (84): his loadout (a rifle in slot 1, a pistol in slot 2) and taunt slots.
+        static CombatPlayer Armed()
+        {
+            CombatPlayer me = Battle();
+            Hashtable arms = new Hashtable { { 1, Block(4, "AK47") }, { 2, Block(2, "Glock") } };
+            Server(84, new Hashtable { { (byte)96, new Hashtable { { (byte)94, arms }, { (byte)106, new Dictionary<int, int> { { 0, 5 } } } } } }, 1);
+            return me;
+        }
+
+        static Hashtable Block(byte type, string name) { return new Hashtable { { (byte)98, type }, { (byte)99, name }, { (byte)92, 30 }, { (byte)91, 90 }, { (byte)93, 20000000 } }; }
+
+        static Animation Hands(CombatPlayer me) { return me.ShotController.GetComponentInChildren<WeaponLook>(true).transform.parent.GetComponent<Animation>(); }
+
+        static bool Said(string text) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(text)); }
 
         static bool Drawn(string text) { return StandIn.Screen.Any(d => d.Text == text); }
 
@@ -71,6 +89,101 @@ namespace Tests
             Server(66, new Hashtable { { (byte)239, (short)1 } }, 2);
             Server(66, new Hashtable { { (byte)239, (short)1 } }, 2);
             Assert.Single(bk.Instance.Lines.Cast<ChatLine>().Where(l => l.gh == "Him JoinedTeam1"));
+        }
+
+        [Fact] // 013 J20/J7: the hands made with the loadout get 013's rig guard; a weapon taken in hand plays its draw there
+        public void TheLoadoutsHandsAreGuardedAndTheWheelPlaysTheDraw()
+        {
+            CombatPlayer me = Armed();
+            Assert.StartsWith("rig: container=Hands", Rig.Report());
+            me.ShotController.SetWeapon(1);
+            Host.Program.Run("frames 2");
+            Assert.Equal("WeaponChangeAnimation", Anim.DrawClipOf(Hands(me)));
+            Assert.True(Hands(me).IsPlaying("WeaponChangeAnimation"));
+        }
+
+        [Fact] // 013 B16: the reload key holds the reload clip on the hands while the weapon reloads, and lets it go after
+        public void TheReloadIsHeldOnTheHandsWhileTheWeaponReloads()
+        {
+            CombatPlayer me = Armed();
+            me.ShotController.SetWeapon(1);
+            me.ShotController.CurrentWeapon.LoadedAmmo = 10;
+            Host.Program.Run("press R");
+            Host.Program.Run("frames 30");
+            Assert.True(ReloadDraw.Holding(Hands(me)));
+            Host.Program.Run("frames 120");
+            Assert.False(ReloadDraw.Holding(Hands(me)));
+        }
+
+        [Fact] // 013 B38/J20: the taunt key launches its slot's taunt (the join's slots, which the server's key 15 replaces); the hands come back as a taunt's return
+        public void TheTauntKeyLaunchesItsSlotsTaunt()
+        {
+            CombatPlayer me = Armed();
+            Host.Program.Run("press F1");
+            Host.Program.Run("release F1");
+            Assert.True(Said("taunt 5"));
+            Server(197, new Hashtable { { (byte)15, new[] { 0, 6 } } });
+            Host.Program.Run("frames 150");
+            Assert.True(Said("rig: re-activated cause=taunt"));
+            Host.Program.Run("press F1");
+            Assert.True(Said("taunt 6"));
+        }
+
+        [Fact] // 013 J23: the fire key shoots, but not while the chat holds the cursor
+        public void TheFireKeyIsHeldWhileTheChatIsWritten()
+        {
+            CombatPlayer me = Armed();
+            me.ShotController.SetWeapon(1);
+            Host.Program.Run("press Return");
+            Host.Program.Run("press Mouse0");
+            Host.Program.Run("release Mouse0");
+            Assert.Equal(30, me.ShotController.CurrentWeapon.LoadedAmmo);
+        }
+
+        [Fact] // 013 B2/J32: a moderator's kick window lists the others but not himself, and an instant kick carries the typed reason
+        public void AModeratorsInstantKickCarriesTheTypedReason()
+        {
+            CombatPlayer me = Armed();
+            Other(2, 502, "Him");
+            Server(90, new Hashtable { { (byte)88, new Hashtable { { 1, new Hashtable { { (byte)239, (short)0 } } }, { 2, new Hashtable { { (byte)239, (short)0 } } } } } });
+            Server(197, new Hashtable { { (byte)1, true }, { (byte)3, me.AuthID } });
+            using (StableTests.RoomServer server = new StableTests.RoomServer())
+            {
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+                Assert.True(server.Pump(() => server.Client != null));
+                Host.Program.Run("press Escape");
+                Host.Program.Run("click Kick");
+                Host.Program.Run("frames 1");
+                Assert.Equal("Him", Assert.Single(StandIn.Screen, d => d.Kind == "Toggle").Text);
+                Host.Program.Run("click Him");
+                Host.Program.Run("type cheats");
+                Host.Program.Run("click KickPlayer");
+                Assert.True(server.Pump(() => server.Sent(70).Count > 0));
+                Hashtable kick = (Hashtable)server.Sent(70)[0][245];
+                Assert.Equal(502, Convert.ToInt32(kick[(byte)1]));
+                Assert.Equal("cheats", kick[(byte)13]);
+            }
+        }
+
+        [Fact] // 013 B2: a room with a password asks for it, unless the server lets the moderator pass
+        public void APasswordRoomAsksForItsPasswordUnlessTheModeratorPasses()
+        {
+            using (StableTests.RoomServer server = new StableTests.RoomServer())
+            {
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+                Assert.True(server.Pump(() => server.Client != null));
+                MainNetworkController.Instance.RoomList["Locked"] = new jz { Name = "Locked", IsPassword = true, UserMax = 10 };
+                Host.Program.Run("click FightText");
+                Host.Program.Run("click Locked 0/10");
+                Assert.True(Drawn("Password: Locked"));
+                Host.Program.Run("click Back");
+                Server(197, new Hashtable { { (byte)1, true }, { (byte)11, true } });
+                Host.Program.Run("click Locked 0/10");
+                Assert.True(server.Pump(() => server.Sent(124).Count > 0));
+                Assert.False(Drawn("Password: Locked"));
+            }
         }
     }
 }

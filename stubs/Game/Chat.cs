@@ -24,7 +24,7 @@ public partial class bk : MonoBehaviour
 
     public static bk get_Instance() { return Instance; }
 
-    void Awake() { Instance = this; }
+    void Awake() { Instance = this; IsWrite = false; }
 
     public static void NewMessage(string text)
     {

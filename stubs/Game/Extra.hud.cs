@@ -73,8 +73,9 @@ public partial class PlayerManager
             Hashtable s = e.Value as Hashtable;
             if (p == null || s == null) continue;
             kq was;
+            bool kept = old.TryGetValue(p.AuthID, out was);
             GameScore.Rows[p.AuthID] = new kq { UserID = p.AuthID, Player = p, TeamNum = Convert.ToInt32(s[(byte)239] ?? -1), Kills = Convert.ToInt32(s[(byte)69] ?? 0),
-                Deaths = Convert.ToInt32(s[(byte)68] ?? 0), Point = Convert.ToInt32(s[(byte)67] ?? 0), IsDead = old.TryGetValue(p.AuthID, out was) && was.IsDead };
+                Deaths = Convert.ToInt32(s[(byte)68] ?? 0), Point = Convert.ToInt32(s[(byte)67] ?? 0), IsDead = kept && was.IsDead, cov = kept && was.cov, cou = kept && was.cou };
         }
     }
 

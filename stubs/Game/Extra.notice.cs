@@ -62,7 +62,7 @@ public partial class NetworkManager
     static kq Row(CombatPlayer p)
     {
         kq row = PlayerManager.GameScore[p.AuthID];
-        if (row == null) PlayerManager.GameScore.Rows[p.AuthID] = row = new kq { UserID = p.AuthID, TeamNum = p.Team };
+        if (row == null) PlayerManager.GameScore.Rows[p.AuthID] = row = new kq { UserID = p.AuthID, TeamNum = p.Team, Player = p };
         return row;
     }
 }
@@ -149,4 +149,88 @@ public partial class NetworkManager
 {
     // A taunt, for the others to see (55 the taunt, 45 its kind).
     internal void SendTaunt(int id) { Send(77, new Hashtable { { (byte)55, id }, { (byte)45, 0 } }); }
+
+    // A kick asked of the server (70: the player 1, the reason 9).
+    internal void SendKick(Hashtable request) { Send(70, request); }
+}
+
+public partial class GameHUD
+{
+    bool kicking;
+    int kickPick;
+
+    // The menu's kick button, or its window in the menu's place (true).
+    bool KickMenu()
+    {
+        if (!kicking) { if (GUILayout.Button(LanguageManager.GetText("Kick"))) kicking = true; return false; }
+        KickWindow();
+        return true;
+    }
+
+    // The players one may kick (the board's rows as 013 lets them by, then the others it adds), the reason list (bhx),
+    // 013's reason box for an instant kick and the window's buttons (013's, dead while the list is open).
+    void KickWindow()
+    {
+        List<string> names = new List<string>();
+        List<int> ids = new List<int>();
+        foreach (kq row in PlayerManager.GameScore.Rows.Values)
+        {
+            if (row.Player == null) continue;
+            CCNetcodeRuntime.Perm.KickName(names, row.Player.Name);
+            CCNetcodeRuntime.Perm.KickId(ids, row.UserID);
+        }
+        CCNetcodeRuntime.Perm.KickExtras(names, ids);
+        GUILayout.Label(LanguageManager.GetText("Kick"));
+        for (int i = 0; i < names.Count; i++) if (GUILayout.Toggle(kickPick == ids[i], names[i])) kickPick = ids[i];
+        if (GUILayout.Button(LanguageManager.GetText(bki.ToString()))) bhx.ShowList = !bhx.ShowList;
+        if (bhx.ShowList)
+        {
+            CCNetcodeRuntime.KickUi.ListShown();
+            foreach (KickReason r in Enum.GetValues(typeof(KickReason))) if (GUILayout.Button(LanguageManager.GetText(r.ToString()))) { bki = r; bhx.ShowList = false; }
+        }
+        CCNetcodeRuntime.KickUi.ReasonField((int)bki);
+        if (CCNetcodeRuntime.KickUi.Button(LanguageManager.GetText("KickPlayer"), GUI.skin.button, null) && ids.Contains(kickPick)) Kick(kickPick);
+        if (CCNetcodeRuntime.KickUi.Button(LanguageManager.GetText("Back"), GUI.skin.button, null)) kicking = false;
+    }
+
+    // A guest, or anyone while a vote runs, kicks no one, unless 013 lets this reason pass; the kick carries 013's reason.
+    void Kick(int id)
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if ((voting || me == null || me.IsGuest) && !CCNetcodeRuntime.Perm.Bypass((byte)bki, voting)) { Debug.Log("kick refused: " + (voting ? "a vote runs" : "a guest")); return; }
+        Hashtable request = new Hashtable { { (byte)1, id }, { (byte)9, (byte)bki } };
+        CCNetcodeRuntime.KickUi.Stamp(request);
+        NetworkManager.Instance.SendKick(request);
+        Debug.Log("kick asked: " + id + " " + bki);
+        kicking = false;
+    }
+}
+
+public partial class MainNetworkController
+{
+    internal string Password;
+}
+
+public static partial class GUIRoomList
+{
+    static string locked, password = "";
+
+    // A room with a password asks for it first, unless 013 lets the player pass.
+    static void Join(MainNetworkController mn, string name, jz room)
+    {
+        if (room.IsPassword && CCNetcodeRuntime.Perm.PasswordPrompt(true)) { locked = name; password = ""; return; }
+        mn.Password = null;
+        mn.JoinRoom(name, "", false);
+    }
+
+    // The password asked (true while it is), the room joined with it.
+    static bool PasswordWindow(MainNetworkController mn)
+    {
+        if (locked == null) return false;
+        GUILayout.Label(LanguageManager.GetText("Password") + ": " + locked);
+        password = GUILayout.TextField(password, 32);
+        if (GUILayout.Button(LanguageManager.GetText("Join"))) { mn.Password = password; mn.JoinRoom(locked, "", false); locked = null; }
+        if (GUILayout.Button(LanguageManager.GetText("Back"))) locked = null;
+        return true;
+    }
 }

@@ -334,6 +334,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
         DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
+        if (Password != null) data["password"] = Password;
         js.Connection.JoinRoom(data, null);
     }
 

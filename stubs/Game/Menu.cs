@@ -311,8 +311,8 @@ public static partial class GUIRoomList
         if (Time.frameCount != drawn && Time.frameCount != drawn + 1) DaldaRix.Runtime.NotifyBrowserActivated();
         drawn = Time.frameCount;
         MainNetworkController mn = MainNetworkController.Instance;
-        if (mn == null) return;
+        if (mn == null || PasswordWindow(mn)) return;
         foreach (KeyValuePair<string, jz> room in mn.RoomList)
-            if (GUILayout.Button(room.Key + " " + room.Value.UserOnline + "/" + room.Value.MaxPlayers)) mn.JoinRoom(room.Key, "", false);
+            if (GUILayout.Button(room.Key + " " + room.Value.UserOnline + "/" + room.Value.MaxPlayers)) Join(mn, room.Key, room.Value);
     }
 }

@@ -314,7 +314,7 @@ public partial class GameHUD : MonoBehaviour
     public void CheatMessage() { Debug.Log("cheat message"); }
     public void Play() { PlayerState = a.Spawn; }
     public void ShowCursor() { Cursor.visible = true; }
-    public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
+    public void DrawMenu() { if (IsShowMenu && !KickMenu() && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
     public void DrawScore() { DrawBoard(); }
     public void DrawUpTimer() { }
     public void DrawUpTeamScores() { }
