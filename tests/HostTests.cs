@@ -14,6 +14,7 @@ namespace Tests
 
         void Start(params string[] switches)
         {
+            kt.ServerList.Clear();   // a new program's list
             Host.Program.Open(Data);
             Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
         }

@@ -109,7 +109,7 @@ namespace Tests
                 Host.Program.Run("click " + MenuStrings.HomeText);
                 lobby.Client.Disconnect();
                 Assert.True(Until(() => !js.Connection.Connected));
-                kt.ServerList.Add(kx.crj);
+                kt.ServerList.Insert(0, kx.crj);
                 Host.Program.Run("click " + MenuStrings.QuickPlayText);
                 Browse(lobby, 1f, "Dome");
                 Assert.Equal(3, lobby.Sent(124).Count);
