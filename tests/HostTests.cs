@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -22,7 +23,7 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
-            js.Connection = null; kx.crj = null;
+            js.Connection = null; kx.crj = null; OptionPopup.Show = false;
             web.Stop();
         }
 
@@ -58,6 +59,15 @@ namespace Tests
             Host.Program.Run("event 100 239=(short)2 100=90 237={1=1.5 2=0 3=(double)-4}");
             Assert.Equal(2, PlayerManager.Instance.LocalPlayer.Team);
             Assert.Equal(new Vector3(1.5f, 0, -4), PlayerManager.Instance.LocalPlayer.transform.position);
+        }
+
+        [Fact] // click names a control by the place the host prints: the menu's options button, an icon with no text, opens the options window
+        public void ClickAtAPlaceOpensTheOptionsWindow()
+        {
+            Start();
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            Match gear = Regex.Matches(Host.Program.Run("screen"), @"Button \(x:([\d.]+), y:([\d.]+), [^)]*\) \n")[1];
+            Assert.Matches(@"Window \(.*\) Options\n", Host.Program.Run("click " + gear.Groups[1] + "," + gear.Groups[2]));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stands in for the Unity engine: immediate-mode GUI (GUI, GUILayout, GUIStyle, GUISkin, GUIContent, Event, GUIUtility).
 // Nothing is rendered: each frame's Repaint pass records what is drawn (kind, screen rect, text) into StandIn.Screen, and the
-// button whose text StandIn.Click named returns true in the frame's MouseUp pass.
+// button whose text StandIn.Click named (or that was drawn at the place "X,Y" it named, as printed) returns true in the frame's
+// MouseUp pass; a text field clicked takes the keyboard focus.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -325,8 +326,10 @@ namespace UnityEngine
             if (StandIn.typed.Length > 0) evs.Add(new Event { type = EventType.KeyDown, character = StandIn.typed[0] });
             if (StandIn.click != null)
             {
-                StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => x.Text == StandIn.click || GUIStyle.Plain(x.Text) == StandIn.click);
-                Vector2 at = d.Kind == null ? new Vector2(Screen.width / 2, Screen.height / 2) : d.Rect.center;
+                Vector2 p; bool placed = Place(StandIn.click, out p);
+                StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => placed ? Controls.Contains(x.Kind) && x.Rect.xMin - 0.01f <= p.x && p.x < x.Rect.xMax && x.Rect.yMin - 0.01f <= p.y && p.y < x.Rect.yMax
+                    : x.Text == StandIn.click || GUIStyle.Plain(x.Text) == StandIn.click);
+                Vector2 at = d.Kind == null ? placed ? p : new Vector2(Screen.width / 2, Screen.height / 2) : d.Rect.center;
                 Input.mouse = new Vector3(at.x, Screen.height - at.y, 0);
                 evs.Add(new Event { type = EventType.MouseDown, mouse = at, clickCount = 1 });
                 evs.Add(new Event { type = EventType.MouseUp, mouse = at, clickCount = 1 });
@@ -343,6 +346,7 @@ namespace UnityEngine
                 Pass(mbs, e);
             }
             StandIn.typed = "";
+            Vector2 place; if (Place(StandIn.click, out place)) StandIn.click = null;   // a click at a place is that frame's only
             StandIn.Screen.Clear(); StandIn.Screen.AddRange(StandIn.drawing);
         }
         static void Pass(MonoBehaviour[] mbs, Event e)
@@ -362,18 +366,30 @@ namespace UnityEngine
             last = r;
             if (Event.current.type == EventType.Repaint && Visible(r)) StandIn.drawing.Add(new StandIn.Drawn { Kind = kind, Rect = new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height), Text = text ?? "" });
         }
-        internal static bool Clicked(string text)
+        static readonly string[] Controls = { "Button", "Toggle", "Toolbar", "TextField", "TextArea", "PasswordField" };
+        // "X,Y": a place on the screen, as the host prints a control's rect.
+        static bool Place(string click, out Vector2 p)
         {
-            if (StandIn.click == null || text != StandIn.click && GUIStyle.Plain(text) != StandIn.click || Event.current.type != EventType.MouseUp || !enabled) return false;
+            string[] xy = (click ?? "").Split(','); float x = 0, y = 0; p = Vector2.zero;
+            if (xy.Length != 2 || !float.TryParse(xy[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x)
+                || !float.TryParse(xy[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y)) return false;
+            p = new Vector2(x, y); return true;
+        }
+        static bool Under(Rect r) { return new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height).Contains(Event.current.mouse); }
+        internal static bool Clicked(string text, Rect r)
+        {
+            Vector2 p;
+            if (StandIn.click == null || (Place(StandIn.click, out p) ? !Under(r) : text != StandIn.click && GUIStyle.Plain(text) != StandIn.click) || Event.current.type != EventType.MouseUp || !enabled) return false;
             StandIn.click = null; changed = true; GUIUtility.keyboardControl = 0; return true;
         }
-        internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Visible(r) && Clicked(text); }
+        internal static bool Press(string kind, Rect r, string text) { nextName = null; Draw(kind, r, text); return Visible(r) && Clicked(text, r); }
         internal static string Edit(string kind, Rect r, string text, int max)
         {
             string name = nextName; nextName = null; text = text ?? "";
             int id = GUIUtility.GetControlID(FocusType.Keyboard);
             Draw(kind, r, kind == "PasswordField" ? new string('*', text.Length) : text);
             Event e = Event.current;
+            if (e.type == EventType.MouseDown && Visible(r) && Under(r)) { focusName = null; GUIUtility.keyboardControl = id; }
             if (focusName != null && focusName == name) GUIUtility.keyboardControl = id;
             bool mine = focusName != null ? focusName == name : GUIUtility.keyboardControl == 0 || GUIUtility.keyboardControl == id;
             if (mine && e.type == EventType.KeyDown && !typedUsed)
