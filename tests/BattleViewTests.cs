@@ -148,6 +148,7 @@ namespace Tests
             Host.Program.Run("press Return");
             Assert.False(eye.enabled);
             Assert.False(bk.IsWrite);
+            cy.IsShow = false;
         }
     }
 }
