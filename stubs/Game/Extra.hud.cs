@@ -170,7 +170,7 @@ public partial class GameHUD
         if (me.IsDead == lookedDead) return;
         lookedDead = me.IsDead;
         CombatPlayer killer;
-        Camera eye = me.IsDead && pm.Players.TryGetValue(pm.Killer, out killer) && killer.PlayerRemote != null ? killer.PlayerRemote.TPSCamera : me.Camera;
+        Camera eye = !me.IsDead ? me.Camera : pm.Players.TryGetValue(pm.Killer, out killer) && killer.PlayerRemote != null ? killer.PlayerRemote.TPSCamera : null;
         if (eye != null) pm.CameraSwitch(eye);
     }
 
