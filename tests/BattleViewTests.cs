@@ -139,15 +139,19 @@ namespace Tests
             Joined();
             Host.Program.Run("press LeftShift");
             Host.Program.Run("press BackQuote");
-            Assert.Contains("ConsoleWindowTitle", Host.Program.Run("release BackQuote"));
-            Host.Program.Run("release LeftShift");
-            PlayerManager.Instance.LocalPlayer.IsDead = true;
-            Host.Program.Run("frames 2");
-            Camera eye = PlayerManager.Instance.ActiveCamera;
-            Host.Program.Run("type DeathFreeCam");
-            Host.Program.Run("press Return");
-            Assert.False(eye.enabled);
-            Assert.False(bk.IsWrite);
+            try
+            {
+                Assert.Contains("ConsoleWindowTitle", Host.Program.Run("release BackQuote"));
+                Host.Program.Run("release LeftShift");
+                PlayerManager.Instance.LocalPlayer.IsDead = true;
+                Host.Program.Run("frames 2");
+                Camera eye = PlayerManager.Instance.ActiveCamera;
+                Host.Program.Run("type DeathFreeCam");
+                Host.Program.Run("press Return");
+                Assert.False(eye.enabled);
+                Assert.False(bk.IsWrite);
+            }
+            finally { cy.IsShow = false; }   // the console outlives the scene
         }
     }
 }

@@ -30,7 +30,7 @@ public partial class NetworkManager
         if (code == 95 && row != null) row.IsDead = true;
         if (code == 66) CCNetcodeRuntime.TeamPick.SideTold(pm, actor);
         if (p == null || p == pm.LocalPlayer) return;
-        if (code == 99 && data.ContainsKey((byte)1)) p.GetComponent<NetworkTransformInterpolation>().Push(At(data), TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
+        if (code == 99 && data.ContainsKey((byte)1)) p.GetComponent<NetworkTransformInterpolation>().Arrived(At(data), TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         else if (code == 77 && p.PlayerRemote != null && (data.ContainsKey((byte)59) || data.ContainsKey((byte)1)))
         {
             p.PlayerRemote.Key = Convert.ToByte(data[(byte)59] ?? data[(byte)1]);
@@ -135,6 +135,16 @@ public partial class PlayerRemote
     }
 }
 
+// A state of a remote player off the wire: kept, and its age handed to 013, which sets how far back he is drawn.
+public partial class NetworkTransformInterpolation
+{
+    internal void Arrived(Vector3 position, long stamp)
+    {
+        Push(position, stamp);
+        CCNetcodeRuntime.Interp.OnSnapshot(this, cfm[0]);
+    }
+}
+
 // An emblem's picture by its id.
 public partial class by
 {
@@ -155,6 +165,9 @@ public partial class GameHUD
     bool voting, voted;
 
     static long Now() { return TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0; }
+
+    // A battle starts with its menu and team window shut.
+    void Start() { IsShowMenu = ShowSelectTeam = false; }
 
     // Escape opens and closes the menu; in a team mode a player without a team gets the team window, and M opens and closes
     // it. While the local player is dead he looks through his killer's eyes, and through his own again once alive.

@@ -616,7 +616,6 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
         cfm[0] = new ix { TimeStamp = stamp, Position = position };
         if (cfp < cfm.Length) cfp++;
         cfl = true;
-        CCNetcodeRuntime.Interp.OnSnapshot(this, cfm[0]);
     }
 
     void Update()
