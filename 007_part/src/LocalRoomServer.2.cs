@@ -219,14 +219,14 @@ public partial class LocalRoomServer : MonoBehaviour, INetEventListener
         return chunk.Substring(k, e - k).Trim().Trim('"');
     }
 
-    // item file: kit name -> amount on the map
+    // item file: kit name -> amount on the map; the kits are the map's static pickups, numbered from 1000 as the clients number them
     private void LoadItems(Room r)
     {
         string file = r.M != null ? r.M.ItemsFile : itemsFile;
         if (file == "" || !File.Exists(file)) return;
         string data = File.ReadAllText(file).Replace("{", ",").Replace("}", ",");
         string[] names = { "AmmoKit", "AmmoKitSmall", "HealthKit", "HealthKitSmall", "ArmorKit", "ArmorKitSmall" };
-        int id = 1;
+        int id = 1000;
         foreach (string n in names)
         {
             int amount;

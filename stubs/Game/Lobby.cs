@@ -418,23 +418,25 @@ public partial class NetworkManager
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot and 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
-    // state for the local fighter (with the settings of the room joined, its actor id, its loadout, the others; then 013
-    // warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005), and playing.
+    // player's shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155
+    // a chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags and items; then 013 warms up for the match), 89 a flag's move, 100 a spawn, the local
+    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005),
+    // and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
         if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); }
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
-        else if (e.get_Code() == 97) CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data);
+        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); RocketTracer.Heard(e.get_ActorID(), data); }
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
+        else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
     }
 
     // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
@@ -467,6 +469,8 @@ public partial class NetworkManager
                 WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
             }
         GameHUD.Instance.InRoom = true;
+        pm.Flags(data);
+        PlaceItems(data);
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
 

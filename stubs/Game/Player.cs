@@ -63,8 +63,8 @@ public partial class PlayerManager : MonoBehaviour
     public GameObject flagPrefab;
     CombatPlayer cku;
     public int killSeries;
-    Transform[] byn = new Transform[0];
-    FlagPoint[] bym = new FlagPoint[0];
+    internal Transform[] byn = new Transform[0];
+    internal FlagPoint[] bym = new FlagPoint[0];
 
     public static PlayerManager get_Instance() { return Instance; }
     public static ff get_GameScore() { return GameScore; }
@@ -115,8 +115,6 @@ public partial class PlayerManager : MonoBehaviour
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
     }
-
-    public void UpdateFlag(Hashtable data) { }
 
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
@@ -217,7 +215,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type), GetComponent<CombatPlayer>())); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }

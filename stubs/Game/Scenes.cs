@@ -2,7 +2,7 @@
 // FirstLoading, which goes on to MainMenu; MainMenu (the battle left, its room off the comrades' list) holds the menu
 // (013's MainMenu draws it), the options window and the lobby controller, and loads the inventory and the clan emblems
 // once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
-// dead and the local fighter.
+// dead, the map's ground and objectives (Extra.scene.cs) and the local fighter.
 // The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game; so does its sound player (SoundManager).
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
@@ -58,6 +58,7 @@ public static partial class GameScenes
         battle.AddComponent<CharacterCameraManager>();
         battle.AddComponent<bk>();
         battle.AddComponent<DeathFreeCamera>();
+        Map(battle, scene);
         GameObject fighter = new GameObject("Fighter");
         fighter.AddComponent<CharacterController>();
         fighter.AddComponent<PlayerLocal>();

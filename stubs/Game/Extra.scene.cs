@@ -1,0 +1,172 @@
+// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab with
+// its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
+// (ControlPoint<i> with its tablet), laid out from the map's modes file (007's map data, which the room server reads too:
+// a flag has a team, a point none); the room's items (key 80 of the game state) as the kits 013's ProximityPickup takes;
+// the flags moved by the game state and 89; a launcher shot's triple rocket.
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+public static partial class GameScenes
+{
+    // The map under the battle's managers: the ground (its top at height 0, where the spawns stand), and its objectives.
+    static void Map(GameObject battle, string map)
+    {
+        BoxCollider ground = new GameObject("Ground").AddComponent<BoxCollider>();
+        ground.center = new Vector3(0f, -0.5f, 0f);
+        ground.size = new Vector3(1000f, 1f, 1000f);
+        PlayerManager pm = battle.GetComponent<PlayerManager>();
+        pm.flagPrefab = Blank("FlagPrefab", null, "flag_red");
+        pm.flagPrefab.SetActive(false);
+        Transform finish = new GameObject("finish4").transform;
+        finish.SetParent(battle.transform, false);
+        string file = null;
+        for (string d = AppContext.BaseDirectory; d != null && file == null; d = Path.GetDirectoryName(d))
+            if (File.Exists(Path.Combine(d, "007_part", "data", "maps", map + "-modes.json"))) file = Path.Combine(d, "007_part", "data", "maps", map + "-modes.json");
+        if (file == null) return;
+        foreach (Match m in Regex.Matches(File.ReadAllText(file), "\\{[^}]*\\}"))
+        {
+            Vector3 at = new Vector3(Field(m.Value, "x"), Field(m.Value, "y"), Field(m.Value, "z"));
+            int team = (int)Field(m.Value, "team");
+            if (team > 0)
+            {
+                GameObject stand = Blank("FlagPoint" + team, finish, "flag_platform_" + (team == 1 ? "red" : "blue"));
+                stand.transform.position = at;
+                FlagPoint fp = stand.AddComponent<FlagPoint>();
+                fp.team = team;
+                fp.flagObject = UnityEngine.Object.Instantiate(pm.flagPrefab, at, Quaternion.identity);
+                fp.flagObject.SetActive(true);
+                BoxCollider area = stand.AddComponent<BoxCollider>();
+                area.isTrigger = true;
+                area.size = new Vector3(16f, 8f, 16f);
+                stand.AddComponent<BaseEnterTrigger>().Team = team;
+                pm.bym = pm.bym.Concat(new[] { fp }).OrderBy(f => f.team).ToArray();
+                continue;
+            }
+            GameObject point = new GameObject("ControlPoint" + (pm.byn.Length + 1));
+            point.transform.SetParent(finish, false);
+            point.transform.position = at;
+            Blank("ControlPointTablet", point.transform, "cp_tablet_" + (char)('A' + pm.byn.Length) + "_Color").transform.localPosition = Vector3.up;
+            point.AddComponent<ControlPointProximity>().pointId = pm.byn.Length + 1;
+            pm.byn = pm.byn.Concat(new[] { point.transform }).ToArray();
+        }
+    }
+
+    static float Field(string entry, string name)
+    {
+        Match m = Regex.Match(entry, "\"" + name + "\"\\s*:\\s*\"?(-?[0-9.]+)");
+        return m.Success ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0f;
+    }
+
+    // A blank placeholder of the map's art: an object whose renderer wears a material and a texture of the art's name.
+    static GameObject Blank(string name, Transform parent, string material)
+    {
+        GameObject o = new GameObject(name);
+        if (parent != null) o.transform.SetParent(parent, false);
+        o.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse")) { name = material, mainTexture = new Texture2D(1, 1) { name = material } };
+        if (parent == null) Blank("Flag", o.transform, material);
+        return o;
+    }
+}
+
+public partial class PlayerManager
+{
+    // A flag's table (team 64, place 65, state 62, bearer 63): the team's score holds its state, the flag stands where the
+    // table says or goes with its bearer.
+    void Flag(Hashtable f)
+    {
+        int team = Convert.ToInt32(f[(byte)64]), state = Convert.ToInt32(f[(byte)62]), bearer = Convert.ToInt32(f[(byte)63]);
+        FlagPoint fp = bym.FirstOrDefault(p => p.team == team);
+        if (fp == null) return;
+        GameScore.Teams[team - 1].FlagState = state;
+        fp.bearerID = state == 1 ? bearer : -1;
+        CombatPlayer carrier = fp.bearerID < 0 ? null : LocalPlayer != null && LocalPlayer.playerID == bearer ? LocalPlayer : Players.TryGetValue(bearer, out carrier) ? carrier : null;
+        Hashtable at = (Hashtable)f[(byte)65];
+        fp.flagObject.transform.SetParent(carrier == null ? null : carrier.transform, true);
+        if (carrier == null) fp.flagObject.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
+        else fp.flagObject.transform.localPosition = Vector3.up * 2f;
+    }
+
+    // A flag event (89): the event (85) and the flag's table (84).
+    public void UpdateFlag(Hashtable data) { Flag((Hashtable)data[(byte)84]); }
+
+    // The game state's flags (79: team -> table).
+    internal void Flags(Hashtable data)
+    {
+        Hashtable flags = data[(byte)79] as Hashtable;
+        if (flags != null) foreach (DictionaryEntry e in flags) Flag((Hashtable)e.Value);
+    }
+}
+
+public partial class NetworkManager
+{
+    static readonly string[] Kits = { "AmmoKit", "ArmorKit", "HealthKit" };
+
+    // The game state's items (80: id -> id 75, type 73, size 72, active 76): each is a kit of its kind the local fighter
+    // takes by walking to it, laid in a row on the map in id order (the room gives no place), numbered by 010's anchor
+    // order; a taken one is hidden.
+    void PlaceItems(Hashtable data)
+    {
+        Hashtable items = data[(byte)80] as Hashtable;
+        if (items == null) return;
+        foreach (ProximityPickup old in UnityEngine.Object.FindObjectsOfType<ProximityPickup>()) UnityEngine.Object.DestroyImmediate(old.gameObject);
+        Items.Clear();
+        int i = 0;
+        foreach (Hashtable it in items.Values.Cast<Hashtable>().OrderBy(h => Convert.ToInt32(h[(byte)75])))
+        {
+            string kind = Kits[Convert.ToInt32(it[(byte)73]) - 99] + (Convert.ToInt32(it[(byte)72]) == 1 ? "Small" : "");
+            GameObject kit = new GameObject(kind);
+            kit.transform.position = new Vector3(-4f + 4f * i++, 0f, 4f);
+            kit.AddComponent<ProximityPickup>().Init(js.Connection, kind, Convert.ToInt32(it[(byte)75]), 0, 0f);
+        }
+        Items.Clear();
+        foreach (Hashtable it in items.Values) if (!Convert.ToBoolean(it[(byte)76])) CCPickupRuntime.Runtime.TryHideStaticPickup(MapItems(), Convert.ToInt32(it[(byte)75]));
+    }
+}
+
+public partial class RocketTracer
+{
+    // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
+    // lands (what its line meets, else 100 m on).
+    public static lb Triple(lb shot, CombatPlayer owner)
+    {
+        if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
+        Vector3 from = owner.transform.position + Vector3.up * 1.6f, to = from + shot.Direction.normalized * 100f;
+        foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f))
+            if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
+        long now = TimeManager.Instance.NetworkTime;
+        Fly(new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) }, owner, true);
+        return shot;
+    }
+
+    // Three rockets a third of a turn apart on their spiral (013's TripleRocketTracer), each with its trail; the shooter's
+    // own blow where they land.
+    static void Fly(lb rocket, CombatPlayer owner, bool local)
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            GameObject tracer = new GameObject("TripleRocket");
+            tracer.transform.position = rocket.StartOrigin;
+            new GameObject("trail").AddComponent<TrailRenderer>().transform.SetParent(tracer.transform, false);
+            tracer.AddComponent<TripleRocketTracer>().Launch(rocket, owner, local, i);
+        }
+    }
+
+    // Another player's launcher shot (97: weapon 91, from 11, sent at 8; a launch carries where it lands 14 and when 9, a
+    // blast its hits 86): a launch flies its rockets, a blast shows where it lands.
+    public static void Heard(int actor, Hashtable data)
+    {
+        CombatPlayer owner;
+        Hashtable from = data[(byte)11] as Hashtable, to = data[(byte)14] as Hashtable;
+        if (Convert.ToInt32(data[(byte)91]) != (int)mm.Rocket || from == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out owner)) return;
+        long now = TimeManager.Instance.NetworkTime;
+        if (to == null) { EffectManager.Instance.launcherEffect(new lb(Point(from), Vector3.down, (byte)mm.Rocket) { TimeStamp = now }, owner, null, false); return; }
+        Fly(new lb(Point(to), Point(to) - Point(from), (byte)mm.Rocket) { StartOrigin = Point(from), TimeStamp = now, LandingTimeStamp = now + Convert.ToInt64(data[(byte)9]) - Convert.ToInt64(data[(byte)8]) }, owner, false);
+    }
+
+    static Vector3 Point(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
+}
