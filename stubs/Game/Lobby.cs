@@ -370,7 +370,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
             DaldaRix.Runtime.OnRoomListSnapshot();
             if (kx.QuickConnect) { kx.QuickConnect = false; JoinQuick(); }
         }
-        else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
+        else if (e.get_Code() == 82 && !CCNetcodeRuntime.Resume.Notice(e)) Refused(e);
     }
 
     public void DebugReturn(jg level, string message) { Debug.Log(message); }
@@ -421,8 +421,8 @@ public partial class NetworkManager
     // player's shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155
     // a chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
     // loadout, the others, the flags and items; then 013 warms up for the match), 89 a flag's move, 100 a spawn, the local
-    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005),
-    // and playing.
+    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005,
+    // and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -437,6 +437,8 @@ public partial class NetworkManager
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
         else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
+        else Notices(e.get_Code(), e.get_ActorID(), data);
+        Others(e.get_Code(), e.get_ActorID(), data);
     }
 
     // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
@@ -478,6 +480,7 @@ public partial class NetworkManager
     {
         CCWeaponTransportRuntime.Runtime.UpdatePersistentEnhancers(me, data);
         CCNetcodeRuntime.Ragdoll.OnSpawn(me);
+        CCNetcodeRuntime.Zoom.ReadLive(data[(byte)109] as IDictionary);
         Hashtable at = (Hashtable)data[(byte)237];
         me.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
         me.Team = Convert.ToInt16(data[(byte)239]);
@@ -618,7 +621,8 @@ public static partial class NotificationWindow
 
         void OnGUI()
         {
-            if (Notices.Count == 0)
+            object current = CCNetcodeRuntime.Kick.Or(Notices.Count > 0 ? Notices[0] : null);
+            if (!(current is iy))
             {
                 if (asked) { asked = shown = false; BankPart.Safety("RequestPopupVisibility", false); BankPart.Safety("PopupVisibilityCommitted", false); }
                 return;
@@ -630,7 +634,7 @@ public static partial class NotificationWindow
                 shown = true;
                 BankPart.Safety("PopupVisibilityCommitted", true);
             }
-            notice = (iy)Notices[0];
+            notice = (iy)current;
             BankPart.Instead("PassiveRect", (Func<Rect, GUIContent, GUIStyle, bool>)GUI.Button, new Rect(0f, 0f, Screen.width, Screen.height), GUIContent.none, GUIStyle.none);
             Rect rect = new Rect((Screen.width - 400) / 2f, (Screen.height - 200) / 2f, 400f, 200f);
             BankPart.Instead("SnapshotWindow", (Func<int, Rect, GUI.WindowFunction, string, GUIStyle, Rect>)GUI.Window, 40419, rect, (GUI.WindowFunction)Body, notice.Title, GUI.skin.window);

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests
+{
+    // The game's executable (stubs/Host): the program's start and the commands a user or a script types.
+    public class HostTests : Run, IDisposable
+    {
+        readonly Server.WebServer web = Server.WebServer.Start(0);
+
+        void Start(params string[] switches)
+        {
+            Host.Program.Open(Data);
+            Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
+        }
+
+        public void Dispose()
+        {
+            StandIn.Reset();
+            js.Connection = null; kx.crj = null;
+            web.Stop();
+        }
+
+        [Fact] // the server list holds the local room server from the menu's start, and QuickPlay joins a room of it in the host's frames
+        public void QuickPlayJoinsTheLocalRoomServer()
+        {
+            string[] ports = { "-local-server-port", FreeUdp().ToString(), "-local-master-port", FreeUdp().ToString() };
+            Start(new[] { "-local-server" }.Concat(ports).ToArray());
+            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("ok=True")));
+            Start(ports);
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            Host.Program.Run("click QuickPlayText");
+            Host.Program.Run("frames 300");
+            Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact] // a script's frames pass real time, as the engine's do, so a connection's traffic has time to come and go
+        public void ScriptFramesPassRealTime()
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            Host.Program.Run("frames 30");
+            Assert.True(clock.Elapsed.TotalSeconds >= 0.45);
+        }
+
+        [Fact] // event gives the types the handlers read: a short and a nested table (the fighter's spawn), a list (level, exp, ranks)
+        public void EventGivesTypedValuesListsAndTables()
+        {
+            Start();
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            Host.Program.Run("event 197 16=[(short)7,120,1,5]");
+            Assert.Equal(7, ie.Level);
+            Host.Program.Run("battle enter");
+            Host.Program.Run("event 100 239=(short)2 100=90 237={1=1.5 2=0 3=(double)-4}");
+            Assert.Equal(2, PlayerManager.Instance.LocalPlayer.Team);
+            Assert.Equal(new Vector3(1.5f, 0, -4), PlayerManager.Instance.LocalPlayer.transform.position);
+        }
+    }
+}
