@@ -1,8 +1,9 @@
 // Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
 // FirstLoading, which goes on to MainMenu; MainMenu (the battle left, its room off the comrades' list) holds the menu
 // (013's MainMenu draws it), the options window and the lobby controller, puts the local room server (127.0.0.1 on
-// -local-server-port, default 18555) in the server list, and loads the inventory and the clan emblems once; every other scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the
-// dead and the local fighter.
+// -local-server-port, default 18555) in the server list, and loads the inventory and the clan emblems once; every other
+// scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the dead, the map's ground
+// and objectives (Extra.scene.cs) and the local fighter.
 // The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game; so does its sound player (SoundManager).
 // Installed when the game assembly is loaded (Install may also be called; it hooks once).
 using System.Runtime.CompilerServices;
@@ -59,6 +60,7 @@ public static partial class GameScenes
         battle.AddComponent<CharacterCameraManager>();
         battle.AddComponent<bk>();
         battle.AddComponent<DeathFreeCamera>();
+        Map(battle, scene);
         GameObject fighter = new GameObject("Fighter");
         fighter.AddComponent<CharacterController>();
         fighter.AddComponent<PlayerLocal>();
