@@ -150,5 +150,14 @@ namespace Tests
             Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<ParticleEmitter>() != null));
             Assert.Equal(0.055f, UnityEngine.Object.FindObjectOfType<ParticleEmitter>().maxSize, 4);
         }
+
+        [Fact] // gatling: another player's gatling shot starts 013's spin-up on his body (here with no model to turn)
+        public void OtherPlayersGatlingShotStartsItsSpinUp()
+        {
+            Battle();
+            Server(84, new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
+            Server(97, new Hashtable { { (byte)91, (byte)6 } }, 5);
+            lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("remote spin-up has nothing to turn"));
+        }
     }
 }

@@ -1,8 +1,9 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion.
+// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -164,5 +165,17 @@ public partial class EffectManager
         CCNetcodeRuntime.Smoke.OnExplosion(explosion, (int)shot.WeaponType);
         CCNetcodeRuntime.Ragdoll.OnBlast(shot, owner);
         UnityEngine.Object.Destroy(explosion, 3f);
+    }
+}
+
+// Another player's shot (97, its weapon type in key 91): 013 plays his gatling's spin-up and whirr from its launch.
+public partial class NetworkManager
+{
+    void OtherShot(int actor, Hashtable data)
+    {
+        CombatPlayer p;
+        object type = data == null ? null : data[(byte)91] ?? data[91];
+        if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
+        CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
     }
 }

@@ -428,7 +428,7 @@ public partial class NetworkManager
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
         if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); }
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
-        else if (e.get_Code() == 97) CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data);
+        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); OtherShot(e.get_ActorID(), data); }
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();

@@ -518,12 +518,12 @@ public partial class ActorAnimator : MonoBehaviour
     string BendAnimationName { get { return "bend"; } }
     string IdleAnimationName { get { return "idle"; } }
 
-    public void ApplyDeathRagdoll(Vector3 force) { }
+    public void ApplyDeathRagdoll(Vector3 force) { CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
     public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) weapon.Play(RunAnimationName); }
     public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) weapon.Play(IdleAnimationName); }
-    public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
-    public void Ressurrect() { Refresh(); }
+    public void Ressurrect() { CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
     public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
 }
 
