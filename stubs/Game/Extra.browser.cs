@@ -18,13 +18,16 @@ public partial class PlayerManager
 
 public partial class PlayerRemote
 {
-    // The remote player's third-person camera on its rig over his body, off until a spectator looks through it.
+    // The remote player's third-person camera on its rig over his body, behind him and off until a spectator (or his victim)
+    // looks through it.
     void Start()
     {
         Transform rig = new GameObject("TPSRig").transform;
         rig.SetParent(transform, false);
         TPSCamera = new GameObject("TPSCamera").AddComponent<Camera>();
         TPSCamera.transform.SetParent(rig, false);
+        TPSCamera.transform.localPosition = new Vector3(0f, 2f, -4f);
+        TPSCamera.gameObject.AddComponent<global::TPSCamera>();
         TPSCamera.enabled = false;
         CombatPlayer player = GetComponent<CombatPlayer>();
         if (player != null) player.PlayerRemote = this;
