@@ -59,7 +59,7 @@ namespace Tests
             PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
             CombatPlayer him = PlayerManager.Instance.Players[5];
             me.IsDead = true;
-            Do("press Mouse0", "release Mouse0", "frames 2");
+            Do("frames 1", "press Mouse0", "release Mouse0", "frames 2");
             Assert.Equal(him.PlayerRemote.TPSCamera, PlayerManager.Instance.ActiveCamera);
             him.transform.position = new Vector3(1f, 0f, 0f);
             Do("frames 1");

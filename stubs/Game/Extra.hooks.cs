@@ -65,7 +65,8 @@ public partial class CharacterMotor
 }
 
 // The spectator: a dead player's fire looks through the next other player's third-person camera; each frame after the
-// bodies have moved the watched camera's rig is put on the watched body, which 013 eases between the server's samples.
+// bodies have moved the rig of the camera looked through (the killer's or the one picked) is put on its body, which 013
+// eases between the server's samples.
 public partial class PlayerManager
 {
     void LookNext()
@@ -79,8 +80,9 @@ public partial class PlayerManager
 
     void LateUpdate()
     {
-        if (cku != null && cku != LocalPlayer && ActiveCamera != null && cku.PlayerRemote != null && ActiveCamera == cku.PlayerRemote.TPSCamera)
-            CCNetcodeRuntime.Spectator.Follow(ActiveCamera, cku.transform);
+        if (ActiveCamera == null || LocalPlayer == null || ActiveCamera == LocalPlayer.Camera) return;
+        foreach (CombatPlayer p in Players.Values)
+            if (p != null && p.PlayerRemote != null && p.PlayerRemote.TPSCamera == ActiveCamera) { CCNetcodeRuntime.Spectator.Follow(ActiveCamera, p.transform); return; }
     }
 }
 
