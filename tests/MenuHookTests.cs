@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 using Xunit;
 
@@ -44,6 +45,39 @@ namespace Tests
                 Assert.Contains(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
                 Host.Program.Run("click Weapon");
                 Assert.DoesNotContain(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
+            });
+        }
+
+        [Fact] // 013-rt-b1 10: the quick battle button joins the room the server's settings (key 29) pick, the join tagged with the pick
+        public void TheQuickBattleJoinsThePickedRoomWithItsTag()
+        {
+            InLobby(lobby =>
+            {
+                lobby.Send(197, new Hashtable { { (byte)29, new[] { 1, 1, 1, 25, 20, 20, 20, 15 } } });
+                lobby.Send(86, new Hashtable { { "Arena", new[] { "Arena_3lvl", "", "", "1", "", "", "1", "8", "", "False" } },
+                    { "Full", new[] { "Arena_3lvl", "", "", "1", "", "", "8", "8", "", "False" } } });
+                Assert.True(lobby.Pump(() => MainNetworkController.Instance.RoomList.Count == 2));
+                Host.Program.Run("click " + MenuStrings.QuickPlayText);
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                Hashtable join = (Hashtable)lobby.Sent(124)[0][245];
+                Assert.Equal("Arena", join["name"]);
+                Assert.NotNull(join["quick"]);
+            });
+        }
+
+        // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
+        void InLobby(Action<StableTests.RoomServer> test)
+        {
+            InMenu(() =>
+            {
+                StableTests.RoomServer lobby = new StableTests.RoomServer();
+                try
+                {
+                    kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
+                    Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                    test(lobby);
+                }
+                finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; MainNetworkController.Instance.RoomList.Clear(); }
             });
         }
 

@@ -63,7 +63,7 @@ public static partial class kx
     public static ii.a get_QuickMapMode() { return QuickMapMode; }
     public static void set_QuickMapMode(ii.a value) { QuickMapMode = value; }
     public static string get_FriendRoomName() { return ""; }
-    public static void FriendConnectReset() { }
+    public static void FriendConnectReset() { QuickConnect = false; }
 
     public static ku EnsureServerInListFromAddress(string address)
     {
@@ -84,8 +84,10 @@ public static partial class kx
         if (OnConnect != null) OnConnect(server);
     }
 
+    // The runtime's server pick takes the press first; the stock press connects to the first server.
     public static void ConnectQuick(MainMenu menu, string room, ii.a mode)
     {
+        if (CCNetcodeRuntime.QuickServer.Press(menu, room, (int)mode)) return;
         QuickConnect = true;
         QuickMapMode = mode;
         if (js.Connection == null || !js.Connection.Connected)
@@ -118,6 +120,9 @@ public partial class ih
     public static ih Instance = new ih();
     public Dictionary<string, ig> Maps = new Dictionary<string, ig>();
 
+    // The maps the game has (those of the room server's data).
+    ih() { foreach (string name in new[] { "Arena_3lvl", "Zombi" }) Maps[name] = new ig { SystemName = name, Name = name }; }
+
     public static ih get_Instance() { return Instance; }
 
     public ig this[string name]
@@ -125,9 +130,7 @@ public partial class ih
         get
         {
             ig m;
-            if (name == null) return null;
-            if (!Maps.TryGetValue(name, out m)) Maps[name] = m = new ig { SystemName = name, Name = name };
-            return m;
+            return name != null && Maps.TryGetValue(name, out m) ? m : null;
         }
     }
 }
@@ -233,8 +236,10 @@ public partial class dw
     public string zs = "";
     public jf zz;
 
+    // Every join passes the runtime's gate first, which may hold it.
     public void JoinRoom(Hashtable room, Hashtable player)
     {
+        if (!CCNetcodeRuntime.Loadout.BeforeJoin(this, room, player)) return;
         Hashtable data = new Hashtable();
         foreach (DictionaryEntry e in room) data[e.Key] = e.Value;
         if (player != null) foreach (DictionaryEntry e in player) data[e.Key] = e.Value;
@@ -321,11 +326,12 @@ public partial class MainNetworkController : MonoBehaviour, jl
     {
         DaldaRix.Runtime.ObserveNormalBattleCreate();
         Hashtable data = new Hashtable();
-        data["name"] = room.Name;
+        data["name"] = CCNetcodeRuntime.RoomName.Sendable(room.Name, ie.Name);
         data["game_mode"] = (byte)room.GameMode;
         data["map"] = room.Map != null ? room.Map.SystemName : "";
         data["time_limit"] = room.TimeLimit;
         data["max_players"] = room.MaxPlayers;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
@@ -334,13 +340,20 @@ public partial class MainNetworkController : MonoBehaviour, jl
         DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
+    // The runtime's pick by the server's settings; with none, the first open room; with no eligible room, the battle list.
     internal void JoinQuick()
     {
-        foreach (KeyValuePair<string, jz> room in RoomList)
-            if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); return; }
+        int pick = CCNetcodeRuntime.QuickBattle.Pick(this);
+        if (pick == CCNetcodeRuntime.QuickBattle.Join) JoinRoom(CCNetcodeRuntime.QuickBattle.PickedRoom(), CCNetcodeRuntime.QuickBattle.PickedMap(), false);
+        else if (pick == CCNetcodeRuntime.QuickBattle.Empty) ip.MainMenuSelect = ip.a.Fight;
+        else
+            foreach (KeyValuePair<string, jz> room in RoomList)
+                if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); break; }
+        CCNetcodeRuntime.QuickBattle.AfterJoin();
     }
 
     public void OnJoinRoom(object data) { }
@@ -352,6 +365,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
         cac = e.get_Code();
         DaldaRix.Runtime.ObserveMainConnectionEvent(e);
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
+        CCNetcodeRuntime.QuickServer.OnLobbyEvent(e.get_Code());
+        if (e.get_Code() == 82) State = NetworkState.Wait;
         if (e.get_Code() == 86 && e.get_Data() != null && DaldaRix.Runtime.ShouldAcceptRoomListSnapshot())
         {
             RoomList.Clear();
@@ -380,6 +395,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public void OnEvent(EtherealEventData eventData)
     {
         if (eventData.Code != 255) return;
+        State = NetworkState.Wait;
         JoinedRoom = js.Connection.Peer.zs;
         JoinedSettings = eventData.Parameters[249] as Hashtable;
         jz room;
