@@ -89,7 +89,7 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
-    // goes to 013's warm-up.
+    // goes to 013's warm-up and gets its grab collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -108,8 +108,10 @@ public partial class PlayerManager : MonoBehaviour
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
                 CCNetcodeRuntime.WarmUp.OnBody(p);
+                Grab(body);
             }
             Hashtable state = e.Value as Hashtable;
+            if (state != null) p.FromState(state);
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
                 p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
@@ -121,7 +123,7 @@ public partial class PlayerManager : MonoBehaviour
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
     // Looks through the given camera (a player's the spectator picked, cku).
-    public void CameraSwitch(Camera camera) { ActiveCamera = camera; }
+    public void CameraSwitch(Camera camera) { if (ActiveCamera != null && ActiveCamera != camera) ActiveCamera.enabled = false; ActiveCamera = camera; if (camera != null) camera.enabled = true; }
 
     public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
 }
@@ -161,7 +163,7 @@ public partial class SoldierController : MonoBehaviour
 public partial class SoldierCamera : MonoBehaviour
 {
     public float yaw, pitch;
-    public void ResetRotation(float y, float p) { yaw = y; pitch = p; }
+    public void ResetRotation(float y, float p) { yaw = y; pitch = p; transform.rotation = Quaternion.Euler(p, y, 0f); }
 }
 
 public partial class cn
@@ -217,7 +219,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }
@@ -314,7 +316,7 @@ public partial class GameHUD : MonoBehaviour
     public void Play() { PlayerState = a.Spawn; }
     public void ShowCursor() { Cursor.visible = true; }
     public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
-    public void DrawScore() { }
+    public void DrawScore() { DrawBoard(); }
     public void DrawUpTimer() { }
     public void DrawUpTeamScores() { }
     public void DrawPointStates() { }
@@ -502,7 +504,7 @@ public partial class RocketTracer : MonoBehaviour
 
     public void Launch(lb shot) { Launch(shot, null, false, 0f); }
 
-    public void Blow(Vector3 position) { Destroy(); }
+    public void Blow(Vector3 position) { Landed(position); Destroy(); }
 
     public virtual void gva() { Destroy(); }
 
@@ -597,7 +599,8 @@ public partial class ix
 
 // Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
 // around that moment; cfm holds the states newest first and cfp how many are in it. 003 sizes the buffer, records each
-// step, and in test mode draws the actor at its own pose.
+// step, and in test mode draws the actor at its own pose; 013 sets how far back from each state's age, moves the moment
+// drawn smoothly, may run ahead of the newest state and places the body.
 public partial class NetworkTransformInterpolation : MonoBehaviour
 {
     public CombatPlayer player;
@@ -614,12 +617,13 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
         cfm[0] = new ix { TimeStamp = stamp, Position = position };
         if (cfp < cfm.Length) cfp++;
         cfl = true;
+        CCNetcodeRuntime.Interp.OnSnapshot(this, cfm[0]);
     }
 
     void Update()
     {
         if (cfp == 0 || TimeManager.Instance == null) return;
-        long at = TimeManager.Instance.NetworkTime - cfj - iv.cee;
+        long at = CCNetcodeRuntime.Interp.Cursor(TimeManager.Instance.NetworkTime - cfj - iv.cee, this);
         Stable.Call("CCStableWitness.Capture", "Begin", this);
         if (Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true)) return;
         for (int i = 0; i < cfp; i++)
@@ -628,7 +632,8 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
             Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
             ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
             float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
-            transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
+            if (at > cfm[0].TimeStamp && CCNetcodeRuntime.Interp.Extrapolate(this, at)) break;
+            CCNetcodeRuntime.Interp.Place(transform, lastPosition = Vector3.Lerp(older.Position, newer.Position, t));
             lastPositionTimeStamp = at;
             break;
         }

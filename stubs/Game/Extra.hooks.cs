@@ -1,0 +1,168 @@
+// Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
+// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
+// watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
+// weapon switch by wheel and after the last round, a launcher round's explosion.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+// The local fighter's keys: each frame the soldier reads the four move keys (013 cancels opposite ones and stops them
+// under the menu or a ban), ramps its two axes toward them at its axis acceleration, lets 013 settle the axes, and gives
+// the motor its walk direction and its caps: the run speed ahead, 013's strafe speed aside.
+public partial class SoldierController
+{
+    void Update()
+    {
+        CharacterMotor motor = GetComponent<CharacterMotor>();
+        if (motor == null || GetComponent<PlayerLocal>() == null) return;
+        float step = CCNetcodeRuntime.Frame.AxisAccel(customAxisAcceleration);
+        cwt = Mathf.MoveTowards(cwt, Axis(ls.cxk, ls.cxj), step);
+        cwu = Mathf.MoveTowards(cwu, Axis(ls.cxh, ls.cxi), step);
+        CCNetcodeRuntime.Movement.AfterInput(this);
+        motor.movement.maxForwardSpeed = runSpeed;
+        motor.movement.maxSidewaysSpeed = CCNetcodeRuntime.Movement.StrafeSpeed(runSpeed);
+        Vector3 axes = new Vector3(cwt, 0f, cwu);
+        motor.inputMoveDirection = transform.rotation * (axes.sqrMagnitude > 1f ? axes.normalized : axes);
+    }
+
+    static float Axis(KeyCode plus, KeyCode minus)
+    {
+        return (CCNetcodeRuntime.Movement.KeyHeld(plus) ? 1f : 0f) - (CCNetcodeRuntime.Movement.KeyHeld(minus) ? 1f : 0f);
+    }
+}
+
+// The motor: its velocity goes toward the wanted walk (the input direction at its caps, the one ahead through 013's slow)
+// by at most its ground acceleration, or its brake rate where it slows down, each as 013 scales it, a reference frame's
+// share scaled to this frame by 013; on the ground 013 turns it along the surface. The stand-in's scene has no floor,
+// so the motor adds no gravity.
+public partial class CharacterMotor
+{
+    public partial class Movement
+    {
+        public float maxSidewaysSpeed = 6f, maxGroundAcceleration = 100f, maxGroundBrake = 360f;
+        public Vector3 velocity;
+    }
+
+    Vector3 groundNormal = Vector3.up;
+
+    void Update()
+    {
+        Vector3 local = transform.InverseTransformDirection(inputMoveDirection);
+        Vector3 want = transform.TransformDirection(new Vector3(local.x * movement.maxSidewaysSpeed, 0f,
+            local.z * CCNetcodeRuntime.Slow.MaxSpeed(movement.maxForwardSpeed, this)));
+        Vector3 v = movement.velocity;
+        float rate = want.sqrMagnitude >= v.sqrMagnitude ? CCNetcodeRuntime.Ground.Accelerate(movement.maxGroundAcceleration)
+            : CCNetcodeRuntime.Ground.Brake(movement.maxGroundBrake);
+        Vector3 change = want - v;
+        float most = CCNetcodeRuntime.Frame.Scale(rate * CCNetcodeRuntime.Frame.RefDt());
+        v += change.magnitude > most ? change.normalized * most : change;
+        if (grounded) v = CCNetcodeRuntime.Movement.GroundVelocity(this, v, groundNormal);
+        movement.velocity = v;
+        CharacterController cc = GetComponent<CharacterController>();
+        if (cc != null && v != Vector3.zero) cc.Move(v * Time.deltaTime);
+    }
+}
+
+// The spectator: a dead player's fire looks through the next other player's third-person camera; each frame after the
+// bodies have moved the watched camera's rig is put on the watched body, which 013 eases between the server's samples.
+public partial class PlayerManager
+{
+    void LookNext()
+    {
+        List<CombatPlayer> others = new List<CombatPlayer>();
+        foreach (CombatPlayer p in Players.Values) if (p != null && p != LocalPlayer && p.PlayerRemote != null && p.PlayerRemote.TPSCamera != null) others.Add(p);
+        if (others.Count == 0) return;
+        cku = others[(others.IndexOf(cku) + 1) % others.Count];
+        CameraSwitch(cku.PlayerRemote.TPSCamera);
+    }
+
+    void LateUpdate()
+    {
+        if (cku != null && cku != LocalPlayer && ActiveCamera != null && cku.PlayerRemote != null && ActiveCamera == cku.PlayerRemote.TPSCamera)
+            CCNetcodeRuntime.Spectator.Follow(ActiveCamera, cku.transform);
+    }
+}
+
+// A remote body's grab collider, out of the shots' way (Ignore Raycast): 013 switches it off while the room's mode lets
+// teammates pass through each other.
+public partial class PlayerManager
+{
+    static void Grab(GameObject body)
+    {
+        GameObject grab = new GameObject("Grab");
+        grab.layer = 2;
+        grab.transform.SetParent(body.transform, false);
+        CCNetcodeRuntime.Teams.Body(grab.AddComponent<CapsuleCollider>(), true);
+    }
+}
+
+// The aim key zooms where the weapon may (a sniper's optics in stock, else as its block's zoom mode says to 013) and
+// narrows the view by the weapon's optics factor (013's where the block turns zoom on).
+public partial class ShotController
+{
+    void Aim()
+    {
+        bool stock = CurrentWeapon.Type == mm.Sniper;
+        Zoom = !Zoom && CCNetcodeRuntime.Zoom.Allowed(stock, CurrentWeapon);
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        if (me != null && me.Camera != null) me.Camera.fieldOfView = Zoom ? 60f * CCNetcodeRuntime.Zoom.Factor(stock ? 0.25f : 1f, CurrentWeapon) : 60f;
+    }
+}
+
+// The weapons turned over: the wheel's steps (013 counts them in whole notches) take the next or the previous weapon of
+// the loadout; a shot that empties the weapon in hand (clip and reserve) has 013 take the next one while it is still held.
+public partial class ShotController
+{
+    void WheelSwitch()
+    {
+        float step = CCNetcodeRuntime.Wheel.Axis("Mouse ScrollWheel");
+        if (step > 0f) SetNextWeapon();
+        else if (step < 0f) SetPreviousWeapon();
+    }
+
+    void Emptied()
+    {
+        if (CurrentWeapon != null && CurrentWeapon.LoadedAmmo == 0 && CurrentWeapon.AmmoReserve == 0) CCNetcodeRuntime.AutoSwitch.Next(this, CurrentWeapon);
+    }
+
+    public void SetNextWeapon() { Turn(1); }
+    public void SetPreviousWeapon() { Turn(-1); }
+
+    void Turn(int way)
+    {
+        int at = ko == null ? (way > 0 ? -1 : 0) : Array.IndexOf(ei, ko);
+        for (int i = 1; i <= ei.Length; i++)
+        {
+            int slot = ((at + way * i) % ei.Length + ei.Length) % ei.Length;
+            if (ei[slot] != null && ei[slot] != ko) { SetWeapon(slot); return; }
+        }
+    }
+}
+
+// A launcher round that blows shows its landing there (EffectManager.launcherEffect): the explosion (blank art: its smoke
+// cloud), which 013 thins for the grenade and bomb launchers, and its push on the bodies around (013's ragdoll).
+public partial class RocketTracer
+{
+    void Landed(Vector3 position)
+    {
+        if (rocketShot == null || EffectManager.Instance == null) return;
+        rocketShot.Origin = position;
+        EffectManager.Instance.launcherEffect(rocketShot, launchingPlayer, null, isOwner);
+    }
+}
+
+public partial class EffectManager
+{
+    void Explosion(lb shot, CombatPlayer owner)
+    {
+        GameObject explosion = new GameObject("Explo(Clone)"), smoke = new GameObject("Smoke");
+        explosion.transform.position = shot.Origin;
+        smoke.transform.SetParent(explosion.transform, false);
+        smoke.AddComponent<ParticleRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Alpha Blended")) { name = "Smoke" };
+        smoke.AddComponent<ParticleEmitter>();
+        smoke.AddComponent<ParticleAnimator>();
+        CCNetcodeRuntime.Smoke.OnExplosion(explosion, (int)shot.WeaponType);
+        CCNetcodeRuntime.Ragdoll.OnBlast(shot, owner);
+        UnityEngine.Object.Destroy(explosion, 3f);
+    }
+}
