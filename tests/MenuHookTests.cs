@@ -65,6 +65,33 @@ namespace Tests
             });
         }
 
+        [Fact] // 013-rt-b2 27: the screenshot key in the menu saves a picture through the runtime
+        public void TheScreenshotKeySavesAPicture()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("press F12");
+                Assert.True(Until(() => { lock (StandIn.Logged) return StandIn.Logged.Exists(l => l.Contains("screenshot: saved")); }));
+            });
+        }
+
+        [Fact] // 013-rt-b2 28: the options' OK writes the game's options anew: the runtime's keys stay, the game's are written back, others go
+        public void TheOptionsSaveKeepsTheRuntimesKeys()
+        {
+            InMenu(() =>
+            {
+                PlayerPrefs.SetInt("cc.kill_fx_off", 1);
+                PlayerPrefs.SetInt("left.over", 1);
+                jb.Sensivity = 2f;
+                OptionPopup.Show = true;
+                try { Host.Program.Run("click VIDEO"); Host.Program.Run("click OK"); }
+                finally { OptionPopup.Show = false; }
+                Assert.Equal(1, PlayerPrefs.GetInt("cc.kill_fx_off", 0));
+                Assert.Equal(2f, jb.Sensivity);
+                Assert.False(PlayerPrefs.HasKey("left.over"));
+            });
+        }
+
         // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
         void InLobby(Action<StableTests.RoomServer> test)
         {

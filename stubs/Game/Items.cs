@@ -34,7 +34,8 @@ public partial class mj : bo
     public int WeaponSlot;
     public bool IsUpgrade, IsDefault;
     public mj Upgrade;
-    public string UpgradeTxt = "";
+    string upgradeTxt = "";
+    public string UpgradeTxt { get { return CCNetcodeRuntime.Workshop.UpgradeText(WeaponID) ?? upgradeTxt; } set { upgradeTxt = value; } }
     public da Duration;
 
     public int get_WeaponID() { return WeaponID; }
@@ -196,7 +197,7 @@ public partial class la
         url += "&id=" + weapon.WeaponID;
         x request = new x(upgrade ? MainEconomy.UpgradeUrl(url, item) : MainEconomy.RentalUrl(url, item));
         request.Tag = item;
-        request.OnComplete += delegate(object body, x r) { MainEconomy.Complete(this, body, r, upgrade, false); };
+        request.OnComplete += delegate(object body, x r) { MainEconomy.Complete(this, body, r, upgrade, false); CCNetcodeRuntime.Inventory.Bought(); };
         request.OnFail += delegate(object error, x r) { MainEconomy.Release(r); };
         Ajax.Request(request);
     }

@@ -105,6 +105,7 @@ public partial class ie
     // Asks the web server for the player's short profile and takes the fields it answers.
     public static void RefreshLite(bool lite)
     {
+        CCNetcodeRuntime.Inventory.InfoAsked();
         WebCall.Get(mp.AUTH_CHECK_URL, delegate(string body)
         {
             ln n = lh.Parse(body);
@@ -188,7 +189,10 @@ public static partial class Settings
 
 public static partial class ScreenshotManager
 {
-    public static void CreateAndUpload() { Debug.Log("screenshot"); }
+    // The screenshot key: the runtime takes the picture. A picture the game uploads (a wall post's) is kept on disk in
+    // the upload's place.
+    public static void CreateAndUpload() { CCNetcodeRuntime.Screenshot.Take(); }
+    internal static void Upload(byte[] png) { CCNetcodeRuntime.Screenshot.Keep(png); }
 }
 
 // The options window: the runtime's settings screen draws into it; without that screen it offers OK only.
@@ -209,7 +213,7 @@ public partial class OptionPopup : MonoBehaviour
         if (!CCNetcodeRuntime.Settings.Draw(this) && GUILayout.Button(LanguageManager.GetText("OK"))) clickOK();
     }
 
-    public void clickOK() { PlayerPrefs.Save(); Show = false; }
+    public void clickOK() { jb.Save(); Show = false; }
     public void clickReset() { Show = false; }
 }
 

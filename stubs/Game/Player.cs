@@ -542,7 +542,12 @@ public partial class TPSCamera : MonoBehaviour { }
 
 public static partial class WallManager
 {
-    public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
+    public static void CreateAndUpload(Rect rect)
+    {
+        Texture2D shot = new Texture2D((int)rect.width, (int)rect.height);
+        shot.ReadPixels(rect, 0, 0);
+        ScreenshotManager.Upload(shot.EncodeToPNG());
+    }
 }
 
 // The game's late-binding helper: reads and writes a member of an object by name.
