@@ -456,12 +456,12 @@ namespace Tests
             Assert.False(Drawn("Снайперская винтовка"));
         }
 
-        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does and keeps the note up; -local-share-test calls the share
+        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does (the bank's own, where the overlay can't show); -local-share-test calls the share
         public void TheDiagnosticsOpenTheCasesPageAndShare()
         {
             Start("-local-tile-test", "-local-share-test");
             Menu();
-            Assert.True(Run(() => Drawn("Открыли в браузере: game-portal.example/kejsy") && Logged("/kejsy?from=game"), 0.5f, 30));
+            Assert.True(Run(() => Drawn("Открыть · 400 КБ"), 0.5f, 30));
             Assert.True(Run(() => Logged("[share] test call done"), 0.5f, 40));
         }
 

@@ -17,6 +17,8 @@ namespace Tests
         void Start(params string[] switches)
         {
             Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);   // the game's hosts go to this web server
+            // A new program has opened no shop page yet (a second one within 2 s is taken for a double click).
+            typeof(RecoveryBootstrap).GetField("shopOpenedAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -10f);
             Host.Program.Open(Data);
             Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
             Assert.True(Until(() => SceneManager.GetActiveScene().name == "MainMenu" && Drawn("Задания")));
@@ -57,6 +59,7 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(Dir, "ccnetcode.cfg"), "theme = halloween\n");
             Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");
+            Again("CCNetcodeRuntime.Bootstrap, Assembly-CSharp", "_started");
             Start();
             using (HttpClient http = new HttpClient())
                 Assert.Contains("\"result\":true", http.GetStringAsync("http://127.0.0.1:" + web.Port + "/api/game/clan/create?ccid=" + ie.ccid + "&name=Pumpkins&tag=PK").Result);
@@ -66,6 +69,40 @@ namespace Tests
             Host.Program.Run("click Клановые");
             Assert.True(Until(() => StandIn.Screen.Any(d => d.Text != null && d.Text.StartsWith("Ваш CAP"))));
             Assert.Contains(StandIn.Screen, d => d.Kind == "Texture" && d.Rect.width == 92 && d.Rect.height == 92);
+        }
+
+        // Runs frames of the given length (seconds of game time) until done() holds.
+        static bool Steps(Func<bool> done, float step, int frames)
+        {
+            for (int i = 0; i < frames && !done(); i++) { StandIn.Frame(step); System.Threading.Thread.Sleep(10); }
+            return done();
+        }
+
+        [Fact] // 007: the main page's offer loads its banner through the game's patched WWW, which keeps the picture on disk
+        public void TheOfferBannerIsKeptOnDisk()
+        {
+            u.Action = new ActionOffer();   // a new program: no offer checked, no picture asked for, no download under way
+            ((System.Collections.Generic.HashSet<string>)typeof(PicFetch).GetField("asked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            Again("PicFetch, Assembly-CSharp", "busy");
+            Start();
+            Assert.True(Until(() => File.Exists(Path.Combine(Dir, "cc-pics", "banner-offerBanner"))));
+        }
+
+        [Fact] // 007: where the bank overlay can't show, the cases page opens a case, spins the strip, and the prize is taken
+        public void TheCasesPageOpensACaseAndTakesThePrize()
+        {
+            Start("-local-tile-test");
+            Assert.True(Steps(() => Drawn("Открыть · 400 КБ"), 0.5f, 40));
+            Host.Program.Run("click Открыть · 400 КБ");
+            Assert.True(Steps(() => Drawn("Забрать"), 0.1f, 200));
+            Host.Program.Run("click Забрать");
+            Assert.True(Steps(() => Drawn("Забрано"), 0.1f, 50));
+            Host.Program.Run("click Готово");
+            using (HttpClient http = new HttpClient())
+            {
+                string money = http.GetStringAsync("http://127.0.0.1:" + web.Port + "/api/game/economy/state?ccid=" + ie.ccid).Result;
+                Assert.Contains(new[] { 4700, 4900, 5400 }, kb => money.Contains("\"contrabucks\":" + kb));
+            }
         }
 
         [Fact] // 017: leaving the battle stops the voice runtime that the battle started

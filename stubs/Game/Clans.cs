@@ -405,7 +405,7 @@ public partial class ActionOffer
     public ActionOffer(string picture)
     {
         Picture = picture;
-        if (!string.IsNullOrEmpty(picture)) loading = new WWW(picture);
+        if (!string.IsNullOrEmpty(picture)) loading = RecoveryBootstrap.GzWWW(picture);
     }
 
     public Texture2D get_Ico()

@@ -74,7 +74,7 @@ public partial class Ajax : MonoBehaviour
     public static void Request(x request)
     {
         Ajax a = Instance;
-        request.dg = new WWW(request.Url);
+        request.dg = RecoveryBootstrap.GzWWW(request.Url);   // the game's WWW, patched to ask for gzip and cache pictures
         lock (a.de)
         {
             string key = request.Url;
@@ -120,7 +120,7 @@ public static partial class WebCall
     public static void Init() { }
     public static void Analitic(string category, string action, object[] args) { }
     public static void GameAnalitic(string name, int value) { }
-    public static void CheckOffer() { }
+    public static void CheckOffer() { if (u.Action.Picture == "") u.Action = new ActionOffer(LanguageManager.GetText("offerBanner")); }
     public static void BuyMoney(MainMenu menu) { BankPart.Open("OpenBank"); }
 }
 

@@ -368,8 +368,9 @@ namespace Server
             foreach (var c in BankCases)
             {
                 var prizes = new JsonArray();
-                for (int i = 3; i < c.Length; i++) prizes.Add(new JsonObject { ["name"] = c[i] + " КБ", ["icon"] = "kb" + c[i] + ".png", ["kind"] = "kb" });
-                list.Add(new JsonObject { ["id"] = c[0].ToString(), ["items"] = prizes });
+                for (int i = 3; i < c.Length; i++) prizes.Add(new JsonObject { ["name"] = c[i] + " КБ", ["icon"] = "kb" + c[i] + ".png", ["kind"] = "kb",
+                    ["rarity"] = new[] { "common", "rare", "legendary" }[i - 3], ["chance"] = 33.33 });   // each prize as likely (EconomyOp's dice)
+                list.Add(new JsonObject { ["id"] = c[0].ToString(), ["kb"] = c[2], ["items"] = prizes });
             }
             return Reply.Json(new JsonObject { ["items"] = list });
         }

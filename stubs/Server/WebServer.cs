@@ -165,6 +165,13 @@ namespace Server
                 body = new byte[b - a + 1];
                 Array.Copy(Data, a, body, 0, body.Length);
             }
+            else if (!Type.StartsWith("image/", StringComparison.Ordinal) && (c.Request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+            {   // a text answer to a client that takes gzip goes packed
+                var packed = new MemoryStream();
+                using (var z = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionLevel.Fastest)) z.Write(body, 0, body.Length);
+                body = packed.ToArray();
+                o.AddHeader("Content-Encoding", "gzip");
+            }
             if (Location != null) o.RedirectLocation = Location;
             o.StatusCode = Code;
             o.ContentType = Type;
