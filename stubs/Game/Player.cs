@@ -63,8 +63,8 @@ public partial class PlayerManager : MonoBehaviour
     public GameObject flagPrefab;
     CombatPlayer cku;
     public int killSeries;
-    Transform[] byn = new Transform[0];
-    FlagPoint[] bym = new FlagPoint[0];
+    internal Transform[] byn = new Transform[0];
+    internal FlagPoint[] bym = new FlagPoint[0];
 
     public static PlayerManager get_Instance() { return Instance; }
     public static ff get_GameScore() { return GameScore; }
@@ -89,7 +89,7 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
-    // goes to 013's warm-up.
+    // goes to 013's warm-up and gets its grab collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -108,20 +108,20 @@ public partial class PlayerManager : MonoBehaviour
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
                 CCNetcodeRuntime.WarmUp.OnBody(p);
+                Grab(body);
             }
             Hashtable state = e.Value as Hashtable;
+            if (state != null) p.FromState(state);
             if (state != null && state.ContainsKey(1) && state.ContainsKey(2) && state.ContainsKey(3))
                 p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
     }
 
-    public void UpdateFlag(Hashtable data) { }
-
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
     // Looks through the given camera (a player's the spectator picked, cku).
-    public void CameraSwitch(Camera camera) { ActiveCamera = camera; }
+    public void CameraSwitch(Camera camera) { if (ActiveCamera != null && ActiveCamera != camera) ActiveCamera.enabled = false; ActiveCamera = camera; if (camera != null) camera.enabled = true; }
 
     public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
 }
@@ -161,7 +161,7 @@ public partial class SoldierController : MonoBehaviour
 public partial class SoldierCamera : MonoBehaviour
 {
     public float yaw, pitch;
-    public void ResetRotation(float y, float p) { yaw = y; pitch = p; }
+    public void ResetRotation(float y, float p) { yaw = y; pitch = p; transform.rotation = Quaternion.Euler(p, y, 0f); }
 }
 
 public partial class cn
@@ -213,14 +213,14 @@ public partial class ShotController : WeaponController
     public void SetWeapon(int slot)
     {
         CCWeaponStabilityRuntime.Runtime.BeforeWeaponChange(this, slot);
-        if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) { ko = CurrentWeapon = ei[slot]; WeaponLook.Draw(this); }
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type), GetComponent<CombatPlayer>())); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
-    void LaunchTaunt(int id, int slot) { }
+    void LaunchTaunt(int slot, int id) { if (id > 0 && !IsTaunt) StartCoroutine(Taunt(id)); }
 }
 
 public partial class CombatPlayer : MonoBehaviour
@@ -248,7 +248,6 @@ public partial class CombatPlayer : MonoBehaviour
     public ShotController ShotController;
     public AudioSource Audio;
     bool re;
-    Dictionary<int, int> taunts = new Dictionary<int, int>();
 
     public int get_AuthID() { return AuthID; }
     public string get_Name() { return Name; }
@@ -269,7 +268,7 @@ public partial class CombatPlayer : MonoBehaviour
     public ShotController get_ShotController() { return ShotController; }
     public AudioSource get_Audio() { return Audio; }
 
-    public int GetTauntID(int slot) { int id; return taunts.TryGetValue(slot, out id) ? id : 0; }
+    public int GetTauntID(int slot) { int id; return rn.TryGetValue(slot, out id) ? id : 0; }
     public void UnregisterItem(long timeStamp) { }
 }
 
@@ -314,12 +313,12 @@ public partial class GameHUD : MonoBehaviour
     public void Play() { PlayerState = a.Spawn; }
     public void ShowCursor() { Cursor.visible = true; }
     public void DrawMenu() { if (IsShowMenu && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
-    public void DrawScore() { }
+    public void DrawScore() { DrawBoard(); }
     public void DrawUpTimer() { }
     public void DrawUpTeamScores() { }
     public void DrawPointStates() { }
-    public void Message(er message) { Debug.Log("hud message " + message); }
-    public static void HideCursor() { if (RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
+    public void Message(er message) { Debug.Log(CCNetcodeRuntime.HudText.Concat("hud message ", message)); }
+    public static void HideCursor() { if (!CCTabAimRelease.ApplyCursor() && RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
 }
 
 public enum er : byte { None }
@@ -502,7 +501,7 @@ public partial class RocketTracer : MonoBehaviour
 
     public void Launch(lb shot) { Launch(shot, null, false, 0f); }
 
-    public void Blow(Vector3 position) { Destroy(); }
+    public void Blow(Vector3 position) { Landed(position); Destroy(); }
 
     public virtual void gva() { Destroy(); }
 
@@ -517,12 +516,12 @@ public partial class ActorAnimator : MonoBehaviour
     string BendAnimationName { get { return "bend"; } }
     string IdleAnimationName { get { return "idle"; } }
 
-    public void ApplyDeathRagdoll(Vector3 force) { }
-    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) weapon.Play(RunAnimationName); }
-    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) weapon.Play(IdleAnimationName); }
-    public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ApplyDeathRagdoll(Vector3 force) { CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
+    public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, RunAnimationName, AnimationPlayMode.Stop); }
+    public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, IdleAnimationName, AnimationPlayMode.Stop); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
-    public void Ressurrect() { Refresh(); }
+    public void Ressurrect() { CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
     public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
 }
 
@@ -540,7 +539,12 @@ public partial class TPSCamera : MonoBehaviour { }
 
 public static partial class WallManager
 {
-    public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
+    public static void CreateAndUpload(Rect rect)
+    {
+        Texture2D shot = new Texture2D((int)rect.width, (int)rect.height);
+        shot.ReadPixels(rect, 0, 0);
+        ScreenshotManager.Upload(shot.EncodeToPNG());
+    }
 }
 
 // The game's late-binding helper: reads and writes a member of an object by name.
@@ -597,7 +601,8 @@ public partial class ix
 
 // Shows a remote player where the server last put it, some milliseconds back (cfj), between the two states
 // around that moment; cfm holds the states newest first and cfp how many are in it. 003 sizes the buffer, records each
-// step, and in test mode draws the actor at its own pose.
+// step, and in test mode draws the actor at its own pose; 013 sets how far back from each state's age, moves the moment
+// drawn smoothly, may run ahead of the newest state and places the body.
 public partial class NetworkTransformInterpolation : MonoBehaviour
 {
     public CombatPlayer player;
@@ -619,7 +624,7 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
     void Update()
     {
         if (cfp == 0 || TimeManager.Instance == null) return;
-        long at = TimeManager.Instance.NetworkTime - cfj - iv.cee;
+        long at = CCNetcodeRuntime.Interp.Cursor(TimeManager.Instance.NetworkTime - cfj - iv.cee, this);
         Stable.Call("CCStableWitness.Capture", "Begin", this);
         if (Equals(Stable.Call("CCStableWitness.Canonical", "Render", this, at), true)) return;
         for (int i = 0; i < cfp; i++)
@@ -628,7 +633,8 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
             Stable.Call("CCStableWitness.Capture", at > cfm[0].TimeStamp ? "Extrapolation" : "Interpolation", this, at);
             ix older = cfm[i], newer = i > 0 ? cfm[i - 1] : cfm[i];
             float t = newer.TimeStamp == older.TimeStamp ? 1f : Mathf.Clamp01((float)(at - older.TimeStamp) / (newer.TimeStamp - older.TimeStamp));
-            transform.position = lastPosition = Vector3.Lerp(older.Position, newer.Position, t);
+            if (at > cfm[0].TimeStamp && CCNetcodeRuntime.Interp.Extrapolate(this, at)) break;
+            CCNetcodeRuntime.Interp.Place(transform, lastPosition = Vector3.Lerp(older.Position, newer.Position, t));
             lastPositionTimeStamp = at;
             break;
         }

@@ -26,6 +26,7 @@ namespace Host
             new[] { "open", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
+            new[] { "menu", "CCVoice.Runtime", "CCVoice.Runtime", "Stop" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },
@@ -167,6 +168,7 @@ namespace Host
                 case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "type": StandIn.Type(rest); Frame(); break;
+                case "scroll": StandIn.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;

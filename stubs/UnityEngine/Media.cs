@@ -57,8 +57,12 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Resize(int width, int height) { w = width; h = height; px = new Color32[width * height]; encoded = null; return true; }
         public bool Resize(int width, int height, TextureFormat f, bool mip) { format = f; return Resize(width, height); }
-        public void ReadPixels(Rect r, int x, int y) { }
-        public void ReadPixels(Rect r, int x, int y, bool mip) { }
+        public void ReadPixels(Rect r, int x, int y)
+        {
+            Texture2D s = RenderTexture.active == null ? null : RenderTexture.active.shown;   // what was blitted there
+            if (s != null) for (int j = 0; j < (int)r.height; j++) for (int i = 0; i < (int)r.width; i++) SetPixel(x + i, y + j, s.GetPixel((int)r.x + i, (int)r.y + j));
+        }
+        public void ReadPixels(Rect r, int x, int y, bool mip) { ReadPixels(r, x, y); }
         public void LoadRawTextureData(IntPtr data, int size) { byte[] d = new byte[size]; System.Runtime.InteropServices.Marshal.Copy(data, d, 0, size); LoadRawTextureData(d); }
         public void LoadRawTextureData(byte[] d) { for (int i = 0; i < px.Length && i * 4 + 3 < d.Length; i++) px[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]); encoded = null; }
         public bool LoadImage(byte[] data) { return LoadImage(data, false); }
@@ -172,6 +176,7 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
+        internal Texture2D shown;
         public RenderTexture(int width, int height, int depth) { w = width; h = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat f) : this(width, height, depth) { }
         public static RenderTexture active { get; set; }
@@ -711,7 +716,20 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public bool isGrounded { get; internal set; }
         public Vector3 velocity { get; internal set; }
-        public CollisionFlags Move(Vector3 motion) { transform.position += motion; velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero; return CollisionFlags.None; }
+        // The feet (the transform's place) stop on the first solid collider under them, up to a step high; a trigger the
+        // controller moves into hears OnTriggerEnter.
+        public CollisionFlags Move(Vector3 motion)
+        {
+            Vector3 from = transform.position;
+            transform.position += motion;
+            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
+            isGrounded = false;
+            if (motion.y <= 0f) foreach (RaycastHit h in Physics.RaycastAll(new Ray(from + Vector3.up * stepOffset, Vector3.down), stepOffset - motion.y, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+                if (!h.transform.IsChildOf(transform)) { transform.position = new Vector3(transform.position.x, h.point.y, transform.position.z); isGrounded = true; break; }
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (c.isTrigger && c.enabled && c.bounds.Contains(transform.position) && !c.bounds.Contains(from)) c.gameObject.SendMessage("OnTriggerEnter", this, SendMessageOptions.DontRequireReceiver);
+            return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
+        }
     }
     public partial class PhysicMaterial : Object { public float bounciness { get; set; } public float dynamicFriction { get; set; } public float staticFriction { get; set; } }
     public partial class Rigidbody : Component

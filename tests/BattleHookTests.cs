@@ -1,0 +1,163 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using CCNetcodeRuntime;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 013's battle hooks where the game stand-in calls them: the fighter's walk and move sends, the spectator's camera.
+    public class BattleHookTests : Run
+    {
+        // A battle as the host enters it, with 013's settings file beside the data folder; Bootstrap's first start runs again.
+        CombatPlayer Battle(string config = "")
+        {
+            File.WriteAllText(Path.Combine(Dir, Config.FileName), config);
+            typeof(Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Host.Program.Open(StandIn.DataFolder);
+            Host.Program.Run("battle enter");
+            return PlayerManager.Instance.LocalPlayer;
+        }
+
+        static void Do(params string[] lines) { foreach (string line in lines) Host.Program.Run(line); }
+
+        [Fact] // movement: a held key walks the fighter at the run speed ahead, at the server's strafe share aside
+        public void WalkKeysMoveAtTheRunSpeedAheadAndTheStrafeShareAside()
+        {
+            CombatPlayer me = Battle("strafe_speed_percent = 50");
+            Do("press W", "frames 59", "release W", "frames 10");
+            float ahead = me.transform.position.z;
+            Do("press D", "frames 59", "release D", "frames 10");
+            Assert.InRange(ahead, 5.5f, 6.5f);
+            Assert.InRange(me.transform.position.x / ahead, 0.45f, 0.55f);
+        }
+
+        [Fact] // move send: the moves go out at the server's shorter interval, stamped with the camera's pitch
+        public void MovesGoOutAtTheShorterIntervalStampedWithThePitch()
+        {
+            CombatPlayer me = Battle("move_interval_ms = 25");
+            me.Camera.transform.localEulerAngles = new Vector3(10f, 0f, 0f);
+            using (StableTests.RoomServer server = new StableTests.RoomServer())
+            {
+                kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+                Assert.True(server.Pump(() => server.Sent(99).Count > 0));
+                int before = server.Sent(99).Count;
+                StandIn.Frames(60);
+                System.Threading.Thread.Sleep(300);
+                server.Manager.PollEvents();
+                Assert.InRange(server.Sent(99).Count - before, 23, 27);
+                Assert.Equal(10f, Convert.ToSingle(((Hashtable)server.Sent(99)[before][245])[(byte)236]), 3);
+            }
+        }
+
+        [Fact] // spectator: a dead player's fire looks through another's camera, which eases after his body instead of jumping with it
+        public void DeadPlayersFireWatchesAnotherWhoseCameraEasesAfterHisBody()
+        {
+            CombatPlayer me = Battle();
+            PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
+            CombatPlayer him = PlayerManager.Instance.Players[5];
+            me.IsDead = true;
+            Do("frames 1", "press Mouse0", "release Mouse0", "frames 2");
+            Assert.Equal(him.PlayerRemote.TPSCamera, PlayerManager.Instance.ActiveCamera);
+            him.transform.position = new Vector3(1f, 0f, 0f);
+            Do("frames 1");
+            Assert.InRange(him.PlayerRemote.TPSCamera.transform.position.x, 0.05f, 0.5f);
+        }
+
+        // The game server's event through the game's dispatch (013's own peer), the actor in key 777.
+        static void Server(int code, Hashtable data, int actor = 1)
+        {
+            new NEthereal(MainNetworkController.get_Instance(), false).DispatchClientEvent(code, new Hashtable { { 245, data }, { 777, actor } });
+        }
+
+        [Fact] // team pass-through: in a team room a newcomer's grab collider is switched off, in a free-for-all it stays
+        public void NewcomersGrabColliderIsOffInATeamRoomOnly()
+        {
+            Battle();
+            foreach (ii.a mode in new[] { ii.a.DeathMatch, ii.a.TeamDeathMatch })
+            {
+                PlayerManager.Instance.RoomSettings.GameMode = mode;
+                Server(84, new Hashtable { { (byte)99, new Hashtable { { 10 + (int)mode, new Hashtable() } } } });
+                Do("frames 1");
+                Assert.Equal(mode == ii.a.DeathMatch, PlayerManager.Instance.Players[10 + (int)mode].transform.Find("Grab").GetComponent<Collider>().enabled);
+            }
+        }
+
+        [Fact] // zoom: a spawn's live block turns the rifle's zoom on; the aim key then narrows the view by the optics factor
+        public void SpawnBlockLetsTheRifleZoomAtTheOpticsFactor()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 1;
+            me.ShotController.ei[2] = new cn { Index = 2, Type = mm.Rifle, WeaponID = 3 };
+            me.ShotController.SetWeapon(2);
+            Do("press Mouse1", "release Mouse1");
+            Assert.Equal(60f, me.Camera.fieldOfView);
+            Server(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 }, { (byte)100, 100 },
+                { (byte)109, new Hashtable { { 2, new Hashtable { { (byte)80, 3 }, { (byte)88, (byte)1 } } } } } });
+            Do("press Mouse1", "release Mouse1");
+            Assert.Equal(30f, me.Camera.fieldOfView);
+        }
+
+        // The fighter's loadout: a weapon in each of the given slots, the first one in hand.
+        static CombatPlayer Armed(CombatPlayer me, params int[] slots)
+        {
+            foreach (int slot in slots) me.ShotController.ei[slot] = new cn { Index = slot, Type = mm.Rifle, WeaponID = slot };
+            me.ShotController.SetWeapon(slots[0]);
+            return me;
+        }
+
+        [Fact] // wheel: the wheel steps in whole notches: a notch takes the next weapon, half a notch none, the second half the next
+        public void WheelStepsInWholeNotches()
+        {
+            CombatPlayer me = Armed(Battle(), 1, 2, 3);
+            Do("scroll 1", "frames 5");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+            Do("scroll 0.5", "frames 1");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+            Do("scroll 0.5", "frames 5");
+            Assert.Equal(3, me.ShotController.CurrentWeapon.Index);
+        }
+
+        [Fact] // empty weapon: the shot that fires the last round takes the next weapon into the hand
+        public void LastRoundTakesTheNextWeapon()
+        {
+            CombatPlayer me = Armed(Battle(), 1, 2);
+            me.ShotController.CurrentWeapon.LoadedAmmo = 1;
+            me.ShotController.CurrentWeapon.AmmoReserve = 0;
+            Do("press Mouse0", "release Mouse0");
+            Assert.Equal(2, me.ShotController.CurrentWeapon.Index);
+        }
+
+        [Fact] // electric slow: while the server's slow holds, the fighter walks ahead at its share of the run speed
+        public void ElectricSlowHoldsTheWalkToItsShare()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 3;
+            Slow.OnImpact(new Hashtable { { (byte)94, 3 }, { (byte)70, 40 }, { (byte)71, 5000 } });
+            Do("press W", "frames 59", "release W", "frames 10");
+            Assert.InRange(me.transform.position.z, 3.3f, 3.9f);
+        }
+
+        [Fact] // explosion: a grenade that lands blows with its smoke cloud thinned by 013
+        public void LandedGrenadeBlowsWithItsSmokeThinned()
+        {
+            CombatPlayer me = Battle();
+            me.ShotController.ei[5] = new cn { Index = 5, Type = mm.GrenadeExplosion };
+            me.ShotController.SetWeapon(5);
+            typeof(ShotController).GetMethod("DoLaunch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(me.ShotController, null);
+            Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<ParticleEmitter>() != null));
+            Assert.Equal(0.055f, UnityEngine.Object.FindObjectOfType<ParticleEmitter>().maxSize, 4);
+        }
+
+        [Fact] // gatling: another player's gatling shot starts 013's spin-up on his body (here with no model to turn)
+        public void OtherPlayersGatlingShotStartsItsSpinUp()
+        {
+            Battle();
+            Server(84, new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
+            Server(97, new Hashtable { { (byte)91, (byte)6 } }, 5);
+            lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("remote spin-up has nothing to turn"));
+        }
+    }
+}

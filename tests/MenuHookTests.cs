@@ -1,0 +1,127 @@
+using System;
+using System.Collections;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 013's menu and lobby hooks as the game stand-in calls them, from the menu the host opens.
+    public class MenuHookTests : Run
+    {
+        [Fact] // 013-top J5: the clan list's buy-requests call fails (a hidden-string address) and the button comes back
+        public void AFailedBuyRequestsCallEndsItsWait()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("click " + MenuStrings.ClanText);
+                Host.Program.Run("click " + "委");
+                Assert.True(cf.BuyRequestInProgress);
+                Assert.True(Until(() => !cf.BuyRequestInProgress));
+                Host.Program.Run("frames 1");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "委");
+            });
+        }
+
+        [Fact] // 013-top J6: a player in no clan opens the create-clan form from the clan page, and goes back
+        public void TheCreateClanFormOpensByClick()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("click " + MenuStrings.ClanText);
+                Host.Program.Run("click CreateClan");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "btn_CreateClan_btnCreateClan_Label");
+                Host.Program.Run("click Back");
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == "CreateClan");
+            });
+        }
+
+        [Fact] // 013-top J7/J9: the headquarters' sub-tabs open the abilities shop and the workshop
+        public void TheHeadquartersSubTabsOpenByClick()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("click " + MenuStrings.HeadquartersText);
+                Host.Program.Run("click AlSoldier");
+                Assert.Contains(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
+                Host.Program.Run("click Weapon");
+                Assert.DoesNotContain(StandIn.Screen, d => d.Text == "tab_upgraded_weapons");
+            });
+        }
+
+        [Fact] // 013-rt-b1 10: the quick battle button joins the room the server's settings (key 29) pick, the join tagged with the pick
+        public void TheQuickBattleJoinsThePickedRoomWithItsTag()
+        {
+            InLobby(lobby =>
+            {
+                lobby.Send(197, new Hashtable { { (byte)29, new[] { 1, 1, 1, 25, 20, 20, 20, 15 } } });
+                lobby.Send(86, new Hashtable { { "Arena", new[] { "Arena_3lvl", "", "", "1", "", "", "1", "8", "", "False" } },
+                    { "Full", new[] { "Arena_3lvl", "", "", "1", "", "", "8", "8", "", "False" } } });
+                Assert.True(lobby.Pump(() => MainNetworkController.Instance.RoomList.Count == 2));
+                Host.Program.Run("click " + MenuStrings.QuickPlayText);
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                Hashtable join = (Hashtable)lobby.Sent(124)[0][245];
+                Assert.Equal("Arena", join["name"]);
+                Assert.NotNull(join["quick"]);
+            });
+        }
+
+        [Fact] // 013-rt-b2 27: the screenshot key in the menu saves a picture through the runtime
+        public void TheScreenshotKeySavesAPicture()
+        {
+            InMenu(() =>
+            {
+                Host.Program.Run("press F12");
+                Assert.True(Until(() => { lock (StandIn.Logged) return StandIn.Logged.Exists(l => l.Contains("screenshot: saved")); }));
+            });
+        }
+
+        [Fact] // 013-rt-b2 28: the options' OK writes the game's options anew: the runtime's keys stay, the game's are written back, others go
+        public void TheOptionsSaveKeepsTheRuntimesKeys()
+        {
+            InMenu(() =>
+            {
+                PlayerPrefs.SetInt("cc.kill_fx_off", 1);
+                PlayerPrefs.SetInt("left.over", 1);
+                jb.Sensivity = 2f;
+                OptionPopup.Show = true;
+                try { Host.Program.Run("click VIDEO"); Host.Program.Run("click OK"); }
+                finally { OptionPopup.Show = false; }
+                Assert.Equal(1, PlayerPrefs.GetInt("cc.kill_fx_off", 0));
+                Assert.Equal(2f, jb.Sensivity);
+                Assert.False(PlayerPrefs.HasKey("left.over"));
+            });
+        }
+
+        // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
+        void InLobby(Action<StableTests.RoomServer> test)
+        {
+            InMenu(() =>
+            {
+                StableTests.RoomServer lobby = new StableTests.RoomServer();
+                try
+                {
+                    kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
+                    Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                    test(lobby);
+                }
+                finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; MainNetworkController.Instance.RoomList.Clear(); }
+            });
+        }
+
+        // The menu on the web server stand-in; after the test, the home tab.
+        void InMenu(Action test)
+        {
+            Server.WebServer web = Server.WebServer.Start(0);
+            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
+            try
+            {
+                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                Host.Program.Run("frames 3");
+                test();
+            }
+            finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+        }
+    }
+}
