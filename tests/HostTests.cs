@@ -15,7 +15,7 @@ namespace Tests
 
         void Start(params string[] switches)
         {
-            kt.ServerList.Clear();   // a new program's list
+            kt.ServerList.Clear(); js.Connection = null; kx.crj = null;   // a new program's list, no server chosen or connected
             Host.Program.Open(Data);
             Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
         }
