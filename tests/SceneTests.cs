@@ -111,5 +111,43 @@ namespace Tests
             Assert.Equal(new Vector3(0f, 1f, 20f), EffectManager.Instance.Blasts.Last());
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.name == "Impact");
         }
+        [Fact] // effects: a launcher's landing rings from an effect that follows the effects' volume and is gone after 2 s
+        public void TheLandingsEffectFollowsTheVolumeAndGoes()
+        {
+            Battle();
+            Static.SoundVolumeEffect = 0.5f;
+            EffectManager.Instance.launcherEffect(new lb(Vector3.zero, Vector3.down, (byte)mm.Rocket), null, null, false);
+            AudioSource impact = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Impact");
+            Host.Program.Run("frames 2");
+            Assert.Equal(0.5f, impact.volume);
+            Static.SoundVolumeEffect = 1f;
+            Assert.True(Until(() => impact == null, 5));
+        }
+
+        [Fact] // katana: the loadout's katana model carries the texture switch 013's blood binds to at the spawn
+        public void TheKatanaCarriesTheTextureSwitchBloodBindsTo()
+        {
+            Battle();
+            NEthereal peer = new NEthereal(MainNetworkController.get_Instance(), false);
+            Hashtable katana = new Hashtable { { (byte)98, (byte)2 }, { (byte)99, "Katana" }, { (byte)92, 1 }, { (byte)91, 0 } };
+            peer.DispatchClientEvent(84, new Hashtable { { 245, new Hashtable { { (byte)96, new Hashtable { { (byte)94, new Hashtable { { 0, katana } } } } } } }, { 777, 7 } });
+            peer.DispatchClientEvent(100, new Hashtable { { 245, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 }, { (byte)100, 100 } } }, { 777, 7 } });
+            Assert.Equal("Katana_Blood", PlayerManager.Instance.LocalPlayer.GetComponentInChildren<RuntimeTextureSwitch>(true).textureIDList);
+            lock (StandIn.Logged) Assert.DoesNotContain(StandIn.Logged, l => l.Contains("blood off"));
+        }
+
+        [Fact] // durations: in the menu an owned item whose time is out is told to the game (db)
+        public void AnItemWhoseTimeIsOutIsToldInTheMenu()
+        {
+            Host.Program.Open(Data);
+            Host.Program.Run("battle leave");
+            object ended = null;
+            db.a told = owner => ended = owner;
+            db.brq(told);
+            db.Add(new da(0), "rented");
+            Assert.True(Until(() => ended != null, 5));
+            db.brr(told);
+            Assert.Equal("rented", ended);
+        }
     }
 }

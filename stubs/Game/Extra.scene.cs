@@ -2,7 +2,7 @@
 // its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
 // (ControlPoint<i> with its tablet), laid out from the map's modes file (007's map data, which the room server reads too:
 // a flag has a team, a point none); the room's items (key 80 of the game state) as the kits 013's ProximityPickup takes;
-// the flags moved by the game state and 89; a launcher shot's triple rocket.
+// the flags moved by the game state and 89; a launcher shot's triple rocket; the katana model's texture switch.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -169,4 +169,20 @@ public partial class RocketTracer
     }
 
     static Vector3 Point(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
+}
+
+// A model's switchable textures (Textures/<Folder><name>, names listed with commas) on its material slot: the katana's
+// clean one and its bloody one (013's Blood).
+public partial class RuntimeTextureSwitch : MonoBehaviour
+{
+    public string textureIDList = "", Folder = "";
+    public int materialID;
+
+    internal static void Katana(GameObject model, string folder, string name)
+    {
+        RuntimeTextureSwitch s = model.AddComponent<RuntimeTextureSwitch>();
+        s.Folder = folder;
+        s.textureIDList = name + "_Blood";
+        StandIn.Assets["Textures/" + folder + s.textureIDList] = () => new Texture2D(2, 2);
+    }
 }

@@ -1,14 +1,14 @@
 // Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter's hands hold
 // the weapon look (WeaponLook), one model for each weapon of his loadout (made as the loadout arrives, in
 // NetworkManager.InRoom) named by its system name, hidden until held; a model's texture loads at run time
-// (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder.
+// (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder; the katana's (type 2) switches its texture.
 using UnityEngine;
 
 public partial class WeaponLook : MonoBehaviour
 {
     const string Folder = "Weapons/";
 
-    internal static void Model(ShotController controller, string name)
+    internal static void Model(ShotController controller, string name, mm type)
     {
         if (controller == null || string.IsNullOrEmpty(name)) return;
         WeaponLook look = controller.GetComponentInChildren<WeaponLook>(true);
@@ -28,6 +28,7 @@ public partial class WeaponLook : MonoBehaviour
         loader.Folder = Folder;
         loader.textureID = name;
         StandIn.Assets["Textures/" + Folder + name] = () => new Texture2D(2, 2);
+        if (type == (mm)2) RuntimeTextureSwitch.Katana(model, Folder, name);
         model.SetActive(false);
     }
 }

@@ -409,7 +409,8 @@ public partial class NetworkManager
     internal js bac;
     public static NetworkManager get_Instance() { return Instance; }
 
-    public void LateUpdate() { }
+    // Each menu frame: the owned items' durations are counted down, and those run out are told (db).
+    public void LateUpdate() { db.get_Instance().LateUpdate(); }
 
     void Send(int code, Hashtable data)
     {
@@ -468,7 +469,7 @@ public partial class NetworkManager
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
-                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
+                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98]));
             }
         GameHUD.Instance.InRoom = true;
         pm.Flags(data);
