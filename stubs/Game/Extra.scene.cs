@@ -136,7 +136,7 @@ public partial class RocketTracer
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
         Vector3 from = owner.transform.position + Vector3.up * 1.6f, to = from + shot.Direction.normalized * 100f;
-        foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f))
+        foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
         long now = TimeManager.Instance.NetworkTime;
         Fly(new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) }, owner, true);
