@@ -57,11 +57,14 @@ namespace Tests
             Assert.Same(Me.transform, enemy.flagObject.transform.parent);
         }
 
-        [Fact] // points: in a CP room the point the fighter stands on hears him (013's ControlPointProximity) and tells the server
+        [Fact] // points: in a CP room the point the fighter stands on hears him (013's ControlPointProximity) and tells the server;
+        // its bar fills as the server takes it (88)
         public void ThePointsProximityIsReportedInAControlPointRoom()
         {
             Room("-local-auto-room", "Local Arena CP", "-local-auto-point");
             Assert.True(Until(() => ServerLog.Contains("code 88 {61(Byte)=1(Int16)"), 30));
+            Transform fill = GameObject.Find("ControlPoint1").transform.Find("ProgressBar/Fill");
+            Assert.True(Until(() => fill.localScale.x > 0.1f, 30));   // the server's 88: the point is being taken
         }
 
         [Fact] // items: the fighter walks onto an ammo kit, the server gives it (93), 010 hides it until it is back (94)

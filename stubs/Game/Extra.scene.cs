@@ -1,8 +1,9 @@
-// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab with
-// its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
-// (ControlPoint<i> with its tablet), laid out from the map's modes file (007's map data, which the room server reads too:
-// a flag has a team, a point none); the room's items (key 80 of the game state) as the kits 013's ProximityPickup takes;
-// the flags moved by the game state and 89; a launcher shot's triple rocket; the katana model's texture switch.
+// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab
+// with its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
+// (ControlPoint<i> with its tablet and its capture bar), laid out from the map's modes file (007's map data, which the
+// room server reads too: a flag has a team, a point none); the room's items (key 80 of the game state) as the kits
+// 013's ProximityPickup takes; the flags and points moved by the game state, 89 and 88; a launcher shot's triple
+// rocket; the katana model's texture switch.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -52,6 +53,18 @@ public static partial class GameScenes
             point.transform.position = at;
             Blank("ControlPointTablet", point.transform, "cp_tablet_" + (char)('A' + pm.byn.Length) + "_Color").transform.localPosition = Vector3.up;
             point.AddComponent<ControlPointProximity>().pointId = pm.byn.Length + 1;
+            GameObject bar = new GameObject("ProgressBar");
+            bar.SetActive(false);
+            bar.transform.SetParent(point.transform, false);
+            bar.transform.localPosition = Vector3.up * 3f;
+            ProgressBar fill = bar.AddComponent<ProgressBar>();
+            fill.lifeMeterFill = Blank("Fill", bar.transform, "cp_progress");
+            (fill.leftTransform = new GameObject("Left").transform).SetParent(bar.transform, false);
+            (fill.rightTransform = new GameObject("Right").transform).SetParent(bar.transform, false);
+            fill.leftTransform.localPosition = Vector3.left * 0.5f;
+            fill.rightTransform.localPosition = Vector3.right * 0.5f;
+            bar.SetActive(true);
+            fill.SetValue(0f);
             pm.byn = pm.byn.Concat(new[] { point.transform }).ToArray();
         }
     }
@@ -94,11 +107,19 @@ public partial class PlayerManager
     // A flag event (89): the event (85) and the flag's table (84).
     public void UpdateFlag(Hashtable data) { Flag((Hashtable)data[(byte)84]); }
 
-    // The game state's flags (79: team -> table).
-    internal void Flags(Hashtable data)
+    // A control point's table (index 61, state 59, progress 58, owner 60): its bar shows how far it is taken.
+    public void UpdatePoint(Hashtable p)
     {
-        Hashtable flags = data[(byte)79] as Hashtable;
+        int index = Convert.ToInt32(p[(byte)61]);
+        if (index >= 1 && index <= byn.Length) byn[index - 1].GetComponentInChildren<ProgressBar>().SetValue(Convert.ToInt32(p[(byte)58]) / 100f);
+    }
+
+    // The game state's flags (79: team -> table) and points (78: index -> table).
+    internal void Objectives(Hashtable data)
+    {
+        Hashtable flags = data[(byte)79] as Hashtable, points = data[(byte)78] as Hashtable;
         if (flags != null) foreach (DictionaryEntry e in flags) Flag((Hashtable)e.Value);
+        if (points != null) foreach (DictionaryEntry e in points) UpdatePoint((Hashtable)e.Value);
     }
 }
 

@@ -433,13 +433,13 @@ public partial class NetworkManager
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, DaldaRix.Runtime.AttachRealmSelectorToEvent(code, data));
     }
 
-    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
-    // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155
-    // a chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
-    // loadout, the others, the flags and items; then 013 warms up for the match), 89 a flag's move, 100 a spawn, the local
-    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005,
-    // and their zoom modes to 013), and playing.
+    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime places the
+    // body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another player's
+    // shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155 a
+    // chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags, points and items; then 013 warms up for the match), 89 a flag's move, 88 a
+    // point's, 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons given the
+    // live balance the spawn carries (005, and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -454,6 +454,7 @@ public partial class NetworkManager
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
         else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
+        else if (e.get_Code() == 88 && PlayerManager.Instance != null) PlayerManager.Instance.UpdatePoint((Hashtable)data[(byte)82]);
         else Notices(e.get_Code(), e.get_ActorID(), data);
         Others(e.get_Code(), e.get_ActorID(), data);
     }
@@ -489,7 +490,7 @@ public partial class NetworkManager
                 WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98]));
             }
         GameHUD.Instance.InRoom = true;
-        pm.Flags(data);
+        pm.Objectives(data);
         PlaceItems(data);
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
