@@ -57,11 +57,14 @@ namespace Tests
             Assert.Same(Me.transform, enemy.flagObject.transform.parent);
         }
 
-        [Fact] // points: in a CP room the point the fighter stands on hears him (013's ControlPointProximity) and tells the server
+        [Fact] // points: in a CP room the point the fighter stands on hears him (013's ControlPointProximity) and tells the server;
+        // its bar fills as the server takes it (88)
         public void ThePointsProximityIsReportedInAControlPointRoom()
         {
             Room("-local-auto-room", "Local Arena CP", "-local-auto-point");
             Assert.True(Until(() => ServerLog.Contains("code 88 {61(Byte)=1(Int16)"), 30));
+            Transform fill = GameObject.Find("ControlPoint1").transform.Find("ProgressBar/Fill");
+            Assert.True(Until(() => fill.localScale.x > 0.1f, 30));   // the server's 88: the point is being taken
         }
 
         [Fact] // items: the fighter walks onto an ammo kit, the server gives it (93), 010 hides it until it is back (94)
@@ -110,6 +113,44 @@ namespace Tests
             peer.DispatchClientEvent(97, new Hashtable { { 245, new Hashtable { { (byte)91, (byte)8 }, { (byte)11, at(20f) }, { (byte)86, new Hashtable[0] } } }, { 777, 7 } });
             Assert.Equal(new Vector3(0f, 1f, 20f), EffectManager.Instance.Blasts.Last());
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.name == "Impact");
+        }
+        [Fact] // effects: a launcher's landing rings from an effect that follows the effects' volume and is gone after 2 s
+        public void TheLandingsEffectFollowsTheVolumeAndGoes()
+        {
+            Battle();
+            Static.SoundVolumeEffect = 0.5f;
+            EffectManager.Instance.launcherEffect(new lb(Vector3.zero, Vector3.down, (byte)mm.Rocket), null, null, false);
+            AudioSource impact = UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "Impact");
+            Host.Program.Run("frames 2");
+            Assert.Equal(0.5f, impact.volume);
+            Static.SoundVolumeEffect = 1f;
+            Assert.True(Until(() => impact == null, 5));
+        }
+
+        [Fact] // katana: the loadout's katana model carries the texture switch 013's blood binds to at the spawn
+        public void TheKatanaCarriesTheTextureSwitchBloodBindsTo()
+        {
+            Battle();
+            NEthereal peer = new NEthereal(MainNetworkController.get_Instance(), false);
+            Hashtable katana = new Hashtable { { (byte)98, (byte)2 }, { (byte)99, "Katana" }, { (byte)92, 1 }, { (byte)91, 0 } };
+            peer.DispatchClientEvent(84, new Hashtable { { 245, new Hashtable { { (byte)96, new Hashtable { { (byte)94, new Hashtable { { 0, katana } } } } } } }, { 777, 7 } });
+            peer.DispatchClientEvent(100, new Hashtable { { 245, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 }, { (byte)100, 100 } } }, { 777, 7 } });
+            Assert.Equal("Katana_Blood", PlayerManager.Instance.LocalPlayer.GetComponentInChildren<RuntimeTextureSwitch>(true).textureIDList);
+            lock (StandIn.Logged) Assert.DoesNotContain(StandIn.Logged, l => l.Contains("blood off"));
+        }
+
+        [Fact] // durations: in the menu an owned item whose time is out is told to the game (db)
+        public void AnItemWhoseTimeIsOutIsToldInTheMenu()
+        {
+            Host.Program.Open(Data);
+            Host.Program.Run("battle leave");
+            object ended = null;
+            db.a told = owner => ended = owner;
+            db.brq(told);
+            db.Add(new da(0), "rented");
+            Assert.True(Until(() => ended != null, 5));
+            db.brr(told);
+            Assert.Equal("rented", ended);
         }
     }
 }
