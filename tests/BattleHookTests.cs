@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using CCNetcodeRuntime;
@@ -158,6 +159,60 @@ namespace Tests
             Server(84, new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
             Server(97, new Hashtable { { (byte)91, (byte)6 } }, 5);
             lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("remote spin-up has nothing to turn"));
+        }
+
+        // The fighter connected to a room server stand-in that keeps what it is sent.
+        static StableTests.RoomServer Connected()
+        {
+            StableTests.RoomServer server = new StableTests.RoomServer();
+            kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
+            Assert.True(server.Pump(() => server.Client != null));
+            return server;
+        }
+
+        // A remote body with a hit box, straight ahead of the fighter's eye (0, 1.6, 0) at the given side offset.
+        static CombatPlayer Target(int id, float side, float ahead)
+        {
+            Server(84, new Hashtable { { (byte)99, new Hashtable { { id, new Hashtable() } } } });
+            CombatPlayer p = PlayerManager.Instance.Players[id];
+            p.transform.position = new Vector3(side, 1.6f, ahead);
+            p.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            return p;
+        }
+
+        // The shots (97) the server has got, once the given count is in.
+        static List<Hashtable> Shots(StableTests.RoomServer server, int count)
+        {
+            Assert.True(server.Pump(() => server.Sent(97).Count >= count));
+            return server.Sent(97).ConvertAll(h => (Hashtable)h[245]);
+        }
+
+        [Fact] // shotgun: the fire key's shotgun shot goes out with 013's pellet seed
+        public void ShotgunShotGoesOutWithThePelletSeed()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                me.ShotController.ei[3] = new cn { Index = 3, Type = (mm)7, WeaponID = 4, Angle = 0.2f };
+                me.ShotController.SetWeapon(3);
+                Do("press Mouse0", "release Mouse0");
+                Assert.IsType<int>(Shots(server, 1)[0][Pellets.ShotKey]);
+            }
+        }
+
+        [Fact] // shot radius: with the server's radius a rifle shot passing just beside a body hits it
+        public void ServerShotRadiusLetsANearMissHit()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                Do("event 197 5=30");
+                Target(5, 0.2f, 10f);
+                me.ShotController.ei[2] = new cn { Index = 2, Type = (mm)4, WeaponID = 3 };
+                me.ShotController.SetWeapon(2);
+                Do("press Mouse0", "release Mouse0");
+                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][16]));
+            }
         }
     }
 }

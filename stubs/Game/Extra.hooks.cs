@@ -1,7 +1,8 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin.
+// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -179,5 +180,40 @@ public partial class NetworkManager
         object type = data == null ? null : data[(byte)91] ?? data[91];
         if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
         CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
+    }
+}
+
+// The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
+// else the straight shot, whose pellets 013 adds for a shotgun (type 7).
+public partial class ShotController
+{
+    lb Aimed()
+    {
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        Transform eye = me != null && me.Camera != null ? me.Camera.transform : transform;
+        Ray ray = new Ray(eye.position, eye.forward);
+        int type = (int)CurrentWeapon.Type, distance = (int)CurrentWeapon.Distance;
+        if (CurrentWeapon.Type == mm.Melee)
+        {
+            lb swing = CCNetcodeRuntime.Melee.Swing(ray, eye, type, distance, true) as lb ?? new lb(ray.origin, ray.direction, (byte)type);
+            CCNetcodeRuntime.MeleeCone.Cone(me, swing);
+            return swing;
+        }
+        lb shot = lc.StraightShot(ray, eye, type, distance, true);
+        return type == 7 ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+    }
+}
+
+// The shot's cast: a sphere of 013's radius for the weapon where the server gives one (else a ray), which 013 measures
+// against a plain ray for the battle's summary.
+public partial class lc
+{
+    static bool Cast(Ray ray, out RaycastHit hit, int distance, int weaponType)
+    {
+        float radius = CCNetcodeRuntime.Sphere.Shot(weaponType);
+        int mask = Physics.DefaultRaycastLayers, row;
+        bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, distance, mask, true) : y.Raycast(ray, out hit, distance, mask, true);
+        if (CCNetcodeRuntime.Sphere.Take(out row) && row >= 0) CCNetcodeRuntime.Sphere.Measure(row, ray, any, hit, distance, mask);
+        return any;
     }
 }

@@ -439,13 +439,14 @@ public partial class NetworkManager
         Others(e.get_Code(), e.get_ActorID(), data);
     }
 
-    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
+    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it, and 013's pellet counts.
     public void SendShot(lb shot)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return;
         CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1);
         Hashtable data = shot.ToTable();
         data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
+        data = CCNetcodeRuntime.Pellets.Append(data, shot);
         Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
     }
 

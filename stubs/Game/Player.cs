@@ -219,7 +219,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); Emptied(); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(Aimed()); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }
@@ -435,7 +435,7 @@ public partial class lc
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
+        if (Cast(ray, out hit, distance, weaponType))
         {
             RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();

@@ -680,10 +680,12 @@ namespace UnityEngine
         public virtual Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
         public Vector3 ClosestPointOnBounds(Vector3 p) { return bounds.ClosestPoint(p); }
         public Vector3 ClosestPoint(Vector3 p) { return bounds.ClosestPoint(p); }
-        public bool Raycast(Ray r, out RaycastHit hit, float maxDistance)
+        public bool Raycast(Ray r, out RaycastHit hit, float maxDistance) { return Cast(r, 0f, out hit, maxDistance); }
+        // A sphere of the radius swept along the ray meets the bounds grown by the radius.
+        internal bool Cast(Ray r, float radius, out RaycastHit hit, float maxDistance)
         {
-            hit = new RaycastHit(); float d;
-            if (!bounds.IntersectRay(r, out d) || d > maxDistance) return false;
+            hit = new RaycastHit(); float d; Bounds b = bounds; b.extents += new Vector3(radius, radius, radius);
+            if (!b.IntersectRay(r, out d) || d > maxDistance) return false;
             hit.collider = this; hit.distance = d; hit.point = r.GetPoint(d); hit.normal = -r.direction; return true;
         }
     }
@@ -760,14 +762,15 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray r) { return RaycastAll(r, float.PositiveInfinity, DefaultRaycastLayers); }
         public static RaycastHit[] RaycastAll(Ray r, float maxDistance) { return RaycastAll(r, maxDistance, DefaultRaycastLayers); }
         public static RaycastHit[] RaycastAll(Ray r, float maxDistance, int mask) { return RaycastAll(r, maxDistance, mask, QueryTriggerInteraction.UseGlobal); }
-        public static RaycastHit[] RaycastAll(Ray r, float maxDistance, int mask, QueryTriggerInteraction q)
+        public static RaycastHit[] RaycastAll(Ray r, float maxDistance, int mask, QueryTriggerInteraction q) { return CastAll(r, 0f, maxDistance, mask, q); }
+        static RaycastHit[] CastAll(Ray r, float radius, float maxDistance, int mask, QueryTriggerInteraction q)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 RaycastHit h;
                 if (!c.enabled || (mask & (1 << c.gameObject.layer)) == 0 || c.isTrigger && (q == QueryTriggerInteraction.Ignore || q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers)) continue;
-                if (c.Raycast(r, out h, maxDistance)) hits.Add(h);
+                if (c.Cast(r, radius, out h, maxDistance)) hits.Add(h);
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
@@ -781,10 +784,10 @@ namespace UnityEngine
         public static bool Raycast(Vector3 o, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { RaycastHit h; return Raycast(new Ray(o, d), out h, maxDistance, mask, q); }
         public static bool Linecast(Vector3 a, Vector3 b, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { RaycastHit h; return Linecast(a, b, out h, mask, q); }
         public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(new Ray(a, b - a), out hit, (b - a).magnitude, mask, q); }
-        public static bool SphereCast(Ray r, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(r, out hit, maxDistance, mask, q); }
-        public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return Raycast(new Ray(o, d), out hit, maxDistance, mask, q); }
-        public static RaycastHit[] SphereCastAll(Ray r, float radius, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(r, maxDistance, mask, q); }
-        public static RaycastHit[] SphereCastAll(Vector3 o, float radius, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(new Ray(o, d), maxDistance, mask, q); }
+        public static bool SphereCast(Ray r, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { RaycastHit[] a = CastAll(r, radius, maxDistance, mask, q); hit = a.FirstOrDefault(); return a.Length > 0; }
+        public static bool SphereCast(Vector3 o, float radius, Vector3 d, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return SphereCast(new Ray(o, d), radius, out hit, maxDistance, mask, q); }
+        public static RaycastHit[] SphereCastAll(Ray r, float radius, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return CastAll(r, radius, maxDistance, mask, q); }
+        public static RaycastHit[] SphereCastAll(Vector3 o, float radius, Vector3 d, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return CastAll(new Ray(o, d), radius, maxDistance, mask, q); }
         public static Collider[] OverlapSphere(Vector3 p, float radius, int mask = AllLayers)
         {
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && c.bounds.SqrDistance(p) <= radius * radius).ToArray();
