@@ -48,6 +48,7 @@ public static partial class GameScenes
             menu.AddComponent<OptionPopup>();
             menu.AddComponent<MainMenu>();
             if (!fi.Instance.bmg) { fi.Instance.Load(); by.Load(); }
+            la.Instance.Load();
             return;
         }
         if (scene == "Main") return;
