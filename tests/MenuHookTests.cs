@@ -92,6 +92,20 @@ namespace Tests
             });
         }
 
+        [Fact] // 013-rt-b1 22/23: the fight tab's new-room panel sends a room of the runtime's sizes, under a name the cleanup never leaves empty
+        public void TheNewRoomPanelSendsTheRoomOfTheChosenSize()
+        {
+            InLobby(lobby =>
+            {
+                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "Zombi", "10", "Create" }) Host.Program.Run("click " + click);
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                Hashtable room = (Hashtable)lobby.Sent(124)[0][245];
+                Assert.Equal("Zombi", room["map"]);
+                Assert.Equal(10, Convert.ToInt32(room["max_players"]));
+                Assert.NotEqual("", room["name"]);
+            });
+        }
+
         // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
         void InLobby(Action<StableTests.RoomServer> test)
         {
@@ -121,7 +135,7 @@ namespace Tests
                 Host.Program.Run("frames 3");
                 test();
             }
-            finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; GUICreateRoom.Show = false; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
         }
     }
 }

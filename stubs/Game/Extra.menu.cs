@@ -1,5 +1,5 @@
 // Stands in for the game's menu pieces the runtime's menu and lobby hooks bind to: the lobby controller's connection
-// state, the options' save and the shop's loader.
+// state, the options' save, the shop's loader and the new-room panel.
 using System;
 using UnityEngine;
 
@@ -56,5 +56,35 @@ public partial class la
         };
         request.OnFail += delegate(object error, x r) { loading = false; };
         Ajax.Request(request);
+    }
+}
+
+// The fight tab's new-room panel: a name, a map of the game's, a mode and a size among the runtime's size buttons
+// (opening on the runtime's default); Create sends the room and joins it.
+public static partial class GUICreateRoom
+{
+    public static bool Show;
+    static string name = "", map = "Arena_3lvl";
+    static ii.a mode = ii.a.DeathMatch;
+    static int size = -1;
+
+    public static void OnGUI()
+    {
+        string[] sizes = CCNetcodeRuntime.RoomRules.Slots();
+        if (size < 0) size = CCNetcodeRuntime.RoomRules.DefaultSlot(null, 0);
+        name = GUILayout.TextField(name);
+        GUILayout.BeginHorizontal();
+        foreach (string m in ih.Instance.Maps.Keys) if (GUILayout.Button(m)) map = m;
+        foreach (ii.a m in Enum.GetValues(typeof(ii.a))) if (m != ii.a.NONE && GUILayout.Button(m.ToString())) mode = m;
+        GUILayout.EndHorizontal();
+        size = GUILayout.Toolbar(size, sizes);
+        GUILayout.Label(map + " " + mode + " " + sizes[size]);
+        if (GUILayout.Button(LanguageManager.GetText("Create")) && js.Connection != null && js.Connection.Connected)
+        {
+            @is room = new @is(name, ie.Level, 0) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]) };
+            jb.ConnectingMap = room.Map;
+            Show = false;
+            MainNetworkController.Instance.CreateRoom(room);
+        }
     }
 }

@@ -316,6 +316,8 @@ public static partial class GUIRoomList
         drawn = Time.frameCount;
         MainNetworkController mn = MainNetworkController.Instance;
         if (mn == null) return;
+        if (GUILayout.Button(LanguageManager.GetText("CreateRoom"))) GUICreateRoom.Show = !GUICreateRoom.Show;
+        if (GUICreateRoom.Show) { GUICreateRoom.OnGUI(); return; }
         foreach (KeyValuePair<string, jz> room in mn.RoomList)
             if (GUILayout.Button(room.Key + " " + room.Value.UserOnline + "/" + room.Value.MaxPlayers)) mn.JoinRoom(room.Key, "", false);
     }
