@@ -76,8 +76,10 @@ public static partial class kx
         return added;
     }
 
+    // A moderator above the server's level range connects through the browser's confirm (which comes back here).
     public static void Connect(ku server)
     {
+        if (CCNetcodeRuntime.Staff.Connect(server)) return;
         if (!DaldaRix.Runtime.ShouldBeginServerConnect(server)) return;
         crj = server;
         js.Open(server);
