@@ -105,6 +105,29 @@ namespace Tests
             }
         }
 
+        [Fact] // 001: an emblem of ours that the arms list names gives the TAB board its picture, fetched from the web server
+        public void AnEmblemOfOursGivesTheBoardItsPicture()
+        {
+            Again("SolviRa.Menu, CCDailyQuests.Runtime", "ready");   // the quests module's driver, as a new program makes it
+            Start();
+            string arms;
+            using (HttpClient http = new HttpClient()) arms = http.GetStringAsync("http://127.0.0.1:" + web.Port + "/api/game/clan/arms?ccid=" + ie.ccid).Result;
+            const System.Reflection.BindingFlags S = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            Type.GetType("SolviRa.ArmCatalog, CCDailyQuests.Runtime", true).GetMethod("Done", S).Invoke(null, new object[] { arms, null });   // the arms request's answer
+            System.Reflection.MethodInfo tab = Type.GetType("SolviRa.ArmAnim, CCDailyQuests.Runtime", true).GetMethod("Tab", S);   // as 013's board binds it
+            Assert.True(Until(() => tab.Invoke(null, new object[] { 1001 }) is Texture2D t && t.width > 2));
+        }
+
+        [Fact] // 007: a clan request settled on the master link (209) takes the clan's sent request off the list
+        public void AClanRequestSettledOnTheMasterLinkEndsItsWait()
+        {
+            Start();
+            cf.Join(7);
+            Assert.Contains(7, cf.LocalInvites);
+            RecoveryBootstrap.MasterEvent(209, new System.Collections.Hashtable { { 0, 1 }, { 1, 7 } });   // as the master link hands it on
+            Assert.DoesNotContain(7, cf.LocalInvites);
+        }
+
         [Fact] // 017: leaving the battle stops the voice runtime that the battle started
         public void LeavingTheBattleStopsTheVoice()
         {
