@@ -59,7 +59,7 @@ namespace Tests
             PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
             CombatPlayer him = PlayerManager.Instance.Players[5];
             me.IsDead = true;
-            Do("press Mouse0", "release Mouse0", "frames 2");
+            Do("frames 1", "press Mouse0", "release Mouse0", "frames 2");
             Assert.Equal(him.PlayerRemote.TPSCamera, PlayerManager.Instance.ActiveCamera);
             him.transform.position = new Vector3(1f, 0f, 0f);
             Do("frames 1");
@@ -149,6 +149,15 @@ namespace Tests
             typeof(ShotController).GetMethod("DoLaunch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(me.ShotController, null);
             Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<ParticleEmitter>() != null));
             Assert.Equal(0.055f, UnityEngine.Object.FindObjectOfType<ParticleEmitter>().maxSize, 4);
+        }
+
+        [Fact] // gatling: another player's gatling shot starts 013's spin-up on his body (here with no model to turn)
+        public void OtherPlayersGatlingShotStartsItsSpinUp()
+        {
+            Battle();
+            Server(84, new Hashtable { { (byte)99, new Hashtable { { 5, new Hashtable() } } } });
+            Server(97, new Hashtable { { (byte)91, (byte)6 } }, 5);
+            lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("remote spin-up has nothing to turn"));
         }
     }
 }

@@ -63,7 +63,7 @@ public static partial class kx
     public static ii.a get_QuickMapMode() { return QuickMapMode; }
     public static void set_QuickMapMode(ii.a value) { QuickMapMode = value; }
     public static string get_FriendRoomName() { return ""; }
-    public static void FriendConnectReset() { }
+    public static void FriendConnectReset() { QuickConnect = false; }
 
     public static ku EnsureServerInListFromAddress(string address)
     {
@@ -84,8 +84,10 @@ public static partial class kx
         if (OnConnect != null) OnConnect(server);
     }
 
+    // The runtime's server pick takes the press first; the stock press connects to the first server.
     public static void ConnectQuick(MainMenu menu, string room, ii.a mode)
     {
+        if (CCNetcodeRuntime.QuickServer.Press(menu, room, (int)mode)) return;
         QuickConnect = true;
         QuickMapMode = mode;
         if (js.Connection == null || !js.Connection.Connected)
@@ -118,6 +120,9 @@ public partial class ih
     public static ih Instance = new ih();
     public Dictionary<string, ig> Maps = new Dictionary<string, ig>();
 
+    // The maps the game has (those of the room server's data).
+    ih() { foreach (string name in new[] { "Arena_3lvl", "Zombi" }) Maps[name] = new ig { SystemName = name, Name = name }; }
+
     public static ih get_Instance() { return Instance; }
 
     public ig this[string name]
@@ -125,9 +130,7 @@ public partial class ih
         get
         {
             ig m;
-            if (name == null) return null;
-            if (!Maps.TryGetValue(name, out m)) Maps[name] = m = new ig { SystemName = name, Name = name };
-            return m;
+            return name != null && Maps.TryGetValue(name, out m) ? m : null;
         }
     }
 }
@@ -233,8 +236,10 @@ public partial class dw
     public string zs = "";
     public jf zz;
 
+    // Every join passes the runtime's gate first, which may hold it.
     public void JoinRoom(Hashtable room, Hashtable player)
     {
+        if (!CCNetcodeRuntime.Loadout.BeforeJoin(this, room, player)) return;
         Hashtable data = new Hashtable();
         foreach (DictionaryEntry e in room) data[e.Key] = e.Value;
         if (player != null) foreach (DictionaryEntry e in player) data[e.Key] = e.Value;
@@ -321,11 +326,12 @@ public partial class MainNetworkController : MonoBehaviour, jl
     {
         DaldaRix.Runtime.ObserveNormalBattleCreate();
         Hashtable data = new Hashtable();
-        data["name"] = room.Name;
+        data["name"] = CCNetcodeRuntime.RoomName.Sendable(room.Name, ie.Name);
         data["game_mode"] = (byte)room.GameMode;
         data["map"] = room.Map != null ? room.Map.SystemName : "";
         data["time_limit"] = room.TimeLimit;
         data["max_players"] = room.MaxPlayers;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
@@ -334,13 +340,20 @@ public partial class MainNetworkController : MonoBehaviour, jl
         DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
+    // The runtime's pick by the server's settings; with none, the first open room; with no eligible room, the battle list.
     internal void JoinQuick()
     {
-        foreach (KeyValuePair<string, jz> room in RoomList)
-            if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); return; }
+        int pick = CCNetcodeRuntime.QuickBattle.Pick(this);
+        if (pick == CCNetcodeRuntime.QuickBattle.Join) JoinRoom(CCNetcodeRuntime.QuickBattle.PickedRoom(), CCNetcodeRuntime.QuickBattle.PickedMap(), false);
+        else if (pick == CCNetcodeRuntime.QuickBattle.Empty) ip.MainMenuSelect = ip.a.Fight;
+        else
+            foreach (KeyValuePair<string, jz> room in RoomList)
+                if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); break; }
+        CCNetcodeRuntime.QuickBattle.AfterJoin();
     }
 
     public void OnJoinRoom(object data) { }
@@ -352,6 +365,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
         cac = e.get_Code();
         DaldaRix.Runtime.ObserveMainConnectionEvent(e);
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
+        CCNetcodeRuntime.QuickServer.OnLobbyEvent(e.get_Code());
+        if (e.get_Code() == 82) State = NetworkState.Wait;
         if (e.get_Code() == 86 && e.get_Data() != null && DaldaRix.Runtime.ShouldAcceptRoomListSnapshot())
         {
             RoomList.Clear();
@@ -380,6 +395,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public void OnEvent(EtherealEventData eventData)
     {
         if (eventData.Code != 255) return;
+        State = NetworkState.Wait;
         JoinedRoom = js.Connection.Peer.zs;
         JoinedSettings = eventData.Parameters[249] as Hashtable;
         jz room;
@@ -418,23 +434,25 @@ public partial class NetworkManager
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
     // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot and 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
-    // state for the local fighter (with the settings of the room joined, its actor id, its loadout, the others; then 013
-    // warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005, and their zoom modes to 013), and playing.
+    // player's shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155
+    // a chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags and items; then 013 warms up for the match), 89 a flag's move, 100 a spawn, the local
+    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005,
+    // and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
         if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); }
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
-        else if (e.get_Code() == 97) CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data);
+        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); RocketTracer.Heard(e.get_ActorID(), data); OtherShot(e.get_ActorID(), data); }
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
+        else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
         else Notices(e.get_Code(), e.get_ActorID(), data);
         Others(e.get_Code(), e.get_ActorID(), data);
     }
@@ -457,6 +475,7 @@ public partial class NetworkManager
         pm.InitEnemysServer(data);
         // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
         // 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and its model made.
+        pm.LocalPlayer.Slots((data[(byte)96] as Hashtable)?[(byte)106] as IDictionary);
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)
@@ -469,6 +488,8 @@ public partial class NetworkManager
                 WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
             }
         GameHUD.Instance.InRoom = true;
+        pm.Flags(data);
+        PlaceItems(data);
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
 
