@@ -41,7 +41,7 @@ namespace Tests
         static CombatPlayer Armed()
         {
             CombatPlayer me = Battle();
-            Hashtable arms = new Hashtable { { 1, Block(4, "AK47") }, { 2, Block(2, "Glock") } };
+            Hashtable arms = new Hashtable { { 1, Block(4, "M4") }, { 2, Block(2, "Deagle") } };
             Server(84, new Hashtable { { (byte)96, new Hashtable { { (byte)94, arms }, { (byte)106, new Dictionary<int, int> { { 0, 5 } } } } } }, 1);
             return me;
         }

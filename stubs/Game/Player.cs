@@ -63,8 +63,8 @@ public partial class PlayerManager : MonoBehaviour
     public GameObject flagPrefab;
     CombatPlayer cku;
     public int killSeries;
-    Transform[] byn = new Transform[0];
-    FlagPoint[] bym = new FlagPoint[0];
+    internal Transform[] byn = new Transform[0];
+    internal FlagPoint[] bym = new FlagPoint[0];
 
     public static PlayerManager get_Instance() { return Instance; }
     public static ff get_GameScore() { return GameScore; }
@@ -117,8 +117,6 @@ public partial class PlayerManager : MonoBehaviour
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
     }
-
-    public void UpdateFlag(Hashtable data) { }
 
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
 
@@ -219,7 +217,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); Emptied(); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(Aimed(), GetComponent<CombatPlayer>())); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int slot, int id) { if (id > 0 && !IsTaunt) StartCoroutine(Taunt(id)); }
@@ -434,7 +432,7 @@ public partial class lc
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
+        if (Cast(ray, out hit, distance, weaponType))
         {
             RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
@@ -518,12 +516,12 @@ public partial class ActorAnimator : MonoBehaviour
     string BendAnimationName { get { return "bend"; } }
     string IdleAnimationName { get { return "idle"; } }
 
-    public void ApplyDeathRagdoll(Vector3 force) { }
+    public void ApplyDeathRagdoll(Vector3 force) { CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
     public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, RunAnimationName, AnimationPlayMode.Stop); }
     public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, IdleAnimationName, AnimationPlayMode.Stop); }
-    public void ShotWeaponAnimation(string clip, Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
-    public void Ressurrect() { Refresh(); }
+    public void Ressurrect() { CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
     public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
 }
 
@@ -541,7 +539,12 @@ public partial class TPSCamera : MonoBehaviour { }
 
 public static partial class WallManager
 {
-    public static void CreateAndUpload(Rect rect) { ScreenshotManager.CreateAndUpload(); }
+    public static void CreateAndUpload(Rect rect)
+    {
+        Texture2D shot = new Texture2D((int)rect.width, (int)rect.height);
+        shot.ReadPixels(rect, 0, 0);
+        ScreenshotManager.Upload(shot.EncodeToPNG());
+    }
 }
 
 // The game's late-binding helper: reads and writes a member of an object by name.
@@ -616,7 +619,6 @@ public partial class NetworkTransformInterpolation : MonoBehaviour
         cfm[0] = new ix { TimeStamp = stamp, Position = position };
         if (cfp < cfm.Length) cfp++;
         cfl = true;
-        CCNetcodeRuntime.Interp.OnSnapshot(this, cfm[0]);
     }
 
     void Update()
