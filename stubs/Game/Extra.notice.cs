@@ -1,5 +1,7 @@
 // Stands in for the game's battle notices and its moderation: the server's refusals and kicks as notices (013 titles and keeps
-// a kick's), the battle feed (013's domination marks), the players' team lines (013's team notices).
+// a kick's), the battle feed (013's domination marks), the players' team lines (013's team notices), the menu's kick window
+// and a room's password (013's moderator rights); and for the hands' rig (013's rig guard, draw and reload hold) and the
+// taunts of the taunt keys.
 using System;
 using System.Collections;
 using System.Collections.Generic;
