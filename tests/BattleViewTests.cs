@@ -22,6 +22,7 @@ namespace Tests
         // sniper in slot 3 and a rifle in slot 1); he is at (1, 0, 1).
         CombatPlayer Joined(ii.a mode = ii.a.DeathMatch)
         {
+            Again("CCVoice.Runtime, CCVoice.Runtime", "started");   // the voice part's root (its Tab cursor) comes with each battle
             Host.Program.Open(Data);
             Host.Program.Run("battle enter");
             Hashtable arms = new Hashtable { { 0, new Hashtable { { (byte)98, (byte)2 }, { (byte)99, "Rifle" } } }, { 2, new Hashtable { { (byte)98, (byte)10 }, { (byte)99, "Sniper" } } } };
@@ -108,6 +109,21 @@ namespace Tests
             Assert.Contains(") Damage", screen);
             Assert.Contains(") 250", screen);
             Assert.DoesNotContain(") Bot7", Host.Program.Run("release Tab"));
+        }
+
+        [Fact] // 8: with Tab held and the voice part's cursor up (Mouse1), a click on a nick opens 013's row menu with the
+               // voice part's controls for that player
+        public void NickClickOpensTheRowMenuWithVoiceControls()
+        {
+            Joined();
+            Event(90, Me, new Hashtable { { (byte)88, new Hashtable { { Bot, new Hashtable { { (byte)239, (short)0 } } } } } });
+            Host.Program.Run("press Tab");
+            Host.Program.Run("press Mouse1");
+            Host.Program.Run("frames 3");
+            Host.Program.Run("click Bot7");
+            string screen = Host.Program.Run("frames 1");
+            Assert.Contains(") Mute voice", screen);
+            Assert.Contains(") 170", screen);
         }
 
         [Fact] // 8: in a team mode a player without a team gets the team window; its button picks the team and the window goes

@@ -170,7 +170,8 @@ public partial class GameHUD
     void Start() { IsShowMenu = ShowSelectTeam = false; }
 
     // Escape opens and closes the menu; in a team mode a player without a team gets the team window, and M opens and closes
-    // it. While the local player is dead he looks through his killer's eyes, and through his own again once alive.
+    // it. Killed, the local player looks through his killer's eyes (where the killer is known), and through his own again once
+    // alive.
     void LateUpdate()
     {
         PlayerManager pm = PlayerManager.Instance;
@@ -183,8 +184,8 @@ public partial class GameHUD
         if (me.IsDead == lookedDead) return;
         lookedDead = me.IsDead;
         CombatPlayer killer;
-        Camera eye = me.IsDead && pm.Players.TryGetValue(pm.Killer, out killer) && killer.PlayerRemote != null ? killer.PlayerRemote.TPSCamera : me.Camera;
-        if (eye != null) pm.CameraSwitch(eye);
+        Camera eye = !me.IsDead ? me.Camera : pm.Players.TryGetValue(pm.Killer, out killer) && killer.PlayerRemote != null ? killer.PlayerRemote.TPSCamera : null;
+        if (eye != null && eye != pm.ActiveCamera) pm.CameraSwitch(eye);
     }
 
     // The console; the team window (or 013's menu or board in its place), the menu or, while Tab is held, the board; the vote.

@@ -323,9 +323,11 @@ namespace UnityEngine
             foreach (KeyCode k in Input.pendingDown) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyDown, keyCode = k, character = k >= KeyCode.A && k <= KeyCode.Z || k == KeyCode.Space || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 ? (char)k : k == KeyCode.Return ? '\n' : '\0' });
             foreach (KeyCode k in Input.pendingUp) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyUp, keyCode = k });
             if (StandIn.typed.Length > 0) evs.Add(new Event { type = EventType.KeyDown, character = StandIn.typed[0] });
+            bool clickedLabel = false;
             if (StandIn.click != null)
             {
                 StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => x.Text == StandIn.click || GUIStyle.Plain(x.Text) == StandIn.click);
+                clickedLabel = d.Kind == "Label" && StandIn.Screen.All(x => x.Kind == "Label" || x.Text != StandIn.click && GUIStyle.Plain(x.Text) != StandIn.click);
                 Vector2 at = d.Kind == null ? new Vector2(Screen.width / 2, Screen.height / 2) : d.Rect.center;
                 Input.mouse = new Vector3(at.x, Screen.height - at.y, 0);
                 evs.Add(new Event { type = EventType.MouseDown, mouse = at, clickCount = 1 });
@@ -344,6 +346,7 @@ namespace UnityEngine
                 Pass(mbs, e);
             }
             StandIn.typed = "";
+            if (clickedLabel) StandIn.click = null;   // a label alone takes its click in one frame; no button consumes it
             StandIn.Screen.Clear(); StandIn.Screen.AddRange(StandIn.drawing);
         }
         static void Pass(MonoBehaviour[] mbs, Event e)
