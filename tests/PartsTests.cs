@@ -30,6 +30,7 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
+            kt.ServerList.Clear();   // the menu put this program's room server in the game's server list
             web.Stop();
             Environment.SetEnvironmentVariable("CC_WEB", web0);
         }

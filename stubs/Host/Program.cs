@@ -26,7 +26,7 @@ namespace Host
             new[] { "open", "Assembly-CSharp", "GameScenes", "Install" },
             new[] { "start", "Assembly-CSharp", "RecoveryBootstrap", "Start" },
             new[] { "menu", "CCMenuSync.Runtime", "CCMenuSyncRuntime.MenuSync", "Ensure" },
-            new[] { "menu", "CCVoice.Runtime", "CCVoice.Runtime", "Stop" },
+            new[] { "leave", "CCVoice.Runtime", "CCVoice.Runtime", "Stop" },
             new[] { "battle", "Assembly-CSharp", "CCNetcodeRuntime.Bootstrap", "Init" },
             new[] { "battle", "CCRespawnLifecycleRuntime", "CCRespawnLifecycleRuntime.Runtime", "Ensure" },
             new[] { "battle", "CCWeaponTransportRuntime", "CCWeaponTransportRuntime.Runtime", "Ensure" },
@@ -133,8 +133,12 @@ namespace Host
             foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
         }
 
+        static string scene;
+
         static void Scene(string name)
         {
+            if (name == "MainMenu" && scene != null && scene != "MainMenu" && scene != "FirstLoading" && scene != "Main") Call("leave", null);   // the battle left
+            scene = name;
             Call(name == "MainMenu" ? "menu" : name == "FirstLoading" || name == "Main" ? "" : "battle", null);
         }
 
