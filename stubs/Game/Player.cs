@@ -217,7 +217,7 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type), GetComponent<CombatPlayer>())); Emptied(); }
+    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(Aimed(), GetComponent<CombatPlayer>())); Emptied(); }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int slot, int id) { if (id > 0 && !IsTaunt) StartCoroutine(Taunt(id)); }
@@ -301,7 +301,7 @@ public partial class GameHUD : MonoBehaviour
     public BattleGUI get_BattleGUI() { return BattleGUI; }
     public void set_PlayerState(a value) { PlayerState = value; }
 
-    void Awake() { Instance = this; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
+    void Awake() { Instance = this; IsShowMenu = ShowSelectTeam = false; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
 
     public void ExitToMenu()
     {
@@ -432,7 +432,7 @@ public partial class lc
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
+        if (Cast(ray, out hit, distance, weaponType))
         {
             RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
