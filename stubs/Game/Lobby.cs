@@ -63,7 +63,7 @@ public static partial class kx
     public static ii.a get_QuickMapMode() { return QuickMapMode; }
     public static void set_QuickMapMode(ii.a value) { QuickMapMode = value; }
     public static string get_FriendRoomName() { return ""; }
-    public static void FriendConnectReset() { }
+    public static void FriendConnectReset() { QuickConnect = false; }
 
     public static ku EnsureServerInListFromAddress(string address)
     {
@@ -76,16 +76,20 @@ public static partial class kx
         return added;
     }
 
+    // A moderator above the server's level range connects through the browser's confirm (which comes back here).
     public static void Connect(ku server)
     {
+        if (CCNetcodeRuntime.Staff.Connect(server)) return;
         if (!DaldaRix.Runtime.ShouldBeginServerConnect(server)) return;
         crj = server;
         js.Open(server);
         if (OnConnect != null) OnConnect(server);
     }
 
+    // The runtime's server pick takes the press first; the stock press connects to the first server.
     public static void ConnectQuick(MainMenu menu, string room, ii.a mode)
     {
+        if (CCNetcodeRuntime.QuickServer.Press(menu, room, (int)mode)) return;
         QuickConnect = true;
         QuickMapMode = mode;
         if (js.Connection == null || !js.Connection.Connected)
@@ -118,6 +122,9 @@ public partial class ih
     public static ih Instance = new ih();
     public Dictionary<string, ig> Maps = new Dictionary<string, ig>();
 
+    // The maps the game has (those of the room server's data).
+    ih() { foreach (string name in new[] { "Arena_3lvl", "Zombi" }) Maps[name] = new ig { SystemName = name, Name = name }; }
+
     public static ih get_Instance() { return Instance; }
 
     public ig this[string name]
@@ -125,9 +132,7 @@ public partial class ih
         get
         {
             ig m;
-            if (name == null) return null;
-            if (!Maps.TryGetValue(name, out m)) Maps[name] = m = new ig { SystemName = name, Name = name };
-            return m;
+            return name != null && Maps.TryGetValue(name, out m) ? m : null;
         }
     }
 }
@@ -233,8 +238,10 @@ public partial class dw
     public string zs = "";
     public jf zz;
 
+    // Every join passes the runtime's gate first, which may hold it.
     public void JoinRoom(Hashtable room, Hashtable player)
     {
+        if (!CCNetcodeRuntime.Loadout.BeforeJoin(this, room, player)) return;
         Hashtable data = new Hashtable();
         foreach (DictionaryEntry e in room) data[e.Key] = e.Value;
         if (player != null) foreach (DictionaryEntry e in player) data[e.Key] = e.Value;
@@ -321,11 +328,12 @@ public partial class MainNetworkController : MonoBehaviour, jl
     {
         DaldaRix.Runtime.ObserveNormalBattleCreate();
         Hashtable data = new Hashtable();
-        data["name"] = room.Name;
+        data["name"] = CCNetcodeRuntime.RoomName.Sendable(room.Name, ie.Name);
         data["game_mode"] = (byte)room.GameMode;
         data["map"] = room.Map != null ? room.Map.SystemName : "";
         data["time_limit"] = room.TimeLimit;
         data["max_players"] = room.MaxPlayers;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
@@ -334,13 +342,20 @@ public partial class MainNetworkController : MonoBehaviour, jl
         DaldaRix.Runtime.ObserveBattleJoinMode(guest);
         Hashtable data = new Hashtable();
         data["name"] = name;
+        State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
 
+    // The runtime's pick by the server's settings; with none, the first open room; with no eligible room, the battle list.
     internal void JoinQuick()
     {
-        foreach (KeyValuePair<string, jz> room in RoomList)
-            if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); return; }
+        int pick = CCNetcodeRuntime.QuickBattle.Pick(this);
+        if (pick == CCNetcodeRuntime.QuickBattle.Join) JoinRoom(CCNetcodeRuntime.QuickBattle.PickedRoom(), CCNetcodeRuntime.QuickBattle.PickedMap(), false);
+        else if (pick == CCNetcodeRuntime.QuickBattle.Empty) ip.MainMenuSelect = ip.a.Fight;
+        else
+            foreach (KeyValuePair<string, jz> room in RoomList)
+                if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); break; }
+        CCNetcodeRuntime.QuickBattle.AfterJoin();
     }
 
     public void OnJoinRoom(object data) { }
@@ -352,6 +367,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
         cac = e.get_Code();
         DaldaRix.Runtime.ObserveMainConnectionEvent(e);
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), e.get_Data());
+        CCNetcodeRuntime.QuickServer.OnLobbyEvent(e.get_Code());
+        if (e.get_Code() == 82) State = NetworkState.Wait;
         if (e.get_Code() == 86 && e.get_Data() != null && DaldaRix.Runtime.ShouldAcceptRoomListSnapshot())
         {
             RoomList.Clear();
@@ -380,6 +397,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public void OnEvent(EtherealEventData eventData)
     {
         if (eventData.Code != 255) return;
+        State = NetworkState.Wait;
         JoinedRoom = js.Connection.Peer.zs;
         JoinedSettings = eventData.Parameters[249] as Hashtable;
         jz room;
@@ -409,43 +427,48 @@ public partial class NetworkManager
     internal js bac;
     public static NetworkManager get_Instance() { return Instance; }
 
-    public void LateUpdate() { }
+    // Each menu frame: the owned items' durations are counted down, and those run out are told (db).
+    public void LateUpdate() { db.get_Instance().LateUpdate(); }
 
     void Send(int code, Hashtable data)
     {
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, DaldaRix.Runtime.AttachRealmSelectorToEvent(code, data));
     }
 
-    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
-    // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot and 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
-    // state for the local fighter (with the settings of the room joined, its actor id, its loadout, the others; then 013
-    // warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005, and their zoom modes to 013), and playing.
+    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime places the
+    // body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another player's
+    // shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155 a
+    // chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags, points and items; then 013 warms up for the match), 89 a flag's move, 88 a
+    // point's, 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons given the
+    // live balance the spawn carries (005, and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
         if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); }
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
-        else if (e.get_Code() == 97) CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data);
+        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); RocketTracer.Heard(e.get_ActorID(), data); OtherShot(e.get_ActorID(), data); }
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
+        else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
+        else if (e.get_Code() == 88 && PlayerManager.Instance != null) PlayerManager.Instance.UpdatePoint((Hashtable)data[(byte)82]);
         else Notices(e.get_Code(), e.get_ActorID(), data);
         Others(e.get_Code(), e.get_ActorID(), data);
     }
 
-    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
+    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it, and 013's pellet counts.
     public void SendShot(lb shot)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return;
         CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1);
         Hashtable data = shot.ToTable();
         data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
+        data = CCNetcodeRuntime.Pellets.Append(data, shot);
         Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
     }
 
@@ -457,6 +480,7 @@ public partial class NetworkManager
         pm.InitEnemysServer(data);
         // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
         // 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and its model made.
+        pm.LocalPlayer.Slots((data[(byte)96] as Hashtable)?[(byte)106] as IDictionary);
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)
@@ -466,9 +490,11 @@ public partial class NetworkManager
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
-                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
+                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98]));
             }
         GameHUD.Instance.InRoom = true;
+        pm.Objectives(data);
+        PlaceItems(data);
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
 
