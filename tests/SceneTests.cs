@@ -18,6 +18,7 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
+            js.Connection = null; kx.crj = null;
             web.Stop();
         }
 
@@ -93,10 +94,11 @@ namespace Tests
             CombatPlayer me = Battle();
             me.ShotController.ei[5] = new cn { Type = mm.Rocket };
             me.ShotController.SetWeapon(5);
+            int before = EffectManager.Instance.Blasts.Count;
             Host.Program.Run("press Mouse0");
             Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<TripleRocketTracer>().Length);
-            Assert.True(Until(() => EffectManager.Instance.Blasts.Count > 0));
-            Assert.Equal(new Vector3(0f, 1.6f, 100f), EffectManager.Instance.Blasts[0]);
+            Assert.True(Until(() => EffectManager.Instance.Blasts.Count > before));
+            Assert.Equal(new Vector3(0f, 1.6f, 100f), EffectManager.Instance.Blasts[before]);
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.name == "Impact");
         }
 

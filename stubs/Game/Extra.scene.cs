@@ -21,7 +21,8 @@ public static partial class GameScenes
         ground.center = new Vector3(0f, -0.5f, 0f);
         ground.size = new Vector3(1000f, 1f, 1000f);
         PlayerManager pm = battle.GetComponent<PlayerManager>();
-        pm.flagPrefab = Blank("FlagPrefab", null, "flag_red");
+        pm.flagPrefab = new GameObject("FlagPrefab");
+        Blank("Flag", pm.flagPrefab.transform, "flag_red");
         pm.flagPrefab.SetActive(false);
         Transform finish = new GameObject("finish4").transform;
         finish.SetParent(battle.transform, false);
@@ -79,9 +80,8 @@ public static partial class GameScenes
     static GameObject Blank(string name, Transform parent, string material)
     {
         GameObject o = new GameObject(name);
-        if (parent != null) o.transform.SetParent(parent, false);
+        o.transform.SetParent(parent, false);
         o.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse")) { name = material, mainTexture = new Texture2D(1, 1) { name = material } };
-        if (parent == null) Blank("Flag", o.transform, material);
         return o;
     }
 }
