@@ -1,5 +1,5 @@
 // Stands in for the game's menu pieces the runtime's menu and lobby hooks bind to: the lobby controller's connection
-// state and the options' save.
+// state, the options' save, the shop's loader and the new-room panel.
 using System;
 using UnityEngine;
 
@@ -23,5 +23,68 @@ public static partial class jb
         Sensivity = sensivity; AimSensitivity = aim; FpsFieldOfView = fov; SoundVolumeMaster = master; SoundVolumeMusic = music; SoundVolumeEffect = effect;
         InvertMouse = invert; VSync = vsync; EnableBattleChat = chat; QualityLevel = quality; MouseMode = mouse;
         PlayerPrefs.Save();
+    }
+}
+
+public partial class la
+{
+    bool loading;
+
+    // The shop's weapons as the site lists them (weap.list rows: w_id and price; weap.upg the upgrades' prices, which
+    // the runtime's workshop reads), asked once the menu opens; the runtime's workshop also reads the texts of the rows.
+    public void Load()
+    {
+        if (loading || Weapons.Count > 0) return;
+        loading = true;
+        x request = new x(mp.SHOP_ITEMS_URL);
+        request.p = x.a.Text;
+        request.OnComplete += delegate(object body, x r)
+        {
+            loading = false;
+            CCNetcodeRuntime.Workshop.Response(body, r.Url);
+            fl weap = new fl(body as string).GetField("weap");
+            fl list = weap == null ? null : weap.GetField("list");
+            if (list == null || list.p != fl.a.ARRAY) return;
+            for (int i = 0; i < list.Count; i++)
+            {
+                fl id = list[i].GetField("w_id"), price = list[i].GetField("price");
+                if (id == null || id.p != fl.a.NUMBER) continue;
+                mj w = new mj { WeaponID = (int)id.bmv };
+                if (price != null && price.p == fl.a.NUMBER) w.Shop_Cost.TimePVCost = (uint)price.bmv;
+                Weapons.Add(w);
+            }
+        };
+        request.OnFail += delegate(object error, x r) { loading = false; };
+        Ajax.Request(request);
+    }
+}
+
+// The fight tab's new-room panel: a name, a map of the game's, a mode and a size among the runtime's size buttons
+// (opening on the runtime's default); Create sends the room and joins it.
+public static partial class GUICreateRoom
+{
+    public static bool Show;
+    static string name = "", map = "Arena_3lvl";
+    static ii.a mode = ii.a.DeathMatch;
+    static int size = -1;
+
+    public static void OnGUI()
+    {
+        string[] sizes = CCNetcodeRuntime.RoomRules.Slots();
+        if (size < 0) size = CCNetcodeRuntime.RoomRules.DefaultSlot(null, 0);
+        name = GUILayout.TextField(name);
+        GUILayout.BeginHorizontal();
+        foreach (string m in ih.Instance.Maps.Keys) if (GUILayout.Button(m)) map = m;
+        foreach (ii.a m in Enum.GetValues(typeof(ii.a))) if (m != ii.a.NONE && GUILayout.Button(m.ToString())) mode = m;
+        GUILayout.EndHorizontal();
+        size = GUILayout.Toolbar(size, sizes);
+        GUILayout.Label(map + " " + mode + " " + sizes[size]);
+        if (GUILayout.Button(LanguageManager.GetText("Create")) && js.Connection != null && js.Connection.Connected)
+        {
+            @is room = new @is(name, ie.Level, 0) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]) };
+            jb.ConnectingMap = room.Map;
+            Show = false;
+            MainNetworkController.Instance.CreateRoom(room);
+        }
     }
 }
