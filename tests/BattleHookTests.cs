@@ -214,5 +214,29 @@ namespace Tests
                 Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][16]));
             }
         }
+
+        [Fact] // blast push: another player's rocket landing beside the fighter pushes him away from it
+        public void RocketBlastBesideTheFighterPushesHimAway()
+        {
+            CombatPlayer me = Battle();
+            Server(84, new Hashtable { { (byte)99, new Hashtable { { 7, new Hashtable() } } } });
+            Server(97, new Hashtable { { (byte)91, (byte)8 }, { (byte)11, new Hashtable { { (byte)1, 1f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)86, new Hashtable[0] } }, 7);
+            Do("frames 10");
+            Assert.True(me.transform.position.x < -0.2f);
+        }
+
+        [Fact] // melee: the knife's swing takes the body beside its line that 013's cone reaches
+        public void KnifeSwingTakesTheBodyItsConeReaches()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                Target(5, 0.8f, 1.2f);
+                me.ShotController.ei[0] = new cn { Index = 0, Type = mm.Melee, WeaponID = 1, Distance = 2f };
+                me.ShotController.SetWeapon(0);
+                Do("press Mouse0", "release Mouse0");
+                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][16]));
+            }
+        }
     }
 }

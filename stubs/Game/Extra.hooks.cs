@@ -2,7 +2,7 @@
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
 // weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
-// shot (a swing, a straight shot, a shotgun's pellets) and its cast.
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -167,6 +167,7 @@ public partial class EffectManager
         smoke.AddComponent<ParticleAnimator>();
         CCNetcodeRuntime.Smoke.OnExplosion(explosion, (int)shot.WeaponType);
         CCNetcodeRuntime.Ragdoll.OnBlast(shot, owner);
+        Push(shot, owner);
         UnityEngine.Object.Destroy(explosion, 3f);
     }
 }
@@ -215,5 +216,24 @@ public partial class lc
         bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, distance, mask, true) : y.Raycast(ray, out hit, distance, mask, true);
         if (CCNetcodeRuntime.Sphere.Take(out row) && row >= 0) CCNetcodeRuntime.Sphere.Measure(row, ray, any, hit, distance, mask);
         return any;
+    }
+}
+
+// The blast's push on the local fighter within its reach (a stock 5 m, 013's for the launcher): the force (a stock 20 m/s
+// at the blast, falling to none at the reach; a bomb's a third of it) as 013 reckons and cuts it, away from the blast.
+public partial class EffectManager
+{
+    void Push(lb shot, CombatPlayer owner)
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me == null || me.IsDead || me.CharacterMotor == null) return;
+        cn weapon = owner == null ? null : owner.GetWeaponByType(shot.WeaponType);
+        Vector3 away = me.transform.position - shot.Origin;
+        float reach = CCNetcodeRuntime.Blast.PushRadius(5f, shot, weapon), distance = away.magnitude;
+        if (distance >= reach) return;
+        float force = CCNetcodeRuntime.Blast.PushForce(20f * (reach - distance) / reach, reach, distance, shot, weapon);
+        if ((int)shot.WeaponType == 15) force *= CCNetcodeRuntime.Blast.BombScale(shot, weapon);
+        force = CCNetcodeRuntime.Blast.PushCut(force, shot, owner, me, weapon);
+        me.CharacterMotor.movement.velocity += (distance > 0.01f ? away / distance : Vector3.up) * force;
     }
 }

@@ -131,7 +131,7 @@ public partial class NetworkManager
 public partial class RocketTracer
 {
     // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
-    // lands (what its line meets, else 100 m on).
+    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range).
     public static lb Triple(lb shot, CombatPlayer owner)
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
@@ -139,7 +139,8 @@ public partial class RocketTracer
         foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f))
             if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
         long now = TimeManager.Instance.NetworkTime;
-        Fly(new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) }, owner, true);
+        lb rocket = new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) };
+        Fly(CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket, owner, true);
         return shot;
     }
 

@@ -134,13 +134,15 @@ public partial class GrenadeTracer : RocketTracer
 {
     object contact;
 
-    // The local player's throw: a 2 s arc from the chest along the view, points every 50 ms.
+    // The local player's throw: a 2 s arc from the chest along the view, points every 50 ms (the step, the aim and the drop
+    // as 013's launcher arc has them).
     public static GrenadeTracer Throw(CombatPlayer player)
     {
         long now = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
-        Vector3 from = player.transform.position + Vector3.up * 3.5f, speed = player.transform.forward * 25f;
+        float step = CCNetcodeRuntime.Blast.ArcStep(0.05f, player.GetWeaponByType(mm.GrenadeExplosion)), drop = CCNetcodeRuntime.Blast.ArcGravity(Physics.gravity.y);
+        Vector3 from = player.transform.position + Vector3.up * 3.5f, speed = CCNetcodeRuntime.Blast.ArcAim(player.transform.forward * 25f);
         lb shot = new lb(from, player.transform.forward, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = now, LandingTimeStamp = now + 2000 };
-        for (int i = 0; i <= 40; i++) shot.addPoint(from + speed * (i * 0.05f) + Physics.gravity * (i * i * 0.00125f));
+        for (int i = 0; i <= 40; i++) shot.addPoint(from + speed * (i * step) + Vector3.up * (drop * i * step * i * step / 2f));
         GrenadeTracer tracer = new GameObject("Grenade").AddComponent<GrenadeTracer>();
         tracer.transform.position = from;
         tracer.Launch(shot, player, true, 0f);
