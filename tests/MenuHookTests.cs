@@ -106,6 +106,25 @@ namespace Tests
             });
         }
 
+        [Fact] // 013-rt-a 33, b2 52: the lobby's out-of-date refusal shows the runtime's notice, and the next join is held, not sent
+        public void AnOutdatedClientsJoinIsHeld()
+        {
+            InLobby(lobby =>
+            {
+                lobby.Send(86, new Hashtable { { "Arena", new[] { "Arena_3lvl", "", "", "1", "", "", "1", "8", "", "False" } } });
+                lobby.Send(82, new Hashtable { { (byte)3, "client-outdated" }, { (byte)2, "Update the game" } });
+                Assert.True(lobby.Pump(() => MainNetworkController.Instance.RoomList.Count == 1 && CCNetcodeRuntime.Outdated.Busy));
+                Host.Program.Run("click " + MenuStrings.FightText);
+                Host.Program.Run("click Arena 1/8");
+                Until(() => { lobby.Manager.PollEvents(); return lobby.Sent(124).Count > 0; }, 1);
+                Assert.Empty(lobby.Sent(124));
+                Assert.Equal(MainNetworkController.NetworkState.Wait, MainNetworkController.Instance.State);
+                Host.Program.Run("battle enter");   // a battle on the same server ends the notice
+                Host.Program.Run("battle leave");
+                Assert.False(CCNetcodeRuntime.Outdated.Busy);
+            });
+        }
+
         // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
         void InLobby(Action<StableTests.RoomServer> test)
         {

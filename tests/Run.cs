@@ -18,6 +18,7 @@ namespace Tests
         protected Run()
         {
             StandIn.Reset();
+            kx.crj = null; js.Connection = null; kt.ServerList.Clear();   // no server listed, chosen or connected, as at the program's start
             Gui.Draw = null;
             Dir = Path.Combine(Path.GetTempPath(), "cc-test-" + Guid.NewGuid().ToString("N"));
             Data = Path.Combine(Dir, "data");
