@@ -427,20 +427,21 @@ public partial class NetworkManager
     internal js bac;
     public static NetworkManager get_Instance() { return Instance; }
 
-    public void LateUpdate() { }
+    // Each menu frame: the owned items' durations are counted down, and those run out are told (db).
+    public void LateUpdate() { db.get_Instance().LateUpdate(); }
 
     void Send(int code, Hashtable data)
     {
         if (js.Connection != null && js.Connection.Connected) js.Connection.Peer.Send(code, DaldaRix.Runtime.AttachRealmSelectorToEvent(code, data));
     }
 
-    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
-    // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155
-    // a chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
-    // loadout, the others, the flags and items; then 013 warms up for the match), 89 a flag's move, 100 a spawn, the local
-    // fighter's own put in place (its kill series over, 013), its weapons given the live balance the spawn carries (005,
-    // and their zoom modes to 013), and playing.
+    // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime places the
+    // body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another player's
+    // shot (a launcher's flies its rockets) and 77 his animation (each heard by the runtime's remote reload), 155 a
+    // chat line; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags, points and items; then 013 warms up for the match), 89 a flag's move, 88 a
+    // point's, 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons given the
+    // live balance the spawn carries (005, and their zoom modes to 013), and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
@@ -455,17 +456,19 @@ public partial class NetworkManager
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
         else if (e.get_Code() == 89 && PlayerManager.Instance != null) PlayerManager.Instance.UpdateFlag(data);
+        else if (e.get_Code() == 88 && PlayerManager.Instance != null) PlayerManager.Instance.UpdatePoint((Hashtable)data[(byte)82]);
         else Notices(e.get_Code(), e.get_ActorID(), data);
         Others(e.get_Code(), e.get_ActorID(), data);
     }
 
-    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
+    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it, and 013's pellet counts.
     public void SendShot(lb shot)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return;
         CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1);
         Hashtable data = shot.ToTable();
         data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
+        data = CCNetcodeRuntime.Pellets.Append(data, shot);
         Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
     }
 
@@ -487,10 +490,10 @@ public partial class NetworkManager
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
-                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
+                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98]));
             }
         GameHUD.Instance.InRoom = true;
-        pm.Flags(data);
+        pm.Objectives(data);
         PlaceItems(data);
         CCNetcodeRuntime.WarmUp.OnGameState();
     }
