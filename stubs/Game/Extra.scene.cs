@@ -21,7 +21,8 @@ public static partial class GameScenes
         ground.center = new Vector3(0f, -0.5f, 0f);
         ground.size = new Vector3(1000f, 1f, 1000f);
         PlayerManager pm = battle.GetComponent<PlayerManager>();
-        pm.flagPrefab = Blank("FlagPrefab", null, "flag_red");
+        pm.flagPrefab = new GameObject("FlagPrefab");
+        Blank("Flag", pm.flagPrefab.transform, "flag_red");
         pm.flagPrefab.SetActive(false);
         Transform finish = new GameObject("finish4").transform;
         finish.SetParent(battle.transform, false);
@@ -79,9 +80,8 @@ public static partial class GameScenes
     static GameObject Blank(string name, Transform parent, string material)
     {
         GameObject o = new GameObject(name);
-        if (parent != null) o.transform.SetParent(parent, false);
+        o.transform.SetParent(parent, false);
         o.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse")) { name = material, mainTexture = new Texture2D(1, 1) { name = material } };
-        if (parent == null) Blank("Flag", o.transform, material);
         return o;
     }
 }
@@ -152,7 +152,7 @@ public partial class NetworkManager
 public partial class RocketTracer
 {
     // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
-    // lands (what its line meets, else 100 m on).
+    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range).
     public static lb Triple(lb shot, CombatPlayer owner)
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
@@ -160,7 +160,8 @@ public partial class RocketTracer
         foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
         long now = TimeManager.Instance.NetworkTime;
-        Fly(new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) }, owner, true);
+        lb rocket = new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) };
+        Fly(CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket, owner, true);
         return shot;
     }
 

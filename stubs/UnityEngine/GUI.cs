@@ -324,11 +324,13 @@ namespace UnityEngine
             foreach (KeyCode k in Input.pendingDown) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyDown, keyCode = k, character = k >= KeyCode.A && k <= KeyCode.Z || k == KeyCode.Space || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 ? (char)k : k == KeyCode.Return ? '\n' : '\0' });
             foreach (KeyCode k in Input.pendingUp) if (k < KeyCode.Mouse0) evs.Add(new Event { type = EventType.KeyUp, keyCode = k });
             if (StandIn.typed.Length > 0) evs.Add(new Event { type = EventType.KeyDown, character = StandIn.typed[0] });
+            bool clickedLabel = false;
             if (StandIn.click != null)
             {
                 Vector2 p; bool placed = Place(StandIn.click, out p);
                 StandIn.Drawn d = StandIn.Screen.FirstOrDefault(x => placed ? Controls.Contains(x.Kind) && x.Rect.xMin - 0.01f <= p.x && p.x < x.Rect.xMax && x.Rect.yMin - 0.01f <= p.y && p.y < x.Rect.yMax
                     : x.Text == StandIn.click || GUIStyle.Plain(x.Text) == StandIn.click);
+                clickedLabel = !placed && d.Kind == "Label" && StandIn.Screen.All(x => x.Kind == "Label" || x.Text != StandIn.click && GUIStyle.Plain(x.Text) != StandIn.click);
                 Vector2 at = d.Kind == null ? placed ? p : new Vector2(Screen.width / 2, Screen.height / 2) : d.Rect.center;
                 Input.mouse = new Vector3(at.x, Screen.height - at.y, 0);
                 evs.Add(new Event { type = EventType.MouseDown, mouse = at, clickCount = 1 });
@@ -347,6 +349,7 @@ namespace UnityEngine
                 Pass(mbs, e);
             }
             StandIn.typed = "";
+            if (clickedLabel) StandIn.click = null;   // a label alone takes its click in one frame; no button consumes it
             Vector2 place; if (Place(StandIn.click, out place)) StandIn.click = null;   // a click at a place is that frame's only
             StandIn.Screen.Clear(); StandIn.Screen.AddRange(StandIn.drawing);
         }
