@@ -16,6 +16,7 @@ namespace Tests
         void Start(params string[] switches)
         {
             kt.ServerList.Clear(); js.Connection = null; kx.crj = null;   // a new program's list, no server chosen or connected
+            Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");   // and 010's test address read anew
             Host.Program.Open(Data);
             Host.Program.Start(new[] { "game" }.Concat(switches).ToArray(), web.Port);
         }
