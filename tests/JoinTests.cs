@@ -92,6 +92,7 @@ namespace Tests
         {
             Battle();
             PlayerManager.Instance.LocalPlayer.IsDead = true;
+            GameHUD.Instance.PlayerState = GameHUD.a.Joining;   // as the HUD asks
             NetworkManager.Instance.SendSpawnRequest(0);
             Host.Program.Run("frames 120");
             Assert.Contains("request retry generation=1 next_attempt=2", Text(Path.Combine(Data, "cc_respawn_lifecycle.log")));

@@ -23,11 +23,14 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // The fire key shoots; the reload key reloads the weapon in hand.
+    // A weapon key takes that slot's weapon in hand; the fire key fires a round of it (a grenade is thrown); the reload key
+    // reloads it.
     void Update()
     {
+        int slot = SlotKey();
+        if (slot >= 0) SetWeapon(slot);
         if (CurrentWeapon == null) return;
-        if (Input.GetKeyDown(ls.cxw)) DoShot();
+        if (Input.GetKeyDown(ls.cxw) && CurrentWeapon.Fire()) DoLaunch();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
         Reload(CurrentWeapon);
@@ -146,12 +149,12 @@ public partial class GameHUD
     }
 
     // F10 hides the battle HUD and shows it again. A fighter waiting in the room (its state in, a team chosen where the
-    // mode has teams) asks to spawn.
+    // mode has teams), or dead and ready to go again, asks to spawn.
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.F10)) CCHudVisual.Runtime.SetHidden(this, BattleGUI, !CCHudVisual.Runtime.IsHidden());
         CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
-        if (!InRoom || PlayerState != a.Waiting || me == null || me.Team < 0 && PlayerManager.Instance.RoomSettings.GameMode >= ii.a.TeamDeathMatch) return;
+        if (!InRoom || PlayerState != a.Waiting && PlayerState != a.DeathCam || me == null || me.Team < 0 && PlayerManager.Instance.RoomSettings.GameMode >= ii.a.TeamDeathMatch) return;
         PlayerState = a.Joining;
         NetworkManager.Instance.SendSpawnRequest(me.Team);
     }

@@ -1,16 +1,16 @@
 // Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter's hands hold
 // the weapon look (WeaponLook), one model for each weapon of his loadout (made as the loadout arrives, in
-// NetworkManager.InRoom) named by its system name, hidden until held; a model's texture loads at run time
-// (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder.
+// NetworkManager.InRoom, and held by the weapon) named by its system name, hidden until held; a model's texture loads at
+// run time (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder.
 using UnityEngine;
 
 public partial class WeaponLook : MonoBehaviour
 {
     const string Folder = "Weapons/";
 
-    internal static void Model(ShotController controller, string name)
+    internal static Transform Model(ShotController controller, string name)
     {
-        if (controller == null || string.IsNullOrEmpty(name)) return;
+        if (controller == null || string.IsNullOrEmpty(name)) return null;
         WeaponLook look = controller.GetComponentInChildren<WeaponLook>(true);
         if (look == null)
         {
@@ -19,7 +19,7 @@ public partial class WeaponLook : MonoBehaviour
             look = new GameObject("Weapons").AddComponent<WeaponLook>();
             look.transform.SetParent(hands.transform, false);
         }
-        if (look.transform.Find(name) != null) return;
+        if (look.transform.Find(name) != null) return look.transform.Find(name);
         GameObject model = new GameObject(name);
         model.transform.SetParent(look.transform, false);
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh { subMeshCount = 1, bounds = new Bounds(Vector3.zero, new Vector3(0.1f, 0.2f, 0.8f)) };
@@ -29,6 +29,7 @@ public partial class WeaponLook : MonoBehaviour
         loader.textureID = name;
         StandIn.Assets["Textures/" + Folder + name] = () => new Texture2D(2, 2);
         model.SetActive(false);
+        return model.transform;
     }
 }
 

@@ -417,16 +417,19 @@ public partial class NetworkManager
     }
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime
-    // places the body, the game counts the killer's series), 96 a reload or an ammo count (PlayerManager's), 97 another
-    // player's shot and 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
+    // places the body, the game counts the killer's series, a local victim is dead), 85 the local fighter's health, 74 a
+    // hit (013's slow), 96 a reload or an ammo count (PlayerManager's), 97 another player's shot and 77 his animation
+    // (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's
     // state for the local fighter (with the settings of the room joined, its actor id, its loadout, the others; then 013
     // warms up for the match), 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons
-    // given the live balance the spawn carries (005), and playing.
+    // given the live balance the spawn carries (005), a weapon in hand, and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
-        if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); }
+        if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); PlayerManager.Died(data); }
+        else if (e.get_Code() == 85) PlayerManager.Health(data);
+        else if (e.get_Code() == 74) CCNetcodeRuntime.Slow.OnImpact(data);
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
         else if (e.get_Code() == 97) CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data);
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
@@ -437,12 +440,12 @@ public partial class NetworkManager
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);
     }
 
-    // A shot goes out with the hit evidence 003 (672) and 014 (673) add to it.
+    // A shot goes out stamped by 013 (its time, the render delay) with the hit evidence 003 (672) and 014 (673) add to it.
     public void SendShot(lb shot)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendShot(shot)) return;
         CCWeaponStabilityRuntime.Runtime.ObserveSendShot(1);
-        Hashtable data = shot.ToTable();
+        Hashtable data = CCNetcodeRuntime.Shot.Append(shot.ToTable(), shot);
         data = (Hashtable)Stable.Call("CCStableWitness.Sidecar", "Append", data, shot, this) ?? data;
         Send(97, (Hashtable)Stable.Call("CCGrenadeContact.Impact", "Append", data, shot, this) ?? data);
     }
@@ -453,8 +456,9 @@ public partial class NetworkManager
         if (room != null) { pm.RoomSettings.Name = (string)room["name"]; pm.RoomSettings.GameMode = (ii.a)Convert.ToByte(room["game_mode"]); }
         pm.LocalPlayer.playerID = actor;
         pm.InitEnemysServer(data);
-        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91), which
-        // 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and its model made.
+        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91, a reload
+        // by rounds 101), which 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and the
+        // weapon holds its model.
         IDictionary arms = (data[(byte)96] as Hashtable)?[(byte)94] as IDictionary;
         if (arms != null)
             foreach (DictionaryEntry w in arms)
@@ -462,9 +466,9 @@ public partial class NetworkManager
                 Hashtable b = (Hashtable)w.Value;
                 CCNetcodeRuntime.Zoom.ReadLocal(b);
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
-                    SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]) };
+                    SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]),
+                    ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]) };
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
-                WeaponLook.Model(pm.LocalPlayer.ShotController, (string)b[(byte)99]);
             }
         GameHUD.Instance.InRoom = true;
         CCNetcodeRuntime.WarmUp.OnGameState();
@@ -479,6 +483,7 @@ public partial class NetworkManager
         me.Team = Convert.ToInt16(data[(byte)239]);
         me.Health = Convert.ToInt32(data[(byte)100]);
         me.IsDead = false;
+        me.ShotController.Arm();
         GameHUD.Instance.PlayerState = GameHUD.a.Spawn;
     }
 

@@ -88,8 +88,8 @@ public partial class PlayerManager : MonoBehaviour
         Send(88, data);
     }
 
-    // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body
-    // goes to 013's warm-up.
+    // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body (a
+    // shot's ray meets its hit box) goes to 013's warm-up.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -103,6 +103,7 @@ public partial class PlayerManager : MonoBehaviour
             {
                 GameObject body = new GameObject("Enemy" + id);
                 body.AddComponent<PlayerRemote>();
+                body.AddComponent<CapsuleCollider>().center = Vector3.up;
                 p = body.AddComponent<CombatPlayer>();
                 p.playerID = id;
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
@@ -189,8 +190,10 @@ public partial class cn
     public bool IsWeaponBlocked() { return Blocked; }
     public int CalcMode() { return 0; }
 
+    // A round leaves the clip; fists and a blade always strike.
     public bool Fire()
     {
+        if (Type == mm.Кулаки || Type == mm.Melee) return true;
         if (LoadedAmmo <= 0) return false;
         LoadedAmmo--;
         return true;
@@ -213,12 +216,23 @@ public partial class ShotController : WeaponController
     public void SetWeapon(int slot)
     {
         CCWeaponStabilityRuntime.Runtime.BeforeWeaponChange(this, slot);
-        if (slot >= 0 && slot < ei.Length && ei[slot] != null) ko = CurrentWeapon = ei[slot];
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) { Hold(ko, false); ko = CurrentWeapon = ei[slot]; Hold(ko, true); }
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    void DoShot() { if (CurrentWeapon != null && CurrentWeapon.Fire() && NetworkManager.Instance != null) NetworkManager.Instance.SendShot(new lb(transform.position, transform.forward, (byte)CurrentWeapon.Type)); }
-    void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) { if (CurrentWeapon.Launch()) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); } else DoShot(); }
+    // A fired round: the game's straight shot along the eye's ray (013 recovers a rifle shot it misses; a rocket's point is
+    // 013's to find) goes to the server.
+    void DoShot()
+    {
+        if (CurrentWeapon == null || NetworkManager.Instance == null) return;
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        Transform eye = me != null && me.Camera != null ? me.Camera.transform : transform;
+        Ray ray = new Ray(eye.position, eye.forward);
+        lb shot = CCNetcodeRuntime.Shot.Recover(ray, eye, (int)CurrentWeapon.Type, (int)CurrentWeapon.Distance, true) as lb;
+        if (CurrentWeapon.Type == mm.Rocket) shot = CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
+        if (shot != null) NetworkManager.Instance.SendShot(shot);
+    }
+    void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); else DoShot(); }
     void Reload(cn weapon) { if (weapon != null && CCWeaponTransportRuntime.Runtime.ShouldProcessReloadIntent(this, weapon)) Reloading(weapon); }
     void LaunchTaunt(int id, int slot) { }
 }
@@ -282,7 +296,9 @@ public partial class FlagPoint : MonoBehaviour
 
 public partial class GameHUD : MonoBehaviour
 {
-    public enum a { Waiting, Joining, Spawn, Kill, Dead, DeathCam, TimeUp }
+    // The fighter's states as the game numbers them (004's respawn flow: 0 a spawn on its way, 1 just dead, 2 ready to spawn
+    // again, 5 alive, 6 a request in work, 7 locked; 013's team window reads 0 as loading).
+    public enum a { Joining = 0, Dead = 1, DeathCam = 2, Spawn = 5, Waiting = 6, TimeUp = 7, Kill = 8 }
 
     public static GameHUD Instance;
     public static bool IsShowMenu;
@@ -419,7 +435,7 @@ public partial class lb
         h[91] = (byte)WeaponType;
         h[16] = Targets.Count;
         Hashtable[] hits = new Hashtable[Targets.Count];
-        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)Targets[i].cuz; }
+        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)((int)Targets[i].cux | Targets[i].cuz); }
         h[86] = hits;
         h[11] = ctb.x + "," + ctb.y + "," + ctb.z;
         h[12] = ctc.x + "," + ctc.y + "," + ctc.z;
@@ -429,11 +445,12 @@ public partial class lb
 
 public partial class lc
 {
+    // A shot along the ray, as far as the weapon reaches (a weapon of reach 0 reaches as far as the ray goes).
     public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (y.Raycast(ray, out hit, distance, Physics.DefaultRaycastLayers, true))
+        if (y.Raycast(ray, out hit, distance > 0 ? distance : float.PositiveInfinity, Physics.DefaultRaycastLayers, true))
         {
             RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
@@ -576,7 +593,8 @@ public static partial class LateBinder
     }
 }
 
-// A target row of a shot: the actor hit (cus), what was hit (cux), the part hit (cuw) and its zone (cuz).
+// A target row of a shot: the actor hit (cus), what was hit (cux), the part hit (cuw) and its zone (cuz: 16 the body, 32 the
+// head; the packet's 68 holds both).
 public enum lg { None = 0, pzk = 1, PlayerItem = 2, Player = pzk }
 
 public partial class lf

@@ -1,0 +1,51 @@
+// Stands in for the game's battle pieces of the local fighter: the weapon keys (Weapon1..Weapon7 of the key bindings pick
+// a slot of the loadout, whose model shows in his hands), the weapon a spawn puts in his hands, his health from the
+// server (85) and his death (95).
+using System;
+using System.Collections;
+using UnityEngine;
+
+public partial class ShotController
+{
+    // The slot whose weapon key went down this frame, or -1.
+    static int SlotKey()
+    {
+        KeyCode[] keys = { ls.cxn, ls.cxo, ls.cxp, ls.cxq, ls.cxr, ls.cxs, ls.cxt };
+        for (int i = 0; i < keys.Length; i++) if (Input.GetKeyDown(keys[i])) return i;
+        return -1;
+    }
+
+    // The weapon's model shows while it is in hand.
+    static void Hold(cn weapon, bool on)
+    {
+        if (weapon != null && weapon.Transform != null) weapon.Transform.gameObject.SetActive(on);
+    }
+
+    // A fighter spawns with the weapon he held, or else with the first of his loadout.
+    internal void Arm()
+    {
+        int slot = Array.FindIndex(ei, w => w != null);
+        if (CurrentWeapon == null && slot >= 0) SetWeapon(slot);
+    }
+}
+
+public partial class PlayerManager
+{
+    // Event 85: the local fighter's health (100) after a hit or a fall; the HUD hears of it.
+    internal static void Health(Hashtable data)
+    {
+        CombatPlayer me = Instance == null ? null : Instance.LocalPlayer;
+        if (me == null || data == null || !data.ContainsKey((byte)100)) return;
+        me.Health = Convert.ToInt32(data[(byte)100]);
+        if (GameHUD.Instance != null) GameHUD.Instance.UpdateHealth();
+    }
+
+    // Event 95: its victim (94); the local fighter killed is dead, and the HUD's health update starts his death.
+    internal static void Died(Hashtable data)
+    {
+        CombatPlayer me = Instance == null ? null : Instance.LocalPlayer;
+        if (me == null || data == null || !data.ContainsKey((byte)94) || Convert.ToInt32(data[(byte)94]) != me.playerID) return;
+        me.IsDead = true;
+        if (GameHUD.Instance != null) GameHUD.Instance.UpdateHealth();
+    }
+}
