@@ -23,14 +23,18 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // A weapon key takes that slot's weapon in hand; the fire key fires a round of it (a grenade is thrown); the reload key
-    // reloads it.
+    // A weapon key takes that slot's weapon in hand, the wheel turns the weapons over, the taunt keys taunt; the fire key
+    // fires a round of the weapon in hand (a grenade is thrown), the aim key zooms (neither while the chat or a menu holds
+    // the cursor); the reload key reloads it.
     void Update()
     {
         int slot = SlotKey();
         if (slot >= 0) SetWeapon(slot);
+        WheelSwitch();
+        Taunts();
         if (CurrentWeapon == null) return;
-        if (Input.GetKeyDown(ls.cxw) && CurrentWeapon.Fire()) DoLaunch();
+        if (Input.GetKeyDown(ls.cxw) && !CCTabAimRelease.ShouldBlockWeapon() && CurrentWeapon.Fire()) DoLaunch();
+        if (Input.GetKeyDown(ls.bbj) && !CCTabAimRelease.ShouldBlockWeapon()) Aim();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
         Reload(CurrentWeapon);
@@ -48,6 +52,7 @@ public partial class ShotController
         CCNetcodeRuntime.Sound.ReloadPlay(SoundManager.Instance, CCNetcodeRuntime.Sound.ReloadSource(GetComponent<CombatPlayer>()), weapon.SystemName + "_Reload", 0);
         ActorAnimator animator = GetComponent<ActorAnimator>();
         if (animator != null && weapon.Transform != null) animator.ReloadWeaponAnimation(weapon.Transform, weapon.ComplexReload, take);
+        WeaponLook.HoldReload(this, weapon);
         StartCoroutine(Fill(weapon, take));
     }
 
@@ -167,9 +172,9 @@ public partial class BattleGUI
         CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
         if (me == null) return;
         bool clipped = CCHudVisual.Runtime.BeginGUI(CCHudVisual.Runtime.IsHidden());
-        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), "HP " + me.Health);
+        GUI.Label(new Rect(10, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Single("HP {0}", me.Health, 0));
         cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
-        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), w.LoadedAmmo + " / " + w.AmmoReserve);
+        if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Pair("{0} / {1}", w.LoadedAmmo, w.AmmoReserve, 1));
         if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
         {
             GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());
@@ -184,12 +189,13 @@ public partial class EffectManager
 {
     public readonly List<Vector3> Blasts = new List<Vector3>();
 
-    // A launcher shot's blast where it lands, with its hit sounds; the server's echo of one the local player already saw is
-    // not shown again.
+    // A launcher shot's blast where it lands, its explosion and its hit sounds; the server's echo of one the local player
+    // already saw is not shown again.
     public void launcherEffect(lb shot, CombatPlayer owner, CombatPlayer affected, bool local)
     {
         if (CCProjectilePredictionRuntime.Runtime.ShouldSuppressEcho(shot, owner)) return;
         Blasts.Add(shot.Origin);
+        Explosion(shot, owner);
         Struck(shot, owner, affected);
     }
 }

@@ -1,0 +1,152 @@
+// Stands in for the game's battle notices and its moderation: the server's refusals and kicks as notices (013 titles and keeps
+// a kick's), the battle feed (013's domination marks), the players' team lines (013's team notices).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class MainNetworkController
+{
+    // A refusal or a kick (a negative return code) is shown as a notice, which 013 titles and, in a battle, keeps up: the
+    // battle is left once it is closed.
+    void Refused(jt e)
+    {
+        Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
+        if (e.get_ReturnCode() >= 0) return;
+        iy notice = new iy(iy.a.ERROR, LanguageManager.GetText("Error"), string.IsNullOrEmpty(e.GetMessage()) ? LanguageManager.GetText("ServerCode" + e.get_ReturnCode()) : e.GetMessage());
+        NotificationWindow.Add(notice);
+        CCNetcodeRuntime.Kick.Notice(notice, e.get_ReturnCode());
+    }
+}
+
+public partial class NetworkManager
+{
+    // The battle's notices: 156 is the battle feed (1 a level, 2 a domination, 3 a revenge: data 2 over data 3), which 013
+    // marks on the board and the bodies; 66 a player's team (239), 73 a zombie's state (239, 97 the infector), each a
+    // "joined" line that 013 filters and rewrites; 106 a player gone, his row forgotten.
+    void Notices(int code, int actor, Hashtable data)
+    {
+        CombatPlayer p = null;
+        if (PlayerManager.Instance != null) PlayerManager.Instance.Players.TryGetValue(actor, out p);
+        if (code == 156 && data != null && (data[1] ?? data[(byte)1]) != null)
+        {
+            CCNetcodeRuntime.Domination.Message(Convert.ToInt32(data[1] ?? data[(byte)1]), data);
+            bk.NewMessage(Named(data[2] ?? data[(byte)2]) + " " + LanguageManager.GetText("BattleFeed" + (data[1] ?? data[(byte)1])) + " " + Named(data[3] ?? data[(byte)3]));
+        }
+        else if (code == 73 && data != null && data.ContainsKey((byte)239)) { CCNetcodeRuntime.TeamNotice.Infection(actor, data); Joined(p, Convert.ToInt16(data[(byte)239])); }
+        else if (code == 66 && data != null && data.ContainsKey((byte)239)) Joined(p, Convert.ToInt16(data[(byte)239]));
+        else if (code == 106 && p != null) CCNetcodeRuntime.TeamNotice.Left(Row(p));
+    }
+
+    // A player on a team: his row takes it, and the chat says so unless 013 drops the line.
+    static void Joined(CombatPlayer p, short team)
+    {
+        if (p == null) return;
+        p.Team = team;
+        kq row = Row(p);
+        row.TeamNum = team;
+        if (CCNetcodeRuntime.TeamNotice.JoinWanted(row))
+            bk.NewMessage(CCNetcodeRuntime.Chat.Joined("{0} " + LanguageManager.GetText("JoinedTeam" + team), p.Name, p.AuthID));
+    }
+
+    // The name of the player of this account, else the account.
+    static string Named(object account)
+    {
+        PlayerManager pm = PlayerManager.Instance;
+        if (pm != null && pm.LocalPlayer != null && pm.LocalPlayer.AuthID == Convert.ToInt32(account)) return pm.LocalPlayer.Name;
+        if (pm != null) foreach (CombatPlayer p in pm.Players.Values) if (p != null && p.AuthID == Convert.ToInt32(account)) return p.Name;
+        return Convert.ToString(account);
+    }
+
+    // The player's row of the score board, by his account.
+    static kq Row(CombatPlayer p)
+    {
+        kq row = PlayerManager.GameScore[p.AuthID];
+        if (row == null) PlayerManager.GameScore.Rows[p.AuthID] = row = new kq { UserID = p.AuthID, TeamNum = p.Team };
+        return row;
+    }
+}
+
+public partial class kq
+{
+    public int get_TeamNum() { return TeamNum; }
+}
+
+// The hands (the weapon look's container) are the rig 013's guard watches: they play the draw of a weapon taken in hand
+// and hold the reload clip while the weapon reloads.
+public partial class WeaponLook
+{
+    const string DrawClip = "WeaponChangeAnimation", ReloadClip = "reload";
+
+    static void Clips(GameObject hands)
+    {
+        Animation rig = hands.AddComponent<Animation>();
+        rig.AddClip(new AnimationClip { length = 0.5f }, DrawClip);
+        rig.AddClip(new AnimationClip { length = 0.5f }, ReloadClip);
+    }
+
+    internal static Animation Hands(ShotController controller)
+    {
+        WeaponLook look = controller == null ? null : controller.GetComponentInChildren<WeaponLook>(true);
+        return look == null || look.transform.parent == null ? null : CCNetcodeRuntime.AnimCache.Body(look.transform.parent);
+    }
+
+    internal static void Draw(ShotController controller)
+    {
+        Animation hands = Hands(controller);
+        if (hands != null && CCNetcodeRuntime.AnimCache.State(hands, DrawClip) != null) CCNetcodeRuntime.Anim.PlayDraw(hands, DrawClip, PlayMode.StopAll);
+    }
+
+    internal static void HoldReload(ShotController controller, cn weapon)
+    {
+        CCNetcodeRuntime.ReloadDraw.Begin(Hands(controller), ReloadClip, weapon.ReloadTime / 10000000f, weapon, typeof(cn).GetMethod("get_WeaponMode"));
+    }
+}
+
+public partial class ShotController
+{
+    const float TauntTime = 2f;
+    public bool IsTaunt;
+    public bool get_IsTaunt() { return IsTaunt; }
+
+    // The taunt keys (Taunt1-3) launch the taunt of their slot.
+    void Taunts()
+    {
+        KeyCode[] keys = { ls.cxy, ls.cxz, ls.cya };
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        for (int slot = 0; me != null && slot < keys.Length; slot++) if (Input.GetKeyDown(keys[slot])) LaunchTaunt(slot, me.GetTauntID(slot));
+    }
+
+    // A taunt: the others are told (77), the hands are put away while its sound plays and come back after it.
+    IEnumerator Taunt(int id)
+    {
+        IsTaunt = true;
+        Debug.Log("taunt " + id);
+        NetworkManager.Instance.SendTaunt(id);
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        if (SoundManager.Instance != null && me != null) SoundManager.Instance.Play(me.Audio, "Taunt" + id, SoundManager.Mode.Play);
+        Animation hands = WeaponLook.Hands(this);
+        if (hands != null) hands.gameObject.SetActive(false);
+        yield return new WaitForSeconds(TauntTime);
+        CCNetcodeRuntime.Rig.NoteTauntReturn();
+        if (hands != null) hands.gameObject.SetActive(true);
+        IsTaunt = false;
+    }
+}
+
+public partial class CombatPlayer
+{
+    // The taunt of each slot (0-2), as the join's own state gives them (96: 106).
+    internal void Slots(IDictionary slots)
+    {
+        if (slots == null) return;
+        rn = new Dictionary<int, int>();
+        foreach (DictionaryEntry s in slots) rn[Convert.ToInt32(s.Key)] = Convert.ToInt32(s.Value);
+    }
+}
+
+public partial class NetworkManager
+{
+    // A taunt, for the others to see (55 the taunt, 45 its kind).
+    internal void SendTaunt(int id) { Send(77, new Hashtable { { (byte)55, id }, { (byte)45, 0 } }); }
+}
