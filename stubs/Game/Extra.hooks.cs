@@ -1,7 +1,8 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin.
+// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -179,5 +180,42 @@ public partial class NetworkManager
         object type = data == null ? null : data[(byte)91] ?? data[91];
         if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
         CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
+    }
+}
+
+// The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
+// else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
+// for a shotgun (type 7).
+public partial class ShotController
+{
+    lb Aimed()
+    {
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        Transform eye = me != null && me.Camera != null ? me.Camera.transform : transform;
+        Ray ray = new Ray(eye.position, eye.forward);
+        int type = (int)CurrentWeapon.Type, distance = (int)CurrentWeapon.Distance;
+        if (CurrentWeapon.Type == mm.Melee)
+        {
+            lb swing = CCNetcodeRuntime.Melee.Swing(ray, eye, type, distance, true) as lb ?? new lb(ray.origin, ray.direction, (byte)type);
+            CCNetcodeRuntime.MeleeCone.Cone(me, swing);
+            return swing;
+        }
+        lb shot = CCNetcodeRuntime.Shot.Recover(ray, eye, type, distance, true) as lb;
+        if (CurrentWeapon.Type == mm.Rocket) return CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
+        return type == 7 && shot != null ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+    }
+}
+
+// The shot's cast: a sphere of 013's radius for the weapon where the server gives one (else a ray), as far as the weapon
+// reaches (a weapon of reach 0 as far as the ray goes), which 013 measures against a plain ray for the battle's summary.
+public partial class lc
+{
+    static bool Cast(Ray ray, out RaycastHit hit, int distance, int weaponType)
+    {
+        float radius = CCNetcodeRuntime.Sphere.Shot(weaponType), reach = distance > 0 ? distance : float.PositiveInfinity;
+        int mask = Physics.DefaultRaycastLayers, row;
+        bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, reach, mask, true) : y.Raycast(ray, out hit, reach, mask, true);
+        if (CCNetcodeRuntime.Sphere.Take(out row) && row >= 0) CCNetcodeRuntime.Sphere.Measure(row, ray, any, hit, distance, mask);
+        return any;
     }
 }

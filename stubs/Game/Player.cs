@@ -220,17 +220,13 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    // A fired round: the game's straight shot along the eye's ray (013 recovers a rifle shot it misses; a rocket's point is
-    // 013's to find, and the rockets fly) goes to the server; a shot that empties the weapon has 013 take the next.
+    // A fired round: the shot where the eye looks goes to the server (a launcher's rockets fly); a shot that empties the
+    // weapon has 013 take the next.
     void DoShot()
     {
         if (CurrentWeapon == null || NetworkManager.Instance == null) return;
-        CombatPlayer me = GetComponent<CombatPlayer>();
-        Transform eye = me != null && me.Camera != null ? me.Camera.transform : transform;
-        Ray ray = new Ray(eye.position, eye.forward);
-        lb shot = CCNetcodeRuntime.Shot.Recover(ray, eye, (int)CurrentWeapon.Type, (int)CurrentWeapon.Distance, true) as lb;
-        if (CurrentWeapon.Type == mm.Rocket) shot = CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
-        if (shot != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(shot, me));
+        lb shot = Aimed();
+        if (shot != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(shot, GetComponent<CombatPlayer>()));
         Emptied();
     }
     void DoLaunch() { if (CurrentWeapon != null && CurrentWeapon.Type == mm.GrenadeExplosion) GrenadeTracer.Throw(GetComponent<CombatPlayer>()); else DoShot(); }
@@ -318,7 +314,7 @@ public partial class GameHUD : MonoBehaviour
     public BattleGUI get_BattleGUI() { return BattleGUI; }
     public void set_PlayerState(a value) { PlayerState = value; }
 
-    void Awake() { Instance = this; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
+    void Awake() { Instance = this; IsShowMenu = ShowSelectTeam = false; BattleGUI = gameObject.AddComponent<BattleGUI>(); }
 
     public void ExitToMenu()
     {
@@ -445,12 +441,11 @@ public partial class lb
 
 public partial class lc
 {
-    // A shot along the ray, as far as the weapon reaches (a weapon of reach 0 reaches as far as the ray goes).
     public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
     {
         lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
-        if (y.Raycast(ray, out hit, distance > 0 ? distance : float.PositiveInfinity, Physics.DefaultRaycastLayers, true))
+        if (Cast(ray, out hit, distance, weaponType))
         {
             RecoveryBootstrap.StickAdd(shot, hit.point, hit);
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
