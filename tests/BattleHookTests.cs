@@ -136,7 +136,7 @@ namespace Tests
         {
             CombatPlayer me = Battle();
             me.playerID = 3;
-            Slow.OnImpact(new Hashtable { { (byte)94, 3 }, { (byte)70, 40 }, { (byte)71, 5000 } });
+            Do("event 74 94=3 70=40 71=5000");   // the server's slow hit, through the battle's dispatch
             Do("press W", "frames 59", "release W", "frames 10");
             Assert.InRange(me.transform.position.z, 3.3f, 3.9f);
         }
