@@ -133,6 +133,7 @@ namespace Tests
                 StableTests.RoomServer lobby = new StableTests.RoomServer();
                 try
                 {
+                    kx.QuickConnect = false;
                     kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
                     Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
                     test(lobby);
