@@ -116,6 +116,8 @@ namespace Tests
         public void NickClickOpensTheRowMenuWithVoiceControls()
         {
             Joined();
+            // 013 keeps the frame the cursor was last locked on; the engine's reset between tests counts the frames from 0 again
+            typeof(CCNetcodeRuntime.Tab).GetField("_lockedFrame", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -10);
             Event(90, Me, new Hashtable { { (byte)88, new Hashtable { { Bot, new Hashtable { { (byte)239, (short)0 } } } } } });
             Host.Program.Run("press Tab");
             Host.Program.Run("press Mouse1");
