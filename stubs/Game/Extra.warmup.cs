@@ -1,16 +1,17 @@
 // Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter's hands hold
 // the weapon look (WeaponLook), one model for each weapon of his loadout (made as the loadout arrives, in
-// NetworkManager.InRoom) named by its system name, hidden until held; a model's texture loads at run time
-// (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder; the katana's (type 2) switches its texture.
+// NetworkManager.InRoom, and held by the weapon) named by its system name, hidden until held; a model's texture loads at
+// run time (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder; the katana's (type 2) switches its
+// texture.
 using UnityEngine;
 
 public partial class WeaponLook : MonoBehaviour
 {
     const string Folder = "Weapons/";
 
-    internal static void Model(ShotController controller, string name, mm type)
+    internal static Transform Model(ShotController controller, string name, mm type)
     {
-        if (controller == null || string.IsNullOrEmpty(name)) return;
+        if (controller == null || string.IsNullOrEmpty(name)) return null;
         WeaponLook look = controller.GetComponentInChildren<WeaponLook>(true);
         if (look == null)
         {
@@ -21,7 +22,7 @@ public partial class WeaponLook : MonoBehaviour
             Clips(hands);
         }
         CCNetcodeRuntime.Rig.Ensure(controller);
-        if (look.transform.Find(name) != null) return;
+        if (look.transform.Find(name) != null) return look.transform.Find(name);
         GameObject model = new GameObject(name);
         model.transform.SetParent(look.transform, false);
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh { subMeshCount = 1, bounds = new Bounds(Vector3.zero, new Vector3(0.1f, 0.2f, 0.8f)) };
@@ -32,6 +33,7 @@ public partial class WeaponLook : MonoBehaviour
         StandIn.Assets["Textures/" + Folder + name] = () => new Texture2D(2, 2);
         if (type == (mm)2) RuntimeTextureSwitch.Katana(model, Folder, name);
         model.SetActive(false);
+        return model.transform;
     }
 }
 
