@@ -102,7 +102,7 @@ namespace Tests
             using (HttpClient http = new HttpClient())
             {
                 string money = http.GetStringAsync("http://127.0.0.1:" + web.Port + "/api/game/economy/state?ccid=" + ie.ccid).Result;
-                Assert.Contains(new[] { 4700, 4900, 5400 }, kb => money.Contains("\"contrabucks\":" + kb));
+                Assert.Contains(new[] { 4700, 4900, 5400 }, kb => money.Contains("\"vcur\":" + kb));
             }
         }
 
