@@ -185,7 +185,8 @@ public partial class NetworkManager
 }
 
 // The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
-// else the straight shot, whose pellets 013 adds for a shotgun (type 7).
+// else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
+// for a shotgun (type 7).
 public partial class ShotController
 {
     lb Aimed()
@@ -200,20 +201,21 @@ public partial class ShotController
             CCNetcodeRuntime.MeleeCone.Cone(me, swing);
             return swing;
         }
-        lb shot = lc.StraightShot(ray, eye, type, distance, true);
-        return type == 7 ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+        lb shot = CCNetcodeRuntime.Shot.Recover(ray, eye, type, distance, true) as lb;
+        if (CurrentWeapon.Type == mm.Rocket) return CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
+        return type == 7 && shot != null ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
     }
 }
 
-// The shot's cast: a sphere of 013's radius for the weapon where the server gives one (else a ray), which 013 measures
-// against a plain ray for the battle's summary.
+// The shot's cast: a sphere of 013's radius for the weapon where the server gives one (else a ray), as far as the weapon
+// reaches (a weapon of reach 0 as far as the ray goes), which 013 measures against a plain ray for the battle's summary.
 public partial class lc
 {
     static bool Cast(Ray ray, out RaycastHit hit, int distance, int weaponType)
     {
-        float radius = CCNetcodeRuntime.Sphere.Shot(weaponType);
+        float radius = CCNetcodeRuntime.Sphere.Shot(weaponType), reach = distance > 0 ? distance : float.PositiveInfinity;
         int mask = Physics.DefaultRaycastLayers, row;
-        bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, distance, mask, true) : y.Raycast(ray, out hit, distance, mask, true);
+        bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, reach, mask, true) : y.Raycast(ray, out hit, reach, mask, true);
         if (CCNetcodeRuntime.Sphere.Take(out row) && row >= 0) CCNetcodeRuntime.Sphere.Measure(row, ray, any, hit, distance, mask);
         return any;
     }
