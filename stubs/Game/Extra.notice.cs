@@ -9,12 +9,12 @@ using UnityEngine;
 
 public partial class MainNetworkController
 {
-    // In a battle, a refusal or a kick (a negative return code) is shown as a notice, which 013 titles and keeps up: the
+    // A refusal or a kick (a negative return code) is shown as a notice, which 013 titles and, in a battle, keeps up: the
     // battle is left once it is closed.
     void Refused(jt e)
     {
         Debug.Log("lobby refused: " + e.get_ReturnCode() + " " + e.GetMessage());
-        if (e.get_ReturnCode() >= 0 || GameHUD.Instance == null) return;
+        if (e.get_ReturnCode() >= 0) return;
         iy notice = new iy(iy.a.ERROR, LanguageManager.GetText("Error"), string.IsNullOrEmpty(e.GetMessage()) ? LanguageManager.GetText("ServerCode" + e.get_ReturnCode()) : e.GetMessage());
         NotificationWindow.Add(notice);
         CCNetcodeRuntime.Kick.Notice(notice, e.get_ReturnCode());
