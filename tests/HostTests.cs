@@ -69,5 +69,19 @@ namespace Tests
             Match gear = Regex.Matches(Host.Program.Run("screen"), @"Button \(x:([\d.]+), y:([\d.]+), [^)]*\) \n")[1];
             Assert.Matches(@"Window \(.*\) Options\n", Host.Program.Run("click " + gear.Groups[1] + "," + gear.Groups[2]));
         }
+
+        [Fact] // typing goes to the field that has the keyboard focus, which a click gives: the login's password, then the login itself
+        public void TypingFillsTheClickedPasswordField()
+        {
+            Start("-local-login");
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "Ник или почта и пароль")));
+            Host.Program.Run("click Ник или почта и пароль");
+            Host.Program.Run("type alice");
+            Match password = Regex.Match(Host.Program.Run("screen"), @"PasswordField \(x:([\d.]+), y:([\d.]+),");
+            Host.Program.Run("click " + password.Groups[1] + "," + password.Groups[2]);
+            Assert.Contains("PasswordField", Host.Program.Run("type secret").Split('\n').First(l => l.Contains("******")));
+            Host.Program.Run("click ВОЙТИ");
+            Assert.True(Until(() => StandIn.Logged.Any(l => l.Contains("logged in as alice"))));
+        }
     }
 }

@@ -168,7 +168,10 @@ namespace Host
                 case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "type": StandIn.Type(rest); Frame(); break;
-                case "scroll": StandIn.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); Frame(); break;
+                case "scroll":
+                    string[] at = rest.Split(' ', ','); float notches = float.Parse(at[0], CultureInfo.InvariantCulture);
+                    if (at.Length > 2) StandIn.Scroll(notches, new Vector2(float.Parse(at[1], CultureInfo.InvariantCulture), float.Parse(at[2], CultureInfo.InvariantCulture))); else StandIn.Scroll(notches);
+                    Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;

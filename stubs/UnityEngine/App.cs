@@ -44,6 +44,7 @@ namespace UnityEngine
         public static void Type(string text) { typed += text; Input.typed += text; }
         // The mouse wheel turns by notches (up positive): the axis "Mouse ScrollWheel" reads 0.1 a notch, the GUI gets a ScrollWheel event.
         public static void Scroll(float notches) { Input.pendingScroll += notches * 0.1f; }
+        public static void Scroll(float notches, Vector2 at) { Input.mouse = new Vector3(at.x, UnityEngine.Screen.height - at.y, 0); Scroll(notches); }   // over a place (as printed)
         public static void FeedMicrophone(float[] samples) { Microphone.Feed(samples); }
         // The window gains or loses focus: Application.isFocused follows, and every live behaviour hears OnApplicationFocus.
         public static void Focus(bool on)

@@ -310,7 +310,7 @@ namespace UnityEngine
         internal static Rect last;
         static GUI() { Clear(); }
         internal static void DoTextField(Rect r, int id, GUIContent content, bool multiline, int maxLength, GUIStyle style) { content.text = Edit(multiline ? "TextArea" : "TextField", r, content.text, maxLength); }
-        internal static void Clear() { skinV = null; defaultSkin = null; focusName = nextName = null; GUIStateObjects.s_StateCache.Clear(); GUIUtility.keyboardControl = 0; Begin(); }
+        internal static void Clear() { wheeled.Clear(); skinV = null; defaultSkin = null; focusName = nextName = null; GUIStateObjects.s_StateCache.Clear(); GUIUtility.keyboardControl = 0; Begin(); }
         static void Begin()
         {
             color = backgroundColor = contentColor = Color.white; enabled = true; changed = false; depth = 0; matrix = Matrix4x4.identity; tooltip = "";
@@ -478,12 +478,30 @@ namespace UnityEngine
         public static void BeginGroup(Rect r, string text, GUIStyle s) { BeginGroup(r, text); }
         public static void BeginGroup(Rect r, GUIContent c, GUIStyle s) { BeginGroup(r, T(c)); }
         public static void EndGroup() { if (groups.Count > 0) { KeyValuePair<Vector2, Rect> g = groups.Pop(); offset = g.Key; clip = g.Value; } }
-        public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view) { Push(r, pos); return pos; }
+        // A scroll view: the wheel over it moves it 20 px a unit of the wheel's delta, within its content, from the next pass on.
+        static readonly Stack<KeyValuePair<int, Rect[]>> scrollViews = new Stack<KeyValuePair<int, Rect[]>>();
+        static readonly Dictionary<int, Vector2> wheeled = new Dictionary<int, Vector2>();
+        public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view)
+        {
+            int id = GUIUtility.GetControlID(FocusType.Passive); Vector2 moved;
+            if (wheeled.TryGetValue(id, out moved)) { pos = moved; wheeled.Remove(id); changed = true; }
+            scrollViews.Push(new KeyValuePair<int, Rect[]>(id, new[] { new Rect(r.x + offset.x, r.y + offset.y, r.width, r.height), new Rect(pos, view.size) }));
+            Push(r, pos); return pos;
+        }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, bool alwaysH, bool alwaysV) { return BeginScrollView(r, pos, view); }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, GUIStyle h, GUIStyle v) { return BeginScrollView(r, pos, view); }
         public static Vector2 BeginScrollView(Rect r, Vector2 pos, Rect view, bool alwaysH, bool alwaysV, GUIStyle h, GUIStyle v) { return BeginScrollView(r, pos, view); }
-        public static void EndScrollView() { EndGroup(); }
-        public static void EndScrollView(bool handleScrollWheel) { EndGroup(); }
+        public static void EndScrollView() { EndScrollView(true); }
+        public static void EndScrollView(bool handleScrollWheel)
+        {
+            EndGroup();
+            if (scrollViews.Count == 0) return;
+            KeyValuePair<int, Rect[]> v = scrollViews.Pop(); Event e = Event.current;
+            if (!handleScrollWheel || e.type != EventType.ScrollWheel || !v.Value[0].Contains(e.mouse)) return;
+            Vector2 at = v.Value[1].position + e.delta * 20f;
+            wheeled[v.Key] = new Vector2(Mathf.Clamp(at.x, 0, Math.Max(0, v.Value[1].width - v.Value[0].width)), Mathf.Clamp(at.y, 0, Math.Max(0, v.Value[1].height - v.Value[0].height)));
+            e.Use();
+        }
         public static Rect Window(int id, Rect r, WindowFunction f, string text) { return Win(id, r, f, text); }
         public static Rect Window(int id, Rect r, WindowFunction f, string text, GUIStyle s) { return Win(id, r, f, text); }
         public static Rect Window(int id, Rect r, WindowFunction f, GUIContent c) { return Win(id, r, f, T(c)); }
@@ -671,12 +689,12 @@ namespace UnityEngine
         static Vector2 Scroll(Vector2 pos, GUILayoutOption[] o)
         {
             GUILayoutGroup p = Top;
-            float w = Opt(o, GUILayoutOption.Type.fixedWidth, p.h ? 200 : p.r.width), h = Opt(o, GUILayoutOption.Type.fixedHeight, p.h ? p.r.height : Math.Max(20, p.r.height - p.cur));
+            float w = Opt(o, GUILayoutOption.Type.fixedWidth, p.h ? (p.r.width - p.cur > 0 ? p.r.width - p.cur : 200) : p.r.width), h = Opt(o, GUILayoutOption.Type.fixedHeight, p.h ? p.r.height : Math.Max(20, p.r.height - p.cur));
             Rect view = Alloc(w, h, null);
             views.Push(view);
-            GUI.BeginScrollView(view, pos, new Rect(0, 0, w, h));
             int key = owner * 64 + scrolls++; Vector2 known;
             if (!contents.TryGetValue(key, out known)) known = new Vector2(w, h);
+            pos = GUI.BeginScrollView(view, pos, new Rect(0, 0, known.x, known.y));
             Push(new GUIScrollGroup { r = new Rect(0, 0, w, 100000), advance = false, key = key, clientWidth = known.x, clientHeight = known.y });
             return pos;
         }
