@@ -1,7 +1,8 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin.
+// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -166,6 +167,7 @@ public partial class EffectManager
         smoke.AddComponent<ParticleAnimator>();
         CCNetcodeRuntime.Smoke.OnExplosion(explosion, (int)shot.WeaponType);
         CCNetcodeRuntime.Ragdoll.OnBlast(shot, owner);
+        Push(shot, owner);
         UnityEngine.Object.Destroy(explosion, 3f);
     }
 }
@@ -179,5 +181,59 @@ public partial class NetworkManager
         object type = data == null ? null : data[(byte)91] ?? data[91];
         if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
         CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
+    }
+}
+
+// The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
+// else the straight shot, whose pellets 013 adds for a shotgun (type 7).
+public partial class ShotController
+{
+    lb Aimed()
+    {
+        CombatPlayer me = GetComponent<CombatPlayer>();
+        Transform eye = me != null && me.Camera != null ? me.Camera.transform : transform;
+        Ray ray = new Ray(eye.position, eye.forward);
+        int type = (int)CurrentWeapon.Type, distance = (int)CurrentWeapon.Distance;
+        if (CurrentWeapon.Type == mm.Melee)
+        {
+            lb swing = CCNetcodeRuntime.Melee.Swing(ray, eye, type, distance, true) as lb ?? new lb(ray.origin, ray.direction, (byte)type);
+            CCNetcodeRuntime.MeleeCone.Cone(me, swing);
+            return swing;
+        }
+        lb shot = lc.StraightShot(ray, eye, type, distance, true);
+        return type == 7 ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+    }
+}
+
+// The shot's cast: a sphere of 013's radius for the weapon where the server gives one (else a ray), which 013 measures
+// against a plain ray for the battle's summary.
+public partial class lc
+{
+    static bool Cast(Ray ray, out RaycastHit hit, int distance, int weaponType)
+    {
+        float radius = CCNetcodeRuntime.Sphere.Shot(weaponType);
+        int mask = Physics.DefaultRaycastLayers, row;
+        bool any = radius > 0f ? y.SphereCast(ray, radius, out hit, distance, mask, true) : y.Raycast(ray, out hit, distance, mask, true);
+        if (CCNetcodeRuntime.Sphere.Take(out row) && row >= 0) CCNetcodeRuntime.Sphere.Measure(row, ray, any, hit, distance, mask);
+        return any;
+    }
+}
+
+// The blast's push on the local fighter within its reach (a stock 5 m, 013's for the launcher): the force (a stock 20 m/s
+// at the blast, falling to none at the reach; a bomb's a third of it) as 013 reckons and cuts it, away from the blast.
+public partial class EffectManager
+{
+    void Push(lb shot, CombatPlayer owner)
+    {
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        if (me == null || me.IsDead || me.CharacterMotor == null) return;
+        cn weapon = owner == null ? null : owner.GetWeaponByType(shot.WeaponType);
+        Vector3 away = me.transform.position - shot.Origin;
+        float reach = CCNetcodeRuntime.Blast.PushRadius(5f, shot, weapon), distance = away.magnitude;
+        if (distance >= reach) return;
+        float force = CCNetcodeRuntime.Blast.PushForce(20f * (reach - distance) / reach, reach, distance, shot, weapon);
+        if ((int)shot.WeaponType == 15) force *= CCNetcodeRuntime.Blast.BombScale(shot, weapon);
+        force = CCNetcodeRuntime.Blast.PushCut(force, shot, owner, me, weapon);
+        me.CharacterMotor.movement.velocity += (distance > 0.01f ? away / distance : Vector3.up) * force;
     }
 }

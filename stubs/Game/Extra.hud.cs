@@ -73,8 +73,9 @@ public partial class PlayerManager
             Hashtable s = e.Value as Hashtable;
             if (p == null || s == null) continue;
             kq was;
+            bool kept = old.TryGetValue(p.AuthID, out was);
             GameScore.Rows[p.AuthID] = new kq { UserID = p.AuthID, Player = p, TeamNum = Convert.ToInt32(s[(byte)239] ?? -1), Kills = Convert.ToInt32(s[(byte)69] ?? 0),
-                Deaths = Convert.ToInt32(s[(byte)68] ?? 0), Point = Convert.ToInt32(s[(byte)67] ?? 0), IsDead = old.TryGetValue(p.AuthID, out was) && was.IsDead };
+                Deaths = Convert.ToInt32(s[(byte)68] ?? 0), Point = Convert.ToInt32(s[(byte)67] ?? 0), IsDead = kept && was.IsDead, cov = kept && was.cov, cou = kept && was.cou };
         }
     }
 
@@ -170,7 +171,8 @@ public partial class GameHUD
     void Start() { IsShowMenu = ShowSelectTeam = false; }
 
     // Escape opens and closes the menu; in a team mode a player without a team gets the team window, and M opens and closes
-    // it. While the local player is dead he looks through his killer's eyes, and through his own again once alive.
+    // it. Killed, the local player looks through his killer's eyes (where the killer is known), and through his own again once
+    // alive.
     void LateUpdate()
     {
         PlayerManager pm = PlayerManager.Instance;
@@ -184,7 +186,7 @@ public partial class GameHUD
         lookedDead = me.IsDead;
         CombatPlayer killer;
         Camera eye = !me.IsDead ? me.Camera : pm.Players.TryGetValue(pm.Killer, out killer) && killer.PlayerRemote != null ? killer.PlayerRemote.TPSCamera : null;
-        if (eye != null) pm.CameraSwitch(eye);
+        if (eye != null && eye != pm.ActiveCamera) pm.CameraSwitch(eye);
     }
 
     // The console; the team window (or 013's menu or board in its place), the menu or, while Tab is held, the board; the vote.

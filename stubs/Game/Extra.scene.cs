@@ -1,8 +1,9 @@
-// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab with
-// its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
-// (ControlPoint<i> with its tablet), laid out from the map's modes file (007's map data, which the room server reads too:
-// a flag has a team, a point none); the room's items (key 80 of the game state) as the kits 013's ProximityPickup takes;
-// the flags moved by the game state and 89; a launcher shot's triple rocket.
+// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab
+// with its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
+// (ControlPoint<i> with its tablet and its capture bar), laid out from the map's modes file (007's map data, which the
+// room server reads too: a flag has a team, a point none); the room's items (key 80 of the game state) as the kits
+// 013's ProximityPickup takes; the flags and points moved by the game state, 89 and 88; a launcher shot's triple
+// rocket; the katana model's texture switch.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -20,7 +21,8 @@ public static partial class GameScenes
         ground.center = new Vector3(0f, -0.5f, 0f);
         ground.size = new Vector3(1000f, 1f, 1000f);
         PlayerManager pm = battle.GetComponent<PlayerManager>();
-        pm.flagPrefab = Blank("FlagPrefab", null, "flag_red");
+        pm.flagPrefab = new GameObject("FlagPrefab");
+        Blank("Flag", pm.flagPrefab.transform, "flag_red");
         pm.flagPrefab.SetActive(false);
         Transform finish = new GameObject("finish4").transform;
         finish.SetParent(battle.transform, false);
@@ -52,6 +54,18 @@ public static partial class GameScenes
             point.transform.position = at;
             Blank("ControlPointTablet", point.transform, "cp_tablet_" + (char)('A' + pm.byn.Length) + "_Color").transform.localPosition = Vector3.up;
             point.AddComponent<ControlPointProximity>().pointId = pm.byn.Length + 1;
+            GameObject bar = new GameObject("ProgressBar");
+            bar.SetActive(false);
+            bar.transform.SetParent(point.transform, false);
+            bar.transform.localPosition = Vector3.up * 3f;
+            ProgressBar fill = bar.AddComponent<ProgressBar>();
+            fill.lifeMeterFill = Blank("Fill", bar.transform, "cp_progress");
+            (fill.leftTransform = new GameObject("Left").transform).SetParent(bar.transform, false);
+            (fill.rightTransform = new GameObject("Right").transform).SetParent(bar.transform, false);
+            fill.leftTransform.localPosition = Vector3.left * 0.5f;
+            fill.rightTransform.localPosition = Vector3.right * 0.5f;
+            bar.SetActive(true);
+            fill.SetValue(0f);
             pm.byn = pm.byn.Concat(new[] { point.transform }).ToArray();
         }
     }
@@ -66,9 +80,8 @@ public static partial class GameScenes
     static GameObject Blank(string name, Transform parent, string material)
     {
         GameObject o = new GameObject(name);
-        if (parent != null) o.transform.SetParent(parent, false);
+        o.transform.SetParent(parent, false);
         o.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse")) { name = material, mainTexture = new Texture2D(1, 1) { name = material } };
-        if (parent == null) Blank("Flag", o.transform, material);
         return o;
     }
 }
@@ -94,11 +107,19 @@ public partial class PlayerManager
     // A flag event (89): the event (85) and the flag's table (84).
     public void UpdateFlag(Hashtable data) { Flag((Hashtable)data[(byte)84]); }
 
-    // The game state's flags (79: team -> table).
-    internal void Flags(Hashtable data)
+    // A control point's table (index 61, state 59, progress 58, owner 60): its bar shows how far it is taken.
+    public void UpdatePoint(Hashtable p)
     {
-        Hashtable flags = data[(byte)79] as Hashtable;
+        int index = Convert.ToInt32(p[(byte)61]);
+        if (index >= 1 && index <= byn.Length) byn[index - 1].GetComponentInChildren<ProgressBar>().SetValue(Convert.ToInt32(p[(byte)58]) / 100f);
+    }
+
+    // The game state's flags (79: team -> table) and points (78: index -> table).
+    internal void Objectives(Hashtable data)
+    {
+        Hashtable flags = data[(byte)79] as Hashtable, points = data[(byte)78] as Hashtable;
         if (flags != null) foreach (DictionaryEntry e in flags) Flag((Hashtable)e.Value);
+        if (points != null) foreach (DictionaryEntry e in points) UpdatePoint((Hashtable)e.Value);
     }
 }
 
@@ -131,15 +152,16 @@ public partial class NetworkManager
 public partial class RocketTracer
 {
     // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
-    // lands (what its line meets, else 100 m on).
+    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range).
     public static lb Triple(lb shot, CombatPlayer owner)
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
         Vector3 from = owner.transform.position + Vector3.up * 1.6f, to = from + shot.Direction.normalized * 100f;
-        foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f))
+        foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
         long now = TimeManager.Instance.NetworkTime;
-        Fly(new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) }, owner, true);
+        lb rocket = new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) };
+        Fly(CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket, owner, true);
         return shot;
     }
 
@@ -169,4 +191,20 @@ public partial class RocketTracer
     }
 
     static Vector3 Point(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
+}
+
+// A model's switchable textures (Textures/<Folder><name>, names listed with commas) on its material slot: the katana's
+// clean one and its bloody one (013's Blood).
+public partial class RuntimeTextureSwitch : MonoBehaviour
+{
+    public string textureIDList = "", Folder = "";
+    public int materialID;
+
+    internal static void Katana(GameObject model, string folder, string name)
+    {
+        RuntimeTextureSwitch s = model.AddComponent<RuntimeTextureSwitch>();
+        s.Folder = folder;
+        s.textureIDList = name + "_Blood";
+        StandIn.Assets["Textures/" + folder + s.textureIDList] = () => new Texture2D(2, 2);
+    }
 }
