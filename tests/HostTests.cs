@@ -83,5 +83,16 @@ namespace Tests
             Host.Program.Run("click ВОЙТИ");
             Assert.True(Until(() => StandIn.Logged.Any(l => l.Contains("logged in as alice"))));
         }
+
+        [Fact] // a bad address in the console's connect is told (NotIPFormat), and the console takes the next command
+        public void TheConsoleTellsABadAddressAndGoesOn()
+        {
+            Start();
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            foreach (string line in new[] { "press LeftShift", "press BackQuote", "release BackQuote", "release LeftShift", "type connect 127.0.0.1:abc",
+                "press Return", "release Return", "type STR_VER", "press Return", "release Return" }) Host.Program.Run(line);
+            Assert.Contains("NotIPFormat", StandIn.Logged);
+            Assert.Contains("STR_VERTEXT", StandIn.Logged);
+        }
     }
 }

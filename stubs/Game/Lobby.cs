@@ -65,10 +65,12 @@ public static partial class kx
     public static string get_FriendRoomName() { return ""; }
     public static void FriendConnectReset() { QuickConnect = false; }
 
+    // HOST:PORT; none (null) for an address that is not one.
     public static ku EnsureServerInListFromAddress(string address)
     {
         string[] parts = address.Split(':');
-        int port = parts.Length > 1 ? int.Parse(parts[1]) : 0;
+        int port;
+        if (parts.Length != 2 || parts[0] == "" || !int.TryParse(parts[1], out port) || port <= 0 || port > 65535) return null;
         foreach (ku s in kt.ServerList)
             if (s.Host == parts[0] && s.Ports.Length > 0 && s.Ports[0] == port) return s;
         ku added = new ku { Name = address, Host = parts[0], Ports = new int[] { port } };
