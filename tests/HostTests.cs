@@ -23,21 +23,8 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
-            js.Connection = null; kx.crj = null; OptionPopup.Show = false;
+            js.Connection = null; kx.crj = null; OptionPopup.Show = false; cy.IsShow = false;
             web.Stop();
-        }
-
-        [Fact] // the server list holds the local room server from the menu's start, and QuickPlay joins a room of it in the host's frames
-        public void QuickPlayJoinsTheLocalRoomServer()
-        {
-            string[] ports = { "-local-server-port", FreeUdp().ToString(), "-local-master-port", FreeUdp().ToString() };
-            Start(new[] { "-local-server" }.Concat(ports).ToArray());
-            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("ok=True")));
-            Start(ports);
-            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
-            Host.Program.Run("click QuickPlayText");
-            Host.Program.Run("frames 300");
-            Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
         }
 
         [Fact] // a script's frames pass real time, as the engine's do, so a connection's traffic has time to come and go

@@ -92,10 +92,11 @@ public class VoiceTests : Tests.Run
         StringBuilder said = new StringBuilder();
         talker.OutputDataReceived += (o, e) => { lock (said) said.AppendLine(e.Data); };
         talker.BeginOutputReadLine();
-        Assert.True(Until(() => talker.HasExited, 60), "the talker did not finish: " + said);
+        bool seen = false;   // the talker's frames pass real time: its row may show while it talks
+        Assert.True(Until(() => { seen |= StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice"); return talker.HasExited; }, 60), "the talker did not finish: " + said);
 
         StandIn.Frames(20);
-        shown = StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice");
+        shown = seen || StandIn.Screen.Exists(d => d.Kind == "Label" && d.Text == "Voice");
         StandIn.Frames(70);
         CCVoiceSpeaker speaker = root.GetComponentInChildren<CCVoiceSpeaker>();
         return speaker == null ? null : speaker.GetComponent<AudioSource>().Played.ToArray();
