@@ -43,6 +43,8 @@ namespace Host
                 if (args[i] == "--script") script = args[i + 1];
             }
             object web = Load("Server") == null ? null : Web();
+            // The game's quit (Application.Quit, e.g. the expiry check's) ends the program, as the player's process ends.
+            Application.quitting += () => { PlayerPrefs.Save(); Console.WriteLine("quit"); Environment.Exit(0); };
             Open(data);
             Start(Environment.GetCommandLineArgs(), new Uri(Environment.GetEnvironmentVariable("CC_WEB") ?? "http://127.0.0.1:5000").Port);
             // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
