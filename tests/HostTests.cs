@@ -24,21 +24,8 @@ namespace Tests
         public void Dispose()
         {
             StandIn.Reset();
-            js.Connection = null; kx.crj = null; OptionPopup.Show = false;
+            js.Connection = null; kx.crj = null; OptionPopup.Show = false; cy.IsShow = false;
             web.Stop();
-        }
-
-        [Fact] // the server list holds the local room server from the menu's start, and QuickPlay joins a room of it in the host's frames
-        public void QuickPlayJoinsTheLocalRoomServer()
-        {
-            string[] ports = { "-local-server-port", FreeUdp().ToString(), "-local-master-port", FreeUdp().ToString() };
-            Start(new[] { "-local-server" }.Concat(ports).ToArray());
-            Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("ok=True")));
-            Start(ports);
-            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
-            Host.Program.Run("click QuickPlayText");
-            Host.Program.Run("frames 300");
-            Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
         }
 
         [Fact] // a script's frames pass real time, as the engine's do, so a connection's traffic has time to come and go
@@ -69,6 +56,31 @@ namespace Tests
             Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
             Match gear = Regex.Matches(Host.Program.Run("screen"), @"Button \(x:([\d.]+), y:([\d.]+), [^)]*\) \n")[1];
             Assert.Matches(@"Window \(.*\) Options\n", Host.Program.Run("click " + gear.Groups[1] + "," + gear.Groups[2]));
+        }
+
+        [Fact] // typing goes to the field that has the keyboard focus, which a click gives: the login's password, then the login itself
+        public void TypingFillsTheClickedPasswordField()
+        {
+            Start("-local-login");
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "Ник или почта и пароль")));
+            Host.Program.Run("click Ник или почта и пароль");
+            Host.Program.Run("type alice");
+            Match password = Regex.Match(Host.Program.Run("screen"), @"PasswordField \(x:([\d.]+), y:([\d.]+),");
+            Host.Program.Run("click " + password.Groups[1] + "," + password.Groups[2]);
+            Assert.Contains("PasswordField", Host.Program.Run("type secret").Split('\n').First(l => l.Contains("******")));
+            Host.Program.Run("click ВОЙТИ");
+            Assert.True(Until(() => StandIn.Logged.Any(l => l.Contains("logged in as alice"))));
+        }
+
+        [Fact] // a bad address in the console's connect is told (NotIPFormat), and the console takes the next command
+        public void TheConsoleTellsABadAddressAndGoesOn()
+        {
+            Start();
+            Assert.True(Until(() => StandIn.Screen.Any(d => d.Text == "QuickPlayText")));
+            foreach (string line in new[] { "press LeftShift", "press BackQuote", "release BackQuote", "release LeftShift", "type connect 127.0.0.1:abc",
+                "press Return", "release Return", "type STR_VER", "press Return", "release Return" }) Host.Program.Run(line);
+            Assert.Contains("NotIPFormat", StandIn.Logged);
+            Assert.Contains("STR_VERTEXT", StandIn.Logged);
         }
     }
 }

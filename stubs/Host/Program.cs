@@ -43,6 +43,8 @@ namespace Host
                 if (args[i] == "--script") script = args[i + 1];
             }
             object web = Load("Server") == null ? null : Web();
+            // The game's quit (Application.Quit, e.g. the expiry check's) ends the program, as the player's process ends.
+            Application.quitting += () => { PlayerPrefs.Save(); Console.WriteLine("quit"); Environment.Exit(0); };
             Open(data);
             Start(Environment.GetCommandLineArgs(), new Uri(Environment.GetEnvironmentVariable("CC_WEB") ?? "http://127.0.0.1:5000").Port);
             // The game's bootstrap loads its first scene itself (after its login); without the game, the host opens the menu.
@@ -172,7 +174,10 @@ namespace Host
                 case "press": StandIn.Press((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "release": StandIn.Release((KeyCode)Enum.Parse(typeof(KeyCode), rest, true)); Frame(); break;
                 case "type": StandIn.Type(rest); Frame(); break;
-                case "scroll": StandIn.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); Frame(); break;
+                case "scroll":
+                    string[] at = rest.Split(' ', ','); float notches = float.Parse(at[0], CultureInfo.InvariantCulture);
+                    if (at.Length > 2) StandIn.Scroll(notches, new Vector2(float.Parse(at[1], CultureInfo.InvariantCulture), float.Parse(at[2], CultureInfo.InvariantCulture))); else StandIn.Scroll(notches);
+                    Frame(); break;
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;
