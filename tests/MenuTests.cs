@@ -12,19 +12,12 @@ namespace Tests
         [Fact]
         public void TheMenuDrawsItsMainButtonsWithoutAnException()
         {
-            Server.WebServer web = Server.WebServer.Start(0);
-            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
-            try
+            InMenu(() =>
             {
-                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
-                Host.Program.Open(Data);
-                Host.Program.Run("battle leave");
-                Host.Program.Run("frames 3");
                 foreach (string text in new[] { MenuStrings.QuickPlayText, MenuStrings.HomeText, MenuStrings.FightText, "Задания", "Арена" })
                     Assert.Contains(StandIn.Screen, d => d.Kind == "Button" && d.Text == text);
                 lock (StandIn.Logged) Assert.DoesNotContain(StandIn.Logged, l => l.Contains("Exception:"));
-            }
-            finally { web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+            });
         }
 
         [Fact] // 009 J14: while the battle browser (the fight tab's room list) is open, the room list is asked for every 3 s

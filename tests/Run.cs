@@ -63,6 +63,22 @@ namespace Tests
                 return ((System.Net.IPEndPoint)u.Client.LocalEndPoint).Port;
         }
 
+        // The menu on the web server stand-in; after the test, the home tab.
+        protected void InMenu(Action test)
+        {
+            Server.WebServer web = Server.WebServer.Start(0);
+            string oldWeb = Environment.GetEnvironmentVariable("CC_WEB");
+            try
+            {
+                Environment.SetEnvironmentVariable("CC_WEB", "http://127.0.0.1:" + web.Port);
+                Host.Program.Open(Data);
+                Host.Program.Run("battle leave");
+                Host.Program.Run("frames 3");
+                test();
+            }
+            finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; GUICreateRoom.Show = false; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
+        }
+
         // Runs frames until done() holds, for at most the given wall-clock seconds.
         protected static bool Until(Func<bool> done, int seconds = 10)
         {
