@@ -38,7 +38,6 @@ public partial class NetworkManager
         }
         else if (code == 98) p.Hold(Convert.ToInt32(data[(byte)78] ?? 1) - 1, Convert.ToByte(data[(byte)89] ?? 0));
         else if (code == 95) p.IsDead = true;
-        else if (code == 66) p.Team = Convert.ToInt16(data[(byte)239] ?? p.Team);
         else if (code == 100 && data[(byte)237] is Hashtable)
         {
             p.IsDead = false;
@@ -49,7 +48,7 @@ public partial class NetworkManager
         }
     }
 
-    static Vector3 At(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
+    internal static Vector3 At(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
 
     internal void SendVote(int target, bool yes) { Hashtable h = new Hashtable(); h[(byte)1] = target; h[(byte)2] = yes; Send(70, h); }
 }

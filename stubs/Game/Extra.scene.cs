@@ -100,7 +100,7 @@ public partial class PlayerManager
         CombatPlayer carrier = fp.bearerID < 0 ? null : LocalPlayer != null && LocalPlayer.playerID == bearer ? LocalPlayer : Players.TryGetValue(bearer, out carrier) ? carrier : null;
         Hashtable at = (Hashtable)f[(byte)65];
         fp.flagObject.transform.SetParent(carrier == null ? null : carrier.transform, true);
-        if (carrier == null) fp.flagObject.transform.position = new Vector3(Convert.ToSingle(at[(byte)1]), Convert.ToSingle(at[(byte)2]), Convert.ToSingle(at[(byte)3]));
+        if (carrier == null) fp.flagObject.transform.position = NetworkManager.At(at);
         else fp.flagObject.transform.localPosition = Vector3.up * 2f;
     }
 
@@ -186,11 +186,10 @@ public partial class RocketTracer
         Hashtable from = data[(byte)11] as Hashtable, to = data[(byte)14] as Hashtable;
         if (Convert.ToInt32(data[(byte)91]) != (int)mm.Rocket || from == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out owner)) return;
         long now = TimeManager.Instance.NetworkTime;
-        if (to == null) { EffectManager.Instance.launcherEffect(new lb(Point(from), Vector3.down, (byte)mm.Rocket) { TimeStamp = now }, owner, null, false); return; }
-        Fly(new lb(Point(to), Point(to) - Point(from), (byte)mm.Rocket) { StartOrigin = Point(from), TimeStamp = now, LandingTimeStamp = now + Convert.ToInt64(data[(byte)9]) - Convert.ToInt64(data[(byte)8]) }, owner, false);
+        if (to == null) { EffectManager.Instance.launcherEffect(new lb(NetworkManager.At(from), Vector3.down, (byte)mm.Rocket) { TimeStamp = now }, owner, null, false); return; }
+        Vector3 start = NetworkManager.At(from), end = NetworkManager.At(to);
+        Fly(new lb(end, end - start, (byte)mm.Rocket) { StartOrigin = start, TimeStamp = now, LandingTimeStamp = now + Convert.ToInt64(data[(byte)9]) - Convert.ToInt64(data[(byte)8]) }, owner, false);
     }
-
-    static Vector3 Point(Hashtable h) { return new Vector3(Convert.ToSingle(h[(byte)1]), Convert.ToSingle(h[(byte)2]), Convert.ToSingle(h[(byte)3])); }
 }
 
 // A model's switchable textures (Textures/<Folder><name>, names listed with commas) on its material slot: the katana's
