@@ -35,8 +35,7 @@ public partial class SoldierController
 
 // The motor: its velocity goes toward the wanted walk (the input direction at its caps, the one ahead through 013's slow)
 // by at most its ground acceleration, or its brake rate where it slows down, each as 013 scales it, a reference frame's
-// share scaled to this frame by 013; on the ground 013 turns it along the surface. The stand-in's scene has no floor,
-// so the motor adds no gravity.
+// share scaled to this frame by 013; on the ground 013 turns it along the surface. The motor adds no gravity.
 public partial class CharacterMotor
 {
     public partial class Movement

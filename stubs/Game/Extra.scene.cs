@@ -97,7 +97,7 @@ public partial class PlayerManager
         if (fp == null) return;
         GameScore.Teams[team - 1].FlagState = state;
         fp.bearerID = state == 1 ? bearer : -1;
-        CombatPlayer carrier = fp.bearerID < 0 ? null : LocalPlayer != null && LocalPlayer.playerID == bearer ? LocalPlayer : Players.TryGetValue(bearer, out carrier) ? carrier : null;
+        CombatPlayer carrier = fp.bearerID < 0 ? null : Actor(bearer);
         Hashtable at = (Hashtable)f[(byte)65];
         fp.flagObject.transform.SetParent(carrier == null ? null : carrier.transform, true);
         if (carrier == null) fp.flagObject.transform.position = NetworkManager.At(at);
