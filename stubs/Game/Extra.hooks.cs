@@ -35,7 +35,8 @@ public partial class SoldierController
 
 // The motor: its velocity goes toward the wanted walk (the input direction at its caps, the one ahead through 013's slow)
 // by at most its ground acceleration, or its brake rate where it slows down, each as 013 scales it, a reference frame's
-// share scaled to this frame by 013; on the ground 013 turns it along the surface. The motor adds no gravity.
+// share scaled to this frame by 013; on the ground 013 turns it along the surface, whose normal is the one of the
+// controller's last ground contact that 013 lets by. The motor adds no gravity.
 public partial class CharacterMotor
 {
     public partial class Movement
@@ -61,6 +62,12 @@ public partial class CharacterMotor
         movement.velocity = v;
         CharacterController cc = GetComponent<CharacterController>();
         if (cc != null && v != Vector3.zero) cc.Move(v * Time.deltaTime);
+    }
+
+    void OnControllerColliderHit(ControllerColliderHit hit)
+    {
+        Vector3 normal = CCNetcodeRuntime.Movement.GroundNormal(hit);
+        if (normal.y > 0f) groundNormal = normal;
     }
 }
 

@@ -718,8 +718,8 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public bool isGrounded { get; internal set; }
         public Vector3 velocity { get; internal set; }
-        // The feet (the transform's place) stop on the first solid collider under them, up to a step high; a trigger the
-        // controller moves into hears OnTriggerEnter.
+        // The feet (the transform's place) stop on the first solid collider under them, up to a step high, and the object
+        // hears OnControllerColliderHit for that contact; a trigger the controller moves into hears OnTriggerEnter.
         public CollisionFlags Move(Vector3 motion)
         {
             Vector3 from = transform.position;
@@ -727,7 +727,13 @@ namespace UnityEngine
             velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
             isGrounded = false;
             if (motion.y <= 0f) foreach (RaycastHit h in Physics.RaycastAll(new Ray(from + Vector3.up * stepOffset, Vector3.down), stepOffset - motion.y, Physics.AllLayers, QueryTriggerInteraction.Ignore))
-                if (!h.transform.IsChildOf(transform)) { transform.position = new Vector3(transform.position.x, h.point.y, transform.position.z); isGrounded = true; break; }
+                if (!h.transform.IsChildOf(transform))
+                {
+                    transform.position = new Vector3(transform.position.x, h.point.y, transform.position.z);
+                    isGrounded = true;
+                    gameObject.SendMessage("OnControllerColliderHit", new ControllerColliderHit { controller = this, collider = h.collider, point = h.point, normal = h.normal, moveDirection = motion.normalized }, SendMessageOptions.DontRequireReceiver);
+                    break;
+                }
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
                 if (c.isTrigger && c.enabled && c.bounds.Contains(transform.position) && !c.bounds.Contains(from)) c.gameObject.SendMessage("OnTriggerEnter", this, SendMessageOptions.DontRequireReceiver);
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
