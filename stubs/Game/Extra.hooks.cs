@@ -2,7 +2,7 @@
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
 // weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
-// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push.
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push, the local zombie's hands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -243,5 +243,24 @@ public partial class EffectManager
         if ((int)shot.WeaponType == 15) force *= CCNetcodeRuntime.Blast.BombScale(shot, weapon);
         force = CCNetcodeRuntime.Blast.PushCut(force, shot, owner, me, weapon);
         me.CharacterMotor.movement.velocity += (distance > 0.01f ? away / distance : Vector3.up) * force;
+    }
+}
+
+// The local player of a zombie room put on the zombies' team (1, event 73) takes the zombie's hands, the first slot of his
+// loadout (the one the room server swings a zombie's claws with): the controller swaps to it by a coroutine, which 013 runs
+// at once while the hands are put away.
+public partial class ShotController
+{
+    internal static void Turned(int actor, Hashtable data)
+    {
+        CombatPlayer me = PlayerManager.Instance.LocalPlayer;
+        if (me == null || me.playerID != actor || Convert.ToInt16(data[(byte)239]) != 1 || PlayerManager.Instance.RoomSettings.GameMode != ii.a.Zombie || me.ShotController == null) return;
+        CCNetcodeRuntime.Rig.ZombieSwap(me.ShotController, me.ShotController.ZombieHands());
+    }
+
+    IEnumerator ZombieHands()
+    {
+        SetWeapon(0);
+        yield break;
     }
 }

@@ -35,7 +35,7 @@ public partial class NetworkManager
             CCNetcodeRuntime.Domination.Message(Convert.ToInt32(data[1] ?? data[(byte)1]), data);
             bk.NewMessage(Named(data[2] ?? data[(byte)2]) + " " + LanguageManager.GetText("BattleFeed" + (data[1] ?? data[(byte)1])) + " " + Named(data[3] ?? data[(byte)3]));
         }
-        else if (code == 73 && data != null && data.ContainsKey((byte)239)) { CCNetcodeRuntime.TeamNotice.Infection(actor, data); Joined(p, Convert.ToInt16(data[(byte)239])); }
+        else if (code == 73 && data != null && data.ContainsKey((byte)239)) { CCNetcodeRuntime.TeamNotice.Infection(actor, data); Joined(p, Convert.ToInt16(data[(byte)239])); ShotController.Turned(actor, data); }
         else if (code == 66 && data != null && data.ContainsKey((byte)239)) Joined(p, Convert.ToInt16(data[(byte)239]));
         else if (code == 106 && p != null) CCNetcodeRuntime.TeamNotice.Left(Row(p));
     }
