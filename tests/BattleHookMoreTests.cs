@@ -30,6 +30,19 @@ namespace Tests
 
         static Hashtable Block(byte type, string name) { return new Hashtable { { (byte)98, type }, { (byte)99, name }, { (byte)92, 12 }, { (byte)91, 36 }, { (byte)93, 20000000 } }; }
 
+        [Fact] // 013 B1/20: a shot the frame the hands come back from a taunt is noted, so the rig guard keeps the weapon's pose
+        public void AShotAsTheHandsComeBackIsNotedByTheRigGuard()
+        {
+            CombatPlayer me = Armed();
+            me.ShotController.SetWeapon(1);
+            Host.Program.Run("press F1");
+            Host.Program.Run("release F1");
+            GameObject hands = me.ShotController.GetComponentInChildren<WeaponLook>(true).transform.parent.gameObject;
+            while (!hands.activeInHierarchy) StandIn.Frame();
+            Host.Program.Run("press Mouse0");
+            lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("cause=taunt") && l.Contains("reset=shot"));
+        }
+
         [Fact] // 013 B1/20: the local player infected in a zombie room swaps to his first slot through 013's zombie swap
         public void AnInfectedLocalPlayerTakesTheZombiesSlot()
         {

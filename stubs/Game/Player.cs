@@ -220,11 +220,13 @@ public partial class ShotController : WeaponController
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 
-    // A fired round: the shot where the eye looks goes to the server (a launcher's rockets fly); a shot that empties the
-    // weapon has 013 take the next.
+    // A fired round: the body's animator plays the weapon's shot clip, the shot where the eye looks goes to the server (a
+    // launcher's rockets fly); a shot that empties the weapon has 013 take the next.
     void DoShot()
     {
         if (CurrentWeapon == null || NetworkManager.Instance == null) return;
+        ActorAnimator animator = GetComponent<ActorAnimator>();
+        if (animator != null) animator.ShotWeaponAnimation(animator.ShotAnimationName, CurrentWeapon.Transform);
         lb shot = Aimed();
         if (shot != null) NetworkManager.Instance.SendShot(RocketTracer.Triple(shot, GetComponent<CombatPlayer>()));
         Emptied();
@@ -532,7 +534,7 @@ public partial class ActorAnimator : MonoBehaviour
     public void ApplyDeathRagdoll(Vector3 force) { CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
     public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, RunAnimationName, AnimationPlayMode.Stop); }
     public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, IdleAnimationName, AnimationPlayMode.Stop); }
-    public void ShotWeaponAnimation(string clip, Transform weapon) { if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
+    public void ShotWeaponAnimation(string clip, Transform weapon) { CCNetcodeRuntime.Rig.NoteShot(this); if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
     public void Ressurrect() { CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
     public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
