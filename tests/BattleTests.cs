@@ -82,6 +82,7 @@ namespace Tests
             cn rifle = Me.ShotController.CurrentWeapon;
             Assert.Equal("Rifle", rifle.SystemName);
             Assert.True(rifle.Transform.gameObject.activeInHierarchy);
+            Assert.True(Until(() => ServerLog.Contains("<- actor " + Me.playerID + " code 98")));
             Host.Program.Run("press Mouse0");
             Assert.True(Until(() => ServerLog.Contains("hit " + Me.playerID + " -> " + rivalActor + " weapon 4")));
             Host.Program.Run("press R");

@@ -214,7 +214,7 @@ namespace Tests
             finally { web.Stop(); }
         }
 
-        [Fact] // 008: when the round's time is over the results count down from ten seconds
+        [Fact] // 008: when the round's time is over the results count down from ten seconds, until the next round starts
         public void TimeOverCountsDownToTheNextRound()
         {
             Battle();
@@ -223,6 +223,9 @@ namespace Tests
             e.set_Data(new Hashtable());
             NetworkManager.Instance.onConnectionEvent(e);
             Assert.Contains("NextRound 10", Host.Program.Run("frames 1"));
+            e.set_Code(91);
+            NetworkManager.Instance.onConnectionEvent(e);
+            Assert.DoesNotContain("NextRound", Host.Program.Run("frames 1"));
         }
 
         [Fact] // 010: a taken static pickup hides (its number from the agreed anchor order) and shows again when it is back

@@ -1,6 +1,6 @@
 // Stands in for the game's battle pieces of the local fighter: the weapon keys (Weapon1..Weapon7 of the key bindings pick
-// a slot of the loadout, whose model shows in his hands), the weapon a spawn puts in his hands, his health from the
-// server (85) and his death (95).
+// a slot of the loadout, whose model shows in his hands and which the others are told of), the weapon a spawn puts in
+// his hands, his health from the server (85) and his death (95).
 using System;
 using System.Collections;
 using UnityEngine;
@@ -27,6 +27,12 @@ public partial class ShotController
         int slot = Array.FindIndex(ei, w => w != null);
         if (CurrentWeapon == null && slot >= 0) SetWeapon(slot);
     }
+}
+
+public partial class NetworkManager
+{
+    // The weapon taken in hand, for the others to see (98: its slot 78 from 1, its type 89).
+    internal void SendWeapon(int slot, mm type) { Send(98, new Hashtable { { (byte)78, slot + 1 }, { (byte)89, (byte)type } }); }
 }
 
 public partial class PlayerManager

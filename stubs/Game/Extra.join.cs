@@ -116,6 +116,13 @@ public partial class NetworkManager
         if (GameHUD.Instance != null) GameHUD.Instance.PlayerState = GameHUD.a.TimeUp;
     }
 
+    // A new round (91): the results' countdown is over, and the fighter waits to spawn again.
+    void NewRound()
+    {
+        CCVoiceOptionsRuntime.ResultPanelCountdown.Reset();
+        if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp) GameHUD.Instance.PlayerState = GameHUD.a.Waiting;
+    }
+
     public void SendReload(mm type)
     {
         if (!CCWeaponStabilityRuntime.Runtime.AllowSendReload(type)) return;

@@ -441,7 +441,7 @@ public partial class NetworkManager
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime places the
     // body, the game counts the killer's series, a local victim is dead), 85 the local fighter's health, 74 a hit (013's
     // slow), 96 a reload or an ammo count (PlayerManager's), 97 another player's shot (a launcher's flies its rockets) and
-    // 77 his animation (each heard by the runtime's remote reload), 155 a chat line; 84 is the room's state for the local
+    // 77 his animation (each heard by the runtime's remote reload), 155 a chat line, 92 the round's end and 91 the next round's start; 84 is the room's state for the local
     // fighter (with the settings of the room joined, its actor id, its loadout, the others, the flags, points and items;
     // then 013 warms up for the match), 89 a flag's move, 88 a point's, 100 a spawn, the local fighter's own put in place
     // (its kill series over, 013), its weapons given the live balance the spawn carries (005, and their zoom modes to
@@ -458,6 +458,7 @@ public partial class NetworkManager
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();
+        else if (e.get_Code() == 91) NewRound();
         else if (e.get_Code() == 84 && PlayerManager.Instance.LocalPlayer != null) InRoom(PlayerManager.Instance, e.get_ActorID(), data);
         else if (e.get_Code() == 100 && PlayerManager.Instance.LocalPlayer != null && e.get_ActorID() == PlayerManager.Instance.LocalPlayer.playerID) Spawned(PlayerManager.Instance.LocalPlayer, data);
         else if (e.get_Code() == 93 || e.get_Code() == 94) ItemEvent(e.get_Code(), data);

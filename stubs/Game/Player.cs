@@ -216,7 +216,7 @@ public partial class ShotController : WeaponController
     public void SetWeapon(int slot)
     {
         CCWeaponStabilityRuntime.Runtime.BeforeWeaponChange(this, slot);
-        if (slot >= 0 && slot < ei.Length && ei[slot] != null) { Hold(ko, false); ko = CurrentWeapon = ei[slot]; Hold(ko, true); WeaponLook.Draw(this); }
+        if (slot >= 0 && slot < ei.Length && ei[slot] != null) { Hold(ko, false); ko = CurrentWeapon = ei[slot]; Hold(ko, true); WeaponLook.Draw(this); NetworkManager.Instance.SendWeapon(slot, ko.Type); }
         CCWeaponTransportRuntime.Runtime.ObserveWeaponChange(this, slot);
     }
 

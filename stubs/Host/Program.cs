@@ -189,8 +189,12 @@ namespace Host
             }
             StringWriter o = new StringWriter();
             foreach (StandIn.Drawn d in StandIn.Screen) o.WriteLine("  " + d);
+            // The 3-D view: the camera each enabled one looks through (the scene's path to it), and from where.
+            foreach (Camera c in Camera.allCameras) o.WriteLine("  view: " + Named(c.transform) + " at " + c.transform.position);
             return o.ToString();
         }
+
+        static string Named(Transform t) { return t.parent == null ? t.name : Named(t.parent) + "/" + t.name; }
 
         // A frame of the engine lasts its 1/60 s of real time (a slower one longer), so a script's frames pass real time and
         // the network and the parts' clocks see it pass, as a live run's do.
