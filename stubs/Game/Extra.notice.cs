@@ -25,7 +25,8 @@ public partial class NetworkManager
 {
     // The battle's notices: 156 is the battle feed (1 a level, 2 a domination, 3 a revenge: data 2 over data 3), which 013
     // marks on the board and the bodies; 66 a player's team (239), 73 a zombie's state (239, 97 the infector), each a
-    // "joined" line that 013 filters and rewrites; 106 a player gone, his row forgotten.
+    // "joined" line that 013 filters and rewrites (the local player turned zombie takes the zombie's hands); 106 a player
+    // gone, his row forgotten.
     void Notices(int code, int actor, Hashtable data)
     {
         CombatPlayer p = null;
