@@ -1,8 +1,9 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
-// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push, the local zombie's hands.
+// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the echo of
+// the local shot and its hits' damage numbers, the local shot (a swing, a straight shot, a shotgun's pellets) and its cast,
+// a blast's push, the local zombie's hands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -187,6 +188,21 @@ public partial class NetworkManager
         object type = data == null ? null : data[(byte)91] ?? data[91];
         if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
         CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
+    }
+
+    // The server's echo of the local player's own shot (97 from his actor): 013 takes the per-pellet marks of its rows (86).
+    void OwnShot(int actor, Hashtable data)
+    {
+        if (PlayerManager.Instance.LocalPlayer != null && actor == PlayerManager.Instance.LocalPlayer.playerID) CCNetcodeRuntime.Pellets.OnEcho(data);
+    }
+
+    // A hit the local player dealt (74 from his actor: the target 94, the health it lost 92) shows its damage number over the
+    // target, through 013: one a pellet where the echo marked his pellets.
+    void Hit(int actor, Hashtable data)
+    {
+        PlayerManager pm = PlayerManager.Instance;
+        CombatPlayer target = pm.LocalPlayer == null || actor != pm.LocalPlayer.playerID ? null : pm.Actor(Convert.ToInt32(data[(byte)94] ?? -1));
+        if (target != null) CCNetcodeRuntime.Pellets.Damage(pm, Convert.ToInt32(data[(byte)92] ?? 0), target.transform, false, 0);
     }
 }
 

@@ -182,6 +182,13 @@ public partial class BattleGUI
         GUI.Label(new Rect(10, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Single("HP {0}", me.Health, 0));
         cn w = me.ShotController == null ? null : me.ShotController.CurrentWeapon;
         if (w != null) GUI.Label(new Rect(Screen.width - 110, Screen.height - 40, 100, 30), CCNetcodeRuntime.HudText.Pair("{0} / {1}", w.LoadedAmmo, w.AmmoReserve, 1));
+        Camera eye = PlayerManager.Instance.ActiveCamera != null ? PlayerManager.Instance.ActiveCamera : me.Camera;
+        if (eye != null && Time.time <= PlayerManager.Instance.NumbersUntil)
+            foreach (KeyValuePair<Vector3, string> n in PlayerManager.Instance.Numbers)
+            {
+                Vector3 at = eye.WorldToScreenPoint(n.Key);
+                if (at.z > 0f) GUI.Label(new Rect(at.x - 20, Screen.height - at.y - 10, 40, 20), n.Value);
+            }
         if (GameHUD.Instance != null && GameHUD.Instance.PlayerState == GameHUD.a.TimeUp)
         {
             GUI.Label(new Rect(Screen.width / 2 - 100, 100, 200, 30), LanguageManager.GetText("NextRound") + " " + CCVoiceOptionsRuntime.ResultPanelCountdown.GetSecondsLeft());

@@ -440,7 +440,8 @@ public partial class NetworkManager
 
     // Battle events the peer hands on: every one goes to the runtime's event hook; 95 is a kill (the runtime places the
     // body, the game counts the killer's series, a local victim is dead), 85 the local fighter's health, 74 a hit (013's
-    // slow), 96 a reload or an ammo count (PlayerManager's), 97 another player's shot (a launcher's flies its rockets) and
+    // slow; one the local player dealt shows its damage number), 96 a reload or an ammo count (PlayerManager's), 97 another
+    // player's shot (a launcher's flies its rockets) or the server's echo of the local player's own (013's pellet marks) and
     // 77 his animation (each heard by the runtime's remote reload), 155 a chat line, 92 the round's end and 91 the next round's start; 84 is the room's state for the local
     // fighter (with the settings of the room joined, its actor id, its loadout, the others, the flags, points and items;
     // then 013 warms up for the match), 89 a flag's move, 88 a point's, 100 a spawn, the local fighter's own put in place
@@ -452,9 +453,9 @@ public partial class NetworkManager
         CCNetcodeRuntime.Perm.OnEvent(e.get_Code(), data);
         if (e.get_Code() == 95) { CCNetcodeRuntime.Death.Place(PlayerManager.Instance, e.get_ActorID(), data); PlayerManager.Killed(e.get_ActorID(), data); PlayerManager.Died(data); }
         else if (e.get_Code() == 85) PlayerManager.Health(data);
-        else if (e.get_Code() == 74) CCNetcodeRuntime.Slow.OnImpact(data);
+        else if (e.get_Code() == 74) { CCNetcodeRuntime.Slow.OnImpact(data); Hit(e.get_ActorID(), data); }
         else if (e.get_Code() == 96) { if (CCWeaponTransportRuntime.Runtime.ShouldProcessReloadResponse(e.get_ActorID(), data)) PlayerManager.Instance.ReloadWeapon(e.get_ActorID(), data); }
-        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); RocketTracer.Heard(e.get_ActorID(), data); OtherShot(e.get_ActorID(), data); }
+        else if (e.get_Code() == 97) { CCNetcodeRuntime.RemoteReload.OnShot(e.get_ActorID(), data); RocketTracer.Heard(e.get_ActorID(), data); OtherShot(e.get_ActorID(), data); OwnShot(e.get_ActorID(), data); }
         else if (e.get_Code() == 77) CCNetcodeRuntime.RemoteReload.OnAnimation(e.get_ActorID(), data);
         else if (e.get_Code() == 155 && bk.Instance != null) bk.Instance.Receive(data);
         else if (e.get_Code() == 92) TimeOver();

@@ -124,7 +124,15 @@ public partial class PlayerManager : MonoBehaviour
     // Looks through the given camera (a player's the spectator picked, cku).
     public void CameraSwitch(Camera camera) { if (ActiveCamera != null && ActiveCamera != camera) ActiveCamera.enabled = false; ActiveCamera = camera; if (camera != null) camera.enabled = true; }
 
-    public void ShotDamage(int actor, Transform part, bool local, VehiclePart vehiclePart) { }
+    // A hit's damage number floats over the part hit for a second (a critical one marked with !), drawn by the battle HUD.
+    internal readonly List<KeyValuePair<Vector3, string>> Numbers = new List<KeyValuePair<Vector3, string>>();
+    internal float NumbersUntil;
+    public void ShotDamage(int damage, Transform part, bool critical, VehiclePart vehiclePart)
+    {
+        if (Time.time > NumbersUntil) Numbers.Clear();
+        NumbersUntil = Time.time + 1f;
+        Numbers.Add(new KeyValuePair<Vector3, string>(part.position, damage + (critical ? "!" : "")));
+    }
 }
 
 public partial class LocalPlayerManager
