@@ -15,14 +15,15 @@ public partial class NetworkManager
     // After the game's own handling: the board (90, and 88 in the room's state 84), the kick vote (70), the local player's
     // killer and a dead player's row (95), a team told (66: 239); then another player's move (99: position 1-3), animation
     // key (77: 59, or 1 as the game sends it; 9 is a jump, in the air), weapon (98: slot 78 from 1), spawn (100: place 237,
-    // team 239, health 100) and death (95: victim 94).
+    // team 239, health 100; his pose stands again) and death (95: victim 94; his body falls away from his killer, 013's
+    // scripted death).
     void Others(int code, int actor, Hashtable data)
     {
         PlayerManager pm = PlayerManager.Instance;
         if (pm == null || data == null) return;
         if (code == 90 || code == 84 && data[(byte)88] is Hashtable) pm.Board(code == 90 ? data : (Hashtable)data[(byte)88]);
         else if (code == 70 && GameHUD.Instance != null) GameHUD.Instance.Vote(data);
-        int victim = code == 95 ? Convert.ToInt32(data[(byte)94] ?? -1) : actor;
+        int victim = code == 95 ? Convert.ToInt32(data[(byte)94] ?? -1) : actor, by = actor;
         if (code == 95 && pm.LocalPlayer != null && victim == pm.LocalPlayer.playerID) pm.Killer = actor;
         actor = victim;
         CombatPlayer p = pm.Actor(actor);
@@ -37,13 +38,19 @@ public partial class NetworkManager
             p.PlayerRemote.State = (byte)(p.PlayerRemote.Key == 9 ? 4 : 0);
         }
         else if (code == 98) p.Hold(Convert.ToInt32(data[(byte)78] ?? 1) - 1, Convert.ToByte(data[(byte)89] ?? 0));
-        else if (code == 95) p.IsDead = true;
+        else if (code == 95)
+        {
+            p.IsDead = true;
+            CombatPlayer killer = pm.Actor(by);
+            p.GetComponent<ScriptedDeathAnimation>().BeginDeathSequence(p.transform.position - (killer == null ? p.transform.position : killer.transform.position));
+        }
         else if (code == 100 && data[(byte)237] is Hashtable)
         {
             p.IsDead = false;
             p.Team = Convert.ToInt16(data[(byte)239] ?? p.Team);
             p.Health = Convert.ToInt32(data[(byte)100] ?? p.Health);
             p.transform.position = At((Hashtable)data[(byte)237]);
+            p.transform.Find("Bip01 Pelvis").localRotation = Quaternion.identity;
             p.GetComponent<NetworkTransformInterpolation>().Push(p.transform.position, TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
     }

@@ -89,7 +89,8 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body (a
-    // shot's ray meets its hit box) goes to 013's warm-up and gets its grab collider.
+    // shot's ray meets its hit box; its animator, its scripted death and its pelvis bone) goes to 013's warm-up and gets
+    // its grab collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -103,6 +104,9 @@ public partial class PlayerManager : MonoBehaviour
             {
                 GameObject body = new GameObject("Enemy" + id);
                 body.AddComponent<PlayerRemote>();
+                body.AddComponent<ActorAnimator>();
+                body.AddComponent<ScriptedDeathAnimation>();
+                new GameObject("Bip01 Pelvis").transform.SetParent(body.transform, false);
                 body.AddComponent<CapsuleCollider>().center = Vector3.up;
                 p = body.AddComponent<CombatPlayer>();
                 p.playerID = id;
