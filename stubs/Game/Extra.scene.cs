@@ -1,4 +1,4 @@
-// Stands in for what a battle map holds and what the game puts on it: the ground under the fighters; the flag prefab
+// Stands in for what a battle map holds and what the game puts on it: the ground and walls (the map's boxes); the flag prefab
 // with its cloth; the holder finish4 with the map's flag stands (FlagPoint1/2, each its team's base) and control points
 // (ControlPoint<i> with its tablet and its capture bar), laid out from the map's modes file (007's map data, which the
 // room server reads too: a flag has a team, a point none); the room's items (key 80 of the game state) as the kits
@@ -8,27 +8,27 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
 public static partial class GameScenes
 {
-    // The map under the battle's managers: the ground (its top at height 0, where the spawns stand), and its objectives.
+    // The map under the battle's managers: its solid boxes from the map's geometry file in 007's data (the room server's
+    // sight and shots meet the same), else a plain ground (its top at height 0, where the spawns stand); and its objectives.
     static void Map(GameObject battle, string map)
     {
-        BoxCollider ground = new GameObject("Ground").AddComponent<BoxCollider>();
-        ground.center = new Vector3(0f, -0.5f, 0f);
-        ground.size = new Vector3(1000f, 1f, 1000f);
+        string geo = MapFile(Path.Combine("nav", map + ".geo"));
+        if (geo == null) Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(1000f, 1f, 1000f));
+        else Boxes(geo);
         PlayerManager pm = battle.GetComponent<PlayerManager>();
         pm.flagPrefab = new GameObject("FlagPrefab");
         Blank("Flag", pm.flagPrefab.transform, "flag_red");
         pm.flagPrefab.SetActive(false);
         Transform finish = new GameObject("finish4").transform;
         finish.SetParent(battle.transform, false);
-        string file = null;
-        for (string d = AppContext.BaseDirectory; d != null && file == null; d = Path.GetDirectoryName(d))
-            if (File.Exists(Path.Combine(d, "007_part", "data", "maps", map + "-modes.json"))) file = Path.Combine(d, "007_part", "data", "maps", map + "-modes.json");
+        string file = MapFile(map + "-modes.json");
         if (file == null) return;
         foreach (Match m in Regex.Matches(File.ReadAllText(file), "\\{[^}]*\\}"))
         {
@@ -67,6 +67,40 @@ public static partial class GameScenes
             bar.SetActive(true);
             fill.SetValue(0f);
             pm.byn = pm.byn.Concat(new[] { point.transform }).ToArray();
+        }
+    }
+
+    static string MapFile(string name)
+    {
+        for (string d = AppContext.BaseDirectory; d != null; d = Path.GetDirectoryName(d))
+            if (File.Exists(Path.Combine(d, "007_part", "data", "maps", name))) return Path.Combine(d, "007_part", "data", "maps", name);
+        return null;
+    }
+
+    static void Box(string name, Vector3 center, Vector3 size)
+    {
+        BoxCollider box = new GameObject(name).AddComponent<BoxCollider>();
+        box.center = center;
+        box.size = size;
+    }
+
+    // A geometry file (gzip: "CCGE", its version, the counts of boxes and triangles, from version 2 of doors; then each box,
+    // a door too: its centre, its three axes and a flag): each box stands as wide as its axes reach.
+    static void Boxes(string file)
+    {
+        using (BinaryReader r = new BinaryReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress)))
+        {
+            r.ReadBytes(4);
+            int version = r.ReadInt32(), boxes = r.ReadInt32();
+            r.ReadInt32();
+            if (version >= 2) boxes += r.ReadInt32();
+            for (int b = 0; b < boxes; b++)
+            {
+                Vector3 center = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), size = Vector3.zero;
+                for (int n = 0; n < 9; n++) size[n % 3] += Math.Abs(r.ReadSingle());
+                r.ReadByte();
+                Box("Box" + b, center, size);
+            }
         }
     }
 
@@ -165,15 +199,18 @@ public partial class RocketTracer
         return shot;
     }
 
-    // Three rockets a third of a turn apart on their spiral (013's TripleRocketTracer), each with its trail; the shooter's
-    // own blow where they land.
+    // Three rockets a third of a turn apart on their spiral (013's TripleRocketTracer), each with its trail (its streak
+    // and its smoke, which stays when the tracer takes the streak away); the shooter's own blow where they land.
     static void Fly(lb rocket, CombatPlayer owner, bool local)
     {
         for (int i = 0; i < 3; i++)
         {
-            GameObject tracer = new GameObject("TripleRocket");
+            GameObject tracer = new GameObject("TripleRocket"), trail = new GameObject("trail");
             tracer.transform.position = rocket.StartOrigin;
-            new GameObject("trail").AddComponent<TrailRenderer>().transform.SetParent(tracer.transform, false);
+            trail.AddComponent<TrailRenderer>();
+            trail.AddComponent<ParticleEmitter>();
+            trail.AddComponent<ParticleRenderer>();
+            trail.transform.SetParent(tracer.transform, false);
             tracer.AddComponent<TripleRocketTracer>().Launch(rocket, owner, local, i);
         }
     }

@@ -681,11 +681,12 @@ namespace UnityEngine
         public Vector3 ClosestPointOnBounds(Vector3 p) { return bounds.ClosestPoint(p); }
         public Vector3 ClosestPoint(Vector3 p) { return bounds.ClosestPoint(p); }
         public bool Raycast(Ray r, out RaycastHit hit, float maxDistance) { return Cast(r, 0f, out hit, maxDistance); }
-        // A sphere of the radius swept along the ray meets the bounds grown by the radius.
+        // A sphere of the radius swept along the ray meets the bounds grown by the radius; one that starts inside them
+        // meets nothing of this collider.
         internal bool Cast(Ray r, float radius, out RaycastHit hit, float maxDistance)
         {
             hit = new RaycastHit(); float d; Bounds b = bounds; b.extents += new Vector3(radius, radius, radius);
-            if (!b.IntersectRay(r, out d) || d > maxDistance) return false;
+            if (b.Contains(r.origin) || !b.IntersectRay(r, out d) || d > maxDistance) return false;
             hit.collider = this; hit.distance = d; hit.point = r.GetPoint(d); hit.normal = -r.direction; return true;
         }
     }
