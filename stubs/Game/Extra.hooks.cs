@@ -2,7 +2,7 @@
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
 // weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the local
-// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push.
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push, the local zombie's hands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,7 +35,8 @@ public partial class SoldierController
 
 // The motor: its velocity goes toward the wanted walk (the input direction at its caps, the one ahead through 013's slow)
 // by at most its ground acceleration, or its brake rate where it slows down, each as 013 scales it, a reference frame's
-// share scaled to this frame by 013; on the ground 013 turns it along the surface. The motor adds no gravity.
+// share scaled to this frame by 013; on the ground 013 turns it along the surface, whose normal is the one of the
+// controller's last ground contact that 013 lets by. The motor adds no gravity.
 public partial class CharacterMotor
 {
     public partial class Movement
@@ -61,6 +62,12 @@ public partial class CharacterMotor
         movement.velocity = v;
         CharacterController cc = GetComponent<CharacterController>();
         if (cc != null && v != Vector3.zero) cc.Move(v * Time.deltaTime);
+    }
+
+    void OnControllerColliderHit(ControllerColliderHit hit)
+    {
+        Vector3 normal = CCNetcodeRuntime.Movement.GroundNormal(hit);
+        if (normal.y > 0f) groundNormal = normal;
     }
 }
 
@@ -236,5 +243,24 @@ public partial class EffectManager
         if ((int)shot.WeaponType == 15) force *= CCNetcodeRuntime.Blast.BombScale(shot, weapon);
         force = CCNetcodeRuntime.Blast.PushCut(force, shot, owner, me, weapon);
         me.CharacterMotor.movement.velocity += (distance > 0.01f ? away / distance : Vector3.up) * force;
+    }
+}
+
+// The local player of a zombie room put on the zombies' team (1, event 73) takes the zombie's hands, the first slot of his
+// loadout (the one the room server swings a zombie's claws with): the controller swaps to it by a coroutine, which 013 runs
+// at once while the hands are put away.
+public partial class ShotController
+{
+    internal static void Turned(int actor, Hashtable data)
+    {
+        CombatPlayer me = PlayerManager.Instance.LocalPlayer;
+        if (me == null || me.playerID != actor || Convert.ToInt16(data[(byte)239]) != 1 || PlayerManager.Instance.RoomSettings.GameMode != ii.a.Zombie || me.ShotController == null) return;
+        CCNetcodeRuntime.Rig.ZombieSwap(me.ShotController, me.ShotController.ZombieHands());
+    }
+
+    IEnumerator ZombieHands()
+    {
+        SetWeapon(0);
+        yield break;
     }
 }
