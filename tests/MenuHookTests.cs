@@ -101,7 +101,7 @@ namespace Tests
                 Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
                 Hashtable room = (Hashtable)lobby.Sent(124)[0][245];
                 Assert.Equal("Zombi", room["map"]);
-                Assert.Equal(10, Convert.ToInt32(room["max_players"]));
+                Assert.Equal(10, Convert.ToInt32(room["max_users"]));
                 Assert.NotEqual("", room["name"]);
             });
         }

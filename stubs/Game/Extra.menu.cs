@@ -59,14 +59,16 @@ public partial class la
     }
 }
 
-// The fight tab's new-room panel: a name, a map of the game's, a mode and a size among the runtime's size buttons
-// (opening on the runtime's default); Create sends the room and joins it.
+// The fight tab's new-room panel: a name, a map of the game's, a mode, a size among the runtime's size buttons
+// (opening on the runtime's default) and a frag limit (flags in capture the flag; the runtime moves the button when the
+// mode changes into or out of it, or when the map changes the mode); Create sends the room and joins it.
 public static partial class GUICreateRoom
 {
     public static bool Show;
     static string name = "", map = "Arena_3lvl";
     static ii.a mode = ii.a.DeathMatch;
-    static int size = -1;
+    static int size = -1, frag = 1;
+    static readonly string[] Kills = { "25", "50", "100" }, Flags = { "1", "3", "5" };
 
     public static void OnGUI()
     {
@@ -74,14 +76,24 @@ public static partial class GUICreateRoom
         if (size < 0) size = CCNetcodeRuntime.RoomRules.DefaultSlot(null, 0);
         name = GUILayout.TextField(name);
         GUILayout.BeginHorizontal();
-        foreach (string m in ih.Instance.Maps.Keys) if (GUILayout.Button(m)) map = m;
-        foreach (ii.a m in Enum.GetValues(typeof(ii.a))) if (m != ii.a.NONE && GUILayout.Button(m.ToString())) mode = m;
+        foreach (string m in ih.Instance.Maps.Keys)
+            if (GUILayout.Button(m))
+            {
+                CCNetcodeRuntime.RoomRules.BeforeMap((int)mode);
+                map = m;
+                int button = CCNetcodeRuntime.RoomRules.AfterMap((int)mode);
+                if (button >= 0) frag = button;
+            }
+        foreach (ii.a m in Enum.GetValues(typeof(ii.a)))
+            if (m != ii.a.NONE && GUILayout.Button(m.ToString())) { frag = CCNetcodeRuntime.RoomRules.FragButton((int)mode, (int)m, frag); mode = m; }
         GUILayout.EndHorizontal();
         size = GUILayout.Toolbar(size, sizes);
-        GUILayout.Label(map + " " + mode + " " + sizes[size]);
+        string[] frags = mode == ii.a.CaptureTheFlag ? Flags : Kills;
+        frag = GUILayout.Toolbar(frag, frags);
+        GUILayout.Label(map + " " + mode + " " + sizes[size] + " " + frags[frag]);
         if (GUILayout.Button(LanguageManager.GetText("Create")) && js.Connection != null && js.Connection.Connected)
         {
-            @is room = new @is(name, ie.Level, 0) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]) };
+            @is room = new @is(name, ie.Level, 0) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]), FragLimit = int.Parse(frags[frag]) };
             jb.ConnectingMap = room.Map;
             Show = false;
             MainNetworkController.Instance.CreateRoom(room);

@@ -147,6 +147,7 @@ public partial class @is
     public ig Map;
     public ii.a GameMode = ii.a.DeathMatch;
     public int TimeLimit = 10;
+    public int FragLimit = 50;
     public int MaxPlayers = 8;
 
     public @is(string name, int level, int password)
@@ -334,7 +335,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
         data["game_mode"] = (byte)room.GameMode;
         data["map"] = room.Map != null ? room.Map.SystemName : "";
         data["time_limit"] = room.TimeLimit;
-        data["max_players"] = room.MaxPlayers;
+        data["frag_limit"] = room.FragLimit;
+        data["max_users"] = room.MaxPlayers;
         State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }

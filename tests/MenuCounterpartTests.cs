@@ -1,0 +1,41 @@
+using System;
+using System.Collections;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // 013's menu hooks as the game stand-in's counterparts of the game's screens call them, from the menu the host opens.
+    public class MenuCounterpartTests : Run
+    {
+        [Fact] // 013-rt-b1 23: the new room's frag button goes back to its default when the mode turns capture the flag, and a map change keeps it
+        public void TheFragButtonFollowsTheRuntimesRules()
+        {
+            InLobby(lobby =>
+            {
+                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "DeathMatch", "100", "CaptureTheFlag" }) Host.Program.Run("click " + click);
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Label" && d.Text.Contains(" CaptureTheFlag ") && d.Text.EndsWith(" 3"));
+                foreach (string click in new[] { "5", "Zombi", "Create" }) Host.Program.Run("click " + click);
+                Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
+                Assert.Equal(5, Convert.ToInt32(((Hashtable)lobby.Sent(124)[0][245])["frag_limit"]));
+            });
+        }
+
+        // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
+        void InLobby(Action<StableTests.RoomServer> test)
+        {
+            InMenu(() =>
+            {
+                StableTests.RoomServer lobby = new StableTests.RoomServer();
+                try
+                {
+                    kx.QuickConnect = false;
+                    kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
+                    Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                    test(lobby);
+                }
+                finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; MainNetworkController.Instance.RoomList.Clear(); }
+            });
+        }
+    }
+}
