@@ -13,11 +13,22 @@ namespace Tests
         {
             InLobby(lobby =>
             {
-                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "DeathMatch", "100", "CaptureTheFlag" }) Host.Program.Run("click " + click);
+                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "Mode", "DeathMatch", "100", "Mode", "CaptureTheFlag" }) Host.Program.Run("click " + click);
                 Assert.Contains(StandIn.Screen, d => d.Kind == "Label" && d.Text.Contains(" CaptureTheFlag ") && d.Text.EndsWith(" 3"));
-                foreach (string click in new[] { "5", "Zombi", "Create" }) Host.Program.Run("click " + click);
+                foreach (string click in new[] { "5", "Map", "Zombi", "Create" }) Host.Program.Run("click " + click);
                 Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
                 Assert.Equal(5, Convert.ToInt32(((Hashtable)lobby.Sent(124)[0][245])["frag_limit"]));
+            });
+        }
+
+        [Fact] // 013-rt-a 22: an item picked from the new-room panel's drop-down is taken (the first popup claims the click) and the list closes
+        public void ADropDownPickIsTaken()
+        {
+            InMenu(() =>
+            {
+                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "Mode", "Zombie" }) Host.Program.Run("click " + click);
+                Assert.Contains(StandIn.Screen, d => d.Kind == "Label" && d.Text.Contains(" Zombie "));
+                Assert.DoesNotContain(StandIn.Screen, d => d.Text == "TeamDeathMatch");
             });
         }
 

@@ -97,7 +97,7 @@ namespace Tests
         {
             InLobby(lobby =>
             {
-                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "Zombi", "10", "Create" }) Host.Program.Run("click " + click);
+                foreach (string click in new[] { MenuStrings.FightText, "CreateRoom", "Map", "Zombi", "10", "Create" }) Host.Program.Run("click " + click);
                 Assert.True(lobby.Pump(() => lobby.Sent(124).Count > 0));
                 Hashtable room = (Hashtable)lobby.Sent(124)[0][245];
                 Assert.Equal("Zombi", room["map"]);

@@ -59,33 +59,37 @@ public partial class la
     }
 }
 
-// The fight tab's new-room panel: a name, a map of the game's, a mode, a size among the runtime's size buttons
-// (opening on the runtime's default) and a frag limit (flags in capture the flag; the runtime moves the button when the
-// mode changes into or out of it, or when the map changes the mode); Create sends the room and joins it.
+// The fight tab's new-room panel: a name, a map of the game's and a mode from two drop-downs, a size among the runtime's
+// size buttons (opening on the runtime's default) and a frag limit (flags in capture the flag; the runtime moves the
+// button when the mode changes into or out of it, or when the map changes the mode); Create sends the room and joins it.
 public static partial class GUICreateRoom
 {
     public static bool Show;
     static string name = "", map = "Arena_3lvl";
     static ii.a mode = ii.a.DeathMatch;
-    static int size = -1, frag = 1;
+    static int size = -1, frag = 1, opened = -1;
     static readonly string[] Kills = { "25", "50", "100" }, Flags = { "1", "3", "5" };
 
     public static void OnGUI()
     {
+        CCNetcodeRuntime.DropList.BeginUsed();
         string[] sizes = CCNetcodeRuntime.RoomRules.Slots();
         if (size < 0) size = CCNetcodeRuntime.RoomRules.DefaultSlot(null, 0);
         name = GUILayout.TextField(name);
         GUILayout.BeginHorizontal();
-        foreach (string m in ih.Instance.Maps.Keys)
-            if (GUILayout.Button(m))
-            {
-                CCNetcodeRuntime.RoomRules.BeforeMap((int)mode);
-                map = m;
-                int button = CCNetcodeRuntime.RoomRules.AfterMap((int)mode);
-                if (button >= 0) frag = button;
-            }
-        foreach (ii.a m in Enum.GetValues(typeof(ii.a)))
-            if (m != ii.a.NONE && GUILayout.Button(m.ToString())) { frag = CCNetcodeRuntime.RoomRules.FragButton((int)mode, (int)m, frag); mode = m; }
+        string[] maps = new string[ih.Instance.Maps.Count];
+        ih.Instance.Maps.Keys.CopyTo(maps, 0);
+        int pick = Drop(0, "Map", maps);
+        if (pick >= 0)
+        {
+            CCNetcodeRuntime.RoomRules.BeforeMap((int)mode);
+            map = maps[pick];
+            int button = CCNetcodeRuntime.RoomRules.AfterMap((int)mode);
+            if (button >= 0) frag = button;
+        }
+        ii.a[] modes = Array.FindAll((ii.a[])Enum.GetValues(typeof(ii.a)), m => m != ii.a.NONE);
+        pick = Drop(1, "Mode", Array.ConvertAll(modes, m => m.ToString()));
+        if (pick >= 0) { frag = CCNetcodeRuntime.RoomRules.FragButton((int)mode, (int)modes[pick], frag); mode = modes[pick]; }
         GUILayout.EndHorizontal();
         size = GUILayout.Toolbar(size, sizes);
         string[] frags = mode == ii.a.CaptureTheFlag ? Flags : Kills;
@@ -98,5 +102,14 @@ public static partial class GUICreateRoom
             Show = false;
             MainNetworkController.Instance.CreateRoom(room);
         }
+    }
+
+    // A drop-down: its button opens or closes its list; an item picked takes the click only if no other popup took it.
+    static int Drop(int id, string caption, string[] items)
+    {
+        if (GUILayout.Button(LanguageManager.GetText(caption))) opened = opened == id ? -1 : id;
+        if (opened != id) return -1;
+        for (int i = 0; i < items.Length; i++) if (GUILayout.Button(items[i]) && CCNetcodeRuntime.DropList.FirstHit()) { opened = -1; return i; }
+        return -1;
     }
 }
