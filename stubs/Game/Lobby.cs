@@ -497,10 +497,13 @@ public partial class NetworkManager
             {
                 Hashtable b = (Hashtable)w.Value;
                 CCNetcodeRuntime.Zoom.ReadLocal(b);
-                pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
-                    SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]),
-                    ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
+                cn weapon = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
+                    SystemName = (string)b[(byte)99], ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
                     (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98])) };
+                // Its clip and total: the battle's numbers for the weapon (the lobby's key 26) where it sent them, else the block's.
+                weapon.LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(weapon.WeaponID, Convert.ToUInt32(b[(byte)92]));
+                weapon.AmmoReserve = (int)CCNetcodeRuntime.LobbyAmmo.Total(weapon.WeaponID, Convert.ToUInt32(b[(byte)91]));
+                pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
             }
         GameHUD.Instance.InRoom = true;
