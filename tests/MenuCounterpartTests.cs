@@ -49,6 +49,18 @@ namespace Tests
             finally { Host.Program.Run("event 197 1=false"); }
         }
 
+        [Fact] // 013-rt-a 40: the menu's master link looks the master's name up on the runtime's lookup thread
+        public void TheMastersNameIsLookedUpOffTheMainThread()
+        {
+            int ran = CCNetcodeRuntime.MasterDns.Ran;
+            ie.Name = "Player";   // the menu links to the master for a player with a name
+            try
+            {
+                InMenu(() => Assert.True(Until(() => CCNetcodeRuntime.MasterDns.Ran > ran)));
+            }
+            finally { ie.Name = ""; }
+        }
+
         // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
         void InLobby(Action<StableTests.RoomServer> test)
         {

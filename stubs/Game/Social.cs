@@ -1,7 +1,7 @@
 // Stands in for the game's social side: io (friends, their requests, presence; MasterNetworkEvent and SocialManager
 // in 013) and MasterServerClient, its UDP link to the master server (the same library and value format as the room
-// peer, byte keys 244 event / 245 data). Host and port go through RecoveryBootstrap.MasterHostOr/MasterPortOr and
-// the master's clan events (209) to RecoveryBootstrap.MasterEvent, where the game hands them on.
+// peer, byte keys 244 event / 245 data). Host and port go through RecoveryBootstrap.MasterHostOr/MasterPortOr, the
+// host's name is looked up on the runtime's master lookup thread (MasterDns), and the master's clan events (209) to RecoveryBootstrap.MasterEvent, where the game hands them on.
 using System;
 using System.Collections;
 using System.IO;
@@ -101,11 +101,22 @@ public partial class MasterServerClient : MonoBehaviour, gd
         link = new gx(this, null);
         link.set_ChannelsCount(3);
         link.Start();
-        peer = link.Connect(RecoveryBootstrap.MasterHostOr(扸.娙), RecoveryBootstrap.MasterPortOr(18556), ie.ccid);
+        // The master's name is looked up off the main thread (the runtime's lookup thread); the next frame connects to it.
+        string host = RecoveryBootstrap.MasterHostOr(扸.娙);
+        int port = RecoveryBootstrap.MasterPortOr(18556);
+        CCNetcodeRuntime.MasterDns.Run(delegate
+        {
+            try { found = new IPEndPoint(Dns.GetHostAddresses(host)[0], port); }
+            catch { cbt = false; throw; }
+        });
     }
+
+    IPEndPoint found;
 
     void Update()
     {
+        IPEndPoint master = System.Threading.Interlocked.Exchange(ref found, null);
+        if (master != null) { Debug.Log("master: " + master); peer = link.Connect(master, hs.FromString(ie.ccid)); }
         if (link != null) link.PollEvents();
     }
 
