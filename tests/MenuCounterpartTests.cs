@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Tests
@@ -59,6 +61,25 @@ namespace Tests
                 InMenu(() => Assert.True(Until(() => CCNetcodeRuntime.MasterDns.Ran > ran)));
             }
             finally { ie.Name = ""; }
+        }
+
+        [Fact] // 013-rt-a 29: the Halloween theme dresses the first loading window and the menu's background in the runtime's pictures
+        public void TheHalloweenThemeDressesTheLoadingWindowAndTheMenu()
+        {
+            Directory.CreateDirectory(Path.Combine(Data, "cc_hq"));
+            File.WriteAllBytes(Path.Combine(Data, "cc_hq", "background.jpg"), new Texture2D(16, 16).EncodeToPNG());
+            CCNetcodeRuntime.Config.Theme = "halloween";   // as ccnetcode.cfg says it
+            try
+            {
+                InMenu(() =>
+                {
+                    SceneManager.LoadScene("FirstLoading");
+                    Host.Program.Run("frames 3");
+                    Assert.Contains(StandIn.Logged, l => l.Contains("loading look: halloween"));
+                    Assert.True(Until(() => UnityEngine.Object.FindObjectOfType<GUITexture>()?.texture.name == "cc_hq_background"));
+                });
+            }
+            finally { CCNetcodeRuntime.Config.Theme = ""; }
         }
 
         // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.

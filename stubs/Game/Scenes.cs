@@ -1,7 +1,7 @@
 // Stands in for the game's scenes: what each one holds when it loads. The game starts with its loading scene,
-// FirstLoading, which goes on to MainMenu; MainMenu (the battle left, its room off the comrades' list) holds the menu
-// (013's MainMenu draws it), the options window and the lobby controller, puts the local room server (127.0.0.1 on
-// -local-server-port, default 18555) in the server list, and loads the inventory and the clan emblems once; every other
+// FirstLoading (its loading window), which goes on to MainMenu; MainMenu (the battle left, its room off the comrades' list)
+// holds the menu's background picture, the menu (013's MainMenu draws it), the options window and the lobby controller,
+// puts the local room server (127.0.0.1 on -local-server-port, default 18555) in the server list, and loads the inventory and the clan emblems once; every other
 // scene is a battle map and holds the battle's managers, the HUD, the chat, the free camera of the dead, the map's ground
 // and objectives (Extra.scene.cs) and the local fighter.
 // The game's expiry check (Res.Runtime.VersionGuard) runs from the first scene on, as in the game; so does its sound player (SoundManager).
@@ -25,6 +25,9 @@ public static partial class GameScenes
     sealed class Loading : MonoBehaviour
     {
         void Update() { SceneManager.LoadScene("MainMenu"); Destroy(this); }
+
+        // The first loading window: the background skin's loading picture (style firstLoading), in the look the runtime gives it.
+        void OnGUI() { GUI.Box(new Rect(0, 0, Screen.width, Screen.height), "", CCNetcodeRuntime.LoadingLook.Style(ep.Backgound.GetStyle("firstLoading"))); }
     }
 
     // The game's expiry check: every frame it may quit the game, and its notice is drawn over every scene.
@@ -45,6 +48,9 @@ public static partial class GameScenes
         {
             CCNetcodeRuntime.Presence.OnLeaveBattle();
             kx.EnsureServerInListFromAddress("127.0.0.1:" + RecoveryBootstrap.Argument("-local-server-port", "18555"));
+            // The menu's background picture (a GUITexture showing bg_gamebg02), which the runtime's look may swap.
+            new GameObject("Background").AddComponent<GUITexture>().texture = new Texture2D(4, 4) { name = "bg_gamebg02" };
+            CCNetcodeRuntime.HqBackground.Install();
             GameObject menu = new GameObject("MainMenu");
             menu.AddComponent<OptionPopup>();
             menu.AddComponent<MainMenu>();
