@@ -147,6 +147,7 @@ public partial class @is
     public ig Map;
     public ii.a GameMode = ii.a.DeathMatch;
     public int TimeLimit = 10;
+    public int FragLimit = 50;
     public int MaxPlayers = 8;
 
     public @is(string name, int level, int password)
@@ -334,7 +335,8 @@ public partial class MainNetworkController : MonoBehaviour, jl
         data["game_mode"] = (byte)room.GameMode;
         data["map"] = room.Map != null ? room.Map.SystemName : "";
         data["time_limit"] = room.TimeLimit;
-        data["max_players"] = room.MaxPlayers;
+        data["frag_limit"] = room.FragLimit;
+        data["max_users"] = room.MaxPlayers;
         State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
@@ -497,10 +499,13 @@ public partial class NetworkManager
             {
                 Hashtable b = (Hashtable)w.Value;
                 CCNetcodeRuntime.Zoom.ReadLocal(b);
-                pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
-                    SystemName = (string)b[(byte)99], LoadedAmmo = Convert.ToInt32(b[(byte)92]), AmmoReserve = Convert.ToInt32(b[(byte)91]),
-                    ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
+                cn weapon = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
+                    SystemName = (string)b[(byte)99], ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
                     (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98])) };
+                // Its clip and total: the battle's numbers for the weapon (the lobby's key 26) where it sent them, else the block's.
+                weapon.LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(weapon.WeaponID, Convert.ToUInt32(b[(byte)92]));
+                weapon.AmmoReserve = (int)CCNetcodeRuntime.LobbyAmmo.Total(weapon.WeaponID, Convert.ToUInt32(b[(byte)91]));
+                pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
             }
         GameHUD.Instance.InRoom = true;
