@@ -7,14 +7,15 @@ namespace Tests
     // 013's battle hooks that the room server leaves unreached, reached through the host's events as the game server sends them.
     public class BattleEchoTests : Run
     {
-        // A battle whose local fighter (actor 0, as the host's events come) holds a shotgun, facing another player (50).
-        static void Battle()
+        // A battle whose local fighter (actor 0, as the host's events come) holds the weapon of the block, facing another
+        // player (50).
+        static void Battle(string block = "98=(byte)7 99=Shotgun 92=8 91=40")
         {
             ie.UserID = 501;
             typeof(CCNetcodeRuntime.Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Host.Program.Open(StandIn.DataFolder);
             Host.Program.Run("battle enter");
-            Host.Program.Run("event 84 96={94={0={98=(byte)7 99=Shotgun 92=8 91=40}}} 99={50={239=(short)2}}");
+            Host.Program.Run("event 84 96={94={0={" + block + "}}} 99={50={239=(short)2}}");
             Host.Program.Run("event 100 237={1=0 2=0 3=-10} 239=(short)1 100=100");
         }
 
@@ -27,6 +28,16 @@ namespace Tests
             Assert.Contains(") 30!\n", screen);
             Assert.Contains(") 20\n", screen);
             Assert.Contains(") 36!\n", screen);
+        }
+
+        [Fact] // 013 A/10: a grenade launcher's throw rises along the server's arc and launch pitch (stock: it only falls)
+        public void AThrowFollowsTheServersArc()
+        {
+            Battle("80=60 98=(byte)9 99=Launcher 92=4 91=8");
+            Host.Program.Run("event 197 25=[60,2000000] 23=[60,3000]");
+            Host.Program.Run("press Mouse0");
+            System.Collections.ArrayList path = Object.FindObjectOfType<GrenadeTracer>().rocketShot.kj;
+            Assert.True(((Vector3)path[1]).y > ((Vector3)path[0]).y);
         }
     }
 }
