@@ -1,7 +1,7 @@
 // Stands in for the game pieces the small parts reach: the weapon controller the shot controller is, the weapon's slot and clip, the reload
 // (key, packet, animation), the HUD's health update, its hide key and the battle screen's lines (the results with their
-// share button, the ping or debug lines); the LiteNetLib channel shapes the game keeps per peer; the launcher blast; a
-// notice with a button; the clan hall's shop and treasury; the menu's money update.
+// share button, the ping or debug lines, the damage numbers); the LiteNetLib channel shapes the game keeps per peer;
+// the launcher blast; a notice with a button; the clan hall's shop and treasury; the menu's money update.
 using System;
 using System.Collections;
 using System.Collections.Generic;
