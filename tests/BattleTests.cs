@@ -37,8 +37,8 @@ namespace Tests
             rival.Send(m.ToArray(), LiteNetLib.DeliveryMethod.ReliableOrdered);
         }
 
-        // The room server, the rival spawned in its first deathmatch room and standing at the map's centre, then the local fighter
-        // joined to that room and spawned, 3 units in front of the rival and facing him.
+        // The room server, the rival spawned in its first deathmatch room and standing 10 units off the map's centre (its
+        // pillar), then the local fighter joined to that room and spawned, 3 units in front of the rival and facing him.
         void Fight()
         {
             int port = FreeUdp();
@@ -63,12 +63,12 @@ namespace Tests
             Rival(100, new Hashtable { { (byte)239, (short)-1 } });
             Assert.True(Until(() => ServerLog.Contains("spawn actor")));
             rivalActor = int.Parse(ServerLog.Split("spawn actor ")[1].Split(' ')[0]);
-            Rival(99, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } });
+            Rival(99, new Hashtable { { (byte)1, 10f }, { (byte)2, 0f }, { (byte)3, 0f } });
             Rival(97, new Hashtable { { (byte)91, (byte)4 }, { (byte)16, 0 }, { (byte)86, new Hashtable[0] } });   // his spawn protection ends
             typeof(CCNetcodeRuntime.Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             MainNetworkController.Instance.JoinRoom(room, "", false);
             Assert.True(Until(() => Playing, 20));
-            Me.transform.position = new Vector3(0f, 0f, -3f);
+            Me.transform.position = new Vector3(10f, 0f, -3f);
             DateTime moved = DateTime.UtcNow.AddSeconds(1);   // the fighter's moves tell the server where he stands
             Assert.True(Until(() => DateTime.UtcNow > moved && PlayerManager.Instance.Players.ContainsKey(rivalActor)));
         }

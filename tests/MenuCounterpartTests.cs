@@ -69,6 +69,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(Data, "cc_hq"));
             File.WriteAllBytes(Path.Combine(Data, "cc_hq", "background.jpg"), new Texture2D(16, 16).EncodeToPNG());
             CCNetcodeRuntime.Config.Theme = "halloween";   // as ccnetcode.cfg says it
+            Again("CCNetcodeRuntime.HqBackground, Assembly-CSharp", "_unavailable");   // an earlier Halloween without the picture
             try
             {
                 InMenu(() =>

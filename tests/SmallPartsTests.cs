@@ -84,7 +84,8 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(Dir, "ccpickup_test.cfg"), "# local battle\n\n127.0.0.1:7777\n");
             Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved");
-            Assert.Equal("127.0.0.1:7777", CCPickupRuntime.Runtime.OverrideBattleEndpoint("battle.example:5055"));
+            try { Assert.Equal("127.0.0.1:7777", CCPickupRuntime.Runtime.OverrideBattleEndpoint("battle.example:5055")); }
+            finally { File.Delete(Path.Combine(Dir, "ccpickup_test.cfg")); Again("CCPickupRuntime.Runtime, CCPickupRuntime", "endpointOverrideResolved"); }
         }
 
         [Fact] // 010: pickup anchors sort by x, z, y, then by their place in the hierarchy; missing ones last
