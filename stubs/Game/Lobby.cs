@@ -444,11 +444,11 @@ public partial class NetworkManager
     // body, the game counts the killer's series, a local victim is dead), 85 the local fighter's health, 74 a hit (013's
     // slow; one the local player dealt shows its damage number), 96 a reload or an ammo count (PlayerManager's), 97 another
     // player's shot (a launcher's flies its rockets) or the server's echo of the local player's own (013's pellet marks) and
-    // 77 his animation (each heard by the runtime's remote reload), 155 a chat line, 92 the round's end and 91 the next round's start; 84 is the room's state for the local
-    // fighter (with the settings of the room joined, its actor id, its loadout, the others, the flags, points and items;
-    // then 013 warms up for the match), 89 a flag's move, 88 a point's, 100 a spawn, the local fighter's own put in place
-    // (its kill series over, 013), its weapons given the live balance the spawn carries (005, and their zoom modes to
-    // 013), a weapon in hand, and playing.
+    // 77 his animation (each heard by the runtime's remote reload), 155 a chat line, 92 the round's end and 91 the next
+    // round's start; 84 is the room's state for the local fighter (with the settings of the room joined, its actor id, its
+    // loadout, the others, the flags, points and items; then 013 warms up for the match), 89 a flag's move, 88 a point's,
+    // 100 a spawn, the local fighter's own put in place (its kill series over, 013), its weapons given the live balance the
+    // spawn carries (005, and their zoom modes to 013), a weapon in hand, and playing.
     public void onConnectionEvent(jt e)
     {
         Hashtable data = e.get_Data();
