@@ -77,7 +77,7 @@ public class DeathFreeCamera : MonoBehaviour
 		{
 			return;
 		}
-		if (PlayerManager.get_Instance() == null || PlayerManager.get_Instance().LocalPlayer == null || !PlayerManager.get_Instance().LocalPlayer.get_IsDead())
+		if (PlayerManager.get_Instance() == null || PlayerManager.get_Instance().LocalPlayer == null || !PlayerManager.get_Instance().LocalPlayer.IsDead)
 		{
 			this.StopFreeCamInternal(false);
 			return;
@@ -141,7 +141,7 @@ public class DeathFreeCamera : MonoBehaviour
 			Debug.Log(扸.恎);
 			return;
 		}
-		if (!PlayerManager.get_Instance().LocalPlayer.get_IsDead())
+		if (!PlayerManager.get_Instance().LocalPlayer.IsDead)
 		{
 			Debug.Log(扸.恏);
 			return;
@@ -181,7 +181,7 @@ public class DeathFreeCamera : MonoBehaviour
 			Debug.Log(扸.恎);
 			return;
 		}
-		if (!PlayerManager.get_Instance().LocalPlayer.get_IsDead())
+		if (!PlayerManager.get_Instance().LocalPlayer.IsDead)
 		{
 			Debug.Log(扸.恏);
 			return;
@@ -227,7 +227,7 @@ public class DeathFreeCamera : MonoBehaviour
 		{
 			this.freeCamera.enabled = false;
 		}
-		if (this.previousCamera != null && PlayerManager.get_Instance() != null && PlayerManager.get_Instance().LocalPlayer != null && PlayerManager.get_Instance().LocalPlayer.get_IsDead())
+		if (this.previousCamera != null && PlayerManager.get_Instance() != null && PlayerManager.get_Instance().LocalPlayer != null && PlayerManager.get_Instance().LocalPlayer.IsDead)
 		{
 			this.previousCamera.enabled = true;
 		}

@@ -179,7 +179,9 @@ public partial class EffectManager
     }
 }
 
-// Another player's shot (97, its weapon type in key 91): 013 plays his gatling's spin-up and whirr from its launch.
+// Another player's shot (97, its weapon type in key 91): 013 plays his gatling's spin-up and whirr from its launch. Where it
+// lands (from 11 along its line 12, packed in 19-21): a swing (fists, a blade) goes to 013's push of the fallen bodies it
+// will strike; a bullet (not a launcher's round) lands on the first thing on its line, and 013 pushes a fallen body there.
 public partial class NetworkManager
 {
     void OtherShot(int actor, Hashtable data)
@@ -188,6 +190,14 @@ public partial class NetworkManager
         object type = data == null ? null : data[(byte)91] ?? data[91];
         if (type == null || PlayerManager.Instance == null || !PlayerManager.Instance.Players.TryGetValue(actor, out p) || p == PlayerManager.Instance.LocalPlayer) return;
         CCNetcodeRuntime.Spin.Observe(new lb(p.transform.position, p.transform.forward, Convert.ToByte(type)), p, 3);
+        Hashtable from = data[(byte)11] as Hashtable, line = data[(byte)12] as Hashtable;
+        mm kind = (mm)Convert.ToByte(type);
+        if (from == null || line == null || kind == mm.Rocket || kind == mm.GrenadeExplosion || kind == mm.TheHive) return;
+        Vector3 dir = new Vector3(Convert.ToInt32(line[(byte)19]) - 127, Convert.ToInt32(line[(byte)20]) - 127, Convert.ToInt32(line[(byte)21]) - 127) / 127f;
+        lb shot = new lb(At(from), dir, (byte)kind);
+        RaycastHit hit;
+        if (kind == mm.Кулаки || kind == mm.Melee) CCNetcodeRuntime.Ragdoll.OnMelee(shot, p);
+        else if (y.Raycast(new Ray(shot.Origin, dir), out hit, float.PositiveInfinity, Physics.DefaultRaycastLayers, false, p)) { shot.Origin = hit.point; CCNetcodeRuntime.Ragdoll.OnBullet(shot, p); }
     }
 
     // The server's echo of the local player's own shot (97 from his actor): 013 takes the per-pellet marks of its rows (86).
@@ -208,7 +218,7 @@ public partial class NetworkManager
 
 // The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
 // else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
-// for a shotgun (type 7).
+// for a shotgun (type 7), and which pushes a fallen body it meets (013's).
 public partial class ShotController
 {
     lb Aimed()
@@ -225,7 +235,9 @@ public partial class ShotController
         }
         lb shot = CCNetcodeRuntime.Shot.Recover(ray, eye, type, distance, true) as lb;
         if (CurrentWeapon.Type == mm.Rocket) return CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
-        return type == 7 && shot != null ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+        shot = type == 7 && shot != null ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
+        if (shot != null) CCNetcodeRuntime.Ragdoll.OnBullet(shot, me);
+        return shot;
     }
 }
 

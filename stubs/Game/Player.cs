@@ -89,8 +89,9 @@ public partial class PlayerManager : MonoBehaviour
     }
 
     // Key 99 of a server message (a byte key off the wire): actor id -> state table of each enemy; a newcomer's body (a
-    // shot's ray meets its hit box; its animator, its scripted death and its pelvis bone) goes to 013's warm-up and gets
-    // its grab collider.
+    // shot's ray meets its hit box; its animator with its animation, its scripted death, its pelvis bone and the ragdoll's
+    // limbs jointed to it, each a still rigidbody with a collider and a push) goes to 013's warm-up and gets its grab
+    // collider.
     public void InitEnemysServer(Hashtable message)
     {
         Hashtable actors = (message[(byte)99] ?? message[99]) as Hashtable;
@@ -106,7 +107,13 @@ public partial class PlayerManager : MonoBehaviour
                 body.AddComponent<PlayerRemote>();
                 body.AddComponent<ActorAnimator>();
                 body.AddComponent<ScriptedDeathAnimation>();
-                new GameObject("Bip01 Pelvis").transform.SetParent(body.transform, false);
+                body.AddComponent<Animation>();
+                Transform pelvis = new GameObject("Bip01 Pelvis").transform;
+                pelvis.SetParent(body.transform, false);
+                pelvis.localPosition = Vector3.up;
+                Bone("Bip01 Spine", pelvis, new Vector3(0f, 0.6f, 0f));
+                Bone("Bip01 L Thigh", pelvis, new Vector3(-0.25f, -0.5f, 0f));
+                Bone("Bip01 R Thigh", pelvis, new Vector3(0.25f, -0.5f, 0f));
                 body.AddComponent<CapsuleCollider>().center = Vector3.up;
                 p = body.AddComponent<CombatPlayer>();
                 p.playerID = id;
@@ -121,6 +128,17 @@ public partial class PlayerManager : MonoBehaviour
                 p.GetComponent<NetworkTransformInterpolation>().Push(new Vector3(Convert.ToSingle(state[1]), Convert.ToSingle(state[2]), Convert.ToSingle(state[3])),
                     TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         }
+    }
+
+    static void Bone(string name, Transform parent, Vector3 at)
+    {
+        GameObject bone = new GameObject(name);
+        bone.transform.SetParent(parent, false);
+        bone.transform.localPosition = at;
+        bone.AddComponent<Rigidbody>().isKinematic = true;
+        bone.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+        bone.AddComponent<RigidBodyForce>();
+        bone.AddComponent<CharacterJoint>();
     }
 
     public void SetCharacterQuality(QualityLevel level) { if (CharacterCameraManager.Instance != null) CharacterCameraManager.Instance.SetCharacterQuality(level); }
@@ -256,7 +274,7 @@ public partial class CombatPlayer : MonoBehaviour
     public string Name = "";
     public short Team = -1;
     public int Health = 100;
-    public bool IsDead;
+    public bool IsDead { get { return re; } set { re = value; } }
     public bool IsGuest;
     public bool IsZombie;
     public bool IsDominator;
@@ -277,7 +295,6 @@ public partial class CombatPlayer : MonoBehaviour
     public int get_AuthID() { return AuthID; }
     public string get_Name() { return Name; }
     public short get_Team() { return Team; }
-    public bool get_IsDead() { return IsDead; }
     public bool get_IsGuest() { return IsGuest; }
     public bool get_IsZombie() { return IsZombie; }
     public long get_SpawnTime() { return SpawnTime; }
@@ -543,12 +560,20 @@ public partial class ActorAnimator : MonoBehaviour
     string BendAnimationName { get { return "bend"; } }
     string IdleAnimationName { get { return "idle"; } }
 
-    public void ApplyDeathRagdoll(Vector3 force) { CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
+    // The body falls: its animation stops and its bones go loose (013 then kicks them by the killing blow).
+    public void ApplyDeathRagdoll(Vector3 force) { Loose(true); CCNetcodeRuntime.Ragdoll.DeathImpulse(force); CCNetcodeRuntime.Ragdoll.OnRagdoll(this); }
     public void RunWeaponAnimation(Animation weapon) { isRunning = true; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, RunAnimationName, AnimationPlayMode.Stop); }
     public void IdleWeaponAnimation(Animation weapon) { isRunning = false; if (weapon != null) CCNetcodeRuntime.Anim.Play(weapon, IdleAnimationName, AnimationPlayMode.Stop); }
     public void ShotWeaponAnimation(string clip, Transform weapon) { CCNetcodeRuntime.Rig.NoteShot(this); if (CCNetcodeRuntime.SpinClip.Animate(clip, weapon)) return; Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Play(clip); }
     public void ResetReloadWeaponAnimation(Transform weapon) { Animation a = weapon == null ? null : weapon.GetComponentInChildren<Animation>(); if (a != null) a.Stop(); }
-    public void Ressurrect() { CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
+    // The body stands again: its animation plays and its bones are still.
+    public void Ressurrect() { Loose(false); CCNetcodeRuntime.Ragdoll.OnRevive(this); Refresh(); }
+    void Loose(bool loose)
+    {
+        Animation a = GetComponent<Animation>();
+        if (a != null) a.enabled = !loose;
+        foreach (Rigidbody bone in GetComponentsInChildren<Rigidbody>()) bone.isKinematic = !loose;
+    }
     public void Refresh() { BendAnimationAngle = 0f; isRunning = false; }
 }
 
