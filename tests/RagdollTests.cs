@@ -70,5 +70,23 @@ namespace Tests
             Host.Program.Run("frames 20");
             Assert.True(spine.velocity.z - before.z > 1f);
         }
+
+        // A battle whose local fighter (actor 0, as the host's events come) holds the weapon of the block, facing player 50.
+        static void Armed(string block)
+        {
+            typeof(CCNetcodeRuntime.Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Host.Program.Open(StandIn.DataFolder);
+            Host.Program.Run("battle enter");
+            Host.Program.Run("event 84 96={94={0={" + block + "}}} 99={50={239=(short)2}}");
+            Host.Program.Run("event 100 237={1=0 2=0 3=-10} 239=(short)1 100=100");
+        }
+
+        [Fact] // a shotgun's shot draws a tracer a pellet (013's eight), not the stock one
+        public void AShotgunDrawsATracerAPellet()
+        {
+            Armed("98=(byte)7 99=Shotgun 92=8 91=40");
+            Host.Program.Run("press Mouse0");
+            Assert.Equal(8, Array.FindAll(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "Tracer").Length);
+        }
     }
 }

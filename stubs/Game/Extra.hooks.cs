@@ -2,8 +2,8 @@
 // hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
 // weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the echo of
-// the local shot and its hits' damage numbers, the local shot (a swing, a straight shot, a shotgun's pellets) and its cast,
-// a blast's push, the local zombie's hands.
+// the local shot and its hits' damage numbers, the local shot (a swing, a straight shot, a shotgun's pellets) with its
+// tracers and its cast, a blast's push, the local zombie's hands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -218,7 +218,7 @@ public partial class NetworkManager
 
 // The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
 // else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
-// for a shotgun (type 7), and which pushes a fallen body it meets (013's).
+// for a shotgun (type 7), and which pushes a fallen body it meets (013's) and draws its tracers.
 public partial class ShotController
 {
     lb Aimed()
@@ -237,7 +237,24 @@ public partial class ShotController
         if (CurrentWeapon.Type == mm.Rocket) return CCNetcodeRuntime.Rocket.Shot(shot, ray, CurrentWeapon.Transform != null ? CurrentWeapon.Transform : eye, CurrentWeapon.Velocity) as lb;
         shot = type == 7 && shot != null ? CCNetcodeRuntime.Pellets.Fire(shot, ray, this) as lb ?? shot : shot;
         if (shot != null) CCNetcodeRuntime.Ragdoll.OnBullet(shot, me);
+        if (shot != null) Tracers(shot, ray);
         return shot;
+    }
+
+    // The shot's tracers: one streak (013: one a pellet) from the eye to where it ends (013: each pellet's own end), the
+    // stock one where the shot stuck, else 300 m along the ray; gone after a tenth of a second.
+    static void Tracers(lb shot, Ray ray)
+    {
+        Vector3 impact = shot.kj.Count > 0 ? (Vector3)shot.kj[shot.kj.Count - 1] : ray.GetPoint(300f);
+        for (int i = 0, n = CCNetcodeRuntime.Pellets.TracerCount(1, shot); i < n; i++)
+        {
+            Vector3 end = CCNetcodeRuntime.Pellets.TracerEnd(impact, Vector3.zero, shot, i);
+            GameObject tracer = new GameObject("Tracer");
+            tracer.transform.position = ray.origin;
+            if (end != ray.origin) tracer.transform.rotation = Quaternion.LookRotation(end - ray.origin);
+            tracer.transform.localScale = new Vector3(0.05f, 0.05f, Vector3.Distance(ray.origin, end));
+            UnityEngine.Object.Destroy(tracer, 0.1f);
+        }
     }
 }
 
