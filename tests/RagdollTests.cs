@@ -88,5 +88,18 @@ namespace Tests
             Host.Program.Run("press Mouse0");
             Assert.Equal(8, Array.FindAll(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "Tracer").Length);
         }
+
+        [Fact] // the server's one bounce (20: id, fuse, bounces) stops the thrown round where it first meets the ground, and it
+               // lies there 46 steps (stock: it bounces off)
+        public void TheServersBounceCountStopsTheRoundAtItsFirstTouch()
+        {
+            Armed("80=60 98=(byte)9 99=Launcher 92=4 91=8");
+            Host.Program.Run("event 197 20=[60,0,1]");
+            Host.Program.Run("press Mouse0");
+            ArrayList path = UnityEngine.Object.FindObjectOfType<GrenadeTracer>().rocketShot.kj;
+            Vector3 rest = (Vector3)path[path.Count - 1];
+            Assert.True(rest.y < 0.1f);
+            Assert.Equal(rest, (Vector3)path[path.Count - 47]);
+        }
     }
 }

@@ -135,14 +135,33 @@ public partial class GrenadeTracer : RocketTracer
     object contact;
 
     // The local player's throw: a 2 s arc from the chest along the view, points every 50 ms (the step, the aim and the drop
-    // as 013's launcher arc has them).
+    // as 013's launcher arc has them); where it meets the map it bounces off at half its speed (013 may stop it there), and
+    // below 5 m/s (013's by the arc) it rests where it lies for the rest of the 2 s (013's hold by the host's fuse).
     public static GrenadeTracer Throw(CombatPlayer player)
     {
         long now = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
         float step = CCNetcodeRuntime.Blast.ArcStep(0.05f, player.GetWeaponByType(mm.GrenadeExplosion)), drop = CCNetcodeRuntime.Blast.ArcGravity(Physics.gravity.y);
         Vector3 from = player.transform.position + Vector3.up * 3.5f, speed = CCNetcodeRuntime.Blast.ArcAim(player.transform.forward * 25f);
-        lb shot = new lb(from, player.transform.forward, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = now, LandingTimeStamp = now + 2000 };
-        for (int i = 0; i <= 40; i++) shot.addPoint(from + speed * (i * step) + Vector3.up * (drop * i * step * i * step / 2f));
+        lb shot = new lb(from, player.transform.forward, (byte)mm.GrenadeExplosion) { LaunchMode = ft.Trajectory, TimeStamp = now };
+        Vector3 at = from;
+        shot.addPoint(at);
+        for (int i = 1; i <= 40; i++)
+        {
+            Vector3 next = at + speed * step + Vector3.up * (drop * step * step / 2f);
+            object[] a = { new Ray(at, next - at), null, Vector3.Distance(at, next), Physics.DefaultRaycastLayers, true, player, (int)mm.GrenadeExplosion };
+            speed += Vector3.up * (drop * step);
+            if (Equals(Stable.Call("CCGrenadeContact.Runtime", "MapRaycast", a), true))
+            {
+                RaycastHit hit = (RaycastHit)a[1];
+                next = hit.point + hit.normal * 0.05f;
+                speed = CCNetcodeRuntime.Blast.ArcReflect(Vector3.Reflect(speed, hit.normal) * 0.5f);
+            }
+            shot.addPoint(at = next);
+            if (speed.magnitude >= CCNetcodeRuntime.Blast.ArcRest(5f)) continue;
+            for (int n = CCNetcodeRuntime.Blast.ArcFuse(40 - i); n > 0; n--) shot.addPoint(at);
+            break;
+        }
+        shot.LandingTimeStamp = now + 50 * (shot.kj.Count - 1);
         GrenadeTracer tracer = new GameObject("Grenade").AddComponent<GrenadeTracer>();
         tracer.transform.position = from;
         tracer.Launch(shot, player, true, 0f);
