@@ -1,5 +1,6 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
-// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity) and the spectator's camera on the
+// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity), the weapon's triggers and a gatling's
+// spin-up, and the spectator's camera on the
 // watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
 // weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the echo of
 // the local shot and its hits' damage numbers, the local shot (a swing, a straight shot, a shotgun's pellets) and its cast,
@@ -9,15 +10,21 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-// The local fighter's keys: each frame the soldier reads the four move keys (013 cancels opposite ones and stops them
-// under the menu or a ban), ramps its two axes toward them at its axis acceleration, lets 013 settle the axes, and gives
-// the motor its walk direction and its caps: the run speed ahead, 013's strafe speed aside.
+// The local fighter's keys: each frame the soldier reads the fire and aim keys (013's walk triggers: fire also while the
+// weapon in hand launches or shoots, aim not for a weapon whose block names a spin mode) and the four move keys (013
+// cancels opposite ones and stops them under the menu or a ban), ramps its two axes toward them at its axis acceleration,
+// lets 013 settle the axes, and gives the motor its walk direction and its caps: the run speed ahead, 013's strafe speed
+// aside.
 public partial class SoldierController
 {
+    public bool aim;
+
     void Update()
     {
         CharacterMotor motor = GetComponent<CharacterMotor>();
         if (motor == null || GetComponent<PlayerLocal>() == null) return;
+        fire = CCNetcodeRuntime.SpinMode.WalkFire(Input.GetKey(ls.cxw));
+        aim = CCNetcodeRuntime.SpinMode.WalkAlt(Input.GetKey(ls.bbj));
         float step = CCNetcodeRuntime.Frame.AxisAccel(customAxisAcceleration);
         cwt = Mathf.MoveTowards(cwt, Axis(ls.cxk, ls.cxj), step);
         cwu = Mathf.MoveTowards(cwu, Axis(ls.cxh, ls.cxi), step);
@@ -105,6 +112,50 @@ public partial class PlayerManager
         grab.transform.SetParent(body.transform, false);
         CCNetcodeRuntime.Teams.Body(grab.AddComponent<CapsuleCollider>(), true);
     }
+}
+
+// The triggers: each frame the fire and aim keys (unless the chat or a menu holds the cursor) are latched on the weapon in
+// hand, through 013 (a weapon whose block names a spin mode gets no aim latch). A gatling (type 6) spins while a latch
+// holds: launching (its Load clip plays) for its spin-up, as 013 gives it (none for spin mode None), then, the fire latch
+// held, shooting a round each shot interval (ms); both let go, it is ready again.
+public partial class ShotController
+{
+    void Latch(bool free)
+    {
+        CCNetcodeRuntime.SpinMode.TabFire(this, free && Input.GetKey(ls.cxw));
+        CCNetcodeRuntime.SpinMode.TabAlt(this, free && Input.GetKey(ls.bbj));
+    }
+
+    bool Spin()
+    {
+        cn w = CurrentWeapon;
+        if (w.Type != (mm)6) return false;
+        if (!w.FireLatch && !w.AltLatch) { w.Spun = -1f; w.Mode = WeaponState2.Ready; return true; }
+        if (w.Spun < 0f)
+        {
+            w.Spun = Time.time + CCNetcodeRuntime.SpinMode.SpinUp(w.SpinUpTime, w) / 10000000f;
+            w.Mode = WeaponState2.Launching;
+            ActorAnimator animator = GetComponent<ActorAnimator>();
+            if (animator != null) animator.ShotWeaponAnimation("Load", w.Transform);
+        }
+        if (Time.time < w.Spun || !w.FireLatch) return true;
+        w.Mode = WeaponState2.Shooting;
+        if (Time.time >= w.NextRound && w.Fire()) { w.NextRound = Time.time + w.ShotTime / 1000f; DoShot(); }
+        return true;
+    }
+}
+
+// A weapon's trigger latches (013 sets them) and its spin: the spin-up (100 ns ticks; the stand-in's half second), the
+// time it has spun up by (-1 at rest), its next round's time and its mode.
+public partial class cn
+{
+    public bool FireLatch, AltLatch;
+    public int SpinUpTime = 5000000;
+    internal float Spun = -1f, NextRound;
+    internal WeaponState2 Mode = WeaponState2.Ready;
+
+    public void set_FireLatch(bool value) { FireLatch = value; }
+    public void set_AltLatch(bool value) { AltLatch = value; }
 }
 
 // The aim key zooms where the weapon may (a sniper's optics in stock, else as its block's zoom mode says to 013) and

@@ -23,9 +23,10 @@ public partial class ShotController
     public CombatPlayer get_LocalPlayer() { return GetComponent<CombatPlayer>(); }
     public NetworkManager get_NetworkManager() { return NetworkManager.Instance; }
 
-    // A weapon key takes that slot's weapon in hand, the wheel turns the weapons over, the taunt keys taunt; the fire key
-    // fires a round of the weapon in hand (a grenade is thrown), the aim key zooms (neither while the chat or a menu holds
-    // the cursor); the reload key reloads it.
+    // A weapon key takes that slot's weapon in hand, the wheel turns the weapons over, the taunt keys taunt; the fire and
+    // aim keys are latched on the weapon in hand, a spinning weapon fires by them; else the fire key fires a round of the
+    // weapon in hand (a grenade is thrown), the aim key zooms (neither while the chat or a menu holds the cursor); the
+    // reload key reloads it.
     void Update()
     {
         int slot = SlotKey();
@@ -33,7 +34,8 @@ public partial class ShotController
         WheelSwitch();
         Taunts();
         if (CurrentWeapon == null) return;
-        if (Input.GetKeyDown(ls.cxw) && !CCTabAimRelease.ShouldBlockWeapon() && CurrentWeapon.Fire()) DoLaunch();
+        Latch(!CCTabAimRelease.ShouldBlockWeapon());
+        if (!Spin() && Input.GetKeyDown(ls.cxw) && !CCTabAimRelease.ShouldBlockWeapon() && CurrentWeapon.Fire()) DoLaunch();
         if (Input.GetKeyDown(ls.bbj) && !CCTabAimRelease.ShouldBlockWeapon()) Aim();
         if (!Input.GetKeyDown(ls.cye)) return;
         CCWeaponTransportRuntime.Runtime.ObserveReloadIntent(this, CurrentWeapon, true);
