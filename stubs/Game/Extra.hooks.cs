@@ -1,10 +1,9 @@
 // Stands in for the game's battle methods that 013 (CCNetcodeRuntime) hooks and the rest of the game stand-in does not
-// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity), the weapon's triggers and a gatling's
-// spin-up, and the spectator's camera on the
-// watched body (a dead player looks through the next player's camera), a remote body's grab collider, the aim key, the
-// weapon switch by wheel and after the last round, a launcher round's explosion, another player's gatling spin, the echo of
-// the local shot and its hits' damage numbers, the local shot (a swing, a straight shot, a shotgun's pellets) and its cast,
-// a blast's push, the local zombie's hands.
+// hold: the local fighter's walk (SoldierController's keys, CharacterMotor's velocity), the weapon's triggers and a
+// gatling's spin-up, and the spectator's camera on the watched body (a dead player looks through the next player's
+// camera), a remote body's grab collider, the aim key, the weapon switch by wheel and after the last round, a launcher
+// round's explosion, another player's gatling spin, the echo of the local shot and its hits' damage numbers, the local
+// shot (a swing, a straight shot, a shotgun's pellets) and its cast, a blast's push, the local zombie's hands.
 using System;
 using System.Collections;
 using System.Collections.Generic;
