@@ -124,22 +124,5 @@ namespace Tests
                 Assert.False(CCNetcodeRuntime.Outdated.Busy);
             });
         }
-
-        // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
-        void InLobby(Action<StableTests.RoomServer> test)
-        {
-            InMenu(() =>
-            {
-                StableTests.RoomServer lobby = new StableTests.RoomServer();
-                try
-                {
-                    kx.QuickConnect = false;
-                    kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
-                    Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
-                    test(lobby);
-                }
-                finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; MainNetworkController.Instance.RoomList.Clear(); }
-            });
-        }
     }
 }

@@ -79,6 +79,23 @@ namespace Tests
             finally { ip.MainMenuSelect = ip.a.Home; ip.HeadquaterMenuSelect = ip.b.Weapon; ip.ClanMenuSelect = ip.e.MenuClanHall; GUICreateRoom.Show = false; web.Stop(); Environment.SetEnvironmentVariable("CC_WEB", oldWeb); }
         }
 
+        // The menu on a lobby (the fake room server), connected as the console's connect does; after the test, no lobby.
+        internal void InLobby(Action<StableTests.RoomServer> test)
+        {
+            InMenu(() =>
+            {
+                StableTests.RoomServer lobby = new StableTests.RoomServer();
+                try
+                {
+                    kx.QuickConnect = false;
+                    kx.Connect(kx.EnsureServerInListFromAddress("127.0.0.1:" + lobby.Manager.LocalPort));
+                    Assert.True(lobby.Pump(() => lobby.Sent(86).Count > 0));
+                    test(lobby);
+                }
+                finally { lobby.Dispose(); js.Connection = null; kt.ServerList.Remove(kx.crj); kx.crj = null; MainNetworkController.Instance.RoomList.Clear(); }
+            });
+        }
+
         // Runs frames until done() holds, for at most the given wall-clock seconds.
         protected static bool Until(Func<bool> done, int seconds = 10)
         {
