@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using CCNetcodeRuntime;
 using UnityEngine;
@@ -211,7 +212,23 @@ namespace Tests
                 me.ShotController.ei[2] = new cn { Index = 2, Type = (mm)4, WeaponID = 3 };
                 me.ShotController.SetWeapon(2);
                 Do("press Mouse0", "release Mouse0");
-                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][16]));
+                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][(byte)16]));
+            }
+        }
+
+        [Fact] // launcher: the fighter's rocket launch goes out as the others take it: on another client its rockets fly
+        public void ARocketLaunchGoesOutAsAnotherClientFliesIt()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                me.ShotController.ei[5] = new cn { Index = 5, Type = mm.Rocket };
+                me.ShotController.SetWeapon(5);
+                Do("press Mouse0", "release Mouse0");
+                Hashtable launch = Shots(server, 2).First(h => h.ContainsKey((byte)14));
+                Server(84, new Hashtable { { (byte)99, new Hashtable { { 7, new Hashtable() } } } });
+                Server(97, launch, 7);   // as the room server hands it on
+                Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<TripleRocketTracer>().Count(t => t.launchingPlayer == PlayerManager.Instance.Players[7]));
             }
         }
 
@@ -235,7 +252,7 @@ namespace Tests
                 me.ShotController.ei[0] = new cn { Index = 0, Type = mm.Melee, WeaponID = 1, Distance = 2f };
                 me.ShotController.SetWeapon(0);
                 Do("press Mouse0", "release Mouse0");
-                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][16]));
+                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][(byte)16]));
             }
         }
     }

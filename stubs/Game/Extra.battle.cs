@@ -33,6 +33,16 @@ public partial class NetworkManager
 {
     // The weapon taken in hand, for the others to see (98: its slot 78 from 1, its type 89).
     internal void SendWeapon(int slot, mm type) { Send(98, new Hashtable { { (byte)78, slot + 1 }, { (byte)89, (byte)type } }); }
+
+    // A launcher's rockets set off, for the others to fly (97: weapon 91, from 11 to where they land 14, sent at 8, landing
+    // at 9, no hits 86).
+    internal void SendLaunch(lb rocket)
+    {
+        Send(97, new Hashtable { { (byte)91, (byte)rocket.WeaponType }, { (byte)11, Place(rocket.StartOrigin) }, { (byte)14, Place(rocket.Origin) },
+            { (byte)8, rocket.TimeStamp }, { (byte)9, rocket.LandingTimeStamp }, { (byte)86, new Hashtable[0] } });
+    }
+
+    internal static Hashtable Place(Vector3 v) { return new Hashtable { { (byte)1, v.x }, { (byte)2, v.y }, { (byte)3, v.z } }; }
 }
 
 public partial class PlayerManager

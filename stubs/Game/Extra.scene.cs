@@ -186,7 +186,7 @@ public partial class NetworkManager
 public partial class RocketTracer
 {
     // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
-    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range).
+    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range), and the others are told of them.
     public static lb Triple(lb shot, CombatPlayer owner)
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
@@ -195,7 +195,9 @@ public partial class RocketTracer
             if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
         long now = TimeManager.Instance.NetworkTime;
         lb rocket = new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) };
-        Fly(CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket, owner, true);
+        rocket = CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket;
+        Fly(rocket, owner, true);
+        NetworkManager.Instance.SendLaunch(rocket);
         return shot;
     }
 

@@ -459,13 +459,13 @@ public partial class lb
     internal Hashtable ToTable()
     {
         Hashtable h = new Hashtable();
-        h[91] = (byte)WeaponType;
-        h[16] = Targets.Count;
+        h[(byte)91] = (byte)WeaponType;
+        h[(byte)16] = Targets.Count;
         Hashtable[] hits = new Hashtable[Targets.Count];
-        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][94] = Targets[i].cus; hits[i][68] = (byte)((int)Targets[i].cux | Targets[i].cuz); }
-        h[86] = hits;
-        h[11] = ctb.x + "," + ctb.y + "," + ctb.z;
-        h[12] = ctc.x + "," + ctc.y + "," + ctc.z;
+        for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][(byte)94] = Targets[i].cus; hits[i][(byte)68] = (byte)((int)Targets[i].cux | Targets[i].cuz); }
+        h[(byte)86] = hits;
+        h[(byte)11] = NetworkManager.Place(ctb);
+        h[(byte)12] = NetworkManager.Place(ctc);
         return h;
     }
 }
