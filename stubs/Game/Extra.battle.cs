@@ -43,6 +43,14 @@ public partial class NetworkManager
     }
 
     internal static Hashtable Place(Vector3 v) { return new Hashtable { { (byte)1, v.x }, { (byte)2, v.y }, { (byte)3, v.z } }; }
+
+    // A direction packed in bytes (19-21, each 127 at zero), as another player's shot line is read.
+    internal static Hashtable Line(Vector3 d)
+    {
+        d = d.normalized * 127f + Vector3.one * 127f;
+        return new Hashtable { { (byte)19, (byte)Mathf.Clamp(Mathf.Round(d.x), 0f, 254f) }, { (byte)20, (byte)Mathf.Clamp(Mathf.Round(d.y), 0f, 254f) },
+            { (byte)21, (byte)Mathf.Clamp(Mathf.Round(d.z), 0f, 254f) } };
+    }
 }
 
 public partial class PlayerManager

@@ -465,7 +465,7 @@ public partial class lb
         for (int i = 0; i < hits.Length; i++) { hits[i] = new Hashtable(); hits[i][(byte)94] = Targets[i].cus; hits[i][(byte)68] = (byte)((int)Targets[i].cux | Targets[i].cuz); }
         h[(byte)86] = hits;
         h[(byte)11] = NetworkManager.Place(ctb);
-        h[(byte)12] = NetworkManager.Place(ctc);
+        h[(byte)12] = NetworkManager.Line(ctc);
         return h;
     }
 }
