@@ -1,7 +1,8 @@
 // Stands in for the game's social side: io (friends, their requests, presence; MasterNetworkEvent and SocialManager
 // in 013) and MasterServerClient, its UDP link to the master server (the same library and value format as the room
 // peer, byte keys 244 event / 245 data). Host and port go through RecoveryBootstrap.MasterHostOr/MasterPortOr, the
-// host's name is looked up on the runtime's master lookup thread (MasterDns), and the master's clan events (209) to RecoveryBootstrap.MasterEvent, where the game hands them on.
+// host's name is looked up on the runtime's master lookup thread (MasterDns), and the master's clan events (209) go to
+// RecoveryBootstrap.MasterEvent, where the game hands them on.
 using System;
 using System.Collections;
 using System.IO;
