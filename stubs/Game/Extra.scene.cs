@@ -15,13 +15,14 @@ using UnityEngine;
 
 public static partial class GameScenes
 {
-    // The map under the battle's managers: its solid boxes from the map's geometry file in 007's data (the room server's
-    // sight and shots meet the same), else a plain ground (its top at height 0, where the spawns stand); and its objectives.
+    // The map under the battle's managers: a plain ground (its top at height 0, where the spawns stand, wide enough for a
+    // walk that passes the walls, as the stand-in's controller stops at none), its solid boxes from the map's geometry
+    // file in 007's data (the room server's sight and shots meet the same), and its objectives.
     static void Map(GameObject battle, string map)
     {
         string geo = MapFile(Path.Combine("nav", map + ".geo"));
-        if (geo == null) Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(1000f, 1f, 1000f));
-        else Boxes(geo);
+        Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(1000f, 1f, 1000f));
+        if (geo != null) Boxes(geo);
         PlayerManager pm = battle.GetComponent<PlayerManager>();
         pm.flagPrefab = new GameObject("FlagPrefab");
         Blank("Flag", pm.flagPrefab.transform, "flag_red");
