@@ -63,6 +63,7 @@ namespace Tests
         {
             Rigidbody spine = Fallen();
             PlayerManager.Instance.InitEnemysServer(new Hashtable { { (byte)99, new Hashtable { { 6, new Hashtable() } } } });
+            Event(100, 6, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 5f }, { (byte)2, -3f }, { (byte)3, -4f } } }, { (byte)239, (short)2 } });   // his spawn
             PlayerManager.Instance.Players[6].transform.position = new Vector3(5f, -3f, -4f);
             Vector3 before = spine.velocity;
             Event(97, 6, new Hashtable { { (byte)91, (byte)1 }, { (byte)11, new Hashtable { { (byte)1, 5f }, { (byte)2, 1f }, { (byte)3, -4f } } },

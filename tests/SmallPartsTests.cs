@@ -122,7 +122,7 @@ namespace Tests
             players.LocalPlayer.IsGuest = players.LocalPlayer.IsDead = true;
             players.InitEnemysServer(new Hashtable { { 99, new Hashtable { { 5, new Hashtable() }, { 3, new Hashtable() }, { 4, new Hashtable() } } } });
             Host.Program.Run("frames 1");
-            players.Players[4].IsDead = true;
+            players.Players[3].IsDead = players.Players[5].IsDead = false;   // 3 and 5 spawned, 4 not yet
             foreach (int id in new[] { 3, 5, 3 })
             {
                 Host.Program.Run("press Mouse0");

@@ -238,6 +238,17 @@ public partial class LocalRoomServer
             case 93:
                 PickItem(p, data);
                 return;
+            case 106:
+            {
+                LocalRoomServer.Room left = p.Room;
+                if (left == null) return;
+                FlushProgress(p);
+                p.Room = null;
+                p.Alive = false;
+                foreach (LocalRoomServer.Player o in Members(left)) Send(o, 106, new Hashtable(), p.Actor, DeliveryMethod.ReliableOrdered, 0);
+                Log("actor " + p.Actor + " left room " + left.Name);
+                return;
+            }
             case 156:
             {
                 object wanted = Val(data, 239);

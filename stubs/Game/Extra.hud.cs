@@ -30,6 +30,7 @@ public partial class NetworkManager
         kq row = p == null ? null : PlayerManager.GameScore[p.AuthID];
         if (code == 95 && row != null) row.IsDead = true;
         if (code == 66) CCNetcodeRuntime.TeamPick.SideTold(pm, actor);
+        if ((code == 84 || code == 91) && data.ContainsKey((byte)95)) pm.Round(data);   // the round's start
         if (p == null || p == pm.LocalPlayer) return;
         if (code == 99 && data.ContainsKey((byte)1)) p.GetComponent<NetworkTransformInterpolation>().Arrived(At(data), TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0);
         else if (code == 77 && p.PlayerRemote != null && (data.ContainsKey((byte)59) || data.ContainsKey((byte)1)))
@@ -47,6 +48,7 @@ public partial class NetworkManager
         else if (code == 100 && data[(byte)237] is Hashtable)
         {
             p.IsDead = false;
+            foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true)) r.enabled = true;   // his body shown
             p.Team = Convert.ToInt16(data[(byte)239] ?? p.Team);
             p.Health = Convert.ToInt32(data[(byte)100] ?? p.Health);
             p.transform.position = At((Hashtable)data[(byte)237]);
@@ -70,6 +72,7 @@ public partial class PlayerManager
     internal void Board(Hashtable payload)
     {
         CCNetcodeRuntime.Tab.OnScorePayload(payload);
+        TeamScores(payload);   // the teams' scores (87)
         Hashtable rows = payload[(byte)88] as Hashtable;
         if (rows == null) return;
         Dictionary<int, kq> old = new Dictionary<int, kq>(GameScore.Rows);
@@ -196,14 +199,16 @@ public partial class GameHUD
         if (eye != null && eye != pm.ActiveCamera) pm.CameraSwitch(eye);
     }
 
-    // The console; the team window (or 013's menu or board in its place), the menu or, while Tab is held, the board; the vote.
+    // The console; the team window (or 013's menu or board in its place), the menu or, while Tab is held (told to 013's chat,
+    // which holds it off while a line is written), the board; the vote.
     void OnGUI()
     {
         cy.ShowDebug(Event.current);
         if (PlayerManager.Instance == null || PlayerManager.Instance.LocalPlayer == null) return;
+        bool tab = CCNetcodeRuntime.Chat.TabHeld(Input.GetKey(ls.cxx));
         if (ShowSelectTeam) { if (!CCNetcodeRuntime.TeamPick.Draw(this)) TeamWindow(); }
         else if (IsShowMenu) { ShowCursor(); DrawMenu(); }
-        else if (Input.GetKey(ls.cxx)) DrawScore();
+        else if (tab) DrawScore();
         VoteWindow();
     }
 

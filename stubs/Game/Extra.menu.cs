@@ -59,13 +59,14 @@ public partial class la
     }
 }
 
-// The fight tab's new-room panel: a name, a map of the game's and a mode from two drop-downs, a size among the runtime's
-// size buttons (opening on the runtime's default) and a frag limit (flags in capture the flag; the runtime moves the
-// button when the mode changes into or out of it, or when the map changes the mode); Create sends the room and joins it.
+// The fight tab's new-room panel: a name, a password (a number; none while empty), a map of the game's and a mode from two
+// drop-downs, a size among the runtime's size buttons (opening on the runtime's default) and a frag limit (flags in capture
+// the flag; the runtime moves the button when the mode changes into or out of it, or when the map changes the mode); Create
+// sends the room and joins it.
 public static partial class GUICreateRoom
 {
     public static bool Show;
-    static string name = "", map = "Arena_3lvl";
+    static string name = "", pass = "", map = "Arena_3lvl";
     static ii.a mode = ii.a.DeathMatch;
     static int size = -1, frag = 1, opened = -1;
     static readonly string[] Kills = { "25", "50", "100" }, Flags = { "1", "3", "5" };
@@ -76,6 +77,10 @@ public static partial class GUICreateRoom
         string[] sizes = CCNetcodeRuntime.RoomRules.Slots();
         if (size < 0) size = CCNetcodeRuntime.RoomRules.DefaultSlot(null, 0);
         name = GUILayout.TextField(name);
+        GUILayout.BeginHorizontal();
+        GUILayout.Label(LanguageManager.GetText("Password"));
+        pass = GUILayout.TextField(pass, 9);
+        GUILayout.EndHorizontal();
         GUILayout.BeginHorizontal();
         string[] maps = new string[ih.Instance.Maps.Count];
         ih.Instance.Maps.Keys.CopyTo(maps, 0);
@@ -97,7 +102,9 @@ public static partial class GUICreateRoom
         GUILayout.Label(map + " " + mode + " " + sizes[size] + " " + frags[frag]);
         if (GUILayout.Button(LanguageManager.GetText("Create")) && js.Connection != null && js.Connection.Connected)
         {
-            @is room = new @is(name, ie.Level, 0) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]), FragLimit = int.Parse(frags[frag]) };
+            int password;
+            int.TryParse(pass, out password);
+            @is room = new @is(name, ie.Level, password) { Map = ih.Instance[map], GameMode = mode, MaxPlayers = int.Parse(sizes[size]), FragLimit = int.Parse(frags[frag]) };
             jb.ConnectingMap = room.Map;
             Show = false;
             MainNetworkController.Instance.CreateRoom(room);

@@ -142,10 +142,12 @@ public partial class PlayerManager
     // A flag event (89): the event (85) and the flag's table (84).
     public void UpdateFlag(Hashtable data) { Flag((Hashtable)data[(byte)84]); }
 
-    // A control point's table (index 61, state 59, progress 58, owner 60): its bar shows how far it is taken.
+    // A control point's table (index 61, state 59, progress 58, owner 60): its bar shows how far it is taken; it is kept for
+    // the HUD's point states.
     public void UpdatePoint(Hashtable p)
     {
         int index = Convert.ToInt32(p[(byte)61]);
+        PointStates[index] = p;
         if (index >= 1 && index <= byn.Length) byn[index - 1].GetComponentInChildren<ProgressBar>().SetValue(Convert.ToInt32(p[(byte)58]) / 100f);
     }
 
@@ -203,7 +205,8 @@ public partial class RocketTracer
     }
 
     // Three rockets a third of a turn apart on their spiral (013's TripleRocketTracer), each with its trail (its streak
-    // and its smoke, which stays when the tracer takes the streak away); the shooter's own blow where they land.
+    // and its smoke, which stays when the tracer takes the streak away); the shooter's own blow where they land, each one
+    // of his items in flight until then.
     static void Fly(lb rocket, CombatPlayer owner, bool local)
     {
         for (int i = 0; i < 3; i++)
@@ -214,7 +217,9 @@ public partial class RocketTracer
             trail.AddComponent<ParticleEmitter>();
             trail.AddComponent<ParticleRenderer>();
             trail.transform.SetParent(tracer.transform, false);
-            tracer.AddComponent<TripleRocketTracer>().Launch(rocket, owner, local, i);
+            TripleRocketTracer flight = tracer.AddComponent<TripleRocketTracer>();
+            flight.Launch(rocket, owner, local, i);
+            if (local && owner != null) owner.RegisterItem(flight.TimeStamp);
         }
     }
 

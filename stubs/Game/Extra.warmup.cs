@@ -1,13 +1,15 @@
 // Stands in for the game's weapon models and the art they load, as 013's warm-up reaches them: the fighter's hands hold
 // the weapon look (WeaponLook), one model for each weapon of his loadout (made as the loadout arrives, in
-// NetworkManager.InRoom, and held by the weapon) named by its system name, hidden until held; a model's texture loads at
-// run time (RuntimeTextureLoader: Textures/<Folder><textureID>), a blank placeholder; the katana's (type 2) switches its
-// texture.
+// NetworkManager.InRoom, and held by the weapon) named by its system name, hidden until held, with its reload clips (a
+// plain reload; start, a round, end and the "Reset" pose of a reload by rounds: blank placeholders) and its muzzle (the
+// Gadyuka's under the art's name); a model's texture loads at run time (RuntimeTextureLoader: Textures/<Folder><textureID>),
+// a blank placeholder; the katana's (type 2) switches its texture.
 using UnityEngine;
 
 public partial class WeaponLook : MonoBehaviour
 {
-    const string Folder = "Weapons/";
+    const string Folder = "Weapons/", Gadyuka = "GL_Milkor_A";
+    static readonly string[] ReloadClips = { "Reload", "ReloadStart", "ReloadAmmo", "ReloadEnd", "Reset" };
 
     internal static Transform Model(ShotController controller, string name, mm type)
     {
@@ -27,6 +29,9 @@ public partial class WeaponLook : MonoBehaviour
         model.transform.SetParent(look.transform, false);
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh { subMeshCount = 1, bounds = new Bounds(Vector3.zero, new Vector3(0.1f, 0.2f, 0.8f)) };
         model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Diffuse"));
+        Animation clips = model.AddComponent<Animation>();
+        foreach (string clip in ReloadClips) clips.AddClip(new AnimationClip { length = 0.5f }, clip);
+        new GameObject(name == Gadyuka ? "MilkorMuzzle" : "Muzzle").transform.SetParent(model.transform, false);
         RuntimeTextureLoader loader = model.AddComponent<RuntimeTextureLoader>();
         loader.Folder = Folder;
         loader.textureID = name;

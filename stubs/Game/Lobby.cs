@@ -337,6 +337,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
         data["time_limit"] = room.TimeLimit;
         data["frag_limit"] = room.FragLimit;
         data["max_users"] = room.MaxPlayers;
+        if (room.Password > 0) data["password"] = room.Password.ToString();
         State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
     }
@@ -362,8 +363,6 @@ public partial class MainNetworkController : MonoBehaviour, jl
                 if (!room.Value.IsPassword && room.Value.UserOnline < room.Value.UserMax) { JoinRoom(room.Key, "", false); break; }
         CCNetcodeRuntime.QuickBattle.AfterJoin();
     }
-
-    public void OnJoinRoom(object data) { }
 
     // Lobby answers the UDP peer hands on (each also to the runtime's event hook): 86 is the room list (in the runtime's
     // order), 82 a refusal.

@@ -319,6 +319,9 @@ public static partial class GUIRoomList
         if (GUILayout.Button(LanguageManager.GetText("CreateRoom"))) GUICreateRoom.Show = !GUICreateRoom.Show;
         if (GUICreateRoom.Show) { GUICreateRoom.OnGUI(); return; }
         foreach (KeyValuePair<string, jz> room in mn.RoomList)
+        {
             if (GUILayout.Button(room.Key + " " + room.Value.UserOnline + "/" + room.Value.MaxPlayers)) Join(mn, room.Key, room.Value);
+            if (room.Value.IsPassword) GUILayout.Label(LanguageManager.GetText("Password"));   // a locked room
+        }
     }
 }

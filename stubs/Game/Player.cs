@@ -24,7 +24,6 @@ public partial class RoomSettings
     public string get_Name() { return Name; }
     public ii.a get_GameMode() { return GameMode; }
     public bool get_FriendlyFire() { return FriendlyFire; }
-    public long get_StartTime() { return StartTime; }
     public int get_TimeLimit() { return TimeLimit; }
 }
 
@@ -119,6 +118,7 @@ public partial class PlayerManager : MonoBehaviour
                 p.playerID = id;
                 body.AddComponent<NetworkTransformInterpolation>().player = p;
                 Players[id] = p;
+                p.IsDead = true;   // no live body until his spawn (100)
                 CCNetcodeRuntime.WarmUp.OnBody(p);
                 Grab(body);
             }
@@ -303,15 +303,12 @@ public partial class CombatPlayer : MonoBehaviour
     public void set_IsDominator(bool value) { IsDominator = value; }
     public cn GetWeaponByType(mm type) { if (ShotController != null) foreach (cn w in ShotController.ei) if (w != null && w.Type == type) return w; return null; }
     public void Hide() { foreach (Renderer r in GetComponentsInChildren<Renderer>()) r.enabled = false; }
-    public void InitEnemyWeapon() { }
-    public void InitWear(bool local, bool force) { }
     public CharacterMotor get_CharacterMotor() { return CharacterMotor; }
     public SoldierController get_SoldierController() { return SoldierController; }
     public ShotController get_ShotController() { return ShotController; }
     public AudioSource get_Audio() { return Audio; }
 
     public int GetTauntID(int slot) { int id; return rn.TryGetValue(slot, out id) ? id : 0; }
-    public void UnregisterItem(long timeStamp) { }
 }
 
 public partial class FlagPoint : MonoBehaviour
@@ -358,9 +355,6 @@ public partial class GameHUD : MonoBehaviour
     public void ShowCursor() { Cursor.visible = true; }
     public void DrawMenu() { if (IsShowMenu && !KickMenu() && GUILayout.Button(LanguageManager.GetText("ExitToMenu"))) ExitToMenu(); }
     public void DrawScore() { DrawBoard(); }
-    public void DrawUpTimer() { }
-    public void DrawUpTeamScores() { }
-    public void DrawPointStates() { }
     public void Message(er message) { Debug.Log(CCNetcodeRuntime.HudText.Concat("hud message ", message)); }
     public static void HideCursor() { if (!CCTabAimRelease.ApplyCursor() && RecoveryBootstrap.CursorAllowed()) { Cursor.visible = false; Screen.lockCursor = true; } }
 }

@@ -181,7 +181,10 @@ namespace Host
                 case "mic":
                     byte[] raw = File.ReadAllBytes(rest); float[] pcm = new float[raw.Length / 4];
                     Buffer.BlockCopy(raw, 0, pcm, 0, pcm.Length * 4); StandIn.FeedMicrophone(pcm); Frame(); break;
-                case "battle": SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu"); Frame(); break;
+                case "battle":
+                    if (rest != "enter" && GameHUD.Instance != null) GameHUD.Instance.ExitToMenu();   // as the battle menu's ExitToMenu
+                    else SceneManager.LoadScene(rest == "enter" ? "Battle" : "MainMenu");
+                    Frame(); break;
                 case "event": Call("event", Event(rest)); Frame(); break;
                 case "focus": StandIn.Focus(rest != "off"); Frame(); break;
                 case "screen": case "": break;
