@@ -539,7 +539,7 @@ public partial class LocalRoomServer : MonoBehaviour, INetEventListener
             for (int i = 0; i < rooms.Count; i++)
             {
                 if (i > 0) j.Append(',');
-                j.Append("{\"name\":\"").Append(rooms[i].Name).Append("\",\"map\":\"").Append(rooms[i].Map)
+                j.Append("{\"name\":").Append(JsonStr(rooms[i].Name)).Append(",\"map\":\"").Append(rooms[i].Map)
                     .Append("\",\"mode\":").Append(rooms[i].Mode)
                     .Append(",\"online\":").Append(Online(rooms[i]))
                     .Append(",\"paused\":").Append(rooms[i].Paused ? "true" : "false").Append('}');
@@ -551,7 +551,7 @@ public partial class LocalRoomServer : MonoBehaviour, INetEventListener
                 if (!first) j.Append(',');
                 first = false;
                 j.Append("{\"actor\":").Append(p.Actor).Append(",\"user\":").Append(p.UserId)
-                    .Append(",\"room\":\"").Append(p.InRoom ? p.Room.Name : "").Append('"')
+                    .Append(",\"room\":").Append(JsonStr(p.InRoom ? p.Room.Name : ""))
                     .Append(",\"alive\":").Append(p.Alive ? "true" : "false")
                     .Append(",\"team\":").Append(p.Team).Append(",\"health\":").Append(p.Health)
                     .Append(",\"kills\":").Append(p.Kills).Append(",\"deaths\":").Append(p.Deaths)

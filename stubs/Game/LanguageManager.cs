@@ -5,7 +5,14 @@ using System.Collections;
 
 internal partial class LanguageManager
 {
-    public static Hashtable bod = new Hashtable();
+    public static Hashtable bod = Loaded(new Hashtable(), "default");
+
+    // Each table loaded (the Russian one, "default", at the start; a language's own at a change) takes the runtime's names.
+    static Hashtable Loaded(Hashtable table, string language)
+    {
+        CCNetcodeRuntime.Names.Add(table, language);
+        return table;
+    }
 
     public static string GetText(string key)
     {
@@ -22,5 +29,6 @@ internal partial class LanguageManager
     public static void ChangeLang(string lang, bool save)
     {
         SetLanguage(lang);
+        bod = Loaded(new Hashtable(), lang);
     }
 }

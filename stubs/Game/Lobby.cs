@@ -538,14 +538,21 @@ public partial class GameLogicServer
 {
     public string Host = "";
     public int[] Ports = new int[0];
-    public bool IsConnected;
+    public bool IsConnected { get { return fa.GameLogicServer == this && js.Connection != null && js.Connection.Connected; } }
 }
 
 public static partial class fa
 {
     public static GameLogicServer GameLogicServer;
     public static GameLogicServer get_GameLogicServer() { return GameLogicServer; }
-    public static void ManualReconnectGameLogicServer(int index) { }
+    // Row N of the server list becomes the game logic server, connected as QuickPlay connects.
+    public static void ManualReconnectGameLogicServer(int index)
+    {
+        if (index < 0 || index >= kt.ServerList.Count) return;
+        ku server = kt.ServerList[index];
+        GameLogicServer = new GameLogicServer { Host = server.Host, Ports = server.Ports };
+        kx.Connect(server);
+    }
     public static void SendChange(byte type, string request) { }
 }
 

@@ -86,6 +86,7 @@ public partial class ie
     public static bool NeedLiteRefresh = true;
     public static ml bzs = new ml();
     public static WearLoadout bzr = new WearLoadout();
+    public static jd Permission = new jd();
 
     public static string get_ccid() { return ccid; }
     public static string get_hwid() { return hwid; }
@@ -99,6 +100,7 @@ public partial class ie
     public static int get_Money() { return Money; }
     public static void set_Money(int value) { Money = value; }
     public static bw get_Clan() { return Clan; }
+    public static jd get_Permission() { return Permission; }
 
     public static void RefreshLite() { RefreshLite(true); }
 
@@ -118,6 +120,13 @@ public partial class ie
             if (n["money"] != null) Money = n["money"].AsInt;
         });
     }
+}
+
+// The account's staff rights: a moderator may kick (and pass a server's level range).
+public partial class jd
+{
+    public bool Kick;
+    public bool get_Kick() { return Kick; }
 }
 
 public partial class Account
@@ -231,7 +240,11 @@ public static partial class SetNamePopup
 
 public static partial class GameLogicNetworkEvent
 {
-    public static void ConnectToGameLogic(MainMenu menu) { }
+    // Unless a connection is open, the first server of the list, as QuickPlay connects; its room list comes on the connect.
+    public static void ConnectToGameLogic(MainMenu menu)
+    {
+        if (js.Connection == null || !js.Connection.Connected) fa.ManualReconnectGameLogicServer(0);
+    }
 }
 
 public partial class MasterServerMonitor
