@@ -51,7 +51,7 @@ namespace Tests
                 using (JsonDocument json = JsonDocument.Parse(Text(status)))
                     Assert.Contains(json.RootElement.GetProperty("rooms").EnumerateArray(), r => r.GetProperty("name").GetString().StartsWith("Q\"uote\\x"));
             }
-            finally { js.Connection = null; kx.crj = null; fa.GameLogicServer = null; ie.Permission.Kick = false; web.Stop(); }
+            finally { js.Connection = null; kx.crj = null; fa.GameLogicServer = null; ie.Permission.Kick = false; cy.IsShow = false; web.Stop(); }
         }
 
         [Fact] // a named player's menu connects to the first server as QuickPlay does, so the fight tab has the rooms; the
