@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CCRespawnLifecycleRuntime;
 using CCVoiceOptionsRuntime;
@@ -133,17 +134,18 @@ namespace Tests
             Assert.True(DeathFreeCamera.get_Instance().GetComponentInChildren<Camera>().enabled);
         }
 
-        [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109); the weapon of that slot and id takes it
+        [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109, int slots): the weapon of that slot and id
+        // takes it, and so does the loadout's stored block of that id
         public void SpawnGivesTheWeaponItsLiveBalance()
         {
             Host.Program.Open(Data);
             Host.Program.Run("battle enter");
-            cn rifle = new cn { WeaponID = 12, Index = 1, ShotTime = 100, ReloadTime = 2000, Distance = 100f };
-            PlayerManager.Instance.LocalPlayer.ShotController.ei[1] = rifle;
-            Hashtable balance = new Hashtable { { 1, new Hashtable { { (byte)80, 12 }, { (byte)94, 80 }, { (byte)93, 2500 }, { (byte)97, 300 } } } };
-            js.Receive(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)0 },
-                { (byte)100, 100 }, { (byte)109, balance } });
-            Assert.Equal(new object[] { 80, 2500, 300f, 100f }, new object[] { rifle.ShotTime, rifle.ReloadTime, rifle.Velocity, rifle.Distance });
+            Host.Program.Run("event 84 96={94={1={80=12 98=(byte)2 99=Rifle 92=30 91=90 94=100 93=2000}}}");
+            Host.Program.Run("event 100 237={1=0 2=0 3=0} 239=(short)0 100=100 109={(int)1={80=12 94=80 93=2500 97=300}}");
+            cn rifle = PlayerManager.Instance.LocalPlayer.ShotController.ei[1];
+            Assert.Equal(new object[] { 80, 2500, 300f }, new object[] { rifle.ShotTime, rifle.ReloadTime, rifle.Velocity });
+            object stored = typeof(CombatPlayer).GetField("rl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PlayerManager.Instance.LocalPlayer);
+            Assert.Equal(80, ((Dictionary<int, Hashtable>)stored)[1][(byte)94]);
         }
 
         [Fact] // 004: a lost spawn request is retried, and after three attempts the manual prompt reopens

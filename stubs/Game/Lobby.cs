@@ -506,6 +506,7 @@ public partial class NetworkManager
                 weapon.AmmoReserve = (int)CCNetcodeRuntime.LobbyAmmo.Total(weapon.WeaponID, Convert.ToUInt32(b[(byte)91]));
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
+                pm.LocalPlayer.rl[Convert.ToInt32(w.Key)] = b;
             }
         GameHUD.Instance.InRoom = true;
         pm.Objectives(data);

@@ -284,6 +284,7 @@ public partial class CombatPlayer : MonoBehaviour
     bool rg, sc;
     object sa;
     Dictionary<int, int> rn = new Dictionary<int, int>();
+    internal Dictionary<int, Hashtable> rl = new Dictionary<int, Hashtable>();   // the loadout's weapon blocks by slot, as the join gave them
     public Camera Camera;
     public CharacterMotor CharacterMotor;
     public SoldierController SoldierController;

@@ -212,7 +212,7 @@ namespace Host
             if (wait > 0) Thread.Sleep(wait);
         }
 
-        // "CODE key=value ...": byte keys (text keys as text), values as int, float, bool or text, or typed: (short)N, (byte)N,
+        // "CODE key=value ...": byte keys (typed (int)N keys as int, text keys as text), values as int, float, bool or text, or typed: (short)N, (byte)N,
         // (long)N, (double)X; [v,v,...] an array (of its items' one type, else object[]); {key=value ...} a nested table.
         static object[] Event(string text)
         {
@@ -227,13 +227,13 @@ namespace Host
             {
                 string[] kv = item.Split(new[] { '=' }, 2);
                 byte k;
-                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0]] = Value(kv.Length > 1 ? kv[1] : "");
+                data[byte.TryParse(kv[0], out k) ? (object)k : kv[0].StartsWith("(int)") ? Value(kv[0]) : kv[0]] = Value(kv.Length > 1 ? kv[1] : "");
             }
             return data;
         }
 
-        static readonly string[] Casts = { "(short)", "(byte)", "(long)", "(double)" };
-        static readonly Type[] CastTypes = { typeof(short), typeof(byte), typeof(long), typeof(double) };
+        static readonly string[] Casts = { "(short)", "(byte)", "(int)", "(long)", "(double)" };
+        static readonly Type[] CastTypes = { typeof(short), typeof(byte), typeof(int), typeof(long), typeof(double) };
 
         static object Value(string v)
         {
