@@ -181,6 +181,14 @@ namespace Tests
             return p;
         }
 
+        // A weapon model in sight: 015 sends no shot of a hidden one.
+        static Transform Drawn()
+        {
+            GameObject model = new GameObject("Model");
+            model.AddComponent<MeshRenderer>();
+            return model.transform;
+        }
+
         // The shots (97) the server has got, once the given count is in.
         static List<Hashtable> Shots(StableTests.RoomServer server, int count)
         {
@@ -229,6 +237,47 @@ namespace Tests
                 Server(84, new Hashtable { { (byte)99, new Hashtable { { 7, new Hashtable() } } } });
                 Server(97, launch, 7);   // as the room server hands it on
                 Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<TripleRocketTracer>().Count(t => t.launchingPlayer == PlayerManager.Instance.Players[7]));
+            }
+        }
+
+        [Fact] // launcher blast: the rocket landing by a live body goes out with him and the shooter, both within its ring
+        public void RocketBlastTakesThePlayersWithinItsRing()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                Target(5, 0f, 20f).IsDead = false;
+                me.ShotController.ei[5] = new cn { Index = 5, Type = mm.Rocket, Transform = Drawn() };
+                me.ShotController.SetWeapon(5);
+                Do("press Mouse0", "release Mouse0");
+                Hashtable blast = Shots(server, 3)[2];   // after the launch and the aimed shot
+                Assert.Equal(new[] { me.playerID, 5 }, ((IEnumerable)blast[(byte)86]).Cast<Hashtable>().Select(h => Convert.ToInt32(h[(byte)94])).OrderBy(id => id));
+            }
+        }
+
+        [Fact] // ammo ledger: the fire key's shots go out with their slot and serial, and a count covering only the first of
+        // them leaves the weapon its clip less the two shots still ahead; another player's relayed reload plays
+        public void ShotsFillTheLedgerAndACountReachesTheWeapon()
+        {
+            CombatPlayer me = Battle();
+            me.playerID = 7;
+            using (StableTests.RoomServer server = Connected())
+            {
+                cn rifle = me.ShotController.ei[2] = new cn { Index = 2, Type = (mm)4, WeaponID = 3, LoadedAmmo = 30, Transform = Drawn() };
+                me.ShotController.SetWeapon(2);
+                for (int i = 0; i < 3; i++) Do("press Mouse0", "release Mouse0", "frames 10");
+                Hashtable first = Shots(server, 3)[0];
+                Assert.Equal(3, first[(byte)78]);
+                Server(96, new Hashtable { { (byte)249, 1 }, { (byte)78, 2 }, { (byte)81, 30 }, { (byte)80, 90 }, { (byte)251, first[(byte)251] } }, 7);
+                Assert.Equal(28, rifle.LoadedAmmo);
+                CombatPlayer him = Target(9, 2f, 5f);   // another player's reload, relayed with its operation (252), plays on his body
+                him.IsDead = false;
+                GameObject model = new GameObject("RPG26");
+                model.transform.parent = him.transform;
+                model.AddComponent<Animation>().AddClip(new AnimationClip { length = 1.4f }, "Reload");
+                him.gameObject.AddComponent<WeaponController>().CurrentWeapon = new cn { SystemName = "RPG26", Transform = model.transform };
+                Server(96, new Hashtable { { (byte)89, (byte)8 }, { (byte)78, 6 }, { (byte)252, 5 } }, 9);
+                Assert.True(model.GetComponent<Animation>().IsPlaying("Reload"));
             }
         }
 

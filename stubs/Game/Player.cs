@@ -450,6 +450,10 @@ public partial class lb
         ctd = landing;
     }
 
+    // The shot as it goes out; one of the local fighter's weapons (the one in hand, else the first of its type) carries its
+    // slot (78, from 1) and a serial rising with each shot (251), as the room server's own shots do, for 013's ammo ledger.
+    static int serial;
+
     internal Hashtable ToTable()
     {
         Hashtable h = new Hashtable();
@@ -460,6 +464,9 @@ public partial class lb
         h[(byte)86] = hits;
         h[(byte)11] = NetworkManager.Place(ctb);
         h[(byte)12] = NetworkManager.Line(ctc);
+        CombatPlayer me = PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer;
+        cn weapon = me == null || me.ShotController == null ? null : me.ShotController.CurrentWeapon != null && me.ShotController.CurrentWeapon.Type == WeaponType ? me.ShotController.CurrentWeapon : me.GetWeaponByType(WeaponType);
+        if (weapon != null) { h[(byte)78] = weapon.GetIndex(); h[(byte)251] = ++serial; }
         return h;
     }
 }
@@ -509,7 +516,24 @@ public partial class lc
 
 public static partial class Shooter
 {
-    public static void RadialShot(CombatPlayer player, lb shot, bool local) { }
+    // A blast: every live player whose body (3.5 above his feet) lies within the blast ring (30) of where it lands, with no
+    // wall on the line to it, is a target: the shooter too, teammates only with friendly fire (as the room server's bots).
+    public static void RadialShot(CombatPlayer player, lb shot, bool local)
+    {
+        PlayerManager pm = PlayerManager.Instance;
+        if (pm == null) return;
+        List<CombatPlayer> all = new List<CombatPlayer>(pm.Players.Values);
+        if (pm.LocalPlayer != null && !all.Contains(pm.LocalPlayer)) all.Add(pm.LocalPlayer);
+        bool teams = pm.RoomSettings.GameMode >= ii.a.TeamDeathMatch && !pm.RoomSettings.FriendlyFire;
+        foreach (CombatPlayer p in all)
+        {
+            Vector3 body = p.transform.position + Vector3.up * 3.5f;
+            RaycastHit hit;
+            if (p.IsDead || (body - shot.Origin).sqrMagnitude > 900f || p != player && player != null && teams && p.Team == player.Team) continue;
+            if (p != player && Physics.Linecast(shot.Origin + Vector3.up * 0.5f, body, out hit) && hit.transform.GetComponentInParent<CombatPlayer>() == null) continue;
+            shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = p.transform });
+        }
+    }
 }
 
 public partial class RocketTracer : MonoBehaviour
