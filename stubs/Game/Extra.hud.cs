@@ -15,8 +15,8 @@ public partial class NetworkManager
     // After the game's own handling: the board (90, and 88 in the room's state 84), the kick vote (70), the local player's
     // killer and a dead player's row (95), a team told (66: 239); then another player's move (99: position 1-3), animation
     // key (77: 59, or 1 as the game sends it; 9 is a jump, in the air), weapon (98: slot 78 from 1), spawn (100: place 237,
-    // team 239, health 100; his pose and his body stand again) and death (95: victim 94; his body falls away from his
-    // killer, 013's scripted death).
+    // team 239, health 100; his spawn time; his pose and his body stand again) and death (95: victim 94; his body falls
+    // away from his killer, 013's scripted death).
     void Others(int code, int actor, Hashtable data)
     {
         PlayerManager pm = PlayerManager.Instance;
@@ -48,6 +48,7 @@ public partial class NetworkManager
         else if (code == 100 && data[(byte)237] is Hashtable)
         {
             p.IsDead = false;
+            p.SpawnTime = TimeManager.Instance != null ? TimeManager.Instance.NetworkTime : 0;
             foreach (Renderer r in p.GetComponentsInChildren<Renderer>(true)) r.enabled = true;   // his body shown
             p.Team = Convert.ToInt16(data[(byte)239] ?? p.Team);
             p.Health = Convert.ToInt32(data[(byte)100] ?? p.Health);

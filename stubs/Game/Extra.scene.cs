@@ -45,6 +45,7 @@ public static partial class GameScenes
                 fp.flagObject.SetActive(true);
                 BoxCollider area = stand.AddComponent<BoxCollider>();
                 area.isTrigger = true;
+                stand.layer = 2;   // its area out of the shots' way (Ignore Raycast)
                 area.size = new Vector3(16f, 8f, 16f);
                 stand.AddComponent<BaseEnterTrigger>().Team = team;
                 pm.bym = pm.bym.Concat(new[] { fp }).OrderBy(f => f.team).ToArray();

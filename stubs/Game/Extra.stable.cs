@@ -84,7 +84,7 @@ public partial class PlayerLocal
         sent = now;
         Vector3 p = transform.position;
         if (js.Connection != null && js.Connection.Connected)
-            js.Connection.Peer.Send(99, CCNetcodeRuntime.Pose.Stamp(new Hashtable { { 1, p.x }, { 2, p.y }, { 3, p.z }, { 7, transform.eulerAngles.y } }));
+            js.Connection.Peer.Send(99, CCNetcodeRuntime.Pose.Stamp(new Hashtable { { (byte)1, p.x }, { (byte)2, p.y }, { (byte)3, p.z }, { (byte)7, transform.eulerAngles.y } }));
     }
 }
 
