@@ -291,17 +291,37 @@ namespace Tests
             Assert.True(me.transform.position.x < -0.2f);
         }
 
-        [Fact] // melee: the knife's swing takes the body beside its line that 013's cone reaches
-        public void KnifeSwingTakesTheBodyItsConeReaches()
+        [Fact] // melee: the knife's swing takes the live body beside its line in front once, not the one behind, and the knife,
+        // which holds no rounds, stays in hand
+        public void KnifeSwingTakesTheBodyInFrontOnceAndStaysInHand()
         {
             CombatPlayer me = Battle();
             using (StableTests.RoomServer server = Connected())
             {
-                Target(5, 0.8f, 1.2f);
-                me.ShotController.ei[0] = new cn { Index = 0, Type = mm.Melee, WeaponID = 1, Distance = 2f };
+                Target(5, 0.8f, 1.2f).IsDead = false;
+                Target(6, 0f, -3f).IsDead = false;
+                cn knife = me.ShotController.ei[0] = new cn { Index = 0, Type = mm.Melee, WeaponID = 1, Distance = 6f, Angle = 60f, LoadedAmmo = 0, AmmoReserve = 0 };
+                me.ShotController.ei[1] = new cn { Index = 1, Type = (mm)3, WeaponID = 2 };
                 me.ShotController.SetWeapon(0);
                 Do("press Mouse0", "release Mouse0");
-                Assert.Equal(1, Convert.ToInt32(Shots(server, 1)[0][(byte)16]));
+                Assert.Equal(new[] { 5 }, ((IEnumerable)Shots(server, 1)[0][(byte)86]).Cast<Hashtable>().Select(h => Convert.ToInt32(h[(byte)94])));
+                Assert.Same(knife, me.ShotController.CurrentWeapon);
+            }
+        }
+
+        [Fact] // launcher blast on a wall: it bursts just short of the wall's face, on the side it came from
+        public void RocketOnAWallBurstsShortOfItsFace()
+        {
+            CombatPlayer me = Battle();
+            using (StableTests.RoomServer server = Connected())
+            {
+                GameObject wall = new GameObject("Wall");
+                wall.transform.position = new Vector3(0f, 0f, 21f);
+                wall.AddComponent<BoxCollider>().size = new Vector3(40f, 20f, 2f);
+                me.ShotController.ei[5] = new cn { Index = 5, Type = mm.Rocket, Transform = Drawn() };
+                me.ShotController.SetWeapon(5);
+                Do("press Mouse0", "release Mouse0");
+                Assert.InRange(Convert.ToSingle(((Hashtable)Shots(server, 3)[2][(byte)11])[(byte)3]), 19.8f, 19.99f);
             }
         }
     }

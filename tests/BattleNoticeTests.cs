@@ -69,16 +69,30 @@ namespace Tests
             Assert.True(GameHUD.Instance == null);
         }
 
-        [Fact] // 013 J21: the battle feed's domination marks the dominator's row and body for the one he dominates
+        [Fact] // 013 J21: the battle feed's domination marks the dominator's row (drawn on the board) and body for the one he dominates
         public void ADominationMarksTheDominatorsRowAndBody()
         {
             CombatPlayer me = Battle();
             CombatPlayer him = Other(2, 502, "Him");
-            PlayerManager.GameScore.Rows[502] = new kq { UserID = 502 };
+            Server(90, new Hashtable { { (byte)88, new Hashtable { { 2, new Hashtable() } } } });
             Server(156, new Hashtable { { 1, 2 }, { 2, 502 }, { 3, me.AuthID } });
             Assert.True(PlayerManager.GameScore[502].cov);
             Assert.True((bool)typeof(CombatPlayer).GetField("sc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(him));
             Assert.True(Chat("Him BattleFeed2 " + me.Name));
+            Host.Program.Run("press Tab");
+            Assert.True(Drawn("Nemesis"));
+        }
+
+        [Fact] // leaving (106): the player who left goes from the board, the room's players and the scene
+        public void APlayerWhoLeavesGoesFromTheBoardAndTheScene()
+        {
+            Battle();
+            CombatPlayer him = Other(2, 502, "Him");
+            Server(90, new Hashtable { { (byte)88, new Hashtable { { 2, new Hashtable() } } } });
+            Server(106, new Hashtable(), 2);
+            Assert.False(PlayerManager.GameScore.ContainsUser(502));
+            Assert.False(PlayerManager.Instance.Players.ContainsKey(2));
+            Assert.True(him == null);
         }
 
         [Fact] // 013 J39: a player's team is said once in the chat; the same team again is not

@@ -76,6 +76,22 @@ namespace Tests
             Assert.Contains("legacy ammo progress", Text(Path.Combine(Data, "cc_weapon_transport.log")));
         }
 
+        [Fact] // 005: an empty launcher of the room's clip (1) reloaded unattended, as 007's helper reloads it, takes its one round
+        // and 005 replays its reload
+        public void EmptyLauncherReloadsItsClipAndReplaysTheReload()
+        {
+            Battle();
+            Host.Program.Run("event 84 96={94={5={80=6 98=(byte)8 99=Rocket 92=1 91=6}}}");
+            ShotController shots = PlayerManager.Instance.LocalPlayer.ShotController;
+            cn rocket = shots.ei[5];
+            shots.SetWeapon(5);
+            rocket.LoadedAmmo = 0;
+            typeof(ShotController).GetMethod("Reload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(shots, new object[] { rocket });
+            Assert.Contains("visual replay scheduled reason=auto-launcher", Text(Path.Combine(Data, "cc_weapon_transport.log")));
+            Assert.True(Until(() => rocket.LoadedAmmo == 1));
+            Assert.Equal(5, rocket.AmmoReserve);
+        }
+
         [Fact] // 015: a dead player's shot is not sent, the guard says why, and the weapon state line tells the weapon in hand
         public void DeadPlayersShotIsBlocked()
         {

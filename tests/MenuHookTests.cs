@@ -92,7 +92,8 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-b1 22/23: the fight tab's new-room panel sends a room of the runtime's sizes, under a name the cleanup never leaves empty
+        [Fact] // 013-rt-b1 22/23: the fight tab's new-room panel sends a room of the runtime's sizes and the player's level, under a name the
+        // cleanup never leaves empty
         public void TheNewRoomPanelSendsTheRoomOfTheChosenSize()
         {
             InLobby(lobby =>
@@ -102,6 +103,7 @@ namespace Tests
                 Hashtable room = (Hashtable)lobby.Sent(124)[0][245];
                 Assert.Equal("Zombi", room["map"]);
                 Assert.Equal(10, Convert.ToInt32(room["max_users"]));
+                Assert.Equal(ie.Level, Convert.ToInt32(room["lvl_max"]));   // the room's level, so the room server keeps a newcomer's room his
                 Assert.NotEqual("", room["name"]);
             });
         }

@@ -417,6 +417,7 @@ namespace Tests
             Transform drum = Gadyuka(model, 0.02f);
             w.Transform = model.transform;
             w.ComplexReload = true;
+            w.LoadedAmmo = 1;   // two of its three rounds fired
             me.ShotController.SetWeapon(0);
             Do("frames 2", "press R");
             Assert.Equal(5100000, w.ReloadTime);   // 2 rounds: 500 ms and a tick's pad, in 100 ns ticks
@@ -424,7 +425,7 @@ namespace Tests
             Assert.NotNull(me.transform.Find("CCReloadSound.0"));
             Assert.Equal(1f, drum.localPosition.y);
             Do("frames 40");   // 0.67 s: the clip is filled and the drum closed on the schedule, not after the weapon's own 2 s
-            Assert.Equal(5, w.LoadedAmmo);
+            Assert.Equal(3, w.LoadedAmmo);
             Assert.Equal(0f, drum.localPosition.y);
         }
 

@@ -172,7 +172,8 @@ public partial class ShotController
 }
 
 // The weapons turned over: the wheel's steps (013 counts them in whole notches) take the next or the previous weapon of
-// the loadout; a shot that empties the weapon in hand (clip and reserve) has 013 take the next one while it is still held.
+// the loadout; a shot that empties the weapon in hand (clip and reserve; fists and a blade hold none) has 013 take the
+// next one while it is still held.
 public partial class ShotController
 {
     void WheelSwitch()
@@ -184,7 +185,7 @@ public partial class ShotController
 
     void Emptied()
     {
-        if (CurrentWeapon != null && CurrentWeapon.LoadedAmmo == 0 && CurrentWeapon.AmmoReserve == 0) CCNetcodeRuntime.AutoSwitch.Next(this, CurrentWeapon);
+        if (CurrentWeapon != null && CurrentWeapon.Type != mm.Кулаки && CurrentWeapon.Type != mm.Melee && CurrentWeapon.LoadedAmmo == 0 && CurrentWeapon.AmmoReserve == 0) CCNetcodeRuntime.AutoSwitch.Next(this, CurrentWeapon);
     }
 
     public void SetNextWeapon() { Turn(1); }
@@ -267,7 +268,8 @@ public partial class NetworkManager
     }
 }
 
-// The local shot where the eye looks: a melee weapon's swing (013's swing, then 013's cone over the bodies around it),
+// The local shot where the eye looks: a melee weapon's swing (013's swing, else one at the end of its reach; then 013's
+// cone over the bodies around it),
 // else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
 // for a shotgun (type 7), and which pushes a fallen body it meets (013's) and draws its tracers.
 public partial class ShotController
@@ -280,7 +282,7 @@ public partial class ShotController
         int type = (int)CurrentWeapon.Type, distance = (int)CurrentWeapon.Distance;
         if (CurrentWeapon.Type == mm.Melee)
         {
-            lb swing = CCNetcodeRuntime.Melee.Swing(ray, eye, type, distance, true) as lb ?? new lb(ray.origin, ray.direction, (byte)type);
+            lb swing = CCNetcodeRuntime.Melee.Swing(ray, eye, type, distance, true) as lb ?? new lb(ray.GetPoint(distance), -ray.direction, (byte)type);
             CCNetcodeRuntime.MeleeCone.Cone(me, swing);
             return swing;
         }

@@ -239,7 +239,8 @@ public partial class GameHUD
     }
 
     // The board: a list a team side by side (one in a mode without teams), its rows by 013's order, each with the clan
-    // emblem, the nick (013's label, its click opens the row menu), the voice controls, kills, deaths and score; under the
+    // emblem, the nick (013's label, its click opens the row menu) with the mark of a player who dominates the local one
+    // (nemesis) or whom he dominates (victim), as 013 flags the row, the voice controls, kills, deaths and score; under the
     // lists the mute-all button.
     void DrawBoard()
     {
@@ -261,8 +262,10 @@ public partial class GameHUD
                 bool dead = CCNetcodeRuntime.Score.IsDead(row, row.UserID);
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(row.Player.Arm > 0 ? CCNetcodeRuntime.Tab.Emblem(row.Player.Arm) : null, GUILayout.Width(20f));
-                CCNetcodeRuntime.Tab.NickLabel(row.Player.Name, GUI.skin.label, new[] { GUILayout.Width(226f) }, 226f, false, false, 0, row.UserID);
-                CCNetcodeRuntime.Tab.VoiceControls(row.UserID, row.Player.Name, GUILayoutUtility.GetLastRect());
+                CCNetcodeRuntime.Tab.NickLabel(row.Player.Name, GUI.skin.label, new[] { GUILayout.Width(226f) }, 226f, row.cou, row.cov, 0, row.UserID);
+                Rect nick = GUILayoutUtility.GetLastRect();
+                CCNetcodeRuntime.Tab.VoiceControls(row.UserID, row.Player.Name, nick);
+                if (row.cou || row.cov) GUI.Label(new Rect(nick.xMax - 25f, nick.y, 25f, nick.height), LanguageManager.GetText(row.cov ? "Nemesis" : "Victim"));
                 GUILayout.Label(CCNetcodeRuntime.Tab.Num(row.Kills), GUILayout.Width(60f));
                 GUILayout.Label(CCNetcodeRuntime.Tab.Num(row.Deaths), GUILayout.Width(60f));
                 GUILayout.Label(CCNetcodeRuntime.Tab.ScoreCell(row.Point, row.UserID));

@@ -26,7 +26,7 @@ public partial class NetworkManager
     // The battle's notices: 156 is the battle feed (1 a level, 2 a domination, 3 a revenge: data 2 over data 3), which 013
     // marks on the board and the bodies; 66 a player's team (239), 73 a zombie's state (239, 97 the infector), each a
     // "joined" line that 013 filters and rewrites (the local player turned zombie takes the zombie's hands); 106 a player
-    // gone, his row forgotten.
+    // gone: his row, his entry and his body go.
     void Notices(int code, int actor, Hashtable data)
     {
         CombatPlayer p = null;
@@ -38,7 +38,13 @@ public partial class NetworkManager
         }
         else if (code == 73 && data != null && data.ContainsKey((byte)239)) { CCNetcodeRuntime.TeamNotice.Infection(actor, data); Joined(p, Convert.ToInt16(data[(byte)239])); ShotController.Turned(actor, data); }
         else if (code == 66 && data != null && data.ContainsKey((byte)239)) Joined(p, Convert.ToInt16(data[(byte)239]));
-        else if (code == 106 && p != null) CCNetcodeRuntime.TeamNotice.Left(Row(p));
+        else if (code == 106 && p != null)
+        {
+            CCNetcodeRuntime.TeamNotice.Left(Row(p));
+            PlayerManager.GameScore.Rows.Remove(p.AuthID);
+            PlayerManager.Instance.Players.Remove(actor);
+            UnityEngine.Object.Destroy(p.gameObject);
+        }
     }
 
     // A player on a team: his row takes it, and the chat says so unless 013 drops the line.

@@ -190,13 +190,14 @@ public partial class NetworkManager
 public partial class RocketTracer
 {
     // The local player's launcher shot (the triple rocket): its rockets fly from his eye at 40 m/s to where the shot
-    // lands (what its line meets, else 100 m on; 013 cuts it at the launcher's range), and the others are told of them.
+    // lands (just short of what its line meets, else 100 m on; 013 cuts it at the launcher's range), and the others are told
+    // of them.
     public static lb Triple(lb shot, CombatPlayer owner)
     {
         if (shot.WeaponType != mm.Rocket || owner == null || TimeManager.Instance == null) return shot;
         Vector3 from = owner.transform.position + Vector3.up * 1.6f, to = from + shot.Direction.normalized * 100f;
         foreach (RaycastHit h in Physics.RaycastAll(new Ray(from, shot.Direction), 100f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-            if (!h.transform.IsChildOf(owner.transform)) { to = h.point; break; }
+            if (!h.transform.IsChildOf(owner.transform)) { to = h.point - shot.Direction.normalized * 0.1f; break; }
         long now = TimeManager.Instance.NetworkTime;
         lb rocket = new lb(to, shot.Direction, (byte)shot.WeaponType) { StartOrigin = from, TimeStamp = now, LandingTimeStamp = now + (long)((to - from).magnitude * 25f) };
         rocket = CCNetcodeRuntime.Blast.RocketRange(rocket, new Ray(from, shot.Direction), owner.transform, owner.GetWeaponByType(mm.Rocket)) as lb ?? rocket;

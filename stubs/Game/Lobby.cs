@@ -337,6 +337,7 @@ public partial class MainNetworkController : MonoBehaviour, jl
         data["time_limit"] = room.TimeLimit;
         data["frag_limit"] = room.FragLimit;
         data["max_users"] = room.MaxPlayers;
+        data["lvl_max"] = room.Level;
         if (room.Password > 0) data["password"] = room.Password.ToString();
         State = NetworkState.Connection;
         js.Connection.JoinRoom(data, null);
@@ -501,8 +502,9 @@ public partial class NetworkManager
                 cn weapon = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
                     (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98])) };
-                // Its clip and total: the battle's numbers for the weapon (the lobby's key 26) where it sent them, else the block's.
-                weapon.LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(weapon.WeaponID, Convert.ToUInt32(b[(byte)92]));
+                // Its clip (full, and what a reload fills) and total: the battle's numbers for the weapon (the lobby's key 26)
+                // where it sent them, else the block's.
+                weapon.MaxLoadedAmmo = weapon.LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(weapon.WeaponID, Convert.ToUInt32(b[(byte)92]));
                 weapon.AmmoReserve = (int)CCNetcodeRuntime.LobbyAmmo.Total(weapon.WeaponID, Convert.ToUInt32(b[(byte)91]));
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;

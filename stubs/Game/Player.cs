@@ -474,9 +474,13 @@ public partial class lb
 
 public partial class lc
 {
+    // The shot along the eye's line, with what it meets. A blade's swing that meets nothing within its reach is none (013
+    // then tries the end of the reach); one that meets stands, as 013's does, at the end of its reach facing back, where
+    // 013's cone aims.
     public static lb StraightShot(Ray ray, Transform shooter, int weaponType, int distance, bool local)
     {
-        lb shot = new lb(ray.origin, ray.direction, (byte)weaponType);
+        bool swing = weaponType == (int)mm.Melee;
+        lb shot = swing ? new lb(ray.GetPoint(distance), -ray.direction, (byte)weaponType) : new lb(ray.origin, ray.direction, (byte)weaponType);
         RaycastHit hit;
         if (Cast(ray, out hit, distance, weaponType))
         {
@@ -484,6 +488,7 @@ public partial class lc
             CombatPlayer p = hit.transform.GetComponentInParent<CombatPlayer>();
             if (p != null) shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = hit.transform });
         }
+        else if (swing) return null;
         Stable.Call("CCStableWitness.Sidecar", "CaptureQuery", shot, ray, hit, !local);
         return shot;
     }
@@ -494,13 +499,16 @@ public partial class lc
         return Physics.Raycast(ray, out hit, distance);
     }
 
-    // A melee swing: every player within reach in front of the swinger is a target.
+    // A melee swing: every player within reach in front of the swinger is a target, once.
     public static void SegmentShot(CombatPlayer player, lb shot)
     {
         if (player == null || PlayerManager.Instance == null) return;
         foreach (CombatPlayer p in PlayerManager.Instance.Players.Values)
-            if (p != player && (p.transform.position - player.transform.position).magnitude < 2.5f)
+        {
+            Vector3 to = p.transform.position - player.transform.position;
+            if (p != player && to.magnitude < 2.5f && Vector3.Dot(to, player.transform.forward) > 0f && !shot.Targets.Exists(t => t.cus == p.playerID))
                 shot.Targets.Add(new lf { cus = p.playerID, cux = lg.pzk, cuw = p.transform });
+        }
         Stable.Call("CCStableWitness.Sidecar", "CaptureCone", player, shot);
     }
 
