@@ -269,9 +269,9 @@ public partial class NetworkManager
 }
 
 // The local shot where the eye looks: a melee weapon's swing (013's swing, else one at the end of its reach; then 013's
-// cone over the bodies around it),
-// else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's to find), whose pellets 013 adds
-// for a shotgun (type 7), and which pushes a fallen body it meets (013's) and draws its tracers.
+// cone over the bodies around it), else the straight shot (013 recovers a rifle shot it misses; a rocket's point is 013's
+// to find), whose pellets 013 adds for a shotgun (type 7), and which pushes a fallen body it meets (013's) and draws its
+// tracers.
 public partial class ShotController
 {
     lb Aimed()
