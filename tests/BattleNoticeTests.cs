@@ -83,6 +83,18 @@ namespace Tests
             Assert.True(Drawn("Nemesis"));
         }
 
+        [Fact] // the local player's own board row reads dead at his death (95) and no longer after his spawn (100)
+        public void TheOwnBoardRowIsAliveAgainAfterTheSpawn()
+        {
+            CombatPlayer me = Battle();
+            Server(90, new Hashtable { { (byte)88, new Hashtable { { me.playerID, new Hashtable() } } } });
+            Server(95, new Hashtable { { (byte)94, me.playerID } }, 2);
+            Assert.True(PlayerManager.GameScore[me.AuthID].IsDead);
+            Server(100, new Hashtable { { (byte)237, new Hashtable { { (byte)1, 0f }, { (byte)2, 0f }, { (byte)3, 0f } } }, { (byte)239, (short)1 }, { (byte)100, 100 } }, me.playerID);
+            Host.Program.Run("press Tab");
+            Assert.False(Drawn("Dead"));
+        }
+
         [Fact] // leaving (106): the player who left goes from the board, the room's players and the scene
         public void APlayerWhoLeavesGoesFromTheBoardAndTheScene()
         {

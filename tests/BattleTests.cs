@@ -90,10 +90,19 @@ namespace Tests
         }
 
         [Fact] // the rival's head shots hurt the fighter (the HUD's health) and kill him: he is dead and the HUD shows it; 004's
-        // respawn flow makes him ready again, his spawn request brings him back on the server with his health
+        // respawn flow makes him ready again, his spawn request brings him back on the server with his health, and his rifle
+        // full again: its clip, and the rest of its total in reserve, as the room server counts it
         public void KilledFighterIsShownDeadAndRespawnsThrough004()
         {
             Fight();
+            Host.Program.Run("press Alpha3");
+            cn rifle = Me.ShotController.CurrentWeapon;
+            Hashtable block = (Hashtable)Me.WeaponInfo[rifle.Index];
+            int clip = Convert.ToInt32(block[(byte)92]), reserve = Convert.ToInt32(block[(byte)91]) - clip;
+            Assert.Equal(reserve, rifle.AmmoReserve);
+            Host.Program.Run("press Mouse0");
+            Host.Program.Run("press R");
+            Assert.True(Until(() => rifle.AmmoReserve < reserve));
             Hashtable head = new Hashtable { { (byte)91, (byte)4 }, { (byte)16, 1 }, { (byte)86, new[] { new Hashtable { { (byte)94, Me.playerID }, { (byte)68, (byte)33 } } } } };
             Assert.True(Until(() => { Rival(97, head); return Me.Health < 105; }));
             Assert.Contains("HP " + Me.Health, Host.Program.Run("frames 1"));
@@ -105,6 +114,7 @@ namespace Tests
             Assert.Contains("repair DeadReady generation=1", flow);
             Assert.Contains("spawn acknowledged generation=1", flow);
             Assert.Equal(2, ServerLog.Split("spawn actor " + Me.playerID).Length - 1);
+            Assert.Equal(new[] { clip, reserve }, new[] { rifle.LoadedAmmo, rifle.AmmoReserve });
         }
     }
 }

@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact] // 005: an empty launcher of the room's clip (1) reloaded unattended, as 007's helper reloads it, takes its one round
-        // and 005 replays its reload
+        // from the reserve beside it (its total less the clip) and 005 replays its reload
         public void EmptyLauncherReloadsItsClipAndReplaysTheReload()
         {
             Battle();
@@ -89,7 +89,7 @@ namespace Tests
             typeof(ShotController).GetMethod("Reload", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(shots, new object[] { rocket });
             Assert.Contains("visual replay scheduled reason=auto-launcher", Text(Path.Combine(Data, "cc_weapon_transport.log")));
             Assert.True(Until(() => rocket.LoadedAmmo == 1));
-            Assert.Equal(5, rocket.AmmoReserve);
+            Assert.Equal(4, rocket.AmmoReserve);
         }
 
         [Fact] // 015: a dead player's shot is not sent, the guard says why, and the weapon state line tells the weapon in hand

@@ -35,7 +35,8 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-a 35: a weapon of the loadout starts with the battle's clip and total (key 26) where the battle sent them
+        [Fact] // 013-rt-a 35: a weapon of the loadout starts with the battle's clip and total (key 26) where the battle sent them,
+        // the total less the clip in reserve
         public void TheLoadoutTakesTheBattlesWeaponNumbers()
         {
             typeof(CCNetcodeRuntime.Bootstrap).GetField("_started", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
@@ -46,7 +47,7 @@ namespace Tests
                 Host.Program.Run("event 197 26=4242\u001F6\u001F40");
                 Host.Program.Run("event 84 96={94={0={80=4242 98=(byte)2 99=AK47 92=30 91=90} 1={80=4243 98=(byte)2 99=AK47 92=30 91=90}}}");
                 cn[] arms = PlayerManager.Instance.LocalPlayer.ShotController.ei;
-                Assert.Equal(new[] { 6, 40, 30, 90 }, new[] { arms[0].LoadedAmmo, arms[0].AmmoReserve, arms[1].LoadedAmmo, arms[1].AmmoReserve });
+                Assert.Equal(new[] { 6, 34, 30, 60 }, new[] { arms[0].LoadedAmmo, arms[0].AmmoReserve, arms[1].LoadedAmmo, arms[1].AmmoReserve });
             }
             finally { Host.Program.Run("event 197 1=false"); }
         }

@@ -408,7 +408,7 @@ namespace Tests
         {
             CombatPlayer me = Battle();
             Reload.Reset();
-            Hashtable block = new Hashtable { { (byte)80, 12 }, { (byte)98, (byte)9 }, { (byte)99, "GL_Milkor_A" }, { (byte)92, 3 }, { (byte)91, 2 },
+            Hashtable block = new Hashtable { { (byte)80, 12 }, { (byte)98, (byte)9 }, { (byte)99, "GL_Milkor_A" }, { (byte)92, 3 }, { (byte)91, 5 },
                 { (byte)100, 300 }, { (byte)101, 200 } };
             Server(84, new Hashtable { { (byte)96, new Hashtable { { (byte)94, new Hashtable { { 0, block } } } } } }, 7);
             Server(96, new Hashtable { { (byte)78, 1 }, { (byte)81, 3 }, { (byte)80, 2 }, { (byte)252, 1 }, { (byte)253, 3 } }, 7);   // an earlier reload's end

@@ -1,8 +1,9 @@
 // Stands in for the game's battle pieces of the local fighter: the weapon keys (Weapon1..Weapon7 of the key bindings pick
 // a slot of the loadout, whose model shows in his hands and which the others are told of), the weapon a spawn puts in
-// his hands, his health from the server (85) and his death (95).
+// his hands and the ammunition it fills, his health from the server (85) and his death (95).
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class ShotController
@@ -21,11 +22,23 @@ public partial class ShotController
         if (weapon != null && weapon.Transform != null) weapon.Transform.gameObject.SetActive(on);
     }
 
-    // A fighter spawns with the weapon he held, or else with the first of his loadout.
-    internal void Arm()
+    // A fighter spawns with the weapon he held, or else with the first of his loadout, each weapon filled again from its block.
+    internal void Arm(Dictionary<int, Hashtable> blocks)
     {
+        foreach (cn w in ei) if (w != null && blocks.ContainsKey(w.Index)) w.Fill(blocks[w.Index]);
         int slot = Array.FindIndex(ei, w => w != null);
         if (CurrentWeapon == null && slot >= 0) SetWeapon(slot);
+    }
+}
+
+public partial class cn
+{
+    // A full clip (what a reload fills) and the rest of its total in reserve, as the room server fills a weapon at each spawn:
+    // the battle's numbers for the weapon (the lobby's key 26) where it sent them, else the block's (clip 92, total 91).
+    internal void Fill(Hashtable block)
+    {
+        MaxLoadedAmmo = LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(WeaponID, Convert.ToUInt32(block[(byte)92]));
+        AmmoReserve = Math.Max(0, (int)CCNetcodeRuntime.LobbyAmmo.Total(WeaponID, Convert.ToUInt32(block[(byte)91])) - MaxLoadedAmmo);
     }
 }
 

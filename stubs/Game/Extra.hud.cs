@@ -29,6 +29,7 @@ public partial class NetworkManager
         CombatPlayer p = pm.Actor(actor);
         kq row = p == null ? null : PlayerManager.GameScore[p.AuthID];
         if (code == 95 && row != null) row.IsDead = true;
+        if (code == 100 && row != null && p == pm.LocalPlayer) row.IsDead = false;   // 013 clears the others' rows, not his own
         if (code == 66) CCNetcodeRuntime.TeamPick.SideTold(pm, actor);
         if ((code == 84 || code == 91) && data.ContainsKey((byte)95)) pm.Round(data);   // the round's start
         if (p == null || p == pm.LocalPlayer) return;
@@ -69,7 +70,7 @@ public partial class PlayerManager
     internal int Killer = -1;
 
     // The board (88: by actor, team 239, kills 69, deaths 68, points 67; 013 reads the damage, 247): one score row a player,
-    // by his account id; a row keeps its dead mark until 013 sees him alive.
+    // by his account id; a row keeps its dead mark until 013 sees him alive (the local player's, until his spawn).
     internal void Board(Hashtable payload)
     {
         CCNetcodeRuntime.Tab.OnScorePayload(payload);

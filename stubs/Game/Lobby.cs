@@ -489,7 +489,7 @@ public partial class NetworkManager
         if (room != null) { pm.RoomSettings.Name = (string)room["name"]; pm.RoomSettings.GameMode = (ii.a)Convert.ToByte(room["game_mode"]); }
         pm.LocalPlayer.playerID = actor;
         pm.InitEnemysServer(data);
-        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, reserve 91, a reload
+        // Its own state (96) holds its loadout (94): slot -> the weapon's block (type 98, name 99, clip 92, total 91, a reload
         // by rounds 101), which 013 reads too (its zoom, spin and reload schedule); each block is kept (WeaponInfo) and the
         // weapon holds its model.
         pm.LocalPlayer.Slots((data[(byte)96] as Hashtable)?[(byte)106] as IDictionary);
@@ -502,10 +502,7 @@ public partial class NetworkManager
                 cn weapon = new cn(Convert.ToInt32(w.Key), b) { Type = (mm)Convert.ToByte(b[(byte)98]),
                     SystemName = (string)b[(byte)99], ComplexReload = b.ContainsKey((byte)101), Transform = WeaponLook.Model(pm.LocalPlayer.ShotController,
                     (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98])) };
-                // Its clip (full, and what a reload fills) and total: the battle's numbers for the weapon (the lobby's key 26)
-                // where it sent them, else the block's.
-                weapon.MaxLoadedAmmo = weapon.LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(weapon.WeaponID, Convert.ToUInt32(b[(byte)92]));
-                weapon.AmmoReserve = (int)CCNetcodeRuntime.LobbyAmmo.Total(weapon.WeaponID, Convert.ToUInt32(b[(byte)91]));
+                weapon.Fill(b);
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
                 pm.LocalPlayer.WeaponInfo[w.Key] = b;
                 pm.LocalPlayer.rl[Convert.ToInt32(w.Key)] = b;
@@ -526,7 +523,7 @@ public partial class NetworkManager
         me.Team = Convert.ToInt16(data[(byte)239]);
         me.Health = Convert.ToInt32(data[(byte)100]);
         me.IsDead = false;
-        me.ShotController.Arm();
+        me.ShotController.Arm(me.rl);
         GameHUD.Instance.PlayerState = GameHUD.a.Spawn;
     }
 
