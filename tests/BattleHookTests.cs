@@ -240,7 +240,8 @@ namespace Tests
             }
         }
 
-        [Fact] // launcher blast: the rocket landing by a live body goes out with him and the shooter, both within its ring
+        [Fact] // launcher blast: the rocket landing by a live body goes out with him and the shooter, both within its ring,
+        // once for the round's three rockets
         public void RocketBlastTakesThePlayersWithinItsRing()
         {
             CombatPlayer me = Battle();
@@ -252,6 +253,8 @@ namespace Tests
                 Do("press Mouse0", "release Mouse0");
                 Hashtable blast = Shots(server, 3)[2];   // after the launch and the aimed shot
                 Assert.Equal(new[] { me.playerID, 5 }, ((IEnumerable)blast[(byte)86]).Cast<Hashtable>().Select(h => Convert.ToInt32(h[(byte)94])).OrderBy(id => id));
+                Assert.True(server.Pump(() => UnityEngine.Object.FindObjectsOfType<TripleRocketTracer>().Length == 0));
+                Assert.Equal(3, server.Sent(97).Count);
             }
         }
 

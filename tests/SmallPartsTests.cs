@@ -135,15 +135,16 @@ namespace Tests
         }
 
         [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109, int slots): the weapon of that slot and id
-        // takes it, and so does the loadout's stored block of that id
+        // takes it, and so does the loadout's stored block of that id; the spawn fills it from that block, the clip it leaves
+        // out from the join's
         public void SpawnGivesTheWeaponItsLiveBalance()
         {
             Host.Program.Open(Data);
             Host.Program.Run("battle enter");
             Host.Program.Run("event 84 96={94={1={80=12 98=(byte)2 99=Rifle 92=30 91=90 94=100 93=2000}}}");
-            Host.Program.Run("event 100 237={1=0 2=0 3=0} 239=(short)0 100=100 109={(int)1={80=12 94=80 93=2500 97=300}}");
+            Host.Program.Run("event 100 237={1=0 2=0 3=0} 239=(short)0 100=100 109={(int)1={80=12 94=80 93=2500 97=300 91=50}}");
             cn rifle = PlayerManager.Instance.LocalPlayer.ShotController.ei[1];
-            Assert.Equal(new object[] { 80, 2500, 300f }, new object[] { rifle.ShotTime, rifle.ReloadTime, rifle.Velocity });
+            Assert.Equal(new object[] { 80, 2500, 300f, 30, 20 }, new object[] { rifle.ShotTime, rifle.ReloadTime, rifle.Velocity, rifle.LoadedAmmo, rifle.AmmoReserve });
             object stored = typeof(CombatPlayer).GetField("rl", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PlayerManager.Instance.LocalPlayer);
             Assert.Equal(80, ((Dictionary<int, Hashtable>)stored)[1][(byte)94]);
         }

@@ -22,10 +22,11 @@ public partial class ShotController
         if (weapon != null && weapon.Transform != null) weapon.Transform.gameObject.SetActive(on);
     }
 
-    // A fighter spawns with the weapon he held, or else with the first of his loadout, each weapon filled again from its block.
-    internal void Arm(Dictionary<int, Hashtable> blocks)
+    // A fighter spawns with the weapon he held, or else with the first of his loadout, each weapon filled again from its block
+    // (a clip or total the block leaves out, as a live balance's does, from the join's block of its slot).
+    internal void Arm(Dictionary<int, Hashtable> blocks, IDictionary joined)
     {
-        foreach (cn w in ei) if (w != null && blocks.ContainsKey(w.Index)) w.Fill(blocks[w.Index]);
+        foreach (cn w in ei) if (w != null && blocks.ContainsKey(w.Index)) w.Fill(blocks[w.Index], joined[w.Index] as Hashtable);
         int slot = Array.FindIndex(ei, w => w != null);
         if (CurrentWeapon == null && slot >= 0) SetWeapon(slot);
     }
@@ -35,11 +36,13 @@ public partial class cn
 {
     // A full clip (what a reload fills) and the rest of its total in reserve, as the room server fills a weapon at each spawn:
     // the battle's numbers for the weapon (the lobby's key 26) where it sent them, else the block's (clip 92, total 91).
-    internal void Fill(Hashtable block)
+    internal void Fill(Hashtable block, Hashtable joined = null)
     {
-        MaxLoadedAmmo = LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(WeaponID, Convert.ToUInt32(block[(byte)92]));
-        AmmoReserve = Math.Max(0, (int)CCNetcodeRuntime.LobbyAmmo.Total(WeaponID, Convert.ToUInt32(block[(byte)91])) - MaxLoadedAmmo);
+        MaxLoadedAmmo = LoadedAmmo = (int)CCNetcodeRuntime.LobbyAmmo.Clip(WeaponID, Convert.ToUInt32(Of(block, 92, joined)));
+        AmmoReserve = Math.Max(0, (int)CCNetcodeRuntime.LobbyAmmo.Total(WeaponID, Convert.ToUInt32(Of(block, 91, joined))) - MaxLoadedAmmo);
     }
+
+    static object Of(Hashtable block, byte key, Hashtable joined) { return block.ContainsKey(key) || joined == null ? block[key] : joined[key]; }
 }
 
 public partial class NetworkManager

@@ -207,8 +207,8 @@ public partial class RocketTracer
     }
 
     // Three rockets a third of a turn apart on their spiral (013's TripleRocketTracer), each with its trail (its streak
-    // and its smoke, which stays when the tracer takes the streak away); the shooter's own blow where they land, each one
-    // of his items in flight until then.
+    // and its smoke, which stays when the tracer takes the streak away); the first is the shooter's own, its blow the round's
+    // one blast where they land and his item in flight until then, the other two fly for sight.
     static void Fly(lb rocket, CombatPlayer owner, bool local)
     {
         for (int i = 0; i < 3; i++)
@@ -220,8 +220,8 @@ public partial class RocketTracer
             trail.AddComponent<ParticleRenderer>();
             trail.transform.SetParent(tracer.transform, false);
             TripleRocketTracer flight = tracer.AddComponent<TripleRocketTracer>();
-            flight.Launch(rocket, owner, local, i);
-            if (local && owner != null) owner.RegisterItem(flight.TimeStamp);
+            flight.Launch(rocket, owner, local && i == 0, i);
+            if (local && i == 0 && owner != null) owner.RegisterItem(flight.TimeStamp);
         }
     }
 

@@ -504,7 +504,7 @@ public partial class NetworkManager
                     (string)b[(byte)99], (mm)Convert.ToByte(b[(byte)98])) };
                 weapon.Fill(b);
                 pm.LocalPlayer.ShotController.ei[Convert.ToInt32(w.Key)] = weapon;
-                pm.LocalPlayer.WeaponInfo[w.Key] = b;
+                pm.LocalPlayer.WeaponInfo[Convert.ToInt32(w.Key)] = b;
                 pm.LocalPlayer.rl[Convert.ToInt32(w.Key)] = b;
             }
         GameHUD.Instance.InRoom = true;
@@ -523,7 +523,7 @@ public partial class NetworkManager
         me.Team = Convert.ToInt16(data[(byte)239]);
         me.Health = Convert.ToInt32(data[(byte)100]);
         me.IsDead = false;
-        me.ShotController.Arm(me.rl);
+        me.ShotController.Arm(me.rl, me.WeaponInfo);
         GameHUD.Instance.PlayerState = GameHUD.a.Spawn;
     }
 
