@@ -39,7 +39,7 @@ namespace SolviRa
                         t.filterMode = FilterMode.Bilinear;
                     }
                 }
-                catch (Exception) { t = null; }
+                catch (Exception) { if (t != null) UnityEngine.Object.Destroy(t); t = null; }
                 if (t == null)
                     Debug.LogWarning("[DailyQuests] Clan shop: the picture " + name + " did not load, it is left out.");
             }

@@ -39,6 +39,7 @@ namespace SolviRa
                 }
                 catch (Exception)
                 {
+                    if (tex != null) UnityEngine.Object.Destroy(tex);
                     tex = null;
                 }
             }

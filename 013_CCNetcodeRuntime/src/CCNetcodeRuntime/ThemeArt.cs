@@ -29,6 +29,7 @@ namespace CCNetcodeRuntime {
                         hit.filterMode = UnityEngine.FilterMode.Bilinear;
                     }
                 } catch (System.Exception) {
+                    if (hit != null) UnityEngine.Object.Destroy(hit);
                     hit = null;
                 }
                 if (hit == null) {
