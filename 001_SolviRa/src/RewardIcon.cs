@@ -65,6 +65,7 @@ namespace SolviRa
         {
             if (type < 1 || type > 3) return null;
             if (!bound) Bind();
+            if (shop == null || inventory == null) return null;
             return Find(shop, type, id) ?? Find(inventory, type, id);
         }
 
