@@ -1944,9 +1944,13 @@ namespace CCWeaponTransportRuntime
                     File.Delete(backup);
                 }
                 if (File.Exists(logPath) &&
-                    new FileInfo(logPath).Length > MaxLogBytes)
+                    new FileInfo(logPath).Length > MaxLogBytes / 2)
                 {
-                    File.Delete(logPath);
+                    if (File.Exists(backup))
+                    {
+                        File.Delete(backup);
+                    }
+                    File.Move(logPath, backup);
                 }
             }
             catch
