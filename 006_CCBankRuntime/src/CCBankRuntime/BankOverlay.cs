@@ -838,6 +838,12 @@ namespace CCBankRuntime
             {
                 string json = response == null ? "" : response.ToString();
                 PublishAuthoritativePaymentBalance(json);
+                if (!JsonBool(json, "result") ||
+                    json.IndexOf("\"pending_order_ids\"", StringComparison.Ordinal) < 0)
+                {
+                    PaymentLog("payment orders sync response ignored: pending order list unavailable");
+                    return;
+                }
                 List<string> serverOrders = JsonPaymentOrderIds(json, "pending_order_ids");
                 for (int i = overlay._paymentOrderIds.Count - 1; i >= 0; i--)
                 {
