@@ -192,7 +192,7 @@ public class LoadWatch : MonoBehaviour
             }
 
             // finished reports are dropped
-            reports.RemoveAll(delegate(WWW w) { return w.isDone; });
+            reports.RemoveAll(delegate(WWW w) { if (!w.isDone) return false; w.Dispose(); return true; });
             // a report the tunnel left pending goes out here, on the thread that
             // owns the Unity calls
             if (Tunnel.PendingReport != null) { reports.Add(new WWW(Tunnel.PendingReport)); Tunnel.PendingReport = null; }
