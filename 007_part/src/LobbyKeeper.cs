@@ -54,9 +54,12 @@ public static class LobbyKeeper {
             try { n = mnc.RoomList.Count; } catch { }
             if (n == 0) {
                 // logged on, but no battles listed
-                if (lostAt >= 0 && now - lostAt > 30f && tries >= 3) {
-                    Debug.Log("[lobby] connected but no battle list, giving up");
-                    seenUp = false; lostAt = -1f; tries = 0;
+                if (lostAt >= 0 && now - lostAt > 30f) {
+                    if (tries >= 3) {
+                        Debug.Log("[lobby] connected but no battle list, giving up");
+                        seenUp = false;
+                    }
+                    lostAt = -1f; tries = 0;
                 }
                 return;
             }
