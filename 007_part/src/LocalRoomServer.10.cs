@@ -260,6 +260,7 @@ public partial class LocalRoomServer : MonoBehaviour {
                     SetGoal(b, s.X, s.Y, s.Z, 1);
                     if (b.HasGoal) return;
                 }
+                if (nav.Nodes.Count == 0) return;
                 int cur = nav.NodeAt(p.X, p.Z, FeetY(b), 4f);
                 int pick = nav.Nodes[rng.Next(nav.Nodes.Count)];
                 int tries;
