@@ -539,8 +539,9 @@ public class LocalMasterServer : INetEventListener
             Hashtable data = o[(byte)245] as Hashtable ?? new Hashtable();
             int me;
             users.TryGetValue(peer, out me);
-            if (me <= 0 && c >= 216 && c <= 226 && !probes.Contains(peer))
+            if (me <= 0 && c >= 216 && c <= 226)
             {
+                if (probes.Contains(peer)) return;
                 log("master <- unknown peer code " + c + ": disconnected to make the game reconnect with its session");
                 try { peer.Disconnect(); } catch { }
                 return;
