@@ -71,7 +71,7 @@ namespace Tests
             finally { js.Connection = null; kx.crj = null; web.Stop(); }
         }
 
-        [Fact] // a room made with a password is listed as locked; joining it asks the password, a wrong one is refused, the right
+        [Fact] // a room made with a password is listed as locked; joining it asks the password, a wrong one is refused with a word, the right
         // one lets in; `battle leave` takes the player out of the room on the server
         public void PasswordRoomAsksItsPasswordAndLeavingTakesThePlayerOut()
         {
@@ -89,6 +89,7 @@ namespace Tests
                 Assert.True(Drawn("Password: Locked"));
                 Do(Click(At("TextField")), "type 1111", "click Join");
                 Assert.True(Until(() => Text(log).Contains("wrong password for Locked")));
+                Assert.True(Until(() => { StandIn.Frame(); return Drawn("Неверный пароль для этой битвы."); }));
                 Assert.Null(PlayerManager.Instance);
                 Do("click Locked 1/16", "frames 1");
                 Do(Click(At("TextField")), "type 4321", "click Join");

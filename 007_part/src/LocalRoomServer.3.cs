@@ -382,6 +382,10 @@ public partial class LocalRoomServer
         }
         if (room.Password != "" && (data["password"] == null || data["password"].ToString() != room.Password))
         {
+            Hashtable t = new Hashtable();
+            t[(byte)1] = (short)-21;
+            t[(byte)2] = "Неверный пароль для этой битвы.";
+            Send(p, 82, t, -1, DeliveryMethod.ReliableOrdered, 0);
             Log("wrong password for " + room.Name);
             return;
         }
