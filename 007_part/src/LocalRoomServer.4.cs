@@ -301,7 +301,7 @@ public partial class LocalRoomServer
             }
             if (foes.Count > 0 && list.Count > 1 && RecoveryBootstrap.Argument("-local-spawn-group", "") == "")
             {
-                list.Sort((SpawnPoint a, SpawnPoint b) => NearestFoe(a, foes).CompareTo(NearestFoe(b, foes)));
+                list.Sort((SpawnPoint a, SpawnPoint b) => NearestFoe(b, foes).CompareTo(NearestFoe(a, foes)));
                 list = list.GetRange(0, Math.Max(1, list.Count / 3));
             }
             SpawnPoint spawnPoint = list[rng.Next(list.Count)];
