@@ -196,6 +196,7 @@ public partial class LocalRoomServer : MonoBehaviour
         // the sweep is long: it runs on a pool thread so the bot loop is not held up
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
+            var oldPriority = Thread.CurrentThread.Priority;
             Thread.CurrentThread.Priority = System.Threading.ThreadPriority.BelowNormal;
             try
             {
@@ -205,6 +206,7 @@ public partial class LocalRoomServer : MonoBehaviour
                 n.SaveBody(bf, stamp, key);
             }
             catch (Exception e) { Log("body " + map + " failed: " + e.Message); }
+            finally { Thread.CurrentThread.Priority = oldPriority; }
         });
     }
 
