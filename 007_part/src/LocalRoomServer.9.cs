@@ -205,11 +205,13 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener
             zmFirst = -1;
         }
         float[] spot = zmSpots[zmIdx];
+        bool jump = p.X != spot[0] || p.Y != spot[1] || p.Z != spot[2];
+        if (jump) b.SentX = float.NaN;          // a teleport: the sent-position jerk check must not count it
         p.X = spot[0]; p.Y = spot[1]; p.Z = spot[2];
         p.Health = 100000;
         b.HasGoal = false; b.Path.Clear(); b.InAir = false; b.VX = b.VZ = 0;
         b.Target = null;
-        SendMove(b, now, false);
+        SendMove(b, now, jump);
     }
 
     // bot-guard test: drop a bot 5 units every N s (on the ground, not mid-air);
