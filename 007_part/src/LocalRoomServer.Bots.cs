@@ -476,7 +476,7 @@ public partial class LocalRoomServer
                     float arm = feet + cy;
                     if (b.Nav.G.Free(b.P.X, arm, b.P.Z, b.P.X + ux * tol, arm, b.P.Z + uz * tol,
                                      false) < tol - 0.01f)
-                    { St(b.P.Room).Walls++; return false; }
+                    { return false; }
                 }
             }
             // Never end up inside a box.
