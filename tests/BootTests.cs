@@ -102,6 +102,27 @@ namespace Tests
             Menu();
         }
 
+        [Fact] // job 4: a server fault on the saved session's check keeps the session and offers to try again
+        public void AServerFaultKeepsTheSavedSession()
+        {
+            string session = Path.Combine(Dir, "session.dat");
+            File.WriteAllText(session, "7".PadLeft(32, '0'));
+            int port;
+            using (TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0)) { free.Start(); port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port; }
+            using (System.Net.HttpListener api = new System.Net.HttpListener())
+            {
+                api.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                api.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (System.Net.HttpListenerContext c; (c = api.GetContext()) != null; c.Response.Close()) c.Response.StatusCode = 503;
+                });
+                Start("-local-login", "-local-session", session, "-local-api", "http://127.0.0.1:" + port);
+                Assert.True(Until(() => Drawn("Сервер не отвечает")));
+            }
+            Assert.True(File.Exists(session));
+        }
+
         [Fact] // job 5: an API that gives a whole bank catalog (the stand-in's is too short for the size check) refreshes the installed one
         public void AWholeBankCatalogReplacesTheInstalledOne()
         {

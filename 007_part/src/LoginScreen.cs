@@ -340,7 +340,7 @@ public class LoginScreen : MonoBehaviour {
       Finish(token);
       yield break;
     }
-    if (s == 0) { state = S.Offline; yield break; }
+    if (s == 0 || s == 429 || s >= 500) { state = S.Offline; yield break; }
     error = s == 403 ? Message(w, "Аккаунт заблокирован.") : (s == 401 ? "Сессия закончилась — войдите снова." : "");
     try { File.Delete(sessionFile); } catch {}
     state = S.Choose;
