@@ -204,9 +204,9 @@ public class RecoveryProbe : MonoBehaviour
         // Returns without consuming an id while the shop list is still missing or empty, so no id
         // is skipped before the shop has loaded.
         if (la.Instance == null || la.Instance.Weapons == null || la.Instance.Weapons.Count == 0) return;
-        // The id is parsed before buyIndex advances, so a token that is not a number throws on
-        // every call and never advances.
-        int id = int.Parse(ids[buyIndex].Trim(), CultureInfo.InvariantCulture);
+        // A token that is not a number is skipped, and buyIndex moves past it.
+        int id;
+        if (!int.TryParse(ids[buyIndex].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out id)) { buyIndex++; return; }
         buyIndex++;
         buyAt = Time.realtimeSinceStartup + 2f;
         mj found = null;
@@ -580,11 +580,11 @@ public class RecoveryProbe : MonoBehaviour
                         @is room = new @is("QA " + create[0], ie.Level, 0);
                         room.Map = cm;
                         jb.ConnectingMap = cm;
-                        room.Name = "QA " + create[0] + " " + create[1];
-                        room.GameMode = (ii.a)byte.Parse(create[1], CultureInfo.InvariantCulture);
+                        room.Name = "QA " + create[0] + (create.Length > 1 ? " " + create[1] : "");
+                        if (create.Length > 1) room.GameMode = (ii.a)byte.Parse(create[1], CultureInfo.InvariantCulture);
                         room.TimeLimit = 10;
                         room.MaxPlayers = 8;
-                        Debug.Log("[ContraRecovery] auto: CreateRoom map " + create[0] + " mode " + create[1]);
+                        Debug.Log("[ContraRecovery] auto: CreateRoom map " + create[0] + " mode " + (create.Length > 1 ? create[1] : room.GameMode.ToString()));
                         MainNetworkController.Instance.CreateRoom(room);
                     }
                 }
