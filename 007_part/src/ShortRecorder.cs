@@ -28,7 +28,7 @@ public class ShortRecorder : MonoBehaviour
         UnityEngine.Object.DontDestroyOnLoad(go);
         ShortRecorder r = go.AddComponent<ShortRecorder>();
         r.dir = dir;
-        AudioTap.Mute = true;
+        AudioTap.Mute = mute;
         r.fps = Mathf.Clamp(float.Parse(RecoveryBootstrap.Argument("-local-record-fps", "25"), CultureInfo.InvariantCulture), 5f, 60f);
         r.sec = Mathf.Clamp(float.Parse(RecoveryBootstrap.Argument("-local-record-sec", "75"), CultureInfo.InvariantCulture), 5f, 600f);
         Debug.Log("[ContraRecovery] record: " + (record ? dir + " " + r.fps + " fps " + r.sec + " s" : "mute only"));
