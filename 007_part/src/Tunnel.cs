@@ -52,6 +52,7 @@ public static class Tunnel
     // retransmit.
     const int Links = 3, QMax = 24;
     static readonly IntPtr[] hL = new IntPtr[Links];
+    static readonly IntPtr[] hC = new IntPtr[Links];
     static readonly object[] lockL = new[] { new object(), new object(), new object() };
     // Connection attempts go one at a time: a websocket handshake is a WinHTTP
     // request sitting on that link's lock for a few seconds, and a second attempt
@@ -301,7 +302,7 @@ public static class Tunnel
             int werr = Marshal.GetLastWin32Error();
             WinHttpCloseHandle(req);
             if (ws == IntPtr.Zero) { Fail("websocket refused (" + werr + ")"); WinHttpCloseHandle(conn); return false; }
-            lock (lockL[link]) { hL[link] = ws; }
+            lock (lockL[link]) { hL[link] = ws; if (hC[link] != IntPtr.Zero) WinHttpCloseHandle(hC[link]); hC[link] = conn; }
             LastError = "";
             Log("websocket open " + u.Host + " (proxy mode " + Access[am] + (link > 0 ? ", link " + link : "") + ")");
             return true;
@@ -331,7 +332,7 @@ public static class Tunnel
             if (hL[l] == IntPtr.Zero) continue;
             var q = sendQ[l]; lock (q) {
                 int cap = 24;
-                if (q.Count >= cap) { q.Dequeue(); dropUp++; }   // latest beats queued: stale coords
+                if (q.Count >= cap) { q.Dequeue(); Interlocked.Increment(ref dropUp); }   // latest beats queued: stale coords
                 q.Enqueue(f); Monitor.Pulse(q);
             }
         }
@@ -368,7 +369,7 @@ public static class Tunnel
                 int n = local[ch].ReceiveFrom(b, 1, 2048, SocketFlags.None, ref from);
                 gameEp[ch] = from;
                 b[0] = (byte)((ch + 3 * (slotsOk ? SlotOf(ch, from) : 0)));
-                Send(b, n + 1); upP++;
+                Send(b, n + 1); Interlocked.Increment(ref upP);
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { return; }
@@ -396,7 +397,7 @@ public static class Tunnel
             if (err != 0 || type == 4)
             {
                 Log("websocket closed (" + err + ")" + (link > 0 ? " link " + link : "") + ", reconnecting");
-                lock (lockL[link]) { WinHttpCloseHandle(h); hL[link] = IntPtr.Zero; }
+                lock (lockL[link]) { if (hL[link] == h) { WinHttpCloseHandle(h); hL[link] = IntPtr.Zero; } }
                 db = 0;
                 lock (sendQ[link]) sendQ[link].Clear();
                 continue;
@@ -424,7 +425,7 @@ public static class Tunnel
             if (!slotsOk) to = gameEp[kind];
             else lock (slotEp) to = slotEp[kind % 3, kind / 3];
             if (to == null) continue;
-            try { local[kind % 3].SendTo(b, off, n - off, SocketFlags.None, to); downP++; }
+            try { local[kind % 3].SendTo(b, off, n - off, SocketFlags.None, to); Interlocked.Increment(ref downP); }
             catch { }
         }
         pin.Free();
@@ -459,8 +460,9 @@ public static class Tunnel
         On = false;
         Close();
         for (int l = 0; l < Links; l++) {
-            IntPtr w; lock (lockL[l]) { w = hL[l]; hL[l] = IntPtr.Zero; }
+            IntPtr w, c; lock (lockL[l]) { w = hL[l]; hL[l] = IntPtr.Zero; c = hC[l]; hC[l] = IntPtr.Zero; }
             if (w != IntPtr.Zero) { try { WinHttpCloseHandle(w); } catch { } }
+            if (c != IntPtr.Zero) { try { WinHttpCloseHandle(c); } catch { } }
         }
         if (hSession != IntPtr.Zero) { try { WinHttpCloseHandle(hSession); hSession = IntPtr.Zero; } catch { } }
     }
