@@ -43,15 +43,15 @@ public class AudioSourceVC : MonoBehaviour {
     }
 
     void LateUpdate() {
-        if (Static.SoundIsMute || Static.SoundVolumeEffect <= 0f) {
+        if (Static.SoundIsMute || (this.SoundType == SoundList.SoundTypeMusic ? Static.SoundVolumeMusic : Static.SoundVolumeEffect) <= 0f) {
             audioSource.volume = 0;
-            if (!isPaused) {
+            if (!isPaused && audioSource.isPlaying) {
                 audioSource.Pause();
                 isPaused = true;
             }
         } else {
             if (isPaused) {
-                audioSource.Play();
+                audioSource.UnPause();
                 isPaused = false;
             }
             switch (this.SoundType) {

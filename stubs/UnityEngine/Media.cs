@@ -610,6 +610,7 @@ namespace UnityEngine
         public void Play(ulong delay) { Play(); }
         public void Stop() { playing = false; }
         public void Pause() { playing = false; }
+        public void UnPause() { playing = true; }
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
         Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
