@@ -27,7 +27,7 @@ namespace CCNetcodeRuntime
 
         public static Animation Body(Component owner)
         {
-            if (owner == null) return owner.GetComponent<Animation>();
+            if (owner == null) return null;
             int id = owner.GetInstanceID();
             Animation cached;
             if (Bodies.TryGetValue(id, out cached) && cached != null) return cached;
@@ -44,7 +44,7 @@ namespace CCNetcodeRuntime
 
         public static AnimationState State(Animation anim, string name)
         {
-            if (anim == null || name == null) return anim[name];
+            if (anim == null || name == null) return anim == null ? null : anim[name];
             int id = anim.GetInstanceID();
             Dictionary<string, AnimationState> states;
             if (!States.TryGetValue(id, out states))
