@@ -767,7 +767,7 @@ namespace CCNetcodeRuntime
                     var at = before + (point - before) * factor;
                     var points = new ArrayList(trajectory.GetRange(0, i));
                     points.Add(at);
-                    return Ended(shot, points, at, point - before, (i + factor) / speed);
+                    return Ended(shot, points, at, point - before, (i - 1 + factor) / speed);
                 }
                 return Faster(shot, speed);
             }
