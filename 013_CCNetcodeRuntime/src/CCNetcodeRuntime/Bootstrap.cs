@@ -112,6 +112,7 @@ namespace CCNetcodeRuntime
             catch (Exception ex)
             {
                 Debug.LogError("[CCNetcode] init failed: " + ex.Message);
+                _started = false;
             }
         }
     }
