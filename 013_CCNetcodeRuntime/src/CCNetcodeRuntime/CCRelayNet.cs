@@ -129,7 +129,11 @@ namespace CCNetcodeRuntime
         public bool Running { get { return _thread != null && !_stop; } }
         public int LocalPort
         {
-            get { return _socket == null ? 0 : ((IPEndPoint)_socket.LocalEndPoint).Port; }
+            get
+            {
+                try { return _socket == null ? 0 : ((IPEndPoint)_socket.LocalEndPoint).Port; }
+                catch (ObjectDisposedException) { return 0; }
+            }
         }
 
         // ---- lifecycle -----------------------------------------------------
