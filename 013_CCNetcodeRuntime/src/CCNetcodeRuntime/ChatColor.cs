@@ -273,6 +273,9 @@ namespace CCNetcodeRuntime
 
         private static readonly Dictionary<string, string> RimText = new Dictionary<string, string>(StringComparer.Ordinal);
 
+        // The bold setting the remembered rims were built under.
+        private static bool _rimBold;
+
         private static void Rimmed(string text, GUIStyle style, GUILayoutOption[] options)
         {
             string source = _rimPlain ?? text;
@@ -284,6 +287,11 @@ namespace CCNetcodeRuntime
             try
             {
                 string rimmed;
+                if (_rimBold != Config.ChatBold)
+                {
+                    _rimBold = Config.ChatBold;
+                    RimText.Clear();
+                }
                 if (!RimText.TryGetValue(source, out rimmed))
                 {
                     if (RimText.Count >= RimCap) RimText.Clear();
