@@ -162,7 +162,7 @@ namespace CCNetcodeRuntime
                         DrawFlat(camera, Boxes, savedMatrix,
                             (mode == 1
                                 ? new Color(0.45f, 0.7f, 1.0f, 0.95f)
-                                : new Color(0.45f, Life, 1.0f, 0.50f)));
+                                : new Color(0.45f, 0.7f, 1.0f, 0.50f)));
                 }
             }
             catch (Exception) { }
