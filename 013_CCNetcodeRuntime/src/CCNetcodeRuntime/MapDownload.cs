@@ -69,11 +69,12 @@ namespace CCNetcodeRuntime
                 }
                 long need = Math.Max(Received + (long) dataLength,
                     _data == null ? 1048576 : _data.Length * 2L);
-                if (need > _cap)
+                if (Received + (long) dataLength > _cap)
                 {
                     Overflow = true;
                     return false;
                 }
+                need = Math.Min(need, (long) _cap);
                 var next = new byte[need];
                 if (_data != null)
                     System.Buffer.BlockCopy(_data, 0, next, 0, Received);
