@@ -72,7 +72,20 @@ namespace CCNetcodeRuntime
                 Debug.LogWarning("[CCNetcode] master dns: " + deferred);
             if (lookup == null)
                 return;
-            var spare = new Thread(lookup);
+            var spare = new Thread(() =>
+            {
+                try
+                {
+                    lookup();
+                }
+                catch (Exception e)
+                {
+                    lock (Gate)
+                    {
+                        _failure = "a lookup threw " + e.GetType().Name + ": " + e.Message;
+                    }
+                }
+            });
             spare.IsBackground = true;
             spare.Start();
             Interlocked.Increment(ref _spare);
