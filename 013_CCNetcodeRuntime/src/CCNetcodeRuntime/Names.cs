@@ -54,9 +54,8 @@ namespace CCNetcodeRuntime
             catch (Exception ex)
             {
                 // Only the first failure logs; the shop step below still runs.
-                if (_failed) return;
+                if (!_failed) Debug.LogWarning("[CCNetcode] weapon 111 names not added to the language table (" + ex.GetType().Name + ": " + ex.Message + ")");
                 _failed = true;
-                Debug.LogWarning("[CCNetcode] weapon 111 names not added to the language table (" + ex.GetType().Name + ": " + ex.Message + ")");
             }
             // A reloaded Russian table gets the shop names captured so far and
             // the kill-achievement lines rebuilt from them.
