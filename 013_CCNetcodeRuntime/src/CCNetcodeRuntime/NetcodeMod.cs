@@ -469,6 +469,7 @@ namespace CCNetcodeRuntime
         private volatile bool _ready;
         private volatile bool _on;
         private volatile bool _stopped;
+        private volatile bool _resetLimit;
         private volatile float _seedLevel;
         private volatile float _seedFloor;
         private volatile int _calls;
@@ -558,6 +559,11 @@ namespace CCNetcodeRuntime
                 _stopped = false;
                 _agc.Pause();
             }
+            if (_resetLimit)
+            {
+                _resetLimit = false;
+                _agc.LimitLow = 1f;
+            }
             _agc.Process(data, channels, _user, _rate);
         }
 
@@ -569,6 +575,7 @@ namespace CCNetcodeRuntime
             float gain = _agc.Gain;
             float limit = _agc.LimitLow;
             _agc.LimitLow = 1f;
+            _resetLimit = true;
             return "auth " + _auth
                 + (_source != null && _source.isPlaying ? " playing" : "")
                 + " mic " + (level > 0f ? Db(level, true) : "?")
