@@ -62,7 +62,7 @@ namespace CCNetcodeRuntime
                 else return null;
                 i++;
             }
-            return p[0] >= 1 && p[0] <= short.MaxValue && p[3] > 0 ? p : null;
+            return p[0] >= 1 && p[0] <= short.MaxValue ? p : null;
         }
 
         private static void Apply(int[] progress)
