@@ -739,8 +739,8 @@ namespace CCNetcodeRuntime
                 _roomList = mncType.GetField("RoomList", InstanceFlags);
                 _joinRoom = mncType.GetMethod("JoinRoom", InstanceFlags, null,
                     new[] { typeof(string), typeof(string), typeof(bool) }, null);
-                _joinPrivate = mncType.GetMethod("OnJoinRoom", InstanceFlags, null,
-                    new[] { typeof(object) }, null);
+                _joinPrivate = roomType == null ? null : mncType.GetMethod("OnJoinRoom", InstanceFlags, null,
+                    new[] { roomType }, null);
             }
             if (roomType != null)
             {
