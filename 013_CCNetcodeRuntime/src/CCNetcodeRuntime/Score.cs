@@ -21,9 +21,10 @@ namespace CCNetcodeRuntime
         {
             Tab.RowStart(authId);
             Bind(row);
+            bool dead = false;
             try
             {
-                bool dead = _rowDeadOf(row);
+                dead = _rowDeadOf(row);
                 if (!dead || !Config.TabDeadCheck || _players == null) return dead;
                 object player = Player(authId);
                 if (player == null) return dead;
@@ -33,7 +34,7 @@ namespace CCNetcodeRuntime
             }
             catch (Exception)
             {
-                return true;
+                return dead;
             }
         }
 
