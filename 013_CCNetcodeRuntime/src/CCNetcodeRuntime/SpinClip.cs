@@ -186,7 +186,9 @@ namespace CCNetcodeRuntime
         {
             string key = path + "|" + rest.x.ToString("F4") + "|" + rest.y.ToString("F4") + "|" + rest.z.ToString("F4") + "|" + belt.Count;
             for (int i = 0; i < belt.Count; i++)
-                key += "|" + belt[i].Path;
+                key += "|" + belt[i].Path
+                       + "|" + belt[i].Position.x.ToString("F4") + "|" + belt[i].Position.y.ToString("F4") + "|" + belt[i].Position.z.ToString("F4")
+                       + "|" + belt[i].Rotation.x.ToString("F4") + "|" + belt[i].Rotation.y.ToString("F4") + "|" + belt[i].Rotation.z.ToString("F4") + "|" + belt[i].Rotation.w.ToString("F4");
             AnimationClip clip;
             if (Clips.TryGetValue(key, out clip) && clip != null)
                 return clip;
