@@ -244,10 +244,11 @@ namespace CCNetcodeRuntime
       {
          Bind();
          if (Problem != null || StandbyProblem != null) return "bind: " + (Problem != null ? Problem : StandbyProblem);
+         object a = null, b = null;
          try
          {
-            object a = _gxNew.Invoke(new object[] { _ggNew.Invoke(null), null });
-            object b = _gxNew.Invoke(new object[] { _ggNew.Invoke(null), null });
+            a = _gxNew.Invoke(new object[] { _ggNew.Invoke(null), null });
+            b = _gxNew.Invoke(new object[] { _ggNew.Invoke(null), null });
             if (!(bool)_start.Invoke(a, null) || !(bool)_start.Invoke(b, null)) return "a manager did not start";
             object replacement = _ggNew.Invoke(null);
             _brh.SetValue(b, replacement);
@@ -255,13 +256,20 @@ namespace CCNetcodeRuntime
             _poll.Invoke(a, null);
             _poll.Invoke(b, null);
             _stop.Invoke(a, new object[] { false });
+            a = null;
             _stop.Invoke(b, new object[] { false });
+            b = null;
             return "ok";
          }
          catch (Exception e)
          {
             Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
             return inner.GetType().Name + ": " + inner.Message;
+         }
+         finally
+         {
+            Discard(a);
+            Discard(b);
          }
       }
    }
