@@ -18,6 +18,11 @@ public static class CCPlayerMute
         if (playerId <= 0)
             return false;
 
+        if (muted.Contains(playerId))
+        {
+            muted.Remove(playerId);
+            return false;
+        }
         muted.Add(playerId);
         return true;
     }
