@@ -310,9 +310,9 @@ internal partial class LanguageManager
         }
 
         // 遍历语言列表
-        for (char i = 'A'; i < 'Z'; i++)
+        for (char i = 'A'; i <= 'Z'; i++)
         {
-            for (char j = 'A'; j < 'Z'; j++)
+            for (char j = 'A'; j <= 'Z'; j++)
             {
                 var ss = i.ToString() + j.ToString();
                 if (Resources.Load(扸.哽 + ss) != null)
@@ -433,7 +433,7 @@ internal partial class LanguageManager
             if (!string.IsNullOrEmpty(lang))
             {
                 //指定语言 so加载指定语言
-                asset = Resources.Load(_path + 扸.唊 + lang + extend);
+                asset = Resources.Load(_path + 扸.唊 + lang + extend, systemTypeInstance);
                 if (asset != null)
                 {
                     return asset;
@@ -444,7 +444,7 @@ internal partial class LanguageManager
                 {
                     //获得主语言 es-415--》es es-ES--》es
                     string mainlang = lang.Split('-')[0].Trim();
-                    asset = Resources.Load(_path + 扸.唊 + mainlang + extend);
+                    asset = Resources.Load(_path + 扸.唊 + mainlang + extend, systemTypeInstance);
                     if (asset != null)
                     {
                         return asset;
@@ -454,7 +454,7 @@ internal partial class LanguageManager
             else
             {
                 //无指定语言 加载当前系统语言
-                asset = Resources.Load(_path + 扸.唊 + GetSystemLanguageCode() + extend);
+                asset = Resources.Load(_path + 扸.唊 + GetSystemLanguageCode() + extend, systemTypeInstance);
                 if (asset != null)
                 {
                     return asset;
@@ -695,7 +695,7 @@ internal partial class LanguageManager
     }
 
     /// <summary>
-    /// 按target查找已存的回调
+    /// 查找已存的相同回调
     /// </summary>
     /// <param name="_action"></param>
     /// <returns></returns>
@@ -704,7 +704,7 @@ internal partial class LanguageManager
         for (int i = updatedCallbacks.Count - 1; i >= 0; --i)
         {
             var ac = updatedCallbacks[i];
-            if (ac.Target == _action.Target)
+            if (ac == _action)
             {
                 return ac;
             }
