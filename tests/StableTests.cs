@@ -62,13 +62,13 @@ namespace Tests
             public void Dispose() { Manager.Stop(); }
         }
 
-        // The game's lobby connects to the server (kx.Connect, as the server list does).
+        // The game's lobby connects to the server (kx.Connect, as the server list does) and greets it (280) once connected.
         static RoomServer Connect()
         {
             MainNetworkController.Instance = new GameObject("MainNetworkController").AddComponent<MainNetworkController>();
             RoomServer server = new RoomServer();
             kx.Connect(new ku { Host = "127.0.0.1", Ports = new[] { server.Manager.LocalPort } });
-            Assert.True(server.Pump(() => server.Client != null));
+            Assert.True(server.Pump(() => { StandIn.Frame(); return server.Sent(280).Count > 0; }));
             return server;
         }
 

@@ -133,9 +133,6 @@ public partial class NEthereal : gd {
 			this.serverPeer = this.netManager.Connect(text, num, 扸.奀);
 			this.ResetPacketLossSampling();
 			this.set_PeerState(ji.Connecting);
-			this.isConnected = true;
-			this.SafeOnStatusChanged(jh.Connect);
-			this.set_PeerState(ji.Connected);
 			return true;
 		} catch (Exception ex) {
 			this.SafeDebugReturn(jg.ERROR, 扸.奁 + ex.Message);
@@ -206,6 +203,8 @@ public partial class NEthereal : gd {
 		MainNetworkController.get_Instance().onConnectionEvent(connectionEvent);
 	}
 	public void HandlePeerConnected(hh peer) {
+		this.isConnected = true;
+		this.set_PeerState(ji.Connected);
 		this.SafeDebugReturn(jg.INFO, 扸.夶);
 		Hashtable hashtable = new Hashtable();
 		hashtable[244] = 280;
@@ -215,6 +214,7 @@ public partial class NEthereal : gd {
 		hashtable2[3] = NEthereal.get_AssemblyMD5();
 		hashtable[245] = hashtable2;
 		this.triggerServerEvent(扸.夷, hashtable, gn.ReliableOrdered, (byte)0);
+		this.SafeOnStatusChanged(jh.Connect);
 		MainNetworkController.get_Instance().UpdateRoomList();
 	}
 	public void HandlePeerDisconnected(hh peer, gc info) {
@@ -392,9 +392,6 @@ public partial class NEthereal : gd {
 			this.serverPeer = this.netManager.Connect(serverAddress2, port, 扸.奀);
 			this.ResetPacketLossSampling();
 			this.set_PeerState(ji.Connecting);
-			this.isConnected = true;
-			this.SafeOnStatusChanged(jh.Connect);
-			this.set_PeerState(ji.Connected);
 			return true;
 		} catch (Exception ex) {
 			this.SafeDebugReturn(jg.ERROR, 扸.奁 + ex.Message);
@@ -412,7 +409,7 @@ public partial class NEthereal : gd {
 		return this.peerState;
 	}
 	public virtual void Disconnect() {
-		if (this.isConnected) {
+		if (this.isConnected || this.peerState == ji.Connecting) {
 			try {
 				this.netManager.Stop();
 			} catch (Exception ex) {
@@ -462,6 +459,8 @@ public partial class NEthereal : gd {
 	public void OnNetworkLatencyUpdate(hh peer, int latency) {
 	}
 	public void OnPeerConnected(hh peer) {
+		this.isConnected = true;
+		this.set_PeerState(ji.Connected);
 		this.SafeDebugReturn(jg.INFO, 扸.夶);
 		Hashtable hashtable = new Hashtable();
 		hashtable[244] = 280;
@@ -471,6 +470,7 @@ public partial class NEthereal : gd {
 		hashtable2[3] = NEthereal.get_AssemblyMD5();
 		hashtable[245] = hashtable2;
 		this.triggerServerEvent(扸.夷, hashtable, gn.ReliableOrdered, (byte)0);
+		this.SafeOnStatusChanged(jh.Connect);
 		MainNetworkController.get_Instance().UpdateRoomList();
 	}
 	public void HandleNetworkLatencyUpdate(hh peer, int latency) {
@@ -731,7 +731,7 @@ public partial class NEthereal : gd {
 		return assemblyMD5;
 	}
 	public virtual void DisconnectFromServer() {
-		if (this.isConnected) {
+		if (this.isConnected || this.peerState == ji.Connecting) {
 			try {
 				this.netManager.Stop();
 			} catch (Exception ex) {
