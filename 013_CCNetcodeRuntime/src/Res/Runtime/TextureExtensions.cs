@@ -71,8 +71,8 @@ namespace Res.Runtime
             //通过反射调用
             if (loadImageMethod != null)
             {
-                loadImageMethod.Invoke(self, new object[] { data });
-                return true;
+                var result = loadImageMethod.Invoke(self, new object[] { data });
+                return !(result is bool ok) || ok;
             }
 
             try
@@ -91,8 +91,8 @@ namespace Res.Runtime
                         if (method.Name == (扸.唔) && method.GetParameters().Length == 1)
                         {
                             loadImageMethod = method;
-                            loadImageMethod.Invoke(self, new object[] { data });
-                            return true;
+                            var result = loadImageMethod.Invoke(self, new object[] { data });
+                            return !(result is bool ok) || ok;
                         }
                     }
                 }
