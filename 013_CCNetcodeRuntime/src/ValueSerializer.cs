@@ -503,7 +503,7 @@ public static class ValueSerializer
 		{
 			stream.WriteByte(116);
 		}
-		SerializeLong(stream, value.Ticks, false);
+		SerializeLong(stream, (value.Kind == DateTimeKind.Local) ? value.ToUniversalTime().Ticks : value.Ticks, false);
 	}
 
 	private static void WriteDateTime(MemoryStream stream, DateTime value, bool writeTypeCode)
@@ -537,12 +537,17 @@ public static class ValueSerializer
 
 	private static void SerializeArray(MemoryStream stream, Array value, bool writeTypeCode)
 	{
+		Type elementType = value.GetType().GetElementType();
+		if (writeTypeCode && elementType == typeof(object))
+		{
+			SerializeObjectArray(stream, (object[])value, true);
+			return;
+		}
 		if (writeTypeCode)
 		{
 			stream.WriteByte(121);
 		}
 		SerializeInt(stream, value.Length, false);
-		Type elementType = value.GetType().GetElementType();
 		byte typeCode = GetTypeCode(elementType);
 		stream.WriteByte(typeCode);
 		foreach (object item in value)
