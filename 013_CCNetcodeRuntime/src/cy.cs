@@ -62,7 +62,7 @@ public class cy {
                     }
                 }
             }
-            else if ( e.type == EventType.KeyUp && e.keyCode == KeyCode.UpArrow ) {
+            else if ( e.type == EventType.KeyDown && e.keyCode == KeyCode.UpArrow ) {
                 int picked = Instance.commandHistory.IndexOf(Instance.commandText);
 
                 if ( Instance.commandHistory.Count > 0 ) {
@@ -90,7 +90,7 @@ public class cy {
                 Instance.ExecuteCommand(Instance.commandText.Split(' '));
                 Instance.commandText = string.Empty;
             }
-            else if ( e.type == EventType.KeyDown && e.character == '\n' ) {
+            else if ( e.type == EventType.KeyDown && e.character == '\n' && Instance.commandText.Length > 0 ) {
                 if ( Instance.commandHistory.Contains(Instance.commandText) == false ) {
                     Instance.commandHistory.Add(Instance.commandText.Clone().ToString());
                 }
