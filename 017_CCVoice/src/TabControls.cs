@@ -539,6 +539,7 @@ namespace CCVoice
                 { 13, 22 },
                 { 12, 21 }
             };
+            for (int i = 0; i < cone.GetLength(0); i++) { cone[i, 0] += ox; cone[i, 1] += oy; }
             FillPolygon(texture, cone, color);
 
             DrawThickLine(texture, 21 + ox, 11 + oy, 23 + ox, 13 + oy, color, 2);
