@@ -96,7 +96,7 @@ namespace Tests
             typeof(BankOverlay).GetMethod("SendEconomyRequest", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { request });
         }
 
-        [Fact] // job 1: the menu's bank button; without the browser host the in-game bank cannot show it, the site opens it
+        [Fact] // the menu's bank button; without the browser host the in-game bank cannot show it, the site opens it
         public void BankButtonWithoutTheBrowserHostOpensTheBankOnTheSite()
         {
             BankButton();
@@ -105,7 +105,7 @@ namespace Tests
             Assert.False(OffscreenOverlay.IsBankVisible);
         }
 
-        [Fact] // job 2: the main page's package tile and offer button, with a browser host that cannot be started, leave the
+        [Fact] // the main page's package tile and offer button, with a browser host that cannot be started, leave the
                // game's screen free
         public void OfferButtonsWithAHostThatCannotStartLeaveTheScreenFree()
         {
@@ -121,7 +121,7 @@ namespace Tests
             Assert.DoesNotContain(StandIn.Screen, d => d.Kind == "Window");
         }
 
-        [Fact] // job 4: a purchase from the page asks the server for an order; billing answers unpaid, so no payment page opens
+        [Fact] // a purchase from the page asks the server for an order; billing answers unpaid, so no payment page opens
         public void PurchaseWithoutPaymentOpensNoPaymentPage()
         {
             Overlay();
@@ -131,7 +131,7 @@ namespace Tests
             Assert.False(Said("OpenURL"));
         }
 
-        [Fact] // job 7: with the server gone, an economy request is tried three times and the page gets a failure answer
+        [Fact] // with the server gone, an economy request is tried three times and the page gets a failure answer
         public void UnansweredEconomyRequestEndsInAFailureAnswer()
         {
             BankOverlay overlay = Overlay();
@@ -142,7 +142,7 @@ namespace Tests
             Assert.Contains("bank-net lane=0 attempt 3 ended", PaymentLog());
         }
 
-        [Fact] // job 8: a ban message from the game's auth error raises the plate; a notice file raises it and its removal drops it
+        [Fact] // a ban message from the game's auth error raises the plate; a notice file raises it and its removal drops it
         public void BanFromTheAuthErrorAndFromTheNoticeFile()
         {
             new AuthException("ban=1|reason=cheats|until=2030-01-01");
@@ -156,7 +156,7 @@ namespace Tests
             Assert.True(For(() => !Banned(), 3f));
         }
 
-        [Fact] // job 10: without the browser host the game's ban watchdog draws the plate by IMGUI over the whole screen
+        [Fact] // without the browser host the game's ban watchdog draws the plate by IMGUI over the whole screen
         public void PlateIsDrawnByImguiWithoutTheBrowserHost()
         {
             BanNotice.ShowFromMessage("ban=1|reason=toxic|until=2031-05-05");
@@ -167,7 +167,7 @@ namespace Tests
             Assert.Contains(StandIn.Screen, d => d.Text == "СРОК БАНА : 2031-05-05");
         }
 
-        [Fact] // job 11: while the game's options popup is open, clicks do not reach the widgets behind it (as in 013's MainMenu)
+        [Fact] // while the game's options popup is open, clicks do not reach the widgets behind it (as in 013's MainMenu)
         public void OpenOptionsPopupKeepsClicksFromTheScreenBehind()
         {
             int clicked = 0;
@@ -191,7 +191,7 @@ namespace Tests
             Assert.Equal(1, clicked);
         }
 
-        [Fact] // job 12: the same notice is queued in the game's notification window once until it is closed
+        [Fact] // the same notice is queued in the game's notification window once until it is closed
         public void SameNotificationIsShownOnceUntilClosed()
         {
             NotificationWindow.Notices.Clear();
@@ -214,7 +214,7 @@ namespace Tests
 
         static bool Frozen() { return (bool)typeof(UiSafety).GetField("_popupSnapshotVisible", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
 
-        [Fact] // job 13: an ability clicked twice is asked for once at a time, its request naming its level; the game's address
+        [Fact] // an ability clicked twice is asked for once at a time, its request naming its level; the game's address
                // is a placeholder here, so the request fails and frees the ability; the server's answer sets the game's money
         public void AbilityPurchaseIsGuardedAndItsAnswerSetsTheMoney()
         {
@@ -231,7 +231,7 @@ namespace Tests
             Assert.True(ability.IsBuyed);
         }
 
-        [Fact] // job 14: a notice opens once the screen behind it is captured, over that picture, which goes when it closes
+        [Fact] // a notice opens once the screen behind it is captured, over that picture, which goes when it closes
         public void NoticeOpensOverAFrozenPictureOfTheScreen()
         {
             NotificationWindow.Notices.Clear();
@@ -247,7 +247,7 @@ namespace Tests
             Assert.False(Frozen());
         }
 
-        [Fact] // job 15: the notice is drawn in a window on top, with no button over the screen behind it; the set-name popup
+        [Fact] // the notice is drawn in a window on top, with no button over the screen behind it; the set-name popup
                // draws its content in place, without a window
         public void PopupsDrawTheirWindows()
         {

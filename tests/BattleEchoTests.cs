@@ -19,7 +19,7 @@ namespace Tests
             Host.Program.Run("event 100 237={1=0 2=0 3=-10} 239=(short)1 100=100");
         }
 
-        [Fact] // 013 A/50: the echo of the local shot marks its pellets; the hit then shows one number a pellet, crits marked
+        [Fact] // 013: the echo of the local shot marks its pellets; the hit then shows one number a pellet, crits marked
         public void TheEchosPelletMarksShowOneNumberAPellet()
         {
             Battle();
@@ -30,7 +30,7 @@ namespace Tests
             Assert.Contains(") 36!\n", screen);
         }
 
-        [Fact] // 013 A/10: a grenade launcher's throw rises along the server's arc and launch pitch (stock: it only falls)
+        [Fact] // 013: a grenade launcher's throw rises along the server's arc and launch pitch (stock: it only falls)
         public void AThrowFollowsTheServersArc()
         {
             Battle("80=60 98=(byte)9 99=Launcher 92=4 91=8");

@@ -30,7 +30,7 @@ namespace Tests
 
         static Hashtable Block(byte type, string name) { return new Hashtable { { (byte)98, type }, { (byte)99, name }, { (byte)92, 12 }, { (byte)91, 36 }, { (byte)93, 20000000 } }; }
 
-        [Fact] // 013 B1/20: a shot the frame the hands come back from a taunt is noted, so the rig guard keeps the weapon's pose
+        [Fact] // 013: a shot the frame the hands come back from a taunt is noted, so the rig guard keeps the weapon's pose
         public void AShotAsTheHandsComeBackIsNotedByTheRigGuard()
         {
             CombatPlayer me = Armed();
@@ -43,7 +43,7 @@ namespace Tests
             lock (StandIn.Logged) Assert.Contains(StandIn.Logged, l => l.Contains("cause=taunt") && l.Contains("reset=shot"));
         }
 
-        [Fact] // 013 B1/20: the local player infected in a zombie room swaps to his first slot through 013's zombie swap
+        [Fact] // 013: the local player infected in a zombie room swaps to his first slot through 013's zombie swap
         public void AnInfectedLocalPlayerTakesTheZombiesSlot()
         {
             CombatPlayer me = Armed();

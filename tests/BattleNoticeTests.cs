@@ -56,7 +56,7 @@ namespace Tests
 
         static bool Chat(string text) { return bk.Instance.Lines.Cast<ChatLine>().Any(l => l.gh == text); }
 
-        [Fact] // 013 J31: a kick in a battle is a notice titled as the server's message; closing it leaves the battle
+        [Fact] // 013: a kick in a battle is a notice titled as the server's message; closing it leaves the battle
         public void AKickIsTheServersNoticeAndClosingItLeavesTheBattle()
         {
             Battle();
@@ -69,7 +69,7 @@ namespace Tests
             Assert.True(GameHUD.Instance == null);
         }
 
-        [Fact] // 013 J21: the battle feed's domination marks the dominator's row (drawn on the board) and body for the one he dominates
+        [Fact] // 013: the battle feed's domination marks the dominator's row (drawn on the board) and body for the one he dominates
         public void ADominationMarksTheDominatorsRowAndBody()
         {
             CombatPlayer me = Battle();
@@ -107,7 +107,7 @@ namespace Tests
             Assert.True(him == null);
         }
 
-        [Fact] // 013 J39: a player's team is said once in the chat; the same team again is not
+        [Fact] // 013: a player's team is said once in the chat; the same team again is not
         public void ATeamIsSaidOnce()
         {
             Battle();
@@ -117,7 +117,7 @@ namespace Tests
             Assert.Single(bk.Instance.Lines.Cast<ChatLine>().Where(l => l.gh == "Him JoinedTeam1"));
         }
 
-        [Fact] // 013 J20/J7: the hands made with the loadout get 013's rig guard; a weapon taken in hand plays its draw there
+        [Fact] // 013: the hands made with the loadout get 013's rig guard; a weapon taken in hand plays its draw there
         public void TheLoadoutsHandsAreGuardedAndTheWheelPlaysTheDraw()
         {
             CombatPlayer me = Armed();
@@ -128,7 +128,7 @@ namespace Tests
             Assert.True(Hands(me).IsPlaying("WeaponChangeAnimation"));
         }
 
-        [Fact] // 013 B16: the reload key holds the reload clip on the hands while the weapon reloads, and lets it go after
+        [Fact] // 013: the reload key holds the reload clip on the hands while the weapon reloads, and lets it go after
         public void TheReloadIsHeldOnTheHandsWhileTheWeaponReloads()
         {
             CombatPlayer me = Armed();
@@ -141,7 +141,7 @@ namespace Tests
             Assert.False(ReloadDraw.Holding(Hands(me)));
         }
 
-        [Fact] // 013 B38/J20: the taunt key launches its slot's taunt (the join's slots, which the server's key 15 replaces); the hands come back as a taunt's return
+        [Fact] // 013: the taunt key launches its slot's taunt (the join's slots, which the server's key 15 replaces); the hands come back as a taunt's return
         public void TheTauntKeyLaunchesItsSlotsTaunt()
         {
             CombatPlayer me = Armed();
@@ -155,7 +155,7 @@ namespace Tests
             Assert.True(Said("taunt 6"));
         }
 
-        [Fact] // 013 J23: the fire key shoots, but not while the chat holds the cursor
+        [Fact] // 013: the fire key shoots, but not while the chat holds the cursor
         public void TheFireKeyIsHeldWhileTheChatIsWritten()
         {
             CombatPlayer me = Armed();
@@ -166,7 +166,7 @@ namespace Tests
             Assert.Equal(30, me.ShotController.CurrentWeapon.LoadedAmmo);
         }
 
-        [Fact] // 013 B2/J32: a moderator's kick window lists the others but not himself, and an instant kick carries the typed reason
+        [Fact] // 013: a moderator's kick window lists the others but not himself, and an instant kick carries the typed reason
         public void AModeratorsInstantKickCarriesTheTypedReason()
         {
             CombatPlayer me = Armed();
@@ -191,7 +191,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 013 B2: a room with a password asks for it, unless the server lets the moderator pass
+        [Fact] // 013: a room with a password asks for it, unless the server lets the moderator pass
         public void APasswordRoomAsksForItsPasswordUnlessTheModeratorPasses()
         {
             using (StableTests.RoomServer server = new StableTests.RoomServer())

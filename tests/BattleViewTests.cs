@@ -35,7 +35,7 @@ namespace Tests
             return p;
         }
 
-        [Fact] // 5: another player's moves (99) reach his body through his interpolation
+        [Fact] // another player's moves (99) reach his body through his interpolation
         public void OtherPlayersMovesMoveHisBody()
         {
             CombatPlayer p = Joined();
@@ -47,7 +47,7 @@ namespace Tests
             Assert.True(Until(() => p.transform.position.x > 9f, 5));
         }
 
-        [Fact] // 5: another player's spawn (100) places him, on his team and alive
+        [Fact] // another player's spawn (100) places him, on his team and alive
         public void OtherPlayersSpawnPlacesHim()
         {
             CombatPlayer p = Joined();
@@ -59,7 +59,7 @@ namespace Tests
             Assert.Equal(80, p.Health);
         }
 
-        [Fact] // 5: another player's weapon change (98) puts the slot's weapon in his hand
+        [Fact] // another player's weapon change (98) puts the slot's weapon in his hand
         public void OtherPlayersWeaponChangePutsItInHisHand()
         {
             CombatPlayer p = Joined();
@@ -70,7 +70,7 @@ namespace Tests
             Assert.Equal("Sniper", w.SystemName);
         }
 
-        [Fact] // 5: a moving key held by another player whose body stands still is cleared by 013's stance check
+        [Fact] // a moving key held by another player whose body stands still is cleared by 013's stance check
         public void StillBodysMovingKeyIsCleared()
         {
             CombatPlayer p = Joined();
@@ -79,7 +79,7 @@ namespace Tests
             Assert.True(Until(() => p.PlayerRemote.Key == 0, 5));
         }
 
-        [Fact] // 6: killed by another player, the local fighter looks through the killer's third-person camera, and 007's death
+        [Fact] // killed by another player, the local fighter looks through the killer's third-person camera, and 007's death
                // camera pulls it in front of a wall between them; alive again, through his own eyes
         public void DeadPlayerLooksThroughTheKillersCamera()
         {
@@ -98,7 +98,7 @@ namespace Tests
             Assert.True(me.Camera.enabled && !eye.enabled);
         }
 
-        [Fact] // 8: Tab shows the board: the other player's row with the damage 013 reads from the server's board
+        [Fact] // Tab shows the board: the other player's row with the damage 013 reads from the server's board
         public void TabShowsTheBoardWithDamage()
         {
             Joined();
@@ -111,7 +111,7 @@ namespace Tests
             Assert.DoesNotContain(") Bot7", Host.Program.Run("release Tab"));
         }
 
-        [Fact] // 8: with Tab held and the voice part's cursor up (Mouse1), a click on a nick opens 013's row menu with the
+        [Fact] // with Tab held and the voice part's cursor up (Mouse1), a click on a nick opens 013's row menu with the
                // voice part's controls for that player
         public void NickClickOpensTheRowMenuWithVoiceControls()
         {
@@ -128,7 +128,7 @@ namespace Tests
             Assert.Contains(") 170", screen);
         }
 
-        [Fact] // 8: in a team mode a player without a team gets the team window; its button picks the team and the window goes
+        [Fact] // in a team mode a player without a team gets the team window; its button picks the team and the window goes
         public void TeamWindowPicksTheTeam()
         {
             Joined(ii.a.TeamDeathMatch);
@@ -138,7 +138,7 @@ namespace Tests
             Assert.DoesNotContain(") Team1", Host.Program.Run("frames 2"));
         }
 
-        [Fact] // 8: a kick vote (70) opens its window, its time left counted by 013's vote timer from the time already gone
+        [Fact] // a kick vote (70) opens its window, its time left counted by 013's vote timer from the time already gone
         public void KickVoteWindowShowsTimeLeft()
         {
             Joined();
@@ -150,7 +150,7 @@ namespace Tests
             Assert.DoesNotContain("Voting time left", Host.Program.Run("frames 1"));
         }
 
-        [Fact] // 8: Shift+BackQuote opens 013's console in battle too, and its DeathFreeCam frees a dead player's camera; the
+        [Fact] // Shift+BackQuote opens 013's console in battle too, and its DeathFreeCam frees a dead player's camera; the
                // chat stays shut meanwhile
         public void ConsoleFreesTheDeadPlayersCamera()
         {

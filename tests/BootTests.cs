@@ -49,7 +49,7 @@ namespace Tests
             web.Stop();
         }
 
-        [Fact] // job 1: -local-server starts the room server in place of the game, every scene behaviour switched off
+        [Fact] // -local-server starts the room server in place of the game, every scene behaviour switched off
         public void ServerModeStartsTheRoomServerInsteadOfTheGame()
         {
             Gui scene = new GameObject("Scene").AddComponent<Gui>();
@@ -61,7 +61,7 @@ namespace Tests
             Assert.True(Until(() => Text(Path.Combine(Data, "room", "server.log")).Contains("listen 127.0.0.1:" + port + " ok=True")));
         }
 
-        [Fact] // job 2: a client start on the local API opens a session and reaches the menu, where 013's menu and the arena button draw
+        [Fact] // a client start on the local API opens a session and reaches the menu, where 013's menu and the arena button draw
         public void ClientStartOpensASessionAndReachesTheMenu()
         {
             Start("-local-player", "7");
@@ -73,7 +73,7 @@ namespace Tests
             Menu();
         }
 
-        [Fact] // job 3: the API root is the one given, the site follows the switch, and a runtime switch of the API holds
+        [Fact] // the API root is the one given, the site follows the switch, and a runtime switch of the API holds
         public void TheApiRootIsTheGivenOneUntilSwitched()
         {
             Start("-local-site", "http://127.0.0.1:9/");
@@ -85,7 +85,7 @@ namespace Tests
             Assert.Equal(Api, RecoveryBootstrap.ApiGiven);
         }
 
-        [Fact] // job 4: the login screen signs in through the site (device code), keeps the token and starts the session
+        [Fact] // the login screen signs in through the site (device code), keeps the token and starts the session
         public void LoginThroughTheSiteKeepsTheTokenAndStartsTheSession()
         {
             string session = Path.Combine(Dir, "session.dat");
@@ -102,7 +102,7 @@ namespace Tests
             Menu();
         }
 
-        [Fact] // job 4: a server fault on the saved session's check keeps the session and offers to try again
+        [Fact] // a server fault on the saved session's check keeps the session and offers to try again
         public void AServerFaultKeepsTheSavedSession()
         {
             string session = Path.Combine(Dir, "session.dat");
@@ -123,7 +123,7 @@ namespace Tests
             Assert.True(File.Exists(session));
         }
 
-        [Fact] // job 5: an API that gives a whole bank catalog (the stand-in's is too short for the size check) refreshes the installed one
+        [Fact] // an API that gives a whole bank catalog (the stand-in's is too short for the size check) refreshes the installed one
         public void AWholeBankCatalogReplacesTheInstalledOne()
         {
             string file = Path.Combine(Dir, "CCGameUi", "bank-catalog.js"), whole = "Promise.resolve(" + new string(' ', 10000) + "{});";
@@ -146,7 +146,7 @@ namespace Tests
             Assert.Equal(whole, File.ReadAllText(file));
         }
 
-        [Fact] // job 6b: a newer version on the site is downloaded, checked and made ready for the next start
+        [Fact] // a newer version on the site is downloaded, checked and made ready for the next start
         public void ANewerVersionIsDownloadedForTheNextStart()
         {
             File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
@@ -159,7 +159,7 @@ namespace Tests
             Directory.Delete(dir, true);
         }
 
-        [Fact] // job 6b, public site: the update fetcher downloads the installer in ranged pieces, checks it and makes it ready
+        [Fact] // public site: the update fetcher downloads the installer in ranged pieces, checks it and makes it ready
         public void TheUpdateFetcherDownloadsFromThePublicSiteInPieces()
         {
             File.WriteAllText(Path.Combine(Dir, "cc-version.txt"), "0.0.1");
@@ -178,7 +178,7 @@ namespace Tests
             finally { Environment.SetEnvironmentVariable("CC_WEB", web0); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
 
-        [Fact] // job 7: without a tunnel address the UDP probe decides for the direct path and the report says so
+        [Fact] // without a tunnel address the UDP probe decides for the direct path and the report says so
         public void TheTunnelStaysDirectWhenItHasNoAddress()
         {
             int port = FreeUdp();
@@ -189,7 +189,7 @@ namespace Tests
             Assert.Contains("mode=direct&probe=0%2F16%200%2F16", Tunnel.PendingReport ?? "");
         }
 
-        [Fact] // job 14: a banner is fetched once into the picture cache and served from the file after that
+        [Fact] // a banner is fetched once into the picture cache and served from the file after that
         public void BannersAreCachedOnDiskAndServedFromThere()
         {
             Start();
@@ -201,7 +201,7 @@ namespace Tests
             Assert.StartsWith("file:///", RecoveryBootstrap.GzWWW(url).url);
         }
 
-        [Fact] // job 15: the arena button in the menu opens the arena screen with the tournament the API sends
+        [Fact] // the arena button in the menu opens the arena screen with the tournament the API sends
         public void TheArenaButtonOpensTheArenaWithTheTournament()
         {
             Start();
@@ -212,7 +212,7 @@ namespace Tests
             Assert.True(Until(() => Drawn("Война районов")));
         }
 
-        [Fact] // job 18: -local-state writes the state file every second
+        [Fact] // -local-state writes the state file every second
         public void TheStateFileTellsTheScene()
         {
             string state = Path.Combine(Dir, "state.json");
@@ -221,7 +221,7 @@ namespace Tests
             Assert.True(Run(() => Text(state).Contains("\"scene\":\"MainMenu\""), 0.5f, 10));
         }
 
-        [Fact] // job 19: the screenshot tour captures the menu pages one by one
+        [Fact] // the screenshot tour captures the menu pages one by one
         public void TheScreenshotTourCapturesTheMenu()
         {
             string shots = Path.Combine(Dir, "tour");
@@ -230,7 +230,7 @@ namespace Tests
             Assert.True(Run(() => File.Exists(Path.Combine(shots, "1-menu-home.png")) && Directory.GetFiles(shots).Length >= 3, 0.5f, 80));
         }
 
-        [Fact] // job 20: -local-open-tab opens the named menu tab
+        [Fact] // -local-open-tab opens the named menu tab
         public void AutomationOpensTheNamedTab()
         {
             Start("-local-open-tab", "Clan");
@@ -238,7 +238,7 @@ namespace Tests
             Assert.True(Run(() => ip.MainMenuSelect == ip.a.Clan, 0.5f, 30));
         }
 
-        [Fact] // job 8: a game request left unanswered for 12 s is asked again over the other address, which the run then keeps
+        [Fact] // a game request left unanswered for 12 s is asked again over the other address, which the run then keeps
         public void AStuckRequestIsAskedAgainOverTheOtherAddress()
         {
             TcpListener mute = new TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -260,7 +260,7 @@ namespace Tests
             finally { mute.Stop(); }
         }
 
-        [Fact] // job 9: the bank goes to the site (the in-game bank is not in this build), with the note on screen
+        [Fact] // the bank goes to the site (the in-game bank is not in this build), with the note on screen
         public void TheBankOpensOnTheSiteWithANote()
         {
             Start("-local-site", "http://127.0.0.1:9");
@@ -271,7 +271,7 @@ namespace Tests
             Assert.True(Until(() => Drawn("Открыли в браузере: game-portal.example/kabinet")));
         }
 
-        [Fact] // job 10: the switch-account button (team accounts) asks once more, then forgets the session and restarts the game
+        [Fact] // the switch-account button (team accounts) asks once more, then forgets the session and restarts the game
         public void SwitchingTheAccountForgetsTheSession()
         {
             string session = Path.Combine(Dir, "session.dat");
@@ -285,7 +285,7 @@ namespace Tests
             Assert.True(Logged("[account] switch: session forgotten, restarting"));
         }
 
-        [Fact] // job 11: the offers on the menu's home page get clickable tiles; the third says it opens in the game
+        [Fact] // the offers on the menu's home page get clickable tiles; the third says it opens in the game
         public void OfferTilesSayWhereTheyOpen()
         {
             ActionPackageManager.PackageList.Clear();
@@ -300,7 +300,7 @@ namespace Tests
             finally { ActionPackageManager.PackageList.Clear(); }
         }
 
-        [Fact] // job 16 (and 37): the box QA tour opens each named tier through the normal sequence and counts the clicks
+        [Fact] // the box QA tour opens each named tier through the normal sequence and counts the clicks
         public void TheBoxTourOpensEachTier()
         {
             Start("-local-box-test", "grey,gold");
@@ -325,7 +325,7 @@ namespace Tests
             Menu();
         }
 
-        [Fact] // job 21: -local-auto-join connects to the room server on the given port and joins its arena room
+        [Fact] // -local-auto-join connects to the room server on the given port and joins its arena room
         public void AutoJoinEntersARoomOnTheRoomServer()
         {
             ClientOfRoomServer("-local-auto-join");
@@ -335,7 +335,7 @@ namespace Tests
         static CombatPlayer Me { get { return PlayerManager.Instance == null ? null : PlayerManager.Instance.LocalPlayer; } }
         static bool Playing { get { return Me != null && GameHUD.Instance.PlayerState == GameHUD.a.Spawn; } }
 
-        [Fact] // job 22: in a team room the local fighter picks its team by its actor id and spawns on the room server in it
+        [Fact] // in a team room the local fighter picks its team by its actor id and spawns on the room server in it
         public void AutoSpawnPicksATeamAndSpawns()
         {
             ClientOfRoomServer("-local-auto-join", "-local-auto-spawn", "-local-auto-room", "Local Arena TDM");
@@ -345,7 +345,7 @@ namespace Tests
             Assert.True(Logged("] auto: team select " + Me.Team));
         }
 
-        [Fact] // job 23: the spawned local fighter walks in a circle
+        [Fact] // the spawned local fighter walks in a circle
         public void AutoWalkDrivesTheSpawnedFighter()
         {
             ClientOfRoomServer("-local-auto-join", "-local-auto-walk");
@@ -354,7 +354,7 @@ namespace Tests
             Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
         }
 
-        [Fact] // job 24: a bot joins, spawns, takes the weapon of its slot and goes its way
+        [Fact] // a bot joins, spawns, takes the weapon of its slot and goes its way
         public void TheBotPlays()
         {
             ClientOfRoomServer("-local-bot", "-local-bot-slots", "2");
@@ -364,7 +364,7 @@ namespace Tests
             Assert.True(Until(() => (Me.transform.position - at).magnitude > 1f));
         }
 
-        [Fact] // job 25: -local-measure logs the local fighter's controller geometry once in a battle
+        [Fact] // -local-measure logs the local fighter's controller geometry once in a battle
         public void MeasureLogsTheFighter()
         {
             Start("-local-measure");
@@ -373,7 +373,7 @@ namespace Tests
             Assert.True(Run(() => Logged("] measure: cc.height="), 0.5f, 10));
         }
 
-        [Fact] // job 27: entering the menu re-themes the game's skins, unless the classic look is asked for
+        [Fact] // entering the menu re-themes the game's skins, unless the classic look is asked for
         public void TheMenuIsReThemed()
         {
             Start();
@@ -381,7 +381,7 @@ namespace Tests
             Assert.True(Regex.IsMatch(string.Join("\n", StandIn.Logged), "theme: [1-9][0-9]* skins"));
         }
 
-        [Fact] // job 28: a lobby connection lost in the menu comes back by itself once the server is there again
+        [Fact] // a lobby connection lost in the menu comes back by itself once the server is there again
         public void TheLobbyReconnectsInTheMenu()
         {
             ClientOfRoomServer("-local-auto-join", "-local-auto-menu");
@@ -392,7 +392,7 @@ namespace Tests
             Assert.True(Until(() => Logged("[lobby] reconnect try 1 to 127.0.0.1") && Logged("[lobby] back after"), 30));
         }
 
-        [Fact] // job 28: -local-film films the screen while the on file is there
+        [Fact] // -local-film films the screen while the on file is there
         public void FilmModeCapturesWhileSwitchedOn()
         {
             string film = Path.Combine(Dir, "film");
@@ -409,7 +409,7 @@ namespace Tests
             Assert.Equal(n, Directory.GetFiles(film, "*.png").Length);
         }
 
-        [Fact] // job 29: -local-record films a battle into numbered frames, the audio and a done note
+        [Fact] // -local-record films a battle into numbered frames, the audio and a done note
         public void TheRecorderFilmsABattle()
         {
             string film = Path.Combine(Dir, "film");
@@ -421,7 +421,7 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(film, "audio.wav")));
         }
 
-        [Fact] // job 30: the bot camera answers both ray tests in a battle
+        [Fact] // the bot camera answers both ray tests in a battle
         public void BotCamAnswersBothRayTests()
         {
             string rays = Path.Combine(Dir, "rays.txt"), rays2 = Path.Combine(Dir, "rays2.txt");
@@ -438,7 +438,7 @@ namespace Tests
         // Where a camera stands while it renders (between the pre-cull and post-render callbacks).
         public sealed class Seen : MonoBehaviour { public Vector3 At; void OnPreRender() { At = transform.position; } }
 
-        [Fact] // job 31: the death camera is pulled in front of a wall while it renders, and put back after
+        [Fact] // the death camera is pulled in front of a wall while it renders, and put back after
         public void TheDeathCameraIsKeptOutOfWalls()
         {
             Start();
@@ -461,7 +461,7 @@ namespace Tests
             Assert.Equal(new Vector3(0f, 1.5f, -6f), eye.transform.localPosition);
         }
 
-        [Fact] // job 32: the first hip shot with a sniper rifle shows the hint once and remembers it
+        [Fact] // the first hip shot with a sniper rifle shows the hint once and remembers it
         public void TheFirstHipShotWithASniperRifleShowsTheHint()
         {
             Start();
@@ -476,7 +476,7 @@ namespace Tests
             Assert.False(Drawn("Снайперская винтовка"));
         }
 
-        [Fact] // job 34: -local-tile-test opens the cases page the way a tile does (the bank's own, where the overlay can't show); -local-share-test calls the share
+        [Fact] // -local-tile-test opens the cases page the way a tile does (the bank's own, where the overlay can't show); -local-share-test calls the share
         public void TheDiagnosticsOpenTheCasesPageAndShare()
         {
             Start("-local-tile-test", "-local-share-test");
@@ -485,7 +485,7 @@ namespace Tests
             Assert.True(Run(() => Logged("[share] test call done"), 0.5f, 40));
         }
 
-        [Fact] // jobs 10 and 13: the battle HUD shows only the ping, the UDP probe's round trip, in place of the game's debug lines
+        [Fact] // the battle HUD shows only the ping, the UDP probe's round trip, in place of the game's debug lines
         public void TheBattleHudShowsOnlyTheProbesPing()
         {
             using (UdpClient echo = new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
@@ -511,7 +511,7 @@ namespace Tests
             catch (Exception) { }
         }
 
-        [Fact] // jobs 26 and 13: a window that loses focus frees the cursor, and the battle's cursor lock waits until focus is back
+        [Fact] // a window that loses focus frees the cursor, and the battle's cursor lock waits until focus is back
         public void LosingFocusFreesTheCursorUntilFocusIsBack()
         {
             Start();
@@ -534,7 +534,7 @@ namespace Tests
             finally { Host.Program.Run("focus on"); Screen.lockCursor = false; }
         }
 
-        [Fact] // job 12: a clan's answer takes its row's place in the clan list; a join answer asks for the clan again
+        [Fact] // a clan's answer takes its row's place in the clan list; a join answer asks for the clan again
         public void ClanAnswersReplaceTheRowAndAJoinReloads()
         {
             Start("-local-player", "7");
@@ -551,7 +551,7 @@ namespace Tests
             cf.SelectedClanList.Clans.Clear();
         }
 
-        [Fact] // job 35: the results' share button saves the result screenshot among the player's pictures and says so
+        [Fact] // the results' share button saves the result screenshot among the player's pictures and says so
         public void TheResultsShareButtonSavesTheScreenshot()
         {
             string pictures = Environment.GetEnvironmentVariable("XDG_PICTURES_DIR");
@@ -570,7 +570,7 @@ namespace Tests
             finally { Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures); }
         }
 
-        [Fact] // job 36: the friends page's invite button opens the site's friends page
+        [Fact] // the friends page's invite button opens the site's friends page
         public void TheInviteButtonOpensTheFriendsPageOnTheSite()
         {
             Start("-local-site", "http://127.0.0.1:9");
@@ -582,7 +582,7 @@ namespace Tests
             Assert.True(Logged("OpenURL http://127.0.0.1:9/kabinet?razdel=druzya&from=game"));
         }
 
-        [Fact] // job 36: the game's text lookup gives the clan level rule in Russian and a banner key as the banner's address on the API
+        [Fact] // the game's text lookup gives the clan level rule in Russian and a banner key as the banner's address on the API
         public void TheTextLookupGivesTheClanRuleAndTheBannerAddress()
         {
             Start();

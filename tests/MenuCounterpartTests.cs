@@ -11,7 +11,7 @@ namespace Tests
     // 013's menu hooks as the game stand-in's counterparts of the game's screens call them, from the menu the host opens.
     public class MenuCounterpartTests : Run
     {
-        [Fact] // 013-rt-b1 23: the new room's frag button goes back to its default when the mode turns capture the flag, and a map change keeps it
+        [Fact] // 013: the new room's frag button goes back to its default when the mode turns capture the flag, and a map change keeps it
         public void TheFragButtonFollowsTheRuntimesRules()
         {
             InLobby(lobby =>
@@ -24,7 +24,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-a 22: an item picked from the new-room panel's drop-down is taken (the first popup claims the click) and the list closes
+        [Fact] // 013: an item picked from the new-room panel's drop-down is taken (the first popup claims the click) and the list closes
         public void ADropDownPickIsTaken()
         {
             InMenu(() =>
@@ -35,7 +35,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-a 35: a weapon of the loadout starts with the battle's clip and total (key 26) where the battle sent them,
+        [Fact] // 013: a weapon of the loadout starts with the battle's clip and total (key 26) where the battle sent them,
         // the total less the clip in reserve
         public void TheLoadoutTakesTheBattlesWeaponNumbers()
         {
@@ -52,7 +52,7 @@ namespace Tests
             finally { Host.Program.Run("event 197 1=false"); }
         }
 
-        [Fact] // 013-rt-a 40: the menu's master link looks the master's name up on the runtime's lookup thread
+        [Fact] // 013: the menu's master link looks the master's name up on the runtime's lookup thread
         public void TheMastersNameIsLookedUpOffTheMainThread()
         {
             int ran = CCNetcodeRuntime.MasterDns.Ran;
@@ -64,7 +64,7 @@ namespace Tests
             finally { ie.Name = ""; }
         }
 
-        [Fact] // 013-rt-a 29: the Halloween theme dresses the first loading window and the menu's background in the runtime's pictures
+        [Fact] // 013: the Halloween theme dresses the first loading window and the menu's background in the runtime's pictures
         public void TheHalloweenThemeDressesTheLoadingWindowAndTheMenu()
         {
             Directory.CreateDirectory(Path.Combine(Data, "cc_hq"));

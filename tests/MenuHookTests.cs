@@ -8,7 +8,7 @@ namespace Tests
     // 013's menu and lobby hooks as the game stand-in calls them, from the menu the host opens.
     public class MenuHookTests : Run
     {
-        [Fact] // 013-top J5: the clan list's buy-requests call fails (a hidden-string address) and the button comes back
+        [Fact] // 013: the clan list's buy-requests call fails (a hidden-string address) and the button comes back
         public void AFailedBuyRequestsCallEndsItsWait()
         {
             InMenu(() =>
@@ -22,7 +22,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-top J6: a player in no clan opens the create-clan form from the clan page, and goes back
+        [Fact] // 013: a player in no clan opens the create-clan form from the clan page, and goes back
         public void TheCreateClanFormOpensByClick()
         {
             InMenu(() =>
@@ -35,7 +35,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-top J7/J9: the headquarters' sub-tabs open the abilities shop and the workshop
+        [Fact] // 013: the headquarters' sub-tabs open the abilities shop and the workshop
         public void TheHeadquartersSubTabsOpenByClick()
         {
             InMenu(() =>
@@ -48,7 +48,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-b1 10: the quick battle button joins the room the server's settings (key 29) pick, the join tagged with the pick
+        [Fact] // 013: the quick battle button joins the room the server's settings (key 29) pick, the join tagged with the pick
         public void TheQuickBattleJoinsThePickedRoomWithItsTag()
         {
             InLobby(lobby =>
@@ -65,7 +65,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-b2 27: the screenshot key in the menu saves a picture through the runtime
+        [Fact] // 013: the screenshot key in the menu saves a picture through the runtime
         public void TheScreenshotKeySavesAPicture()
         {
             InMenu(() =>
@@ -75,7 +75,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-b2 28: the options' OK writes the game's options anew: the runtime's keys stay, the game's are written back, others go
+        [Fact] // 013: the options' OK writes the game's options anew: the runtime's keys stay, the game's are written back, others go
         public void TheOptionsSaveKeepsTheRuntimesKeys()
         {
             InMenu(() =>
@@ -92,7 +92,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-b1 22/23: the fight tab's new-room panel sends a room of the runtime's sizes and the player's level, under a name the
+        [Fact] // 013: the fight tab's new-room panel sends a room of the runtime's sizes and the player's level, under a name the
         // cleanup never leaves empty
         public void TheNewRoomPanelSendsTheRoomOfTheChosenSize()
         {
@@ -108,7 +108,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 013-rt-a 33, b2 52: the lobby's out-of-date refusal shows the runtime's notice, and the next join is held, not sent
+        [Fact] // 013: the lobby's out-of-date refusal shows the runtime's notice, and the next join is held, not sent
         public void AnOutdatedClientsJoinIsHeld()
         {
             InLobby(lobby =>

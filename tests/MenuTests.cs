@@ -20,7 +20,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 009 J14: while the battle browser (the fight tab's room list) is open, the room list is asked for every 3 s
+        [Fact] // 009: while the battle browser (the fight tab's room list) is open, the room list is asked for every 3 s
         public void TheFightTabAsksForTheRoomListEveryThreeSeconds()
         {
             InLobby(lobby =>
@@ -73,7 +73,7 @@ namespace Tests
             return lobby.Sent(86).Count;
         }
 
-        [Fact] // 009 J14: a battle joined from the browser pauses it (no room list asked for, not even on the battle's own reconnect) until it is
+        [Fact] // 009: a battle joined from the browser pauses it (no room list asked for, not even on the battle's own reconnect) until it is
         // shown again, or the lobby is lost (104): quick play after a battle then connects anew and joins from the list it gets
         public void ABattleJoinedFromTheBrowserPausesItUntilItIsShownAgain()
         {
@@ -109,7 +109,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 009 J18 and 013's presence: a battle joined as a guest is not the player's status; one joined from the browser is, until left
+        [Fact] // 009 and 013's presence: a battle joined as a guest is not the player's status; one joined from the browser is, until left
         public void OnlyANonGuestBattleIsPublishedUntilItIsLeft()
         {
             InLobby(lobby =>
@@ -150,7 +150,7 @@ namespace Tests
             });
         }
 
-        [Fact] // 009 J15: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
+        [Fact] // 009: quick play's room join (124) and the battle's state request (84) carry the selected realm (501), 84 also the player's credential (500)
         public void QuickPlayAndTheBattleTellTheLobbyTheRealm()
         {
             InLobby(lobby =>

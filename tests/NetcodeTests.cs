@@ -72,7 +72,7 @@ namespace Tests
             ((IDictionary)typeof(SoundPack).GetField("_clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
-        [Fact] // J1 start: Bootstrap.Init through the host logs its revision bound to the game, and the Driver runs every frame
+        [Fact] // start: Bootstrap.Init through the host logs its revision bound to the game, and the Driver runs every frame
         public void StartLogsTheRevisionAndTheDriverTicksEveryFrame()
         {
             CombatPlayer me = Battle();
@@ -340,7 +340,7 @@ namespace Tests
             Assert.Equal("Урон+10%", Workshop.UpgradeText(7));
         }
 
-        [Fact] // J1 main menu frame: a tab click turns the menu to its page; the bottom bar shows the player's money
+        [Fact] // main menu frame: a tab click turns the menu to its page; the bottom bar shows the player's money
         public void MainMenuTabTurnsThePageAndTheBarShowsTheMoney()
         {
             Host.Program.Open(Data);

@@ -40,7 +40,7 @@ namespace Tests
             return PlayerManager.Instance.Players[Bot];
         }
 
-        [Fact] // 1: the moves the local fighter sends, relayed to another screen as his, move his body there
+        [Fact] // the moves the local fighter sends, relayed to another screen as his, move his body there
         public void SentMovesMoveTheBodyOnAnotherScreen()
         {
             using (StableTests.RoomServer server = new StableTests.RoomServer())
@@ -57,7 +57,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 2: with the pose capability, a shot at a player spawned and moving on the wire carries 003's pose rows (672)
+        [Fact] // with the pose capability, a shot at a player spawned and moving on the wire carries 003's pose rows (672)
         public void ShotAtSpawnedPlayerCarriesPoseRows()
         {
             using (StableTests.RoomServer server = new StableTests.RoomServer())

@@ -170,7 +170,7 @@ namespace Tests
             return H((byte)91, (byte)4, (byte)78, 3, (byte)16, 1, (byte)86, new[] { H((byte)94, victim, (byte)68, zone) });
         }
 
-        [Fact] // jobs 1-4: boot, session check, room list, join
+        [Fact] // boot, session check, room list, join
         public void ClientSignsInSeesTheRoomsAndJoins()
         {
             Start();
@@ -184,7 +184,7 @@ namespace Tests
             Assert.Equal(Arena, c.Last(125)["name"]);
         }
 
-        [Fact] // job 2: a client without a session is refused with a reason under byte keys
+        [Fact] // a client without a session is refused with a reason under byte keys
         public void EmptySessionIsRefused()
         {
             Start();
@@ -197,7 +197,7 @@ namespace Tests
             Assert.True(Pump(() => c.Peer.ConnectionState != ConnectionState.Connected));
         }
 
-        [Fact] // job 5: ready brings the game state, with the room's items
+        [Fact] // ready brings the game state, with the room's items
         public void ReadyBringsTheGameState()
         {
             Start();
@@ -206,7 +206,7 @@ namespace Tests
             Assert.NotNull(c.Last(197));
         }
 
-        [Fact] // job 6: spawn on a team, told to the room
+        [Fact] // spawn on a team, told to the room
         public void SpawnIsToldToTheRoom()
         {
             Start();
@@ -218,7 +218,7 @@ namespace Tests
             Assert.NotNull(a.Last(90));
         }
 
-        [Fact] // job 7: moves are relayed; a jump across the map is reported to the anticheat endpoint
+        [Fact] // moves are relayed; a jump across the map is reported to the anticheat endpoint
         public void MovesAreRelayedAndTeleportIsReported()
         {
             Start();
@@ -230,7 +230,7 @@ namespace Tests
             Assert.True(Pump(() => { lock (web.State) return web.State.Reports.Any(r => r.Contains("\"kind\":\"teleport\"")); }));
         }
 
-        [Fact] // job 8: a rifle hit costs the victim health, told to the victim (85) and the room (74)
+        [Fact] // a rifle hit costs the victim health, told to the victim (85) and the room (74)
         public void ShotHurtsTheVictim()
         {
             Start();
@@ -243,7 +243,7 @@ namespace Tests
             Assert.True(Pump(() => a.Of(74).Any(h => Convert.ToInt32(h[(byte)94]) == b.Actor)));
         }
 
-        [Fact] // jobs 8, 23: a wall of the map's geometry stops a shot
+        [Fact] // a wall of the map's geometry stops a shot
         public void ShotThroughThePillarIsRefused()
         {
             Start();
@@ -256,7 +256,7 @@ namespace Tests
             Assert.Null(b.Last(85));
         }
 
-        [Fact] // job 11: enough hits kill; the kill (95) and the score (90) go to the room
+        [Fact] // enough hits kill; the kill (95) and the score (90) go to the room
         public void HitsKill()
         {
             Start();
@@ -271,7 +271,7 @@ namespace Tests
             Assert.Equal(1, ((Hashtable)score[a.Actor])[(byte)69]);
         }
 
-        [Fact] // job 12: the frag limit ends the round (92); after the pause the next one starts (91)
+        [Fact] // the frag limit ends the round (92); after the pause the next one starts (91)
         public void FragLimitEndsTheRound()
         {
             Start("-local-frag-limit", "1");
@@ -284,7 +284,7 @@ namespace Tests
             Assert.True(Pump(() => a.Last(91) != null, 15));
         }
 
-        [Fact] // job 14: the enemy flag is picked up at its stand and delivered at the own one
+        [Fact] // the enemy flag is picked up at its stand and delivered at the own one
         public void FlagIsCapturedAndDelivered()
         {
             Start();
@@ -295,7 +295,7 @@ namespace Tests
             Assert.True(Pump(() => a.Of(89).Any(e => Convert.ToInt16(e[(byte)85]) == 1)));
         }
 
-        [Fact] // job 15: standing on a control point captures it for the team
+        [Fact] // standing on a control point captures it for the team
         public void PointIsCaptured()
         {
             Start();
@@ -304,7 +304,7 @@ namespace Tests
             Assert.True(Pump(() => a.Of(88).Any(e => Convert.ToInt16(((Hashtable)e[(byte)82])[(byte)60]) == 1), 15));
         }
 
-        [Fact] // job 16: with enough ready players the epidemic counts down and picks a first zombie
+        [Fact] // with enough ready players the epidemic counts down and picks a first zombie
         public void ZombieRoundPicksTheFirstZombie()
         {
             Start("-local-zm-min", "2");
@@ -313,7 +313,7 @@ namespace Tests
             Assert.True(Pump(() => a.Of(73).Any(e => e.ContainsKey((byte)10) && Convert.ToByte(e[(byte)10]) == 2), 30));
         }
 
-        [Fact] // job 17: a kick vote that passes puts the target out and reports it to the web server
+        [Fact] // a kick vote that passes puts the target out and reports it to the web server
         public void KickVoteRemovesThePlayer()
         {
             Start();
@@ -326,7 +326,7 @@ namespace Tests
             Assert.True(Pump(() => { lock (web.State) return web.State.Reports.Any(r => r.Contains("\"target\":3")); }));
         }
 
-        [Fact] // job 18: chat reaches the room; a player muted by moderation gets the moderator's note instead
+        [Fact] // chat reaches the room; a player muted by moderation gets the moderator's note instead
         public void ChatAndModeratorMute()
         {
             lock (Web.State) Web.State.Moderation.Add("mute 2 10 spam");
@@ -340,7 +340,7 @@ namespace Tests
             Assert.DoesNotContain(a.Of(155), m => (string)m[(byte)77] == "spam");
         }
 
-        [Fact] // job 22: server bots fill a showcase room of a map with a nav grid and play in it
+        [Fact] // server bots fill a showcase room of a map with a nav grid and play in it
         public void BotsJoinAShowcaseRoom()
         {
             Start("-local-bots", "-local-bots-showcase", "1");
@@ -348,7 +348,7 @@ namespace Tests
             Assert.Contains("[bots] nav Arena_3lvl", Text(Path.Combine(rs, "server.log")));
         }
 
-        [Fact] // job 24: the master server lists friends and passes an invite to the other user
+        [Fact] // the master server lists friends and passes an invite to the other user
         public void MasterPassesAFriendInvite()
         {
             Start();

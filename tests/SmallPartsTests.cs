@@ -114,7 +114,7 @@ namespace Tests
             Assert.True(DaldaRix.Runtime.ShouldPublishSocialGameStatus("Room", "Map", 3, 8));
         }
 
-        [Fact] // 009 J17: a guest's fire key looks through the living players' cameras in turn, by actor id, the dead skipped; jump frees the camera
+        [Fact] // 009: a guest's fire key looks through the living players' cameras in turn, by actor id, the dead skipped; jump frees the camera
         public void GuestFireKeyLooksThroughTheLivingPlayersInTurn()
         {
             Host.Program.Open(Data);
@@ -134,7 +134,7 @@ namespace Tests
             Assert.True(DeathFreeCamera.get_Instance().GetComponentInChildren<Camera>().enabled);
         }
 
-        [Fact] // 005 J11: the local fighter's spawn carries the live weapon balance (109, int slots): the weapon of that slot and id
+        [Fact] // 005: the local fighter's spawn carries the live weapon balance (109, int slots): the weapon of that slot and id
         // takes it, and so does the loadout's stored block of that id; the spawn fills it from that block, the clip it leaves
         // out from the join's
         public void SpawnGivesTheWeaponItsLiveBalance()

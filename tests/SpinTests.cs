@@ -23,7 +23,7 @@ namespace Tests
             return PlayerManager.Instance.LocalPlayer.ShotController;
         }
 
-        [Fact] // 013 b2/35: a gatling of spin mode None has no spin-up: the fire key's press fires its round at once
+        [Fact] // 013: a gatling of spin mode None has no spin-up: the fire key's press fires its round at once
         public void SpinModeNoneFiresOnThePress()
         {
             ShotController hands = Battle("80=7101 89=2");
@@ -31,7 +31,7 @@ namespace Tests
             Assert.Equal(49, hands.CurrentWeapon.LoadedAmmo);
         }
 
-        [Fact] // 013 b2/35: the aim key spins a gatling up, so the press fires at once, but not one whose block names a spin mode
+        [Fact] // 013: the aim key spins a gatling up, so the press fires at once, but not one whose block names a spin mode
         public void TheAimKeySpinsUpOnlyAWeaponWithoutSpinMode()
         {
             ShotController hands = Battle("80=7102 89=1", "80=7103");
@@ -46,7 +46,7 @@ namespace Tests
             Assert.Equal(49, hands.CurrentWeapon.LoadedAmmo);
         }
 
-        [Fact] // 013 b2/35: the walk fires while the gatling spins on the aim key alone, and aims only with a weapon of no spin mode
+        [Fact] // 013: the walk fires while the gatling spins on the aim key alone, and aims only with a weapon of no spin mode
         public void TheWalkFiresWhileTheGatlingSpins()
         {
             Battle("80=7104", "80=7105 89=1");

@@ -122,7 +122,7 @@ namespace Tests
             return UnityEngine.Object.FindObjectOfType<GrenadeTracer>();
         }
 
-        [Fact] // 003 J2: the server's event 202 (here also typed at the host) reaches the test netcode through the game's dispatch; 204 answers it
+        [Fact] // 003: the server's event 202 (here also typed at the host) reaches the test netcode through the game's dispatch; 204 answers it
         public void PoseCapabilityOfferedByEvent202IsAnsweredWith204()
         {
             using (RoomServer server = Connect())
@@ -150,7 +150,7 @@ namespace Tests
                     { "destroy_geometry", false }, { "tcp_transform_per_second", 10 }, { "interpolation_mode", (byte)3 } } } };
         }
 
-        [Fact] // 003 J3: lobby event 103 with room settings of the exact shape joins the room as code 125
+        [Fact] // 003: lobby event 103 with room settings of the exact shape joins the room as code 125
         public void RoomSettingsOfTheExactShapeJoinTheRoom()
         {
             using (RoomServer server = Connect())
@@ -166,7 +166,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J4: in test mode the interpolation buffer starts at 64 and grows with the back time; moves go out every third fixed step
+        [Fact] // 003: in test mode the interpolation buffer starts at 64 and grows with the back time; moves go out every third fixed step
         public void ProfileSizesTheBufferAndPacesMoves()
         {
             using (RoomServer server = Connect())
@@ -186,7 +186,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J5: with the capability, the remote actor is drawn at the canonical pose and cited only while it stands there
+        [Fact] // 003: with the capability, the remote actor is drawn at the canonical pose and cited only while it stands there
         public void CanonicalPoseMovesTheRemoteActorAndIsCitedWhileItStands()
         {
             using (Handshake())
@@ -208,7 +208,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J6: a direct shot at a drawn player goes out with the hit evidence under key 672
+        [Fact] // 003: a direct shot at a drawn player goes out with the hit evidence under key 672
         public void DirectShotCarriesHitEvidence()
         {
             using (RoomServer server = Handshake())
@@ -230,7 +230,7 @@ namespace Tests
             }
         }
 
-        [Fact] // 003 J7: without the capability, the interpolation steps the game draws are kept and encoded as a witness
+        [Fact] // 003: without the capability, the interpolation steps the game draws are kept and encoded as a witness
         public void InterpolationStepsAreKeptAsAWitness()
         {
             js.Connection = null;
@@ -246,7 +246,7 @@ namespace Tests
             Assert.Equal(1000, BitConverter.ToInt64(witness, 8));
         }
 
-        [Fact] // 014 J24: the local player's grenade, ticked through 013's Grenade.Tick, blows where its arc meets a player
+        [Fact] // 014: the local player's grenade, ticked through 013's Grenade.Tick, blows where its arc meets a player
         public void GrenadeBlowsWhereItMeetsAPlayer()
         {
             CombatPlayer owner = Local();
@@ -264,7 +264,7 @@ namespace Tests
             Assert.InRange(Vector3.Distance(tracer.transform.position, meet), 0f, 6.01f);
         }
 
-        [Fact] // 014 J25: the local grenade's blow by a drawn player goes out with the evidence under key 673
+        [Fact] // 014: the local grenade's blow by a drawn player goes out with the evidence under key 673
         public void GrenadeImpactCarriesEvidence()
         {
             using (RoomServer server = Handshake())
