@@ -7,7 +7,7 @@ using System.Text;
 using UnityEngine;
 
 // Bots for the local server: position sync, the think loop, the position guard and the senses.
-public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener
+public partial class LocalRoomServer : MonoBehaviour, INetEventListener
 {
     void SendMove(Brain b, long now, bool force)
     {

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using UnityEngine;
 
-public partial class LocalRoomServer : MonoBehaviour, gd
+public partial class LocalRoomServer : MonoBehaviour, INetEventListener
 {
     void ApplyShot(Player shooter, Hashtable data)
     {
@@ -79,12 +79,12 @@ public partial class LocalRoomServer : MonoBehaviour, gd
                 hverb[(byte)92] = (short)lost;
                 hverb[(byte)93] = (short)shield;
                 hverb[(byte)52] = (byte)2;
-                SendMany(Members(r), v, 74, hverb, shooter.Actor, gn.ReliableOrdered, 0);
+                SendMany(Members(r), v, 74, hverb, shooter.Actor, DeliveryMethod.ReliableOrdered, 0);
 
                 Hashtable hes = new Hashtable();
                 hes[(byte)100] = Math.Max(v.Health, 0);
                 hes[(byte)99] = v.Energy;
-                Send(v, 85, hes, v.Actor, gn.ReliableOrdered, 0);
+                Send(v, 85, hes, v.Actor, DeliveryMethod.ReliableOrdered, 0);
 
                 Log("self blast actor " + v.Actor + " weapon " + et + " dmg " + harm + " (x" + blastScale.ToString("0.00", CultureInfo.InvariantCulture) + ") hp " + v.Health);
                 if (v.Health <= 0)
@@ -194,7 +194,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
             h2[(byte)92] = (short)dmgHp;
             h2[(byte)93] = (short)prot;
             h2[(byte)52] = (byte)(wd != null && wd.Effect > 0 ? wd.Effect : 2);
-            SendMany(Members(r), v, 74, h2, shooter.Actor, gn.ReliableOrdered, 0);
+            SendMany(Members(r), v, 74, h2, shooter.Actor, DeliveryMethod.ReliableOrdered, 0);
 
             // Frost weapons slow a surviving target: 41% for 3 s, 20% with the enhancer, 3.8 s for upgraded weapons.
             if (wd != null && wd.Id % 1000 == 44 && v.Health > 0)
@@ -207,7 +207,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
                 hslow[(byte)70] = v.Enh.Contains(36) ? 20 : 41;
                 hslow[(byte)71] = wd.Id >= 1000 ? 3800 : 3000;
                 hslow[(byte)72] = 7;
-                Send(v, 74, hslow, shooter.Actor, gn.ReliableOrdered, 0);
+                Send(v, 74, hslow, shooter.Actor, DeliveryMethod.ReliableOrdered, 0);
                 Log("slow -> actor " + v.Actor + " " + hslow[(byte)70] + "% " + hslow[(byte)71] + " ms");
             }
             if (zmHeld.Contains(v))
@@ -219,7 +219,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
             Hashtable hpv = new Hashtable();
             hpv[(byte)100] = Math.Max(v.Health, 0);
             hpv[(byte)99] = v.Energy;
-            Send(v, 85, hpv, v.Actor, gn.ReliableOrdered, 0);
+            Send(v, 85, hpv, v.Actor, DeliveryMethod.ReliableOrdered, 0);
 
             Log("hit " + shooter.Actor + " -> " + v.Actor + " weapon " + et + " dmg " + dealt + " zone " + descZone
                 + " desc " + Convert.ToString(descObj) + " armor " + v.Energy + " hp " + v.Health);
@@ -267,11 +267,11 @@ public partial class LocalRoomServer : MonoBehaviour, gd
             h[(byte)93] = (short)0;
             h[(byte)52] = (byte)v.DotType;
             Player dotKiller = v.DotFrom != null && byActor.ContainsKey(v.DotFrom.Actor) ? v.DotFrom : v;
-            foreach (Player m in Members(v.Room)) if (m != v) Send(m, 74, h, dotKiller.Actor, gn.ReliableOrdered, 0);
+            foreach (Player m in Members(v.Room)) if (m != v) Send(m, 74, h, dotKiller.Actor, DeliveryMethod.ReliableOrdered, 0);
             Hashtable hpv = new Hashtable();
             hpv[(byte)100] = Math.Max(v.Health, 0);
             hpv[(byte)99] = v.Energy;
-            Send(v, 85, hpv, v.Actor, gn.ReliableOrdered, 0);
+            Send(v, 85, hpv, v.Actor, DeliveryMethod.ReliableOrdered, 0);
             Log("dot actor " + v.Actor + " type " + v.DotType + " dmg " + dps + " hp " + v.Health);
             if (v.Health <= 0)
             {
@@ -363,11 +363,11 @@ public partial class LocalRoomServer : MonoBehaviour, gd
             h[(byte)92] = (short)(dmg - prot);
             h[(byte)93] = (short)prot;
             h[(byte)52] = (byte)1;
-            foreach (Player m in Members(r)) if (m != v) Send(m, 74, h, bomber.Actor, gn.ReliableOrdered, 0);
+            foreach (Player m in Members(r)) if (m != v) Send(m, 74, h, bomber.Actor, DeliveryMethod.ReliableOrdered, 0);
             Hashtable hp2 = new Hashtable();
             hp2[(byte)100] = Math.Max(v.Health, 0);
             hp2[(byte)99] = v.Energy;
-            Send(v, 85, hp2, v.Actor, gn.ReliableOrdered, 0);
+            Send(v, 85, hp2, v.Actor, DeliveryMethod.ReliableOrdered, 0);
             Log("kamikaze " + bomber.Actor + " -> " + v.Actor + " hp " + v.Health);
             if (v.Health <= 0) Kill(bomber, v, 9, 0);
         }

@@ -1,11 +1,4 @@
-// The network names these pieces use, joined to the LiteNetLib package's types.
 global using LiteNetLib;
-global using hh = LiteNetLib.NetPeer;
-global using gd = LiteNetLib.INetEventListener;
-global using IPhotonPeerListener = LiteNetLib.INetEventListener;
-global using SendOptions = LiteNetLib.DeliveryMethod;
-global using gn = LiteNetLib.DeliveryMethod;
-global using GameServer = LiteNetLib.NetManager;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -134,9 +127,6 @@ public class Protocol
         return n;
     }
 }
-
-// The 16-bit protocol is the same format under its other name.
-public class Protocol16 : Protocol { }
 
 // The command line switches, read as the game's RecoveryBootstrap reads them.
 static class RecoveryBootstrap

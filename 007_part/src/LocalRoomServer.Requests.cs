@@ -8,7 +8,7 @@ using UnityEngine;
 
 public partial class LocalRoomServer
 {
-    private void Handle(LocalRoomServer.Player p, int code, Hashtable data, SendOptions method)
+    private void Handle(LocalRoomServer.Player p, int code, Hashtable data, DeliveryMethod method)
     {
         if (log != null && code != 99 && code != 281 && code != 97)
             Log("<- actor " + p.Actor + " code " + code + " " + Describe(data));

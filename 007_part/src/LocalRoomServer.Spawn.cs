@@ -196,13 +196,13 @@ public partial class LocalRoomServer
             hashtable7[(byte)51] = (room.ZPhase == 0) ? (byte)2 : room.ZPhase;
             hashtable[(byte)51] = hashtable7;
         }
-        Send(p, 84, hashtable, p.Actor, gn.ReliableUnordered, 0);
-        Send(p, 197, ServerConfig(p), p.Actor, gn.ReliableUnordered, 0);
+        Send(p, 84, hashtable, p.Actor, DeliveryMethod.ReliableUnordered, 0);
+        Send(p, 197, ServerConfig(p), p.Actor, DeliveryMethod.ReliableUnordered, 0);
         foreach (Player member2 in Members(room))
         {
             if ((object)member2 != p && member2.Alive && member2.Spawn != null)
             {
-                Send(p, 100, SpawnData(member2), member2.Actor, gn.ReliableUnordered, 0);
+                Send(p, 100, SpawnData(member2), member2.Actor, DeliveryMethod.ReliableUnordered, 0);
             }
         }
     }
@@ -314,7 +314,7 @@ public partial class LocalRoomServer
         Log("spawn actor " + p.Actor + " team " + (int)team + " room " + room.Name + " at " + p.X + "," + p.Y + "," + p.Z);
         foreach (Player member2 in Members(room))
         {
-            Send(member2, 100, p.Spawn, p.Actor, gn.ReliableUnordered, 0);
+            Send(member2, 100, p.Spawn, p.Actor, DeliveryMethod.ReliableUnordered, 0);
         }
         BroadcastScore(room);
     }
@@ -366,11 +366,11 @@ public partial class LocalRoomServer
             hashtable[(byte)78] = slot;
             hashtable[(byte)81] = p.Loaded[slot];
             hashtable[(byte)80] = p.Reserve[slot];
-            Send(p, 96, hashtable, p.Actor, gn.ReliableUnordered, 0);
+            Send(p, 96, hashtable, p.Actor, DeliveryMethod.ReliableUnordered, 0);
         }
     }
 
-    private void Relay(Player from, int code, Hashtable data, gn method, byte channel)
+    private void Relay(Player from, int code, Hashtable data, DeliveryMethod method, byte channel)
     {
         if (from.InRoom) SendMany(Members(from.Room), from, code, data, from.Actor, method, channel);
     }
@@ -400,7 +400,7 @@ public partial class LocalRoomServer
         if (!from.InRoom) return;
         if (zmHeld.Count == 0)
         {
-            SendMany(Members(from.Room), from, code, data, from.Actor, gn.ReliableUnordered, 1);
+            SendMany(Members(from.Room), from, code, data, from.Actor, DeliveryMethod.ReliableUnordered, 1);
             return;
         }
         List<Player> list = new List<Player>();
@@ -408,7 +408,7 @@ public partial class LocalRoomServer
         {
             if (!zmHeld.Contains(member)) list.Add(member);
         }
-        SendMany(list, from, code, data, from.Actor, gn.ReliableUnordered, 1);
+        SendMany(list, from, code, data, from.Actor, DeliveryMethod.ReliableUnordered, 1);
     }
 
     private void ZmPush(Player v, Player shooter, Hashtable data, Hashtable hitT, int hp, int ab)
@@ -440,7 +440,7 @@ public partial class LocalRoomServer
             array2[i] = hashtable2;
         }
         hashtable[(byte)86] = array2;
-        Send(v, 97, hashtable, shooter.Actor, gn.ReliableUnordered, 1);
+        Send(v, 97, hashtable, shooter.Actor, DeliveryMethod.ReliableUnordered, 1);
         float num = v.X - shooter.X;
         float num2 = v.Z - shooter.Z;
         float num3 = (float)Math.Sqrt(num * num + num2 * num2);
@@ -480,7 +480,7 @@ public partial class LocalRoomServer
         {
             if (item.Peer != null && item.Room == from.Room)
             {
-                Send(item, code, data, from.Actor, gn.ReliableUnordered, 1);
+                Send(item, code, data, from.Actor, DeliveryMethod.ReliableUnordered, 1);
                 zmPlain++;
             }
         }

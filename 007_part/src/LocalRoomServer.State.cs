@@ -45,7 +45,7 @@ public partial class LocalRoomServer
         RoundLines = { "gg", "го ещё", "норм катка", "ещё раунд?" };
     static readonly string[] Classes = { "", "melee", "melee", "pistol", "rifle", "smg", "mg", "shotgun", "blast", "blast", "sniper", "", "", "", "", "blast" };
 
-    GameServer net;
+    NetManager net;
     LocalMasterServer master;
     StreamWriter log;
     long serverEpoch, weekReadAt;

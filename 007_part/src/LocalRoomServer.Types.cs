@@ -5,12 +5,12 @@ using System.IO;
 using System.IO.Compression;
 using UnityEngine;
 
-public partial class LocalRoomServer : MonoBehaviour, gd
+public partial class LocalRoomServer : MonoBehaviour, INetEventListener
 {
     #region members
 
     class Player {
-        public hh Peer;
+        public NetPeer Peer;
         public int Actor;
         public int UserId;
         public Room Room;

@@ -9,7 +9,7 @@ using UnityEngine;
 
 // Room server logic: anti-cheat reports, damage, zombie rounds, kills and
 // rewards, progress notices and the event wire helpers.
-public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
+public partial class LocalRoomServer : MonoBehaviour, INetEventListener {
 
     void Violation(Player p, string kind, string detail) {
         if (p.UserId <= 0 || IsBot(p.UserId)) return;
@@ -441,7 +441,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
 
     // ---- wire helpers ----
 
-    void Send(Player p, int code, Hashtable data, int actor, SendOptions options, byte channel) {
+    void Send(Player p, int code, Hashtable data, int actor, DeliveryMethod options, byte channel) {
         if (p.InRoom && !p.Ready && code != 125 && code != 84 && code != 555
             && code != 82 && code != 83 && code != 86 && code != 96 && code != 70) return; // pregame lockdown
         Hashtable env = new Hashtable();
@@ -458,7 +458,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
 
     // One serialize for the whole fan-out recipient list, so N recipients
     // cost one encode instead of N identical ones.
-    void SendMany(IEnumerable<Player> to, Player except, int code, Hashtable data, int actor, SendOptions options, byte channel) {
+    void SendMany(IEnumerable<Player> to, Player except, int code, Hashtable data, int actor, DeliveryMethod options, byte channel) {
         Hashtable env = new Hashtable();
         env[244] = code;
         env[245] = data;
@@ -468,7 +468,7 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
             if (p == except || (p.InRoom && !p.Ready)) continue; // loading/pre-start peers miss the publish
             if (bytes == null) {
                 MemoryStream ms = new MemoryStream();
-                Protocol16.Serialize(ms, env, true);
+                Protocol.Serialize(ms, env, true);
                 bytes = ms.ToArray();
             }
             if (p.Peer == null) continue;
@@ -476,9 +476,9 @@ public partial class LocalRoomServer : MonoBehaviour, IPhotonPeerListener {
         }
     }
 
-    void SendRaw(Player p, Hashtable env, SendOptions options, byte channel) {
+    void SendRaw(Player p, Hashtable env, DeliveryMethod options, byte channel) {
         MemoryStream ms = new MemoryStream();
-        Protocol16.Serialize(ms, env, true);
+        Protocol.Serialize(ms, env, true);
         if (p.Peer == null) return; // peer already detached
         p.Peer.Send(ms.ToArray(), channel, options);
     }

@@ -11,7 +11,7 @@ using LiteNetLib.Layers;
 using LiteNetLib.Utils;
 using UnityEngine;
 
-public partial class LocalRoomServer : MonoBehaviour, gd
+public partial class LocalRoomServer : MonoBehaviour, INetEventListener
 {
 	void ResetObjectives(Room r)
 	{
@@ -514,7 +514,7 @@ public partial class LocalRoomServer : MonoBehaviour, gd
 		flagStands = maps[0].Flags;
 		pointStands = maps[0].Points;
 		Log("catalog weapons=" + catalog.Count + " playerState=" + playerStateDir + " rooms=" + rooms.Count);
-		net = new GameServer(this, null);
+		net = new NetManager(this, null);
 		net.AutoRecycle = false;
 		net.EnableStatistics = true;
 		net.ChannelsCount = 3;
