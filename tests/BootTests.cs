@@ -33,6 +33,20 @@ namespace Tests
             Assert.True(Until(() => SceneManager.GetActiveScene().name == "MainMenu" && Drawn("Арена")));
         }
 
+        // An API of the test's own on a free port (its root given out), answering each request as told.
+        static System.Net.HttpListener OwnApi(Action<System.Net.HttpListenerContext> answer, out string root)
+        {
+            using (TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0)) { free.Start(); root = "http://127.0.0.1:" + ((System.Net.IPEndPoint)free.LocalEndpoint).Port; }
+            System.Net.HttpListener api = new System.Net.HttpListener();
+            api.Prefixes.Add(root + "/");
+            api.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                for (System.Net.HttpListenerContext c; (c = api.GetContext()) != null; c.Response.Close()) answer(c);
+            });
+            return api;
+        }
+
         static bool Drawn(string text) { return StandIn.Screen.Any(d => d.Text != null && d.Text.Contains(text)); }
         static bool Logged(string text) { lock (StandIn.Logged) return StandIn.Logged.Any(l => l.Contains(text)); }
 
@@ -107,17 +121,10 @@ namespace Tests
         {
             string session = Path.Combine(Dir, "session.dat");
             File.WriteAllText(session, "7".PadLeft(32, '0'));
-            int port;
-            using (TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0)) { free.Start(); port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port; }
-            using (System.Net.HttpListener api = new System.Net.HttpListener())
+            string root;
+            using (OwnApi(c => c.Response.StatusCode = 503, out root))
             {
-                api.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                api.Start();
-                System.Threading.Tasks.Task.Run(() =>
-                {
-                    for (System.Net.HttpListenerContext c; (c = api.GetContext()) != null; c.Response.Close()) c.Response.StatusCode = 503;
-                });
-                Start("-local-login", "-local-session", session, "-local-api", "http://127.0.0.1:" + port);
+                Start("-local-login", "-local-session", session, "-local-api", root);
                 Assert.True(Until(() => Drawn("Сервер не отвечает")));
             }
             Assert.True(File.Exists(session));
@@ -129,18 +136,10 @@ namespace Tests
             string file = Path.Combine(Dir, "CCGameUi", "bank-catalog.js"), whole = "Promise.resolve(" + new string(' ', 10000) + "{});";
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "Promise.resolve({});");
-            int port;
-            using (TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0)) { free.Start(); port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port; }
-            using (System.Net.HttpListener api = new System.Net.HttpListener())
+            string root;
+            using (OwnApi(c => { if (c.Request.Url.AbsolutePath == "/api/game/bank/catalog.js") c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(whole)); }, out root))
             {
-                api.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                api.Start();
-                System.Threading.Tasks.Task.Run(() =>
-                {
-                    for (System.Net.HttpListenerContext c; (c = api.GetContext()) != null; c.Response.Close())
-                        if (c.Request.Url.AbsolutePath == "/api/game/bank/catalog.js") c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(whole));
-                });
-                Start("-local-api", "http://127.0.0.1:" + port, "-local-player", "7");
+                Start("-local-api", root, "-local-player", "7");
                 Assert.True(Until(() => Logged("bank catalog refreshed")));
             }
             Assert.Equal(whole, File.ReadAllText(file));
