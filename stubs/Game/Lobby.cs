@@ -419,10 +419,11 @@ public partial class MainNetworkController : MonoBehaviour, jl
     public void OnOperationResponse(EtherealResponse response) { }
 
     // A lost peer comes as a status: its room list goes, and the game's handler takes it as its event 104 (disconnected).
+    // A connect asks for nothing here: the peer asks for the room list itself after its greeting.
     public void OnStatusChanged(jh status)
     {
-        if (status == jh.Connect) UpdateRoomList();
-        else { RoomList.Clear(); jt e = new jt(); e.set_Code(104); e.set_Data(new Hashtable()); onConnectionEvent(e); }
+        if (status == jh.Connect) return;
+        RoomList.Clear(); jt e = new jt(); e.set_Code(104); e.set_Data(new Hashtable()); onConnectionEvent(e);
     }
 }
 
