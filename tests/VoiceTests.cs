@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using CCVoice;
@@ -58,6 +59,30 @@ public class VoiceTests : Tests.Run
     {
         bool shown;
         Assert.Null(Talk(false, out shown));
+    }
+
+    [Fact]
+    public void AChangeToTheMirrorFileIsTakenASecondLater()
+    {
+        FieldInfo path = typeof(CCVoice.Runtime).Assembly.GetType("CCVoice.VoicePrefs", true).GetField("_mirror", BindingFlags.NonPublic | BindingFlags.Static);
+        object kept = path.GetValue(null);
+        string mirror = Path.Combine(Dir, "cc_voice_settings.ini");
+        path.SetValue(null, mirror);
+        try
+        {
+            PlayerPrefs.SetFloat("cc.voice.volume", 0.5f);
+            PlayerPrefs.SetInt("cc.voice.microphone", (int)KeyCode.B);
+            CCVoice.Runtime.SaveOptionsFromPlayerPrefs();
+            File.WriteAllText(mirror, "enabled=1\nvolume=0.25\nmicrophone=" + (int)KeyCode.C + "\n");
+            StandIn.Frame(1.5f);
+            CCVoice.Runtime.CaptureOptionsInput();
+            Assert.Equal(0.25f, PlayerPrefs.GetFloat("cc.voice.volume"));
+            Assert.Equal((int)KeyCode.C, PlayerPrefs.GetInt("cc.voice.microphone"));
+        }
+        finally
+        {
+            path.SetValue(null, kept);
+        }
     }
 
     // Two players through the host's relay: this host (the listener; entering the battle starts

@@ -218,6 +218,8 @@ namespace CCVoice
                 return true;
             }
 
+            if (Time.realtimeSinceStartup >= nextMirrorReadAt)
+                nextMirrorReadAt = Time.realtimeSinceStartup + 1f;
             int value;
             if (!TryReadMirroredInt("microphone", out value))
             {
@@ -246,9 +248,6 @@ namespace CCVoice
         private static bool TryReadMirroredValue(string key, out string value)
         {
             value = "";
-            if (Time.realtimeSinceStartup >= nextMirrorReadAt)
-                nextMirrorReadAt = Time.realtimeSinceStartup + 1f;
-
             var path = GetMirrorPath();
             try
             {
