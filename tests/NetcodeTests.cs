@@ -513,5 +513,16 @@ namespace Tests
             Assert.Equal("Bat_Shot_Enemy", me.Audio.clip.name);
             Assert.NotSame(hit, me.Audio.clip);
         }
+
+        [Fact] // what the client sends reaches the room server: a list as its items, any enum as its number
+        public void AListAndAnEnumReachTheRoomServerWhole()
+        {
+            MemoryStream m = new MemoryStream();
+            jq.Serialize(m, new Hashtable { { (byte)1, new List<int> { 4, 5 } }, { (byte)2, KeyCode.C } }, true);
+            m.Position = 0;
+            Hashtable read = (Hashtable)Protocol.Deserialize(m, (byte)m.ReadByte());
+            Assert.Equal(new object[] { 4, 5 }, read[(byte)1]);
+            Assert.Equal((int)KeyCode.C, read[(byte)2]);
+        }
     }
 }

@@ -122,6 +122,14 @@ public static class ValueSerializer
 		{
 			SerializeByte(stream, (byte)(ca)value, writeTypeCode);
 		}
+		else if (value is Enum)
+		{
+			Serialize(stream, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())), writeTypeCode);
+		}
+		else if (value is IList)
+		{
+			SerializeObjectArray(stream, new ArrayList((IList)value).ToArray(), writeTypeCode);
+		}
 		else
 		{
 			if (writeTypeCode)
@@ -328,6 +336,14 @@ public static class ValueSerializer
 		else if (value is ca)
 		{
 			SerializeByte(stream, (byte)(ca)value, writeTypeCode);
+		}
+		else if (value is Enum)
+		{
+			Serialize(stream, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())), writeTypeCode);
+		}
+		else if (value is IList)
+		{
+			SerializeObjectArray(stream, new ArrayList((IList)value).ToArray(), writeTypeCode);
 		}
 		else
 		{
@@ -761,6 +777,14 @@ public static class ValueSerializer
 		if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<, >))
 		{
 			return 68;
+		}
+		if (type.IsEnum)
+		{
+			return GetTypeCode(Enum.GetUnderlyingType(type));
+		}
+		if (typeof(IList).IsAssignableFrom(type))
+		{
+			return 122;
 		}
 		return byte.MaxValue;
 	}
